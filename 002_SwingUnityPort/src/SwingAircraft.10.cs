@@ -7,7 +7,6 @@ namespace Swing.UnityPort
     [DefaultExecutionOrder(995)]
     public sealed partial class SwingAircraft : MonoBehaviour
     {
-        enum Mode { Parked, Flying, Cat, Trapped, Wreck }
         public enum LaserPart { None, WingL, WingR, Fin, Fuselage, StabL, StabR }
 
         /// <summary>

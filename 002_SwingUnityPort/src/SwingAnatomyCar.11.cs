@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Swing.UnityPort {
 
-using static SwingAnatomyCar;
+using static Swing.UnityPort.SwingAnatomyCar;
 public static partial class SwingAnatomyCar
 {
     // ---------- jet skeleton ----------

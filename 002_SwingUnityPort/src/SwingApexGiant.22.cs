@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using static SwingContact;
+using static Swing.UnityPort.SwingContact;
 
 namespace Swing.UnityPort
 {

@@ -6,8 +6,6 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingDam : MonoBehaviour
     {
-        static Color _stencil;
-
         #region Terrain
         // ---------------------------------------------------------- the dam itself ---
 

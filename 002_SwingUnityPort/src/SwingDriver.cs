@@ -381,7 +381,7 @@ namespace Swing.UnityPort
                 // Boarding refuses trucks moving faster than JackSpeed, except when taken from a
                 // ride.
                 if (t.speed > JackSpeed && !_rideTake) { Debug.Log("[SWING] driver · that truck is moving too fast to board"); return; }
-                if (t.kind == SwingVanKinds.PoliceTruck && !t.taken) Stolen(chosen, "police truck stolen");
+                if (t.kind == SwingVan.Kind.Police && !t.taken) Stolen(chosen, "police truck stolen");
                 if (!seatNow && SwingCarEntryAnimation.UseAnimation && _entryAnimation != null && _entryAnimation.Begin(this, chosen, _motor, _rb)) return;
                 t.taken = true; t.driven = true; t.loose = false;
                 SwingNet.RideTaking(chosen);

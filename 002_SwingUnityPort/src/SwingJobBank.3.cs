@@ -302,7 +302,7 @@ namespace Swing.UnityPort
       {
         // While the carrier rides in the van the case is hidden.
         if (_carrier.vanPassenger) { _case.gameObject.SetActive(false); return; }
-        var root = _carrier.N[(int)Bone.Root].pos / U;
+        var root = _carrier.N[(int)SwingOpponent.J.Pelvis].pos / U;
         var f = _carrier.forward; f.y = 0f;
         // This falls back to world forward when his facing is near vertical, so LookRotation
         // always gets a usable direction.

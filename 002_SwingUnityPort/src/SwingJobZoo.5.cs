@@ -24,6 +24,7 @@ namespace Swing.UnityPort
             Chase,
             Passed,
             Failed,
+            None = Off,     // SwingJobZoo.cs calls the job's off state None
         }
 
         enum Mode { Coming, Roam, Stalk, AtHim, Bolt, Bound, Crated, Dead, Gone }

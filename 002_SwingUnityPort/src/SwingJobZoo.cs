@@ -22,7 +22,6 @@ namespace Swing.UnityPort
         float _findAt, _allowAt;
         bool _todo;
 
-        enum Phase { None, Film, Guard, Look, Out, Free, Chase, Passed, Failed }
         Phase _phase = Phase.None;
         SwingSides.Side _side0;
         SwingCutscene _film;

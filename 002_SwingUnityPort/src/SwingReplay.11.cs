@@ -237,53 +237,6 @@ public sealed partial class SwingReplay : MonoBehaviour
     public FireKey[][] fires;
   }
 
-  sealed class Sv
-  {
-    /// <summary>
-    /// Keys are appended in capture order, so key times never decrease.
-    /// </summary>
-    public readonly List<SvKey> k = new List<SvKey>(4);
-    /// <summary>
-    /// With t1 left at float.MaxValue, a voice that never got an end time stays open for the whole
-    /// playback.
-    /// </summary>
-    public float t0, t1 = float.MaxValue;
-    public AudioClip clip;
-    public bool loop;
-    public bool lp;          // sampled envelope: key0.ts..key2.ts is one clip length, key2.ts..end a relative tail
-    public float blend;      // 0 = hard-stop on re-key, else the channel mix blend time
-    public float minD, maxD; // V30: 0..0 none, 0..s explicit, 1..s reference-distance default, -1..s message-sampled
-    public float spread, doppler, reverb, pan;
-    public int rolloff, prio, bypass;
-    public AudioSource src;
-    public AudioLowPassFilter srcLp;
-    public bool paused;
-  }
-
-  sealed class Sw
-  {
-    public AudioSource s;
-    public int id;
-    public Sv open;
-    public float lastCt, keyAt;
-    public bool was;
-    public AudioLowPassFilter lp;
-  }
-
-  sealed class WEngine
-  {
-    public EngKey[] k;
-    public EngEvent[] ev;
-  }
-
-  sealed class WSound
-  {
-    public string name;
-    public Sv v;
-    public SvKey[] k;
-    public float t0, t1;
-  }
-
   struct Key
   {
     public float t;
@@ -341,26 +294,6 @@ public sealed partial class SwingReplay : MonoBehaviour
     public Color c;
     public float i, r; // intensity and range
     public bool on;    // enabled at capture - reaching their end is what turns a dying light off
-  }
-
-  struct EngKey
-  {
-    public float t;
-    public sbyte voice;
-    public float rpm, pedal, gain;
-    public SwingCarSoundState s;
-  }
-
-  /// <summary>
-  /// kind is a small code, and reading replays that hold older codes depends on the existing
-  /// numbers keeping their meanings.
-  /// </summary>
-  struct EngEvent { public float t; public byte kind; public float k; } // 0 buckle, 1 hit, 2 skid (V29), 3 backfire (V30)
-
-  struct SvKey
-  {
-    public float t, ct, vol, pitch, ts, cut;
-    public Vector3 p;
   }
 
   struct WProp

@@ -18,10 +18,6 @@ namespace Swing.UnityPort
     // ------------------------------------------------------------------ //
     public sealed partial class SwingRock : MonoBehaviour
     {
-        static readonly Dictionary<Material, SwingDam.MeshB> _trim = new Dictionary<Material, SwingDam.MeshB>();
-        static readonly Dictionary<Material, SwingDam.MeshB> _dressB = new Dictionary<Material, SwingDam.MeshB>();
-        static readonly List<Surf> _surf = new List<Surf>();
-
         // ----------------------------------------------------------------- //
         // Mess hall: walls, roof, a passage east, tables, a serving counter
         // and two ceiling lamps.

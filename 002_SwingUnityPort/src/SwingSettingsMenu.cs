@@ -24,13 +24,8 @@ namespace Swing.UnityPort
         private static readonly Color CRide = new Color(0.5f, 0.8f, 1f, 1f);
         private static readonly HashSet<string> _edgePlaces;
         public static bool NoirMap;
-        private static readonly Color NInk;
-        private static readonly Color NPaper;
-        private static readonly Color NBlue;
-        private static readonly Color NOrange;
         private static readonly Color NWater;
         private static readonly Color NRule;
-        private static readonly Color NDim;
         private static readonly Color NRead;
         private static readonly Color NMapInk;
 
@@ -41,13 +36,6 @@ namespace Swing.UnityPort
 
         private bool _noirPass;
         private GUIStyle _nStyle;
-        private Texture2D _nDisc;
-        private Rect _nBounds;
-        private static readonly Comparison<NMark> NByRank;
-        private const float PlateH = 26f;
-        private const float PlateText = 18f;
-        private const float TagText = 14f;
-        private const int PlateSpots = 10;
 
         private const string RealGroup = "real";
 

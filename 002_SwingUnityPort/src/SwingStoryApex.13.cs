@@ -262,12 +262,6 @@ namespace Swing.UnityPort
             Low,
         }
 
-        private struct CV
-        {
-            public Vector2 p;
-            public Vector3 w;
-        }
-
         private struct Chunk
         {
             public Transform t;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SwingLockOn;
+using static Swing.UnityPort.SwingLockOn;
 using UnityEngine;
 
 namespace Swing.UnityPort

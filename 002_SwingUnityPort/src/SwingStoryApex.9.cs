@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using SwingLockOn;
+using static Swing.UnityPort.SwingLockOn;
 
 namespace Swing.UnityPort
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Random = UnityEngine.Random;
-using static SwingLockOn;
+using static Swing.UnityPort.SwingLockOn;
 
 namespace Swing.UnityPort
 {

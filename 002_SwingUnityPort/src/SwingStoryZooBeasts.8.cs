@@ -242,7 +242,5 @@ namespace Swing.UnityPort
         }
 
         enum SwimSt { None, Ready, Pass, Away, Done }
-
-        enum Where { Out, Yard, In }
     }
 }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using static SwingPrimitives;
+using static Swing.UnityPort.SwingPrimitives;
 
 namespace Swing.UnityPort
 {

@@ -516,27 +516,6 @@ namespace Swing.UnityPort
                  new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0));
         }
 
-        /// A glazed barrier from `y0` up to `top`: a collider, a pane, iron uprights every 2.5 m
-        /// and a rail along the top.
-        static void Railing(Vector2 a, Vector2 b, float y0, float top)
-        {
-            // The first wall has no material: it is only a collider.
-            Wall(null, a, b, y0, top, 0.05f, true);
-            var dv = b - a;
-            Pane(new Vector3((a.x + b.x) * .5f, (y0 + top) * .5f, (a.y + b.y) * .5f),
-                          new Vector3(.05f, top - y0, dv.magnitude),
-                          Quaternion.Euler(0, Mathf.Atan2(dv.x, dv.y) * Mathf.Rad2Deg, 0));
-            // The uprights are at most 2.5 apart and there is one at each end. A 6 m run gives 3
-            // intervals and 4 uprights, 2 m apart.
-            int rails = Mathf.CeilToInt(Vector2.Distance(a, b) / 2.5f);
-            for (int i = 0; i <= rails; i++)
-            {
-                var bo = Vector2.Lerp(a, b, i / (float)rails);
-                Span(_m.iron, bo.x - .08f, bo.x + .08f, y0, top, bo.y - .08f, bo.y + .08f, cast: false);
-            }
-            Wall(_m.iron, a, b, top - .1f, top + .1f, .2f, cast: false);
-        }
-
         /// A collider-only wall from the floor up to 1.2, half a metre thick.
         static void RetainingWall(Vector2 a, Vector2 b, float floor)
         {

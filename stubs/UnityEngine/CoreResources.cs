@@ -1,0 +1,118 @@
+// Stand-in for the Unity engine (not Unity): Resources (missing art comes back as a blank placeholder), TextAsset, ScriptableObject.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject
+        {
+            T so = (T)Activator.CreateInstance(typeof(T), true);
+            StandIn.Messages.CallPlain(so, "Awake");
+            StandIn.Messages.CallPlain(so, "OnEnable");
+            return so;
+        }
+    }
+
+    // A text or bytes asset; the stand-in has no asset files, so a loaded one is empty.
+    public class TextAsset : Object
+    {
+        private readonly byte[] data = new byte[0];
+
+        public string text
+        {
+            get { return System.Text.Encoding.UTF8.GetString(data); }
+        }
+
+        public byte[] bytes
+        {
+            get { return data; }
+        }
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+    }
+
+    public static class Resources
+    {
+        // Loaded placeholders, one per path and type, so repeated loads give the same object as the engine does.
+        private static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
+
+        private static Object Placeholder(string path, Type type)
+        {
+            if (type == typeof(Object) || type.IsAbstract)
+            {
+                return null;
+            }
+            if (loaded.TryGetValue((path, type), out Object o) && Object.IsAlive(o))
+            {
+                return o;
+            }
+            if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject))
+            {
+                return null;
+            }
+            o = (Object)Activator.CreateInstance(type, true);
+            int slash = path.LastIndexOf('/');
+            o.name = slash >= 0 ? path.Substring(slash + 1) : path;
+            loaded[(path, type)] = o;
+            return o;
+        }
+
+        public static T Load<T>(string path) where T : Object
+        {
+            return (T)Placeholder(path, typeof(T));
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            return new T[0];
+        }
+
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object
+        {
+            return new ResourceRequest { asset = Load<T>(path), isDone = true };
+        }
+
+        // Built-in meshes ("Cube.fbx" ...) are the real primitive shapes; other built-ins are placeholders.
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            if (typeof(T) == typeof(Mesh) && path.EndsWith(".fbx", StringComparison.Ordinal)
+                && Enum.TryParse(path.Substring(0, path.Length - 4), out PrimitiveType shape))
+            {
+                if (!loaded.TryGetValue((path, typeof(T)), out Object mesh) || !Object.IsAlive(mesh))
+                {
+                    mesh = Mesh.StandInPrimitive(shape);
+                    loaded[(path, typeof(T))] = mesh;
+                }
+                return (T)mesh;
+            }
+            return (T)Placeholder(path, typeof(T));
+        }
+
+        public static void UnloadAsset(Object assetToUnload)
+        {
+            foreach (KeyValuePair<(string, Type), Object> kv in new List<KeyValuePair<(string, Type), Object>>(loaded))
+            {
+                if (ReferenceEquals(kv.Value, assetToUnload))
+                {
+                    loaded.Remove(kv.Key);
+                }
+            }
+        }
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            List<Object> all = Object.StandInFindAll(typeof(T), true);
+            T[] result = new T[all.Count];
+            for (int i = 0; i < all.Count; i++)
+            {
+                result[i] = (T)all[i];
+            }
+            return result;
+        }
+    }
+}

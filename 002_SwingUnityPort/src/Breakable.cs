@@ -94,7 +94,7 @@ namespace Swing.UnityPort
     public sealed class SwingDebris : MonoBehaviour
     {
         // How a splinter reacts to the ground it lands on. Plain ones just stop.
-        public enum Lands { Plain, CarPart, Panel, Wheel, Drop }
+        public enum Lands { Plain, CarPart, Panel, Wheel, Drop, Sound, Shadow, Tumble }
         public Lands lands;
         public SwingBreakable.Stuff stuff;
 

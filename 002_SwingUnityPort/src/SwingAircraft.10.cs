@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace Swing.UnityPort
 {
-    [DefaultExecutionOrder(995)]
     public sealed partial class SwingAircraft : MonoBehaviour
     {
         public enum LaserPart { None, WingL, WingR, Fin, Fuselage, StabL, StabR }

@@ -71,7 +71,7 @@ namespace Swing.UnityPort
             // deltaTime divided by the travel time.
             _gearK = Mathf.MoveTowards(_gearK, _gearDown ? 1f : 0f, t / 3f);
             _hookK = Mathf.MoveTowards(_hookK, _hookDown ? 1f : 0f, t / 1.2f);
-            Transform[] gear = rig.gear;
+            var gear = rig.gear;
             foreach (Transform transform in gear)
             {
                 if (!(transform == null))
@@ -102,7 +102,7 @@ namespace Swing.UnityPort
             // Two sines at unrelated rates give a flicker between 0.8 and 1.0 that does not
             // visibly repeat.
             float num3 = 0.9f + 0.1f * (Mathf.Sin(Time.time * 53f) * Mathf.Sin(Time.time * 31f));
-            Transform[] flames = rig.flames;
+            var flames = rig.flames;
             foreach (Transform transform2 in flames)
             {
                 if (!(transform2 == null))
@@ -122,7 +122,7 @@ namespace Swing.UnityPort
                 color.a *= Mathf.Clamp01(num2 * 1.5f + _abK) * num3;
                 rig.flameMat.color = color;
             }
-            Renderer[] strobes = rig.strobes;
+            var strobes = rig.strobes;
             foreach (Renderer renderer in strobes)
             {
                 if (!(renderer == null))
@@ -156,7 +156,7 @@ namespace Swing.UnityPort
             else if (_firing)
             {
                 _firing = false;
-                Guns(t, flying: false);
+                Guns(t, fire: false);
             }
         }
 

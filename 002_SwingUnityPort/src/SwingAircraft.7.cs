@@ -245,10 +245,10 @@ namespace Swing.UnityPort
             // Kept across scene loads because _fire and _fireMat are static and built only once.
             Object.DontDestroyOnLoad(go);
             go.GetComponent<MeshFilter>().sharedMesh = m;
-            var r = go.GetComponent<MeshRenderer>();
-            r.sharedMaterial = _fireMat;
-            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            r.receiveShadows = false;
+            var rend = go.GetComponent<MeshRenderer>();
+            rend.sharedMaterial = _fireMat;
+            rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            rend.receiveShadows = false;
             _fire = go.transform;
             go.SetActive(false);
             SwingReplay.Keep(_fire);

@@ -169,10 +169,10 @@ namespace Swing.UnityPort
             SwingBystanders.Blast(at, radius, 200f);
 
             // — And the actors.
-            SwingActor.Ring(at, radius, AssistMaxPitch, 200, 40f, 100, "caught in a blast", 0.35f, away: true);
+            SwingActor.Ring(at, radius, AssistMaxPitch, 200, 40f, 100, "caught in a blast", 0.35f, downToo: true);
             // AssistMaxPitch is passed here as the ring's first value. The pigeons get the same
             // number.
-            SwingRival.Ring(at, radius, AssistMaxPitch, 200, 40f, 100, 0.35f, away: true);
+            SwingRival.Ring(at, radius, AssistMaxPitch, 200, 40f, 100, 0.35f, downToo: true);
 
             SwingOpponentDirector opps = Director();
             if (opps != null)
@@ -193,7 +193,7 @@ namespace Swing.UnityPort
                     if (seen < 0.05f) continue;
                     falloff *= seen;
                     SwingOpponentDamage.Hit(o, dd.x / planar, dd.z / planar,
-                        260f * falloff, 120f * falloff, facing: null, push: 400f * falloff, blast: true);
+                        260f * falloff, 120f * falloff, attacker: null, damage: 400f * falloff, worldAttacker: true);
                 }
 
             SwingPigeons.Disturb(at, AssistMaxPitch);

@@ -54,6 +54,8 @@ namespace Swing.UnityPort
             _parkRoute.Clear();
             _roots.Clear();
             SwingConstructionZone.BigWalls.Clear();
+            // The course kit files its walk blockers under 5; a rebuild lays them again.
+            SwingWalkBlockers.Clear(5);
         }
 
         public static bool IsCourseCell(int gx, int gz) => gx == LaneGx && gz == LaneGz;

@@ -445,22 +445,22 @@ namespace Swing.UnityPort
                 (a.dz + gap + a.z1) * .5f, ref a);
         }
 
-        private static Transform LobDeco(string n, Material m, float w, float h, float d,
-            float x, float yb, float z, ref LobbyBuild a)
+        private static Transform LobbyBox(string n, Material m, float w, float h, float d,
+            float x, float yb, float z, ref LobbyKit a)
         {
             // yb is a base height in feet. The centre sits half the height above it, atop
             // apronTop.
             return Deco(a.lob, n, m, w * Ft, h * Ft, d * Ft, x * Ft, a.apronTop + (yb + h * .5f) * Ft, z * Ft);
         }
 
-        private static Transform LobSolid(string n, Material m, float w, float h, float d,
-            float x, float yb, float z, ref LobbyBuild a)
+        private static Transform LobbySolid(string n, Material m, float w, float h, float d,
+            float x, float yb, float z, ref LobbyKit a)
         {
             return Solid(a.lob, n, m, w * Ft, h * Ft, d * Ft, x * Ft, a.apronTop + (yb + h * .5f) * Ft, z * Ft);
         }
 
-        private static Transform LobCylinder(string n, Material m, float radius, float h,
-            float x, float yb, float z, bool solid, ref LobbyBuild a)
+        private static Transform LobbyDisc(string n, Material m, float radius, float h,
+            float x, float yb, float z, bool solid, ref LobbyKit a)
         {
             var go = solid ? new GameObject(n, typeof(MeshFilter), typeof(MeshRenderer), typeof(CapsuleCollider))
                             : new GameObject(n, typeof(MeshFilter), typeof(MeshRenderer));
@@ -473,7 +473,7 @@ namespace Swing.UnityPort
             return go.transform;
         }
 
-        private static void LobFixture(float x, float y, float z, float strength, float range, ref LobbyBuild a)
+        private static void LobbyLamp(float x, float y, float z, float strength, float range, ref LobbyKit a)
         {
             float wx = x * Ft, wz = z * Ft;
             YawXZ(ref wx, ref wz);
@@ -484,19 +484,19 @@ namespace Swing.UnityPort
                 a.lights.AddFixture(c / U);
         }
 
-        private static void LobCove(float w, float d, float x, float z, ref LobbyBuild a)
+        private static void LobbyCove(float w, float d, float x, float z, ref LobbyKit a)
         {
-            LobDeco("Cove", a.bronze, w, PlanShellShare, d, x, a.H - .75f, z, ref a);
+            LobbyBox("Cove", a.bronze, w, PlanShellShare, d, x, a.H - .75f, z, ref a);
             // The glow strip runs along the longer side of the cove and is 0.1 wide across it,
             // sitting just below the cove.
-            LobDeco("CoveGlow", a.cove, w > d ? w : .1f, .12f, w > d ? .1f : d, x, a.H - .88f, z, ref a);
+            LobbyBox("CoveGlow", a.cove, w > d ? w : .1f, .12f, w > d ? .1f : d, x, a.H - .88f, z, ref a);
         }
 
-        private static void LobSkirting(float w, float d, float x, float z, ref LobbyBuild a)
+        private static void LobbySkirting(float w, float d, float x, float z, ref LobbyKit a)
         {
-            LobDeco("Skirting", a.darkStone, w, .5f, d, x, .06f, z, ref a);
+            LobbyBox("Skirting", a.darkStone, w, .5f, d, x, .06f, z, ref a);
             // The dado rail sits at 2.85 ft, above the 0.5 ft skirting.
-            LobDeco("Dado", a.bronze, w, .15f, d, x, 2.85f, z, ref a);
+            LobbyBox("Dado", a.bronze, w, .15f, d, x, 2.85f, z, ref a);
         }
     }
 }

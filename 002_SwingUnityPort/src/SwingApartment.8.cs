@@ -164,7 +164,7 @@ namespace Swing.UnityPort
             }
             t.SetPixels(px);
             // The pixels stay readable because FinishNormal reads them back with GetPixels.
-            t.Apply(generateMipMaps: true, makeNoLongerReadable: false);
+            t.Apply(updateMipmaps: true, makeNoLongerReadable: false);
             _finishTex[kind] = t;
             return t;
         }
@@ -229,7 +229,7 @@ namespace Swing.UnityPort
             var nt = new Texture2D(N, N, TextureFormat.RGBA32, true, linear: true)
             { name = "FinishN_" + kind, wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Trilinear, anisoLevel = 4 };
             nt.SetPixels(n);
-            nt.Apply(generateMipMaps: true, makeNoLongerReadable: false);
+            nt.Apply(updateMipmaps: true, makeNoLongerReadable: false);
             _finishNormal[kind] = nt;
             return nt;
         }

@@ -110,7 +110,7 @@ float _damage;
 /// times harder.
 /// </summary>
 public void Shot(Vector3 at,Vector3 dir,SwingGlassCracks.Round round){if(_broken)return;if(oneShot){Shatter(at,dir,round==SwingGlassCracks.Round.Sniper?SwingGlassShards.Style.Punch:SwingGlassShards.Style.Plain);return;}float bite=Bite(round);if(NearHole(at))bite*=1.5f;_damage+=bite;int sash=_hinges!=null?SashOf(at):-1;if(sash>=0)_sashDamage[sash]+=bite;if(_damage>=1f||UnityEngine.Random.value<.4f*_damage*_damage){Shatter(at,dir,Finish(round,_damage<1f&&_cracks.Count>0));return;}if(sash>=0)_sashHoles[sash].Add(_hinges[sash].InverseTransformPoint(at));else _holes.Add(at);var web=SwingGlassCracks.Hole(transform.parent,_closedBounds,_normal,at,round);if(web!=null){_cracks.Add(web);if(sash>=0)Ride(web,sash,true);}if(round!=SwingGlassCracks.Round.Pellet||Time.time-_heardAt>.08f)SwingSfx.GlassCrack(at,round==SwingGlassCracks.Round.Pellet?SlideTime:1f);_heardAt=Time.time;}
-static SwingGlassShards.Style Finish(SwingGlassCracks.Round round,bool letsGo)=>round==SwingGlassCracks.Round.Sniper?SwingGlassShards.Style.Punch:round==SwingGlassCracks.Round.Pellet?SwingGlassShards.Style.Blast:letsGo?SwingGlassShards.Style.Slump:SwingGlassShards.Style.Plain;
+static SwingGlassShards.Style Finish(SwingGlassCracks.Round round,bool letsGo)=>round==SwingGlassCracks.Round.Sniper?SwingGlassShards.Style.Punch:round==SwingGlassCracks.Round.Pellet?SwingGlassShards.Style.Blast:letsGo?SwingGlassShards.Style.Collapse:SwingGlassShards.Style.Plain;
 /// <summary>
 /// Pellet bite reuses the 0.34 value of BlowFacing. Rifle bites 0.4, Sniper 0.5, and anything else
 /// 0.55.

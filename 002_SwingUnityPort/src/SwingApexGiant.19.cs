@@ -486,7 +486,7 @@ namespace Swing.UnityPort
                 case "CROCODILE": return _cDo == Do.Free && (!(_body is CrocBody k) || now >= _tailAt + k.SwipeChainIn);
                 case "SNAKE":
                     SnakeBody s = _body as SnakeBody;
-                    return s != null && s.Snake != null && s.Snake.StrikeStage == SwingSnakeRig.Stage.None && !s.Snake.Wrapping && !OnWall && (!(_rmFor > 0f) || !(now < _rmAt + _rmFor));
+                    return s != null && s.Snake != null && s.Snake.StrikeStage == 0 && !s.Snake.Wrapping && !OnWall && (!(_rmFor > 0f) || !(now < _rmAt + _rmFor));
                 case "EAGLE": return !_eFly && _toAt < 0f;
             }
             return false;

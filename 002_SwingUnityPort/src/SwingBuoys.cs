@@ -143,13 +143,13 @@ namespace Swing.UnityPort
             }
             if (SwingCarrier.At(out Vector3 at, out _))
             {
-                Vector2 h = new(at.x, at.z) - p;
+                Vector2 h = new Vector2(at.x, at.z) - p;
                 if (h.sqrMagnitude < 320f * 320f) return false;
             }
             if (SwingDam.Built)
             {
                 Vector3 b = SwingDam.BoatBerth.position;
-                Vector2 h = new(b.x, b.z) - p;
+                Vector2 h = new Vector2(b.x, b.z) - p;
                 if (h.sqrMagnitude < 90f * 90f) return false;
             }
             int n = Physics.OverlapBoxNonAlloc(

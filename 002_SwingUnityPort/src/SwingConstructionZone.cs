@@ -413,6 +413,6 @@ namespace Swing.UnityPort
         /// world-space top height. Every WallAcrossZ and WallAcrossX call appends one, and Build
         /// makes four such calls, which matches the starting capacity.
         /// </summary>
-        public static readonly List<(Vector3 t, float h)> BigWalls = new List<(Vector3, float)>(4);
+        public static readonly List<(Vector3 foot, float top)> BigWalls = new List<(Vector3, float)>(4);
     }
 }

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Unity.Collections;
+using Debug = UnityEngine.Debug;
 
 namespace Swing.UnityPort
 {

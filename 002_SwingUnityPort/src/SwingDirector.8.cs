@@ -202,6 +202,6 @@ namespace Swing.UnityPort
             public IntPtr hNameMappings, lpszProgressTitle;
         }
 
-        private enum Src { Tape, Take }
+        private enum Src { Tape, Take, Replay = Tape }
     }
 }

@@ -15,6 +15,7 @@ namespace Swing.UnityPort
     const float U = 6.76f; // content units per world unit
 
     public static int Mode { get; private set; } // 0 = first person, 1 = close, 2 = far third person
+    public enum View { FirstPerson, Close, Far } // the values of Mode
     public static string ModeLabel => Mode == 0 ? "FIRST-PERSON DRIVER" : Mode == 1 ? "THIRD-PERSON · CLOSE" : "THIRD-PERSON · FAR";
     public static bool Cinema = false;
 

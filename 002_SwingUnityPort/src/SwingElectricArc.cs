@@ -83,17 +83,6 @@ namespace Swing.UnityPort
         void Awake()
         {
             _motor = GetComponent<SwingPlayerMotor>();
-            if (_motor == null)
-            {
-                // Made by the start on its own object: it belongs on the player.
-                SwingPlayerMotor player = FindFirstObjectByType<SwingPlayerMotor>();
-                if (player != null)
-                {
-                    if (player.GetComponent<SwingElectricArc>() == null) player.gameObject.AddComponent<SwingElectricArc>();
-                    Destroy(gameObject);
-                    return;
-                }
-            }
             _input = GetComponent<SwingInput>();
             _webs = GetComponent<SwingWebSystem>();
             _combat = GetComponent<SwingCombat>();

@@ -64,14 +64,14 @@ namespace Swing.UnityPort
                 if (s.ps != null && s.g == g) s.ps.Clear(true);
             // Drippers and jets are lists of pending blood emitters; clearing only the particle
             // systems would let them refill blood at once.
-            if (g == Group.Blood) { _it._drippers.Clear(); _it._jets.Clear(); }
+            if (g == Group.Gore) { _it._drippers.Clear(); _it._jets.Clear(); }
         }
 
         /// <summary>Empties every group's systems</summary>
         private static void ClearAll()
         {
             // Relies on Group.Count being the last enum value and every real group lying below it.
-            for (var i = 0; i < (int)Group.Count; i++) Clear((Group)i);
+            for (var i = 0; i < GroupCount; i++) Clear((Group)i);
         }
 
         /// <summary>One transform per system, parented where it must ride along.

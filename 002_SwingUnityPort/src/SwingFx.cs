@@ -224,7 +224,7 @@ namespace Swing.UnityPort
             bool still = col == null || col.attachedRigidbody == null;
             // A normal with y above 0.55 (about 57 degrees from vertical) counts as floor.
             bool floor = n.y > 0.55f;
-            if (still && _gobs.particleCount < GobsMost)
+            if (still && _gobs.particleCount < MostGobs)
             {
                 // Floors always get a gob; walls and slopes facing not too far down get one 22% of
                 // the time; ceilings never.
@@ -479,6 +479,6 @@ namespace Swing.UnityPort
         /// A hint counts only in the frame it was set and is consumed on read, so it cannot leak
         /// into a later hit.
         /// </summary>
-        static Spat TakeHint() { var v = _hintFrame == Time.frameCount ? _hint : Spat.No; _hintFrame = -1; return v; }
+        static Spat TakeHint() { var v = _hintFrame == Time.frameCount ? _hint : Spat.Plain; _hintFrame = -1; return v; }
     }
 }

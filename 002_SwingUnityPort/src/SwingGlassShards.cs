@@ -121,7 +121,7 @@ namespace Swing.UnityPort
         /// face. Tempered glass crumbles; other glass is cut into a radial web. Pieces near the
         /// frame may stay as teeth when a frame is given.
         /// </summary>
-        public static float Break(Bounds pane, Vector3 at, Vector3 dir, float scale, bool tempered,
+        public static float Break(Bounds pane, Vector3 at, Vector3 dir, float scale, bool tempered = false,
             Transform frame = null, Style style = Style.Plain,
             MeshFilter surface = null,
             Vector3 carry = default(Vector3), List<Collider> ignore = null,

@@ -424,7 +424,7 @@ namespace Swing.UnityPort
             {
                 if (x.bones.Length > 0) { var b0 = x.bones[0]; o.brain = true; o.brainC = b0.c; o.brainR = Mathf.Min(b0.h.x, Mathf.Min(b0.h.y, b0.h.z)) * 0.72f; }
             }
-            if (plan.Parts[k] == SwingBodyPlan.Part.Body)
+            if (plan.Parts[k] == SwingBodyPlan.Part.Trunk)
             {
                 o.chest = k == plan.front;
                 bool spine = kind is 2 or 3 or 12;
@@ -534,7 +534,7 @@ namespace Swing.UnityPort
                 // The first twelfth of the groups, and the last twelfth when the round exits, come
                 // out as hide: the skin at the entry and at the exit.
                 bool hide = !bone && (g < Mathf.Max(1, group / 12) || (o.exits && g >= group - Mathf.Max(1, group / 12)));
-                var stuff = bone ? SwingGore.Torn.Bone : (hide ? SwingGore.Torn.Hide : SwingGore.Torn.Flesh);
+                var stuff = bone ? SwingGore.Torn.Bone : (hide ? SwingGore.Torn.Hide : SwingGore.Torn.Meat);
                 float len = Mathf.Pow(gv, 1f / 3f);
                 // Bone comes out as a rod, hide as a thin sheet, flesh as a lump.
                 var sc = stuff == SwingGore.Torn.Bone

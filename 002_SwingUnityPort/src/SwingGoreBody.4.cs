@@ -249,7 +249,7 @@ namespace Swing.UnityPort
         public int DrawnCount { get { return _segs.Count; } }
 
         SwingSkeleton.Bone[] Skel { get { return _skel ?? (_skel = SwingSkeleton.Of(plan)); } }
-        bool HasBone(int k) { return Skel[k].kind != SwingSkeleton.Kind.None; }
+        bool HasBone(int k) { return Skel[k].kind != SwingSkeleton.None; }
 
         int OpenAt(Vector3 s, int part)
         {
@@ -375,7 +375,7 @@ namespace Swing.UnityPort
                 if (!_limp)
                 {
                     life = 0f; LastHitByHim = true;
-                    Die(way.normalized * 0.8f, throughout: true, from: way);
+                    Die(way.normalized * 0.8f, true, way);
                 }
                 if (_limp)
                 {
@@ -624,7 +624,7 @@ namespace Swing.UnityPort
                         if (part == SwingBodyPlan.Part.Trunk || part == SwingBodyPlan.Part.Neck || part == SwingBodyPlan.Part.Head)
                         {
                             life = 0f; LastHitByHim = true;
-                            Die(way.normalized * 0.8f, throughout: true, from: way);
+                            Die(way.normalized * 0.8f, true, way);
                             if (!_limp) return n;
                         }
                     }

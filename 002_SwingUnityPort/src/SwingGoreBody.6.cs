@@ -77,7 +77,7 @@ namespace Swing.UnityPort
             // WHEN PARTS MAY NOT KEEP BREAKING, THE LOOSE PIECE IS WELDED RIGID; A TORSO CUT ALSO
             // WELDS THE PIECE HOLDING THE ROOT.
             if (!SwingBreakable.KeepsBreaking) Weld(_piece[k]);
-            if (!SwingBreakable.KeepsBreaking && plan.Parts[k] == SwingBodyPlan.Part.Torso && _piece[0] != _piece[k])
+            if (!SwingBreakable.KeepsBreaking && plan.Parts[k] == SwingBodyPlan.Part.Trunk && _piece[0] != _piece[k])
                 Weld(_piece[0]);
         }
 
@@ -368,7 +368,7 @@ namespace Swing.UnityPort
                 if (DrawnAt != null) p = DrawnAt(p);
                 float age = now - h.born;
                 float open = SwingFleshDummy.Opening(age);
-                bool eye_ = plan.Parts[h.k] == SwingBodyPlan.Part.Torso && h.k == plan.front && !h.exit;
+                bool eye_ = plan.Parts[h.k] == SwingBodyPlan.Part.Trunk && h.k == plan.front && !h.exit;
                 // A NEGATIVE RADIUS MARKS AN ENTRY WOUND ON THE FRONT TORSO PART; THE SIGN CARRIES
                 // THAT FLAG TO THE SHADER.
                 _hw[s] = new Vector4(p.x, p.y, p.z, (eye_ ? -h.r : h.r) * open);
@@ -529,7 +529,7 @@ namespace Swing.UnityPort
             Vector3 f = body * Vector3.up;
             SwingBodyPlan.Part part = plan.Parts[k];
             // TORSO AND HEAD FACE DOWN, OTHER PARTS UP; F IS THEN MADE SQUARE TO THE AXIS.
-            if (part == SwingBodyPlan.Part.Torso || part == SwingBodyPlan.Part.Head) f = body * Vector3.down;
+            if (part == SwingBodyPlan.Part.Trunk || part == SwingBodyPlan.Part.Head) f = body * Vector3.down;
             f -= u * Vector3.Dot(f, u);
             if (f.sqrMagnitude < 1e-6f) f = Vector3.Cross(u, body * Vector3.right);
             f.Normalize();
@@ -632,7 +632,7 @@ namespace Swing.UnityPort
                 float rr = fit[k];
                 GameObject el = SwingGore.FigurePiece(seg, a, b, rr * 0.92f, false);
                 GameObject heart = SwingGore.FigurePiece(seg, a, b, rr *
-                    (plan.Parts[k] == SwingBodyPlan.Part.Torso ? 0.2f : HoldsBy), true);
+                    (plan.Parts[k] == SwingBodyPlan.Part.Trunk ? 0.2f : HoldsBy), true);
                 if (el != null)
                 {
                     _figure.Add(el);

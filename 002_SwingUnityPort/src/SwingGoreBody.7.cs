@@ -608,7 +608,7 @@ namespace Swing.UnityPort
 				// Picks a random non-root, non-pinned limb node, with up to six tries. If none
 				// qualifies, this tick passes without a jerk.
 				int k = Random.Range(1, count);
-				if (k != plan.front && k != plan.back && OnBody(k) && plan.Parts[k] != SwingBodyPlan.Part.Body)
+				if (k != plan.front && k != plan.back && OnBody(k) && plan.Parts[k] != SwingBodyPlan.Part.Trunk)
 				{
 					Vector3 push = (Random.onUnitSphere + Vector3.up * (flier ? 0.8f : 0.2f)).normalized * Random.Range(1.5f, 4.5f) * strength;
 					_rag.N[k].prev -= push * U * (_rag.h > 0f ? _rag.h : 1f / 60f);
@@ -702,7 +702,7 @@ namespace Swing.UnityPort
 				SwingBodyPlan.Part part = plan.Parts[s.a];
 				// Legs are taken only while fewer than four points are already collected. The list
 				// holds at most six points.
-				if (s.trunk || part == SwingBodyPlan.Part.Head || part == SwingBodyPlan.Part.Body || points.Count < 4 && part == SwingBodyPlan.Part.Leg)
+				if (s.trunk || part == SwingBodyPlan.Part.Head || part == SwingBodyPlan.Part.Trunk || points.Count < 4 && part == SwingBodyPlan.Part.Leg)
 				{
 					if (!points.Contains(s.t))
 					{

@@ -321,7 +321,7 @@ namespace Swing.UnityPort
                 var q = qR;
                 if (sg.b >= 0 && sg.b < n)
                 {
-                    var oldB = A.anim[sg.b] - oa, newB = A.ragM[sg.b] - oaM;
+                    Vector3 oldB = A.anim[sg.b] - oa, newB = A.ragM[sg.b] - oaM;
                     var wantB = qR * oldB;
                     if (oldB.sqrMagnitude > 1e-10f && newB.sqrMagnitude > 1e-10f)
                     {
@@ -420,7 +420,7 @@ namespace Swing.UnityPort
             var up = body * Vector3.up;
             var part = plan.Parts[k];
             // Pelvis and head use body-down as their reference up.
-            if (part == SwingBodyPlan.Part.Pelvis || part == SwingBodyPlan.Part.Head) { up = body * Vector3.down; }
+            if (part == SwingBodyPlan.Part.Trunk || part == SwingBodyPlan.Part.Head) { up = body * Vector3.down; }
             // The up vector is made perpendicular to the bone axis, with two cross-product
             // fallbacks when it lies along the axis.
             up -= ax * Vector3.Dot(up, ax);

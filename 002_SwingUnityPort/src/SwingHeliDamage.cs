@@ -652,7 +652,7 @@ namespace Swing.UnityPort
             var d = dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.down;
             if (IsWreck)
             {
-                if (rig.Crew != null && rig.Crew.Owns(col, out _)) rig.Crew.Struck(col, at, d, force, pilotDead: true, his: _his);
+                if (rig.Crew != null && rig.Crew.Owns(col, out _)) rig.Crew.Struck(col, at, d, force, killing: true, his: _his);
                 return true;
             }
             var zone = ZoneOf(col, at);
@@ -677,7 +677,7 @@ namespace Swing.UnityPort
                 if (rig.SearchlightAlive && rig.SearchHead != null && (rig.SearchHead.position - at).sqrMagnitude < 3.2f * 3.2f)
                     rig.ShootOutSearchlight(rig.SearchHead.position, d);
             }
-            SwingAnatomy.HurtAt(transform, at, d, force, bullet: cause == Cause.Round);
+            SwingAnatomy.HurtAt(transform, at, d, force, round: cause == Cause.Round);
             Account(zone, col, at, d, force, cause);
             // With no listener, only a gunner hit counts as handled.
             if (onHurt == null) return zone == Zone.Gunner;
@@ -766,10 +766,10 @@ namespace Swing.UnityPort
                 case Zone.Cockpit:
                     _hurt[(int)zone] += f * SwingHeliCrew.Weight(col);
                     if (_hurt[(int)zone] >= PilotHolds) PilotHit(at, d);
-                    if (rig.Crew != null) rig.Crew.Struck(col, at, d, f, pilotDead: PilotDown, his: _his);
+                    if (rig.Crew != null) rig.Crew.Struck(col, at, d, f, killing: PilotDown, his: _his);
                     break;
                 case Zone.Gunner:
-                    if (rig.Crew != null) rig.Crew.Struck(col, at, d, f, pilotDead: false, his: _his);
+                    if (rig.Crew != null) rig.Crew.Struck(col, at, d, f, killing: false, his: _his);
                     break;
                 case Zone.Door:
                     int side = col == rig.doorSolidP ? 1 : 0;
@@ -947,7 +947,7 @@ namespace Swing.UnityPort
         private Rigidbody Drop(Transform part, string name, Vector3 vel, Vector3 spin, float kg)
         {
             if (part == null) return null;
-            var rb = SwingBreakable.DropClone(part, SwingBreakable.Stuff.Metal, _vel + vel, spin, kg, asBox: false);
+            var rb = SwingBreakable.DropClone(part, SwingBreakable.Stuff.Metal, _vel + vel, spin, kg, round: false);
             if (rb == null) return null;
             rb.gameObject.AddComponent<Shed>().from = this;
             if (rb.transform.childCount > 0) rb.transform.GetChild(0).name = name;
@@ -1562,7 +1562,7 @@ namespace Swing.UnityPort
             if (heToo) return;
             Burning = Mathf.Max(Burning, 0.85f);
             if (fallsByHerself && rig.Flight != null && (asked || onDown != null || rig.Flight.FliesHerself))
-                rig.Flight.GoDown(d, tailOff: TailRotorGone);
+                rig.Flight.GoDown(d, spin: TailRotorGone);
         }
 
         /// <summary>
@@ -1743,7 +1743,7 @@ namespace Swing.UnityPort
                                        UnityEngine.Random.Range(0.9f, 1.9f) * 1.6f, UnityEngine.Random.Range(EngineSmokes, 4.5f)
                                            * 1.5f, padding + UnityEngine.Random.Range(-0.03f, 0.05f));
                     else
-                        SwingFire.Trail(this, eng, _vel, 1f, padding, contrail: false);
+                        SwingFire.Trail(this, eng, _vel, 1f, padding, burning: false);
                 }
             }
             if (Burning > 0.05f && _roar == null) _roar = SwingSfx.AttachLoop("car_fire", transform, 16f);
@@ -1773,7 +1773,7 @@ namespace Swing.UnityPort
                 _smokeOwed -= 1f;
                 var at = eng + transform.TransformVector(UnityEngine.Random.insideUnitSphere * 0.7f) - _vel * (UnityEngine.Random.value * dt);
                 if (_vel.sqrMagnitude > 9f)
-                    SwingFire.Trail(this, at, _vel, 1.6f, UnityEngine.Random.Range(0.03f, 0.08f), contrail: true);
+                    SwingFire.Trail(this, at, _vel, 1.6f, UnityEngine.Random.Range(0.03f, 0.08f), burning: true);
                 else
                     SwingFire.Wisp(at, _vel * 0.12f + windV + Vector3.up * 1.2f + UnityEngine.Random.insideUnitSphere * 0.6f,
                                    UnityEngine.Random.Range(1.6f, 3.2f), UnityEngine.Random.Range(3.2f, 5.5f), UnityEngine.Random.Range(0.03f, 0.12f));
@@ -2152,7 +2152,7 @@ namespace Swing.UnityPort
             }
             else
             {
-                SwingFire.Burst(at + Vector3.up * 0.6f, Vector3.up, 22, 9f, contrail: true);
+                SwingFire.Burst(at + Vector3.up * 0.6f, Vector3.up, 22, 9f, lit: true);
                 SwingFire.Ignite(at, 4.5f, 1.6f);
             }
             SwingTimeOfDay.FlashSky(0.35f);

@@ -1194,7 +1194,7 @@ namespace Swing.UnityPort
                     AddItem(ItSignOut, "SIGN OUT", "Play as someone else, or offline", true);
                     AddItem(ItBack, "BACK", "", true);
                 }
-                else if (status == SwingOnline.State.Connecting || status == SwingOnline.State.Working)
+                else if (status == SwingOnline.State.Starting || status == SwingOnline.State.Working)
                 {
                     AddItem(ItInfo, "CONNECTING…", "", false);
                     AddItem(ItOffline, "PLAY OFFLINE", "", true);

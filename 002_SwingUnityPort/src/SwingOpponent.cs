@@ -7,6 +7,7 @@ namespace Swing.UnityPort
     public sealed class SwingOpponent : ISwingRagBody
     {
         public const float MaxHealth = 100f;
+        public const float U = 6.76f;
         public const float RagNodeSpeedMax = 300f;
         public readonly Node[] N = new Node[16];
         public Bone[] C;

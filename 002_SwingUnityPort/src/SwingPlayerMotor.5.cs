@@ -69,14 +69,14 @@ namespace Swing.UnityPort
                 float shove = flightSmashCarShove * (CourseExtraReach + 0.65f * fall) * ratio;
                 SwingLooseCars.GoLoose(car, dx / d0 * shove, dz / d0 * shove,
                     (UnityEngine.Random.value - 0.5f) * SpaceGrip * ratio,
-                    flightSmashCarDamage * fall, spent: true);
-                SwingVehicleImpact.Dent(car, new Vector3(dx / d0, 0f, dz / d0), shove, spent: true);
+                    flightSmashCarDamage * fall, byPlayer: true);
+                SwingVehicleImpact.Dent(car, new Vector3(dx / d0, 0f, dz / d0), shove, his: true);
             }
             // Separate area pass over the same radius, centred on the landing point, with the
             // landing point also passed as the push origin.
             SwingVehicleImpact.ApplyAt(me, flightSmashCarRadius, me,
                 flightSmashCarShove * 3.2f * CourseExtraReach, flightSmashCarShove * AHoldMax,
-                6f, flightSmashCarDamage, spent: true);
+                6f, flightSmashCarDamage, byPlayer: true);
 
             var civs = SwingBystanders.Instance != null ? SwingBystanders.Instance.Civs : null;
             for (int i = 0; civs != null && i < civs.Count; i++)
@@ -97,7 +97,7 @@ namespace Swing.UnityPort
             // and the full-strength 144 and 64 values.
             SwingBystanders.HitSeated(me, 19f, 0f, 0f,
                 144f, 64f,
-                follow: false, kind: SwingBystanders.Harm.Blow);
+                lethal: false, harm: SwingBystanders.Harm.Blow);
 
             // These take world-space positions, not source units, so the reach is given in metres
             // instead of the 19 used above.

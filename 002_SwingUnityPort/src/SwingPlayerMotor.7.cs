@@ -230,7 +230,7 @@ namespace Swing.UnityPort
                 ClimbContactPoint = dishHit.point;
                 // The dish is entered through the same climb, with dish: false and free: true.
                 // TickClimb sends any normal steeper than 0.6 in y to the dish crawl.
-                EnterClimb(dishHit.normal, dish: false, free: true);
+                EnterClimb(dishHit.normal, underDish: false, seedFromInput: true);
                 return;
             }
 
@@ -260,7 +260,7 @@ namespace Swing.UnityPort
             if (facing < facingNeed) return;
             if (Grounded && IsDoorwayNotWall(hit, origin, probeDir)) return;   // walk through it, not onto it
             ClimbContactPoint = hit.point;
-            EnterClimb(hit.normal);
+            EnterClimb(hit.normal, true);
         }
 
         public bool StoryCling(Vector3 wallPoint, Vector3 wallNormal)
@@ -311,7 +311,7 @@ namespace Swing.UnityPort
             transform.position = centre;
             ClearFall();
             ClimbContactPoint = hit.point;
-            EnterClimb(faceN, dish: false);
+            EnterClimb(faceN, seedFromInput: false);
             FaceYaw(Mathf.Atan2(-faceN.x, -faceN.z) * Mathf.Rad2Deg);
             // Success depends on EnterClimb; the return value reports whether the climb actually
             // took.
@@ -458,10 +458,10 @@ namespace Swing.UnityPort
                 && Mathf.Abs(face.normal.y) <= 0.42f;
             // A tip is tried while the wall still holds; once it is lost, a tip and then a roof
             // mantle are tried before grace runs.
-            if (TryCaptureTip(against: false)) return;
+            if (TryCaptureTip(useRemembered: false)) return;
             if (!alive)
             {
-                if (TryCaptureTip(against: true)) return;
+                if (TryCaptureTip(useRemembered: true)) return;
                 if (TryMantleRoof()) return;
                 // Forgiveness at the top instead of a vanishing act.
                 _climbGrace -= dt;

@@ -582,7 +582,7 @@ namespace Swing.UnityPort
             float reach = Mathf.Min(5f, 1.2f + speed * 0.4f);
 
             var course = PeekAhead(reach, out _, out _, out _);
-            if (course != SurfaceCourse.None)
+            if (course != AheadMove.None)
             {
                 _aCommitted = true;
                 return Hold(dt);

@@ -595,7 +595,7 @@ namespace Swing.UnityPort
                 b.fold = 1f; b.actLen = Random.Range(0.3f, 4f);
                 f.birds.Add(b);
             }
-            f.state = f.site == Site.Water ? State.IdleIn : State.IdleOut;
+            f.state = f.site == Site.Water ? State.Float : State.Perched;
             // The first dwell is cut to 30–100% of its full length, so flocks spawned together
             // don't all leave at once.
             f.dwellUntil = Time.time + Dwell(f) * Random.Range(0.3f, 1f);

@@ -317,10 +317,10 @@ namespace Swing.UnityPort
             for (int i = 0; i < _flocks.Count; i++)
             {
                 var f = _flocks[i];
-                if ((f.state is State.Rest or State.Float or State.Kite) && NearestSq(f, at) < r2 * r2)
+                if ((f.state is State.Perched or State.Float or State.Kite) && NearestSq(f, at) < r2 * r2)
                 {
                     // a kite flock you scare peels off (PeelOff) rather than scattering
-                    if (f.state == State.Kite) PeelOff(f, at, ranIn: true);
+                    if (f.state == State.Kite) PeelOff(f, at, scared: true);
                     else Scatter(f, at);
                 }
             }
@@ -335,10 +335,10 @@ namespace Swing.UnityPort
             Vector3 v0 = f.c - _eye;
             float looks = SwingCritterView.Looks(v0.magnitude);
 
-            if ((f.state == State.Rest || f.state == State.Land) && f.perch >= 0) FollowPerch(f);
+            if ((f.state == State.Perched || f.state == State.Land) && f.perch >= 0) FollowPerch(f);
             switch (f.state)
             {
-                case State.Rest:
+                case State.Perched:
                 case State.Wait:
                     float dist = Mathf.Sqrt(NearestSq(f, player));
                     // only a sprint scares from further off; anyone this close always does
@@ -379,7 +379,7 @@ namespace Swing.UnityPort
             }
 
             // a seated flock poses for a short while after it settles, and after that only while it can be seen
-            bool posed = f.state is State.Rest or State.Float;
+            bool posed = f.state is State.Perched or State.Float;
             // float.MaxValue marks that the pose window has not started, so it is set on the first
             // seated frame.
             if (!posed) f.poseUntil = float.MaxValue;                       // next time it holds, hold from then

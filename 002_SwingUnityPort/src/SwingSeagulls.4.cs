@@ -427,7 +427,7 @@ namespace Swing.UnityPort
             // rest.
             if (f.state == State.Land && landed == f.birds.Count)
             {
-                f.state = f.site == Site.Water ? State.Float : State.Rest;
+                f.state = f.site == Site.Water ? State.Float : State.Perched;
                 f.t = 0f;
                 f.hasDest = false;
                 f.dwellUntil = Time.time + Dwell(f);

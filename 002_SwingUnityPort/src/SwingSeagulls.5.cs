@@ -475,7 +475,7 @@ namespace Swing.UnityPort
         void Spook(Flock f, Vector3 from) {
             // The flock may already have been retired by Lose, in which case nothing scatters.
             if (!_flocks.Contains(f)) return;
-            if (f.state == State.Hold || f.state == State.Float) Scatter(f, from);
+            if (f.state == State.Perched || f.state == State.Float) Scatter(f, from);
             else if (f.state == State.Kite) PeelOff(f, from, true);
         }
     }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SwingAnimals;
+using static Swing.UnityPort.SwingAnimals;
 using UnityEngine;
 
 namespace Swing.UnityPort
@@ -9,9 +9,9 @@ namespace Swing.UnityPort
 	/// </summary>
 	public sealed partial class SwingSeagulls : MonoBehaviour, IFlock, IFlockDrawn, IFlockApart
 	{
-		enum Site { Rail, Promenade, Pier, Bollards, Roof, Water, Perch }
-		enum State { Perched, Float, Scatter, Circle, Land, Travel, Kite, Leave }
-		static readonly string[] SiteNames = { "on the rail", "on the promenade", "along a pier", "on a pier's bollards", "on a roof on the front", "on the water", "on a perch" };
+		enum Site { Rail, Promenade, Pier, Bollards, Roof, Water, Perch, PierHang, Beach, Ground }
+		enum State { Perched, Float, Scatter, Circle, Land, Travel, Kite, Leave, Wait }
+		static readonly string[] SiteNames = { "on the rail", "on the promenade", "along a pier", "on a pier's bollards", "on a roof on the front", "on the water", "on a perch", "hanging off a pier", "on the beach", "on the ground" };
 
 		static readonly float[] ArmU = { 0f, 0.34f, 0.68f, 1f };
 		static readonly float[] HandU = { 0f, 0.22f, 0.42f, 0.52f, 0.56f, 0.72f, 0.86f, 0.94f, 1f };

@@ -427,7 +427,7 @@ namespace Swing.UnityPort {
             return d;
         }
 
-        static bool Sits(Flock f) { return (f.state == State.Sit || f.state == State.Float) && !f.wander; }
+        static bool Sits(Flock f) { return (f.state == State.Perched || f.state == State.Float) && !f.wander; }
 
         /// <summary>Where a sitting bird stands or floats.</summary>
         Vector3 Seat(Bird b) {
@@ -445,7 +445,7 @@ namespace Swing.UnityPort {
                 // Wandering and kiting flocks, or those about to kite, hold no ground and never
                 // block a site.
                 if (o == self || o.wander || o.state == State.Kite || o.toKite) continue;
-                if (!(o.state == State.Sit || o.state == State.Float || o.hasDest || o.state == State.Land)) continue;
+                if (!(o.state == State.Perched || o.state == State.Float || o.hasDest || o.state == State.Land)) continue;
                 if (FlatSq(o.patch - p) < r2) return true;
             }
             return false;

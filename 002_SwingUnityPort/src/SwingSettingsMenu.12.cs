@@ -182,7 +182,7 @@ namespace Swing.UnityPort
             // X close button
             var xr = new Rect(panelW - 40, y - 2, 24, 24);
             if (xr.Contains(Event.current.mousePosition)) Fill(xr, CHoverBg);
-            GUI.Label(xr, "X", Mono(14, CHint, align: TextAnchor.MiddleCenter));
+            GUI.Label(xr, "X", Mono(14, CHint, anchor: TextAnchor.MiddleCenter));
             // Only a flag is set here; the close itself is handled outside this GUI pass.
             if (GUI.Button(xr, GUIContent.none, GUIStyle.none)) _closeRequested = true;
 
@@ -192,7 +192,7 @@ namespace Swing.UnityPort
             if (doorR.Contains(Event.current.mousePosition)) Fill(doorR, CHoverBg);
             Frame(doorR, CTabEdge);
             GUI.Label(doorR, SwingPrompt.Say("BACK TO THE REAL MENU · {Y}||BACK TO THE REAL MENU · \\"),
-                Mono(10, CTab, align: TextAnchor.MiddleCenter));
+                Mono(10, CTab, anchor: TextAnchor.MiddleCenter));
             // As with the X button, the click only records the request.
             if (GUI.Button(doorR, GUIContent.none, GUIStyle.none)) _doorRequested = true;
 
@@ -232,7 +232,7 @@ namespace Swing.UnityPort
             {
                 string tlab = TabLabel(TabId(i));
                 bool tgo = TabId(i) == _group;
-                var ts = Mono(10, tgo ? CCyan : CTab, align: TextAnchor.MiddleCenter);
+                var ts = Mono(10, tgo ? CCyan : CTab, anchor: TextAnchor.MiddleCenter);
                 float tw;
                 if (!_tabW.TryGetValue(tlab, out tw)) _tabW[tlab] = tw = ts.CalcSize(new GUIContent(tlab)).x + 20;
                 // A tab that would cross the right margin starts a new line at the left edge, one
@@ -262,7 +262,7 @@ namespace Swing.UnityPort
                     bool sel = i == 2;
                     var bt = new Rect(TagText + i * (bw + 6), y, bw, PlateH);
                     Fill(bt, CChaosBg); Frame(bt, sel ? CRedEdge : CChaosEd);
-                    GUI.Label(bt, modes[i], Mono(10, sel ? CRed : CChaosTx, align: TextAnchor.MiddleCenter));
+                    GUI.Label(bt, modes[i], Mono(10, sel ? CRed : CChaosTx, anchor: TextAnchor.MiddleCenter));
                     if (GUI.Button(bt, GUIContent.none, GUIStyle.none))
                         Chaos(modes[i].ToLowerInvariant());
                 }
@@ -333,7 +333,7 @@ namespace Swing.UnityPort
         /// Backed sliders need the extra height for the rail under the label; every other row uses
         /// the compact height.
         /// </summary>
-        static float RowHeight(Row r) => r.Type == RowType.Num && r.Backed ? 48f : LooseW;
+        static float RowHeight(Row r) => r.Type == RowType.Value && r.Backed ? 48f : LooseW;
 
         void DrawRow(Rect rect, Row r, bool selected, bool hover = false)
         {
@@ -367,7 +367,7 @@ namespace Swing.UnityPort
             if (!r.Backed)
             {
                 GUI.Label(labR, "— " + r.Missing + " (" + r.Key + ")",
-                    Mono(10, new Color(CHint.r, CHint.g, CHint.b, 0.5f), align: TextAnchor.MiddleRight));
+                    Mono(10, new Color(CHint.r, CHint.g, CHint.b, 0.5f), anchor: TextAnchor.MiddleRight));
                 return;
             }
 
@@ -381,7 +381,7 @@ namespace Swing.UnityPort
                         ? r.Opts[r.GetOpt()] : "")
                     : (r.RoomId == null ? "" : val);
                 GUI.Label(labR, (heldVal.Length > 0 ? heldVal + "   ·   " : "") + r.RoomNote,
-                    Mono(11, new Color(CHint.r, CHint.g, CHint.b, 0.85f), align: TextAnchor.MiddleRight));
+                    Mono(11, new Color(CHint.r, CHint.g, CHint.b, 0.85f), anchor: TextAnchor.MiddleRight));
                 return;
             }
 
@@ -403,7 +403,7 @@ namespace Swing.UnityPort
                     // SegWidth, called in the total-width loop above, fills _segOn for every
                     // option before this lookup.
                     GUI.Label(cell, on ? _segOn[r.Opts[i]] : r.Opts[i],
-                        Mono(12, on ? CCyan : CLabel, align: TextAnchor.MiddleCenter));
+                        Mono(12, on ? CCyan : CLabel, anchor: TextAnchor.MiddleCenter));
                     // A picked option is saved right away.
                     if (GUI.Button(cell, GUIContent.none, GUIStyle.none)) { r.SetOpt(i); SavePref(r); }
                     tx += w;
@@ -411,7 +411,7 @@ namespace Swing.UnityPort
                 return;
             }
 
-            GUI.Label(labR, val, Mono(12, CCyan, align: TextAnchor.MiddleRight));
+            GUI.Label(labR, val, Mono(12, CCyan, anchor: TextAnchor.MiddleRight));
 
             if (r.Type == RowType.Act)
             {
@@ -419,7 +419,7 @@ namespace Swing.UnityPort
                 return;
             }
 
-            if (r.Type == RowType.Num)
+            if (r.Type == RowType.Value)
             {
                 // slider rail under the value
                 var rail = new Rect(plate.x + inX, cy + 16 + 8, plate.width - inX * 2f, 4);
@@ -460,7 +460,7 @@ namespace Swing.UnityPort
             {
                 string bracketed = "[" + opt + "]";
                 _segOn[opt] = bracketed; // allocation-free repaint
-                _segW[opt] = w = Mono(12, CCyan, align: TextAnchor.MiddleCenter).CalcSize(new GUIContent(bracketed)).x + 6f;
+                _segW[opt] = w = Mono(12, CCyan, anchor: TextAnchor.MiddleCenter).CalcSize(new GUIContent(bracketed)).x + 6f;
             }
             return w;
         }
@@ -525,7 +525,7 @@ namespace Swing.UnityPort
         string _travelNote = ""; float _travelNoteAt = -10f;
         int _playArmed = -1; float _playArmedAt = -10f;
         readonly List<SwingLooseAnimals.Seen> _mapLoose = new List<SwingLooseAnimals.Seen>(24);
-        readonly (string, Vector2)[] _mapLooseNamed = new (string, Vector2)[24];
+        readonly (string name, Vector2 screen)[] _mapLooseNamed = new (string, Vector2)[24];
         bool _layTransit = true, _layBoats = true, _layLabels = true;
         int _mapHover = -1;
         int _mapMainMask = unchecked((int)0x80000000);

@@ -525,7 +525,7 @@ namespace Swing.UnityPort
                     {
                         // A chapter row matching the current chapter is tagged NOW.
                         bool onSide = row.chapter >= 0 && row.chapter == SwingStoryGuide.ChapterNow;
-                        Color c = lit ? NInk : row.go != GuideGo.None ? row.tint : onSide ? NPaper : ink;
+                        Color c = lit ? NInk : row.go != Drop.None ? row.tint : onSide ? NPaper : ink;
                         NRowLine(new Rect(rr.x + MapZoomMax, rr.y + 3f, rr.width - 20f, 24f), (row.name ?? "").ToUpperInvariant(), 20f, c, onSide ? "NOW" : null, lit ? NInk : NPaper);
                         string fluff = goable ? row.note : row.why;
                         if (fluff == null) fluff = "";

@@ -225,7 +225,7 @@ namespace Swing.UnityPort
                 }, null, "Yes", "No", 0f);
                 return;
             }
-            if (r.Type == SwingSettingsMenu.RowType.Slider)
+            if (r.Type == SwingSettingsMenu.RowType.Value)
             {
                 if (r.Stepped)
                 {
@@ -354,7 +354,7 @@ namespace Swing.UnityPort
         {
             if (Stuck(r)) return;
             ValueParts(r, box, L.k, out Rect value, out Rect bar);
-            if (r.Type == SwingSettingsMenu.RowType.Slider && !r.Stepped)
+            if (r.Type == SwingSettingsMenu.RowType.Value && !r.Stepped)
             {
                 // The clickable track reaches 8 units past each end of the bar, so grabbing right
                 // at 0 or at full still starts a drag.
@@ -686,7 +686,7 @@ namespace Swing.UnityPort
                 return;
             }
 
-            if (r.Type == SwingSettingsMenu.RowType.Slider && !r.Stepped)
+            if (r.Type == SwingSettingsMenu.RowType.Value && !r.Stepped)
             {
                 // Track, fill and knob, with the readout right of the track
                 float frac = Mathf.Clamp01(Mathf.InverseLerp(r.Min, r.Max, r.Get()));

@@ -93,7 +93,7 @@ namespace Swing.UnityPort
                 else if (pt == SW.Part.Head)   bn = new Bone(caudal ? Tusked : Muzzled, mass, 0.14f);  // a trunked body's head is tusked; others muzzled
                 else if (pt == SW.Part.Neck)   bn = new Bone(spined ? FineRibs : Vertebrae, 0, spined ? 0.18f : 0.6f);   // a segmented body's neck carries fine ribs; others vertebrae
                 else if (pt == SW.Part.Tail)   bn = new Bone(Vertebrae, 0, 0.55f);       // the tail chain: vertebrae coiling down it
-                else if (pt == SW.Part.Body)
+                else if (pt == SW.Part.Trunk)
                 {
                     // Within Body, spined is tested before swims and before the front and index-0
                     // checks, so a segmented swimmer's body parts all get fine ribs.

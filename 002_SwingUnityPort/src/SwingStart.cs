@@ -12,7 +12,7 @@ namespace Swing.UnityPort
         /// One object a row: its name, then its components, in the order they are added.
         static readonly string[][] Scene = {
             new[] { "Player", "SwingPlayerMotor", "SwingInput", "SwingPlayerCombatState", "SwingPlayerDamage",
-                "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn" },
+                "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc" },
             new[] { "Main Camera", "SwingCameraRig" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },
             new[] { "SwingWorldSession", "SwingWorldSession" },
@@ -28,7 +28,6 @@ namespace Swing.UnityPort
             new[] { "SwingOcean", "SwingOcean" },
             new[] { "SwingStreetLamps", "SwingStreetLamps" },
             new[] { "SwingSpiderSense", "SwingSpiderSense" },
-            new[] { "SwingElectricArc", "SwingElectricArc" },
             new[] { "SwingPigeons", "SwingPigeons" },
             new[] { "SwingBeacons", "SwingBeacons" },
         };

@@ -82,7 +82,7 @@ public sealed partial class SwingSettingsMenu : MonoBehaviour
             default: return new Rect(p.x+gap,y+2*step,w,h);
         }
     }
-    bool NoirLabel(Vector2 p, float half, string name, string tag, bool lit, float drop) {
+    bool NoirLabel(Vector2 p, float half, string name, string tag = null, bool lit = false, float drop = 0f) {
         if (string.IsNullOrEmpty(name)) return false;
         float w = PlateW(name,tag);
         Rect spot=default; bool fit=false;

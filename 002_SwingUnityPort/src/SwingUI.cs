@@ -213,7 +213,7 @@ namespace Swing.UnityPort
             // Plate style depends on height: a tall plate is Display·K or more, a medium one
             // AnswerGap·K or more, and anything smaller is a plain slab.
             if (r.height >= Display * k) SwingBox.Draw(r, grip);
-            else if (r.height >= AnswerGap * k) SwingBox.Draw(r, grip, hint: true);
+            else if (r.height >= AnswerGap * k) SwingBox.Draw(r, grip, small: true);
             else SwingBox.Slab(r, grip);
             SwingHud.Solid(r);
         }

@@ -449,9 +449,9 @@ namespace Swing.UnityPort
                 else
                 {
                     // Within range, a map sign marks the start with the best time.
-                    var a = _path[0].p;
-                    if (new Vector2(p.x - a.x, p.z - a.z).magnitude < Mathf.Min(SignFrom, SwingMarker.Range))
-                        SwingMarker.City(a + Vector3.up * 3f, "LINE RUN", SwingMarker.Kind.Place, BestNote());
+                    var at = _path[0].p;
+                    if (new Vector2(p.x - at.x, p.z - at.z).magnitude < Mathf.Min(SignFrom, SwingMarker.Range))
+                        SwingMarker.City(at + Vector3.up * 3f, "LINE RUN", SwingMarker.Kind.Place, BestNote());
                 }
                 return;
             }

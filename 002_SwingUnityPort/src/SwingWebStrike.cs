@@ -342,7 +342,7 @@ namespace Swing.UnityPort
                 if (o.vanPassenger) continue;
                 if (Vector3.Distance(headSource, o.N[1].pos) >= 4.5f) continue;
                 float damage = Mathf.Max(102f, WebForce * 0.92f);
-                float up = Mathf.Max(18f, SwingPlayerStrikes.RagUp * 0.62f);
+                float up = Mathf.Max(18f, SwingRagConfig.Up * 0.62f);
                 // A captured, living opponent takes damage capped so it keeps at least one health.
                 if (SwingCombatWeb.HeldCountFor(o) > 0 && !o.Dead)
                 {
@@ -370,7 +370,7 @@ namespace Swing.UnityPort
                 // 1.76, so the 102 floor gives 179.52.
                 if (SwingVehicleImpact.ApplyAt(headSource, 22f, headSource - new Vector3(dx, 0f, dz) * 22f,
                     Mathf.Max(102f, WebForce * 0.92f) * 3.2f * 0.55f,
-                    Mathf.Max(18f, SwingPlayerStrikes.RagUp * 0.62f) * 1.7f,
+                    Mathf.Max(18f, SwingRagConfig.Up * 0.62f) * 1.7f,
                     5f, 2f, false) > 0) return true;
             }
             finally

@@ -163,7 +163,7 @@ namespace Swing.UnityPort
                     Mathf.Min(dist * 3.4f, 210f), SwingRagConfig.Up);
                 // Network hit requests are sent only for ids 0..239.
                 if (SwingNet.Following && cv.id >= 0 && cv.id < 240)
-                { cv.netOwnT = 1.6f; SwingNet.CivHitAsk(cv.id, dx / dist, dz / dist, Mathf.Min(dist * 3.4f, 210f), SwingRagConfig.Up, false, false); }
+                { cv.netOwnT = 1.6f; SwingNet.CivHitAsk(cv.id, dx / dist, dz / dist, Mathf.Min(dist * 3.4f, 210f), SwingRagConfig.Up, false, false, -1, false); }
                 did = true;
             }
             for (int a = 0; a < 2; a++)

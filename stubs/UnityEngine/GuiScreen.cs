@@ -30,6 +30,16 @@ namespace UnityEngine
 
     // The screen has a fixed size (1920x1080, or SWING_SCREEN=WxH from the environment) until the
     // game sets another.
+    // The one monitor: its native size is the screen's size at start.
+    public sealed class Display
+    {
+        public static Display main { get; } = new Display();
+
+        public int systemWidth { get; } = Screen.width;
+
+        public int systemHeight { get; } = Screen.height;
+    }
+
     public sealed class Screen
     {
         static int _width = 1920;

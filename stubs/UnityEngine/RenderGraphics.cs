@@ -520,6 +520,14 @@ namespace UnityEngine
             }
         }
     }
+
+    // Batching only speeds up drawing, and nothing is drawn here, so combining changes nothing.
+    public static class StaticBatchingUtility
+    {
+        public static void Combine(GameObject staticBatchRoot)
+        {
+        }
+    }
 }
 
 namespace UnityEngine.Rendering

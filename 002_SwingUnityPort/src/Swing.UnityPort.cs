@@ -177,6 +177,8 @@ public enum Tone : byte {
     Fuel,
     /// <summary>The battery electrolyte: plastic clarity, near-black straw.</summary>
     Acid,
+    /// <summary>Ship paint: hull white, and the bright and the deep container blues.</summary>
+    HullWhite, BrightBlue, ContBlue,
     /// <summary>End-of-list sentinel.</summary>
     Count,
 }

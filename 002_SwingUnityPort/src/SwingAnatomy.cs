@@ -1809,16 +1809,18 @@ namespace Swing.UnityPort
             FuelTank, FillerNeck, FuelLine,
             BootFloor, SpareWheel,
             Loom, Hose, Reservoir, Booster, Fusebox,
-            CargoFloor, CargoWall, Shelf, Lamp, Other
+            CargoFloor, CargoWall, Shelf, Lamp, Other,
+            AntiRollF, Block, BoomFrame, Boot, BoxFrame, Bumper, CabFrame, Compressor, Controls, Coolant, Cross, Deck, Diff, DriveUnit, Electronics, Fuse, HeliFrame, HeliHull, Hood, Hull, HullFrame, Keel, Longeron, Pipe, Prop, RadSupport, Roof, Shell, Storage, Tank, TankBed, Wire
         }
         public struct Mark { public int part; public Vector3 at, n; }
         public enum Section : byte
         {
             Metal, Foam, Block, Head, Radiator, Battery, Fuel, Panel, Dash, Tyre,
             Plastic, Rubber, Glass, Carpet, Loom, Exhaust, Oil, Coolant, Copper, Wood, Cargo,
-            Alloy, Water, Honeycomb
+            Alloy, Water, Honeycomb,
+            Band, Body, Brake, Brakes, Cabinet, Cave, Cell, Cockpit, Console, Fan, Frame, Fuse, Heli, Hoses, Intake, LightEngine, Lights, Lug, Mechanism, Prop, Reservoirs, Skin, Soft, Solid, Steering, Structure, Trim, Wiring
         }
-        public enum Stuff : byte { Steel, Alloy, Iron, Plastic, Fabric, Foam, Rubber, Glass, Copper, Fluid, Wood }
-        public enum Sys : byte { Cabin, Structure, Engine, Running, Fuel, Boot, Cargo, Electrical }
+        public enum Stuff : byte { Steel, Alloy, Iron, Plastic, Fabric, Foam, Rubber, Glass, Copper, Fluid, Wood, Cast, Frunk, Mat, Rads, Trans, Wire }
+        public enum Sys : byte { Cabin, Structure, Engine, Running, Fuel, Boot, Cargo, Electrical, Body, Brakes, Cooling, Drivetrain, Exhaust, Interior, Pneumatics, Power }
     }
 }

@@ -40,7 +40,7 @@ namespace Swing.UnityPort
 							SwingHeliShape.Pt(s,th1,sb,.022f),SwingHeliShape.Pt(s,th0,sb,.022f)});
 						// A run of one section cannot be lofted and is dropped; the list is
 						// cleared either way so the next run starts fresh.
-						if(split){if(arc.Count>=2)m.Loft(arc,true);arc.Clear();}}}});
+						if(split){if(arc.Count>=2)m.Loft(arc,true,true);arc.Clear();}}}});
 			l.hides=HeliCabinHides;l.stands=15;
 
 			var fl=Part("floor",Kind.Floor,Sys.Structure,Stuff.Mat,Section.Cave,22f, V(0,-.965f,SubR), V(1.9f,.04f,5.6f), false,
@@ -65,7 +65,7 @@ namespace Swing.UnityPort
 				}
 				// At least two stations are needed to loft; with fewer the rubber strip is simply
 				// absent while the tread bars are still drawn.
-				if(sec.Count>=2)m.Col(Tone.Rubber).Loft(sec,true);
+				if(sec.Count>=2)m.Col(Tone.Rubber).Loft(sec,true,true);
 				// diamond tread
 				m.Col(Tone.Alloy);
 				foreach(float x in new[]{-.6f,-.24f,.24f,.6f})m.Box(V(x,-.949f,-.4f),V(.03f,.012f,2.2f));

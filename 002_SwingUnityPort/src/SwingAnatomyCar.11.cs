@@ -115,7 +115,7 @@ public static partial class SwingAnatomyCar
             }).stands = 60;
         Part("seatCushions", SwingAnatomy.Kind.Seat, SwingAnatomy.Sys.Cabin, SwingAnatomy.Stuff.Foam, SwingAnatomy.Section.Foam, 6,
             V(0, pan + 0.25f, seat.z), V(0.48f, 0.7f, 0.6f), false,
-            m => m.Col(Tone.FabricDark).RBox(V(0, pan, seat.z + 0.04f), V(0.42f, 0.08f, 0.44f), 0.025f, 2).RBox(V(0, (pan + box.y - 0.3f) * 0.5f + 0.03f, box.z + 0.05f), V(0.4f, box.y - 0.3f - pan - 0.06f, 0.07f), 0.025f, 2)).stands = 6;
+            m => { m.Col(Tone.FabricDark).RBox(V(0, pan, seat.z + 0.04f), V(0.42f, 0.08f, 0.44f), 0.025f, 2); m.RBox(V(0, (pan + box.y - 0.3f) * 0.5f + 0.03f, box.z + 0.05f), V(0.4f, box.y - 0.3f - pan - 0.06f, 0.07f), 0.025f, 2); }).stands = 6;
         Part("cockpit", SwingAnatomy.Kind.Dash, SwingAnatomy.Sys.Cabin, SwingAnatomy.Stuff.Plastic, SwingAnatomy.Section.Dash, 40,
             V(0, (floorY + seat.y + 0.4f) * 0.5f, seat.z + 0.4f), V(1.1f, 1f, 1.6f), false,
             m =>

@@ -24,9 +24,9 @@ namespace Swing.UnityPort
                     ts = V(1.6f, 0.58f, 4.2f);
                     break;
             }
-            // Every type except IDF splits the fuselage tank into a left and a right cell. IDF
+            // Every type except the Starfighter splits the fuselage tank into a left and a right cell. The Starfighter
             // keeps one shell across the full width.
-            bool split = type != SwingAircraftBuild.Type.IDF;
+            bool split = type != SwingAircraftBuild.Type.Starfighter;
             // Lightning uses the sub radius SubR as the gap between the two cells. All other split
             // types use a fixed 0.25.
             float gap = type == SwingAircraftBuild.Type.Lightning ? SubR : 0.25f;

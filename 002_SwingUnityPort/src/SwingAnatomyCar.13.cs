@@ -88,10 +88,10 @@ namespace Swing.UnityPort
                     // compressor, and the battery and reservoirs fill -10 to 10.
                     foreach (Vector3 pan in new Vector3[] { new Vector3(-1, -37f, -14f), new Vector3(-1, 14f, 37f), new Vector3(1, 14f, 37f) })
                     {
-                        // The pan vector is read as (side, zStart, zEnd), not as a position; ceh
+                        // The pan vector is read as (side, zStart, zEnd), not as a position; CuddySeam
                         // turns it into the pan's centre R. The run is 0.8 shorter than the span,
                         // so boxes in pans that meet at z = 14 leave a gap.
-                        Vector3 R = ceh(pan.x, pan.y, pan.z); float run = pan.z - pan.y - 0.8f; int n = 4;
+                        Vector3 R = CuddySeam(pan.x, pan.y, pan.z); float run = pan.z - pan.y - 0.8f; int n = 4;
                         for (int k = 0; k < n; k++)
                         {
                             // Box k sits at the centre of slot k of n equal slots along the run.
@@ -108,10 +108,10 @@ namespace Swing.UnityPort
                         m.Col(Tone.WireBlack).Sweep(lead, 0.18f, 6, true);
                     }
                 }, null).stands = 120f;
-            Part("battery", SwingAnatomy.Kind.Battery, SwingAnatomy.Sys.Electrical, SwingAnatomy.Stuff.Plastic, SwingAnatomy.Section.Battery, 1100, ceh(-1, -10, 10), V(6f, 3.2f, 20f), false,
+            Part("battery", SwingAnatomy.Kind.Battery, SwingAnatomy.Sys.Electrical, SwingAnatomy.Stuff.Plastic, SwingAnatomy.Section.Battery, 1100, CuddySeam(-1, -10, 10), V(6f, 3.2f, 20f), false,
                 m =>
                 {
-                    Vector3 R = ceh(-1, -10, 10);
+                    Vector3 R = CuddySeam(-1, -10, 10);
                     for (int r = 0; r < 6; r++) for (int q = 0; q < 2; q++)
                         {
                             // This lays out two columns of six cells. Each cell is 3.3 long on z,
@@ -123,19 +123,19 @@ namespace Swing.UnityPort
                             m.Cyl(p + V(0.5f, by * 0.37f, 0), p + V(0.5f, by * 0.45f, 0), 0.18f, 8, true);
                         }
                 }, null).stands = 60f;
-            Part("compressor", SwingAnatomy.Kind.Compressor, SwingAnatomy.Sys.Pneumatics, SwingAnatomy.Stuff.Iron, SwingAnatomy.Section.Band, 700, ceh(1, -37f, -14f), V(6f, 3.2f, 23f), false,
+            Part("compressor", SwingAnatomy.Kind.Compressor, SwingAnatomy.Sys.Pneumatics, SwingAnatomy.Stuff.Iron, SwingAnatomy.Section.Band, 700, CuddySeam(1, -37f, -14f), V(6f, 3.2f, 23f), false,
                 m =>
                 {
-                    Vector3 R = ceh(1, -37f, -14f);
+                    Vector3 R = CuddySeam(1, -37f, -14f);
                     m.Col(Tone.Iron).Lathe(R + V(0, -0.2f, 2f), Vector3.forward, new[] { v2(0, 0), v2(1.1f, 0), v2(SubR, 0.3f), v2(SubR, 6.5f), v2(1.1f, 6.8f), v2(0, 6.8f) }, 16, false, 0, Mathf.PI * 2f);
                     for (int i = 0; i < 3; i++) m.Col(Tone.DarkSteel).Cyl(R + V(0, 0.9f, 3f + i * 2f), R + V(0, 1.35f, 3f + i * 2f), 0.6f, 12, true);   // cooling fins
                     m.Col(Tone.Copper).Lathe(R + V(0, -0.2f, -8f), Vector3.forward, new[] { v2(0.4f, 0), v2(1f, 0), v2(1f, 7.5f), v2(0.4f, 7.5f), v2(0.4f, 0f) }, 16, false, 0, Mathf.PI * 2f);
                     m.Col(Tone.Steel).Cyl(R + V(0, -0.2f, -8.5f), R + V(0, -0.2f, 2f), 0.3f, 10, true);                                             // main line
                 }, null).stands = 80f;
-            Part("reservoirs", SwingAnatomy.Kind.Reservoir, SwingAnatomy.Sys.Pneumatics, SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Metal, 500, ceh(1, -10, 10), V(6f, 3.2f, 20f), false,
+            Part("reservoirs", SwingAnatomy.Kind.Reservoir, SwingAnatomy.Sys.Pneumatics, SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Metal, 500, CuddySeam(1, -10, 10), V(6f, 3.2f, 20f), false,
                 m =>
                 {
-                    Vector3 R = ceh(1, -10, 10);
+                    Vector3 R = CuddySeam(1, -10, 10);
                     foreach (float s in new float[] { -1.3f, 1.3f })
                         m.Col(Tone.Black).Lathe(R + V(s, -0.25f, -8.5f), Vector3.forward, new[] { v2(0f, 0), v2(0.9f, 0.2f), v2(1.1f, 0.8f), v2(1.1f, 16.2f), v2(0.9f, 16.8f), v2(0, 17f), v2(0, 16.85f), v2(0.85f, 16.65f), v2(1f, 16.1f), v2(1f, 0.9f), v2(0.85f, 0.35f), v2(0, 0.15f) }, 16, false, 0, Mathf.PI * 2f);
                     m.Col(Tone.Copper).Sweep(new List<Vector3> { R + V(-1.3f, 0.9f, 8.5f), R + V(0, 1.3f, 9.5f), R + V(1.3f, 0.9f, 8.5f) }, 0.15f, 6, true);

@@ -5,7 +5,7 @@ namespace Swing.UnityPort
 {
 	public static partial class SwingAnatomyCar
 	{
-		private sealed partial class abv
+		private sealed partial class CuddyRun
 		{
 			/// <summary>
 			/// Stacks crates in rows from u 0.33 to 0.86, up to four layers high, as many across as

@@ -334,7 +334,7 @@ namespace Swing.UnityPort
                                 V(5.7460003f, dTop + 0.9f, dz0 + 0.3f), 0.10f, 8, true);
                 // Climate panel
                 m.Col(Tone.Gauge).Box(V(1.014f, dTop - 1.2f, dz0 + 0.1f), V(1.4f, 0.6f, 0.2f));
-            }, occluder: (m) => {
+            }, far: (m) => {
                 // dash is opaque
                 m.Col(Tone.DashPlastic).Box(V(0, (6.422f + dTop) * 0.5f, (dz0 + dz1) * 0.5f),
                                         V(16.438002f, dTop - 6.422f, dz1 - dz0));
@@ -366,7 +366,7 @@ namespace Swing.UnityPort
                 m.Col(Tone.FabricDark).RBox(V(gc, gy - 0.2f, zc), V(gx1 - gx0, 0.4f, gz1 - gz0), 0.15f, 2);
                 // backrest
                 m.RBox(V(gc, gy + 1.4f, gz1 - 0.2f), V(gx1 - gx0 - 0.2f, 2.6f, 0.4f), 0.15f, Quaternion.Euler(-8f, 0, 0), 2);
-            }, occluder: (m) => {
+            }, far: (m) => {
                 m.Col(Tone.FabricDark).Box(V((gx0 + gx1) * 0.5f, (6.422f + gy) * 0.5f,
                     (gz0 + gz1) * 0.5f), V(gx1 - gx0, gy - 6.422f, gz1 - gz0));
             }), "Guard seat");
@@ -426,7 +426,7 @@ namespace Swing.UnityPort
                                     Vector3.forward, 0.28f, 0.06f, 12, 5);
                     }
                 }
-            }, occluder: (m) => {
+            }, far: (m) => {
                 // a plain steel block per side
                 foreach (float side in new float[] { -1f, +1f })
                 {

@@ -65,7 +65,7 @@ namespace Swing.UnityPort {
         /// This is only valid inside Make, while _c is set. A call from anywhere else finds _c null
         /// and throws.
         /// </summary>
-        private static SwingAnatomy.PartDef Part(string name, SwingAnatomy.Kind kind, SwingAnatomy.Sys sys, SwingAnatomy.Stuff st, SwingAnatomy.Section sec, float kg, Vector3 pivot, Vector3 size, bool rigid, Action<AnatomyMesh> build, Action<AnatomyMesh> far = null) {
+        private static SwingAnatomy.PartDef Part(string name, SwingAnatomy.Kind kind, SwingAnatomy.Sys sys, SwingAnatomy.Stuff st, SwingAnatomy.Section sec, float kg, Vector3 pivot, Vector3 size, bool rigid = false, Action<AnatomyMesh> build = null, Action<AnatomyMesh> far = null) {
             return SwingAnatomy.Add(_c.plan, name, kind, sys, st, sec, kg, pivot, size, _c.bs, rigid, build, far);
         }
         private static SwingAnatomy.PartDef CabinPart(string name, SwingAnatomy.Kind kind, SwingAnatomy.Stuff st, SwingAnatomy.Section sec, float kg, Vector3 pivot, Vector3 size, Action<AnatomyMesh> build, Action<AnatomyMesh> far, params string[] hides) {
@@ -190,7 +190,7 @@ namespace Swing.UnityPort {
                          for (int a = 0; a <= 4; a++) mani.Add(V(side * wid * 0.62f, en.y + hgt * 0.30f, en.z - len * 0.4f + a * len * 0.2f));
                          m.Col(Tone.Heat).Sweep(mani, wid * 0.08f, 8, true);
                          Vector3 tb = V(side * wid * 0.62f, en.y + hgt * 0.55f, en.z + len * 0.5f);
-                         m.Lathe(tb, Vector3.right, new Vector2[] { new Vector2(0f, -0.001f), new Vector2(wid * 0.18f, -wid * 0.12f), new Vector2(wid * 0.20f, wid * 0.12f), new Vector2(0f, wid * 0.14f) });
+                         m.Lathe(tb, Vector3.right, new Vector2[] { new Vector2(0f, -0.001f), new Vector2(wid * 0.18f, -wid * 0.12f), new Vector2(wid * 0.20f, wid * 0.12f), new Vector2(0f, wid * 0.14f) }, 12);
                          m.SweepTube(new List<Vector3> { tb + V(0f, wid * 0.15f, 0f), tb + V(0f, Mathf.Max(0.3f, h.Yd(uz) - tb.y) * 0.9f, -len * 0.1f) }, wid * 0.09f, wid * 0.07f, 10);
                          m.Col(Tone.DarkSteel).RBox(en - V(0f, hgt * 0.1f, len * 0.62f), V(wid * 0.6f, hgt * 0.7f, len * 0.25f), wid * 0.05f, 1);
                          float sz = h.Z(0.03f);
@@ -283,7 +283,7 @@ namespace Swing.UnityPort {
                 float cB = 0.86f;                                       // forward bulkhead
                 if (cB - cA < 0.1f) return;
                 Part("cabinSole", SwingAnatomy.Kind.Floor, SwingAnatomy.Sys.Cabin, SwingAnatomy.Stuff.Wood, SwingAnatomy.Section.Wood, 40f * L / 10f,
-                     V(0f, Yz(0.60f), h.Z((cA + cB) * 0.5f)), V(h.beam, 0.2f, L * (cB - cA)), false,
+                     V(0f, h.Yk(0.60f), h.Z((cA + cB) * 0.5f)), V(h.beam, 0.2f, L * (cB - cA)), false,
                      delegate (AnatomyMesh m) { m.Col(Tone.Wood).RBox(V(0f, h.Yk((cA + cB) * 0.5f) + 0.12f, h.Z((cA + cB) * 0.5f)), V(h.beam, 0.2f, L * (cB - cA)), 0.04f, 1); }).stands = 15f;
                 bool berths = _berthed.Contains(h.kind), cuddy = _cuddy.Contains(h.kind);
                 bool tug = (h.kind == "Tug");
@@ -291,7 +291,7 @@ namespace Swing.UnityPort {
                 // Berthed kinds win over the tug, and the tug wins over the cuddy, when the part
                 // name is chosen.
                 Part(berths ? "saloon" : tug ? "crewBerths" : "cuddy", SwingAnatomy.Kind.Bench, SwingAnatomy.Sys.Cabin, SwingAnatomy.Stuff.Foam, SwingAnatomy.Section.Foam, 60f,
-                     V(0f, Yz(0.70f) + 0.25f, h.Z((cA + cB) * 0.5f)), V(h.beam, 0.8f, L * (cB - cA)), false,
+                     V(0f, h.Yk(0.70f) + 0.25f, h.Z((cA + cB) * 0.5f)), V(h.beam, 0.8f, L * (cB - cA)), false,
                      delegate (AnatomyMesh m) {
                      }).stands = 25f;
             }

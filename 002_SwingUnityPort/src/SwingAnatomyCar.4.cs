@@ -29,7 +29,7 @@ namespace Swing.UnityPort
             // The part's z size of 30.8 spans the rail path from -15.3 to 15.3.
             Part("rail" + tag, SwingAnatomy.Kind.Rail, SwingAnatomy.Sys.Structure,
                 SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 28f, V(x, PanY, 0f), V(0.95f, 1.6f, 30.8f),
-                mat: m => m.Col(Tone.Ecoat).SweepHollow(path, RailOut, RailIn, null, false, Vector3.up)).stands = 220f;
+                build: m => m.Col(Tone.Ecoat).SweepHollow(path, RailOut, RailIn, null, false, Vector3.up)).stands = 220f;
 
             // The crumple zone: an accordion, every other ring of the sweep drawn
             // in to 0.84 of the rail section.
@@ -56,13 +56,13 @@ namespace Swing.UnityPort
                 }
                 Part("crumple" + (front ? "F" : "R") + tag, SwingAnatomy.Kind.Crumple, SwingAnatomy.Sys.Structure,
                     SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 4f, V(x, csy, (z1 + z2) * 0.5f),
-                    V(0.95f, 0.8f, 2.3f), mat: m => m.Col(Tone.Ecoat).SweepHollow(cp, RailOut, RailIn, radii, false, Vector3.up)).stands = 40f;
+                    V(0.95f, 0.8f, 2.3f), build: m => m.Col(Tone.Ecoat).SweepHollow(cp, RailOut, RailIn, radii, false, Vector3.up)).stands = 40f;
             }
 
             // The sill: a hollow box from the firewall back to the rear seat line.
             Part("sill" + tag, SwingAnatomy.Kind.Sill, SwingAnatomy.Sys.Structure,
                 SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 16f, V(sx * 6.75f, -1.75f, 0f),
-                V(1.1f, 1.1f, 16.6f), mat: m =>
+                V(1.1f, 1.1f, 16.6f), build: m =>
                 {
                     var b = m.Col(Tone.Ecoat);
                     // The sill runs from FirewallZ back to -8.3, just ahead of the rear axle
@@ -82,7 +82,7 @@ namespace Swing.UnityPort
             Part("apron" + tag, SwingAnatomy.Kind.Apron, SwingAnatomy.Sys.Structure,
                 SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 9f, V(sx * 5.75f, 0.6f, (za + zb) * 0.5f),
                 V(1.6f, 3.4f, Mathf.Abs(zb - za)),
-                mat: m => Apron(m, sx, za, zb, tz)).stands = 70f;
+                build: m => Apron(m, sx, za, zb, tz)).stands = 70f;
         }
 
         // ---- crossmembers ---------------------------------------------------------------------
@@ -99,7 +99,7 @@ namespace Swing.UnityPort
         // A boxed section top and bottom joined by two side pillars.
         Part("radSupport", SwingAnatomy.Kind.RadSupport, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 6f, V(0f, 0.3f, 17.05f), V(11.6f, 3.6f, 0.4f),
-            mat: m =>
+            build: m =>
             {
                 m.Col(Tone.Ecoat);
                 m.Box(V(0f, 1.95f, 17.05f), V(11f, 0.35f, 0.3f));
@@ -131,7 +131,7 @@ namespace Swing.UnityPort
             }
             Part(front ? "bumperBeamF" : "bumperBeamR", SwingAnatomy.Kind.BumperBeam,
                 SwingAnatomy.Sys.Structure, SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel,
-                7f, V(0f, zin, za - sgn * 0.3f), V(12f, 0.9f, SubR), mat: m => m.Col(Tone.Steel).SweepHollow(bp,
+                7f, V(0f, zin, za - sgn * 0.3f), V(12f, 0.9f, SubR), build: m => m.Col(Tone.Steel).SweepHollow(bp,
                     AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.55f, 0.85f), 0.08f, 1),
                     AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.43f, 0.71f), 0.04f, 1),
                     null, false, Vector3.up)).stands = 80f;
@@ -140,19 +140,19 @@ namespace Swing.UnityPort
         // ---- floor pan ------------------------------------------------------------------------
         Part("floorPan", SwingAnatomy.Kind.Floor, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 22f, V(0f, -1.15f, 0f), V(12.8f, SubR, 16.8f),
-            mat: m => FloorPan(m, c)).stands = 150f;
+            build: m => FloorPan(m, c)).stands = 150f;
 
         // ---- firewall -------------------------------------------------------------------------
         Part("firewall", SwingAnatomy.Kind.Firewall, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 9f, V(0f, 0.7f, 8.5f), V(12.8f, 4.2f, 1.6f),
-            mat: m => Firewall(m, c)).stands = 120f;
+            build: m => Firewall(m, c)).stands = 120f;
 
         // ---- bulkhead / behind the seats -----------------------------------------------------
         // Further forward on the mid car, with a felt lining.
         float bz = c.mid ? -2.75f : BulkheadZ;
         Part("bulkhead", SwingAnatomy.Kind.Bulkhead, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 7f, V(0f, 0.6f, bz), V(12.6f, 3.8f, 0.4f),
-            mat: m =>
+            build: m =>
             {
                 m.Col(Tone.Ecoat).Box(V(0f, 0.6f, bz), V(12.4f, 3.7f, 0.07f));
                 // Five vertical stiffeners at 2.4 spacing, from -4.8 to 4.8, sit 0.08 behind the
@@ -166,7 +166,7 @@ namespace Swing.UnityPort
         // ---- roof structure ------------------------------------------------------------------
         Part("roofFrame", SwingAnatomy.Kind.Roof, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 10f, V(0f, 6.12f, -0.2f), V(11f, 0.4f, 10.6f),
-            mat: m =>
+            build: m =>
             {
                 m.Col(Tone.Ecoat);
                 // Three bows across the roof.
@@ -184,7 +184,7 @@ namespace Swing.UnityPort
         // ---- roof pillars ---------------------------------------------------------------------
         Part("pillars", SwingAnatomy.Kind.Pillar, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, 12f, V(0f, 4.2f, 0f), V(13f, 4f, 15.4f),
-            mat: m =>
+            build: m =>
             {
                 m.Col(Tone.Ecoat);
                 var shape = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.34f, 0.46f), 0.06f, 1);
@@ -192,15 +192,15 @@ namespace Swing.UnityPort
                 foreach (float s in new[] { -1f, 1f })
                 {
                     // Front pillar: one member from the cowl up to the roof rail.
-                    m.SweepHollow(new List<Vector3> { V(s * 6.35f, 2.85f, 7.36f), V(s * 5.3f, RailHi, 4.82f) }, shape, ins);
+                    m.SweepHollow(new List<Vector3> { V(s * 6.35f, 2.85f, 7.36f), V(s * 5.3f, RailHi, 4.82f) }, shape, ins, null, true);
                     // Door post: up from the sill past the belt line to the roof rail.
                     m.SweepHollow(new List<Vector3>
                     {
                         V(s * 6.95f, -0.9f, 0f), V(s * 6.95f, 2.9f, 0f), V(s * 5.62f, RailHi, 0f),
-                    }, shape, ins);
+                    }, shape, ins, null, true);
                     // Rear pillar, except on the mid car.
                     if (!c.mid)
-                        m.SweepHollow(new List<Vector3> { V(s * 6.45f, 2.85f, -7.38f), V(s * 5.12f, 5.92f, -5.32f) }, shape, ins);
+                        m.SweepHollow(new List<Vector3> { V(s * 6.45f, 2.85f, -7.38f), V(s * 5.12f, 5.92f, -5.32f) }, shape, ins, null, true);
                 }
             }).stands = 110f;
         // The pillars stand in for the sealed window frames and their joints.
@@ -214,7 +214,7 @@ namespace Swing.UnityPort
         float yc = (y0 + y1) * 0.5f, h = y1 - y0;
         Part(name, SwingAnatomy.Kind.Crossmember, SwingAnatomy.Sys.Structure,
             SwingAnatomy.Stuff.Steel, SwingAnatomy.Section.Panel, kg, V(0f, yc, z), V(hw * 2f, h, 0.8f),
-            mat: m =>
+            build: m =>
             {
                 var b = m.Col(Tone.Ecoat);
                 // The inner height is held at 0.1 or more, so a shallow member still gets a valid
@@ -327,13 +327,13 @@ namespace Swing.UnityPort
             // The mid car has a front boot instead.
             Part("frunk", SwingAnatomy.Kind.Boot, SwingAnatomy.Sys.Interior, SwingAnatomy.Stuff.Frunk,
                 SwingAnatomy.Section.Skin, 6f, V(0f, -.4f, 13.4f), V(10f, 2.8f, 6.4f),
-                mat: m => m.Col(Tone.Black).Shell(V(0f, -.4f, 13.4f), V(9.6f, RailX, 6f), .4f, .08f, Quaternion.identity, 2));
+                build: m => m.Col(Tone.Black).Shell(V(0f, -.4f, 13.4f), V(9.6f, RailX, 6f), .4f, .08f, Quaternion.identity, 2));
             return;
         }
         // The boot floor: full body width behind the bulkhead, with a spare-wheel well.
         Part("bootFloor", SwingAnatomy.Kind.Boot, SwingAnatomy.Sys.Interior, SwingAnatomy.Stuff.Steel,
             SwingAnatomy.Section.Panel, 12f, V(0f, -.9f, -13f), V(12f, 2f, 9.8f),
-            mat: m =>
+            build: m =>
             {
                 m.Col(Tone.Ecoat);
                 float fy = -0.72f;
@@ -354,7 +354,7 @@ namespace Swing.UnityPort
         // THE SPARE WHEEL, lying in its well.
         Part("spareWheel", SwingAnatomy.Kind.Wheel, SwingAnatomy.Sys.Interior, SwingAnatomy.Stuff.Rubber,
             SwingAnatomy.Section.Solid, 16f, V(0f, -1.55f, -13.4f), V(5.2f, 1.4f, 5.2f),
-            run: true, mat: m =>
+            rigid: true, build: m =>
             {
                 // This is the same centre as the part position. The tyre's outer radius of 1.85 +
                 // 0.6 = 2.45 fits inside the well floor's radius of 2.62.

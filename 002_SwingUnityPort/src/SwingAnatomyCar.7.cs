@@ -15,32 +15,32 @@ namespace Swing.UnityPort {
             foreach (int side in new[] { -1, 1 }) {
                 float s = side; string sn = side < 0 ? "L" : "R";
                 // The FRONT is intact on every rig, mid-engined included.
-                Part($"hubF{sn}", Kind.Hub, Sys.Running, Stuff.Iron, Section.Block, kg: 9, pos: V(s * 6.1f, WheelY, AxleF),
-                    size: V(1f, 2f, SubR), shield: true, build: m => Knuckle(m, s, AxleF, true)).stands = 70;
-                Part($"armF{sn}", Kind.Arm, Sys.Running, Stuff.Steel, Section.Metal, kg: 5, pos: V(s * 4.7f, -2.7f, AxleF), size: V(3.2f, 1f, 3f), shield: true,
+                Part($"hubF{sn}", Kind.Hub, Sys.Running, Stuff.Iron, Section.Block, kg: 9, pivot: V(s * 6.1f, WheelY, AxleF),
+                    size: V(1f, 2f, SubR), rigid: true, build: m => Knuckle(m, s, AxleF, true)).stands = 70;
+                Part($"armF{sn}", Kind.Arm, Sys.Running, Stuff.Steel, Section.Metal, kg: 5, pivot: V(s * 4.7f, -2.7f, AxleF), size: V(3.2f, 1f, 3f), rigid: true,
                     build: m => LowerArm(m, s, AxleF)).stands = 55;
-                Part($"strutF{sn}", Kind.Damper, Sys.Running, Stuff.Steel, Section.Metal, kg: 7, pos: V(s * 5.55f, -0.1f, AxleF), size: V(1.6f, 4.4f, 1.6f), shield: true,
+                Part($"strutF{sn}", Kind.Damper, Sys.Running, Stuff.Steel, Section.Metal, kg: 7, pivot: V(s * 5.55f, -0.1f, AxleF), size: V(1.6f, 4.4f, 1.6f), rigid: true,
                     build: m => Strut(m, s, AxleF, 1.9f)).stands = 45;
                 // The rear parts reuse the front shapes at AxleR. The strut top sits at 1.6
                 // instead of 1.9, which makes the rear strut shorter, and the knuckle gets steer
                 // false, so it has no steering arm.
                 if (c.mid) {
-                    Part($"hubR{sn}", Kind.Hub, Sys.Running, Stuff.Iron, Section.Block, kg: 9, pos: V(s * 6.1f, WheelY, AxleR),
-                        size: V(1f, 2f, SubR), shield: true, build: m => Knuckle(m, s, AxleR, false)).stands = 70;
-                    Part($"armR{sn}", Kind.Arm, Sys.Running, Stuff.Steel, Section.Metal, kg: 5, pos: V(s * 4.7f, -2.7f, AxleR),
-                        size: V(3.2f, 1f, 3f), shield: true, build: m => LowerArm(m, s, AxleR)).stands = 55;
-                    Part($"strutR{sn}", Kind.Damper, Sys.Running, Stuff.Steel, Section.Metal, kg: 7, pos: V(s * 5.55f, -0.1f, AxleR),
-                        size: V(1.6f, 4.4f, 1.6f), shield: true, build: m => Strut(m, s, AxleR, 1.6f)).stands = 45;
+                    Part($"hubR{sn}", Kind.Hub, Sys.Running, Stuff.Iron, Section.Block, kg: 9, pivot: V(s * 6.1f, WheelY, AxleR),
+                        size: V(1f, 2f, SubR), rigid: true, build: m => Knuckle(m, s, AxleR, false)).stands = 70;
+                    Part($"armR{sn}", Kind.Arm, Sys.Running, Stuff.Steel, Section.Metal, kg: 5, pivot: V(s * 4.7f, -2.7f, AxleR),
+                        size: V(3.2f, 1f, 3f), rigid: true, build: m => LowerArm(m, s, AxleR)).stands = 55;
+                    Part($"strutR{sn}", Kind.Damper, Sys.Running, Stuff.Steel, Section.Metal, kg: 7, pivot: V(s * 5.55f, -0.1f, AxleR),
+                        size: V(1.6f, 4.4f, 1.6f), rigid: true, build: m => Strut(m, s, AxleR, 1.6f)).stands = 45;
                     // The drive into the rear wheel.
-                    Part($"halfShaftR{sn}", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 6, pos: V(s * 3.6f, -2.32f, AxleR),
-                        size: V(5f, 0.8f, 0.8f), shield: true, build: m => HalfShaft(m, V(s * SubR, -2.07f, AxleR), V(s * 5.95f, WheelY, AxleR))).stands = 50;
+                    Part($"halfShaftR{sn}", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 6, pivot: V(s * 3.6f, -2.32f, AxleR),
+                        size: V(5f, 0.8f, 0.8f), rigid: true, build: m => HalfShaft(m, V(s * SubR, -2.07f, AxleR), V(s * 5.95f, WheelY, AxleR))).stands = 50;
                 } else if (c.i4) {
                     // The inner end is not mirrored by s. The x is -2.6 + 1.4 = -1.2 for the right
                     // shaft and -2.6 - 0.4 = -3.0 for the left, both at a fixed z of 11.9. Both
                     // shafts therefore start from one off-centre point, while the outer ends
                     // mirror to ±5.95 at the wheel.
-                    Part($"halfShaftF{sn}", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 6, pos: V(s * 3.4f, -2.22f, AxleF),
-                        size: V(5.4f, 0.8f, 0.8f), shield: true,
+                    Part($"halfShaftF{sn}", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 6, pivot: V(s * 3.4f, -2.22f, AxleF),
+                        size: V(5.4f, 0.8f, 0.8f), rigid: true,
                         build: m => HalfShaft(m, V(-2.6f + (s > 0 ? 1.4f : -0.4f), -1.97f, 11.9f), V(s * 5.95f, WheelY, AxleF))).stands = 50;
                 }
                 // Mid-engined cars stop here for each side, because their rear wheels already got
@@ -48,10 +48,10 @@ namespace Swing.UnityPort {
                 // coil, damper and trailing arm.
                 if (c.mid) continue;
                 // The rear coil, damper and trailing arm of the live axle.
-                Part($"springR{sn}", Kind.Spring, Sys.Running, Stuff.Steel, Section.Metal, kg: 4, pos: V(s * 4.4f, -1.4f, AxleR),
-                    size: V(1.6f, 1.8f, 1.6f), shield: true,
+                Part($"springR{sn}", Kind.Spring, Sys.Running, Stuff.Steel, Section.Metal, kg: 4, pivot: V(s * 4.4f, -1.4f, AxleR),
+                    size: V(1.6f, 1.8f, 1.6f), rigid: true,
                     build: m => m.Col(Tone.Spring).Coil(V(s * 4.4f, -2.12f, AxleR), Vector3.up, 0.62f, 0.11f, 5.5f, 1.45f, 14)).stands = 60;
-                Part($"damperR{sn}", Kind.Damper, Sys.Running, Stuff.Steel, Section.Metal, kg: 3, pos: V(s * 5.25f, SubBodyAft, -11.85f), size: V(0.6f, 2.8f, 1f), shield: true, build: m => {
+                Part($"damperR{sn}", Kind.Damper, Sys.Running, Stuff.Steel, Section.Metal, kg: 3, pivot: V(s * 5.25f, SubBodyAft, -11.85f), size: V(0.6f, 2.8f, 1f), rigid: true, build: m => {
                     Vector3 a = V(s * 5.3f, -2.95f, -12.0f);                                               // the lower eye
                     Vector3 dm = V(s * 5.15f, -0.45f, -11.6f);                                            // the upper mount
                     // The body reaches 62% of the way to the upper mount, and the rod starts at
@@ -62,18 +62,18 @@ namespace Swing.UnityPort {
                     // damper axis, 0.24 in all.
                     m.Col(Tone.Rubber).Cyl(a - (dm - a).normalized * 0.12f, a + (dm - a).normalized * 0.12f, 0.16f); // the lower bush
                 }).stands = 40;
-                Part($"trailingArm{sn}", Kind.Arm, Sys.Running, Stuff.Steel, Section.Metal, kg: 5, pos: V(s * 4.1f, -2.5f, -9.25f), size: V(0.8f, 1f, 4.6f), shield: true,
+                Part($"trailingArm{sn}", Kind.Arm, Sys.Running, Stuff.Steel, Section.Metal, kg: 5, pivot: V(s * 4.1f, -2.5f, -9.25f), size: V(0.8f, 1f, 4.6f), rigid: true,
                     build: m => {
                         var t = m.Col(Tone.DarkSteel);
                         t.SweepHollow(new List<Vector3> { V(s * 4.05f, -2.95f, AxleR), V(s * 4.15f, -2.6f, -9.25f), V(s * 4.2f, -2.1f, -7.25f) },
-                            AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.32f, 0.50f), 0.06f), AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.22f, 0.40f), 0.03f), up: Vector3.right);
+                            AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.32f, 0.50f), 0.06f, 2), AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.22f, 0.40f), 0.03f, 2), null, true, Vector3.right);
                         // the front bush
                         m.Col(Tone.Rubber).Cyl(V(s * 3.85f, -2.1f, -7.25f), V(s * 4.55f, -2.1f, -7.25f), 0.22f, 10, true);
                     }).stands = 55;
             }
 
             // THE STEERING RACK — the bar, its gaiters and track rods, and the pinion shaft.
-            Part("rack", Kind.Rack, Sys.Running, Stuff.Alloy, Section.Steering, kg: 8, pos: V(0f, -2f, 10.8f), size: V(11.6f, 0.8f, 0.9f), shield: true, build: m => {
+            Part("rack", Kind.Rack, Sys.Running, Stuff.Alloy, Section.Steering, kg: 8, pivot: V(0f, -2f, 10.8f), size: V(11.6f, 0.8f, 0.9f), rigid: true, build: m => {
                 float zb = 10.8f;
                 m.Col(Tone.Alloy).Cyl(V(-3f, -2f, zb), V(3f, -2f, zb), 0.22f, 12, true);                 // the bar
                 m.Col(Tone.Rubber);
@@ -94,7 +94,7 @@ namespace Swing.UnityPort {
             }).stands = 50;
 
             // The front anti-roll bar.
-            Part("antiRollF", Kind.AntiRollF, Sys.Running, Stuff.Steel, Section.Metal, kg: 4, pos: V(0f, -2.3f, 13.1f), size: V(11f, 0.6f, RailX), shield: true, build: m => {
+            Part("antiRollF", Kind.AntiRollF, Sys.Running, Stuff.Steel, Section.Metal, kg: 4, pivot: V(0f, -2.3f, 13.1f), size: V(11f, 0.6f, RailX), rigid: true, build: m => {
                 m.Col(Tone.Black).Sweep(new List<Vector3> { V(-5.4f, -2.6f, 11.9f), V(-4.6f, -2.35f, 13.3f), V(-3f, -2.2f, 13.6f), V(3f, -2.2f, 13.6f), V(4.6f, -2.35f, 13.3f), V(5.4f, -2.6f, 11.9f) }, 0.1f);
             }).stands = 50;
 
@@ -104,7 +104,7 @@ namespace Swing.UnityPort {
             // This is reached only by layouts that are not mid-engined, since that case returned
             // just above.
             if (c.i4) {
-                Part("axleR", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 22, pos: V(0f, -2.5f, AxleR), size: V(12.4f, 1f, SubR), shield: true, build: m => {
+                Part("axleR", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 22, pivot: V(0f, -2.5f, AxleR), size: V(12.4f, 1f, SubR), rigid: true, build: m => {
                     var ve = new Vector2[] { new Vector2(-0.45f, 0.35f), new Vector2(0f, -0.4f), new Vector2(0.45f, 0.35f), new Vector2(0.30f, 0.35f), new Vector2(0f, -0.20f), new Vector2(-0.30f, 0.35f) };
                     // The V-shaped profile is extruded 11.2 along +x from x = -5.6, so the casing
                     // spans -5.6 to 5.6.
@@ -119,7 +119,7 @@ namespace Swing.UnityPort {
                 return;
             } else {
                 // The production casing.
-                Part("axleR", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 38, pos: V(0f, WheelY, AxleR), size: V(12.6f, 1f, 1f), shield: true, build: m => {
+                Part("axleR", Kind.Axle, Sys.Running, Stuff.Steel, Section.Metal, kg: 38, pivot: V(0f, WheelY, AxleR), size: V(12.6f, 1f, 1f), rigid: true, build: m => {
                     // The housings: tubes from the outer ends to the differential.
                     m.Col(Tone.DarkSteel).SweepTube(new List<Vector3> { V(-6.2f, WheelY, AxleR), V(-0.9f, WheelY, AxleR) }, 0.36f, 0.24f, 12);
                     // The two tubes stop at x = ±0.9, leaving a 1.8-wide gap where the
@@ -130,7 +130,7 @@ namespace Swing.UnityPort {
                     foreach (float s in new[] { -1f, 1f }) m.Col(Tone.DarkSteel).Box(V(s * 4.4f, -2.12f, AxleR), V(0.9f, 0.12f, 0.9f));                 // the spring seats
                 }).stands = 140;
                 // The differential, integral with the casing.
-                Part("diff", Kind.Diff, Sys.Running, Stuff.Iron, Section.Block, kg: 30, pos: V(0f, WheelY, -10.85f), size: V(2.2f, 2f, RailX), shield: true, build: m => {
+                Part("diff", Kind.Diff, Sys.Running, Stuff.Iron, Section.Block, kg: 30, pivot: V(0f, WheelY, -10.85f), size: V(2.2f, 2f, RailX), rigid: true, build: m => {
                     var o = V(0f, WheelY, AxleR);
                     m.Col(Tone.Iron).Lathe(o - V(0, 0, 0.7f), Vector3.forward, new[] { new Vector2(0, 0), new Vector2(0.85f, 0), new Vector2(1f, 0.4f), new Vector2(0.95f, 0.9f), new Vector2(0.55f, 1.3f), new Vector2(0.38f, 1.9f), new Vector2(0.32f, 2f), new Vector2(0, 2f) }, m.Seg(18), true);
                     m.Col(Tone.DarkSteel).Cyl(o - V(0, 0, 0.7f), o - V(0, 0, 0.82f), 0.9f, m.Seg(18), true);     // the rear cover
@@ -144,7 +144,7 @@ namespace Swing.UnityPort {
             // The driveshaft from the gearbox end to the differential.
             Vector3 dA = _gearboxEnd, dB = V(0f, -2.47f, -9.9f);
             Part("driveshaft", Kind.Driveshaft, Sys.Running, Stuff.Steel, Section.Metal, kg: 11,
-                pos: (dA + dB) * 0.5f, size: V(1f, Mathf.Abs(dA.y - dB.y) + 0.8f, Mathf.Abs(dA.z - dB.z)), shield: false, build: m => {
+                pivot: (dA + dB) * 0.5f, size: V(1f, Mathf.Abs(dA.y - dB.y) + 0.8f, Mathf.Abs(dA.z - dB.z)), rigid: false, build: m => {
                     // two tube segments meeting at the centre bearing
                     Vector3 centre = Vector3.Lerp(dA, dB, 0.45f);
                     // Each tube stops 0.4 short of its end, and the yoke bolts below are placed at
@@ -181,11 +181,11 @@ namespace Swing.UnityPort {
             // joint forms a triangle-shaped arm.
             Vector3 pivF = V(s * 3.5f, -2.45f, z + 1.25f);   // front pivot
             Vector3 pivR = V(s * 3.5f, -2.45f, z - 1.25f);   // rear pivot
-            var ring = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.24f, 0.36f), 0.06f);
-            var inner = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.16f, 0.28f), 0.03f);
+            var ring = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.24f, 0.36f), 0.06f, 2);
+            var inner = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.16f, 0.28f), 0.03f, 2);
             var lt = m.Col(Tone.DarkSteel);
-            lt.SweepHollow(new List<Vector3> { pivF, jointA }, ring, inner, up: Vector3.up);
-            lt.SweepHollow(new List<Vector3> { pivR, jointA }, ring, inner, up: Vector3.up);
+            lt.SweepHollow(new List<Vector3> { pivF, jointA }, ring, inner, null, true, Vector3.up);
+            lt.SweepHollow(new List<Vector3> { pivR, jointA }, ring, inner, null, true, Vector3.up);
             m.Col(Tone.Rubber);
             foreach (var p in new[] { pivF, pivR }) m.Cyl(p - V(0, 0, 0.22f), p + V(0, 0, 0.22f), 0.2f, 10, true);
             // the ball joint at the outboard eye

@@ -129,7 +129,7 @@ namespace Swing.UnityPort
                         }
                 }, null), Array.Empty<string>());
             // ------------------------------------------- mill, gearbox, radiator
-            Engine(c, h.engine, flywheel: false);
+            Engine(c, h.engine, false);
             Vector3 fwd = h.engine.along.normalized;
             // The gearbox starts where the engine ends, along the engine's normalized axis.
             Vector3 gb0 = h.engine.front + fwd * h.engine.Len;
@@ -262,8 +262,8 @@ namespace Swing.UnityPort
                     m.Col(Tone.Steel);
                     foreach (float s in new float[] { -1f, 1f })
                     {
-                        m.SweepHollow(new List<Vector3> { V(s * roofX, h.bodyRoof - 0.2f, h.bodyZ1 - 0.3f), V(s * roofX, h.bodyRoof - 0.2f, h.bodyZ0 + 0.3f) }, railR, roofR);
-                        m.SweepHollow(new List<Vector3> { V(s * roofX, h.bodyFloor + 0.1f, h.bodyZ1 - 0.3f), V(s * roofX, h.bodyFloor + 0.1f, h.bodyZ0 + 0.3f) }, railR, roofR);
+                        m.SweepHollow(new List<Vector3> { V(s * roofX, h.bodyRoof - 0.2f, h.bodyZ1 - 0.3f), V(s * roofX, h.bodyRoof - 0.2f, h.bodyZ0 + 0.3f) }, railR, roofR, null, true);
+                        m.SweepHollow(new List<Vector3> { V(s * roofX, h.bodyFloor + 0.1f, h.bodyZ1 - 0.3f), V(s * roofX, h.bodyFloor + 0.1f, h.bodyZ0 + 0.3f) }, railR, roofR, null, true);
                     }
                     // About one bow per 3.4 of body length, with at least 3 spans.
                     int n = Mathf.Max(3, Mathf.RoundToInt((h.bodyZ1 - h.bodyZ0) / 3.4f));

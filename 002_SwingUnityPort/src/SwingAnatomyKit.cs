@@ -195,7 +195,9 @@ namespace Swing.UnityPort
 			new ValueTuple<int, float, float>(921360, 0f, 0.15f),
 			new ValueTuple<int, float, float>(5988454, 0.4f, 0.3f),
 			new ValueTuple<int, float, float>(13142554, 0f, 0.9f),
-			new ValueTuple<int, float, float>(14213280, 0f, 0.9f)
+			new ValueTuple<int, float, float>(14213280, 0f, 0.9f),
+			// HullWhite, BrightBlue, ContBlue: painted steel, colours chosen.
+			new ValueTuple<int, float, float>(15264223, 0.1f, 0.5f), new ValueTuple<int, float, float>(2019289, 0.1f, 0.45f), new ValueTuple<int, float, float>(2047866, 0.1f, 0.4f)
 		};
 	}
 }

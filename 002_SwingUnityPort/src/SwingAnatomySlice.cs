@@ -483,7 +483,7 @@ namespace Swing.UnityPort
             // When a Tank was crossed, the first crossing leaks a bigger fire.
             for (int i = 0; i < SwingAnatomySection.CrossedAt.Count; i++)
                 SwingFire.Leak(SwingAnatomySection.CrossedAt[i],
-                    SwingAnatomySection.Crossed.Contains(SwingAnatomy.Kind.FuelTank) && i == 0 ? 1.4f : 0.4f);
+                    SwingAnatomySection.Crossed.Contains(SwingAnatomy.Kind.Tank) && i == 0 ? 1.4f : 0.4f);
         }
 
         /// <summary>THE PIECE: one half of a materialized cut — its planes,

@@ -229,7 +229,7 @@ namespace Swing.UnityPort
                 || name.IndexOf("window", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
 
             Vector3 centre, right;
-            float hw, hh, depth;
+            float hw, hh; Vector3 depth;
             var f = c.GetComponent<SwingFacadeWindows>();
             if (f != null && f.TryRect(hit.point, hit.normal, out centre, out right, out hw, out hh, out depth)
                 && Inside(centre, right, hw, hh, hit.point)) return true;

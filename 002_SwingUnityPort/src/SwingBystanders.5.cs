@@ -218,7 +218,7 @@ namespace Swing.UnityPort
         }
         public enum Harm { Blow, Web, Speed, Zap, Fire, Car, Blast }
 
-        public enum Side { Innocent, Officer, Crook }
+        public enum Side { Innocent, Officer, Crook, Medic }
 
         public interface IDoing
         {

@@ -168,7 +168,7 @@ namespace Swing.UnityPort
             if (say.Length > 0)
             {
                 float rw = RealWayBox(L, _realCat).xMax - L.m, rh = SwingType.ReadHeight(say, 27f, rw);
-                SwingType.Read(new Rect(L.m, RealWayBox(L, _realCat).yMax + Mathf.Round(12f * k), rw, rh), say, 27f, SwingUI.Paper, TextAnchor.UpperLeft, fit: true);
+                SwingType.Read(new Rect(L.m, RealWayBox(L, _realCat).yMax + Mathf.Round(12f * k), rw, rh), say, 27f, SwingUI.Paper, TextAnchor.UpperLeft, wrap: true);
             }
 
             // A "default" prompt is one with nothing to show. The confirm prompt is hidden on the

@@ -84,7 +84,7 @@ namespace Swing.UnityPort
             Rect back = new Rect(w - 224, 14, 200, 40);
             RecordFocus(FocusCancel, back);
             string exit = _cameFromSettings ? "←  BACK TO SETTINGS" : SwingPauseMenu.Up ? "←  BACK TO PAUSE" : "←  BACK TO MAIN";
-            if (Button(back, exit, true, _focus == FocusCancel)) Close(cancel: true);
+            if (Button(back, exit, true, _focus == FocusCancel)) Close(true);
 
             // Once the required uniform is on, the cue moves from the outfits button to the exit
             // button.
@@ -349,7 +349,7 @@ namespace Swing.UnityPort
             Renderer headRenderer = null;
             foreach (SwingCharacterPart part in _previewRig.GetComponentsInChildren<SwingCharacterPart>(true))
             {
-                if (part.region == SwingCharacterRegion.Base)
+                if (part.region == SwingCharacterRegion.Head)
                 {
                     headRenderer = part.GetComponent<Renderer>();
                     if (headRenderer != null) break;

@@ -140,7 +140,7 @@ namespace Swing.UnityPort
                     Fill(swatch, new Color32((byte)(fromOutfit >> 16), (byte)(fromOutfit >> 8),
                         (byte)fromOutfit, 255));
                     GUI.Label(swatch, "OWN", Style(8, Color.white,
-                        FontStyle.Bold, anchor: TextAnchor.MiddleCenter));
+                        FontStyle.Bold, align: TextAnchor.MiddleCenter));
                     Frame(swatch, keepsParty ? Color.white : new Color(1f, 1f, 1f, 0.25f),
                         keepsParty ? 3f : 1f);
                     if (GUI.Button(swatch, GUIContent.none, GUIStyle.none) ||
@@ -240,7 +240,7 @@ namespace Swing.UnityPort
         {
             Fill(rect, SwingCharacterSkin.Parse(html, Color.black));
             Frame(rect, new Color(1f, 1f, 1f, 0.45f));
-            GUI.Label(rect, label, Style(9, Color.white, FontStyle.Bold, anchor: TextAnchor.MiddleCenter));
+            GUI.Label(rect, label, Style(9, Color.white, FontStyle.Bold, align: TextAnchor.MiddleCenter));
             if (GUI.Button(rect, GUIContent.none, GUIStyle.none) ||
                 (SwingPointer.PadOwns && SwingPointer.Click(rect)))
                 apply(_brushColor);

@@ -445,8 +445,8 @@ namespace Swing.UnityPort
                 {
                     // For 2.4 s after a nudge the wanted outfit pulses at 16 rad/s. After that it
                     // follows the shared slow Blink.
-                    float b = wf < 2.4f ? 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 16f) : Blink;
-                    Blinking(L, row, lit, b);
+                    float bb = wf < 2.4f ? 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 16f) : Blink;
+                    Blinking(L, row, lit, bb);
                 }
             }
             TextRow(L, 6, WayOutName, "", SwingUI.White, WayOutWaits);

@@ -187,6 +187,18 @@ namespace Swing.UnityPort
             root.position += r - RearGripWorld;
         }
 
+        /// <summary>Hold it between two wrists: the rear grip in the right, a long gun's barrel towards the left.</summary>
+        public void PlaceOnPlayer(Transform wristR, Transform wristL)
+        {
+            if (root == null || wristR == null) return;
+            Vector3 r = wristR.position;
+            Vector3 dir = IsRifle && wristL != null ? wristL.position - r : wristR.forward;
+            Vector3 barrel = root.TransformDirection(IsRifle ? _k.fore - _k.rear : Vector3.forward);
+            if (dir.sqrMagnitude > 1e-8f && barrel.sqrMagnitude > 1e-8f)
+                root.rotation = Quaternion.FromToRotation(barrel, dir) * root.rotation;
+            root.position += r - RearGripWorld;
+        }
+
         /// <summary>Pull the gun back along itself when its barrel is in a wall, easing over a moment.</summary>
         public void KeepOutOfWalls(LayerMask mask, float dt)
         {
@@ -212,7 +224,19 @@ namespace Swing.UnityPort
             _torch.type = LightType.Spot;
             _torch.color = new Color(0.95f, 0.9f, 0.8f);
             _torch.enabled = false;
+            // The beam's cone, when the folded beam mesh is built (it sits in the rifle's space).
+            if (_beam == null) return;
+            var cone = new GameObject("torch cone", typeof(MeshFilter), typeof(MeshRenderer));
+            cone.transform.SetParent(root, false);
+            cone.transform.localPosition = (_k.torch - RifleKind.torch) / U;
+            cone.GetComponent<MeshFilter>().sharedMesh = _beam;
+            LightCone = cone.GetComponent<MeshRenderer>();
+            LightCone.sharedMaterial = TorchBeamMaterial;
+            LightCone.enabled = false;
         }
+
+        /// <summary>The torch's beam cone, shown while the torch is on (null without one).</summary>
+        public Renderer LightCone { get; private set; }
 
         /// <summary>The torch on or off, lit as the gun light's settings say.</summary>
         public void SetLight(bool on)
@@ -223,6 +247,7 @@ namespace Swing.UnityPort
             _torch.intensity = SwingGunLight.Brightness;
             _torch.shadows = SwingGunLight.Shadows ? LightShadows.Soft : LightShadows.None;
             _torch.enabled = on;
+            if (LightCone != null) LightCone.enabled = on;
         }
 
         private float Length => (_k.muzzle - _k.rear).magnitude / U;

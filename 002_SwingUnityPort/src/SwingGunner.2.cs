@@ -427,7 +427,7 @@ namespace Swing.UnityPort
                 var followed = p;
                 // The probe holds on to this pooled object. Once the projectile dies, alive turns
                 // false and the follow ends.
-                SwingBulletCam.Follow(new SwingBulletCam.Probe((out Vector3 at) => { at = followed.pos; return followed.alive; }),
+                SwingBulletCam.Follow(new SwingBulletCam.Probe((out Vector3 at, out Vector3 v) => { at = followed.pos; v = followed.vel; return followed.alive; }),
                     aimCamera ? Vector3.Distance(aimCamera.transform.position, AimPoint) : 999f);
             }
             p.trailMat.color = p.isSniper ? sniperTracerColor : tracerColor;

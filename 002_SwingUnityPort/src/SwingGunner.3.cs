@@ -98,10 +98,10 @@ namespace Swing.UnityPort
                         SwingBulletMark.Instance.HitCar(vanCar, vanHit - bulletDir * 1.2f, bulletDir, CarGunShown, p.holeScale);
                     }
 
-                    SwingAircraft.ShootLampsAlong(prev, p.pos, p.ownJet, fromPlayer: true);
-                    bool hitPilot = SwingAircraft.PilotAlong(prev, p.pos, p.ownJet, fromPlayer: true, out SwingAircraft.PilotHit seat);
+                    SwingAircraft.ShootLampsAlong(prev, p.pos, p.ownJet, his: true);
+                    bool hitPilot = SwingAircraft.PilotAlong(prev, p.pos, p.ownJet, his: true, out SwingAircraft.PilotHit seat);
                     SwingTraffic.Car ownPlane =
-                        SwingAircraft.ShellNear(p.pos, (p.pos - prev).magnitude + 0.5f, p.lastCar, p.ownJet, fromPlayer: true);
+                        SwingAircraft.ShellNear(p.pos, (p.pos - prev).magnitude + 0.5f, p.lastCar, p.ownJet, his: true);
                     if (ownPlane != null &&
                         SwingBulletMark.Instance.TryHitCar(ownPlane, prev - bulletDir * 0.2f, bulletDir,
                             (hitPilot ? (seat.dist + 0.2f) : (p.pos - prev).magnitude + DemoMoveFor), out Vector3 planeHit, out Vector3 planeNormal))
@@ -132,7 +132,7 @@ namespace Swing.UnityPort
                     if (SwingApartmentGlass.ShootOpenAlong(prev, solid ? hit.point : p.pos, RoundOf(p.weapon)))
                         p.vel *= 0.88f;
                     if (SwingAnimals.RoundAlong(prev, p.pos, solid ? hit.point : p.pos, solid ? hit.collider : null, p.vel.normalized,
-                                                p.holeScale, fromPlayer: true,
+                                                p.holeScale, his: true,
                                                 out Vector3 animalAt, out bool animalKilled))
                     {
                         p.pos = animalAt;
@@ -383,7 +383,7 @@ namespace Swing.UnityPort
                 placed.Shot(hit.point, dir, holeScale);
                 placed.Knock(dir * (2.2f * SwingPropForce.Bullet *
                                      Mathf.Sqrt(Mathf.Min(placed.body ? placed.body.mass : 10f, 60f))),
-                             hit.point);
+                             hit.point, false);
             }
         }
 
@@ -546,7 +546,7 @@ namespace Swing.UnityPort
                 {
                     Vector3 pos = from + rayVec * (s / (float)subsB);
                     if (SwingAnimals.RoundAlong(prevB, pos, pos, null, rayDir, holeScale,
-                                                fromPlayer: true,
+                                                his: true,
                                                 out Vector3 beamAt, out bool beamKilled))
                     { Confirm(beamKilled, false, beamAt, rayDir); return true; }
                     pr.pos = pos;

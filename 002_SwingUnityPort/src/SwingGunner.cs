@@ -49,7 +49,7 @@ namespace Swing.UnityPort
                 if (hand)
                 {
                     EnsureGuns();
-                    if (HoldTwo) PlaceHold(held: false, leanHeld: false);
+                    if (HoldTwo) PlaceHold(held: false, adsHeld: false);
                     PlaceWeapons();                                // both on their backs
                 }
                 else if (offHand)
@@ -138,7 +138,7 @@ namespace Swing.UnityPort
                 StartReload();
 
             if (HoldTwo) EnsureGuns();
-            if (HoldTwo) PlaceHold(wantAim, leanHeld: !_wheelOpen && _input.WallRunLeftHeld);
+            if (HoldTwo) PlaceHold(wantAim, adsHeld: !_wheelOpen && _input.WallRunLeftHeld);
 
             // Fire: one gun at a time. Tap = fire; hold = sustained rate.
             float fwd = ActiveGunProp() != null ? ActiveGunProp().Tucked : 0f;

@@ -536,7 +536,7 @@ namespace Swing.UnityPort
                     SwingTrafficOccupants.NetSeats(c, out int dm, out _, out int pm, out _);
                     bool whole = ((snapN.seats & 3) == 0 || dm != 0) &&
                             ((snapN.seats >> 2 & 3) == 0 || pm != 0);
-                    c.netSeats = snapN.seats;
+                    c.netSeats = (byte)snapN.seats;
                     c.netDrv = snapN.drvId;
                     c.netPas = snapN.pasId;
                     c.netSeatTry = whole

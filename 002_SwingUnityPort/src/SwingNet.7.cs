@@ -172,7 +172,7 @@ namespace Swing.UnityPort
                     n._adopted = car; n._adoptedFrom = p.id; n._adoptedAt = Now;
                     n._myLastCar = car;
                     // The payload names the previous driver, for example "o":7.
-                    n.Event("tk", "\"o\":" + p.id);
+                    Event("tk", "\"o\":" + p.id);
                     Debug.Log("[SWING] net · took " + p.name + "'s car");
                     return;
                 }

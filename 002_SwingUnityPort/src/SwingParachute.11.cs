@@ -522,6 +522,7 @@ namespace Swing.UnityPort
             Snag = 3,
             Wrap = 4,
             Drape = 5,
+            Stream = 6,
         }
 
         private enum Phase
@@ -531,6 +532,7 @@ namespace Swing.UnityPort
             Fall = 2,
             Opening = 3,
             Canopy = 4,
+            Stow = 5,
         }
 
         private sealed class Left3

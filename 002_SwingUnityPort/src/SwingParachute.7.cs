@@ -62,14 +62,14 @@ namespace Swing.UnityPort
                 int cell = cd;
                 var cc = gc[cell];
                 Patch(sG, GR,
-                    (j, i) => Skin6(cwl(cell, j), cwk(i), true, cwm(j)),
-                    (j, i) => cwo(cwl(cell, j)),
-                    (j, i) => Shade6(cc, cwn(j)),
+                    (j, i) => Skin6(SpanU(cell, j), RowEase(i), true, PanelBulge(j)),
+                    (j, i) => ArcNormal(SpanU(cell, j)),
+                    (j, i) => Shade6(cc, ColumnShade(j)),
                     (j, i) => Shade6(cc, 0.38f));
                 Patch(sG, GR,
-                    (j, i) => Skin6(cwl(cell, j), SixMouth + (1f - SixMouth) * cwk(i), false, cwm(j)),
-                    (j, i) => -cwo(cwl(cell, j)),
-                    (j, i) => Shade6(cc, cwn(j) * 0.86f),
+                    (j, i) => Skin6(SpanU(cell, j), SixMouth + (1f - SixMouth) * RowEase(i), false, PanelBulge(j)),
+                    (j, i) => -ArcNormal(SpanU(cell, j)),
+                    (j, i) => Shade6(cc, ColumnShade(j) * 0.86f),
                     (j, i) => Shade6(cc, 0.34f));
             }
 
@@ -89,7 +89,7 @@ namespace Swing.UnityPort
                 var minusSide = e == 0 ? Shade6(r, 0.85f) : Shade6(l, 0.3f);
                 // A one-column patch whose column 0 is the upper skin and column 1 the lower skin,
                 // closing the gap between them at this edge.
-                Patch(1, GR, (k, i) => Skin6(S, cwk(i), k == 0, 0f),
+                Patch(1, GR, (k, i) => Skin6(S, RowEase(i), k == 0, 0f),
                     (k, i) => tan, (k, i) => plusSide, (k, i) => minusSide);
             }
             var mesh = new Mesh { name = "ChuteCanopy6" };

@@ -489,7 +489,7 @@ namespace Swing.UnityPort
 
         private void BuildFabMesh(Fab f)
         {
-            FabMeshBuild build = new FabMeshBuild();
+            PanelBuilder build = new PanelBuilder();
             build.f = f;
             Color orange = new Color(0.96f, 0.4f, 0.08f);
             Color pale = new Color(0.93f, 0.93f, 0.9f);
@@ -502,18 +502,18 @@ namespace Swing.UnityPort
             int rows = build.f.nc - 1;
             for (int cell = 0; cell < 9; cell++)
             {
-                FabPanelStrip panel = new FabPanelStrip();
-                panel.build = build;
+                CellPanel panel = new CellPanel();
+                panel.builder = build;
                 // Each cell owns segs span columns starting at cell * segs.
                 panel.i0 = cell * build.segs;
                 panel.cc = cellColors[cell];
-                build.Strip(build.segs, rows, panel.LowerIndex, panel.LowerPoint, panel.LowerFront, panel.LowerBack);
-                build.Strip(build.segs, rows, panel.UpperIndex, panel.UpperPoint, panel.UpperFront, panel.UpperBack);
+                build.AddSheet(build.segs, rows, panel.InnerAt, panel.InnerNormal, panel.InnerOutside, panel.InnerInside);
+                build.AddSheet(build.segs, rows, panel.OuterAt, panel.OuterNormal, panel.OuterOutside, panel.OuterInside);
             }
             for (int rib = 0; rib <= 9; rib++)
             {
-                FabRibStrip strip = new FabRibStrip();
-                strip.build = build;
+                WallPanel strip = new WallPanel();
+                strip.builder = build;
                 strip.iw = rib * build.segs;
                 // Ribs fan across ±0.6 rad over the span, which sets their tangent tilt.
                 float angle = ((float)strip.iw / (build.f.ns - 1) - 0.5f) * 2f * 0.6f;
@@ -524,14 +524,14 @@ namespace Swing.UnityPort
                 // ribs a dark one.
                 strip.plus = rib == 9 ? Shade6(before, 0.85f) : Shade6(after, 0.3f);
                 strip.minus = rib == 0 ? Shade6(after, 0.85f) : Shade6(before, 0.3f);
-                build.Strip(1, rows, strip.Index, strip.Point, strip.Front, strip.Back);
+                build.AddSheet(1, rows, strip.At, strip.Normal, strip.Outside, strip.Inside);
             }
             // Each mesh vertex records which node it follows. Drawing relies on this map.
             build.f.vNode = build.node.ToArray();
             build.f.v = new Vector3[build.f.vNode.Length];
             for (int k = 0; k < build.f.v.Length; k++)
             {
-                build.f.v[k] = build.Rest(build.f.vNode[k]);
+                build.f.v[k] = build.Node(build.f.vNode[k]);
             }
             build.f.mesh = new Mesh { name = "ChuteFabric6" };
             // The mesh is marked dynamic because its vertices are rewritten every draw.

@@ -28,6 +28,8 @@ namespace Swing.UnityPort
         // Gait tuning, in model units, read by the walkers.
         public float strideBase = 3.35f, strideCoefficient = 0.072f, postureLift = 0.95f;
         public float bobWalk = 1.05f, bobRun = 1.05f, bobSprint = 1.2f;
+        /// Where the hands and feet meet a wall while climbing (the settings menu keeps a handle to it).
+        public readonly SwingWallContacts WallContacts = new SwingWallContacts();
         public float leanMax = 0.35f, leanSpeed = 0.003f, leanSprint = 0.12f;
         public float kneeWalk = 0.55f, kneeRun = 1.25f, kneeSprint = 1.6f;
         public float armSwingRun = 1f, armSwingSprint = 1.5f, armPumpUp = 1f;
@@ -41,6 +43,9 @@ namespace Swing.UnityPort
         public Transform BoneRoot, BoneLumbar, BoneThoracic, BoneUpperBody, BoneHead;
         public Transform BoneShoulderL, BoneElbowL, BoneWristL, BoneShoulderR, BoneElbowR, BoneWristR;
         public Transform BoneHipL, BoneKneeL, BoneAnkleL, BoneHipR, BoneKneeR, BoneAnkleR;
+        /// The right arm's reach in world units: shoulder to elbow plus elbow to wrist.
+        public float ArmReachWorld => BoneElbowR != null && BoneWristR != null
+            ? Vector3.Distance(BoneShoulderR.position, BoneElbowR.position) + Vector3.Distance(BoneElbowR.position, BoneWristR.position) : 0f;
         public Transform RawBoneHead => BoneHead;
         public bool RigBuilt { get; private set; }
         public bool Ragdolled => _ragFrame >= Time.frameCount - 1;

@@ -157,7 +157,7 @@ public sealed partial class SwingReplay : MonoBehaviour
     public readonly List<WHoles> holes = new();
     public readonly List<(int mesh, int cap, Vector3[] def, float[], Vector3[][] vs)> shapes = new();
     public readonly List<(string path, Mesh m, Vector3[] v0, Color32[] c0, float[] ts, Vector3[][] vs, Color32[][] cs)> verts = new();
-    public readonly List<(int ps, float from, float len)> grows = new(); // CFX xyz growth windows (one per Begin)
+    public readonly List<(int tr, float t, float s)> grows = new(); // CFX xyz growth windows (one per Begin)
   }
 
   sealed class WWorld
@@ -233,7 +233,7 @@ public sealed partial class SwingReplay : MonoBehaviour
   {
     public SkyKey[] sky;
     public FlashKey[] flashes;
-    public List<(string name, bool isFloat, float[] ts, Vector4[] vs)> globals;
+    public List<(string name, bool isFloat, float[] t, Vector4[] v)> globals;
     public FireKey[][] fires;
   }
 

@@ -700,7 +700,7 @@ namespace Swing.UnityPort
 
         /// <summary>A driven rig's root, remembered by its id, with the
         /// anchor the unit tracks when one is given.</summary>
-        public static void KeepRig(Transform root, Transform anchor)
+        public static void KeepRig(Transform root, Transform anchor = null)
         {
             if (root == null) { return; }
             int id = root.GetInstanceID();

@@ -21,7 +21,7 @@ namespace Swing.UnityPort
             away = away.sqrMagnitude > 1f ? away.normalized : Quaternion.Euler(0f, _twBearing, 0f) * Vector3.forward;
             // Up to 35 degrees of jitter either way, so repeated tries can land on different
             // faces.
-            away = Quaternion.Euler(0f, Random.Range(-35f, 35f), 0f) * away;
+            away = Quaternion.Euler(0f, UnityEngine.Random.Range(-35f, 35f), 0f) * away;
             // Nine metres under the deck. The same value is the floor used for the face height
             // check below.
             float deck = _tw.deck - 9f;
@@ -207,7 +207,7 @@ namespace Swing.UnityPort
                 if (htf < 7f || htm < 6f) continue;
                 // The score weights distance from his feet by FadeFor and adds up to 10 of random
                 // noise to break ties.
-                float o = htm * FadeFor + Random.value * 10f;
+                float o = htm * FadeFor + UnityEngine.Random.value * 10f;
                 // A flat 60 penalty, not an exclusion. A far perch can still win if nothing else
                 // remains.
                 if (htf > 26f || Mathf.Abs(p.y - him.y) > 20f) o += 60f; // keep to where the player is

@@ -173,7 +173,7 @@ namespace Swing.UnityPort
             {
                 // l is declared inside the loop body, so each iteration's lambdas capture their
                 // own lens and not the last one.
-                CamLens l;
+                SwingApexGiant.Lens l;
                 if (!SwingApexGiant.Lenses.TryGetValue(beast, out l)) { continue; }
                 var wide = beast.ToLowerInvariant() + " wide";
                 V(g, wide + " camera: back", 1f, 16f, 0.1f, () => l.back, v => l.back = v, v => v.ToString("0.0") + "  ·  0.0 is the camera as the man knows it");

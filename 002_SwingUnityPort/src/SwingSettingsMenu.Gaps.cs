@@ -4,6 +4,33 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingSettingsMenu : MonoBehaviour
     {
+        // The tabs, one per row builder's group and per tab that Move or ClothTab sends rows to,
+        // then the animal pages: id, then label. The time-of-day names by the hour they start at.
+        static SwingSettingsMenu()
+        {
+            Groups = new string[,] { { "game", "GAME" }, { "character", "CHARACTER" }, { "chute", "CHUTE" }, { "giant ride", "GIANT RIDE" },
+                { "world", "WORLD" }, { "enemies", "ENEMIES" }, { "fx", "FX" }, { "volume", "VOLUME" }, { "vehicles", "VEHICLES" },
+                { "spaceplane", "SPACEPLANE" }, { "animals · ape", "APE" }, { "animals · lion", "LION" },
+                { "animals · giant spider", "GIANT SPIDER" }, { "animals · great white shark", "GREAT WHITE SHARK" }, { "animals · rhino", "RHINO" } };
+            TodMarks = new[] { (0f, "night"), (5f, "dawn"), (8f, "morning"), (12f, "noon"), (14f, "afternoon"), (18f, "dusk"), (21f, "night") };
+        }
+
+        /// <summary>
+        /// Every tab's rows once: the builders (the villain row last, as it moves itself up), the
+        /// cape and parachute rows moved onto the chute tab, the real menu over them, then the
+        /// saved values.
+        /// </summary>
+        void Build()
+        {
+            CharacterRows(); GiantRideRows(); DartRows(); GunLightRows(); FormChangeRows(); GiantVoiceRows(); TurnEscapeRows();
+            ApexTowerRows(); FxRows(); SpaceplaneRows(); VehicleRows(); AnimalRows(); ClothTab(); VillainRow();
+            BuildReal();
+            _built = true;
+            _rowsBuilt++;
+            LoadPrefs();
+            RealAfterLoad();
+        }
+
         // ---- the character tab's own values (their defaults are the tab's Def values) ----
 
         /// <summary>The chosen character: 0 MY GUY, 1 THE SHARK MAN, 2 THE COLONEL.</summary>

@@ -11,7 +11,7 @@ namespace Swing.UnityPort
     /// Received messages queue up for TryReceive.</summary>
     public sealed class SwingSocket : IDisposable
     {
-        public enum State { Connecting = 0, Open = 1, Closed = 2, Error = 3 }
+        public enum State { Connecting = 0, Open = 1, Closed = 2, Error = 3, None = -1 }
 
         public const string DefaultRelay = "https://relay.example/relay/";
 

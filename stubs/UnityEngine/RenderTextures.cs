@@ -390,6 +390,33 @@ namespace UnityEngine
             return (Color32[])_px.Clone();
         }
 
+        // Only level 0 is stored; a lower mip level is its box average, (width >> level) wide.
+        public Color32[] GetPixels32(int miplevel)
+        {
+            if (miplevel <= 0) return GetPixels32();
+            int w = Math.Max(1, standInWidth >> miplevel), h = Math.Max(1, standInHeight >> miplevel);
+            var res = new Color32[w * h];
+            for (int y = 0; y < h; y++)
+            {
+                for (int x = 0; x < w; x++)
+                {
+                    int x0 = x * standInWidth / w, x1 = Math.Max(x0 + 1, (x + 1) * standInWidth / w);
+                    int y0 = y * standInHeight / h, y1 = Math.Max(y0 + 1, (y + 1) * standInHeight / h);
+                    int r = 0, g = 0, bl = 0, al = 0, n = 0;
+                    for (int j = y0; j < y1; j++)
+                    {
+                        for (int i = x0; i < x1; i++)
+                        {
+                            Color32 c = _px[j * standInWidth + i];
+                            r += c.r; g += c.g; bl += c.b; al += c.a; n++;
+                        }
+                    }
+                    res[y * w + x] = new Color32((byte)(r / n), (byte)(g / n), (byte)(bl / n), (byte)(al / n));
+                }
+            }
+            return res;
+        }
+
         private void CheckBlock(int x, int y, int w, int h, int have)
         {
             if (x < 0 || y < 0 || w < 0 || h < 0 || x + w > standInWidth || y + h > standInHeight)

@@ -14,37 +14,37 @@ namespace Swing.UnityPort
         /// Adds the flat's lounge: a rug, a leather sofa either side of a glass table on
         /// bronze legs, a standing lamp with its light, and a planter either side of the lamp.
         /// </summary>
-        private static void Lounge(float gx, float gz, ref Aea a)
+        private static void Lounge(float gx, float gz, ref LobbyKit a)
         {
-            Cube("Rug", a.rug, 12f, 0.04f, 9f, gx, 0.11f, gz, ref a);
+            LobbyBox("Rug", a.rug, 12f, 0.04f, 9f, gx, 0.11f, gz, ref a);
             foreach (float side in new[] { -1f, 1f })
             {
                 // The sofas sit 3.3 either side of the table along Z. The back goes on the outer
                 // side, and the seats face -side, toward the table.
                 float sz = gz + side * 3.3f;
-                Block("Sofa", a.leather, 7f, 1.5f, 2.8f, gx, 0f, sz, ref a);
-                Block("SofaBack", a.leather, 7f, 1.4f, 0.7f, gx, 1.5f, sz + side * 1.05f, ref a);
-                Block("SofaArm", a.leather, 0.6f, 2.2f, 2.8f, gx - 3.2f, 0f, sz, ref a);
-                Block("SofaArm", a.leather, 0.6f, 2.2f, 2.8f, gx + 3.2f, 0f, sz, ref a);
+                LobbySolid("Sofa", a.leather, 7f, 1.5f, 2.8f, gx, 0f, sz, ref a);
+                LobbySolid("SofaBack", a.leather, 7f, 1.4f, 0.7f, gx, 1.5f, sz + side * 1.05f, ref a);
+                LobbySolid("SofaArm", a.leather, 0.6f, 2.2f, 2.8f, gx - 3.2f, 0f, sz, ref a);
+                LobbySolid("SofaArm", a.leather, 0.6f, 2.2f, 2.8f, gx + 3.2f, 0f, sz, ref a);
                 // Each cushion is a seat facing the table.
                 for (int i = -1; i <= 1; i++)
-                    Cube("Cushion", a.leatherLt, 1.95f, FloorTFt, 2.1f, gx + i * 2.05f, 1.5f, sz - side * 0.25f, ref a)
+                    LobbyBox("Cushion", a.leatherLt, 1.95f, FloorTFt, 2.1f, gx + i * 2.05f, 1.5f, sz - side * 0.25f, ref a)
                         .gameObject.AddComponent<SwingSeat>().Configure(new Vector3(0f, 0f, -side));
             }
 
-            Cube("TableTop", a.glassTop, 4.2f, 0.08f, 2.2f, gx, 1.4f, gz, ref a);
+            LobbyBox("TableTop", a.glassTop, 4.2f, 0.08f, 2.2f, gx, 1.4f, gz, ref a);
             foreach (float lx in new[] { -1.9f, 1.9f })
                 foreach (float lz in new[] { -0.9f, 0.9f })
-                    Cube("TableLeg", a.bronze, 0.12f, 1.4f, 0.12f, gx + lx, 0f, gz + lz, ref a);
+                    LobbyBox("TableLeg", a.bronze, 0.12f, 1.4f, 0.12f, gx + lx, 0f, gz + lz, ref a);
 
             // The lamp stands on the outer side of the suite.
             float lampX = gx + Mathf.Sign(gx) * 7f;
             // The base, pole and shade are stacked: the pole starts on top of the base, and the
             // light sits near the top of the shade.
-            Cyl("LampBase", a.bronze, 0.7f, 0.08f, lampX, 0f, gz, false, ref a);
-            Cyl("LampPole", a.bronze, 0.06f, 5.6f, lampX, 0.08f, gz, false, ref a);
-            Cyl("LampShade", a.shade, 0.9f, 1.3f, lampX, 5.4f, gz, false, ref a);
-            LampLight(lampX, 6f, gz, 240f, 45f, ref a);
+            LobbyDisc("LampBase", a.bronze, 0.7f, 0.08f, lampX, 0f, gz, false, ref a);
+            LobbyDisc("LampPole", a.bronze, 0.06f, 5.6f, lampX, 0.08f, gz, false, ref a);
+            LobbyDisc("LampShade", a.shade, 0.9f, 1.3f, lampX, 5.4f, gz, false, ref a);
+            LobbyLamp(lampX, 6f, gz, 240f, 45f, ref a);
             // BelowFlatMaxX is used here as a distance along Z, one planter on each side of the
             // lamp.
             Planter(lampX, gz + BelowFlatMaxX, ref a);
@@ -56,9 +56,9 @@ namespace Swing.UnityPort
         /// </summary>
         /// <param name="px">The planter's <c>X</c>.</param>
         /// <param name="pz">The planter's <c>Z</c>.</param>
-        private static void Planter(float px, float pz, ref Aea a)
+        private static void Planter(float px, float pz, ref LobbyKit a)
         {
-            Transform pot = Cyl("Pot~nomerge", a.pot, 1.1f, 2f, px, 0f, pz, true, ref a);
+            Transform pot = LobbyDisc("Pot~nomerge", a.pot, 1.1f, 2f, px, 0f, pz, true, ref a);
             // Three stacked slabs from the pot's rim, narrowing upward.
             var breakb = new System.Collections.Generic.List<Transform>(3);
             float rot = 0f;
@@ -67,7 +67,7 @@ namespace Swing.UnityPort
                 // The slab width narrows by 0.6 per foot of height: 2.6 at y 1.9, 2.18 at 2.6 and
                 // 1.76 at 3.3.
                 float r = 2.6f - (y - 1.9f) * 0.6f;
-                Transform cap = Cube("Foliage~nomerge", a.leaf, r, PlanApron, r, px, y, pz, ref a);
+                Transform cap = LobbyBox("Foliage~nomerge", a.leaf, r, PlanApron, r, px, y, pz, ref a);
                 cap.localRotation = Quaternion.Euler(0f, rot, 0f);
                 // Each slab is turned 35° from the one below, giving 0°, 35° and 70°.
                 rot += 35f;
@@ -355,7 +355,7 @@ namespace Swing.UnityPort
             public float tx;
             public float tz;
 
-            public Piece(Vector4 src, bool mirror, int yaw, float tx, float tz)
+            public Piece(Vector4 src, bool mirror, int yaw = 0, float tx = 0f, float tz = 0f)
             {
                 this.src = src;
                 this.mirror = mirror;
@@ -397,7 +397,7 @@ namespace Swing.UnityPort
             }
         }
 
-        internal sealed class RoomFlat
+        internal sealed partial class RoomFlat
         {
             public string name;
             public int no;

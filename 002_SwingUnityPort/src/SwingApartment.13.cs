@@ -19,7 +19,7 @@ namespace Swing.UnityPort
             internal IEnumerable<int> BuildFlat(RoomFlat fl)
             {
                 var boxes = new List<object>(512);
-                foreach (int step in PlanFlatBoxes(fl, boxes))
+                foreach (int step in FlatBoxes(fl, boxes))
                     yield return step;
 
                 // The "~nomerge" suffix is part of the name, so code that matches on names can
@@ -60,7 +60,7 @@ namespace Swing.UnityPort
                 MergeBoxes(homeWalls, walls, 1f);
                 yield return 0;
 
-                foreach (int step in DressHomeSteps(flatRoot, fl.cx * Ft, fl.cz * Ft, homeBase, obstacles, walls, fl.furn, lights, rootSrc, fl.closet,
+                foreach (int step in DressApartment(flatRoot, fl.cx * Ft, fl.cz * Ft, homeBase, obstacles, walls, fl.furn, lights, rootSrc, fl.closet,
                                                     DressSeed(F(home, "x", 0f) * Ft, F(home, "z", 0f) * Ft)))
                     yield return step;
 

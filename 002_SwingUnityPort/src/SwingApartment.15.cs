@@ -76,6 +76,7 @@ namespace Swing.UnityPort
             Vector3 rootSrc, Vector2 closetAt, uint seed)
         {
             if (geo == null) yield break;
+            _dressGeo = geo; _dressBase = homeBase; _dressSrc = rootSrc;
             var taken = new List<Vector2>(16);
             var floorAt = new List<Vector2>(8);
             var soilMat = PlanMat(0xC3BDB0, 0.55f, 0f, 1f);
@@ -107,7 +108,7 @@ namespace Swing.UnityPort
                     if (!FreeClear(cx1, cz1, 1.15f, obstacles)) continue;
                     if (FreeClear(cx1, cz1, 2.6f, obstacles)) continue;  // a landing is just bare, not dressable
                     if (!PlanFloorSolid(cx1, cz1, walls)) continue;                 // set down over the room, never on air
-                    if (!PlanApart(taken, cx1, cz1, 11f)) continue;      // spaced like a designer, not scattered
+                    if (!LClear(taken, cx1, cz1, 11f)) continue;      // spaced like a designer, not scattered
                     taken.Add(new Vector2(cx1, cz1));
                     plants++;
                     float w = PlanR(1.25f, 1.7f, ref seed) * Ft, h = PlanR(0.55f, 0.78f, ref seed) * Ft;   // pot: low dish or low round tub
@@ -199,7 +200,7 @@ namespace Swing.UnityPort
                 if (!PlanFloorSolid(spaceX, spaceZ, walls)) continue;
                 // The floorAt list keeps pictures apart. It is separate from taken, so pictures do
                 // not block plants or lamps.
-                if (!PlanApart(floorAt, acx, acz, BelowFlatMaxX)) continue;
+                if (!LClear(floorAt, acx, acz, BelowFlatMaxX)) continue;
                 floorAt.Add(new Vector2(acx, acz));
                 pics++;
                 float fw = PlanR(1.7f, 3.1f, ref seed) * Ft;
@@ -257,7 +258,7 @@ namespace Swing.UnityPort
                     // The lamps are checked against the plants in taken, at 8 apart. They are
                     // never added to taken, so the two lamps are not spaced from each other by
                     // this list.
-                    if (!PlanApart(taken, cx1, cz1, 8f)) continue;
+                    if (!LClear(taken, cx1, cz1, 8f)) continue;
                     PlanFloorLampAt(cx1, cz1, walls, lampPole, warmBowl, warmGlow, lights, ref seed, ref lamps);
                     lampsPlaced = true;
                 }
@@ -281,7 +282,7 @@ namespace Swing.UnityPort
                     // position.
                     if (!PlanTatami(cx1, cz1, lrx, lrz)) continue;
                     if (!PlanFloorSolid(cx1, cz1, walls)) continue;
-                    if (!PlanApart(taken, cx1, cz1, 8f)) continue;
+                    if (!LClear(taken, cx1, cz1, 8f)) continue;
                     PlanFloorLampAt(cx1, cz1, walls, lampPole, warmBowl, warmGlow, lights, ref seed, ref lamps);
                     lampsPlaced = true;
                 }

@@ -156,7 +156,7 @@ namespace Swing.UnityPort
                 _flatQueue.Remove(fl);
                 StartFlatBuild(fl);
                 FinishFlatBuild();
-            } else if (fl.state == FlatState.NoFlat) {
+            } else if (fl.state == FlatState.Shut) {
                 fl.state = FlatState.Waiting;
                 _flatQueue.Add(fl);
             }

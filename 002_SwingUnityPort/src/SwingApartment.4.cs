@@ -519,7 +519,7 @@ namespace Swing.UnityPort
                 {
                     continue;
                 }
-                System.ValueTuple<float, float, float, float> rb = BoxRect(b);
+                System.ValueTuple<float, float, float, float> rb = Footprint(b);
                 // The direction the fridge's front faces: towards the thin panels against it.
                 float bx = F(b, "x", 0f);
                 float bz = F(b, "z", 0f);
@@ -527,7 +527,7 @@ namespace Swing.UnityPort
                 foreach (System.Collections.Generic.Dictionary<string, object> other in mine)
                 {
                     if (other == b || Mathf.Min(F(other, "w", 0f), F(other, "d", 0f)) > 0.15f
-                        || RectGap(rb, BoxRect(other)) > FloorTFt)
+                        || Gap(rb, Footprint(other)) > FloorTFt)
                     {
                         continue;
                     }
@@ -554,8 +554,8 @@ namespace Swing.UnityPort
                         continue;
                     }
                     System.ValueTuple<float, float, float, float> ro =
-                        BoxRect(other);
-                    if (RectGap(rb, ro) > FloorTFt)
+                        Footprint(other);
+                    if (Gap(rb, ro) > FloorTFt)
                     {
                         continue;
                     }
@@ -594,10 +594,10 @@ namespace Swing.UnityPort
                     {
                         continue;
                     }
-                    System.ValueTuple<float, float, float, float> ro = BoxRect(other);
+                    System.ValueTuple<float, float, float, float> ro = Footprint(other);
                     // Boxes within FloorTFt of the fridge are kept even if they reach into the
                     // zone.
-                    if (RectGap(rb, ro) < FloorTFt)
+                    if (Gap(rb, ro) < FloorTFt)
                     {
                         continue; // against the fridge itself
                     }
@@ -770,7 +770,7 @@ namespace Swing.UnityPort
         /// A new plan box: its colour, roughness and metalness, its centre and size, and whether
         /// it is solid and furniture; opaque and not emissive.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<string, object> PlanBox(int rgb, float rough, float metal, float x, float y, float z, float w, float h, float d, bool solid, bool furniture)
+        private static System.Collections.Generic.Dictionary<string, object> PlanBox(int rgb, float rough, float metal, float x, float y, float z, float w, float h, float d, bool solid, bool furniture = false)
         {
             System.Collections.Generic.Dictionary<string, object> b = new System.Collections.Generic.Dictionary<string, object>();
             // Every value is stored as a double, like the values F reads back.

@@ -126,7 +126,7 @@ namespace Swing.UnityPort
         {
             // Runs the stepwise dressing to completion in a single call by draining the
             // enumerator.
-            foreach (var _ in DressHomeSteps(geo, hx, hz, homeBase, obstacles, walls, furn,
+            foreach (var _ in DressApartment(geo, hx, hz, homeBase, obstacles, walls, furn,
                 lights, rootSrc, _closetSpotFt, DressSeed(hx, hz))) { }
         }
 
@@ -182,7 +182,7 @@ namespace Swing.UnityPort
 
         // Per (hex, roughness, metal, opacity, glow) material bank shared across
         // the district's buildings. Sidings go triplanar.
-        private static Material PlanMat(int rgb, float rough, float metal, float opacity, bool emissive)
+        private static Material PlanMat(int rgb, float rough, float metal, float opacity, bool emissive = false)
         {
             // The key includes every argument so variants differ; float formatting follows the
             // current culture.

@@ -11,7 +11,7 @@ namespace Swing.UnityPort
         {
             BoxCollider col = tower.GetComponent<BoxCollider>();
             if (col == null) return false;
-            SwingApartment.aef fa = default;
+            SwingApartment.Aef fa = default;
             fa.tower = tower;
             fa.size = col.size;
             fa.ft = 0.3581361f;
@@ -44,10 +44,10 @@ namespace Swing.UnityPort
             // cgn and cgo draw from fa.rs, so the order of every call after this line fixes the
             // output; inserting or reordering a draw changes every building that follows it.
             fa.rs = hash ^ 0x9E3779B9u;
-            int siding = Towerise(Jitter(preset.siding, (cgn(ref fa) - 0.5f) * 0.02f, 0.9f + cgn(ref fa) * 0.2f, 0.94f + cgn(ref fa) * 0.12f));
-            int trim = SwingCityLook.UnifyTrim(Jitter(preset.trim, 0f, 0.7f + cgn(ref fa) * 0.2f, 0.96f + cgn(ref fa) * 0.06f));
+            int siding = Towerise(Jitter(preset.siding, (Nxt(ref fa) - 0.5f) * 0.02f, 0.9f + Nxt(ref fa) * 0.2f, 0.94f + Nxt(ref fa) * 0.12f));
+            int trim = SwingCityLook.UnifyTrim(Jitter(preset.trim, 0f, 0.7f + Nxt(ref fa) * 0.2f, 0.96f + Nxt(ref fa) * 0.06f));
             fa.siding = ShellMat(siding, preset.sidingFinish, 0.88f, 0f);
-            Material roof = ShellMat(Jitter(preset.roof, 0f, 1f, 0.9f + cgn(ref fa) * 0.2f),
+            Material roof = ShellMat(Jitter(preset.roof, 0f, 1f, 0.9f + Nxt(ref fa) * 0.2f),
                 preset.roofFinish, 0.6f, preset.roofFinish == "metal" ? 0.35f : 0.05f);
             fa.trimMat = ShellMat(trim, "smooth", 0.6f, 0f);
             // These foundation colours get the stone finish and all others stucco.
@@ -59,24 +59,24 @@ namespace Swing.UnityPort
             Material door = ShellMat(preset.modern ? 2830129 : 5917240, "smooth", 0.4f, 0.55f);
             // Picks the band material: 0 keeps siding (three chances in five), 1 uses trim, 2 uses
             // a darker siding.
-            int hMat = cgo(new[] { 0, 0, 0, 1, 2 }, ref fa);
+            int hMat = Pick(new[] { 0, 0, 0, 1, 2 }, ref fa);
             fa.bandMat = hMat == 1 ? fa.trimMat : hMat == 2 ? ShellMat(Jitter(siding, 0f, 1.05f, 0.72f), preset.sidingFinish, 0.88f, 0f) : fa.siding;
-            fa.pierCells = cgo(new[] { 0, 1, 1, 1, 1, 2 }, ref fa);
-            fa.windowCells = cgo(new[] { 1, 2, 2, 2, 2, 3 }, ref fa);
+            fa.pierCells = Pick(new[] { 0, 1, 1, 1, 1, 2 }, ref fa);
+            fa.windowCells = Pick(new[] { 1, 2, 2, 2, 2, 3 }, ref fa);
             fa.fins = false;
-            fa.course = cgo(new[] { 0, 0, 0, 5, 8, 10 }, ref fa);
+            fa.course = Pick(new[] { 0, 0, 0, 5, 8, 10 }, ref fa);
             // Because || short-circuits, the second cgn draw happens only when the first clause is
             // false, so the number of draws consumed varies here.
-            bool sih = preset.grand && cgn(ref fa) < 0.6f || !preset.modern && cgn(ref fa) < 0.2f;
-            float cw = (0.6f + cgn(ref fa) * 0.9f) * fa.ft;
-            Material cm = cgn(ref fa) < 0.3f ? fa.trimMat : fa.siding;
+            bool sih = preset.grand && Nxt(ref fa) < 0.6f || !preset.modern && Nxt(ref fa) < 0.2f;
+            float cw = (0.6f + Nxt(ref fa) * 0.9f) * fa.ft;
+            Material cm = Nxt(ref fa) < 0.3f ? fa.trimMat : fa.siding;
             fa.balconyFace = -1;
-            fa.retail = cgn(ref fa) < 0.45f;
+            fa.retail = Nxt(ref fa) < 0.45f;
             int[] awn = { 12071468, 2775948, 3107642, 2039583, 14263361, 7028620 };
             // The modulo guards the case where cgn returns exactly 1, which would otherwise index
             // past the end of the array.
-            fa.awningMat = ShellMat(awn[Mathf.FloorToInt(cgn(ref fa) * awn.Length) % awn.Length], "smooth", 0.85f, 0f);
-            fa.fasciaMat = ShellMat(Jitter(2829099, 0f, 1f, 0.9f + cgn(ref fa) * 0.3f), "smooth", 0.5f, 0.1f);
+            fa.awningMat = ShellMat(awn[Mathf.FloorToInt(Nxt(ref fa) * awn.Length) % awn.Length], "smooth", 0.85f, 0f);
+            fa.fasciaMat = ShellMat(Jitter(2829099, 0f, 1f, 0.9f + Nxt(ref fa) * 0.3f), "smooth", 0.5f, 0.1f);
             fa.glassMat = ShellGlass;
             Shader igShader = Shader.Find("Swing/InteriorGlass");
             // Without the interior-glass shader the plain shared glass stays in use and no
@@ -92,7 +92,7 @@ namespace Swing.UnityPort
                 Vector3 c = fa.tower.transform.position;
                 fa.glassMat = new Material(igShader) { name = "InteriorGlass_" + preset.name };
                 SwingCityLook.UnifyGlass(fa.glassMat, 0.45f);
-                fa.glassMat.SetFloat("_Office", preset.modern && cgn(ref fa) < 0.6f ? 1f : 0f);
+                fa.glassMat.SetFloat("_Office", preset.modern && Nxt(ref fa) < 0.6f ? 1f : 0f);
                 fa.glassMat.SetFloat("_Depth", 3.6f);
                 fa.glassMat.SetFloat("_CellY", fa.sh);
                 fa.glassMat.SetFloat("_BaseY", c.y - fa.size.y * 0.5f);
@@ -102,7 +102,7 @@ namespace Swing.UnityPort
                 // pier and 2 window cells at igW 1.4 give (4.2, 2.8, 1.4, 0).
                 fa.glassMat.SetVector("_BayX", new Vector4(period * igW, fa.windowCells * igW, fa.pierCells * igW, 0f));
                 fa.glassMat.SetVector("_BayZ", new Vector4(period * igH, fa.windowCells * igH, fa.pierCells * igH, 0f));
-                fa.glassMat.SetFloat("_LitChance", 0.45f * (0.85f + cgn(ref fa) * 0.3f));
+                fa.glassMat.SetFloat("_LitChance", 0.45f * (0.85f + Nxt(ref fa) * 0.3f));
                 fa.glassMat.SetFloat("_Seed", (hash % 1000u) * 0.37f);
                 _shellGlassMats.Add(fa.glassMat);
                 SwingShellTowerGlass sg = fa.tower.AddComponent<SwingShellTowerGlass>();
@@ -136,27 +136,27 @@ namespace Swing.UnityPort
             fa.faceIndex = -1;
 
             // Each face gets its normal, its along-axis, its width and its offset from the centre.
-            cgq(Vector3.forward, Vector3.right, fa.size.x, fa.size.z * 0.5f, ref fa);
-            cgq(Vector3.back, Vector3.right, fa.size.x, fa.size.z * 0.5f, ref fa);
-            cgq(Vector3.right, Vector3.forward, fa.size.z, fa.size.x * 0.5f, ref fa);
-            cgq(Vector3.left, Vector3.forward, fa.size.z, fa.size.x * 0.5f, ref fa);
+            Fac(Vector3.forward, Vector3.right, fa.size.x, fa.size.z * 0.5f, ref fa);
+            Fac(Vector3.back, Vector3.right, fa.size.x, fa.size.z * 0.5f, ref fa);
+            Fac(Vector3.right, Vector3.forward, fa.size.z, fa.size.x * 0.5f, ref fa);
+            Fac(Vector3.left, Vector3.forward, fa.size.z, fa.size.x * 0.5f, ref fa);
             foreach (float sx in new[] { -1f, 1f })
                 foreach (float sz in new[] { -1f, 1f })
-                    cgv(cm, new Vector3(sx * (fa.size.x * 0.5f + 0.5f * fa.ft - cw * 0.5f), 0, sz * (fa.size.z * 0.5f + 0.5f * fa.ft - cw * 0.5f)), new Vector3(cw, fa.size.y, cw), ref fa);
+                    Cb(cm, new Vector3(sx * (fa.size.x * 0.5f + 0.5f * fa.ft - cw * 0.5f), 0, sz * (fa.size.z * 0.5f + 0.5f * fa.ft - cw * 0.5f)), new Vector3(cw, fa.size.y, cw), ref fa);
 
             // r0 is the distance from the centre to the door face.
             float r0 = fa.doorsOnZ ? fa.size.z * 0.5f : fa.size.x * 0.5f;
             Vector3 by = fa.dn * (r0 + fa.proud) + Vector3.up * (fa.y0 + 3.75f * fa.ft);
-            cgt(Vector3.forward, Vector3.right, fa.size.x, fa.size.z * 0.5f, fa.dn == Vector3.forward, ref fa);
-            cgt(Vector3.back, Vector3.right, fa.size.x, fa.size.z * 0.5f, fa.dn == Vector3.back, ref fa);
-            cgt(Vector3.right, Vector3.forward, fa.size.z, fa.size.x * 0.5f, fa.dn == Vector3.right, ref fa);
-            cgt(Vector3.left, Vector3.forward, fa.size.z, fa.size.x * 0.5f, fa.dn == Vector3.left, ref fa);
-            cgp(door, by, cgu(8.4f * fa.ft, 8f * fa.ft, FloorTFt * fa.ft, ref fa), ref fa);
+            ZFoundation(Vector3.forward, Vector3.right, fa.size.x, fa.size.z * 0.5f, fa.dn == Vector3.forward, ref fa);
+            ZFoundation(Vector3.back, Vector3.right, fa.size.x, fa.size.z * 0.5f, fa.dn == Vector3.back, ref fa);
+            ZFoundation(Vector3.right, Vector3.forward, fa.size.z, fa.size.x * 0.5f, fa.dn == Vector3.right, ref fa);
+            ZFoundation(Vector3.left, Vector3.forward, fa.size.z, fa.size.x * 0.5f, fa.dn == Vector3.left, ref fa);
+            ShutDo(door, by, Door(8.4f * fa.ft, 8f * fa.ft, FloorTFt * fa.ft, ref fa), ref fa);
             // The door opening is recorded as a blank so the interior glass is not drawn through
             // it.
-            fa.blanksC.Add(by); fa.blanksS.Add(cgu(8.4f * fa.ft, 8f * fa.ft, FloorTFt * fa.ft, ref fa));
-            cgp(ShellGlass, by + fa.dn * (0.22f * fa.ft), cgu(7.6f * fa.ft, 7.2f * fa.ft, 0.12f * fa.ft, ref fa), ref fa);
-            cgp(door, by + fa.dn * (0.34f * fa.ft), cgu(0.15f * fa.ft, 7.2f * fa.ft, 0.12f * fa.ft, ref fa), ref fa);
+            fa.blanksC.Add(by); fa.blanksS.Add(Door(8.4f * fa.ft, 8f * fa.ft, FloorTFt * fa.ft, ref fa));
+            ShutDo(ShellGlass, by + fa.dn * (0.22f * fa.ft), Door(7.6f * fa.ft, 7.2f * fa.ft, 0.12f * fa.ft, ref fa), ref fa);
+            ShutDo(door, by + fa.dn * (0.34f * fa.ft), Door(0.15f * fa.ft, 7.2f * fa.ft, 0.12f * fa.ft, ref fa), ref fa);
 
             fa.sideAx = fa.doorsOnZ ? Vector3.right : Vector3.forward;
             // Canopy height is capped so it always stays below the first floor line minus the
@@ -165,21 +165,21 @@ namespace Swing.UnityPort
             switch (preset.entry)
             {
                 case "portico":
-                    cgv(porch, fa.dn * (r0 + 3.2f * fa.ft) + Vector3.up * (fa.y0 + t), cgu(14f * fa.ft, 0.5f * fa.ft, 6.4f * fa.ft, ref fa), ref fa);
-                    cgv(fa.trimMat, fa.dn * (r0 + 3.2f * fa.ft) + Vector3.up * (fa.y0 + t + 0.9f * fa.ft), cgu(14.4f * fa.ft, 1.3f * fa.ft, 6.8f * fa.ft, ref fa), ref fa);
+                    Cb(porch, fa.dn * (r0 + 3.2f * fa.ft) + Vector3.up * (fa.y0 + t), Door(14f * fa.ft, 0.5f * fa.ft, 6.4f * fa.ft, ref fa), ref fa);
+                    Cb(fa.trimMat, fa.dn * (r0 + 3.2f * fa.ft) + Vector3.up * (fa.y0 + t + 0.9f * fa.ft), Door(14.4f * fa.ft, 1.3f * fa.ft, 6.8f * fa.ft, ref fa), ref fa);
                     foreach (float sideS in new[] { -1f, 1f })
                     {
-                        cgv(fa.trimMat, fa.dn * (r0 + 5.8f * fa.ft) + fa.sideAx * (sideS * 5.6f * fa.ft) + Vector3.up * (fa.y0 + t * 0.5f), new Vector3(1f * fa.ft, t, 1f * fa.ft), ref fa);
-                        cgv(fa.trimMat, fa.dn * (r0 + 5.8f * fa.ft) + fa.sideAx * (sideS * 5.6f * fa.ft) + Vector3.up * (fa.y0 + 0.4f * fa.ft), new Vector3(1.5f * fa.ft, 0.8f * fa.ft, 1.5f * fa.ft), ref fa);
+                        Cb(fa.trimMat, fa.dn * (r0 + 5.8f * fa.ft) + fa.sideAx * (sideS * 5.6f * fa.ft) + Vector3.up * (fa.y0 + t * 0.5f), new Vector3(1f * fa.ft, t, 1f * fa.ft), ref fa);
+                        Cb(fa.trimMat, fa.dn * (r0 + 5.8f * fa.ft) + fa.sideAx * (sideS * 5.6f * fa.ft) + Vector3.up * (fa.y0 + 0.4f * fa.ft), new Vector3(1.5f * fa.ft, 0.8f * fa.ft, 1.5f * fa.ft), ref fa);
                     }
                     break;
                 case "porch":
                 case "wrap":
                     float pw = preset.entry == "wrap" ? (fa.doorsOnZ ? fa.size.x : fa.size.z) : 24f * fa.ft;
                     float pd = 7f * fa.ft;
-                    cgv(porch, fa.dn * (r0 + pd * 0.5f) + Vector3.up * (fa.y0 + t), cgu(pw + 0.6f * fa.ft, 0.4f * fa.ft, pd + 0.4f * fa.ft, ref fa), ref fa);
-                    cgv(fa.foundationMat, fa.dn * (r0 + pd * 0.5f) + Vector3.up * (fa.y0 + 0.5f * fa.ft), cgu(pw, 1f * fa.ft, pd, ref fa), ref fa);
-                    cgx(r0 + pd, 1f * fa.ft, 3f * fa.ft, pw, ref fa);
+                    Cb(porch, fa.dn * (r0 + pd * 0.5f) + Vector3.up * (fa.y0 + t), Door(pw + 0.6f * fa.ft, 0.4f * fa.ft, pd + 0.4f * fa.ft, ref fa), ref fa);
+                    Cb(fa.foundationMat, fa.dn * (r0 + pd * 0.5f) + Vector3.up * (fa.y0 + 0.5f * fa.ft), Door(pw, 1f * fa.ft, pd, ref fa), ref fa);
+                    Ramp(r0 + pd, 1f * fa.ft, 3f * fa.ft, pw, ref fa);
                     // At least two bays, about one post per 8 ft of porch width.
                     int posts = Mathf.Max(2, Mathf.RoundToInt(pw / (8f * fa.ft)));
                     for (int p = 0; p <= posts; p++)
@@ -188,61 +188,61 @@ namespace Swing.UnityPort
                         // Inner posts within 5.2 ft of the centre are dropped to keep the doorway
                         // clear; the two end posts are always kept.
                         if (Mathf.Abs(px) < 5.2f * fa.ft && p != 0 && p != posts) continue;
-                        cgv(fa.trimMat, fa.dn * (r0 + pd - 0.4f * fa.ft) + fa.sideAx * px + Vector3.up * (fa.y0 + 1f * fa.ft + (t - 1f * fa.ft) * 0.5f), new Vector3(0.6f * fa.ft, t - 1f * fa.ft, 0.6f * fa.ft), ref fa);
+                        Cb(fa.trimMat, fa.dn * (r0 + pd - 0.4f * fa.ft) + fa.sideAx * px + Vector3.up * (fa.y0 + 1f * fa.ft + (t - 1f * fa.ft) * 0.5f), new Vector3(0.6f * fa.ft, t - 1f * fa.ft, 0.6f * fa.ft), ref fa);
                     }
                     // The two rails run from each end of the porch to the 5.2 ft gap around the
                     // door, so each is half the porch width less 5.2 ft long.
-                    cgv(fa.trimMat, fa.dn * (r0 + pd - 0.4f * fa.ft) + fa.sideAx * (-pw * 0.25f - 2.6f * fa.ft) + Vector3.up * (fa.y0 + 3.9f * fa.ft), cgu(pw * 0.5f - 5.2f * fa.ft, 0.25f * fa.ft, 0.25f * fa.ft, ref fa), ref fa);
-                    cgv(fa.trimMat, fa.dn * (r0 + pd - 0.4f * fa.ft) + fa.sideAx * (pw * 0.25f + 2.6f * fa.ft) + Vector3.up * (fa.y0 + 3.9f * fa.ft), cgu(pw * 0.5f - 5.2f * fa.ft, 0.25f * fa.ft, 0.25f * fa.ft, ref fa), ref fa);
+                    Cb(fa.trimMat, fa.dn * (r0 + pd - 0.4f * fa.ft) + fa.sideAx * (-pw * 0.25f - 2.6f * fa.ft) + Vector3.up * (fa.y0 + 3.9f * fa.ft), Door(pw * 0.5f - 5.2f * fa.ft, 0.25f * fa.ft, 0.25f * fa.ft, ref fa), ref fa);
+                    Cb(fa.trimMat, fa.dn * (r0 + pd - 0.4f * fa.ft) + fa.sideAx * (pw * 0.25f + 2.6f * fa.ft) + Vector3.up * (fa.y0 + 3.9f * fa.ft), Door(pw * 0.5f - 5.2f * fa.ft, 0.25f * fa.ft, 0.25f * fa.ft, ref fa), ref fa);
                     break;
                 case "stoop":
-                    cgv(fa.foundationMat, fa.dn * (r0 + 1.5f * fa.ft) + Vector3.up * (fa.y0 + 0.5f * fa.ft), cgu(10f * fa.ft, 1f * fa.ft, 3f * fa.ft, ref fa), ref fa);
-                    cgp(fa.foundationMat, fa.dn * (r0 + 3.5f * fa.ft) + Vector3.up * (fa.y0 + 0.25f * fa.ft), cgu(10f * fa.ft, 0.5f * fa.ft, 1.5f * fa.ft, ref fa), ref fa);
-                    cgx(r0 + 3f * fa.ft, 1f * fa.ft, 1.75f * fa.ft, 10f * fa.ft, ref fa);
-                    cgv(porch, fa.dn * (r0 + 1.8f * fa.ft) + Vector3.up * (fa.y0 + t), cgu(11f * fa.ft, 0.35f * fa.ft, 3.6f * fa.ft, ref fa), ref fa);
+                    Cb(fa.foundationMat, fa.dn * (r0 + 1.5f * fa.ft) + Vector3.up * (fa.y0 + 0.5f * fa.ft), Door(10f * fa.ft, 1f * fa.ft, 3f * fa.ft, ref fa), ref fa);
+                    ShutDo(fa.foundationMat, fa.dn * (r0 + 3.5f * fa.ft) + Vector3.up * (fa.y0 + 0.25f * fa.ft), Door(10f * fa.ft, 0.5f * fa.ft, 1.5f * fa.ft, ref fa), ref fa);
+                    Ramp(r0 + 3f * fa.ft, 1f * fa.ft, 1.75f * fa.ft, 10f * fa.ft, ref fa);
+                    Cb(porch, fa.dn * (r0 + 1.8f * fa.ft) + Vector3.up * (fa.y0 + t), Door(11f * fa.ft, 0.35f * fa.ft, 3.6f * fa.ft, ref fa), ref fa);
                     break;
                 default:
-                    cgv(porch, fa.dn * (r0 + 3f * fa.ft) + Vector3.up * (fa.y0 + t), cgu(16f * fa.ft, 0.35f * fa.ft, 6f * fa.ft, ref fa), ref fa);
+                    Cb(porch, fa.dn * (r0 + 3f * fa.ft) + Vector3.up * (fa.y0 + t), Door(16f * fa.ft, 0.35f * fa.ft, 6f * fa.ft, ref fa), ref fa);
                     foreach (float sx in new[] { -1f, 1f })
-                        cgv(porch, fa.dn * (r0 + 5.6f * fa.ft) + fa.sideAx * (sx * 7.5f * fa.ft) + Vector3.up * (fa.y0 + t * 0.5f), new Vector3(0.4f * fa.ft, t, 0.4f * fa.ft), ref fa);
+                        Cb(porch, fa.dn * (r0 + 5.6f * fa.ft) + fa.sideAx * (sx * 7.5f * fa.ft) + Vector3.up * (fa.y0 + t * 0.5f), new Vector3(0.4f * fa.ft, t, 0.4f * fa.ft), ref fa);
                     break;
             }
             Material wash = PlanMat(0xffffff, 0.5f, 0f, 1f, true);
             foreach (float sx in new[] { -1f, 1f })
-                cgp(wash, fa.dn * (r0 + fa.proud + 0.15f * fa.ft) + fa.sideAx * (sx * 6.2f * fa.ft) + Vector3.up * (fa.y0 + 6.2f * fa.ft), cgu(0.5f * fa.ft, 0.9f * fa.ft, FloorTFt * fa.ft, ref fa), ref fa);
-            cgp(preset.modern ? ShellMat(3028280, "smooth", 0.5f, 0.25f) : ShellMat(8153167, "smooth", 0.5f, 0.25f), fa.dn * (r0 + fa.proud + 0.1f * fa.ft) + fa.sideAx * (8.4f * fa.ft) + Vector3.up * (fa.y0 + 6.5f * fa.ft), cgu(1.45f * fa.ft, 0.55f * fa.ft, 0.08f * fa.ft, ref fa), ref fa);
-            cgp(ShellMat(preset.modern ? 4409417 : 7032377, "smooth", 0.98f, 0f), fa.dn * (r0 + 1.3f * fa.ft) + Vector3.up * (fa.y0 + 0.02f * fa.ft), cgu(2.7f * fa.ft, 0.045f * fa.ft, 1.45f * fa.ft, ref fa), ref fa);
+                ShutDo(wash, fa.dn * (r0 + fa.proud + 0.15f * fa.ft) + fa.sideAx * (sx * 6.2f * fa.ft) + Vector3.up * (fa.y0 + 6.2f * fa.ft), Door(0.5f * fa.ft, 0.9f * fa.ft, FloorTFt * fa.ft, ref fa), ref fa);
+            ShutDo(preset.modern ? ShellMat(3028280, "smooth", 0.5f, 0.25f) : ShellMat(8153167, "smooth", 0.5f, 0.25f), fa.dn * (r0 + fa.proud + 0.1f * fa.ft) + fa.sideAx * (8.4f * fa.ft) + Vector3.up * (fa.y0 + 6.5f * fa.ft), Door(1.45f * fa.ft, 0.55f * fa.ft, 0.08f * fa.ft, ref fa), ref fa);
+            ShutDo(ShellMat(preset.modern ? 4409417 : 7032377, "smooth", 0.98f, 0f), fa.dn * (r0 + 1.3f * fa.ft) + Vector3.up * (fa.y0 + 0.02f * fa.ft), Door(2.7f * fa.ft, 0.045f * fa.ft, 1.45f * fa.ft, ref fa), ref fa);
 
             // The roof slab overhangs the walls by proud on every side so it meets the parapets.
-            cgp(roof, new Vector3(0f, fa.top - 0.09f * fa.ft, 0f), new Vector3(fa.size.x + fa.proud * 2f, FloorTFt * fa.ft, fa.size.z + fa.proud * 2f), ref fa);
-            float pth = 0.8f * fa.ft, phF = 1.8f + cgn(ref fa) * 2.4f, ph = phF * fa.ft;
-            if (sih) cgp(fa.trimMat, new Vector3(0, fa.top - 0.9f * fa.ft, 0), new Vector3(fa.size.x + fa.proud * 2f + 0.5f * fa.ft, 1.6f * fa.ft, fa.size.z + fa.proud * 2f + 0.5f * fa.ft), ref fa);
+            ShutDo(roof, new Vector3(0f, fa.top - 0.09f * fa.ft, 0f), new Vector3(fa.size.x + fa.proud * 2f, FloorTFt * fa.ft, fa.size.z + fa.proud * 2f), ref fa);
+            float pth = 0.8f * fa.ft, phF = 1.8f + Nxt(ref fa) * 2.4f, ph = phF * fa.ft;
+            if (sih) ShutDo(fa.trimMat, new Vector3(0, fa.top - 0.9f * fa.ft, 0), new Vector3(fa.size.x + fa.proud * 2f + 0.5f * fa.ft, 1.6f * fa.ft, fa.size.z + fa.proud * 2f + 0.5f * fa.ft), ref fa);
             // The four parapets sit on the outer edge of the overhang, inset by half their
             // thickness.
-            cgp(fa.siding, new Vector3(0, fa.top + 0.06f * fa.ft + ph * 0.5f, fa.size.z * 0.5f + fa.proud - pth * 0.5f), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
-            cgp(fa.siding, new Vector3(0, fa.top + 0.06f * fa.ft + ph * 0.5f, -(fa.size.z * 0.5f + fa.proud - pth * 0.5f)), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
-            cgp(fa.siding, new Vector3(fa.size.x * 0.5f + fa.proud - pth * 0.5f, fa.top + 0.06f * fa.ft + ph * 0.5f, 0), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
-            cgp(fa.siding, new Vector3(-(fa.size.x * 0.5f + fa.proud - pth * 0.5f), fa.top + 0.06f * fa.ft + ph * 0.5f, 0), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
+            ShutDo(fa.siding, new Vector3(0, fa.top + 0.06f * fa.ft + ph * 0.5f, fa.size.z * 0.5f + fa.proud - pth * 0.5f), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
+            ShutDo(fa.siding, new Vector3(0, fa.top + 0.06f * fa.ft + ph * 0.5f, -(fa.size.z * 0.5f + fa.proud - pth * 0.5f)), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
+            ShutDo(fa.siding, new Vector3(fa.size.x * 0.5f + fa.proud - pth * 0.5f, fa.top + 0.06f * fa.ft + ph * 0.5f, 0), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
+            ShutDo(fa.siding, new Vector3(-(fa.size.x * 0.5f + fa.proud - pth * 0.5f), fa.top + 0.06f * fa.ft + ph * 0.5f, 0), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
 
-            float bw = Mathf.Clamp(fa.size.x * (0.22f + cgn(ref fa) * 0.2f), 6f * fa.ft, 40f * fa.ft);
-            float bd = Mathf.Clamp(fa.size.z * (0.22f + cgn(ref fa) * 0.2f), 6f * fa.ft, 30f * fa.ft);
-            float bh = (8f + cgn(ref fa) * 5f) * fa.ft;
+            float bw = Mathf.Clamp(fa.size.x * (0.22f + Nxt(ref fa) * 0.2f), 6f * fa.ft, 40f * fa.ft);
+            float bd = Mathf.Clamp(fa.size.z * (0.22f + Nxt(ref fa) * 0.2f), 6f * fa.ft, 30f * fa.ft);
+            float bh = (8f + Nxt(ref fa) * 5f) * fa.ft;
             // The offset range keeps the rooftop box at least 2 ft inside each edge.
-            float bwx = (cgn(ref fa) - 0.5f) * (fa.size.x - bw - 4f * fa.ft);
-            float bdz = (cgn(ref fa) - 0.5f) * (fa.size.z - bd - 4f * fa.ft);
+            float bwx = (Nxt(ref fa) - 0.5f) * (fa.size.x - bw - 4f * fa.ft);
+            float bdz = (Nxt(ref fa) - 0.5f) * (fa.size.z - bd - 4f * fa.ft);
             Vector3 boxC = new Vector3(bwx, fa.top + 0.06f * fa.ft + bh * 0.5f, bdz);
-            cgp(fa.siding, boxC, new Vector3(bw, bh, bd), ref fa);
-            cgp(roof, boxC + Vector3.up * (bh * 0.5f + 0.1f * fa.ft), new Vector3(bw + 0.4f * fa.ft, 0.25f * fa.ft, bd + 0.4f * fa.ft), ref fa);
+            ShutDo(fa.siding, boxC, new Vector3(bw, bh, bd), ref fa);
+            ShutDo(roof, boxC + Vector3.up * (bh * 0.5f + 0.1f * fa.ft), new Vector3(bw + 0.4f * fa.ft, 0.25f * fa.ft, bd + 0.4f * fa.ft), ref fa);
 
-            int extras = cgo(new[] { 0, 1, 1, 2, 3 }, ref fa);
+            int extras = Pick(new[] { 0, 1, 1, 2, 3 }, ref fa);
             for (int k = 0; k < extras; k++)
             {
-                float ex = (cgn(ref fa) - 0.5f) * (fa.size.x - 8f * fa.ft), ez = (cgn(ref fa) - 0.5f) * (fa.size.z - 8f * fa.ft);
+                float ex = (Nxt(ref fa) - 0.5f) * (fa.size.x - 8f * fa.ft), ez = (Nxt(ref fa) - 0.5f) * (fa.size.z - 8f * fa.ft);
                 // Extras that overlap the main rooftop box plus a 2.5 ft margin are skipped rather
                 // than moved, so fewer than the drawn count may appear.
                 if (Mathf.Abs(ex - bwx) < (bw + 5f * fa.ft) * 0.5f && Mathf.Abs(ez - bdz) < (bd + 5f * fa.ft) * 0.5f) continue;
-                float eh = (3f + cgn(ref fa) * 3f) * fa.ft;
-                cgp(roof, new Vector3(ex, fa.top + 0.06f * fa.ft + eh * 0.5f, ez), new Vector3((4f + cgn(ref fa) * 3f) * fa.ft, eh, (3f + cgn(ref fa) * 3f) * fa.ft), ref fa);
+                float eh = (3f + Nxt(ref fa) * 3f) * fa.ft;
+                ShutDo(roof, new Vector3(ex, fa.top + 0.06f * fa.ft + eh * 0.5f, ez), new Vector3((4f + Nxt(ref fa) * 3f) * fa.ft, eh, (3f + Nxt(ref fa) * 3f) * fa.ft), ref fa);
             }
 
             MeshRenderer shell = fa.tower.GetComponent<MeshRenderer>();
@@ -276,11 +276,11 @@ namespace Swing.UnityPort
             }
             // Rooftop box and parapets are passed again here with the same centres and sizes as
             // their geometry above; keep both sets in step when changing them.
-            cgy(boxC, new Vector3(bw, bh, bd), ref fa);
-            cgy(new Vector3(0f, fa.top + 0.06f * fa.ft + ph * 0.5f, fa.size.z * 0.5f + fa.proud - pth * 0.5f), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
-            cgy(new Vector3(0f, fa.top + 0.06f * fa.ft + ph * 0.5f, -(fa.size.z * 0.5f + fa.proud - pth * 0.5f)), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
-            cgy(new Vector3(fa.size.x * 0.5f + fa.proud - pth * 0.5f, fa.top + 0.06f * fa.ft + ph * 0.5f, 0f), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
-            cgy(new Vector3(-(fa.size.x * 0.5f + fa.proud - pth * 0.5f), fa.top + 0.06f * fa.ft + ph * 0.5f, 0f), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
+            RoofSolid(boxC, new Vector3(bw, bh, bd), ref fa);
+            RoofSolid(new Vector3(0f, fa.top + 0.06f * fa.ft + ph * 0.5f, fa.size.z * 0.5f + fa.proud - pth * 0.5f), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
+            RoofSolid(new Vector3(0f, fa.top + 0.06f * fa.ft + ph * 0.5f, -(fa.size.z * 0.5f + fa.proud - pth * 0.5f)), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);
+            RoofSolid(new Vector3(fa.size.x * 0.5f + fa.proud - pth * 0.5f, fa.top + 0.06f * fa.ft + ph * 0.5f, 0f), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
+            RoofSolid(new Vector3(-(fa.size.x * 0.5f + fa.proud - pth * 0.5f), fa.top + 0.06f * fa.ft + ph * 0.5f, 0f), new Vector3(pth, ph, fa.size.z + fa.proud * 2f), ref fa);
 
             Mesh sm = fa.tower.GetComponent<MeshFilter>() ? fa.tower.GetComponent<MeshFilter>().sharedMesh : null;
             // Only the first 16 vertices are pulled in by 1.5 percent, and only when the mesh has

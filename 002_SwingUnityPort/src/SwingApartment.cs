@@ -732,7 +732,7 @@ namespace Swing.UnityPort
 
             // The sweep covers only the flat's storey, from its floor to its ceiling, in metres.
             SwingFlatSolids.Sweep(root, (rootSrc.y + y) / U,
-                                  (rootSrc.y + y + WallH) / U, forInside: true);
+                                  (rootSrc.y + y + WallH) / U, breakable: true);
         }
     }
 }

@@ -422,7 +422,7 @@ namespace Swing.UnityPort
                 breach ? ApeFlipFor : Mathf.Clamp(0.6f + str / 60f, 0.6f, 1.1f),
                 breach ? MegaLine : ApeAimPlant);
             if (breach) SwingRumble.Pulse(0.5f, 0.7f, 0.25f);
-            FxAt(breach ? MegaFxKind.Breach : MegaFxKind.Leap, liftOff, v, tail);
+            FxAt(breach ? MegaFxKind.Breach : MegaFxKind.Leave, liftOff, v, tail);
             Say((breach ? "breach" : "leap") + $" at {str:0} m/s, {Mathf.Asin(Mathf.Clamp(v.y / Mathf.Max(0.1f, str), -1f, 1f)) * Mathf.Rad2Deg:0} degrees up, "
                 + $"{v.y * v.y / (2f * Mathf.Max(1f, g)):0.0} m high, {2f * v.y / Mathf.Max(1f, g):0.0} s up");
         }
@@ -503,7 +503,7 @@ namespace Swing.UnityPort
                 if (_mDrop) Shake(0.5f);
             }
 
-            FxAt(drop ? MegaFxKind.DiveFall : MegaFxKind.DiveEntry, at, v, drop ? tail : 0.35f * tail);
+            FxAt(drop ? MegaFxKind.Crash : MegaFxKind.Enter, at, v, drop ? tail : 0.35f * tail);
             if (_mDrop) Say($"into the water as the megalodon at {str:0} m/s");
             Say($"in head first at {str:0} m/s, {-pitch:0}° down" + (_mPl ? $", on down its line {_mPlHoldT:0.00} s before its fins take hold" : ""));
             _mBreach = false;

@@ -521,7 +521,7 @@ public sealed class SwingBeast : MonoBehaviour {
     public void Burst() { if (_rig != null) _rig.Burst(); }
 
     // Swipes alternate paws.
-    public void Swipe() { Play(_swipeNext ? SwingBeastRig.Move.SwipeR : SwingBeastRig.Move.SwipeL); _swipeNext = !_swipeNext; }
+    public void Swipe() { Play(_swipeNext ? SwingBeastRig.Move.Hook : SwingBeastRig.Move.Cross); _swipeNext = !_swipeNext; }
     public void Bite() { Play(SwingBeastRig.Move.Snap); }
 
     /// <summary>Turn to face a heading at once. Only while it is being carried.</summary>

@@ -240,7 +240,7 @@ namespace Swing.UnityPort {
             float bobA = 0f, bobH = 0f, roll = 0f, pitch = 0f;
             float[] ld = this._load;
             for (int i = 0; i < 4; i++) {
-                float f = this.Frac(this._phase + offs[i]);
+                float f = Frac(this._phase + offs[i]);
                 // Load is a half-sine over the stance part of each paw's cycle, and zero during
                 // swing.
                 ld[i] = f < wt ? Mathf.Sin(Mathf.PI * f / wt) : 0f;
@@ -255,8 +255,8 @@ namespace Swing.UnityPort {
                 // bounded.
                 float grr = period / Mathf.Max(0.05f, curSpd);
                 float gg = this._going * uG;
-                bobA += gg * SwingHeave.Girdle(this._phase, this.Frac(-offs[0]), this.Frac(-offs[1]), wt, grr, hipH, 0.065f, 0.09f, 0.008f, 0.055f);
-                bobH += gg * SwingHeave.Girdle(this._phase, this.Frac(-offs[2]), this.Frac(-offs[3]), wt, grr, hipH, 0.065f, 0.09f, 0.008f, 0.055f);
+                bobA += gg * SwingHeave.Girdle(this._phase, Frac(-offs[0]), Frac(-offs[1]), wt, grr, hipH, 0.065f, 0.09f, 0.008f, 0.055f);
+                bobH += gg * SwingHeave.Girdle(this._phase, Frac(-offs[2]), Frac(-offs[3]), wt, grr, hipH, 0.065f, 0.09f, 0.008f, 0.055f);
             }
             bobA -= lift * hipH + this._gatherW * 0.07f * hipH;
             bobH -= 0.5f * lift * hipH + this._gatherW * 0.1f * hipH;
@@ -299,7 +299,7 @@ namespace Swing.UnityPort {
                 chestP = Vector3.Lerp(chestP, fcC, this._faceW);
             }
             float invH = 1f / Mathf.Max(0.0001f, wsum);
-            float gallopOut = bear ? (this._we[(int)SwingBeastRig.Do.GallopL] + this._we[(int)SwingBeastRig.Do.Here]) * invH : 0f;
+            float gallopOut = bear ? (this._we[(int)SwingBeastRig.Do.Rear] + this._we[(int)SwingBeastRig.Do.Howl]) * invH : 0f;
             Vector3 mid = (hipP + chestP) * 0.5f;
             Vector3 spinD = chestP - hipP;
             // In the gallop, the bar shortens at the peak of the sine; for the bear, it also
@@ -367,7 +367,7 @@ namespace Swing.UnityPort {
                 // Even leg indices are the left side (-1) and odd indices the right side (+1).
                 // Indices 0 and 1 are the fore legs.
                 int side = ((li & 1) == 0) ? -1 : 1;
-                Vector3 S = fore ? chestP + qChest * (this.Mirror(a.GH, side) * Tb) : hipP + qHip * (this.Mirror(a.HJ, side) * Tb);
+                Vector3 S = fore ? chestP + qChest * (Mirror(a.GH, side) * Tb) : hipP + qHip * (Mirror(a.HJ, side) * Tb);
                 Vector3 free = S + rFull * (l.free * Tb);
                 if (li == this._strikeLeg && this._strikeK > 0.001f) {
                     // A strike target is pulled back to 92% of the full limb length, so the leg
@@ -388,7 +388,7 @@ namespace Swing.UnityPort {
                     // latched. The paw then eases onto that point, so it does not drift while
                     // being planted.
                     if (!this._putHas[li]) { this._putHas[li] = true; this._putW[li] = free; }
-                    float u = this.Smooth((l.floor - 0.15f) / 0.25f);
+                    float u = Smooth((l.floor - 0.15f) / 0.25f);
                     free.x = Mathf.Lerp(free.x, this._putW[li].x, u);
                     free.z = Mathf.Lerp(free.z, this._putW[li].z, u);
                 } else
@@ -405,7 +405,7 @@ namespace Swing.UnityPort {
                     groundK *= 1f - this._faceW;
                 }
                 if (this._pushT >= 0f) {
-                    float paw = 1f - this.Smooth(this._pushT / (0.14f * this.Tk));
+                    float paw = 1f - Smooth(this._pushT / (0.14f * this.Tk));
                     float fin = 0.03f * Tb * Mathf.Max(0f, Mathf.Sin(2f * Mathf.PI * (this._pushT * 9f / this.Tk + li * 0.27f)));
                     free = Vector3.Lerp(free, this._pushAt[li] + this._pushN * fin, paw);
                     groundK *= 1f - paw;
@@ -463,11 +463,11 @@ namespace Swing.UnityPort {
                 this.pawAt[li] = atV;
                 Quaternion rQ = fore ? qChest : qHip;
                 Vector3 latV = fore ? ud0 : ud1;
-                Vector3 S = fore ? chestP + qChest * (this.Mirror(a.GH, side) * Tb) : hipP + qHip * (this.Mirror(a.HJ, side) * Tb);
+                Vector3 S = fore ? chestP + qChest * (Mirror(a.GH, side) * Tb) : hipP + qHip * (Mirror(a.HJ, side) * Tb);
                 Quaternion qh = Quaternion.identity;
                 Vector3 hub = Vector3.zero;
                 if (fore) {
-                    hub = Vector3.Lerp(chestP + qChest * (this.Mirror(a.ST, side) * Tb), S, SwingBeastRig.FaceSwing);
+                    hub = Vector3.Lerp(chestP + qChest * (Mirror(a.ST, side) * Tb), S, SwingBeastRig.FaceSwing);
                     float fa = Mathf.Atan2(Vector3.Dot(atV - S, qChest * Vector3.forward), Mathf.Max(0.05f * Tb, Vector3.Dot(S - atV, qChest * Vector3.up))) * Mathf.Rad2Deg;
                     qh = Quaternion.AngleAxis(-0.4f * fa, ud0);
                     S = hub + qh * (S - hub);
@@ -496,8 +496,8 @@ namespace Swing.UnityPort {
                     // of the arc. The fold is weaker when nearly stationary.
                     phi = Mathf.Lerp(Mathf.Lerp(phiS, phiB, ss), phiF, arc * Mathf.Lerp(0.55f, 1f, this._going));
                 } else {
-                    float f = this.Frac(this._phase + offs[li]);
-                    float load = f < wt ? this.Sm(0.55f, 1f, f / wt) : 0f;
+                    float f = Frac(this._phase + offs[li]);
+                    float load = f < wt ? Sm(0.55f, 1f, f / wt) : 0f;
                     phi = Mathf.Lerp(phiB, phiS, load * this._going);
                 }
                 float curl = l.curl + (stepping ? (fore ? 35f : 22f) * this._paws.up[li] : 0f) * (a.plantigrade ? 1f : 0.6f);
@@ -583,7 +583,7 @@ namespace Swing.UnityPort {
                     }
                 } else
                     this._lbHas[li] = false;
-                Vector3 Dnow = this.Reach(S, ref Kt, ul, dl_, kneeHint), B = Vector3.zero;
+                Vector3 Dnow = Reach(S, ref Kt, ul, dl_, kneeHint), B = Vector3.zero;
                 float strBice = 0f;
                 {
                     Vector3 axA = Kt - S;
@@ -595,7 +595,7 @@ namespace Swing.UnityPort {
                         B = lvC.normalized;
                         float biceL = 0f;
                         if (bear && fore)
-                            biceL = this.Smooth((1f - Vector3.Dot(B, latV) - 0.13f) / 0.37f) * this.Smooth((hintR.magnitude / Mathf.Max(0.0001f, kneeHint.magnitude) - 0.25f) / 0.35f);
+                            biceL = Smooth((1f - Vector3.Dot(B, latV) - 0.13f) / 0.37f) * Smooth((hintR.magnitude / Mathf.Max(0.0001f, kneeHint.magnitude) - 0.25f) / 0.35f);
                         strBice = Mathf.Max((bear && this._bfK > 0.0001f) ? this._bfK * Mathf.Clamp01(1f - up.y) : 0f, biceL);
                     }
                 }
@@ -603,32 +603,32 @@ namespace Swing.UnityPort {
                 // curled about the lateral axis.
                 Vector3 Kf = Kt - (-fwd * Mathf.Cos(phi * Mathf.Deg2Rad) + up * Mathf.Sin(phi * Mathf.Deg2Rad)) * pl;
                 Vector3 lat = Vector3.Cross(up, fwd); Vector3 Amid = lat.normalized, Ahand = Quaternion.AngleAxis(curl, Amid) * fwd;
-                int rootBone = this.LegBone(li);
+                int rootBone = LegBone(li);
                 if (fore) {
                     // The scapula rises with paw load while moving and sits at half the hump
                     // height when still. It is then turned with the shoulder about the hub.
-                    Vector3 pelvis = chestP + qChest * ((this.Mirror(a.ST, side) + Vector3.up * (a.Hump * Mathf.Lerp(ld[li], 0.5f, 1f - this._going * Mathf.Clamp01(p.gait)))) * Tb);
+                    Vector3 pelvis = chestP + qChest * ((Mirror(a.ST, side) + Vector3.up * (a.Hump * Mathf.Lerp(ld[li], 0.5f, 1f - this._going * Mathf.Clamp01(p.gait)))) * Tb);
                     if (!stepping && this._going < 0.1f)
-                        pelvis = chestP + qChest * ((this.Mirror(a.ST, side) + Vector3.up * (a.Hump * 0.5f)) * Tb);
+                        pelvis = chestP + qChest * ((Mirror(a.ST, side) + Vector3.up * (a.Hump * 0.5f)) * Tb);
                     pelvis = hub + qh * (pelvis - hub);
                     this.pos[rootBone] = pelvis;
-                    this.rot[rootBone] = this.LegRot((S - pelvis).normalized, ud0);
+                    this.rot[rootBone] = LegRot((S - pelvis).normalized, ud0);
                     this.pos[rootBone + 1] = S;
                     this.rot[rootBone + 1] = this.LimbRotC(rootBone + 1, (Dnow - S).normalized, ud0, B, strBice, dt);
                     this.pos[rootBone + 2] = Dnow;
                     this.rot[rootBone + 2] = this.LimbRotC(rootBone + 2, (Kt - Dnow).normalized, ud0, B, strBice, dt);
                     this.pos[rootBone + 3] = Kt;
-                    this.rot[rootBone + 3] = this.LegRot((Kf - Kt).normalized, Amid);
+                    this.rot[rootBone + 3] = LegRot((Kf - Kt).normalized, Amid);
                     this.pos[rootBone + 4] = Kf;
-                    this.rot[rootBone + 4] = this.LegRot(Ahand, Amid);
+                    this.rot[rootBone + 4] = LegRot(Ahand, Amid);
                 } else {
                     this.pos[rootBone] = S;
                     this.rot[rootBone] = this.LimbRotC(rootBone, (Dnow - S).normalized, ud1, B, strBice, dt);
                     this.pos[rootBone + 1] = Dnow;
                     this.rot[rootBone + 1] = this.LimbRotC(rootBone + 1, (Kt - Dnow).normalized, ud1, B, strBice, dt);
                     this.pos[rootBone + 2] = Kt;
-                    this.rot[rootBone + 2] = this.LegRot((Kf - Kt).normalized, Amid);
-                    this.pos[rootBone + 3] = Kf; this.rot[rootBone + 3] = this.LegRot(Ahand, Amid);
+                    this.rot[rootBone + 2] = LegRot((Kf - Kt).normalized, Amid);
+                    this.pos[rootBone + 3] = Kf; this.rot[rootBone + 3] = LegRot(Ahand, Amid);
                 }
             }
             float headK = bear ? SwingBeastRig.BearHeadK : SwingBeastRig.WolfHeadK;
@@ -686,9 +686,9 @@ namespace Swing.UnityPort {
             Vector3 neckM = neckBase + neckD1 * nSeg;
             Vector3 neckJ2 = neckM + neckD2 * nSeg;
             Vector3 hinge = neckJ2 + dir1A * nSeg;
-            this.pos[(int)SwingBeastRig.B.NeckB] = neckBase; this.rot[(int)SwingBeastRig.B.NeckB] = this.LegRot(neckD1, this.NeckSide(neckD1, ud0, w1));
-            this.pos[(int)SwingBeastRig.B.NeckM] = neckM; this.rot[(int)SwingBeastRig.B.NeckM] = this.LegRot(neckD2, this.NeckSide(neckD2, ud0, w1));
-            this.pos[(int)SwingBeastRig.B.NeckJ2] = neckJ2; this.rot[(int)SwingBeastRig.B.NeckJ2] = this.LegRot(dir1A, this.NeckSide(dir1A, ud0, w1));
+            this.pos[(int)SwingBeastRig.B.NeckB] = neckBase; this.rot[(int)SwingBeastRig.B.NeckB] = LegRot(neckD1, NeckSide(neckD1, ud0, w1));
+            this.pos[(int)SwingBeastRig.B.NeckM] = neckM; this.rot[(int)SwingBeastRig.B.NeckM] = LegRot(neckD2, NeckSide(neckD2, ud0, w1));
+            this.pos[(int)SwingBeastRig.B.NeckJ2] = neckJ2; this.rot[(int)SwingBeastRig.B.NeckJ2] = LegRot(dir1A, NeckSide(dir1A, ud0, w1));
             this.pos[(int)SwingBeastRig.B.HeadJ] = hinge;
             this._sniffPh += dt * 7.5f * this._sniffRate;
             float sniffP = Mathf.Clamp01(this.sniff) * 3.5f * Mathf.Max(0f, Mathf.Sin(this._sniffPh));
@@ -719,7 +719,7 @@ namespace Swing.UnityPort {
             for (int s = -1; s <= 1; s += 2) {
                 int j = s < 0 ? (int)SwingBeastRig.B.EarL : (int)SwingBeastRig.B.EarR;
                 float fl = this._earSide == s ? Mathf.Sin(this._earFlick * Mathf.PI) * 16f : 0f;
-                this.pos[j] = hinge + headR * (this.Mirror(a.Ear, s) * Tb);
+                this.pos[j] = hinge + headR * (Mirror(a.Ear, s) * Tb);
                 this.rot[j] = headR * Quaternion.Euler(-this._ears * 38f + fl * SwingBeastRig.BladeSwing, s * (this._ears * 30f + fl), s * -this._ears * 18f);
             }
             float yawHips = this.yaw - bend * 0.5f;
@@ -759,8 +759,8 @@ namespace Swing.UnityPort {
                     // Vertical hip velocity flips the tail against the body's heave.
                     this._tp[k] -= heave * dt * (k == 0 ? 20f : 9f) * bearTailK;
                 }
-                this.Spring(ref this._tp[k], ref this._tpv[k], baseP, aU, zet, dt);
-                this.Spring(ref this._ty[k], ref this._tyv[k], baseY, aU, zet, dt);
+                Spring(ref this._tp[k], ref this._tpv[k], baseP, aU, zet, dt);
+                Spring(ref this._ty[k], ref this._tyv[k], baseY, aU, zet, dt);
                 if (k == 0)
                     parent = qHip * Quaternion.AngleAxis(this._tp[0], Vector3.right) * Quaternion.LookRotation(Vector3.back, Vector3.up) * Quaternion.Euler(0f, this._ty[0], 0f);
                 else

@@ -383,7 +383,7 @@ namespace Swing.UnityPort
                         SwingAircraft.ShootLampsAlong(a, wallToo, null, false);
                         bool pilotHit = SwingAircraft.PilotAlong(a, wallToo, null, false, out var ph);
 
-                        var craft = SwingAircraft.ShellNear(wallToo, reach + 0.5f, null);
+                        var craft = SwingAircraft.ShellNear(wallToo, reach + 0.5f, null, null, false);
                         if (craft != null)
                         {
                             // The car ray reaches only to the pilot when one is on the line, so a

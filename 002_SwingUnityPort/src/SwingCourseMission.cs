@@ -643,7 +643,7 @@ namespace Swing.UnityPort
         {
             _motor.FaceYaw(_checkpointYaw);
             if (!_rig) _rig = Object.FindFirstObjectByType<SwingCameraRig>();
-            if (_rig) _rig.SnapLook(_checkpointYaw);
+            if (_rig) _rig.SnapLook(_checkpointYaw, 0f);
             _arrowYaw = _checkpointYaw;
         }
 

@@ -2336,7 +2336,7 @@ namespace Swing.UnityPort
             {
                 a = nodes[parent];
                 ra = plan.R[parent] / U * g.radiusK
-                    * (plan.Parts[parent] == SwingBodyPlan.Part.Torso && plan.Parts[k] != SwingBodyPlan.Part.Torso ? 0.5f : 1f);
+                    * (plan.Parts[parent] == SwingBodyPlan.Part.Trunk && plan.Parts[k] != SwingBodyPlan.Part.Trunk ? 0.5f : 1f);
             }
             return true;
         }
@@ -3226,7 +3226,7 @@ namespace Swing.UnityPort
             {
                 _blowDealt = true;
                 bool fist = _blowLimb == 1;
-                float force = fist ? SwingPlayerStrikes.PunchForce * 2.3f : SwingPlayerStrikes.KickForce * 1.7f;
+                float force = fist ? SwingRagConfig.PunchForce * 2.3f : SwingRagConfig.KickForce * 1.7f;
                 float damage = fist ? 40f : 50f;
                 if (_g != null && _g.veh != null) VehBlow(_g, _blowAt, fist);
                 else SwingAnimals.Blow(_blowAt, (fist ? 4.5f : 6.1f) / U, _torsoW, force, damage, fist ? "punched" : "kicked", true, null);

@@ -665,6 +665,6 @@ namespace Swing.UnityPort
         public bool alive = true;
 
         /// <summary>The paint an airframe is built in.</summary>
-        public enum Livery { Police, Villain, Custom }
+        public enum Livery { Police, Villain, Custom, Heli }
     }
 }

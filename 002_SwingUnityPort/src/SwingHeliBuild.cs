@@ -6,7 +6,7 @@ namespace Swing.UnityPort
 {
 	/// <summary>Materials and part meshes for gameplay helicopters. Part meshes are cached
 	/// by key; colliders bake once per distinct mesh.</summary>
-	public static class SwingHeliBuild
+	public static partial class SwingHeliBuild
 	{
 		static readonly Dictionary<string, Part> _parts = new Dictionary<string, Part>(48);
 		static readonly Dictionary<SwingHeli.Livery, Paint> _paints = new Dictionary<SwingHeli.Livery, Paint>(4);
@@ -404,6 +404,13 @@ namespace Swing.UnityPort
 					name = "villain", scheme = SwingHeliShape.Scheme.Stripe,
 					p1 = Std("HeliOrgBlack", new Color(0.027f, 0.031f, 0.039f), 0.9f, 0.35f),
 					accent = Std("HeliOrgBlue", new Color(0.106f, 0.384f, 0.839f), 0.8f, 0.2f),
+				};
+			else if (livery == SwingHeli.Livery.Heli)
+				p = new Paint
+				{
+					name = "heli", scheme = SwingHeliShape.Scheme.Stripe,
+					p1 = Std("HeliDrab", new Color(0.16f, 0.18f, 0.12f), 0.45f, 0.1f),
+					accent = Std("HeliDrabTrim", new Color(0.05f, 0.055f, 0.045f), 0.4f, 0.1f),
 				};
 			else
 				p = new Paint

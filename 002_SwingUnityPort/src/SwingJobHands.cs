@@ -157,7 +157,7 @@ namespace Swing.UnityPort
             return null;
         }
         // A man set down at this spot, facing the player. Nobody when the unit has no post left.
-        public SwingOpponent NextAt(int unit, Vector3 at, bool pinned, bool hold)
+        public SwingOpponent NextAt(int unit, Vector3 at, bool pinned = false, bool hold = false)
         {
             if (unit < 0 || unit >= _units.Count || SwingJobUnseen.Seen(at)) return null;
             var u = _units[unit];

@@ -293,7 +293,7 @@ namespace Swing.UnityPort
         private static Vector3 Where(Entry e) => e.at != null ? e.at() : e.t.position;
 
         private static bool InZoo(Vector3 at) =>
-            SwingZooLand.Built && SwingZooLand.KindAt(at.x, at.z) != SwingZooLand.Land.None;
+            SwingZooLand.Built && SwingZooLand.KindAt(at.x, at.z) != SwingZooLand.None;
 
         // marker height above the animal's root
         private static float Lift(Kind k) => k switch

@@ -72,7 +72,7 @@ namespace Swing.UnityPort
             public bool provoked, done;
         }
 
-        public enum Who { Defenceless, Fighting, Helpless, Cop, Animal }
+        public enum Who { Defenceless, Fighting, Helpless, Cop, Animal, Crook, Bodyguard }
 
         public static void Animal(SwingGoreBody b, bool killed, bool his, string what = null, Vector3 at = default)
         {

@@ -135,7 +135,7 @@ namespace Swing.UnityPort
         /// <summary>
         /// Gear laid over a character's head or back.
         /// </summary>
-        public enum Gear { None, Cap, Helmet, Pack }
+        public enum Gear { None, Cap, Helmet, Pack, Eyes, Hood, Katanuki }
 
         /// <summary>Sets flagged with extras bit 1 carry a pack.</summary>
         public static Gear GearFor(int variant)

@@ -511,7 +511,7 @@ namespace Swing.UnityPort
         private static void Split(Mesh mesh, Matrix4x4 mw, Matrix4x4 mh, Plane plane, Material[] mats,
             Transform ha, Transform hb, string name, List<Vector3> caps,
             ref bool anyA, ref bool anyB, MaterialPropertyBlock own, float faceBorn,
-            List<Vector3> capsN = null, Component src = null, float kerf = 0f, List<Vector3> capsB = null, List<Vector3> capsNB = null)
+            List<Vector3> capsN = null, Renderer src = null, float kerf = 0f, List<Vector3> capsB = null, List<Vector3> capsNB = null)
         {
             if (kerf > 0f && capsB != null)
             {
@@ -609,7 +609,7 @@ namespace Swing.UnityPort
         private static void SplitKerf(Mesh mesh, Matrix4x4 mw, Matrix4x4 mh, Plane plane, Material[] mats,
             Transform ha, Transform hb, string name, List<Vector3> caps,
             ref bool anyA, ref bool anyB, MaterialPropertyBlock own, float faceBorn,
-            List<Vector3> capsN, Component src, float kerf, List<Vector3> capsB, List<Vector3> capsNB)
+            List<Vector3> capsN, Renderer src, float kerf, List<Vector3> capsB, List<Vector3> capsNB)
         {
             _v.Clear(); _n.Clear(); _uv.Clear();
             mesh.GetVertices(_v); mesh.GetNormals(_n); mesh.GetUVs(0, _uv);

@@ -283,7 +283,7 @@ public sealed class SwingPlayerCombatState : MonoBehaviour, ISwingMeleeVictim {
         if (RagActive) {
             _riseCarried = false;
             Rag.Advance(dt);
-            var pel = Rag.N[(int)SwingRigRagdoll.J.Pelvis];
+            var pel = Rag.N[(int)SwingRigRagdoll.K.Pelvis];
             // The ground is probed from just above the pelvis (radius plus 1), so a surface the
             // pelvis rests on is still found.
             float ground = SwingCityBoxes.GroundHeightAt(pel.pos.x, pel.pos.z, pel.pos.y + pel.r + 1f);
@@ -299,7 +299,7 @@ public sealed class SwingPlayerCombatState : MonoBehaviour, ISwingMeleeVictim {
             }
             // The capsule rides the ragdoll pelvis flat on the ground.
             if (_rb) {
-                var r = Rag.N[(int)SwingRigRagdoll.J.Pelvis].pos;
+                var r = Rag.N[(int)SwingRigRagdoll.K.Pelvis].pos;
                 // The capsule is pinned flat to the ground under the pelvis and has its velocity
                 // zeroed, so physics does not fight the ragdoll.
                 _rb.position = new Vector3(r.x, ground, r.z) / U;
@@ -351,7 +351,7 @@ public sealed class SwingPlayerCombatState : MonoBehaviour, ISwingMeleeVictim {
     public void BreakFree() {
         HoldDown = false;
         if (RagActive && _rb) {
-            var pel = Rag.N[(int)SwingRigRagdoll.J.Pelvis];
+            var pel = Rag.N[(int)SwingRigRagdoll.K.Pelvis];
             Vector3 mid = pel.pos;
             // The pelvis velocity is the Verlet difference over the step h, guarded against a zero
             // step. It is clamped to 405.6 sim units, which is 60 m/s after dividing by U.
@@ -426,7 +426,7 @@ public sealed class SwingPlayerCombatState : MonoBehaviour, ISwingMeleeVictim {
         if (!_limpWas) _limpFor = 0f;
         _limpWas = true;
         _limpFor += dt;
-        var node = Rag.N[(int)SwingRigRagdoll.J.Pelvis];
+        var node = Rag.N[(int)SwingRigRagdoll.K.Pelvis];
         // Clearance is measured from the bottom of the pelvis sphere and converted to metres. It
         // never goes below zero.
         LimpClearance = Mathf.Max(0f, pel.y - r - ground) / U;

@@ -559,7 +559,7 @@ namespace Swing.UnityPort
                 return Hold.Menu;
             if (SwingCutscene.Playing || SwingIntroCutscene.Playing || SwingStoryOpening.Up || SwingStudioIdent.Up || SwingTitleCard.Up ||
                 SwingChoice.Showing || SwingCard.Up || SwingCourseMission.ResultsUp || SwingRangeMission.ResultsUp ||
-                SwingGunner.WheelUp || SwingWheel.Up || SwingFade.Alpha > 0.5f)
+                SwingGunner.WheelUp || SwingAbilityWheel.Open || SwingFade.Alpha > 0.5f)
                 return Hold.Scene;
             if (SwingHomeScreen.HudSuppressed) return Hold.Hud;
             return Hold.None;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Swing.UnityPort {
 	public sealed partial class SwingPrimate {
-		public enum Act { Ground, Climb, Shift, Leap, Hang, BarLeap, Ride }
+		public enum Act { Ground, Climb, Shift, Leap, Hang, BarLeap, Ride, Air }
 		public enum Busy { None, Groom, Groomed, Eat, Scratch, Hands, Sun, Sleep, Watch, Slap, Song, Threat }
 		static readonly Vector3 Up = Vector3.up;
 

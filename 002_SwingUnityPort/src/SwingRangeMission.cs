@@ -551,7 +551,7 @@ namespace Swing.UnityPort
 
         static string FullName(SwingGunner.Weapon w)
         {
-            if (w == SwingGunner.Weapon.MachineGun) return "MACHINE GUN";
+            if (w == SwingGunner.Weapon.Rifle) return "MACHINE GUN";
             return w.ToString().ToUpperInvariant();
         }
 
@@ -1020,7 +1020,7 @@ namespace Swing.UnityPort
 
         void Banner(string text, bool bad = false)
         {
-            SwingToast.Say(text, bad ? SwingToast.Rank.Warning : SwingToast.Rank.Info, 2.5f, "range", false);
+            SwingToast.Say(text, bad ? SwingToast.Rank.Danger : SwingToast.Rank.Info, 2.5f, "range", false);
         }
 
         static string Clock(float seconds)

@@ -237,7 +237,7 @@ public sealed class SwingRockAlive : MonoBehaviour {
         _makeAt = Time.unscaledTime + MakeGap;
         // Bodies are made 60 m below the site and kept inactive, so a new body is never seen until
         // ShowNow places it.
-        var a = _dress.Make(DressOf(first), first.guard ? "Island guard · " + first.role : "Island inmate", _site + Vector3.down * 60f);
+        var a = _dress.Make(DressOf(first), first.guard ? "Island guard · " + first.role : "Island inmate", _site + Vector3.down * 60f, 0f);
         a.transform.SetParent(_folk, true); a.keepHeight = false; a.slowestSteps = 0.6f;
         if (a.Rig != null) a.Rig.postureLift = SwingSideJobs.Upright;
         a.notHisRound = (_, __, ___) => { };  // passers-by are no cue to the island's people

@@ -121,7 +121,7 @@ namespace Swing.UnityPort
                     {
                         // Blame is counted per crew member, as an officer for a cruiser and as a
                         // civilian for any other kind.
-                        SwingBystanders.ByHim(tr.kind == Kind.Cruiser ? SwingBystanders.Side.Officer : SwingBystanders.Side.Civilian, false, true, 1f, "innocent killed",
+                        SwingBystanders.ByHim(tr.kind == Kind.Cruiser ? SwingBystanders.Side.Officer : SwingBystanders.Side.Innocent, false, true, 1f, "innocent killed",
                             h.ride != null && h.ride.frame != null ? h.ride.frame.position : tr.root.position);
                     }
                     if (h.ride != null)

@@ -629,7 +629,7 @@ namespace Swing.UnityPort
             pick.leaving = pick.walking = false;
             // Only LookOfficer becomes a cop; every other look, including fire crews, is given the
             // medic side.
-            pick.c.side = look == 0 ? SwingBystanders.Side.Cop : SwingBystanders.Side.Medic;
+            pick.c.side = look == 0 ? SwingBystanders.Side.Officer : SwingBystanders.Side.Medic;
             if (pick.c.mesh != null && pick.c.mesh.root != null)
             {
                 SwingFleshDummy.Clear(pick.c.mesh.root);

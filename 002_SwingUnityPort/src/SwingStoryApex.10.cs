@@ -366,7 +366,7 @@ namespace Swing.UnityPort
                 chaseBird.Show(!eagleChange.OldGone);
                 PoseChaseBird(push + _faceN, dt);
                 if (eagleChange.Done) { eagleChange.End(); eagleChange = null;
-                    fallingCat.Show(); }
+                    fallingCat.Show(true); }
             }
             fallingCat.Drive(eagleAt, push, origin > catLanding.y + 0.02f);
             // The hand-off waits until the cat is within 0.02 m of the street, the change is done

@@ -397,7 +397,7 @@ namespace Swing.UnityPort
         {
             // apply: false stops the film without running its end action, so the form isn't beaten
             // by the stop.
-            if (_film != null && SwingCutscene.Playing) _film.Stop(apply: false);
+            if (_film != null && SwingCutscene.Playing) _film.Stop(false);
             _film = null;
             StreetLetMan();
             DropStrike(true);
@@ -428,7 +428,7 @@ namespace Swing.UnityPort
         // and the after part shows `line`.
         private void StreetOver(string line, bool rings)
         {
-            if (_film != null && SwingCutscene.Playing) _film.Stop(apply: false);
+            if (_film != null && SwingCutscene.Playing) _film.Stop(false);
             _film = null;
             StreetLetMan();
 
@@ -457,7 +457,7 @@ namespace Swing.UnityPort
 
         private void StreetAgain()
         {
-            if (_film != null && SwingCutscene.Playing) _film.Stop(apply: false);
+            if (_film != null && SwingCutscene.Playing) _film.Stop(false);
             _film = null;
             StreetLetMan();
             DropStrike(true);
@@ -495,14 +495,14 @@ namespace Swing.UnityPort
 
         public static void DevToStreet()
         {
-            if (_it == null || _it._part == Part.None || _it._part == Part.After || _it._motor == null)
+            if (_it == null || _it._part == Part.Idle || _it._part == Part.After || _it._motor == null)
             {
                 SwingCompass.Say("ONLY WHILE THE TOWER RUNS (OR TICK: START IT AT THE STREET)", SwingUI.Ink, 3f);
                 return;
             }
             var me = _it;
             me.LeaveSewer(true);
-            if (me._film != null && SwingCutscene.Playing) me._film.Stop(apply: false);
+            if (me._film != null && SwingCutscene.Playing) me._film.Stop(false);
             me._film = null;
             if (me._ape != null)
             {
@@ -558,7 +558,7 @@ namespace Swing.UnityPort
                 return;
             }
             var me = _it;
-            if (me._film != null && SwingCutscene.Playing) me._film.Stop(apply: false);
+            if (me._film != null && SwingCutscene.Playing) me._film.Stop(false);
             me._film = null;
             me.StreetLetMan();
             me._dropDue = false;

@@ -282,6 +282,8 @@ namespace Swing.UnityPort
             Lift,
             Throw,
             Sharks,
+            Dam,
+            Light,
         }
 
         private enum Part
@@ -301,6 +303,7 @@ namespace Swing.UnityPort
             Sewer,
             Sea,
             DamEnd,
+            Apex,
         }
 
         private enum Score
@@ -327,6 +330,8 @@ namespace Swing.UnityPort
             Wolf,
             Wolves,
             Drop,
+            CatAccel,
+            WolfAccel,
         }
 
         private enum TalonPass

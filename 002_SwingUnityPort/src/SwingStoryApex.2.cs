@@ -231,7 +231,7 @@ namespace Swing.UnityPort
         void IntroduceField(Vector3 hole)
         {
             fieldIntroduced = true;
-            var strike = StrikePoint(hole), tip = SwingDam.DishWebPoint, side = RightOf(FlatDir(strike - hole));
+            Vector3 strike = StrikePoint(hole), tip = SwingDam.DishWebPoint, side = RightOf(FlatDir(strike - hole));
             var shots = new List<SwingCutscene.Shot>
             {
                 Shot(0, 1.7f, strike + side * 7 + Vector3.up * 4, strike + side * 6 + Vector3.up * 3,
@@ -293,7 +293,7 @@ namespace Swing.UnityPort
             var strike = SwingDam.LightTop;
             if (lastBeat == LastBeat.Core)
             {
-                var socket = SwingDam.ReceiverSocket, core = SwingDam.LightBottom;
+                Vector3 socket = SwingDam.ReceiverSocket, core = SwingDam.LightBottom;
                 bool near = Vector3.Distance(me, core) < 15f && me.y < core.y + 5f;
                 SwingMarker.Post(socket, "RECEIVER CORE", SwingMarker.Kind.Place);
                 SwingJobs.Objective("DROP INTO THE CHAMBER AND ELECTRIFY THE CORE");

@@ -434,7 +434,7 @@ namespace Swing.UnityPort
 
 			// Shake beats build up toward the landing, from 0.25 up to full strength just after
 			// touchdown.
-			void Beat(float at, float k) => cues.Add(new SwingCutscene.Cue(at, () => DropBeat(k)));
+			void Beat(float at, float k) => cues.Add(new SwingCutscene.Cue { at = at, act = () => DropBeat(k) });
 			Beat(tT, 0.35f);
 			Beat(_dEle, 0.5f);
 			Beat(_dTL - 0.3f, 0.25f);

@@ -226,7 +226,7 @@ namespace Swing.UnityPort
             Vector3 jetSide = side * whichSHead;
             Vector3 jetOff = n * 18f + up * 6f;
             // Held in a one-element array so the cue lambdas share and update one Jet value.
-            Jet[] jet = new Jet[1];
+            Jet[] jet = { new Jet() };
             cues.Add(new SwingCutscene.Cue { at = 9.4f, note = "the jet, out of the distance", act = () =>
             {
                 _model = _model != null ? _model : SwingModelLibrary.Generated(SwingModelLibrary.FighterJet);
@@ -302,7 +302,7 @@ namespace Swing.UnityPort
             shots.Add(s5);
             if (onRoof) cues.Add(new SwingCutscene.Cue { at = 12f, note = "two eagles on the roof's edge", act = () => _ape.HostToRoof(perch, perchAlong) });
             Vector3 him = head - up * 0.75f;
-            TwoShot(head, g0, span, keepRight, out Vector3 e6, out float f6, out Vector3 w6, out float seeMost);
+            TwoShot(head, g0, span, keepRight, out Vector3 e6, out float f6, out float w6, out float seeMost);
             Func<Vector3> look6 = () => him;
             SwingCutscene.Shot s6 = Shot(14.4f, 3f, e6, e6 + (him - e6) * 0.04f, look6(), f6, "HELD", 0.03f);
             s6.lookOn = look6;

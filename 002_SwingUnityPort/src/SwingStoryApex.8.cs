@@ -411,7 +411,7 @@ namespace Swing.UnityPort
                 return;
             }
 
-            if (it._part != Part.None && it._part != Part.After)
+            if (it._part != Part.Idle && it._part != Part.After)
             {
                 SeaLog("SeaBegin: from the sewer's outfall");
                 it.SeaFromHere(false);
@@ -442,7 +442,7 @@ namespace Swing.UnityPort
             }
 
             SwingStoryApex it = _it;
-            if (it._part != Part.None && it._part != Part.After)
+            if (it._part != Part.Idle && it._part != Part.After)
             {
                 it.SeaFromHere(true); // already running: the sea starts here
                 Log("the developer's row: THE SEA now");

@@ -589,7 +589,7 @@ namespace Swing.UnityPort
                 PlayerPrefs.GetInt(StreetKey, 0) == 1)
             : _from == 3 || _from == 4;
 
-        private void StreetBegin(SwingBigCat cat, bool black)
+        private void StreetBegin(SwingBigCat cat, bool black = false)
         {
             FindTower();
             if (_set == null) _set = new GameObject("~THE TOWER~nomerge").transform;

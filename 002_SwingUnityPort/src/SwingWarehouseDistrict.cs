@@ -206,7 +206,7 @@ namespace Swing.UnityPort
             if (normal != null)
             {
                 material.SetTexture("_BumpMap", normal);
-                SwingSurfaceGrain.Register(material, "_BumpScale");
+                SwingSurfaceGrain.Register(material, "_BumpScale", 1f);
             }
             else material.SetFloat("_BumpScale", 0f);
 

@@ -1,0 +1,817 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Swing.UnityPort
+{
+    public sealed partial class SwingApexGiant : MonoBehaviour
+    {
+        // ---- Settings the menu tunes (defaults are the menu's reset values) ----
+        public static float SlamCount = 12f;
+        public static float MeVo = 1f;
+        public static int GiantSize = 2;
+        public static int GiantBodyMode = 0;
+        public static float CatSize = 5f;
+        public static float SnakeSize = 24f;
+        public static float MegPace = 2.6f;
+        public static float MegSwimSpeed = 46f;
+        public static float MegSprintForm = 60f;   // chosen: inside the menu's 15..90 range
+        public static float MegTurn = 1f;
+        public static float BearWolfSize = 5f;
+        public static float HerbSize = 5f;          // chosen: same as the bear/wolf size
+        public static float ElephantSize = 2.6f;
+        public static float GorillaSize = 17.5f;
+        public static float GorillaClimb = 1f;
+        public static float EagleSize = 8f;
+        public static float CrocSize = 5f;
+        public static float CrocCling = 1.4f;
+        public static float CrocJumps = 1f;
+        public static float SnakeClimb = 0.8f;
+        public static float GiantSnakeClimb = 1f;   // chosen
+        public static float WallPace = 1f;
+        public static float Jump = 1f;
+        public static float CrocSlowSwim = 6.5f;
+        public static float Alive = 24f;
+        public static float GiantTake = 4f;
+        public static float GiantCatch = 1f;        // chosen
+        public static int LionTake = 0;
+        public static float MegalodonCount = 1f;
+        public static float MegalodonSize = 2.5f;
+        public const float DefCamBack = 1f;         // chosen: a lens's default pull-back factor
+        public const float DefCamUp = 1f;           // chosen: a lens's default lift factor
+
+        /// <summary>The climb direction he asks of the motor this frame (zero when none).</summary>
+        public static Vector3 ClimbAskNow;
+
+        /// <summary>Raised for each megalodon splash, bite, thrash or ram.</summary>
+        public static event Action<MegaFxKind, Vector3, Vector3, float> MegaFx;
+
+        private void FxAt(MegaFxKind kind, Vector3 at, Vector3 vel, float size)
+        {
+            if (kind == MegaFxKind.Breach || kind == MegaFxKind.Leave)
+            {
+                _mgBreakAt = at; _mgBreakDir = vel; _mgBreakK = 1f; _mgBreakTime = Time.time;
+            }
+            MegaFx?.Invoke(kind, at, vel, size);
+        }
+
+        private Vector3 _mgBreakAt, _mgBreakDir;
+        private float _mgBreakK, _mgBreakTime = -9f;
+
+        /// <summary>The form name he is in, or null while he is a man.</summary>
+        public static string HisForm => _it != null && _it._form != null ? _it._form.name : null;
+
+        /// <summary>True while he drives the big cat body.</summary>
+        public static bool InCatBody => _it != null && _it._body is CatBody;
+
+        /// <summary>The gore body of the form he is in, or null.</summary>
+        public static SwingGoreBody FormGore => _it != null && _it._body != null ? _it.AirGoreIfMade() : null;
+
+        /// <summary>Where the megalodon is breaking the water, fading over a second and a half.</summary>
+        public static bool MegaBreaking(out Vector3 at, out Vector3 dir, out float k)
+        {
+            at = dir = Vector3.zero; k = 0f;
+            var g = _it;
+            if (g == null || g._form == null || g._form.name != "MEGALODON") return false;
+            float age = Time.time - g._mgBreakTime;
+            if (age < 0f || age > 1.5f) return false;
+            at = g._mgBreakAt; dir = g._mgBreakDir.sqrMagnitude > 1e-6f ? g._mgBreakDir.normalized : Vector3.up;
+            k = g._mgBreakK * (1f - age / 1.5f);
+            return true;
+        }
+
+        /// <summary>The megalodon's wake: where its body cuts the surface, its velocity, and how strong.</summary>
+        public static bool MegaTrail(out Vector3 at, out Vector3 vel, out float k)
+        {
+            at = vel = Vector3.zero; k = 0f;
+            var g = _it;
+            if (g == null || g._form == null || g._form.name != "MEGALODON" || g._rb == null) return false;
+            Vector3 mid = g._body.Middle;
+            float surf = SwingOcean.HeightAt(mid.x, mid.z);
+            float depth = surf - mid.y;
+            float h = Mathf.Max(0.5f, g._body.Height);
+            if (depth < -h || depth > 2f * h) return false;
+            at = new Vector3(mid.x, surf, mid.z);
+            vel = g._rb.linearVelocity;
+            k = Mathf.Clamp01(new Vector2(vel.x, vel.z).magnitude / Mathf.Max(1f, MegSwimSpeed)) * (1f - Mathf.Clamp01(depth / (2f * h)));
+            return true;
+        }
+
+        /// <summary>True when the form of that name is built and ready for him to take.</summary>
+        public static bool FormReady(string form)
+        {
+            var g = _it;
+            if (g == null || _forms == null) return false;
+            for (int i = 0; i < _forms.Count; i++) if (_forms[i].name == form) return _forms[i].ready;
+            return false;
+        }
+
+        // A rough length and height of each form's body, from its size setting.
+        static void FormBox(string form, out float len, out float high)
+        {
+            switch (form)
+            {
+                case "CAT": len = 2.2f * CatScale; high = 1.1f * CatScale; break;
+                case "CROCODILE": len = 3.8f * CrocScale; high = 0.55f * CrocScale; break;
+                case "ELEPHANT": len = 6f * ElephantScale; high = 3.5f * ElephantScale; break;
+                case "EAGLE": len = 1f * EagleScale; high = 0.8f * EagleScale; break;
+                case "APE": len = 1.2f * ApeScale; high = 1.8f * ApeScale; break;
+                case "BEAR": len = 2.2f * BearScale; high = 1.2f * BearScale; break;
+                case "WOLF": len = 1.6f * WolfScale; high = 0.9f * WolfScale; break;
+                case "SNAKE": len = 0.3f * SnakeLength; high = 0.5f; break;
+                case "MEGALODON": len = 16f * SharkScale; high = 3f * SharkScale; break;
+                default: len = 4f; high = 2f; break;
+            }
+        }
+
+        public static bool Fits(string form, Vector3 at, out string why) => Fits(form, at, FitYaw, out why);
+
+        /// <summary>Room for the form at that spot: no low ceiling, and a heading (the asked one
+        /// first, then the others by 45 degrees) where both ends clear. Sets FitYaw to that heading.</summary>
+        public static bool Fits(string form, Vector3 at, float yaw, out string why)
+        {
+            FormBox(form, out float len, out float high);
+            int mask = _it != null && _it._motor != null ? (int)_it._motor.environmentMask : Physics.DefaultRaycastLayers;
+            Vector3 mid = at + Vector3.up * Mathf.Clamp(0.5f * high, 0.3f, 6f);
+            if (Physics.Raycast(at + Vector3.up * 0.2f, Vector3.up, Mathf.Max(0.5f, high), mask, QueryTriggerInteraction.Ignore))
+            { why = "A LOW CEILING"; return false; }
+            if (float.IsNaN(yaw)) yaw = 0f;
+            for (int i = 0; i < 8; i++)
+            {
+                float y = yaw + (i % 2 == 0 ? 1f : -1f) * 45f * ((i + 1) / 2);
+                Vector3 f = Quaternion.Euler(0f, y, 0f) * Vector3.forward;
+                if (Physics.Raycast(mid, f, 0.5f * len, mask, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Raycast(mid, -f, 0.5f * len, mask, QueryTriggerInteraction.Ignore)) continue;
+                FitYaw = y;
+                why = null;
+                return true;
+            }
+            why = "WALLS TOO CLOSE";
+            return false;
+        }
+
+        /// <summary>The nearest spot within radius of at (rings 4 m apart) where the form fits.</summary>
+        public static bool RoomNear(string form, Vector3 at, float radius, out Vector3 got)
+        {
+            got = at;
+            if (Fits(form, at, out _)) return true;
+            for (float r = 4f; r <= radius; r += 4f)
+            {
+                int n = Mathf.Max(6, Mathf.CeilToInt(2f * Mathf.PI * r / 4f));
+                for (int i = 0; i < n; i++)
+                {
+                    Vector3 p = at + Quaternion.Euler(0f, 360f * i / n, 0f) * Vector3.forward * r;
+                    if (Fits(form, p, out _)) { got = p; return true; }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>An area blast: pushes every body in radius away from at (plus push), harder
+        /// near the middle. why names the blast for the log.</summary>
+        public static void Blow(Vector3 at, Vector3 push, float radius, float fall, float force, float up, float harm,
+            bool world, string why, bool hitsHim = true)
+        {
+            var hits = Physics.OverlapSphere(at, radius, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            var done = new HashSet<Rigidbody>();
+            for (int i = 0; i < hits.Length; i++)
+            {
+                var rb = hits[i].attachedRigidbody;
+                if (rb == null || !done.Add(rb)) continue;
+                if (!hitsHim && _it != null && rb == _it._rb) continue;
+                Vector3 d = rb.position - at;
+                float k = fall < 0f ? 1f - Mathf.Clamp01(d.magnitude / Mathf.Max(0.01f, radius)) : fall;
+                Vector3 way = d.sqrMagnitude > 1e-6f ? d.normalized : Vector3.up;
+                rb.AddForce((way * force + Vector3.up * up) * k + push, ForceMode.Impulse);
+            }
+        }
+
+        private float ApeArm;
+        private bool ApeCancellable;
+        private float ApeClear;
+        private float ApeHangLen;
+        private float ApeReach;
+        private float ApeReachFor;
+        private SwingWebSystem ApeWeb;
+        private float BwSmallS;
+        private float CatKg;
+        private float CatLen;
+        private bool CatOnFace;
+        private bool CatUp;
+        private float CrocWeightK;
+        private float HangFor;
+        private float LeaperK;
+        private float LeaperKg;
+        private float _aStroke;
+        private float[] _abDropUntil;
+        private float _abPinUntil;
+        private SwingPrimate.BlowPose _abPose;
+        private float[] _abTo;
+        private float[] _abV;
+        private float _abW;
+        private float[] _abX;
+        private float _abZeta;
+        private float _absorbT;
+        private float _aimUntil;
+        private float _airSwipeAt;
+        private float _apeAcrossAt;
+        private float _apeBAt;
+        private float _apeC;
+        private float _apeClimbPulse;
+        private float _apeCoilAt;
+        private float _apeCornerAt;
+        private float _apeFlightCap;
+        private int _apeGrabKind;
+        private float _apeGroundAt;
+        private Vector3[] _apeHold;
+        private bool[] _apeHomeOk;
+        private Vector3[] _apeHomeW;
+        private float _apeHurtSeen;
+        private int _apeJumpSeen;
+        private int _apeKind;
+        private int _apeKindSide;
+        private float _apeLandedAt;
+        private float _apeLastHit;
+        private Vector3 _apeLastWallN;
+        private float _apeLensK;
+        private float _apeLungeAt;
+        private int _apeMain;
+        private bool[] _apeNear;
+        private float _apeNearAt;
+        private float _apeOntoAt;
+        private float _apePerchRoar;
+        private int _apePlough;
+        private float _apePloughSx;
+        private float _apeReachT;
+        private Vector3[] _apeRoots;
+        private int _apeSearchFrame;
+        private float _apeSmashT;
+        private float _apeTalkAt;
+        private string _apeTalkFace;
+        private float _apeTopAt;
+        private float _apeTopFor;
+        private float _apeTrkUntil;
+        private float _apeWallSeen;
+        private Dictionary<Transform, Vector3> _arCarAt;
+        private float _arCarHitAt;
+        private float _arEndAt;
+        private float _arLandSeen;
+        private float _bhLipAt;
+        private float _bhLipEnd;
+        private float _blowStopAt;
+        private SwingBeastRig.Move _bm;
+        private float _bmAt;
+        private float _bmComboUntil;
+        private float _bmFlinchSide;
+        private float _bmHurt;
+        private float _bmLaunchAt;
+        private float _bmOffAt;
+        private float _bmPressAt;
+        private float _bufA;
+        private float _bufB;
+        private float _bufRT;
+        private float _bufX;
+        private int _bwDrawnN;
+        private float _bwKickAt;
+        private List<Collider> _bwPolesOff;
+        private float _bwSayAt;
+        private float _bwScrapeSeen;
+        private float _bwStagUntil;
+        private float _cAt;
+        private float _cBufAt;
+        private float _cLaunchAt;
+        private float _cSide;
+        private float _camK;
+        private float _catFlinchAt;
+        private float _catHurtSeen;
+        private float _charging;
+        private float _clear;
+        private float _clingAt;
+        private float _clingHold;
+        private float _clutchAt;
+        private float _cmvAt;
+        private Vector3 _cmvFwd;
+        private int _combo;
+        private float _comboAt;
+        private float _crashAt;
+        private float _criedAt;
+        private float _diveSaid;
+        private float _drSlowUntil;
+        private float _dropAt;
+        private float _eHurtSeen;
+        private float _eLeapAt;
+        private float _eN;
+        private float _elA;
+        private float _elB;
+        private float _elCall;
+        private float _elComboTo;
+        private float _elFaceYaw;
+        private float _elHurtSeen;
+        private float _elLastStrike;
+        private float _elLegsAt;
+        private float _elLiftAt;
+        private float _elRt;
+        private float _elSetAt;
+        private float _elSide;
+        private int _elStompLeg;
+        private float _elStrikeAt;
+        private float _elX;
+        private float _faceSince;
+        private float _feBurst;
+        private float _feGroundAt;
+        private int _feJump;
+        private int _feLook;
+        private float _fsAt;
+        private float _fsDown;
+        private float _fsUp;
+        private float _grabAt;
+        private float _heldSide;
+        private List<Renderer> _hidden;
+        private int _highlight;
+        private float _hurtSeen;
+        private float _landAt;
+        private Vector3 _leapLastN;
+        private float _lensSayAt;
+        private float _ltDownReal;
+        private float _mAirAt;
+        private float _mDeepUntil;
+        private float _mInAt;
+        private float _mPlAt;
+        private float _mPlBedAt;
+        private float _mPlHoldAt;
+        private float _mPlHoldT;
+        private float _mRiseUntil;
+        private Quaternion _mRot;
+        private Quaternion _mgAnimRot;
+        private float _mgB;
+        private float[] _mgGill;
+        private float[] _mgGillV;
+        private float _mgHurtSeen;
+        private float _mgInAt;
+        private float _mgLandAt;
+        private float[] _mgPecA;
+        private float[] _mgPecAV;
+        private float[] _mgPecD;
+        private float[] _mgPecDV;
+        private float[] _mgPecS;
+        private float[] _mgPecSV;
+        private float _mgReactSide;
+        private float _mgReactT0;
+        private float _mgThrust;
+        private float _mgWave;
+        private float _mgWet;
+        private float _mgX;
+        private float _missAt;
+        private float _noRoomAt;
+        private Plume[] _plumes;
+        private int _poseFrame;
+        private float _pounceAt;
+        private float _pvAt;
+        private float _rakeNext;
+        private float _reactAt;
+        private float _reactSide;
+        private float _rmAt;
+        private Vector3 _rmDir;
+        private float _rmLockUntil;
+        private SwingAsk[] _row;
+        private Dictionary<int, float> _smBrokeAt;
+        private float _smKerbSaid;
+        private Dictionary<int, float> _smKnockAt;
+        private float _smPostAt;
+        private float _smSaidAt;
+        private Vector3 _snAim;
+        private float _snRootAt;
+        private float _spinAt;
+        private Vector3 _spinAxis;
+        private float _spinDur;
+        private float _strikeAt;
+        private Dictionary<object, float> _struck;
+        private float _stumbleUntil;
+        private float _swallowT;
+        private float _swoopEnd;
+        private float _tailAt;
+        private float _tailSide;
+        private float _tnAt;
+        private float _tnPvAt;
+        private float _tnPvEnd;
+        private float _toAt;
+        private float _wallLandedAt;
+        private float _wallLetGoAt;
+        private int _wheelUpFrame;
+        private int _wildLateFrame;
+        private float _wpAt;
+        private float _wpFor;
+
+        public sealed partial class SeaMega
+        {
+            public float BackDepth;
+            public float Harm01;
+            public float RiseMost;
+            public Vector3 TopPoint;
+            public bool Up;
+            public float _H;
+            public float _L;
+            public float _S;
+            public float _arch;
+            public float _archV;
+            public bool _atHim;
+            public bool _beaten;
+            public float _bend;
+            public float _bendV;
+            public float _biteT;
+            public Vector3 _bloodAt;
+            public bool _bloodOn;
+            public Vector4 _bloodSet;
+            public float _bloodT;
+            public Material _bodyMat;
+            public float _breachAt;
+            public float _dRoll;
+            public float _dRollV;
+            public float _deadRoll;
+            public float _deadT;
+            public Vector3 _dp;
+            public float _flinchSide;
+            public float _flinchT;
+            public float[] _gill;
+            public SwingGoreBody _gore;
+            public float _harm;
+            public float _harmAny;
+            public float _harmHis;
+            public float _head;
+            public float _headV;
+            public float _jaw;
+            public Material _jawMat;
+            public Mesh _jawMesh;
+            public float _jawOut;
+            public float _jawV;
+            public SwingContact.Part[] _jaws;
+            public MaterialPropertyBlock _jmpb;
+            public float _modeT;
+            public float _now;
+            public bool _outYet;
+            public Vector3 _p;
+            public float[] _pa;
+            public float[] _pd;
+            public float _ph;
+            public float _pitchRate;
+            public float _pourFor;
+            public float _pourRoarAt;
+            public float[] _ps;
+            public bool _ridden;
+            public float _rideAt;
+            public float _rollAmp;
+            public float _rollSide;
+            public float _rollT;
+            public Quaternion _rot;
+            public float _s;
+            public Vector4 _shadowSet;
+            public float _shakeK;
+            public float _speed;
+            public float _swim;
+            public float _swimV;
+            public float _thrashAt;
+            public float _upper;
+            public float _upperV;
+            public Vector3 _v;
+            public float _vis;
+            public float _vy;
+            public float _wave;
+            public float _yaw;
+            public float _yawRate;
+            public SwingApexGiant.SeaMega.Mode mode;
+        }
+
+        private sealed partial class BeastBody
+        {
+            public WallLeapInfo WallLeapNow;
+            public SwingBeast _b;
+            public bool _bear;
+            public Vector3 _faceAt;
+            public float _faceCyc;
+            public int _faceFrame;
+            public Vector3 _faceN;
+            public float _faceOut;
+            public float _faceOutV;
+            public float _faceYV;
+            public float _fsBase;
+            public Vector3 _fsC;
+            public float _fsHi;
+            public float _fsLo;
+            public Vector3 _fsN;
+            public float _fsTop;
+            public float _h;
+            public float _haul;
+            public float _len;
+            public bool _onFace;
+            public float _onFaceAt;
+            public bool _over;
+            public float _overAir;
+            public float _overAt;
+            public bool _rearSaid;
+            public float _rfAt;
+            public Collider _rfC;
+            public bool _rfOk;
+            public SkinnedMeshRenderer _smr;
+        }
+
+        private sealed partial class kt
+        {
+            public Vector3 ahead;
+            public Ray aim;
+            public bool any;
+            public bool anyFar;
+            public ApeHoldAt b0;
+            public ApeHoldAt bFar;
+            public Vector3 bodyAt;
+            public SwingApexGiant evj;
+            public Vector3 from;
+            public bool fromGround;
+            public float gSw;
+            public float hang;
+            public int mask;
+            public float minY;
+            public float reach;
+            public Vector3 right;
+            public Vector3 vel;
+            public float vm;
+        }
+
+        // ---- Strike windows ----
+
+        /// <summary>The parts of his current body that strike as s.</summary>
+        private SwingContact.Part[] Parts(SwingContact.Strikes s) => SwingContact.Of(AirGoreIfMade(), s);
+
+        /// <summary>Both sets of parts as one (either may be null).</summary>
+        private static SwingContact.Part[] Both(SwingContact.Part[] a, SwingContact.Part[] b)
+        {
+            if (a == null || a.Length == 0) return b;
+            if (b == null || b.Length == 0) return a;
+            var all = new SwingContact.Part[a.Length + b.Length];
+            a.CopyTo(all, 0);
+            b.CopyTo(all, a.Length);
+            return all;
+        }
+
+        private SwingContact.Window Contact(float hit, float lead, float tail, SwingContact.Strikes s, float force, float up,
+            float damage, bool lethal, string by, Func<SwingContact.Touch, bool> landed = null, bool his = true)
+            => Contact(hit, lead, tail, Parts(s), force, up, damage, lethal, by, landed, his);
+
+        /// <summary>Opens a strike window on parts from lead seconds before hit until tail seconds after it.</summary>
+        private SwingContact.Window Contact(float hit, float lead, float tail, SwingContact.Part[] parts, float force, float up,
+            float damage, bool lethal, string by, Func<SwingContact.Touch, bool> landed = null, bool his = true)
+        {
+            Transform root = _rig != null ? _rig.transform : transform;
+            var w = SwingContact.Animal(root, parts, Mathf.Max(0f, hit - lead), hit + tail, force, up, damage, by, his,
+                landed != null ? t => landed(t) : null);
+            if (w != null) w.lethal = lethal;
+            return w;
+        }
+
+        /// <summary>The flat forward of a heading in degrees.</summary>
+        private static Vector3 FwdOf(float yaw) => Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
+
+        // ---- Members the pieces read off a giant instance ----
+        private float _bwThinSaid = -9f;
+        private readonly List<Renderer> _takeHide = new List<Renderer>();
+        private int _eyeFrame = -9;
+        private float _mgPush = 1f;                 // chosen: full strength of the swim-thrust sway
+        private float ApeSwingCap => 14f * Mathf.Sqrt(Mathf.Max(1f, ApeScale));   // chosen: swing speed cap, m/s
+
+        /// <summary>A point in the megalodon's own frame (unscaled) placed in the world.</summary>
+        private Vector3 MegaAt(Vector3 local) => _mPos + _mRot * (local * MegaScale);
+
+        /// <summary>Scales a skinned body about its feet while he grows or shrinks, and puts it
+        /// back as it was on Drop.</summary>
+        private sealed class Baker
+        {
+            private Transform _t;
+            private Vector3 _scale, _pos;
+
+            public void Grow(SkinnedMeshRenderer smr, Vector3 feet, float size, bool real)
+            {
+                if (smr == null) return;
+                if (_t != smr.transform) { Drop(); _t = smr.transform; _scale = _t.localScale; _pos = _t.position; }
+                float k = Mathf.Max(0.01f, size);
+                _t.localScale = _scale * k;
+                _t.position = feet + (_pos - feet) * k;
+                if (real) { _scale = _t.localScale; _pos = _t.position; }
+            }
+
+            public void Drop()
+            {
+                if (_t == null) return;
+                _t.localScale = _scale;
+                _t.position = _pos;
+                _t = null;
+            }
+        }
+
+        private sealed partial class BeastBody
+        {
+            private readonly Baker _bake = new Baker();
+
+            public BeastBody(SwingBeast.Kind kind, Vector3 feet, float yaw)
+            {
+                _bear = kind == SwingBeast.Kind.Bear;
+                float s = Mathf.Clamp(_bear ? BearScale : WolfScale, 1f, 12f);
+                // chosen: a bear about 2.2 m long and 1.2 m high, a wolf 1.6 m by 0.9 m, at scale 1
+                _len = (_bear ? 2.2f : 1.6f) * s;
+                _h = (_bear ? 1.2f : 0.9f) * s;
+                _b = SwingBeast.Make(kind, Root, feet, yaw, 9200, s);
+                _smr = _b != null && _b.Body != null ? _b.Body.Renderer : null;
+            }
+
+            public SwingBeast Beast => _b;
+            public bool Bear => _bear;
+            private float _fsAt = -9f;
+            public override float Height => _h;
+            public override float Length => _len;
+            public override Vector3 Middle => _b != null ? _b.Middle : Vector3.zero;
+        }
+
+        public sealed partial class SeaMega
+        {
+            private bool _dead;
+            private Transform _root;
+            private Mesh _body;
+            private float _dYaw, _dPitch, _dYawV, _dPitchV;   // drawn heading and pitch, smoothed
+            private float _eye, _eyeV;
+        }
+
+        // ---- Aiming at marks ----
+
+        /// <summary>His flat facing.</summary>
+        private Vector3 OwnWay()
+        {
+            Vector3 f = _body != null ? _body.Forward : Quaternion.Euler(0f, _motor != null ? _motor.FacingYaw : 0f, 0f) * Vector3.forward;
+            f.y = 0f;
+            return f.sqrMagnitude > 1e-6f ? f.normalized : Vector3.forward;
+        }
+
+        /// <summary>Where a mark is now (a civilian's chest, a car's root, any component's body).</summary>
+        private bool MarkAt(Mark kind, object who, out Vector3 at)
+        {
+            at = Vector3.zero;
+            switch (who)
+            {
+                case SwingBystanders.Civ c: at = c.chest; return c.root != null;
+                case SwingTraffic.Car car: if (car.root == null) return false; at = car.root.position + Vector3.up; return true;
+                case Component k: if (k == null) return false; at = k.transform.position + Vector3.up; return true;
+            }
+            return false;
+        }
+
+        /// <summary>The best mark in a cone of cone degrees either side of his facing and within
+        /// reach: the flat way to it comes out, and it is kept as the strike's mark. lead is how
+        /// long the strike takes to land; a mark so near it would be passed by then scores lower.</summary>
+        private bool AimAtBest(float cone, float reach, out Vector3 way, float lead)
+        {
+            Vector3 own = OwnWay();
+            way = own;
+            if (_rig == null) return false;
+            Vector3 bestWay = own;
+            Vector3 from = _rig.transform.position;
+            float best = float.MaxValue; bool any = false;
+            void See(Mark kind, object who)
+            {
+                if (!MarkAt(kind, who, out Vector3 at)) return;
+                Vector3 d = at - from; d.y = 0f;
+                float dist = d.magnitude;
+                if (dist > reach || dist < 1e-3f) return;
+                float ang = Vector3.Angle(own, d);
+                if (ang > cone) return;
+                float score = dist / Mathf.Max(0.01f, reach) + ang / Mathf.Max(1f, cone) + (dist < lead ? 0.5f : 0f);
+                if (score >= best) return;
+                best = score; any = true; bestWay = d / dist;
+                _stkKind = kind; _stkWho = who; _stkAt = at;
+            }
+            var civs = SwingBystanders.Instance != null ? SwingBystanders.Instance.Civs : null;
+            for (int i = 0; civs != null && i < civs.Count; i++) if (civs[i] != null) See(Mark.Civ, civs[i]);
+            if (_dir == null) _dir = FindFirstObjectByType<SwingOpponentDirector>();
+            var opps = _dir != null ? _dir.Opponents : null;
+            for (int i = 0; opps != null && i < opps.Count; i++) if (opps[i] != null) See(Mark.Man, opps[i]);
+            for (int i = 0; i < SwingActor.All.Count; i++) if (SwingActor.All[i] != null) See(Mark.Actor, SwingActor.All[i]);
+            var cars = SwingTraffic.Instance != null ? SwingTraffic.Instance.Cars : null;
+            for (int i = 0; cars != null && i < cars.Count; i++) if (cars[i] != null) See(Mark.Car, cars[i]);
+            if (SwingRival.Live != null) See(Mark.Rival, SwingRival.Live);
+            way = bestWay;
+            return any;
+        }
+
+        /// <summary>Keeps the mark AimAtBest found (true) or lets it go (false).</summary>
+        private void StrikeLatch(bool on)
+        {
+            _stkHas = on;
+            if (!on) { _stkKind = Mark.None; _stkWho = null; }
+        }
+
+        /// <summary>Where the kept mark is now; false with none.</summary>
+        private bool StrikeTarget(out Vector3 at)
+        {
+            at = _stkAt;
+            if (!_stkHas || _stkWho == null) return false;
+            if (!MarkAt(_stkKind, _stkWho, out at)) { at = _stkAt; return false; }
+            _stkAt = at;
+            return true;
+        }
+
+        /// <summary>How a form moves on the stick (the lab tunes each field).</summary>
+        public sealed class Pace
+        {
+            public float cruise;    // m/s at its reference size
+            public float burst;     // RT top speed over cruise
+            public float accel;     // g
+            public float brake;     // g
+            public float grip;      // g in a turn
+            public float spin;      // degrees a second on the spot
+            public float jump;      // apex in body heights
+            public float pivot;     // 0..1
+            public float burstFor;  // seconds (0: as long as RT is held)
+            public float turnR;     // tightest turn radius in lengths
+            public float at;        // its reference size, the size its cruise and spin are set at
+            public bool holdAir;    // it keeps its air speed off a fall it did not jump into
+
+            public Pace(float cruise, float burst, float accel, float brake, float grip, float spin, float jump,
+                float pivot, float burstFor, float turnR, float at, bool holdAir)
+            {
+                this.cruise = cruise; this.burst = burst; this.accel = accel; this.brake = brake; this.grip = grip;
+                this.spin = spin; this.jump = jump; this.pivot = pivot; this.burstFor = burstFor; this.turnR = turnR;
+                this.at = at; this.holdAir = holdAir;
+            }
+        }
+
+        static SwingApexGiant()
+        {
+            // chosen: every value below, inside the lab's slider ranges; the reference sizes are the menu's default sizes
+            Paces = new Dictionary<string, Pace>
+            {
+                { "CAT",       new Pace(22f, 1.8f, 1.2f, 1.4f, 2.2f, 220f, 1.2f, 0.3f, 3f,  0.35f, 5f, true) },
+                { "WOLF",      new Pace(18f, 1.6f, 1.0f, 1.2f, 1.8f, 200f, 0.9f, 0.3f, 4f,  0.4f, 5f, true) },
+                { "BEAR",      new Pace(14f, 1.5f, 0.8f, 1.0f, 1.2f, 140f, 0.6f, 0.4f, 3f,  0.5f, 5f, false) },
+                { "ELEPHANT",  new Pace(10f, 1.4f, 0.4f, 0.5f, 0.6f, 60f,  0.2f, 0.6f, 4f,  0.8f, 2.6f, false) },
+                { "APE",       new Pace(12f, 1.6f, 0.9f, 1.1f, 1.4f, 160f, 1.0f, 0.3f, 3f,  0.4f, 17.5f, false) },
+                { "CROCODILE", new Pace(8f,  2.0f, 1.0f, 1.0f, 0.8f, 90f,  0.5f, 0.5f, 1.5f, 0.7f, 5f, false) },
+                { "EAGLE",     new Pace(16f, 2.0f, 1.0f, 0.8f, 1.5f, 180f, 0.8f, 0.2f, 2f,  0.5f, 8f, true) },
+                { "SNAKE",     new Pace(6f,  1.8f, 0.6f, 0.8f, 1.0f, 90f,  0f,   0.4f, 2f,  0.3f, 24f, false) },
+                { "MEGALODON", new Pace(20f, 2.0f, 0.6f, 0.6f, 0.8f, 60f,  0f,   0.5f, 3f,  1f, 2.5f, false) },
+            };
+        }
+
+        /// <summary>One of the ape's two hands on the city: 0 free, 1 reaching, 2 holding.</summary>
+        private sealed class ApeHandState
+        {
+            public int state;
+            public Vector3 at, n;          // the hold and its face's normal
+            public Vector3 handAt;         // where the hand is while it reaches
+            public float open;             // how open the hand is, 0..1
+            public bool latched, found;
+            public ApeHoldKind kind;
+            public Vector3 gAt, gN1, gN2, gTip;   // the grip: point, surface and over normals, fingertip
+            public Vector3 gAvoid, gAvoidAt;     // a spot for the fingers to keep off
+        }
+
+        private readonly ApeHandState[] _apeH = { new ApeHandState(), new ApeHandState() };
+
+        /// <summary>The hand he hangs by.</summary>
+        private ApeHandState _apeMainHand => _apeH[Mathf.Clamp(_apeMain, 0, 1)];
+
+        /// <summary>A bite window's landing: seizes the civilian or man it touched (true when it took one).</summary>
+        private bool GripTake(SwingContact.Touch t)
+        {
+            if (t == null || (t.Civ == null && t.Man == null)) return false;
+            Vector3 way = t.vel.sqrMagnitude > 1e-4f ? t.vel.normalized : OwnWay();
+            Vector3 flat = way; flat.y = 0f;
+            flat = flat.sqrMagnitude > 1e-6f ? flat.normalized : OwnWay();
+            return Take(t.Civ, t.Man, t.at, way, flat);
+        }
+
+        /// <summary>A kick to the lens's field of view in degrees (less than 0 narrows it), kept
+        /// within 12 degrees either way.</summary>
+        private void Kick(float deg) { _kick = Mathf.Clamp(_kick + deg, -12f, 12f); }
+
+        private void FovKick(float deg) => Kick(deg);
+
+        // ---- Body-world bookkeeping ----
+        private const float BodyLens = 0.25f;       // chosen: how far the forward sweep's low end rides up, clearing kerbs
+        private float _bwImpactAt = -9f;
+        private float _bwJoltAt = -9f;
+        private readonly Dictionary<SwingGoreBody, float> _bwBodyAt = new Dictionary<SwingGoreBody, float>();
+
+        private sealed partial class ApeBody
+        {
+            /// <summary>True while he beats his chest.</summary>
+            public bool Beating => Time.time < _beatUntil;
+
+            /// <summary>A jolt of pain: full flinch, to the other side from the last.</summary>
+            public void Flinch() { _flinch = 1f; _flinchSide = -_flinchSide; }
+
+            /// <summary>Where hand i (0 left, 1 right) is.</summary>
+            public Vector3 Hand(int i) => _p != null ? _p.HandPos(i) : Vector3.zero;
+        }
+
+        private sealed partial class kt
+        {
+            public int side;    // which hand searches: 0 left, 1 right
+        }
+    }
+}

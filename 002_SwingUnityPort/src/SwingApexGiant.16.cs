@@ -250,7 +250,7 @@ namespace Swing.UnityPort
             float L = LensLength, H = Mathf.Max(0.5f, _body.Height);
             Frame fr = FrameOf(_form.name);
 
-            Camera cm = Camera.main;
+            Camera cm = UnityEngine.Camera.main;
             Vector3 cf = cm != null ? cm.transform.forward : _body.Forward;
             cf.y = 0f;
             cf = cf.sqrMagnitude > 0.0001f ? cf.normalized : Vector3.forward;
@@ -333,7 +333,7 @@ namespace Swing.UnityPort
             if (Time.unscaledTime < _lensSayAt) return;
             _lensSaid = _body;
             _lensSayAt = -1f;
-            Camera c = Camera.main;
+            Camera c = UnityEngine.Camera.main;
             if (c == null) return;
             Vector3 rel = c.transform.position - him;
             Say($"lens · {_form.name.ToLowerInvariant()} {view.ToString().ToLowerInvariant()}: its middle {lead:0.0} m ahead of him; wanted {D:0.0} m back of him, {camUp:0.0} m up; "

@@ -12,7 +12,7 @@ namespace Swing.UnityPort
         {
             float big = MegaScale, tail = 7.15f * big;
 
-            Camera cam = Camera.main;
+            Camera cam = UnityEngine.Camera.main;
             Vector3 lk = cam != null ? cam.transform.forward : _motor.transform.forward;
             Vector3 flat = new Vector3(lk.x, 0f, lk.z);
             // When the camera looks straight up or down its flat forward is near zero, so fall

@@ -507,7 +507,7 @@ namespace Swing.UnityPort
                 _root.SetPositionAndRotation(_dp, _rot);
                 _root.localScale = Vector3.one * (_S * scale);
                 SwingSharkBody.Swim(_pieces, _jaw, _ph, _swim, _bend, _wave);
-                Camera cam = Camera.main;
+                Camera cam = UnityEngine.Camera.main;
                 if (cam == null || _body == null) { return; }
                 Matrix4x4 mtx = Matrix4x4.TRS(_dp, _rot, Vector3.one * (_S * scale));
                 _mpb.SetFloat(IdPhase, _ph); _mpb.SetFloat(IdSwim, _swim); _mpb.SetFloat(IdBend, _bend);

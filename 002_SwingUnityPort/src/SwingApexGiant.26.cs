@@ -22,7 +22,8 @@ namespace Swing.UnityPort
                 Surface,
                 Dive,
                 Ridden,
-                Dead
+                Dead,
+                Glide
             }
         }
         public sealed class TakeSharkDrawer
@@ -74,7 +75,7 @@ namespace Swing.UnityPort
                 if (_skin == null || _of != mesh) { Drop(); _skin = new MegaSkin(mesh); _of = mesh; }
                 // When skinning is unavailable the unposed source mesh is drawn instead.
                 if (_skin.Ok) { _skin.Pose(stun, yw, ch, _gill, _pd, _pa, _ps); m = _skin.mesh; }
-                var cam = Camera.main;
+                var cam = UnityEngine.Camera.main;
                 Graphics.DrawMesh(m, body, bodyMat, 0, cam, 0, _mpb, ShadowCastingMode.Off, false);
                 // The jaw is placed relative to the body matrix, so it follows the body's
                 // position, rotation and scale.

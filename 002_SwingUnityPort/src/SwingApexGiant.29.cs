@@ -430,7 +430,7 @@ namespace Swing.UnityPort
             private void Flash(Vector3 at, float k, float size)
             {
                 _flashK = k;
-                Camera c = Camera.main;
+                Camera c = UnityEngine.Camera.main;
                 // The light is made only when something is to be lit. With k at CD0 or below, an
                 // existing light is just switched off.
                 if (_flash == null && k > CD0)

@@ -434,7 +434,7 @@ namespace Swing.UnityPort
         {
             get
             {
-                SwingPrimateBody y = SwingPrimateBody.Of(SwingPrimateBody.Kind.Gorilla);
+                SwingPrimateBody.Anatomy y = SwingPrimateBody.Of(SwingPrimateBody.Kind.Gorilla);
                 return y.kg * ApeS * ApeS * ApeS;
             }
         }
@@ -444,7 +444,7 @@ namespace Swing.UnityPort
         {
             get
             {
-                SwingPrimateBody y = SwingPrimateBody.Of(SwingPrimateBody.Kind.Gorilla);
+                SwingPrimateBody.Anatomy y = SwingPrimateBody.Of(SwingPrimateBody.Kind.Gorilla);
                 return y.trunkR * ApeS * ApeLineMost;
             }
         }

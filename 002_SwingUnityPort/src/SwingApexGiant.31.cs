@@ -17,7 +17,7 @@ namespace Swing.UnityPort
                 public float mastR0, mastR1;
             }
             public enum Mode { Climb, Haul, Roof, Fall, Gone, Drop }
-            private enum RideMove { None, Shudder, Grind, SwatFace, Buck, Shake, Roll, SwatRoof }
+            private enum RideMove { None, Shudder, Grind, SwatFace, Buck, Shake, Roll, SwatRoof, SwatRide }
 
             public static bool FightsRider = true;
             public static float FightK = 1f;

@@ -437,7 +437,7 @@ namespace Swing.UnityPort
 
             Vector3 Look()
             {
-                var c = Camera.main;
+                var c = UnityEngine.Camera.main;
                 var dir = c != null ? c.transform.forward : Forward;
                 // Look pitch is kept between slightly down and slightly up, so the head does not
                 // crane at extreme camera angles.

@@ -215,7 +215,7 @@ namespace Swing.UnityPort
 
         private struct ku { public Vector3 lineP, along, fn; public float lowY; }
 
-        private enum ApeHoldKind { Face, Ledge, Corner, Lamp, Sign, Tree, Mast }
+        private enum ApeHoldKind { Face, Ledge, Corner, Lamp, Sign, Tree, Mast, Smooth, Clew, Forearm, Pole }
 
         private struct ApeHoldAt { public Vector3 at, n; public ApeHoldKind kind; public int id; public float score; public bool across; }
 
@@ -231,7 +231,7 @@ namespace Swing.UnityPort
 
         private enum MgDo { None, Bite, Thrash }
 
-        private enum Phase { Man, Growing, Giant, Shrinking }
+        private enum Phase { Man, Growing, Giant, Shrinking, None, Off }
 
         private struct Plume { public Vector3 p, v, w; public Quaternion r; public float t, life, size, seed; public bool down; }
 

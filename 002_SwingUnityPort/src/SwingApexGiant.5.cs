@@ -30,7 +30,7 @@ namespace Swing.UnityPort
                 return false;
             search.t0 = Stopwatch.GetTimestamp();
             search.mask = EnvMask;
-            Camera cam = Camera.main;
+            Camera cam = UnityEngine.Camera.main;
             SwingWebSystem web = ApeWeb;
             search.aim = cam ? cam.ViewportPointToRay(new Vector3(0.5f, web ? web.aimViewportY : 0.55f, 0f)) : new Ray(search.from - search.ahead * 10f, search.ahead);
             search.right = Vector3.Cross(Vector3.up, search.ahead).normalized;

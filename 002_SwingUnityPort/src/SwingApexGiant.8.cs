@@ -281,7 +281,7 @@ namespace Swing.UnityPort
             if (car == null || car.root == null) { return; }
             // The car flies along the flat camera forward, falling back to his own forward when
             // there is no camera or it points straight down.
-            Vector3 away = Camera.main != null ? Camera.main.transform.forward : fwd; away.y = 0f; away = away.sqrMagnitude > 1e-4f ? away.normalized : fwd;
+            Vector3 away = UnityEngine.Camera.main != null ? UnityEngine.Camera.main.transform.forward : fwd; away.y = 0f; away = away.sqrMagnitude > 1e-4f ? away.normalized : fwd;
             float f = 520f * car.MassRatio;
             SwingLooseCars.GoLoose(car, away.x * f, away.z * f, PlungePullG * car.MassRatio, 3f, true);
             SwingLooseCars.AddLift(car, 260f);

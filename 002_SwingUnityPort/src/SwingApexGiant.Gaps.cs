@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Swing.UnityPort
 {
@@ -374,9 +375,9 @@ namespace Swing.UnityPort
         private Vector3 _rmDir;
         private float _rmLockUntil;
         private SwingAsk[] _row;
-        private Dictionary<int, float> _smBrokeAt;
+        private readonly Dictionary<int, float> _smBrokeAt = new Dictionary<int, float>();
         private float _smKerbSaid;
-        private Dictionary<int, float> _smKnockAt;
+        private readonly Dictionary<int, float> _smKnockAt = new Dictionary<int, float>();
         private float _smPostAt;
         private float _smSaidAt;
         private Vector3 _snAim;
@@ -813,5 +814,595 @@ namespace Swing.UnityPort
         {
             public int side;    // which hand searches: 0 left, 1 right
         }
+
+        // ---- The body against the world (SwingBodyWorld) ----
+        private readonly SwingBodyWorld.Pose _bwPose = new SwingBodyWorld.Pose();
+        private readonly List<SwingBodyWorld.Cap> _bwCaps = new List<SwingBodyWorld.Cap>();
+        private readonly SwingBodyWorld.Near _bwNear = new SwingBodyWorld.Near();
+        private readonly SwingBodyWorld.Near _bwNearStep = new SwingBodyWorld.Near();
+        private readonly List<Collider> _smSeen = new List<Collider>();
+        private readonly List<Collider> _smOff = new List<Collider>();
+
+        /// A thing small next to his body: he goes through it (breaking or knocking it) instead of
+        /// being stopped.
+        private bool PassesSmall(Collider c)
+        {
+            if (c == null || BwSmallS <= 0f || _body == null) return false;
+            var size = c.bounds.size;
+            return size.magnitude < 0.6f * Mathf.Max(1f, _body.Length) && size.y < Mathf.Max(0.5f, BwStep) * 2f;
+        }
+
+        /// SwingBodyWorld's small test: a small thing is kept for BwSmallFixed to break and his own
+        /// capsule stops colliding with it.
+        private bool SmallToBody(Collider c)
+        {
+            if (!PassesSmall(c)) return false;
+            if (!_smSeen.Contains(c)) _smSeen.Add(c);
+            if (_bwHisCap != null && !_smOff.Contains(c))
+            {
+                Physics.IgnoreCollision(_bwHisCap, c, true);
+                _smOff.Add(c);
+            }
+            return true;
+        }
+
+        /// Out of the giant phase his capsule collides with the small things again.
+        private void BwSmallOff(bool giant)
+        {
+            for (int i = _smOff.Count - 1; i >= 0; i--)
+            {
+                var c = _smOff[i];
+                if (giant && c != null && c.enabled && PassesSmall(c)) continue;
+                if (c != null && _bwHisCap != null) Physics.IgnoreCollision(_bwHisCap, c, false);
+                _smOff.RemoveAt(i);
+            }
+        }
+
+        // ---- The sea's megalodon: what the story reads and drives ----
+        public sealed partial class SeaMega
+        {
+            public Func<Vector3?> him;
+            public Func<Vector3> himVel;
+            public Action<float, bool> onHurt;   // (how hard, whether by him)
+            private string _beatenBy;
+            private MegaSkin _skin;
+            private float _showUntil = -1f;
+            private Vector3[] _route;
+            private float _routeStep, _depth;
+
+            public Transform Root => _root;
+            public float Length => _L;
+            public Vector3 Middle => _p;
+            public Vector3 Head => _p + FwdOf(_yaw) * (0.5f * _L);
+            public bool Ridden => _ridden;
+            public bool Dead => _dead;
+            public bool Beaten => _beaten;
+            public string BeatenBy => _beatenBy ?? "";
+            /// How far its mouth is under the sea's surface.
+            public float MouthUnder => Mathf.Max(0f, SwingOpenSea.SeaLevel - Head.y);
+            /// Dead and long enough down that it has gone to the bottom.
+            public bool Sunk => _dead && _deadT > 6f;   // chosen: six seconds of sinking
+
+            /// A megalodon on the route (points step metres apart), along metres in, depth under
+            /// the surface; at entry if given, heading fwd.
+            public static SeaMega Make(Transform set, Vector3[] route, float step, float along, float depth, Vector3? entry, Vector3 fwd)
+            {
+                if (route == null || route.Length == 0 || step <= 0f) return null;
+                var m = new SeaMega();
+                m._route = route;
+                m._routeStep = step;
+                m._s = along;
+                m._depth = depth;
+                m._S = Size;
+                m._L = 6f * Size;          // chosen: about 19 m at the default size
+                m._H = 0.2f * m._L;        // chosen
+                m._root = new GameObject("The man's megalodon (THE SEA)").transform;
+                if (set != null) m._root.SetParent(set, true);
+                Vector3 at = entry ?? m.PathAt(along);
+                at.y = SwingOpenSea.SeaLevel - depth;
+                m._p = at;
+                fwd.y = 0f;
+                m._yaw = fwd.sqrMagnitude > 1e-6f ? Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg : 0f;
+                m._dYaw = m._yaw;
+                m._root.position = at;
+                m._root.rotation = Quaternion.Euler(0f, m._yaw, 0f);
+                m._now = Time.time;
+                m.Go(Mode.Cruise);
+                return m;
+            }
+
+            /// The point along metres along its route (a loop).
+            private Vector3 PathAt(float along)
+            {
+                int n = _route.Length;
+                float u = Mathf.Repeat(along / _routeStep, n);
+                int i = Mathf.FloorToInt(u) % n;
+                return Vector3.Lerp(_route[i], _route[(i + 1) % n], u - Mathf.Floor(u));
+            }
+
+            /// The route point ahead metres in front of how far it has come; it moves on along the
+            /// route as it closes on that point.
+            private Vector3 Carrot(float ahead)
+            {
+                Vector3 at = PathAt(_s);
+                at.y = _p.y;
+                if ((at - _p).sqrMagnitude < ahead * ahead) _s += Mathf.Max(0f, _speed) * Time.deltaTime + 0.5f;
+                return PathAt(_s + ahead);
+            }
+
+            private static int SeaMask => _it != null ? _it.EnvMask : -5;
+
+            /// The sea's surface over p.
+            private static float Top(Vector3 p) => SwingOpenSea.SeaLevel;
+
+            /// The sea floor under p: the first thing down from the surface, or 40 m down.
+            private static float Bed(Vector3 p)
+            {
+                var from = new Vector3(p.x, SwingOpenSea.SeaLevel, p.z);
+                if (Physics.Raycast(from, Vector3.down, out RaycastHit h, 40f, SeaMask, QueryTriggerInteraction.Ignore)) return h.point.y;
+                return SwingOpenSea.SeaLevel - 40f;   // chosen: open water deep enough for any breach
+            }
+
+            /// Whether the ground at p stands above the surface (a shore, a pier, the rocks).
+            private static bool Land(Vector3 p)
+            {
+                var from = new Vector3(p.x, SwingOpenSea.SeaLevel + 60f, p.z);
+                return Physics.Raycast(from, Vector3.down, out RaycastHit h, 60f, SeaMask, QueryTriggerInteraction.Ignore);
+            }
+
+            /// Smoothstep of x clamped to 0..1.
+            private static float Rush = 30f;   // chosen: the speed it gives its all at, near three times its cruise
+
+            private static float S01(float x) { x = Mathf.Clamp01(x); return x * x * (3f - 2f * x); }
+
+            private void Go(Mode m)
+            {
+                mode = m;
+                _modeT = 0f;
+            }
+
+            /// Shows itself near the surface for secs seconds, then cruises on.
+            public void Show(float secs)
+            {
+                Go(Mode.Show);
+                _showUntil = Time.time + secs;
+            }
+
+            /// Breaches at him now, or ahead if he is nowhere.
+            public void Bring()
+            {
+                if (_dead) return;
+                Vector3? h = him != null ? him() : null;
+                Launch(h ?? _p + FwdOf(_yaw) * 30f, 0.35f * _L, h.HasValue);
+            }
+
+            /// Fills its bar, so the next step beats it.
+            public void FillHarm()
+            {
+                _harm = HarmMost;
+            }
+
+            public void Die()
+            {
+                if (_dead) return;
+                _dead = true;
+                _deadT = 0f;
+                _ridden = false;
+                Go(Mode.Dead);
+            }
+
+            public void Dispose()
+            {
+                if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
+                _root = null;
+                _dead = true;
+            }
+
+            /// One step of its life: the mode's motion, the bar, the pose and the draw.
+            public void Step(float dt)
+            {
+                if (_root == null || dt <= 0f) return;
+                _now = Time.time;
+                _modeT += dt;
+                switch (mode)
+                {
+                    case Mode.Dead: StepDead(dt); break;
+                    case Mode.Ridden: StepRidden(dt); break;
+                    case Mode.Air: StepAir(dt); break;
+                    case Mode.Plunge: StepPlunge(dt); break;
+                    default:
+                        if (mode == Mode.Show && _now >= _showUntil) Go(Mode.Cruise);
+                        // It keeps along the route; shown, it swims just under the surface.
+                        SwimTo(Carrot(2f * _L), Cruise, mode == Mode.Show ? 0.3f * _H + 1f : _depth, 1f, 2f, dt);
+                        break;
+                }
+                if (!_dead) StepHarm(dt);
+                Pose(dt);
+                _root.position = _p;
+                _root.rotation = Quaternion.Euler(0f, _yaw, 0f);
+                Draw();
+            }
+        }
+
+        public sealed partial class TowerApe
+        {
+            public float eagleBornAt = 2.5f;   // chosen: seconds into the fall off the crown when the eagle is born
+
+            /// Sets it on the roof's edge at perch, facing along the edge, for the shot of the eagles.
+            public void HostToRoof(Vector3 perch, Vector3 along)
+            {
+                mode = Mode.Roof;
+                if (_root == null) return;
+                _root.position = perch;
+                along.y = 0f;
+                if (along.sqrMagnitude > 1e-6f) _root.rotation = Quaternion.LookRotation(along.normalized, Vector3.up);
+            }
+        }
+
+        // ---- The giant gorilla's body: the Body calls and his holds on a face ----
+        private sealed partial class ApeBody
+        {
+            private SkinnedMeshRenderer Skin => _p != null && _p.Body != null ? _p.Body.Skin : null;
+
+            public override void Drive(Vector3 at, Vector3 vel, bool air, float dt)
+            {
+                if (_p == null) return;
+                _airFor = air ? _airFor + dt : 0f;
+                if (Time.time >= _faceUntil)
+                {
+                    // With no face set, he turns to where he is going once he is moving.
+                    var flat = new Vector3(vel.x, 0f, vel.z);
+                    if (flat.sqrMagnitude > 1f) _faceYaw = Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg;
+                    else _faceYaw = _p.Yaw;
+                }
+                _p.Drive(at, _faceYaw);
+            }
+
+            public override void Face(float yaw)
+            {
+                _faceYaw = yaw;
+                _faceUntil = Time.time + 0.1f;
+            }
+
+            public override void Grow(float size, bool real) { if (_p != null) _bake.Grow(Skin, _p.Feet, size, real); }
+
+            /// Move 3 beats his chest; any other move is a fist thrown forward.
+            public override void Act(int move)
+            {
+                if (move == 3)
+                {
+                    _beatUntil = Time.time + 2f;   // chosen: a two-second chest beat
+                    return;
+                }
+                Squash(0.3f);
+            }
+
+            public override void Die(Vector3 from)
+            {
+                _bake.Drop();
+                if (_p == null) return;
+                var sm = Skin;
+                if (sm != null) sm.forceRenderingOff = false;
+                _p.Undrive();
+                Vector3 o = Away(_p.Feet, from);
+                if (_p.Body != null) _p.Body.Die(o * 3f + Vector3.up, false, o);
+            }
+
+            public override void Gone(bool now)
+            {
+                _bake.Drop();
+                if (_p == null) return;
+                if (now) UnityEngine.Object.Destroy(_p.root.gameObject);
+                else SwingUnseen.PutAway(_p.root.gameObject, null);
+            }
+
+            /// On a face: feet where they stand, hands on holds a and b (null = reaching), facing
+            /// into the face, lead the hand that leads, grip how much weight the hands take.
+            public void Held(Vector3 feet, Vector3? a, Vector3? b, Vector3 na, Vector3 nb, int lead, float grip,
+                Vector3 vel, Vector3? face, float sway, float dt)
+            {
+                if (_p == null) return;
+                Vector3 n = face ?? na;
+                Fists(a, b);
+                _p.act = a.HasValue || b.HasValue ? SwingPrimate.Act.Climb : SwingPrimate.Act.Hang;
+                Vector3 into = -(lead == 0 ? na : lead == 1 ? nb : n);
+                into.y = 0f;
+                if (into.sqrMagnitude < 1e-6f) { into = -n; into.y = 0f; }
+                if (into.sqrMagnitude > 1e-6f) Face(Mathf.Atan2(into.x, into.z) * Mathf.Rad2Deg);
+                // Hands that carry his weight pull him in; a swaying body leans with the swing.
+                Crouch(0.3f * Mathf.Clamp01(grip));
+                Lean(sway * Mathf.Clamp(Vector3.Dot(vel, Vector3.Cross(Vector3.up, into.normalized)), -1f, 1f));
+                _p.Drive(feet, _faceYaw);
+                _airFor = 0f;
+            }
+
+            /// Beats his chest for secs seconds.
+            public void Beat(float secs)
+            {
+                _beatUntil = Time.time + Mathf.Max(0f, secs);
+                _beatPh = 0f;
+            }
+
+            /// Hanging by both hands from at, his chest to the face with normal n.
+            public void Hang(Vector3 at, Vector3 n)
+            {
+                Held(at + Vector3.down * Height, at, at, n, n, 0, 1f, Vector3.zero, n, 0f, 0f);
+                _p.act = SwingPrimate.Act.Hang;
+            }
+
+            /// Kicks off the face with normal n: hands off, turning away from it.
+            public void Kick(Vector3 n)
+            {
+                if (_p == null) return;
+                Fists(null, null);
+                _p.act = SwingPrimate.Act.Leap;
+                n.y = 0f;
+                if (n.sqrMagnitude > 1e-6f) Face(Mathf.Atan2(n.x, n.z) * Mathf.Rad2Deg);
+                Squash(0.5f);
+            }
+        }
+
+        /// How a form leaps off faces: the leap's strength over the cat's, how long it clings (s)
+        /// and how many faces in a chain (0: no limit). Tuned from the animal lab.
+        public sealed class WallLeaper
+        {
+            public float strength = 1f;
+            public float cling = 0.25f;
+            public int chain;
+        }
+
+        /// A hand's path from the shoulder: knots at times t through points p (shoulder-relative),
+        /// each with the velocity in and out (auto when not given), walked by Step.
+        private sealed class ApeArmPath
+        {
+            private const int Most = 8;
+            public readonly float[] t = new float[Most];
+            public readonly Vector3[] p = new Vector3[Most];
+            private readonly Vector3[] _vi = new Vector3[Most], _vo = new Vector3[Most];
+            private readonly bool[] _auto = new bool[Most];
+            public int n;
+            public float time;
+            public Vector3 at, vel;
+            public bool on, hold, drawn, lifted, setDown;
+            public float open, set, biasLeft;
+            public Vector3 bias;
+
+            public float End => n > 0 ? t[n - 1] : 0f;
+            public bool Done => time >= End;
+
+            /// A fresh path from at, moving at vel.
+            public void Start(Vector3 from, Vector3 v)
+            {
+                n = 0;
+                time = 0f;
+                on = true;
+                hold = false;
+                setDown = false;
+                set = 0f;
+                Knot(0f, from, v, v);
+                at = from;
+                vel = v;
+            }
+
+            public void Knot(float when, Vector3 point)
+            {
+                if (n >= Most) return;
+                t[n] = when;
+                n++;
+                Move(n - 1, point);
+            }
+
+            public void Knot(float when, Vector3 point, Vector3 vIn, Vector3 vOut)
+            {
+                if (n >= Most) return;
+                t[n] = when;
+                n++;
+                Move(n - 1, point, vIn, vOut);
+            }
+
+            /// Moves knot k to point, its velocities worked out from its neighbours.
+            public void Move(int k, Vector3 point)
+            {
+                if (k < 0 || k >= n) return;
+                p[k] = point;
+                _auto[k] = true;
+            }
+
+            public void Move(int k, Vector3 point, Vector3 vIn, Vector3 vOut)
+            {
+                if (k < 0 || k >= n) return;
+                p[k] = point;
+                _vi[k] = vIn;
+                _vo[k] = vOut;
+                _auto[k] = false;
+            }
+
+            private Vector3 VelAt(int k, bool outgoing)
+            {
+                if (!_auto[k]) return outgoing ? _vo[k] : _vi[k];
+                // The first and last knots of an auto path rest; inner ones take the chord.
+                if (k == 0 || k == n - 1) return Vector3.zero;
+                float span = t[k + 1] - t[k - 1];
+                return span > 1e-5f ? (p[k + 1] - p[k - 1]) / span : Vector3.zero;
+            }
+
+            /// Walks the path by dt: at and vel from the cubic between the knots either side.
+            public void Step(float dt)
+            {
+                time += dt;
+                if (n == 0) return;
+                if (n == 1 || time <= t[0]) { at = p[0]; vel = VelAt(0, true); return; }
+                if (time >= End) { at = p[n - 1]; vel = Vector3.zero; return; }
+                int k = 0;
+                while (k < n - 2 && time > t[k + 1]) k++;
+                float h = Mathf.Max(1e-5f, t[k + 1] - t[k]);
+                float u = Mathf.Clamp01((time - t[k]) / h);
+                Vector3 p0 = p[k], p1 = p[k + 1], m0 = VelAt(k, true) * h, m1 = VelAt(k + 1, false) * h;
+                float u2 = u * u, u3 = u2 * u;
+                at = (2f * u3 - 3f * u2 + 1f) * p0 + (u3 - 2f * u2 + u) * m0 + (-2f * u3 + 3f * u2) * p1 + (u3 - u2) * m1;
+                vel = ((6f * u2 - 6f * u) * p0 + (3f * u2 - 4f * u + 1f) * m0 + (-6f * u2 + 6f * u) * p1 + (3f * u2 - 2f * u) * m1) / h;
+            }
+        }
+
+        private readonly ApeArmPath[] _apeArm = { new ApeArmPath(), new ApeArmPath() };
+
+        /// The megalodon's own copy of its mesh, posed each frame: head turn, jaw, eyes, gills
+        /// and fins. The pose is kept; nothing is deformed on screen.
+        public sealed class MegaSkin
+        {
+            public readonly Mesh mesh;
+            public float head, jaw, eye;
+            public readonly float[] gill = new float[5], pd = new float[2], pa = new float[2], ps = new float[2];
+
+            public MegaSkin(Mesh src)
+            {
+                mesh = src != null ? UnityEngine.Object.Instantiate(src) : null;
+            }
+
+            public bool Ok => mesh != null;
+
+            public void Pose(float headK, float jawK, float eyeK, float[] gills, float[] finDown, float[] finAcross, float[] finSpread)
+            {
+                head = headK;
+                jaw = jawK;
+                eye = eyeK;
+                Copy(gills, gill);
+                Copy(finDown, pd);
+                Copy(finAcross, pa);
+                Copy(finSpread, ps);
+            }
+
+            private static void Copy(float[] from, float[] to)
+            {
+                if (from == null) return;
+                Array.Copy(from, to, Mathf.Min(from.Length, to.Length));
+            }
+        }
+
+        /// A second skinned renderer on the same bones as a source, with some parts left out (the
+        /// first-person body without its head).
+        public sealed class SkinTwin
+        {
+            private static readonly int IdMarkAbout = Shader.PropertyToID("_MarkAbout");   // chosen names
+            private static readonly int IdMarkScale = Shader.PropertyToID("_MarkScale");
+            private GameObject _go;
+            private SkinnedMeshRenderer _src;
+
+            public SkinnedMeshRenderer Of { get; private set; }
+            public bool Up => Of != null;
+            private Func<string, bool> _without;   // the parts the twin leaves out
+
+            public void Make(SkinnedMeshRenderer src, Transform parent, string name, ShadowCastingMode shadows, Func<string, bool> without)
+            {
+                if (src == null) { Drop(); return; }
+                if (Up && ReferenceEquals(_src, src)) return;
+                Drop();
+                _src = src;
+                _without = without;
+                _go = new GameObject(name);
+                _go.transform.SetParent(parent, false);
+                var r = _go.AddComponent<SkinnedMeshRenderer>();
+                r.sharedMesh = src.sharedMesh;
+                r.sharedMaterials = src.sharedMaterials;
+                r.bones = src.bones;
+                r.rootBone = src.rootBone;
+                r.shadowCastingMode = shadows;
+                Of = r;
+            }
+
+            /// Follows the source: offset from it, scaled, shown when on.
+            public void Pose(Vector3 offset, float scale, bool on)
+            {
+                if (!Up) return;
+                if (_src != null)
+                {
+                    _go.transform.position = _src.transform.position + offset;
+                    _go.transform.rotation = _src.transform.rotation;
+                }
+                _go.transform.localScale = Vector3.one * scale;
+                Of.enabled = on;
+            }
+
+            public void Drop()
+            {
+                if (_go != null) UnityEngine.Object.Destroy(_go);
+                _go = null;
+                _src = null;
+                Of = null;
+            }
+
+            /// Wound marks drawn on a body being scaled by s about a point stay where they were cut.
+            public static void ScaleMarks(MaterialPropertyBlock b, Vector3 about, float s)
+            {
+                if (b == null) return;
+                b.SetVector(IdMarkAbout, about);
+                b.SetFloat(IdMarkScale, s);
+            }
+        }
+
+        /// The megalodon form's body. The giant draws it itself (MegaAt, the drawer); this keeps
+        /// where it is, its heading, its size and what it last did.
+        private sealed class SharkBody : Body
+        {
+            private Vector3 _at;
+            private float _yaw;
+            private float _grow = 1f;
+            public int lastMove = -1;
+            public float actAt = -9f;
+            public bool dead, gone;
+
+            public SharkBody(Vector3 at, float yaw)
+            {
+                _at = at;
+                _yaw = yaw;
+            }
+
+            public override void Drive(Vector3 at, Vector3 vel, bool air, float dt)
+            {
+                _at = at;
+                var flat = new Vector3(vel.x, 0f, vel.z);
+                if (flat.sqrMagnitude > 1f) _yaw = Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg;
+            }
+
+            public override void Face(float yaw) { _yaw = yaw; }
+            public override void Grow(float size, bool real) { _grow = Mathf.Max(0.01f, size); }
+            public override void Act(int move) { lastMove = move; actAt = Time.time; }
+            public override void Die(Vector3 from) { dead = true; }
+            public override void Gone(bool now) { gone = true; }
+            // chosen: the drawn parts run from 2.9 behind to 3.2 ahead of the middle, about 1.2 high
+            public override float Height => 1.2f * MegaScale * _grow;
+            public override float Length => 6.1f * MegaScale * _grow;
+            public override Vector3 Middle => _at;
+            public override Vector3 Forward => FwdOf(_yaw);
+            public override Vector3 Jaws => _at + Forward * (3f * MegaScale * _grow) + Vector3.down * (0.3f * MegaScale * _grow);
+        }
+
+        private readonly List<Dropped> _falls = new List<Dropped>();            // people he let fall, until they land
+        private readonly Vector3?[] _apF = new Vector3?[2];                        // where each hand's fist path has it (null: at rest)
+        private readonly float[] _apO = new float[2];                              // how open each hand is on its path
+        private readonly List<Renderer> _feHeadParts = new List<Renderer>();      // the head's pieces, hidden in first person
+
+        /// How the current form leaps off faces, if it is one that does.
+        private WallLeaper LeaperNow => _form != null && WallLeapers.TryGetValue(_form.name, out WallLeaper wl) ? wl : null;
+
+        /// One striking part of the megalodon form: a capsule from a to b (body-local, unscaled) of
+        /// radius r, read live from where the shark is; the jaws widen as they gape.
+        private SwingContact.Part MegaPart(string name, SwingContact.Edge edge, SharkBody shark, Vector3 a, Vector3 b, float r, bool jaw = false)
+        {
+            var q = new mq { jaw = jaw, ewf = this, a = a, b = b, r = r, sb = shark };
+            return SwingContact.Custom(name, edge, q.ewg);
+        }
+
+        /// Every blow he has in the air stops counting: the contact windows of his body close.
+        private void DropStrikes()
+        {
+            if (_root != null) SwingContact.CloseAll(_root);
+        }
+
+        /// He stumbles: how hard (0..1) and the way he goes.
+        public static event Action<float, Vector3> Stumbled;
+
+        /// The plant with no glide to carry (as the callers that pass Vector3.zero).
+        private void ApeBlowPlant(float dt, int pins) => ApeBlowPlant(dt, pins, Vector3.zero);
     }
 }

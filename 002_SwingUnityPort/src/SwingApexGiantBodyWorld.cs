@@ -641,7 +641,7 @@ namespace Swing.UnityPort
 
         private void BwLensLast()
         {
-            var cam = Camera.main;
+            var cam = UnityEngine.Camera.main;
             if (cam == null || _motor == null || _body == null || ViewOf(_form.name) == View.First) return;
             int mask = _motor.environmentMask;
             // At least 0.12 m, and 1.6 times the near clip, so the near plane stays clear of

@@ -42,8 +42,8 @@ namespace Swing.UnityPort {
         public static float Across(Vector3 at, float dx, float dz) {
             // Each side probes up to 60, so Across is capped at 120 in these units.
             float ax = at.x * U, az = at.z * U, ay = at.y * U, away = 60f * U;
-            return (SwingCityBoxes.WalkerClearRun(ax, az, ay, dx, dz, away)
-                  + SwingCityBoxes.WalkerClearRun(ax, az, ay, -dx, -dz, away)) / U;
+            return (SwingCityBoxes.WalkerClearRun(ax, az, ay, dx, dz, away, 0f)
+                  + SwingCityBoxes.WalkerClearRun(ax, az, ay, -dx, -dz, away, 0f)) / U;
         }
         /// <summary>The longest clear way from here, found in eight directions because the spot may not be on an axis.</summary>
         public static float LongestRun(Vector3 at) {
@@ -52,7 +52,7 @@ namespace Swing.UnityPort {
             float best = 0f, ax = at.x * U, az = at.z * U, ay = at.y * U, away = 120f * U;
             for (int i = 0; i < 8; i++) {
                 float a = i * Mathf.PI / 4f;
-                best = Mathf.Max(best, SwingCityBoxes.WalkerClearRun(ax, az, ay, Mathf.Sin(a), Mathf.Cos(a), away) / U);
+                best = Mathf.Max(best, SwingCityBoxes.WalkerClearRun(ax, az, ay, Mathf.Sin(a), Mathf.Cos(a), away, 0f) / U);
             }
             return best;
         }

@@ -95,7 +95,7 @@ public static class SwingArmyTrucks {
     public static SwingVan Make(bool police, int id, Vector3 at, float yaw) {
         try {
             EnsureRunner();
-            SwingVan van = SwingVan.Create(_holder, police ? SwingVan.Kind.Police : SwingVan.Kind.Hero, id, new List<SwingOpponent>(0), null, SwingVan.Model.Swat);
+            SwingVan van = SwingVan.Create(_holder, police ? SwingVan.Kind.Police : SwingVan.Kind.Villain, id, new List<SwingOpponent>(0), null, SwingVan.Model.Swat);
             if (van == null || van.root == null) {
                 Debug.LogError("[SWING] army · truck · a truck could not be made (SwingVan.Create gave nothing)");
                 return null;
@@ -877,7 +877,7 @@ public static class SwingArmyTrucks {
         IReadOnlyList<SwingArmy.Slot> slots = SwingArmy.Slots;
         int waiting = 0;
         for (int i = 0; i < slots.Count; i++) {
-            if (slots[i].unit == unit && slots[i].state == SwingArmy.SlotState.Waiting)
+            if (slots[i].unit == unit && slots[i].state == SwingArmy.State.Waiting)
                 waiting++;
         }
         return waiting;

@@ -165,7 +165,7 @@ namespace Swing.UnityPort
             static void BuildBoats(Transform root)
             {
                 if (!_terOK) return;
-                var za = new Kit(true, false), zb = new Kit(true, false);
+                Kit za = new Kit(true, false), zb = new Kit(true, false);
                 var cs = new[] { new Color(0.2f, 0.36f, 0.3f), new Color(0.9f, 0.88f, 0.82f),
                                  new Color(0.58f, 0.16f, 0.13f), new Color(0.2f, 0.3f, 0.48f) };
                 float wy = _pondY;

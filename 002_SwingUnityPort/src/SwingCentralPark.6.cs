@@ -246,7 +246,7 @@ namespace Swing.UnityPort
             }
 
             // One limb mesh and three crown meshes, each its own draw.
-            EmitMesh(root, "ParkLimbs", mallC, mallI, Mat("ParkLimb", 0x67 << 16 | 0x51 << 8 | 0x3D, 1f, 0f), owned);
+            EmitMesh(root, "ParkLimbs", mallC, mallI, Mat("ParkLimb", 0x67 << 16 | 0x51 << 8 | 0x3D, 1f, 0f), owned, true);
             EmitMesh(root, "ParkCrownsWillow",  _willowV,  _willowI,
                      NightGreen(Mat("ParkLeafWillow",  0x8A << 16 | 0xA9 << 8 | 0x5C, 1f, 0f), 0x8A << 16 | 0xA9 << 8 | 0x5C, 0.50f), owned, true);
             EmitMesh(root, "ParkCrownsBlossom", _blossomV, _blossomI,

@@ -352,7 +352,7 @@ namespace Swing.UnityPort
         private SwingProceduralRig RigOf(Blaze b)
         {
             if (b == null) return null;
-            if (b.kind == Blaze.Kind.Bystander)
+            if (b.kind == Kind.Civ)
             {
                 SwingBystanders.Civ civ = b.civ;
                 if (civ == null || civ.mesh == null) return null;

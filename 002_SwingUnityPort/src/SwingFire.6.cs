@@ -13,7 +13,7 @@ namespace Swing.UnityPort
         {
             // Civilians are restored to their own materials when their blaze ends. Charred rivals
             // stay burnt and go to _burnt.
-            if (b.charred && b.kind == Kind.Civilian)
+            if (b.charred && b.kind == Kind.Civ)
             {
                 Uncharr(b);
             }
@@ -32,7 +32,7 @@ namespace Swing.UnityPort
                 // prop when it has one, and stuff otherwise.
                 object key = b.kind switch
                 {
-                    Kind.Civilian => b.civ,
+                    Kind.Civ => b.civ,
                     Kind.Opp => b.opp,
                     Kind.Stuff => b.prop != null
                         ? (object)b.prop
@@ -59,7 +59,7 @@ namespace Swing.UnityPort
             // box, actor and animal positions are used as they are.
             Vector3 at = b.kind == Kind.Stuff && b.box != null
                 ? b.box.bounds.center
-                : b.kind == Kind.Civilian && b.civ != null
+                : b.kind == Kind.Civ && b.civ != null
                     ? b.civ.chest / U
                     : b.kind == Kind.Opp && b.opp != null
                         ? b.opp.N[1].pos / U
@@ -189,8 +189,8 @@ namespace Swing.UnityPort
                     ? BurntOf(b.prop.burnStuff)
                     : b.stuff != null
                         ? BurntOf(b.stuff.stuff)
-                        : Burnt.Scorch)
-                : Burnt.Ash;
+                        : Burnt.Metal)
+                : Burnt.Flesh;
             for (int i = 0; i < b.rends.Length; i++)
             {
                 // Each material swap sits between a before and an after note so the replay records

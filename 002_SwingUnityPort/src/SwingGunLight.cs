@@ -504,7 +504,7 @@ namespace Swing.UnityPort
                         "FLASHLIGHT"
                     )
                         .And(
-                            SwingBtn.DPadDown
+                            SwingBtn.DPadDown, null, SwingGesture.Press
                         )
                     : SwingAsk.Press(
                         SwingBtn.None,

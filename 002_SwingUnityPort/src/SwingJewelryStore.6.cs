@@ -128,7 +128,7 @@ namespace Swing.UnityPort
                 for (float t = along; t < span; t += 1.05f)
                 {
                     var p = a + dir * t + Vector3.up * 0.006f;
-                    var seam = Quaternion.Euler(0, yaw, 0) * Vector3.right, run = Quaternion.Euler(0, yaw, 0) * Vector3.forward;
+                    Vector3 seam = Quaternion.Euler(0, yaw, 0) * Vector3.right, run = Quaternion.Euler(0, yaw, 0) * Vector3.forward;
                     // The two bars are offset sideways by ±0.11 and turned ±38° from the heading,
                     // so together they form a V pointing along the path.
                     for (int s = -1; s <= 1; s += 2) Box(_wayToHim, "Floor chevron", _glowTape,

@@ -1356,7 +1356,7 @@ namespace Swing.UnityPort
                         _segN.Add(toRoot.MultiplyVector(n));
                     Vector4 pl = planes[slab + side];
                     Vector3 normal = new Vector3(pl.x, pl.y, pl.z);
-                    Component owner = _mr != null ? (Component)_mr : this;
+                    Renderer owner = _mr != null ? _mr : GetComponent<Renderer>();
                     SwingAnatomySection.Cap(owner, _seg, _segN, 0, _seg.Count, normal, _faces, _faces, inside, false, 1);
                 }
                 // Merging is throttled to once every 0.3 seconds and only starts past 24 face

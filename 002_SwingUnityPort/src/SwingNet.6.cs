@@ -715,7 +715,7 @@ namespace Swing.UnityPort
                     case SwingNetCore.VEH_OPEN: // a plain van in the peer's paint
                         Color paint = new(((s.paint >> 16) & 0xff) / 255f, ((s.paint >> 8) & 0xff) / 255f, (s.paint & 0xff) / 255f);
                         bool mad = s.kind == 1;
-                        var van = SwingVan.Create(transform, mad ? SwingVan.Kind.Mad : SwingVan.Kind.Green,
+                        var van = SwingVan.Create(transform, mad ? SwingVan.Kind.Villain : SwingVan.Kind.Police,
                             mad ? 1 : 0, _noCrew, paint, SwingVan.Model.Swat);
                         model = van.root;
                         break;

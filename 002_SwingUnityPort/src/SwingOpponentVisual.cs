@@ -468,8 +468,8 @@ namespace Swing.UnityPort
             // Joint balls only move and are never rotated, since they are spheres.
             for (var i = 0; i < _joints.Length; i++) _joints[i].position = n[_jointNode[i]].pos / U;
 
-            var a = n[(int)SwingOpponent.J.HipC].pos;
-            var b = n[(int)SwingOpponent.J.Spine].pos;
+            var a = n[(int)SwingOpponent.J.Pelvis].pos;
+            var b = n[(int)SwingOpponent.J.Chest].pos;
             var d = b - a;
             var dlen = d.magnitude;
             // A degenerate (hip dead on the spine) bone would put NaN in the

@@ -253,7 +253,7 @@ namespace Swing.UnityPort
             }
             return t;
         }
-        public void Show(bool on, bool shadows)
+        public void Show(bool on, bool shadows = true)
         {
             // Renderers are only touched when visibility or shadows actually change.
             if (on == _shown && shadows == _shadows) return;
@@ -308,7 +308,7 @@ namespace Swing.UnityPort
         public float Span => sp.span * scale;
         public float Length => sp.len * scale;
 
-        public void Apply(in Pose p, int lod)
+        public void Apply(in Pose p, int lod = 0)
         {
             if (root == null) return;
             // An explicit rotation is renormalized first. A near-zero quaternion falls back to
@@ -521,7 +521,7 @@ namespace Swing.UnityPort
             _neck.k = neckOwn;
             // rest bow along the neck, scaled by the species' arch
             for (int i = 1; i < n; i++) { float u = _neck.at[i]; _neck.rest[i] = new Vector2(0, sp.neckArch * 4 * u * (1 - u) * k); }
-            _neck.Bow(arch);
+            _neck.Bow(arch, 0f);
 
             Vector3 dA = heading * (aLoc - _aLag);
             Vector3 dB = heading * (eLoc - _bLag);

@@ -201,7 +201,7 @@ namespace Swing.UnityPort {
 			if (_seatAt >= 0f && Time.unscaledTime >= _seatAt) {
 				_seatAt = -1f;
 				if (_car != null && _car.root != null && !SwingDriver.Active && SwingDriver.Instance != null)
-					SwingDriver.Instance.Enter(_car, driving: false);
+					SwingDriver.Instance.Enter(_car, seatNow: false);
 			}
 			if (Time.unscaledTime < _lookAt) return;
 			_lookAt = Time.unscaledTime + 1f;

@@ -266,7 +266,7 @@ namespace Swing.UnityPort
             r.health = Mathf.Clamp(share, 0.02f, 1f) * r.VillainMax;
             r.TowerKeep();
             // While he is in a giant form, its hurt mark follows the new health.
-            if (r._giant != GiantWhere.None) r._formHurt = r.health;
+            if (r._giant != Giant.None) r._formHurt = r.health;
         }
 
         // ================================================================
@@ -657,7 +657,7 @@ namespace Swing.UnityPort
         private bool TowerSwing(Vector3 to, bool air)
         {
             // A swing is tried only on the ground and only for targets at least 12 m away.
-            if (air || !MaySwing || Down || _giant != GiantWhere.None
+            if (air || !MaySwing || Down || _giant != Giant.None
                 || SwingSwim.Wet || Flat(to - Feet) < 12f) return false;
             _swingChase = false;
             _swingGoal = to;
@@ -713,9 +713,9 @@ namespace Swing.UnityPort
             // The arc is tested as two lines through a midpoint raised by apex + 1.2, each from
             // 1.5 above the ends; triggers are ignored.
             Vector3 h = Vector3.Lerp(a, b, 0.5f) + Vector3.up * (apex + 1.2f);
-            int m = Physics.DefaultRaycastLayers;
-            return !Physics.Linecast(a + Vector3.up * 1.5f, h, m, QueryTriggerInteraction.Ignore)
-                   && !Physics.Linecast(h, b + Vector3.up * 1.5f, m, QueryTriggerInteraction.Ignore);
+            int m = UnityEngine.Physics.DefaultRaycastLayers;
+            return !UnityEngine.Physics.Linecast(a + Vector3.up * 1.5f, h, m, QueryTriggerInteraction.Ignore)
+                   && !UnityEngine.Physics.Linecast(h, b + Vector3.up * 1.5f, m, QueryTriggerInteraction.Ignore);
         }
 
         private void Fly()

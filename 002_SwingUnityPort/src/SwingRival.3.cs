@@ -28,7 +28,7 @@ namespace Swing.UnityPort
             // from out past the wall, in toward the middle, just under the deck
             Vector3 start = new Vector3(c.x, deck, c.z) + away * 90f;
             // 95 m of reach against a 90 m start offset leaves 5 m to spare past the middle.
-            if (!Physics.Raycast(start, -away, out var hit, 95f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) return false;
+            if (!UnityEngine.Physics.Raycast(start, -away, out var hit, 95f, UnityEngine.Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) return false;
             Bounds b = _tw.tower;
             // Two metres of slack, so a hit exactly on the tower's surface still counts as inside
             // its bounds.
@@ -374,13 +374,13 @@ namespace Swing.UnityPort
             if (VillainMan != _dressedAs && _dressing == null && !SwingJobUnseen.Seen(Feet))
                 StartDressing();
             StepFormChange(ChangeDt);
-            if (_giant != GiantT.None) StepGiant(dt, aside);
-            bool show = !_hiddenDress && _giant == GiantT.None && !_giantDead && !TowerHides;
+            if (_giant != Giant.None) StepGiant(dt, aside);
+            bool show = !_hiddenDress && _giant == Giant.None && !_giantDead && !TowerHides;
             if (_between && !_hiddenDress && !_giantDead) show = true; // between forms he stays shown
             // Just after vanishing in the tower he stays shown at full swell for MostOfHim
             // seconds, so the flare covers his exit.
             if (_tw != null && _twAt == Tw.Gone && _twT < MostOfHim
-                && _giant == GiantT.None && !_hiddenDress && !_giantDead)
+                && _giant == Giant.None && !_hiddenDress && !_giantDead)
             {
                 show = true;
                 _swellK = 1f;
@@ -479,7 +479,7 @@ namespace Swing.UnityPort
         void VillainAway(string why, bool now = false)
         {
             if (_move != Move.None) EndMove(false);
-            if (_giant != GiantT.None) GiantGone(now);
+            if (_giant != Giant.None) GiantGone(now);
             if (now)
             {
                 FormChangeOff();
@@ -508,7 +508,7 @@ namespace Swing.UnityPort
             SwingApexBeasts.FoeWounds = Hard;
             if (aside != null)
             {
-                if (_act != Act.Chase || _move != Move.None || _giant != GiantT.None) VillainAway(aside);
+                if (_act != Act.Chase || _move != Move.None || _giant != Giant.None) VillainAway(aside);
                 _brawl = false;
                 return;
             }

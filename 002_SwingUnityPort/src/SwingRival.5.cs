@@ -131,7 +131,7 @@ namespace Swing.UnityPort
             SwingApexZones.Zone zAt = SwingApexZones.Of(Feet);
             Vector3 cage;
             // Only in these zones does he go looking for open ground, and only within 40 m of him.
-            if ((zAt == SwingApexZones.Zone.Normal || zAt == SwingApexZones.Zone.Park
+            if ((zAt == SwingApexZones.Zone.Street || zAt == SwingApexZones.Zone.Park
                 || zAt == SwingApexZones.Zone.Roof || zAt == SwingApexZones.Zone.Narrow)
                 && SwingApexGiant.RoomNear("CAT", Feet, 40f, out cage))
             {

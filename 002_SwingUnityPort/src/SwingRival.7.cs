@@ -124,13 +124,13 @@ namespace Swing.UnityPort
 
         public void Devoured()
         {
-            VillainAway("the shark", quiet: true);
+            VillainAway("the shark", now: true);
             SwingCombatWeb.ClearTarget(this);
             _devouredT = 20f;
             _respawnNear = true;
             // Stopping a taking here keeps StepTaken from calling Devoured a second time.
             _takenT = 0f;          // clears any taking in progress
-            ClearCorpse(force: false);
+            ClearCorpse(now: false);
             mode = "approach";
             vel = Vector3.zero;
             hitT = punchT = staggerT = 0f;
@@ -369,7 +369,7 @@ namespace Swing.UnityPort
                 _rivalEnabledApplied = fielded;
                 if (!fielded)
                 {
-                    VillainAway("switched off", quiet: true);
+                    VillainAway("switched off", now: true);
                     SwingCombatWeb.ClearTarget(this);
                     mode = "approach"; hitT = punchT = staggerT = 0f; vel = Vector3.zero;
                 }

@@ -437,12 +437,12 @@ namespace Swing.UnityPort
                             SwingSfx.Scene("zip_line", lineGrab, 0.8f, 9f, 22000f);
                             if (p.who == 1)
                             {
-                                this.SavedClerk = true;
+                                SavedClerk = true;
                                 return;
                             }
                             if (p.who == 2)
                             {
-                                this.SavedCustomer = true;
+                                SavedCustomer = true;
                                 return;
                             }
                         }
@@ -463,7 +463,7 @@ namespace Swing.UnityPort
                             p.step = 4;
                             p.since = this._t;
                             p.from = p.a.Feet;
-                            p.dropTo = SwingStoreFire.GroundClear(p.from + SwingStoreFire.Flat(line).normalized * 0.4f);
+                            p.dropTo = GroundClear(p.from + SwingStoreFire.Flat(line).normalized * 0.4f);
                         }
                         break;
                     }
@@ -496,16 +496,16 @@ namespace Swing.UnityPort
                     {
                         p.step = 6;
                         p.since = this._t;
-                        Vector3 bottom = SwingStoreFire.GroundClear(SwingJewelryStore.LineBottom);
+                        Vector3 bottom = GroundClear(SwingJewelryStore.LineBottom);
                         if (p.who == 1)
                         {
                             // The clerk and the customer walk to different places on the pavement,
                             // 1.2 and 1.3 m apart along the street, so they don't overlap.
-                            p.pave = SwingStoreFire.GroundClear(bottom - this._out * 1.4f - this._street * 1.2f);
+                            p.pave = GroundClear(bottom - this._out * 1.4f - this._street * 1.2f);
                         }
                         else if (p.who == 2)
                         {
-                            p.pave = SwingStoreFire.GroundClear(bottom - this._out * 1.6f + this._street * 1.3f);
+                            p.pave = GroundClear(bottom - this._out * 1.6f + this._street * 1.3f);
                         }
                         p.p.Release(0.7f);
                         p.p.hunch = 1f;
@@ -602,15 +602,15 @@ namespace Swing.UnityPort
         {
             if (p.who == 1)
             {
-                this.SavedClerk = false;
+                SavedClerk = false;
             }
             else if (p.who == 2)
             {
-                this.SavedCustomer = false;
+                SavedCustomer = false;
             }
             else
             {
-                this.SavedFour = false;
+                SavedFour = false;
             }
             if (this._onLine == p)
             {
@@ -665,7 +665,7 @@ namespace Swing.UnityPort
             this._crashed = true;
             this.Earn(3);
             Transform crashBeam = SwingJewelryStore.CrashBeam;
-            Pose crashBeamDown = SwingJewelryStore.CrashBeamDown;
+            var crashBeamDown = SwingJewelryStore.CrashBeamDown;
             Vector3 pos = ((crashBeam != null) ? crashBeam.position : this.Me());
             SwingSfx.Scene("impact_wood", pos, 1.5f, 10f, 22000f);
             SwingSfx.Scene("fire_catch", pos, 1f, 8f, 22000f);
@@ -830,13 +830,13 @@ namespace Swing.UnityPort
                 this.Save(four);
                 return;
             }
-            this.LeftFour = true;
+            LeftFour = true;
             this.Leave(four, "his answer: \"" + SwingStoreFire.Answers[1] + "\"");
         }
 
         private void Save(SwingStoreFire.Person f)
         {
-            this.SavedFour = true;
+            SavedFour = true;
             f.fate = SwingStoreFire.Fate.Saved;
             f.since = this._t;
             f.step = 0;

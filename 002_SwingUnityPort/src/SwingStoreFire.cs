@@ -234,7 +234,7 @@ namespace Swing.UnityPort
         {
             // A second start is refused until Strike has reset the act, so one already running or
             // over isn't rebuilt under the player.
-            if (_beat != Beat.None)
+            if (_beat != Beat.Idle)
             {
                 Debug.Log("[SWING] store fire · Begin: it's " + (Over ? "over already" : "on already") + " (Strike first, for it again)");
                 return;
@@ -346,7 +346,7 @@ namespace Swing.UnityPort
             {
                 if (Keyboard.current != null && Keyboard.current.f10Key.wasPressedThisFrame) Watch();
             }
-            if (_beat == Beat.None) return;
+            if (_beat == Beat.Idle) return;
             if (!SwingJewelryStore.Ready)
             {
                 Debug.Log("[SWING] store fire · the store's gone: struck");
@@ -409,7 +409,7 @@ namespace Swing.UnityPort
         void LateUpdate()
         {
             SeeInThere();
-            if (_beat == Beat.None) return;
+            if (_beat == Beat.Idle) return;
             bool proof;
             // While the tease runs he is always fireproof, and any pending scorch pulse is
             // dropped.

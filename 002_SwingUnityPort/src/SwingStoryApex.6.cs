@@ -242,9 +242,9 @@ namespace Swing.UnityPort
             {
                 if (jet[0].gun == null) return;
                 jet[0].point.position = jet[0].gun.transform.position - jet[0].heading.normalized;
-                StartCoroutine(JetPass());
+                StartCoroutine(JetPass(jet[0]));
                 if (Vector3.Distance(jet[0].point.position, _motor.transform.position + up * 1.7f) < 150f)
-                    SwingSubtitles.Caption("IIIIIIIIIIII");
+                    SwingSubtitle.Say("", "IIIIIIIIIIII", 1.2f);
             } });
             cues.Add(new SwingCutscene.Cue { at = 10.95f, note = "the glass", sound = true, act = () =>
             {

@@ -234,7 +234,7 @@ namespace Swing.UnityPort
         private static readonly List<CV> _clipB = new List<CV>();
         private const float FrameAspect = 1.7777778f; // chosen: a 16:9 frame
         private const float RocksT1 = 3f; // chosen: seconds of the first rocks shot
-        private float _model;
+        private GameObject _model; // the film jet's generated template
         private const float FighterJetDim = 17f; // chosen: metres of a fighter
         private const float MaxJetDim = 20f; // chosen: metres at most
         private readonly List<Bounds> _roofs = new List<Bounds>();
@@ -372,7 +372,20 @@ namespace Swing.UnityPort
             public float speed, tClose, half, fireLeft, fireNext;
             public bool atHim, fired, heard;
             public GameObject gun;
-            public Transform point;
+            private Transform _point;
+            // The spot a metre behind the film jet, made under it the first time it is asked for.
+            public Transform point
+            {
+                get
+                {
+                    if (_point == null && gun != null)
+                    {
+                        _point = new GameObject("jet point").transform;
+                        _point.SetParent(gun.transform, false);
+                    }
+                    return _point;
+                }
+            }
             public float began;
             public Vector3 heading;
         }
@@ -721,5 +734,93 @@ namespace Swing.UnityPort
         }
 
         public static readonly Config cfg = new Config();
+
+        // ---- the tower film's helpers, the reveal's film, the dam beam's hum ----------------
+
+        // Keeps a shot level with the ape: at the shot's first frame the eye is raised by however
+        // far the ape has risen since the film was planned, and held there for the shot.
+        private void Interlace(SwingCutscene.Shot s)
+        {
+            if (_ape == null) return;
+            ApeSpan(out Vector3 planned, false);
+            float? rise = null;
+            s.keep = (eye, look, fov) =>
+            {
+                if (rise == null)
+                {
+                    Vector3 now = planned;
+                    if (_ape != null) ApeSpan(out now, false);
+                    rise = now.y - planned.y;
+                }
+                return eye + Vector3.up * rise.Value;
+            };
+        }
+
+        // The film jet screams on past along its heading until the glass cue hides it (or 3 s).
+        private System.Collections.IEnumerator JetPass(Jet j)
+        {
+            Vector3 dir = j.heading.sqrMagnitude > 1e-6f ? j.heading.normalized : Vector3.forward;
+            float end = Time.time + 3f; // chosen: seconds at most
+            while (j.gun != null && j.gun.activeSelf && Time.time < end)
+            {
+                j.gun.transform.position += dir * (JetSpeed * Time.deltaTime);
+                yield return null;
+            }
+        }
+
+        // The reveal's film: the ape shrinking from his eyes, the blend from its chest onto the
+        // man's head, then in on the man as he stands. Its end is RevealOver; with no figure to
+        // frame there is no film and StepReveal runs the reveal on its own clock.
+        private void PlayReveal()
+        {
+            if (_ape == null || _ape.Primate == null || _motor == null) return;
+            Vector3 up = Vector3.up;
+            Vector3 side = Vector3.Cross(_revealOut, up).normalized;
+            RevealScene rs = new RevealScene { owner = this, up = up, man = _revealMan };
+            rs.head0 = _revealMan + up * 1.9f;
+            rs.head = rs.ManHead;
+            rs.eyeH = _revealStand + up * 1.7f;
+            Vector3 chest = rs.ApeChest();
+            // Chosen offsets: the opening from his side of the crown, off to one side; the
+            // close shots from in front of the man, who faces back toward him.
+            rs.openingOffset = Clear(chest - _revealOut * 14f + side * 9f + up * 2f, chest) - chest;
+            rs.e2 = chest + rs.openingOffset;
+            rs.near = -_revealOut * 3.2f + side * 1.6f + up * 0.2f;
+            rs.e3 = rs.head0 + rs.near;
+            rs.e4 = rs.head0 - _revealOut * 1.6f + side * 0.5f;
+            float span = ApeSpan(out Vector3 _, false);
+
+            List<SwingCutscene.Shot> shots = new List<SwingCutscene.Shot>(4);
+            List<SwingCutscene.Cue> cues = new List<SwingCutscene.Cue>(2);
+            SwingCutscene.Shot r1 = Shot(0f, 1.9f, rs.eyeH, rs.eyeH, chest, FovFor(span, (chest - rs.eyeH).magnitude, 0.6f, 30f, 60f), "IT, FROM WHERE HE STANDS", 0.05f);
+            r1.lookOn = rs.ApeChest;
+            shots.Add(r1);
+            SwingCutscene.Shot r2 = Shot(1.9f, 4f - 1.9f, rs.e2, rs.e2, chest, FovFor(span, rs.openingOffset.magnitude, 0.6f, 30f, 60f), "IT SHRINKS", 0.04f);
+            r2.eyeOn = rs.BlendEye;
+            r2.lookOn = rs.BlendHead;
+            r2.focusOn = rs.BlendHead;
+            r2.fovTo = 34f; // chosen: the lens a man's head and shoulders take at the near offset
+            shots.Add(r2);
+            SwingCutscene.Shot r3 = Shot(4f, 6.6f - 4f, rs.e3, rs.e3, rs.head0, 34f, "THE MAN", 0.03f);
+            r3.eyeOn = rs.PullIn;
+            r3.lookOn = rs.HeadLow;
+            r3.focusOn = rs.head;
+            shots.Add(r3);
+            SwingCutscene.Shot r4 = Shot(6.6f, 1.6f, rs.e4, rs.e4, rs.head0, 30f, "HIS FACE", 0.02f);
+            r4.eyeOn = rs.CloseEye;
+            r4.lookOn = rs.HeadLower;
+            r4.focusOn = rs.head;
+            shots.Add(r4);
+            cues.Add(new SwingCutscene.Cue { at = HoleBank, note = "the change's whoosh", sound = true, act = rs.Whoosh });
+            _film = SwingCutscene.Play("THE TOWER · THE REVEAL", shots, cues, null, rs.Look, RevealOver, null)
+                .Fades(0.35f, FinHoldFor).Exposed();
+        }
+
+        // The receiver's hum while its beam is powered at the dam's end. Runs every frame so the
+        // loop fades away once the power or the part is gone.
+        private void StepBeam()
+        {
+            SwingSfx.LoopAt("substation_hum", ReceiverPowered ? 0.6f : 0f, SwingDam.ReceiverSwitch, 30f, 1f, 0.5f); // chosen level
+        }
     }
 }

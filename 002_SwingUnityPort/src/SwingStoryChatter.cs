@@ -27,7 +27,7 @@ namespace Swing.UnityPort
         {
             if (Time.time < _quietUntil) return;
             SwingSfx.Scene("bark_" + Side(police) + "_" + what,
-                at + Vector3.up * 1.6f, scale, 9f, distance: 22000f);
+                at + Vector3.up * 1.6f, scale, 9f, cutoff: 22000f);
             _quietUntil = Time.time + 1.1f;
         }
 
@@ -87,7 +87,7 @@ namespace Swing.UnityPort
             var t = Time.time;
             if (t < _quietUntil || (!now && t < _allyNext)) return false;
             SwingSfx.Scene("bark_ally_" + moment, at + Vector3.up * 1.6f,
-                1.7f, 9f, distance: 22000f);
+                1.7f, 9f, cutoff: 22000f);
             _quietUntil = t + 1.8f;
             _allyNext = t + Random.Range(8f, AllyGapMax);
             return true;

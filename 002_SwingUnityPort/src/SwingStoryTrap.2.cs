@@ -13,7 +13,7 @@ namespace Swing.UnityPort
             float dt = Time.deltaTime;
             StepRing();
 
-            if (_phase == Phase.Off)
+            if (_phase == Phase.Idle)
             {
                 if (_lingerUntil > Time.unscaledTime)
                     SwingFade.Set(FadeOwner, Mathf.Clamp01((_lingerUntil - Time.unscaledTime) / 0.35f), false, false);

@@ -450,7 +450,7 @@ namespace Swing.UnityPort
             {
                 // When no way has been recorded, the default value, the wall reads as melted
                 // through.
-                return (_gaveWay != default(Way) ? _gaveWay : Way.Melt) switch
+                return (_gaveWay != default(Way) ? _gaveWay : Way.Melted) switch
                 {
                     Way.Shot => "shot through",
                     Way.Fists => "smashed through",

@@ -152,7 +152,7 @@ namespace Swing.UnityPort
                 if (_cells[i] != null) _cells[i].enabled = false;
             }
             for (int i = 0; i < _stars.Count; i++)
-                if (_stars[i].go != null) _stars[i].go.gameObject.SetActive(false);
+                if (_stars[i].slot != null) _stars[i].slot.gameObject.SetActive(false);
             _webs.Clear(); _trees.Clear();
             var pane = _glass.GetComponent<MeshRenderer>();
             if (pane != null) pane.enabled = false;
@@ -464,9 +464,9 @@ namespace Swing.UnityPort
             Vector3 at = _panel != null ? _panel.position + Vector3.up : _glass.position;
             for (int i = 0; i < _alarms.Count; i++)
             {
-                Light l = _alarms[i].l;
+                Light l = _alarms[i].light;
                 if (l == null) continue;
-                l.intensity = 1.6f + 0.45f * Mathf.Sin(_offT * 2.2f + _alarms[i].phase);
+                l.intensity = 1.6f + 0.45f * Mathf.Sin(_offT * 2.2f + _alarms[i].baseI);
                 // As k rises, the alarm lights flicker from red to blue more often.
                 bool flick = k > 0f && Mathf.PerlinNoise(_offT * 17f, i * 3.1f) < k;
                 l.color = flick ? new Color(0.4f, 0.6f, 1f) : new Color(1f, 0.2f, FuelHeat);

@@ -25,6 +25,7 @@ namespace Swing.UnityPort
             Off,
             Drive,
             Walk,
+            Street,     // on foot outside the zoo: no zoo bed, like Drive
             Yard,
             Dark,
             Hunt,

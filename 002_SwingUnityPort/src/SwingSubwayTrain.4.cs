@@ -482,19 +482,19 @@ namespace Swing.UnityPort {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Spawn() {
             // Only one instance is ever made. DontDestroyOnLoad keeps it across later scenes.
-            if (Object.FindAnyObjectByType<SwingSubwayTrain>()) {
+            if (UnityEngine.Object.FindAnyObjectByType<SwingSubwayTrain>()) {
                 return;
             }
 
             GameObject go = new GameObject("~SwingSubwayTrain");
-            Object.DontDestroyOnLoad(go);
+            UnityEngine.Object.DontDestroyOnLoad(go);
             go.AddComponent<SwingSubwayTrain>();
         }
 
         void FixedUpdate() {
             if (_rigs.Count == 0) return;
             if (!_motor) {
-                _motor = Object.FindAnyObjectByType<SwingPlayerMotor>();
+                _motor = UnityEngine.Object.FindAnyObjectByType<SwingPlayerMotor>();
                 _rb = _motor ? _motor.GetComponent<Rigidbody>() : null;
             }
             if (!_cam) {
@@ -593,7 +593,7 @@ namespace Swing.UnityPort {
             if (r == null || !r.root) return;
             SwingSfx.Subway("subway_arrive", new Vector3(r.origin.x, r.floorY + 12f, r.origin.z - _sign * r.hallHalfD) / U, 24f);
             // About 35% of turns add a screech 0.3 to 1.3 s later. -1 means none is due.
-            _screechAt = Random.value < 0.35f ? Time.time + Random.Range(0.3f, 1.3f) : -1f;
+            _screechAt = UnityEngine.Random.value < 0.35f ? Time.time + UnityEngine.Random.Range(0.3f, 1.3f) : -1f;
         }
 
         void HeardLoops() {

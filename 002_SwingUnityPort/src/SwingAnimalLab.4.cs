@@ -15,7 +15,7 @@ namespace Swing.UnityPort
         internal void DrawMarks()
         {
             Camera cam = Camera.main;
-            if (cam == null || _stage != Stage.Ready || _move != Move.Idle) return;
+            if (cam == null || _stage != Stage.Ready || _move != Move.None) return;
             float k = SwingUI.K, w = Mathf.Max(1.5f, Mathf.Round(2f * k)), wb = Mathf.Max(2f, Mathf.Round(3f * k));
             if (!GL3.Begin()) return;
             string legendV;
@@ -392,19 +392,19 @@ namespace Swing.UnityPort
                 picks = () => spotNames, pick = () => _spotPick, setPick = i => _spotPick = i, go = Go });
             _items.Add(new Item { kind = Kind.Num, label = "people to strike",
                 about = "The street's own, standing on their marks in front of him. One down a while out of his sight is back on his mark.",
-                num = () => _people, setNum = v => { _people = (int)v; SwingLab.People = _people; }, min = 0, max = 8, step = 1, show = v => ((int)v).ToString(CultureInfo.InvariantCulture) });
+                num = () => _peopleN, setNum = v => { _peopleN = (int)v; SwingLab.People = _peopleN; }, min = 0, max = 8, step = 1, show = v => ((int)v).ToString(CultureInfo.InvariantCulture) });
             _items.Add(new Item { kind = Kind.Act, label = "everyone back on their marks", actText = "RESET THE GROUND",
                 act = ResetGround, about = "Under a black: him where the ground puts him, the people stood up again." });
 
             _items.Add(new Item { kind = Kind.Head, label = "WATCH" });
             _items.Add(new Item { kind = Kind.Pick, label = "watch",
                 about = "Whose body is read and drawn, and the orbit follows: his giant, or any animal near him (the zoo's, the city's).",
-                picks = WatchNames, pick = () => _watch, setPick = i => SetWatch(i) });
+                picks = WatchNames, pick = () => _watchList.IndexOf(_watch) + 1, setPick = i => SetWatch(i) });
 
             _items.Add(new Item { kind = Kind.Head, label = "TIME" });
             _items.Add(new Item { kind = Kind.Pick, label = "speed",
                 about = "The game's own clock, the whole world with him. {LT|[} slower, {RT|]} faster, here or in play.",
-                picks = () => SwingType.Speeds, pick = () => _speed, setPick = i => SetSpeed(i) });
+                picks = () => SpeedNames, pick = () => _speed, setPick = i => SetSpeed(i) });
             _items.Add(new Item { kind = Kind.Act, label = "a frame on", actText = "ONE FRAME",
                 act = FrameOn, about = "Stopped: a sixtieth of a second on, then stopped again." });
 
@@ -414,11 +414,11 @@ namespace Swing.UnityPort
                 on = () => _orbit, setOn = v => SetOrbit(v) });
             _items.Add(new Item { kind = Kind.Num, label = "angle round it",
                 about = "0 behind it, 90 its right side, 180 head on. It turns with it.",
-                num = () => _angle, setNum = v => _angle = v, min = -180, max = 180, step = 5, show = v => Mathf.RoundToInt(v) + "°" });
+                num = () => _orbitAngle, setNum = v => _orbitAngle = v, min = -180, max = 180, step = 5, show = v => Mathf.RoundToInt(v) + "°" });
             _items.Add(new Item { kind = Kind.Num, label = "height", about = "Degrees over level, looking down at it.",
-                num = () => _height, setNum = v => _height = v, min = -15, max = 85, step = 1, show = v => Mathf.RoundToInt(v) + "°" });
+                num = () => _orbitHeight, setNum = v => _orbitHeight = v, min = -15, max = 85, step = 1, show = v => Mathf.RoundToInt(v) + "°" });
             _items.Add(new Item { kind = Kind.Num, label = "distance", about = "In its own lengths.",
-                num = () => _lengths, setNum = v => _lengths = v, min = 0.4f, max = 6f, step = 0.05f, show = v => v.ToString("0.00", CultureInfo.InvariantCulture) });
+                num = () => _orbitDist, setNum = v => _orbitDist = v, min = 0.4f, max = 6f, step = 0.05f, show = v => v.ToString("0.00", CultureInfo.InvariantCulture) });
 
             _items.Add(new Item { kind = Kind.Head, label = "WHAT'S DRAWN" });
             string[] aboutD = {

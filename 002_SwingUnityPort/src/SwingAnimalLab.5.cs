@@ -147,7 +147,7 @@ namespace Swing.UnityPort
             {
                 i += d;
                 if (i < 0 || i >= _items.Count) return;   // top and bottom stop
-                if (_items[i].kind != Kind.Line) { _sel = i; return; }
+                if (_items[i].kind != Kind.Head) { _sel = i; return; }
             }
         }
 
@@ -157,11 +157,11 @@ namespace Swing.UnityPort
             // Finds the next section line after the selection, then the first real setting under
             // it. If there is none, it falls back to the first real setting in the list.
             for (int i = _sel + 1; i < _items.Count; i++)
-                if (_items[i].kind == Kind.Line)
+                if (_items[i].kind == Kind.Head)
                     for (int j = i + 1; j < _items.Count; j++)
-                        if (_items[j].kind != Kind.Line) { _sel = j; return; }
+                        if (_items[j].kind != Kind.Head) { _sel = j; return; }
             for (int i = 0; i < _items.Count; i++)   // bounded : one lap
-                if (_items[i].kind != Kind.Line) { _sel = i; return; }
+                if (_items[i].kind != Kind.Head) { _sel = i; return; }
         }
 
         // Left/Right on a setting. Dials step anywhere (Shift ten steps, held arrows run) ;
@@ -247,7 +247,7 @@ namespace Swing.UnityPort
                 // Each wheel notch scrolls two rows, whatever the wheel delta's size.
                 if (wheel != 0f) _scrollTo -= Mathf.Sign(wheel) * L.rowH * 2f;
                 int hover = RowAt(L, scr);
-                if (moved && hover >= 0 && _items[hover].kind != Kind.Line) _sel = hover;   // ONLY real movement brings the pointer over a row
+                if (moved && hover >= 0 && _items[hover].kind != Kind.Head) _sel = hover;   // ONLY real movement brings the pointer over a row
                 if (ms.leftButton.wasPressedThisFrame)
                 {
                     // The footer buttons are tested before tabs and rows. A click on one does only
@@ -257,7 +257,7 @@ namespace Swing.UnityPort
                     if (_askPlayR.Contains(scr)) { ToPlay(); return; }
                     int ti = TabAt(L, scr);
                     if (ti >= 0) { SetTab(ti); return; }
-                    if (hover >= 0 && _items[hover].kind != Kind.Line)
+                    if (hover >= 0 && _items[hover].kind != Kind.Head)
                     {
                         _sel = hover;
                         var it = _items[hover];
@@ -532,7 +532,7 @@ namespace Swing.UnityPort
             float k = L.k;
             float pad = Mathf.Round(18f * k);
             var snapped = SwingBox.Snap(box);
-            if (it.kind == Kind.Line)
+            if (it.kind == Kind.Head)
             {
                 SwingType.Caps(new Rect(box.x + Mathf.Round(4f * k), box.y + Mathf.Round(8f * k),
                     box.width, box.height - Mathf.Round(8f * k)), it.label, 27f, SwingUI.Paper, TextAnchor.MiddleLeft);

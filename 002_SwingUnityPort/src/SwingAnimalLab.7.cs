@@ -347,7 +347,7 @@ namespace Swing.UnityPort
         private void StepPick()
         {
             // Nothing is picked while he is moving between spots.
-            if (_move != Move.Settled) return;
+            if (_move != Move.None) return;
             // A remake asked for by RemakeSoon, once its moment has come.
             if (_remakeAt > 0f && Time.unscaledTime > _remakeAt) { _remakeAt = -1f; SwingApexGiant.LabRemake(); }
             if (_want == null || _pickedFor == _want || Time.unscaledTime < _pickAt) return;

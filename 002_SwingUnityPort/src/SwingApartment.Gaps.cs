@@ -101,7 +101,10 @@ namespace Swing.UnityPort
         /// <summary>Queues one plan box for a flat's build and counts it.</summary>
         private static void AddFlatBox(List<object> into, RoomFlat fl, Dictionary<string, object> box)
         {
+            // A new gathering (an empty list) starts the flat's items afresh.
+            if (into.Count == 0) fl.data.items.Clear();
             into.Add(box);
+            fl.data.items.Add(box);
             fl.boxes++;
         }
 
@@ -110,9 +113,14 @@ namespace Swing.UnityPort
         {
             public Vector3 src;
             public SwingApartmentLights lights;
-            public int bxm;
+            /// <summary>How many boxes BuildFlatBoxes makes for the flat: the count it settled on.</summary>
+            public int bxm => generatedBoxCount;
             public int generatedBoxCount;
             public float dFh;
+            /// <summary>The local height the plan's y = 0 sits at when the flat is built.</summary>
+            public float runtimeFloor;
+            /// <summary>The flat's own boxes, as queued for its build.</summary>
+            public readonly FlatData data = new FlatData();
             public readonly List<GameObject> bxs = new List<GameObject>();
             public readonly List<(Transform tr, float x, float z, float w, float d, float y0, float yTop)> furnNow = new List<(Transform, float, float, float, float, float, float)>();
             public readonly List<(int i, Renderer r, float x, float z, float baseY)> fixtureRecs = new List<(int, Renderer, float, float, float)>();
@@ -157,7 +165,7 @@ namespace Swing.UnityPort
             internal List<Vector4> homeWalls = new List<Vector4>();
             internal List<object> storeyWalls = new List<object>();
             internal List<object> planDoorList = new List<object>();
-            internal readonly Dictionary<object, Transform> shutLeaves = new Dictionary<object, Transform>();
+            internal Dictionary<Dictionary<string, object>, Transform> shutLeaves = new Dictionary<Dictionary<string, object>, Transform>();
             internal Action<float, RoomFlat> wireStorey = (y, fl) => { };
 
             /// <summary>Emits one plan box into the current target (the home, or the flat being built).</summary>
@@ -270,28 +278,16 @@ namespace Swing.UnityPort
         /// <summary>A centred line of text at (x, y, z) in plan units, turned yawDeg; null when it cannot be made.</summary>
         private static TextMesh LabelMesh(Transform parent, string text, float x, float y, float z, float yawDeg, Color colour)
         {
-            try
+            // Label makes the text as the last child of parent, or nothing when it cannot.
+            Label(parent, text, x, y, z, yawDeg);
+            Transform last = parent.childCount > 0 ? parent.GetChild(parent.childCount - 1) : null;
+            TextMesh tm = last != null && last.name == "Label" ? last.GetComponent<TextMesh>() : null;
+            if (tm != null)
             {
-                var go = new GameObject("Label", typeof(MeshRenderer), typeof(TextMesh));
-                go.transform.SetParent(parent, false);
-                go.transform.localPosition = new Vector3(x, y, z) / U;
-                go.transform.localRotation = Quaternion.Euler(0f, yawDeg, 0f);
-                var tm = go.GetComponent<TextMesh>();
-                Font font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-                tm.font = font;
-                tm.text = text;
-                tm.fontSize = 48;
-                tm.characterSize = 0.012f * Ft;
-                tm.anchor = TextAnchor.MiddleCenter;
                 tm.alignment = TextAlignment.Center;
                 tm.color = colour;
-                if (font != null) go.GetComponent<MeshRenderer>().sharedMaterial = TextMat(font);
-                return tm;
             }
-            catch (Exception)
-            {
-                return null;
-            }
+            return tm;
         }
 
         /// <summary>A cylinder of radius r and length thick (plan units), its axis along x or z.</summary>
@@ -401,12 +397,12 @@ namespace Swing.UnityPort
             internal RoomFlat boxFlat;
             internal SwingApartmentLights lights;
             internal Color fixtureCol = new Color(1f, 0.92f, 0.78f);
-            internal readonly List<int> walkedFloors = new List<int>();
-            internal readonly HashSet<string> doorHeads = new HashSet<string>();
+            internal List<int> walkedFloors = new List<int>();
+            internal HashSet<string> doorHeads = new HashSet<string>();
             internal readonly HashSet<int> hisFlatRooms = new HashSet<int>();
-            internal readonly List<(float x, float z, float halfX, float halfZ, float contactY)> stairSurfaces = new List<(float, float, float, float, float)>();
-            internal readonly List<(float x, float y, float z, float w, float h, bool alongX, float normal)> shellPanes = new List<(float, float, float, float, float, bool, float)>();
-            internal readonly List<(float x, float y, float z, float w, float h, bool alongX, float normal)> allPanes = new List<(float, float, float, float, float, bool, float)>();
+            internal List<(float x, float z, float halfX, float halfZ, float contactY)> stairSurfaces = new List<(float, float, float, float, float)>();
+            internal List<(float x, float y, float z, float w, float h, bool alongX, float normal)> shellPanes = new List<(float, float, float, float, float, bool, float)>();
+            internal List<(float x, float y, float z, float w, float h, bool alongX, float normal)> allPanes = new List<(float, float, float, float, float, bool, float)>();
             internal List<Vector4> homeObstacles = new List<Vector4>();
             internal List<Vector4> homeWalls = new List<Vector4>();
             internal List<Vector2> homeFurn = new List<Vector2>();
@@ -524,6 +520,73 @@ namespace Swing.UnityPort
             public float x0, x1, z0, z1, cx, cz, W, Dd;
             public float pp, ph;
             public float dx, dz;
+        }
+
+        /// <summary>A room flat's plan items: the boxes queued for its build.</summary>
+        internal sealed class FlatData
+        {
+            public readonly List<Dictionary<string, object>> items = new List<Dictionary<string, object>>();
+        }
+
+        /// <summary>Makes box i of the boxes generated for the flat's data.</summary>
+        private static GameObject MakeGeneratedFlatBox(Transform parent, FlatData data, int i, Material wallMat, Material furnMat, float floor)
+            => MakeFlatBox(parent, data, SwingPublicCityMaterials.GeneratedFlatBoxes(data)[i], wallMat, furnMat, 0f, floor);
+
+        /// <summary>
+        /// One plan box of a flat (plan feet), set with its plan y on the given floor: solid
+        /// boxes and furniture collide, the rest is drawn only. A height above fh (the flat's
+        /// storey height, when given) is cut to it so nothing pokes into the storey above.
+        /// </summary>
+        private static GameObject MakeFlatBox(Transform parent, FlatData data, Dictionary<string, object> item,
+            Material wallMat, Material furnMat, float fh, float floor)
+        {
+            float w = F(item, "w", 0f) * Ft, h = F(item, "h", 0f) * Ft, d = F(item, "d", 0f) * Ft;
+            if (fh > 0f) h = Mathf.Min(h, fh);
+            float x = F(item, "x", 0f) * Ft, y = F(item, "y", 0f) * Ft + floor, z = F(item, "z", 0f) * Ft;
+            bool furn = F(item, "f", 0f) > 0.5f, solid = F(item, "s", 0f) > 0.5f;
+            Material m = furn ? furnMat : wallMat;
+            Transform t = furn || solid ? Solid(parent, furn ? "Furn" : "B", m, w, h, d, x, y, z)
+                                        : Deco(parent, "D", m, w, h, d, x, y, z);
+            return t.gameObject;
+        }
+
+        /// <summary>
+        /// The tower's outside dressing: a stone sill under every outward pane, a string
+        /// course round the plan bounds at each storey line below the roof, and a cornice at
+        /// the roof line.
+        /// </summary>
+        private static void BuildTowerDressing(Transform geo, Dictionary<string, object> plan, float apronTop, float story,
+            int floors, float roofBaseY, List<(float x, float y, float z, float w, float h, bool alongX, float normal)> panes)
+        {
+            Transform dress = new GameObject("TowerDressing").transform;
+            dress.SetParent(geo, false);
+            Material stone = PlanMat(0xCFC6B4, 0.85f, 0f, 1f);   // chosen: pale limestone
+            const float Proud = 0.6f, SillT = 0.35f;             // chosen
+            foreach (var p in panes)
+            {
+                float y = p.y - p.h * 0.5f - SillT * 0.5f;
+                if (p.alongX) Deco(dress, "Sill", stone, p.w + 0.6f, SillT, Proud, p.x, y, p.z + p.normal * Proud * 0.5f);
+                else Deco(dress, "Sill", stone, Proud, SillT, p.w + 0.6f, p.x + p.normal * Proud * 0.5f, y, p.z);
+            }
+            Dictionary<string, object> b = D(plan, "bounds");
+            if (b == null) return;
+            float x0 = F(b, "minX", 0f) * Ft, x1 = F(b, "maxX", 0f) * Ft, z0 = F(b, "minZ", 0f) * Ft, z1 = F(b, "maxZ", 0f) * Ft;
+            float cx = (x0 + x1) * 0.5f, cz = (z0 + z1) * 0.5f;
+            void Band(float y, float h, float o)
+            {
+                float w = x1 - x0 + 2f * o, d = z1 - z0;
+                Deco(dress, "Band", stone, w, h, o, cx, y, z0 - o * 0.5f);
+                Deco(dress, "Band", stone, w, h, o, cx, y, z1 + o * 0.5f);
+                Deco(dress, "Band", stone, o, h, d, x0 - o * 0.5f, y, cz);
+                Deco(dress, "Band", stone, o, h, d, x1 + o * 0.5f, y, cz);
+            }
+            for (int f = 1; f < floors; f++)
+            {
+                float y = apronTop + f * story;
+                if (y >= roofBaseY) break;
+                Band(y, 0.5f, 0.4f);
+            }
+            Band(roofBaseY, 1.2f, 0.9f);
         }
     }
 }

@@ -161,7 +161,7 @@ namespace Swing.UnityPort
                 if (q.distance <= 0f && q.point == Vector3.zero) continue;
                 // Colliders the small form goes through are not taken as ground, so the nearest
                 // solid hit wins.
-                if (PassesSmall(q.collider)) continue;
+                if (_it != null && _it.PassesSmall(q.collider)) continue;
                 nearest = q.distance; hit = q;
             }
             return nearest < float.MaxValue;
@@ -471,7 +471,7 @@ namespace Swing.UnityPort
             if (_motor.OffTheGround || Wet || SwingSwim.Holding || SwingPlayerDamage.Dead || AirRagHolds || Tumbling) return false;
             if (_motor.Climbing || _motor.WebWallRunning || _motor.RunningUpWall || _motor.WallGathering || _motor.Vaulting || _motor.Flying) return false;
             if (_leaping || _cling || _wallLunge || _pouncing || _apeHanging || _apeTopAt >= 0f || _bwJam) return false;
-            if (_aimKind != AimKind.Lock) return false;
+            if (_aimKind != Mark.None && Time.time < _aimUntil) return false;
             float now = Time.time;
             if (now < _stumbleUntil || now - _charging < 0.9f) return false;
             switch (_form.name)
@@ -483,7 +483,7 @@ namespace Swing.UnityPort
                     return _apeKind < 0 && _apeSmashT < 0f && _apeGrabKind < 0 && !_apeCoiling && !ApeChargingNow && (a == null || !a.Beating);
                 case "ELEPHANT": return _elDo == ElDo.Free;
                 // The crocodile must wait out its swipe chain after a tail blow before turning.
-                case "CROCODILE": return _cDo == Do.Free && (!(_body is CrocBody k) || now >= _tailAt + k.SwipeChainIn);
+                case "CROCODILE": return _cDo == CrocDo.None && (!(_body is CrocBody k) || now >= _tailAt + k.SwipeChainIn);
                 case "SNAKE":
                     SnakeBody s = _body as SnakeBody;
                     return s != null && s.Snake != null && s.Snake.StrikeStage == 0 && !s.Snake.Wrapping && !OnWall && (!(_rmFor > 0f) || !(now < _rmAt + _rmFor));

@@ -167,7 +167,7 @@ namespace Swing.UnityPort
                 // The 0.3 s delay after landing keeps a splash-down from counting as settled at
                 // once.
                 return np != null && np.APhase != SwingRagdollBrain.ActivePhase.Air
-                    && np.APhase != SwingRagdollBrain.ActivePhase.Airborne
+                    && np.APhase != SwingRagdollBrain.ActivePhase.Knock
                     && Time.time - np.ALandedAt > 0.3f;
             }
         }
@@ -205,7 +205,7 @@ namespace Swing.UnityPort
                 // The water form's ragdoll keeps the body while it is in the air, just landed, or
                 // within 1.6 s of landing. This is a longer window than the 0.3 s used by
                 // AirWaterDown.
-                return ph == SwingRagdollBrain.ActivePhase.Airborne
+                return ph == SwingRagdollBrain.ActivePhase.Knock
                     || ph == SwingRagdollBrain.ActivePhase.Air || ph == SwingRagdollBrain.ActivePhase.Landed
                     || Time.time - np.ALandedAt < 1.6f;
             }
@@ -226,7 +226,7 @@ namespace Swing.UnityPort
             // Even in a ground phase, a centre of mass more than 1.6 stands plus 0.5 above the
             // rigidbody still counts as in the air. For example, a stand of 1 puts the limit at
             // 2.1.
-            return ph == SwingRagdollBrain.ActivePhase.Air || ph == SwingRagdollBrain.ActivePhase.Airborne
+            return ph == SwingRagdollBrain.ActivePhase.Air || ph == SwingRagdollBrain.ActivePhase.Knock
                 || b.AComHeight / 6.76f > 1.6f * std + 0.5f;
         }
 

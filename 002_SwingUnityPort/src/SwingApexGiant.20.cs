@@ -522,12 +522,12 @@ namespace Swing.UnityPort
                 v.x *= stopX; v.z *= stopX; drove = true;
             }
             if (drove) _rb.linearVelocity = v;
-            if (croc) { CrocDive(dt, now); CrocClamber(); }
+            if (croc) { CrocDiveStep(dt, now); CrocClamber(); }
             if (snake) SnakeClimbFixed(dt);
         }
 
         /// <summary>His depth follows his live input: rise and sink buttons move him, letting go settles him back to his standing depth. His vertical velocity is driven toward that depth.</summary>
-        void CrocDive(float dt, float now)
+        void CrocDiveStep(float dt, float now)
         {
             Vector3 p = _rb.position;
             float top;

@@ -487,7 +487,7 @@ namespace Swing.UnityPort
             public void Spring()
             { if (_cat != null) _cat.Spring(); }
 
-            public void Flight(float vUp, bool pounce, float ease)
+            public void Flight(float vUp, bool pounce = false, float ease = 0f)
             { if (_cat != null) _cat.Flight(vUp, pounce, ease); }
 
             public void Cling(bool on, float pitch, float cycles, float climbing)

@@ -11,8 +11,8 @@ namespace Swing.UnityPort
         /// across a gap, the fan of rays ahead, box corners and perch poles, lamps, signs and trees.</summary>
         bool ApeFindHold(int side, Vector3 from, Vector3 ahead, float reach, bool fromGround, out ApeHoldAt best)
         {
-            ApeFaceLine line = default;
-            ApeHoldSearch search = new ApeHoldSearch();
+            ku line = default;
+            kt search = new kt();
             search.owner = this;
             search.from = from;
             search.reach = reach;

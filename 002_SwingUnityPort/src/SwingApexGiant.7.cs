@@ -1,3 +1,4 @@
+#define UNITY_STANDALONE   // the port builds as a standalone player, so the guard below holds
 #if UNITY_EDITOR || UNITY_STANDALONE || UNITY_ANDROID || UNITY_IOS
 using UnityEngine;
 

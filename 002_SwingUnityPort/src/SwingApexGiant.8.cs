@@ -152,7 +152,7 @@ namespace Swing.UnityPort
             var w = _apeArm[1];
             if (_apeGrabKind < 0)
             {
-                if (Held && _apeH[1].state == ApeHand.Hold)
+                if (Held && _apeH[1].state == 1)
                 {
                     ape.Carrying = true;
 

@@ -38,6 +38,8 @@ namespace Swing.UnityPort
         public static int LionTake = 0;
         public static float MegalodonCount = 1f;
         public static float MegalodonSize = 2.5f;
+        /// <summary>The menu's name for the croc's dive rate (CrocDiveRate).</summary>
+        public static float CrocDive { get => CrocDiveRate; set => CrocDiveRate = value; }
         public const float DefCamBack = 1f;         // chosen: a lens's default pull-back factor
         public const float DefCamUp = 1f;           // chosen: a lens's default lift factor
 
@@ -756,6 +758,9 @@ namespace Swing.UnityPort
                 { "SNAKE",     new Pace(6f,  1.8f, 0.6f, 0.8f, 1.0f, 90f,  0f,   0.4f, 2f,  0.3f, 24f, false) },
                 { "MEGALODON", new Pace(20f, 2.0f, 0.6f, 0.6f, 0.8f, 60f,  0f,   0.5f, 3f,  1f, 2.5f, false) },
             };
+            CrocDiveRate = 1.6f;   // the menu's reset value
+            // chosen: the chase lens's framing every form falls back to (FrameOf)
+            Frames["CAT"] = new Frame { back = 2.2f, upH = 0.9f, upL = 0.1f, ahead = 0.3f, aimH = 0.6f, aimL = 0f, wider = 0f, side = 0f };
         }
 
         /// <summary>One of the ape's two hands on the city: 0 free, 1 reaching, 2 holding.</summary>
@@ -766,12 +771,13 @@ namespace Swing.UnityPort
             public Vector3 handAt;         // where the hand is while it reaches
             public float open;             // how open the hand is, 0..1
             public bool latched, found;
+            public int side;               // 0 left hand, 1 right
             public ApeHoldKind kind;
             public Vector3 gAt, gN1, gN2, gTip;   // the grip: point, surface and over normals, fingertip
             public Vector3 gAvoid, gAvoidAt;     // a spot for the fingers to keep off
         }
 
-        private readonly ApeHandState[] _apeH = { new ApeHandState(), new ApeHandState() };
+        private readonly ApeHandState[] _apeH = { new ApeHandState { side = 0 }, new ApeHandState { side = 1 } };
 
         /// <summary>The hand he hangs by.</summary>
         private ApeHandState _apeMainHand => _apeH[Mathf.Clamp(_apeMain, 0, 1)];
@@ -1404,5 +1410,457 @@ namespace Swing.UnityPort
 
         /// The plant with no glide to carry (as the callers that pass Vector3.zero).
         private void ApeBlowPlant(float dt, int pins) => ApeBlowPlant(dt, pins, Vector3.zero);
-    }
+    
+        // ---- Round 2: the members the pieces call that no piece declared ----
+
+        /// <summary>The first-person eye of a form, as a share of the body's length ahead of and above the head.</summary>
+        public struct EyeAt { public float fwd, up; public EyeAt(float fwd, float up) { this.fwd = fwd; this.up = up; } }
+
+        /// <summary>How the chase lens frames a form, in body heights (H) and lens lengths (L).</summary>
+        public struct Frame
+        {
+            public bool fromHim;                 // measured from the man, not the body's middle
+            public float back, upH, upL, ahead, aimH, aimL, wider, side;
+        }
+
+        private readonly System.Collections.Generic.List<HeldBlow> _held = new System.Collections.Generic.List<HeldBlow>();
+        private readonly List<int> _apeNearBoxes = new List<int>();
+        private readonly HashSet<int> _apeLampsDown = new HashSet<int>();
+        private readonly List<Vector4> _apeRects = new List<Vector4>();
+        private readonly List<float> _apeTops = new List<float>();
+
+        private sealed partial class kt
+        {
+            public SwingApexGiant owner { get => evj; set => evj = value; }
+            public long t0;
+            public void Consider(Vector3 at, Vector3 n, ApeHoldKind kind, int id) => evl(at, n, kind, id);
+            public bool FaceAt(float t, out RaycastHit hit, ref ku line) => evm(t, out hit, ref line);
+            /// <summary>The search has spent its 4 ms.</summary>
+            public bool Over() => evj.ApeSearchOver(t0);
+        }
+
+        /// <summary>The gore body built for body b (null when none is made for it).</summary>
+        private SwingGoreBody GoreOf(Body b)
+        {
+            if (b == null) return null;
+            if (ReferenceEquals(b, _body)) return AirGoreIfMade();
+            switch (b)
+            {
+                case EagleBody eb: return eb.Rig != null ? eb.Rig.gore : null;
+                case CrocBody cb: return cb.Rig != null ? cb.Rig.body : null;
+                default: return null;
+            }
+        }
+
+        /// <summary>Sends him off a face with velocity v, away from n, from the point 'from'.</summary>
+        private void LeapLaunch(Vector3 v, Vector3 n, Vector3 from, float spin)
+        {
+            if (_rb == null) return;
+            _rb.linearVelocity = v;
+            _leaping = true;
+            _leapAt = Time.time;
+            _cling = false;
+            _clingN = n; _clingP = from;
+            _wrYawOff += spin;
+        }
+
+        /// <summary>A leap off the face at p (normal n): speed &lt; 0 takes the form's own leap speed.
+        /// True when he went.</summary>
+        private bool WallLeap(Vector3 p, Vector3 n, bool prey, bool fromHang, float speed)
+        {
+            if (_rb == null || _motor == null || n.sqrMagnitude < 1e-6f) return false;
+            float g = Mathf.Max(5f, _motor.gravity);
+            float sp = speed > 0f ? speed : 14f * LeaperK;
+            Vector3 away = FlatV(n).sqrMagnitude > 1e-4f ? FlatV(n).normalized : -OwnWay();
+            if (fromHang) { _apeHanging = false; ApeLetGoAll(false, false); }
+            LeapLaunch(away * sp + Vector3.up * (0.35f * g), n, p, 0f);
+            _leapPounce = prey;
+            return true;
+        }
+
+        /// <summary>Ends a leap once he is back on the ground.</summary>
+        private void WallLeapFixed(float dt)
+        {
+            if (_leaping && _motor != null && _motor.Grounded && Time.time - _leapAt > 0.1f)
+            { _leaping = false; _leapPounce = false; _pouncing = false; WallLanded(false); }
+        }
+
+        /// <summary>The cat's turn on the spot: eased 0..1 with a quick start and a soft stop.</summary>
+        private static float CatSpinCurve(float u)
+        {
+            u = Mathf.Clamp01(u);
+            return 1f - (1f - u) * (1f - u) * (1f - u);
+        }
+
+        /// <summary>Feels ahead of the snout this physics step: _noseHit is how hard it ran into something (0..1).</summary>
+        private void NoseFixed()
+        {
+            if (_body == null || _rb == null) return;
+            Vector3 v = FlatV(_rb.linearVelocity);
+            float sp = v.magnitude;
+            if (sp < 1f) return;
+            float reach = 0.1f * _body.Length + sp * Time.fixedDeltaTime;
+            if (Physics.Raycast(_body.Jaws, v / sp, out RaycastHit hit, reach, EnvMask, QueryTriggerInteraction.Ignore)
+                && !PassesSmall(hit.collider))
+                _noseHit = Mathf.Clamp01(sp / 12f * -Vector3.Dot(hit.normal, v / sp));
+        }
+
+        /// <summary>A hard nose hit stumbles a four-footed form.</summary>
+        private void QuadStumbleStep(float hit)
+        {
+            if (hit < 0.5f || Time.time < _stumbleUntil) return;
+            _stumbleUntil = Time.time + 0.4f + 0.6f * hit;   // chosen: up to a second on the heels
+            Shake(0.3f * hit);
+        }
+
+        /// <summary>The step's leftovers for a four-footed form: the nose hit is spent.</summary>
+        private void QuadLeft() { _noseHit = 0f; }
+
+        /// <summary>Where the strike's mark (AimAtBest) stands now (false when it has none or it is gone).</summary>
+        private bool AimedAt(out Vector3 at) => MarkAt(_stkKind, _stkWho, out at);
+
+        /// <summary>The croc at rest turns to face the lens's way.</summary>
+        private void PivotFace()
+        {
+            if (_rb == null || _body == null || !TurnCan()) return;
+            Camera cm = UnityEngine.Camera.main;
+            if (cm == null) return;
+            Vector3 want = FlatV(cm.transform.forward);
+            if (want.sqrMagnitude < 1e-4f) return;
+            float d = Mathf.DeltaAngle(YawOf(_body.Forward), YawOf(want));
+            if (Mathf.Abs(d) > 25f) _rb.MoveRotation(Quaternion.Euler(0f, _rb.rotation.eulerAngles.y + Mathf.Sign(d) * Mathf.Min(Mathf.Abs(d), 90f * Time.deltaTime), 0f));
+        }
+
+        /// <summary>The croc drops into the water at speed fall: a splash and a shake to match.</summary>
+        private void CrocInWater(float fall, Vector3 at)
+        {
+            float k = Mathf.Clamp01(fall / 12f);
+            SwingSfx.Scene("splash_big", at, 0.4f + k, 30f);
+            Shake(0.2f + 0.6f * k);
+        }
+
+        /// <summary>The croc up a low ledge: a face ahead lower than a third of his length lifts him onto it.</summary>
+        private void CrocClamber()
+        {
+            if (_rb == null || _body == null || _motor == null || !_motor.Grounded) return;
+            Vector3 f = FlatV(_body.Forward).normalized;
+            float L = _body.Length;
+            if (!Physics.Raycast(_body.Middle, f, out RaycastHit face, 0.6f * L, EnvMask, QueryTriggerInteraction.Ignore)) return;
+            Vector3 over = face.point + f * 0.2f * L + Vector3.up * (0.35f * L);
+            if (Physics.Raycast(over, Vector3.down, out RaycastHit top, 0.35f * L, EnvMask, QueryTriggerInteraction.Ignore)
+                && top.normal.y > 0.7f && top.point.y > _rb.position.y + 0.05f)
+            {
+                Vector3 v = _rb.linearVelocity;
+                v.y = Mathf.Max(v.y, Mathf.Sqrt(2f * Mathf.Max(5f, _motor.gravity) * (top.point.y - _rb.position.y + 0.1f)));
+                _rb.linearVelocity = v;
+            }
+        }
+
+        /// <summary>The snake on a wall: gravity along the face is held off in proportion to the climb setting.</summary>
+        private void SnakeClimbFixed(float dt)
+        {
+            if (!OnWall || _rb == null || _motor == null) return;
+            Vector3 v = _rb.linearVelocity;
+            v.y += Mathf.Max(5f, _motor.gravity) * Mathf.Clamp01(GiantSnakeClimb) * dt;
+            _rb.linearVelocity = v;
+        }
+
+        /// <summary>A wrap's landing: the coils crush a civilian or man they touched.</summary>
+        private bool GripCrush(SwingContact.Touch t) => t != null && (t.Civ != null || t.Man != null);
+
+        /// <summary>The snake's crawl: the sound of its coils while it moves.</summary>
+        private void SnakeCrawl()
+        {
+            if (!(_body is SnakeBody) || _rb == null || _phase != Phase.Giant) return;
+            float sp = FlatV(_rb.linearVelocity).magnitude;
+            if (sp > 1f && Time.time >= _treadAt) { _treadAt = Time.time + 0.5f; SwingSfx.Scene("snake_slither", _body.Middle, Mathf.Clamp01(sp / 10f), 24f); }
+        }
+
+        /// <summary>The held blows (Strike) whose time has come land now; those whose body or form changed are dropped.</summary>
+        private void StepBlows(float dt)
+        {
+            float now = Time.time;
+            for (int i = _held.Count - 1; i >= 0; i--)
+            {
+                HeldBlow h = _held[i];
+                if (!ReferenceEquals(h.body, _body) || !ReferenceEquals(h.form, _form) || _phase != Phase.Giant) { _held.RemoveAt(i); continue; }
+                if (now < h.at) continue;
+                _held.RemoveAt(i);
+                h.blow();
+            }
+        }
+
+        private float _quadLensK;
+        /// <summary>Before the late pass: nothing carries over but the lens's stumble kick, eased back.</summary>
+        private void QuadLateIn() { _quadLensK = Mathf.MoveTowards(_quadLensK, Time.time < _stumbleUntil ? 1f : 0f, Time.unscaledDeltaTime * 3f); }
+        /// <summary>After the late pass: the stumble's kick is spent once he stands again.</summary>
+        private void QuadLateOut() { if (Time.time >= _stumbleUntil && _quadLensK <= 0f) _noseHit = 0f; }
+        /// <summary>The lens widens a little while a four-footed form stumbles (degrees).</summary>
+        private float QuadLensFov(float real) => 6f * _quadLensK;   // chosen: six degrees at a full stumble
+        /// <summary>The lens kick (Kick) in degrees, easing back to nothing.</summary>
+        private float LensKick(float real) { _kick = Mathf.MoveTowards(_kick, 0f, 24f * real); return _kick; }
+
+        /// <summary>The cat's own drive: only while it pounces (true when it drove).</summary>
+        private bool CatDrive(float dt) => _form != null && _form.name == "CAT" && _pouncing && _motor != null && !_motor.Grounded;
+
+        /// <summary>The cat climbs too: its slot on the wheel shows the climb.</summary>
+        private void CatClimbs(SwingAbilityWheel.Slot[] ss)
+        {
+            bool cat = _body != null && _form != null && _form.name == "CAT" && _phase == Phase.Giant;
+            for (int i = 0; i < ss.Length; i++) if (cat && ss[i].name == SetName) ss[i].climb = true;
+        }
+
+        /// <summary>The cat's move ends once its window is over.</summary>
+        private void CatStep(float dt)
+        {
+            if (_form == null || _form.name != "CAT") return;
+            if (_pouncing && _motor != null && _motor.Grounded && Time.time - _leapAt > 0.2f) _pouncing = false;
+        }
+
+        /// <summary>Under his tread: cars under the feet take a blow in proportion to speed.</summary>
+        private void Tread(float speed)
+        {
+            if (_body == null) return;
+            Collider[] under = Physics.OverlapSphere(_body.Middle - Vector3.up * (0.4f * _body.Height), 0.3f * _body.Length);
+            for (int i = 0; i < under.Length; i++)
+            {
+                Rigidbody rb = under[i].attachedRigidbody;
+                if (rb == null || rb == _rb) continue;
+                rb.AddForce(Vector3.down * (rb.mass * speed), ForceMode.Impulse);
+            }
+        }
+
+        /// <summary>The push of cars his body is shoving, along their way from him, in newtons.</summary>
+        private Vector3 BodyOnCars()
+        {
+            Vector3 push = Vector3.zero;
+            if (_body == null || _rb == null) return push;
+            Collider[] near = Physics.OverlapSphere(_body.Middle, 0.4f * _body.Length);
+            for (int i = 0; i < near.Length; i++)
+            {
+                Rigidbody rb = near[i].attachedRigidbody;
+                if (rb == null || rb == _rb || rb.isKinematic) continue;
+                Vector3 to = FlatV(rb.position - _rb.position);
+                if (to.sqrMagnitude < 1e-4f) continue;
+                push += to.normalized * (rb.mass * 9.81f * 0.8f);   // chosen: a shoved car's tyres grip at 0.8
+            }
+            return push;
+        }
+
+        /// <summary>Keeps the lens out of walls: from the focus to where it wants to stand.</summary>
+        private Vector3 BwLens(Vector3 lens, Vector3 focus, Vector3 wanted, float radius, int mask, float realDt)
+        {
+            Vector3 d = wanted - focus;
+            float len = d.magnitude;
+            if (len < 1e-4f) return wanted;
+            if (Physics.SphereCast(focus, radius, d / len, out RaycastHit hit, len, mask, QueryTriggerInteraction.Ignore))
+                return focus + d / len * Mathf.Max(0f, hit.distance);
+            return Vector3.Lerp(lens, wanted, 1f - Mathf.Exp(-12f * Mathf.Max(0f, realDt)));
+        }
+
+        /// <summary>The shark's jaw against its body: hung from the hinge, swung with the body's wag, opened by jaw degrees.</summary>
+        private static Matrix4x4 JawFor(float ph, float swim, float bend, float arch, float wave, float jawDeg, float jawOut, float head, float upper)
+        {
+            Vector3 hinge = SwingShark.JawHinge;
+            float z = hinge.z + 0.28f;
+            hinge.x += bend * z * z + Mathf.Sin(ph) * wave * 0.06f;
+            hinge.z += 0.3f * Mathf.Clamp01(jawOut);
+            return Matrix4x4.TRS(hinge, Quaternion.Euler(jawDeg - upper + arch, head, 0f), Vector3.one);
+        }
+
+        public sealed partial class SeaMega
+        {
+            private Transform[] _pieces;   // the rig's pieces when it is built from SwingSharkBody (none: drawn whole)
+        }
+
+        // ---- The ape's hands on holds ----
+        private readonly bool[] _apeTrigWas = new bool[2];
+
+        /// <summary>A hand with nothing in it (state 0), the one he does not hang by first; -1 when both are busy.</summary>
+        private int ApeFreeHand()
+        {
+            int other = 1 - Mathf.Clamp(_apeMain, 0, 1);
+            if (_apeH[other].state == 0) return other;
+            return _apeH[1 - other].state == 0 ? 1 - other : -1;
+        }
+
+        /// <summary>Both hands open: holds dropped, no hang.</summary>
+        private void ApeLetGoAll(bool kick, bool say)
+        {
+            for (int i = 0; i < 2; i++) { ApeHandState h = _apeH[i]; h.state = 0; h.found = false; h.latched = false; h.open = 0.6f; }
+            bool was = _apeHanging;
+            _apeHanging = false;
+            if (kick && was && _rb != null) _rb.linearVelocity += _apeLastWallN * (2f * ApeS);   // chosen: a push off the face
+            if (say && was) Say("the ape lets go");
+        }
+
+        /// <summary>A hold out of reach (past 1.6 hangs from its shoulder) slips from the hand.</summary>
+        private void ApeHandsLetGoOf()
+        {
+            ApeBody ap = Ape;
+            if (ap == null || ap.Primate == null) return;
+            for (int i = 0; i < 2; i++)
+            {
+                ApeHandState h = _apeH[i];
+                if (h.state != 1 || Vector3.Distance(ap.Primate.SearchShoulder(i), h.at) <= 1.6f * ApeHangLen) continue;
+                h.state = 0; h.found = false; h.latched = false;
+                if (_apeMain == i && _apeHanging) { int o = 1 - i; if (_apeH[o].state == 1 && _apeH[o].latched) _apeMain = o; else _apeHanging = false; }
+            }
+        }
+
+        /// <summary>The web triggers are the hands: a press reaches for the best hold, a release lets it go.</summary>
+        private void ApeTriggers(float now, bool grounded, bool climbing, Vector3 fwd)
+        {
+            ApeBody ap = Ape;
+            if (ap == null || ap.Primate == null || _input == null) return;
+            for (int i = 0; i < 2; i++)
+            {
+                bool held = i == 0 ? _input.LeftWebHeld : _input.RightWebHeld;
+                bool pressed = held && !_apeTrigWas[i], released = !held && _apeTrigWas[i];
+                _apeTrigWas[i] = held;
+                ApeHandState h = _apeH[i];
+                if (released && h.state == 1) { h.state = 0; h.found = false; h.latched = false; if (_apeMain == i) _apeHanging = false; }
+                if (!pressed || h.state != 0 || climbing) continue;
+                if (ApeFindHold(i, ap.Primate.SearchShoulder(i), ApeAhead(fwd), ApeReach + 0.30f * ApeS, grounded, out ApeHoldAt best))
+                {
+                    h.state = 1; h.found = true; h.latched = false;
+                    h.at = best.at; h.n = best.n; h.kind = best.kind;
+                    h.handAt = ap.Primate.HandPos(i); h.open = 1f;
+                }
+            }
+        }
+
+        /// <summary>The roar on the ground, with the beat row shown, beats his chest.</summary>
+        private void ApeBeatAsked(float now, bool grounded, bool climbing)
+        {
+            ApeBody ap = Ape;
+            if (ap == null || _input == null || !_input.GiantRoarPressed || !grounded || climbing || !_apeBeatRow || ap.Beating) return;
+            ap.Beat(1.6f);   // chosen: about two beats
+        }
+
+        /// <summary>Reaching hands travel to their holds and open; holding hands close on them.</summary>
+        private void ApeHands(float now, float dt, bool grounded)
+        {
+            float speed = Mathf.Max(1f, 8f * ApeS);   // chosen: a reach crosses the arm in about an eighth of a second
+            for (int i = 0; i < 2; i++)
+            {
+                ApeHandState h = _apeH[i];
+                if (h.state != 1) { h.open = Mathf.MoveTowards(h.open, grounded ? 0f : 0.6f, 4f * dt); continue; }
+                h.handAt = Vector3.MoveTowards(h.handAt, h.at, speed * dt);
+                h.open = Mathf.MoveTowards(h.open, h.latched ? 0f : 1f, 6f * dt);
+            }
+        }
+
+        /// <summary>A hand that has reached its hold takes it: he hangs by it.</summary>
+        private void ApeAdoptCatch(float now)
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                ApeHandState h = _apeH[i];
+                if (h.state != 1 || !h.found || h.latched || ApeCatchEta(h, false) > 0.05f) continue;
+                h.latched = true;
+                if (!_apeHanging || !_apeMainHand.latched) { _apeMain = i; _apeHanging = true; _apeHangAt = h.at; _apeLastWallN = h.n; }
+            }
+        }
+
+        /// <summary>Seconds until the hand reaches its hold (0 when it is there).</summary>
+        private float ApeCatchEta(ApeHandState h, bool grounded)
+        {
+            if (h == null || !h.found) return float.PositiveInfinity;
+            float speed = Mathf.Max(1f, 8f * ApeS) * (grounded ? 0.7f : 1f);
+            return Vector3.Distance(h.handAt, h.at) / speed;
+        }
+
+        /// <summary>The grip's frame for a held hand: the point, the face's normal, the top's normal, the fingertips.</summary>
+        private void ApeGripFrame(ApeHandState h)
+        {
+            float s = ApeS;
+            h.gAt = h.at;
+            h.gN1 = h.n.sqrMagnitude > 1e-6f ? h.n.normalized : Vector3.up;
+            h.gN2 = h.kind == ApeHoldKind.Face ? h.gN1 : Vector3.up;   // a ledge or corner is gripped over its top
+            h.gTip = h.at + h.gN2 * (0.04f * s) - h.gN1 * (0.06f * s);
+            h.gAvoid = h.kind == ApeHoldKind.Corner ? Vector3.Cross(Vector3.up, h.gN1) : Vector3.zero;
+            h.gAvoidAt = h.kind == ApeHoldKind.Corner ? h.at : Vector3.zero;
+        }
+
+        /// <summary>The grip of hand fi brought up to date while it holds.</summary>
+        private void ApeGripOf(int fi)
+        {
+            ApeHandState h = _apeH[fi];
+            if (h.state == 1 && h.found) ApeGripFrame(h);
+        }
+
+        /// <summary>The heaviest load in kg a hold of this kind bears; chosen values.</summary>
+        private static float ApeHoldTakes(ApeHoldKind kind)
+        {
+            switch (kind)
+            {
+                case ApeHoldKind.Lamp: return 3000f;
+                case ApeHoldKind.Sign: return 1500f;
+                case ApeHoldKind.Tree: return 6000f;
+                case ApeHoldKind.Mast: return 20000f;
+                case ApeHoldKind.Pole: return 8000f;
+                case ApeHoldKind.Clew: return 2000f;
+                case ApeHoldKind.Smooth: return 0f;
+                default: return 1e7f;   // faces, ledges, corners, a forearm: the building takes anything
+            }
+        }
+
+        /// <summary>The way he searches ahead: his flat travel when he moves, his facing otherwise.</summary>
+        private Vector3 ApeAhead(Vector3 fwd)
+        {
+            Vector3 v = _rb != null ? FlatV(_rb.linearVelocity) : Vector3.zero;
+            return v.sqrMagnitude > 4f ? v.normalized : (FlatV(fwd).sqrMagnitude > 1e-6f ? FlatV(fwd).normalized : OwnWay());
+        }
+
+        /// <summary>Hanging: his body swings on the arm, never farther than a hang from the hold.</summary>
+        private void ApeHandsFixed(float dt)
+        {
+            if (!_apeHanging || _rb == null) return;
+            ApeHandState h = _apeMainHand;
+            if (h.state != 1 || !h.latched) { _apeHanging = false; return; }
+            _apeHangAt = h.at;
+            Vector3 d = _rb.position - h.at;
+            float len = d.magnitude, hang = Mathf.Max(0.1f, ApeHangLen);
+            if (len <= hang || len < 1e-4f) return;
+            Vector3 dir = d / len;
+            _rb.position = h.at + dir * hang;
+            Vector3 v = _rb.linearVelocity;
+            float outV = Vector3.Dot(v, dir);
+            if (outV > 0f) _rb.linearVelocity = v - dir * outV;
+        }
+
+        // ---- The megalodon's lens ----
+        private static Quaternion _megaLensQ = Quaternion.identity;
+
+        /// <summary>The megalodon's eye: behind and above its middle along its heading.</summary>
+        private static bool MegaEye(out Vector3 eye)
+        {
+            eye = Vector3.zero;
+            if (_it == null || _it._body == null) return false;
+            Body b = _it._body;
+            float L = Mathf.Max(1f, b.Length);
+            eye = b.Middle - b.Forward * (1.2f * L) + Vector3.up * (0.35f * L);   // chosen: a chase lens a length behind
+            return true;
+        }
+
+        /// <summary>The megalodon's lens turns after the wanted one, softly.</summary>
+        private static Quaternion MegaLens(Quaternion want, float realDt)
+        {
+            _megaLensQ = Quaternion.Slerp(_megaLensQ, want, 1f - Mathf.Exp(-6f * Mathf.Max(0f, realDt)));
+            return _megaLensQ;
+        }
+
+        /// <summary>The megalodon's lens widens as it speeds up (up to 8 degrees at its swim speed).</summary>
+        private void MegaCamera(float real)
+        {
+            if (!MegaUp || _rb == null) return;
+            CameraFov += 8f * Mathf.Clamp01(_rb.linearVelocity.magnitude / Mathf.Max(1f, MegSwimSpeed));
+        }
+
+        /// <summary>For the animal lab: how deep his body sits in a solid (-1 with no giant).</summary>
+        internal static float LabDeepest => _it != null && _it._body != null ? _it._bwPose.deepestIn : -1f;
+        /// <summary>For the animal lab: the gore body his rag doll runs on.</summary>
+        internal static SwingGoreBody LabRag => _it != null ? _it._ar : null;
+}
 }

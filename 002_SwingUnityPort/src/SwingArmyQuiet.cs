@@ -639,7 +639,7 @@ namespace Swing.UnityPort {
             var ch = 0;
             var rigs = SwingStoryDamChopper.All;
             for (var i = 0; i < rigs.Count; i++)
-                if (rigs[i] != null && !rigs[i].Down && rigs[i].plan != SwingStoryDamChopper.Plan.None)
+                if (rigs[i] != null && !rigs[i].Down && rigs[i].plan != SwingStoryDamChopper.Plan.Parked)
                     ch++;
             // the light census, refreshed when older than two seconds
             if (!SwingArmyOptions.ViewFresh(2f))

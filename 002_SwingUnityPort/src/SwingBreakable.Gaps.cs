@@ -305,5 +305,16 @@ namespace Swing.UnityPort
             _bloodKept.Enqueue(go);
             Fallen(go);
         }
+
+        /// <summary>Moves every standing breakable that inside says is in a moved space (a car
+        /// shifted along its track) by step, in metres, so it stays where it stood in it.</summary>
+        public static void Carry(System.Func<Vector3, bool> inside, Vector3 step)
+        {
+            for (int i = 0; i < _live.Count; i++)
+            {
+                SwingBreakable b = _live[i];
+                if (b != null && inside(b.transform.position)) b.transform.position += step;
+            }
+        }
     }
 }

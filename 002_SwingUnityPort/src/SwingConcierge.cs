@@ -217,7 +217,7 @@ namespace Swing.UnityPort
             Vector3 feet = transform.position;
             Floor(feet);
             var parent = new GameObject("Concierge").transform;
-            _man = SwingFleshDummy.Build(parent, feet, _home * Mathf.Rad2Deg, floors: true, bodyVariant: look, gearVariant: 1000);
+            _man = SwingFleshDummy.Build(parent, feet, _home * Mathf.Rad2Deg, quiet: true, look: look, wardrobeSet: 1000);
             if (_man != null) Debug.Log($"[SWING] concierge · on the desk at {feet} (the dummy: no crowd)");
         }
 

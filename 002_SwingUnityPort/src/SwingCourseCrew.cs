@@ -348,7 +348,7 @@ namespace Swing.UnityPort
             // With no player found he looks at his own feet, and the zero-length turn below is
             // skipped.
             Vector3 me = _motor != null ? _motor.transform.position : _talker.Feet;
-            _talker.LookAt(() => (_motor != null ? _motor.transform.position : me) + Vector3.up * 1.6f, speed: 200f);
+            _talker.LookAt(() => (_motor != null ? _motor.transform.position : me) + Vector3.up * 1.6f, feetPast: 200f);
             Vector3 toward = me - _talker.Feet; toward.y = 0f;
             if (toward.sqrMagnitude > 0.01f) _talker.TurnTo(Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg, 0.5f);
             Say(Resources.Load<AudioClip>("VO/course_dare"), "You think you can do this?");
@@ -520,7 +520,7 @@ namespace Swing.UnityPort
                 Flat(me - _talker.Feet) < 24f && !SwingDriver.Active)
             {
                 _called = true;
-                _talker.LookAt(() => (_motor != null ? _motor.transform.position : me) + Vector3.up * 1.6f, speed: 200f);
+                _talker.LookAt(() => (_motor != null ? _motor.transform.position : me) + Vector3.up * 1.6f, feetPast: 200f);
                 Vector3 toward = me - _talker.Feet; toward.y = 0f;
                 if (toward.sqrMagnitude > 0.01f) _talker.TurnTo(Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg, 0.6f);
                 _talker.Nod();
@@ -550,7 +550,7 @@ namespace Swing.UnityPort
                     if (d < bd) { bd = d; best = r.a; }
                 }
                 if (best != null) h.LookAt(best, Random.Range(0f, 0.3f), 200f);
-                else if (Flat(me - h.Feet) < 10f) h.LookAt(() => me + Vector3.up * 1.6f, speed: 200f);
+                else if (Flat(me - h.Feet) < 10f) h.LookAt(() => me + Vector3.up * 1.6f, feetPast: 200f);
                 else h.LookAway();
             }
         }

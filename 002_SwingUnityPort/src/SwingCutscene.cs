@@ -1170,6 +1170,8 @@ namespace Swing.UnityPort
             public float handTo = -1f;
             public float handFade = 1f;
             public float follow = 3.5f;
+            // A cue re-reads the eye's spot once staging has placed things: the eye holds there.
+            public Vector3 spotCached { set { eye = value; eyeTo = value; } }
         }
 
         public sealed class Cue

@@ -251,13 +251,13 @@ namespace Swing.UnityPort
         // A corridor's side slab: the stepped-in inner face, walked back along
         // the north line.
         private static Mesh DamSidePoly(float a, float b, float north, float y0, float y1,
-            float offset, bool under, string name, System.Func<int, bool> side = null)
+            float offset, bool closed, string name, System.Func<int, bool> side = null)
         {
             var ring = InnerRun(a, b, 24, offset);
             // Close the slab outline by walking back from b to a along the north line, so the ring
             // keeps one winding.
             ring.Add(new Vector2(b, north)); ring.Add(new Vector2(a, north));
-            return PolySlab(ring, y0, y1, under, side ?? (_ => false), name, 1f);
+            return PolySlab(ring, y0, y1, closed, side ?? (_ => false), name, 1f);
         }
         private static void Reader(Transform g, int door, Vector3 at, Vector3 facing)
         {
@@ -298,7 +298,7 @@ namespace Swing.UnityPort
             float swing = -Mathf.Atan2(along.z, along.x) * Mathf.Rad2Deg;
             var hingeT = new GameObject(name + "~nomerge").transform;
             hingeT.SetParent(g, false); hingeT.localPosition = hinge; hingeT.localRotation = Quaternion.Euler(0, swing, 0);
-            Box(hingeT, name + " leaf", m, new Vector3(w * 0.5f, h * 0.5f, 0), new Vector3(w - 0.03f, h - 0.02f, 0.05f), UnityEngine.Vector3.zero, true, isDoor: true);
+            Box(hingeT, name + " leaf", m, new Vector3(w * 0.5f, h * 0.5f, 0), new Vector3(w - 0.03f, h - 0.02f, 0.05f), UnityEngine.Vector3.zero, true);
             // Kick plate each side, jamb to jamb.
             Box(hingeT, "Kick plate", _steel, new Vector3(w * 0.5f, 0.13f, 0), new Vector3(w - 0.1f, SchBaitLen, 0.062f));
             foreach (float side in new float[] { -1f, 1f })
@@ -351,7 +351,7 @@ namespace Swing.UnityPort
             bool auto = true, bool dress = true)
         {
             var leaf = new GameObject(name + " leaf~nomerge").transform; leaf.SetParent(g, false); leaf.localPosition = shut;
-            Box(leaf, "Door slab", m, Vector3.zero, size, isDoor: true);
+            Box(leaf, "Door slab", m, Vector3.zero, size, solid: true);
             // DressLeaf must run before the _leafBars scan below, or its second light bar would
             // never join this door's leds.
             var led = dress ? DressLeaf(leaf, size, floorAt.y - shut.y, hazard, heavy || front != null || back != null, front, back) : null;

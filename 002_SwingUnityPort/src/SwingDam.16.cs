@@ -205,7 +205,7 @@ namespace Swing.UnityPort
             // walkway end, x = -10.4.
             for (int g0 = 0; g0 < 3; g0++)
             {
-                var r = MaintenanceRope(crane, new Vector3(mGates[g0], 14.58f, 19.5f), dangleLen: 3.6f, top: mTops[g0]);
+                var r = MaintenanceRope(crane, new Vector3(mGates[g0], 14.58f, 19.5f), length: 3.6f, landingLocal: mTops[g0]);
                 r.name = $"Maintenance rope {g0 + 1}";
                 Ropes.Add(r);
                 // a shackle on the rail, so each rope reads as attached

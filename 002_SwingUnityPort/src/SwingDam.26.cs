@@ -117,7 +117,7 @@ namespace Swing.UnityPort
                 }
                 // the roller's sounds and timing
                 if (_doors[13] != null) { _doors[13].sound = "truck_rollup"; _doors[13].stopSound = "blast_door_stop"; _doors[13].loud = 0.6f; _doors[13].openS = 1.6f; _doors[13].reach = 5.3f; }
-                SwingDoor(cham, "Pump house door", new Vector3(x0 + 0.25f, G, 14.42f), Vector3.forward, Vector3.right, SndBedTube, 2.16f, _door, pivL: 0.5f);
+                SwingDoor(cham, "Pump house door", new Vector3(x0 + 0.25f, G, 14.42f), Vector3.forward, Vector3.right, SndBedTube, 2.16f, _door);
                 Deco(cham, "Pump house floor", _floor, new Vector3(x0 + T, G, z0 + T), new Vector3(x1 - T, G + 0.005f, z1 - T));
                 // the pumps
                 foreach (float v in new[] { AxWalkY, 11f, 15.4f })

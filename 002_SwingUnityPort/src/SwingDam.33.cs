@@ -19,6 +19,20 @@ namespace Swing.UnityPort
 
             LandingFrame(openBottom, yBottom, false);
             LandingFrame(openTop, yTop, frameTopOutside);
+            // a landing's steel surround: two posts and a head round the 3.2 x 3.1 opening, proud
+            // of the wall's outer face (its inner face when not outside)
+            void LandingFrame(Vector3 d, float y, bool outside)
+            {
+                if (d.sqrMagnitude < 0.5f) return;
+                bool ns = d.z != 0;
+                Vector3 face = new Vector3(cu, y, cv) + d * (outside ? a + t + 0.06f : a - 0.06f);
+                Vector3 side = ns ? Vector3.right : Vector3.forward;
+                foreach (float sgn in new[] { -1f, 1f })
+                    Box(g, "Landing frame", _steelDark, face + side * (sgn * 1.675f) + Vector3.up * 1.55f,
+                        ns ? new Vector3(0.15f, 3.1f, 0.12f) : new Vector3(0.12f, 3.1f, 0.15f));
+                Box(g, "Landing frame", _steelDark, face + Vector3.up * 3.175f,
+                    ns ? new Vector3(3.5f, 0.15f, 0.12f) : new Vector3(0.12f, 0.15f, 3.5f));
+            }
 
             // One hole per wall per landing; the gates fit the opening exactly.
             foreach (Vector3 d in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })

@@ -124,7 +124,7 @@ namespace Swing.UnityPort
                 Look.Dark, "SEA HALL");
             HazardFrame(g, L - 1.6f, L + 1.6f, 3.1f, v1 + 0.45f, 0.9f, true, f);
             Box(g, "Hall girder", _seaSteel, new Vector3(L, f - 0.9f, (v0 + v1) * 0.5f),
-                new Vector3(4.4f, 0.8f, v1 - v0), default, false, capY: true);
+                new Vector3(4.4f, 0.8f, v1 - v0), default, false);
             for (float sp = v0 + 3f; sp < v1 - 1f; sp += 7f)
             {
                 foreach (float sd in new float[] { -1, 1 })

@@ -191,6 +191,7 @@ namespace Swing.UnityPort
             MeshB rocks = new MeshB();
             Mesh[] shapes = new Mesh[4];
             for (int i = 0; i < 4; i++) shapes[i] = OwnOld(Boulder(11015 + i * 811, false, "DamSeaRockShape" + i));
+            void cng(Vector3 cngFoot, Vector3 cngSize, float cngYaw, int cngShape) { var cngBatch = new RockBatch { shapes = shapes, rocks = rocks }; RockAt(cngFoot, cngSize, cngYaw, cngShape, ref cngBatch); }
             Vector2[] heads = new Vector2[]
             {
                 V2(4f, FirstLightTo), V2(12f, SndReefEnd0), V2(SndPassNear, 72f), V2(SndReefEnd0, 73f), V2(GapLip, TowerTop), V2(65f, 26f), V2(54f, 13f), V2(12f, MegY1), V2(7f, RampB0),

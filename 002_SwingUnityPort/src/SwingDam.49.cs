@@ -309,7 +309,7 @@ namespace Swing.UnityPort
             p.SetParent(g, false);
             p.localPosition = foot;
             p.localRotation = Quaternion.Euler(0f, yaw, 0f);
-            Box(p, "Box", _hollisGreen, new Vector3(0f, h * 0.5f, 0f), new Vector3(w, h, d), colLayer: true);
+            Box(p, "Box", _hollisGreen, new Vector3(0f, h * 0.5f, 0f), new Vector3(w, h, d), solid: true);
             Box(p, "Box band", _brass, new Vector3(0f, h * 0.78f, 0f), new Vector3(w + 0.006f, h * 0.07f, d + 0.006f));
             Box(p, "Box tag", _signWhite, new Vector3(w * 0.32f, h * 0.38f, -d * 0.5f - 0.004f), new Vector3(0.09f, 0.055f, 0.004f), new Vector3(0f, 0f, -14f));
             // The name's size fits the front's width less 0.1, capped at 0.13.

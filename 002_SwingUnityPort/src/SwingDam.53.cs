@@ -152,15 +152,15 @@ public static float BelowFar = 120f;
         /// before any component exists.
         /// </summary>
         private static readonly Vector2 Tc = new Vector2(-62f, 10f);
-        private static readonly List<(int, Renderer)> _pendingLeds = new List<(int, Renderer)>(16);
+        private static readonly List<(int door, Renderer led)> _pendingLeds = new List<(int, Renderer)>(16);
         private static readonly List<SwingApartmentDoor> _swingDoors = new List<SwingApartmentDoor>(24);
         private static readonly List<Way> _doorways = new List<Way>(40);
-        private static readonly List<(Transform, Renderer)> _leafBars = new List<(Transform, Renderer)>(24);
+        private static readonly List<(Transform leaf, Renderer led)> _leafBars = new List<(Transform, Renderer)>(24);
         /// <summary>
         /// Positions of the side rooms along the hall.
         /// </summary>
         private static readonly float[] SideRooms = { 0f, 6.6f, 25.3f };
-        private static readonly List<(string, Vector3, Vector3, float)> _flights = new List<(string, Vector3, Vector3, float)>(8);
+        private static readonly List<(string name, Vector3 a, Vector3 b, float width)> _flights = new List<(string, Vector3, Vector3, float)>(8);
         private static readonly List<(string, Vector3, Vector3)> _landings = new List<(string, Vector3, Vector3)>(24);
         /// <summary>
         /// Openings for doors, the escape and the control room. The last two door heights differ by

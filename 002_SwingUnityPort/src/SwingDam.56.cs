@@ -93,6 +93,7 @@ namespace Swing.UnityPort
             Barrel,
             Tubes,
             Fringe,
+            Tree,
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace Swing.UnityPort
                 // Looks at the head only within 16 m (256 = 16 squared); null clears the look.
                 _axApe.LookAt((head - _axApeAt).sqrMagnitude < 256f ? (Vector3?)head : null);
                 _axApe.Drive(_axApeAt, _axApeYaw);
-                _axApe.Step(dt, slack: false);
+                _axApe.Step(dt, far: false);
             }
 
             // SNAKE: its slow track along its waypoints.
@@ -531,7 +531,7 @@ namespace Swing.UnityPort
             P.airborne = false;
             P.LookAt(head);
             P.Drive(_axApeFeet, yaw);
-            P.Step(dt, slack: false);
+            P.Step(dt, far: false);
             return false;
         }
 

@@ -294,11 +294,11 @@ namespace Swing.UnityPort
                     Prism(mR, BP(s, side * 7.1f, DeckYL(s) + Rail - 0.55f), BP(s2, side * 7.1f, DeckYL(s2) + Rail - 0.55f), 0.025f);
                 }
             }
-            MeshPiece(g, "Bridge deck", _concDark, mB.Build("DamBridgeConcrete"), recv: false, setStatic: true);
-            MeshPiece(g, "Bridge road", _asphalt, mT.Build("DamBridgeRoad"), recv: false, setStatic: true);
-            MeshPiece(g, "Bridge girder", _steelDark, mG.Build("DamBridgeGirder"), recv: false, setStatic: true);
-            MeshPiece(g, "Bridge rails", _galv, mR.Build("DamBridgeRails"), recv: false, setStatic: true);
-            MeshPiece(g, "Bridge line", _paintWhite, mW.Build("DamBridgeLine"), recv: false, setStatic: false);
+            MeshPiece(g, "Bridge deck", _concDark, mB.Build("DamBridgeConcrete"), collider: true);
+            MeshPiece(g, "Bridge road", _asphalt, mT.Build("DamBridgeRoad"), collider: true);
+            MeshPiece(g, "Bridge girder", _steelDark, mG.Build("DamBridgeGirder"), collider: true);
+            MeshPiece(g, "Bridge rails", _galv, mR.Build("DamBridgeRails"), collider: true);
+            MeshPiece(g, "Bridge line", _paintWhite, mW.Build("DamBridgeLine"), collider: false);
         }
     }
 }

@@ -143,14 +143,14 @@ namespace Swing.UnityPort
             Deco(g, "APEX landing ceiling", _concDark, new V3(46.85f, y + hallH, wallBack), new V3(AxLandU1 + .3f, y + hallH + 0.3f, 78.3f));
             // plaque over the door, and the red state strip
             Box(g, "APEX plaque", _steelDark, new V3(47.44f, y + 1.65f, (wallBack + 78f) * .5f), new V3(.04f, .62f, .95f));
-            Sign(g, new V3(47.47f, y + 1.82f, (wallBack + 78f) * .5f), V3.right, .11f, Look.Stencil, "OPERATION APEX");
-            Sign(g, new V3(47.47f, y + 1.56f, (wallBack + 78f) * .5f), V3.right, .045f, Look.Stencil,
+            Sign(g, new V3(47.47f, y + 1.82f, (wallBack + 78f) * .5f), Vector3.right, .11f, Look.Stencil, "OPERATION APEX");
+            Sign(g, new V3(47.47f, y + 1.56f, (wallBack + 78f) * .5f), Vector3.right, .045f, Look.Stencil,
                 "COMMISSIONED 14 MARCH 2020", "MARINE HOLDING · LEVEL B6");
             // The plaque's world point is kept for use outside this builder. It sits between the
             // stencil's two text rows.
             ApexPlaque = W(47.47f, y + 1.7f, (wallBack + 78f) * .5f);
             // "NO ADMITTANCE BEYOND THIS POINT" above the door, red strip over it
-            Sign(g, new V3(50f, y + 2.6f, 77.97f), V3.back, .12f, Look.Restricted, "APEX", "NO ADMITTANCE BEYOND THIS POINT");
+            Sign(g, new V3(50f, y + 2.6f, 77.97f), Vector3.back, .12f, Look.Restricted, "APEX", "NO ADMITTANCE BEYOND THIS POINT");
             ApexRedLamp(g, new V3(49.025f, y + hallH - .12f, (wallBack + 78f) * .5f));
             Cctv(g, new V3(AxLandU1 - .2f, y + hallH - .3f, 77.8f), new V3(-1, -.5f, -1));
 
@@ -181,7 +181,7 @@ namespace Swing.UnityPort
             // Lamps start 3.5 in and repeat every 9. None is placed within 1 of the gallery end.
             for (float rx = x0 + 3.5f; rx < x1 - 1f; rx += 9f)
                 ApexRedLamp(g, new V3(rx, y + hallH - .12f, AxCorV1 - .2f));
-            Sign(g, new V3(x1 - 1.2f, y + 2.4f, AxCorV0 + .03f), V3.forward, .08f, Look.Warning,
+            Sign(g, new V3(x1 - 1.2f, y + 2.4f, AxCorV0 + .03f), Vector3.forward, .08f, Look.Warning,
                 "LIVE SPECIMENS", "DO NOT TAP THE GLASS");
 
             ApexGallery(g, y);
@@ -233,9 +233,9 @@ namespace Swing.UnityPort
                 Deco(gl, "APEX gallery rib", _steelDark, new V3(bx - .15f, y + gh - .4f, gnM), new V3(bx + .15f, y + gh, gsM));
 
             // posters on both side walls
-            ApexPanel(gl, new V3(gw + 5f, y, gnM), V3.forward, 1.8f, false);
-            ApexPanel(gl, new V3(gw + 9.5f, y, gsM), V3.back, 1.8f, false);
-            Sign(gl, new V3(gw + 2.2f, y + 3f, gsM - .03f), V3.back, .1f, Look.Warning,
+            ApexPanel(gl, new V3(gw + 5f, y, gnM), Vector3.forward, 1.8f, false);
+            ApexPanel(gl, new V3(gw + 9.5f, y, gsM), Vector3.back, 1.8f, false);
+            Sign(gl, new V3(gw + 2.2f, y + 3f, gsM - .03f), Vector3.back, .1f, Look.Warning,
                 "BIOHAZARD", "AUTHORISED PERSONNEL ONLY");
 
             // red lamps along both side walls
@@ -255,7 +255,7 @@ namespace Swing.UnityPort
                 l.transform.localPosition = new V3(lx, y + gh - .6f, gcz);
                 // The up hint is needed because looking straight down makes the default up vector
                 // parallel to the view.
-                l.transform.localRotation = Quaternion.LookRotation(V3.down, V3.right);
+                l.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.right);
                 l.type = LightType.Spot; l.spotAngle = 80f; l.innerSpotAngle = 30f;
                 l.range = 15f; l.intensity = r == 0 ? 1.4f : .8f;
                 l.color = new Color(.72f, .84f, .96f); l.shadows = LightShadows.None;
@@ -291,7 +291,7 @@ namespace Swing.UnityPort
             Deco(portal, "APEX portal threshold", _hazard,
                 new V3(jx - jd * .5f, y + .004f, PortV0 + jw), new V3(jx + jd * .5f, y + .02f, PortV1 - jw));
             // the dark sign over the aperture, and a red beacon at either wall
-            Sign(portal, new V3(jx - jd * .5f - .03f, y + PortH + .45f, cz), V3.left, .26f, Look.Dark,
+            Sign(portal, new V3(jx - jd * .5f - .03f, y + PortH + .45f, cz), Vector3.left, .26f, Look.Dark,
                 "OPERATION APEX", "SPECIMEN HOLDING · B6-E");
             foreach (float bz in new[] { gnM + .15f, gsM - .15f })
             {
@@ -303,14 +303,14 @@ namespace Swing.UnityPort
         // One APEX red lamp; with `real` it also gets a point light.
         private static void ApexRedLamp(Transform g, V3 at, bool real = true)
         {
-            Box(g, "APEX red lamp", _steelDark, at + V3.up * .05f, new V3(.26f, .08f, .16f));
-            Box(g, "APEX red lamp glass", _axRed, at - V3.up * .02f, new V3(.2f, .06f, .11f));
+            Box(g, "APEX red lamp", _steelDark, at + Vector3.up * .05f, new V3(.26f, .08f, .16f));
+            Box(g, "APEX red lamp glass", _axRed, at - Vector3.up * .02f, new V3(.2f, .06f, .11f));
             // Lamps without a light keep the rows of glass visible while limiting the number of
             // real lights.
             if (!real) return;
             var l = new GameObject("APEX red light").AddComponent<Light>();
             l.transform.SetParent(g, false);
-            l.transform.localPosition = at - V3.up * .25f;
+            l.transform.localPosition = at - Vector3.up * .25f;
             l.type = LightType.Point;
             l.color = new Color(1f, .16f, .1f);
             l.range = 7f; l.intensity = .55f; l.shadows = LightShadows.None;
@@ -450,7 +450,7 @@ namespace Swing.UnityPort
                 var l = new GameObject("APEX aisle light").AddComponent<Light>();
                 l.transform.SetParent(A, false);
                 l.transform.localPosition = new V3(lampX, y + 11f - .8f, lz);
-                l.transform.localRotation = Quaternion.LookRotation(V3.down, V3.forward);
+                l.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
                 l.type = LightType.Spot; l.spotAngle = 80f; l.innerSpotAngle = 34f;
                 l.range = 21f; l.intensity = 1.05f;
                 l.color = new Color(.74f, .84f, .95f); l.shadows = LightShadows.None;

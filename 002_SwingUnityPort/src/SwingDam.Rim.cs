@@ -171,7 +171,7 @@ namespace Swing.UnityPort
                 Prism(rails, a + o, a + o + Vector3.up * 1.0f, 0.03f);                      // posts
                 Prism(rails, b + o, b + o + Vector3.up * 1.0f, 0.03f);
                 var rodo = side * 0.03f;
-                var rd = Vector3.down * 0.12f, ru = Vector3.up * 1.1f;
+                Vector3 rd = Vector3.down * 0.12f, ru = Vector3.up * 1.1f;
                 var rail = Solid(g, "Stair rail", HullMesh("DamStairRail",
                     new[]{ a + o - rodo + rd, b + o - rodo + rd, b + o - rodo + ru, a + o - rodo + ru },
                     new[]{ a + o + rodo + rd, b + o + rodo + rd, b + o + rodo + ru, a + o + rodo + ru }));
@@ -370,7 +370,7 @@ namespace Swing.UnityPort
             {
                 var fxg = side == 0 ? 1f : -1f;
                 var pp = new Vector3(fxg * AV0, BayTop, 12.1f);
-                Box(g, "Pendant post", _steelYellow, pp + Vector3.up * 1.15f, new Vector3(0.12f, 2.3f, 0.12f), Vector3.zero, hook: true);
+                Box(g, "Pendant post", _steelYellow, pp + Vector3.up * 1.15f, new Vector3(0.12f, 2.3f, 0.12f), Vector3.zero, solid: true);
                 var pend = Box(g, "Hoist pendant", _steelYellow, pp + Vector3.up * 1.25f + new Vector3(-fxg * 0.1f, 0, 0), new Vector3(0.22f, 0.36f, 0.16f));
                 if (side == 0) HoistPendant = W(pp + Vector3.up * 1.25f + new Vector3(-fxg * 0.1f, 0, 0));
                 else HoistPendantFar = W(pp + Vector3.up * 1.25f + new Vector3(-fxg * 0.1f, 0, 0));

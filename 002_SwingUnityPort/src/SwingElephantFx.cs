@@ -148,7 +148,7 @@ namespace Swing.UnityPort
             }
         }
 
-        public static void Dust(Vector3 at, Vector3 dir, float rate, float dt, bool mud)
+        public static void Dust(Vector3 at, Vector3 dir, float rate, float dt, bool mud = false)
         {
             if (_dust == null) _dust = Make("~ElephantDust", false);
             // Same accumulator as the water, at 6 per second per unit of rate; a zero rate or dt

@@ -321,7 +321,7 @@ namespace Swing.UnityPort
                 // Rushing means over 3.6 within 1.9; a gentle walk-up only moves a loafing floor
                 // cat that is awake.
                 if (speed > 3.6f && gap < 1.9f && k.mode != SwingCat.Mode.Hide) Fright(k, me, now, k.React * .5f);
-                else if (speed > .25f && gap < .8f && !k.perched && k.mode == SwingCat.Mode.Loaf && k.act != SwingCat.Act.Sleep) Scoot(k, me, now);
+                else if (speed > .25f && gap < .8f && !k.perched && k.mode == SwingCat.Mode.Rest && k.act != SwingCat.Act.Sleep) Scoot(k, me, now);
             }
         }
 
@@ -418,7 +418,7 @@ namespace Swing.UnityPort
                 var v = Visits[UnityEngine.Random.Range(0, Visits.Length)];
                 if (!PlanVisit(k, v.node, v.act)) { k.until = now + 3f; return; }
                 bool rest = k.act == SwingCat.Act.Loaf || k.act == SwingCat.Act.Sleep || k.act == SwingCat.Act.Sprawl;
-                SwingCat.Go(k, rest && UnityEngine.Random.value < .6f ? SwingCat.Mode.Stroll : SwingCat.Mode.Walk);
+                SwingCat.Go(k, rest && UnityEngine.Random.value < .6f ? SwingCat.Mode.Stretch : SwingCat.Mode.Walk);
             }
             else if (!atHome && !PlanHome(k)) { k.until = now + 9999f; return; }
             else if (!atHome) SwingCat.Go(k, SwingCat.Mode.Walk);
@@ -673,7 +673,7 @@ namespace Swing.UnityPort
                 // A picked cat that is not loafing awake stays quiet this time, and the next try
                 // waits another 22 to 55 s.
                 var who = _cats[UnityEngine.Random.Range(0, _cats.Count)];
-                if (!who.Out && who.mode == SwingCat.Mode.Loaf && who.act != SwingCat.Act.Sleep
+                if (!who.Out && who.mode == SwingCat.Mode.Rest && who.act != SwingCat.Act.Sleep
                     && who.act != SwingCat.Act.Sprawl)
                     Say(UnityEngine.Vector3.Distance(him, who.c) < 3.5 && UnityEngine.Random.value < .55f
                         ? "cat_meow_long" : UnityEngine.Random.value < .3f ? "cat_meow_short" : "cat_meow",
@@ -684,7 +684,7 @@ namespace Swing.UnityPort
             {
                 if (who.Out) continue;
                 float dd = UnityEngine.Vector3.Distance(him, who.c);
-                if (who.mode == SwingCat.Mode.Loaf && who.act != SwingCat.Act.Sleep && who.act != SwingCat.Act.Sprawl
+                if (who.mode == SwingCat.Mode.Rest && who.act != SwingCat.Act.Sleep && who.act != SwingCat.Act.Sprawl
                     && dd < 1.8f && now > who.chirpAt && now > _chirpAt)
                 {
                     // Each cat chirps at most every 40 s, and the group at most every 7 s.
@@ -700,7 +700,7 @@ namespace Swing.UnityPort
                 }
                 // Only the closest sleeping or lap cat within 2.3 purrs; one loop plays for them
                 // all.
-                if (who.mode == SwingCat.Mode.Loaf && (who.act == SwingCat.Act.Sleep || who.home.lap) && dd < nd) { nd = dd; near = who; }
+                if (who.mode == SwingCat.Mode.Rest && (who.act == SwingCat.Act.Sleep || who.home.lap) && dd < nd) { nd = dd; near = who; }
             }
             if (near != null)
             {

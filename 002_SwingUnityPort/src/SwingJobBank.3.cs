@@ -37,7 +37,7 @@ namespace Swing.UnityPort
             Log("guards left " + left);
           }
           if (left > 0) SwingHud.Count("job.bank.guards", "GUARDS", left, SwingUI.DangerC);
-          SwingMarker.Post(vault + Vector3.up * 2.2f, "THE VAULT");
+          SwingMarker.Post(vault + Vector3.up * 2.2f, "THE VAULT", SwingMarker.Kind.Target);
           if (!Press(me, vault, 2.2f, "OPEN THE VAULT")) break;
           _vaultT = 0f;
           Rouse("the vault");
@@ -60,7 +60,7 @@ namespace Swing.UnityPort
             // Clamped to 1 so the counter never shows 0 before the vault opens at 10 s.
             SwingHud.Count("job.bank.vault", "VAULT OPENS IN",
               Mathf.Max(1, Mathf.CeilToInt(10f - _vaultT)), SwingUI.VillainC);
-            SwingMarker.Post(vault + Vector3.up * 2.2f, "THE VAULT");
+            SwingMarker.Post(vault + Vector3.up * 2.2f, "THE VAULT", SwingMarker.Kind.Target);
             if (_vaultT < 10f) break;
             SwingJobBankSet.SetVault(true);
             SwingSfx.Sea("blast_door", vault, PickFor, ThreatAfter);
@@ -89,7 +89,7 @@ namespace Swing.UnityPort
             break;
           }
           var box = W(SwingJobBankSet.BoxMark);
-          SwingMarker.Post(box + Vector3.up * 1.6f, "BOX 1138");
+          SwingMarker.Post(box + Vector3.up * 1.6f, "BOX 1138", SwingMarker.Kind.Target);
           if (!Press(me, box, TakeReach, "TAKE BOX 1138")) break;
           _hasBox = true;
           SwingJobBankSet.SetDrawer(true);
@@ -102,7 +102,7 @@ namespace Swing.UnityPort
           SwingJobs.Objective("GET OUT WITH BOX 1138.");
           if (SwingJobBankSet.Holds(me))
           {
-            SwingMarker.Post(W(SwingJobBankSet.BackMark + V(0f, HandReach, 0f)), "BACK DOOR");
+            SwingMarker.Post(W(SwingJobBankSet.BackMark + V(0f, HandReach, 0f)), "BACK DOOR", SwingMarker.Kind.Place);
             SwingMarker.Post(W(SwingJobBankSet.StairMark + V(0f, HandReach, 0f)), "THE ROOF", SwingMarker.Kind.Place, null, false);
           }
           else SwingHud.Count("job.bank.clear", "GET CLEAR",

@@ -424,7 +424,7 @@ public sealed partial class SwingJobBus : MonoBehaviour
             SwingVan crewVan;
             try
             {
-                crewVan = SwingVan.Create(_raidHold, r.police ? SwingVan.Kind.Police : SwingVan.Kind.Crew,
+                crewVan = SwingVan.Create(_raidHold, r.police ? SwingVan.Kind.Police : SwingVan.Kind.Villain,
                     r.police ? 1160 + _raiders.Count : 0, new List<SwingOpponent>(0), null, SwingVan.Model.Swat);
             }
             catch (System.Exception ex) { Debug.LogException(ex); return false; }

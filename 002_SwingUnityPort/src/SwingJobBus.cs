@@ -39,8 +39,8 @@ namespace Swing.UnityPort
         SwingPlayerMotor _motor;
         SwingInput _input;
         float _findAt, _allowAt;
-        Phase _phase = Phase.Idle;
-        SwingSides.Side _side0 = SwingSides.Side.Hero;
+        Phase _phase = Phase.Off;
+        SwingSides.Side _side0 = SwingSides.Side.Military;
         string _failed;
         float _t, _phaseT, _cardAt;
 
@@ -127,7 +127,7 @@ namespace Swing.UnityPort
         int _wave;
         float _waveAt, _haltT, _heliSaidAt;
 
-        bool Live { get { return _phase != Phase.Idle && _phase != Phase.Passed && _phase != Phase.Failed; } }
+        bool Live { get { return _phase != Phase.Off && _phase != Phase.Passed && _phase != Phase.Failed; } }
         bool Hero { get { return _side0 != SwingSides.Side.Shark; } }
         string Who { get { return Hero ? "THE COLONEL" : "THE SHARK MAN"; } }
         string Key { get { return Hero ? "job_bus_colonel_" : "job_bus_shark_"; } }
@@ -162,7 +162,7 @@ namespace Swing.UnityPort
 
         string Blocked()
         {
-            if (_phase != Phase.Idle) return "ONE MOMENT";
+            if (_phase != Phase.Off) return "ONE MOMENT";
             if (!_routeOk) return "NOT JUST YET";
             // The hand count checked here must cover what HireAboard will fill for that side, or
             // the convoy is cast short.
@@ -173,7 +173,7 @@ namespace Swing.UnityPort
         void Begin(SwingSides.Side side)
         {
             var sw = Stopwatch.StartNew();
-            if (_phase != Phase.Idle) Retire();
+            if (_phase != Phase.Off) Retire();
             if (_motor == null || !_routeOk) throw new System.InvalidOperationException("no road for the bus");
             if (SwingTraffic.Instance == null) throw new System.InvalidOperationException("no traffic for the escorts");
             _side0 = side;
@@ -191,7 +191,7 @@ namespace Swing.UnityPort
                 Hero ? "the hero's: the Colonel's witness" : "the villain's: the Shark Man's crewman", sw.ElapsedMilliseconds, _len));
         }
 
-        void Go(Phase p) { _phase = p; _phaseT = 0f; SwingJobs.Unleash(); if (p != Phase.Idle) SwingJobs.Note("the prison bus's step: " + p); }
+        void Go(Phase p) { _phase = p; _phaseT = 0f; SwingJobs.Unleash(); if (p != Phase.Off) SwingJobs.Note("the prison bus's step: " + p); }
 
         void Update()
         {
@@ -212,7 +212,7 @@ namespace Swing.UnityPort
             // reads as zero.
             if (Time.unscaledTime >= _allowAt) { _allowAt = Time.unscaledTime + 1f; _job.ringAt = _routeOk ? _ringAt : Vector3.zero; }
             StepCrimeWave();
-            if (_phase == Phase.Idle) { Prepare(); return; }
+            if (_phase == Phase.Off) { Prepare(); return; }
             if (_phase == Phase.Passed || _phase == Phase.Failed) { StepAfter(); return; }
             StepMusic();
             if (_phase == Phase.Brief && _spawnAt > 0 && Time.frameCount >= _spawnAt) CastAll();

@@ -610,7 +610,7 @@ namespace Swing.UnityPort
             _motor.FaceYaw(SetYaw);
             var cr = Object.FindFirstObjectByType<SwingCameraRig>();
             if (cr != null)
-                cr.SnapLook(SetYaw);
+                cr.SnapLook(SetYaw, 0f);
         }
 
         private bool InTheCrown(Vector3 me)

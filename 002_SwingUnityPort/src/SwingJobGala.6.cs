@@ -161,6 +161,7 @@ namespace Swing.UnityPort
         // one once its spot is out of sight.
         void BuildCradles(Material steel, Material warn, Material bulb)
         {
+            System.Action<Transform> Platform = new CradleBuild { steel = steel, warn = warn, bulb = bulb, set = _set, gala = this }.BuildCradle;
             Transform top = new GameObject("The cradle, up top").transform;
             top.SetParent(_set, false);
             top.localPosition = new Vector3(CradleTop.x, 0f, 11.15f);

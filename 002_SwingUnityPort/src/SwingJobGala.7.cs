@@ -387,7 +387,7 @@ namespace Swing.UnityPort {
         /// plus the flat distance from (170, 40). For example, top/U = 90, x/U = 173 and z/U = 44
         /// give 2·4 + 5 = 13. Height counts four times as much as horizontal offset.
         /// </summary>
-        internal static float ctd(SwingCityBoxes.Box b)
+        internal static float Height(SwingCityBoxes.Box b)
         {
             return Mathf.Abs(b.top / U - 88f) * 4f
                 + new Vector2(b.x / U - 170f, b.z / U - 40f).magnitude;
@@ -396,7 +396,7 @@ namespace Swing.UnityPort {
         /// <summary>
         /// Thin pass-through to SwingLairKit.Span with the same arguments. It only renames them.
         /// </summary>
-        internal static Transform cte(Transform to, float x0, float x1, float y0, float y1,
+        internal static Transform Bx(Transform to, float x0, float x1, float y0, float y1,
             float z0, float z1, Material m, bool solid = true, string name = "Part")
         {
             return SwingLairKit.Span(to, x0, x1, y0, y1, z0, z1, m, solid, name);
@@ -407,7 +407,7 @@ namespace Swing.UnityPort {
         /// primitive is two units tall, so this gives a column exactly tall high with its base at
         /// y.
         /// </summary>
-        internal static void ctf(Transform to, float x, float y, float z, float dia, float tall,
+        internal static void Cyl(Transform to, float x, float y, float z, float dia, float tall,
             Material m, string name = "Round")
         {
             SwingLairKit.Shape(to, PrimitiveType.Cylinder,
@@ -418,7 +418,7 @@ namespace Swing.UnityPort {
         /// Adds one glass pane under _glassRoot and records it in _panes. The pane's bottom is
         /// fixed at 0.02.
         /// </summary>
-        private void cth(float x0, float x1, float y1, float z0, float z1, Vector3 n, bool doors = false)
+        private void AddPane(float x0, float x1, float y1, float z0, float z1, Vector3 n, bool doors = false)
         {
             Transform t = SwingLairKit.Span(_glassRoot, x0, x1, 0.02f, y1, z0, z1, _glass, true, "Pane");
             _panes.Add(new SwingJobGala.Pane { t = t, n = n, doors = doors });

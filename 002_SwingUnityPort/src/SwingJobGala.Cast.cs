@@ -259,7 +259,7 @@ public sealed partial class SwingJobGala
         for (var k = 0; k < detPlan.Count; k++)
         {
             var p = detPlan[k].p;
-            var amp = NewMan(p, SetYaw + Yaw(RoomMid - p), detPlan[k].det ? Kind.Detective : Kind.Cop);
+            var amp = NewMan(p, SetYaw + Yaw(RoomMid - p), detPlan[k].det ? Kind.Detective : Kind.Police);
             amp.post = p;
             Talker(amp.a, null, amp);
         }

@@ -28,7 +28,7 @@ namespace Swing.UnityPort
         private bool _todo;
 
         // --- the run ---
-        private Phase _phase = Phase.Not;
+        private Phase _phase = Phase.Off;
         private SwingSides.Side _side0 = SwingSides.Side.Military;
         private SwingCutscene _film;
         private string _failed;
@@ -105,7 +105,7 @@ namespace Swing.UnityPort
         private SwingJobEyes _gunEyes;
 
         // --- the lair: below decks with him ---
-        private LairStage _lairStage = LairStage.Not;
+        private LairStage _lairStage = LairStage.Off;
         private bool _lairByShip, _lairSubUnder, _lairWarm;
         private bool _lairHid;
         private SwingCutscene _lairFilm;
@@ -163,7 +163,7 @@ namespace Swing.UnityPort
         private SwingStoryDamChopper _police;
         private SwingJobGalaPilot _pilot;
         private Rigidbody _shipBody, _motorBody;
-        private ShipStep _shipStep = ShipStep.Not;
+        private ShipStep _shipStep = ShipStep.None;
         private SwingHeliAttitude _shipAtt, _rideAtt;
         private Vector3 _shipVel, _shipGoal;
         private bool _shipHasGoal;
@@ -200,7 +200,7 @@ namespace Swing.UnityPort
         /// </summary>
         public static bool OwnsY => _it != null && (_it._atCradle || _it._atGlass || _it._atShip);
 
-        private bool Live => _phase != Phase.Not && _phase != Phase.Passed && _phase != Phase.Failed;
+        private bool Live => _phase != Phase.Off && _phase != Phase.Passed && _phase != Phase.Failed;
         private bool Hero => _side0 == SwingSides.Side.Military;
 
         private static float Flat(Vector3 d) => new Vector2(d.x, d.z).magnitude;
@@ -394,7 +394,7 @@ namespace Swing.UnityPort
                 if (_placed && _builtFor != SwingSignage.Built) { StrikeAll(); StrikeSpares(); ForgetPlace(); }
                 // Dressing only happens while idle, when the job is still to do and the player is
                 // within 320 m, so the set isn't dressed for a far-off player.
-                if (_placed && _phase == Phase.Not && _todo && (_motor.transform.position - _o).magnitude < 320f)
+                if (_placed && _phase == Phase.Off && _todo && (_motor.transform.position - _o).magnitude < 320f)
                     DressSet(SwingJobs.SideNow);
             }
             // Nothing past here runs without a place; a place is only looked for while the job is
@@ -441,7 +441,7 @@ namespace Swing.UnityPort
             StepCradle(me);
 
             if (SwingCutscene.Playing) return;
-            if (_phase == Phase.Not) { Prepare(me); return; }
+            if (_phase == Phase.Off) { Prepare(me); return; }
             if (_phase == Phase.Passed || _phase == Phase.Failed)
             {
                 StepLift(Time.deltaTime, InTheShaft(me));
@@ -631,7 +631,7 @@ namespace Swing.UnityPort
             }
             // her, once they know her
             if (_found && !_carried && _senator != null && !_senator.Down && (_phase == Phase.Guard || _phase == Phase.Walk || (Hero && _phase == Phase.Find)))
-                SwingMarker.Post(_senator.Feet + Vector3.up * 2.3f, "THE SENATOR", Hero ? SwingMarker.Kind.Goal : SwingMarker.Kind.Target, null, true);
+                SwingMarker.Post(_senator.Feet + Vector3.up * 2.3f, "THE SENATOR", Hero ? SwingMarker.Kind.Story : SwingMarker.Kind.Target, null, true);
             else if (_carried && !OnHisShoulder && _senator != null && !_senator.Down && (_phase == Phase.Glass || _phase == Phase.Ship))
                 SwingMarker.Post(_senator.Body + Vector3.up * CarefulGapMin, "THE SENATOR", SwingMarker.Kind.Target, null, true);
             if (!Hero)

@@ -138,7 +138,7 @@ namespace Swing.UnityPort
             _units.Add(new Unit { name = name, look = look, yaw = yaw, posts = posts, used = new bool[posts.Count] });
             return _units.Count - 1;
         }
-        public SwingOpponent Next(int unit, bool pinned, bool hold, bool cut)
+        public SwingOpponent Next(int unit, bool pinned = false, bool hold = false, bool cut = false)
         {
             if (unit < 0 || unit >= _units.Count) return null;
             var u = _units[unit];

@@ -144,7 +144,7 @@ namespace Swing.UnityPort
                 // range.
                 if (!round || i == 0 || i == pts.Count - 1)
                 {
-                    push(pts[i]);
+                    Waypoint(pts[i]);
                     continue;
                 }
 
@@ -165,7 +165,7 @@ namespace Swing.UnityPort
                 for (int k = 0; k <= 6; k++)
                 {
                     float u = k / 6f;
-                    push(Vector3.Lerp(Vector3.Lerp(inp, pts[i], u), Vector3.Lerp(pts[i], outp, u), u));
+                    Waypoint(Vector3.Lerp(Vector3.Lerp(inp, pts[i], u), Vector3.Lerp(pts[i], outp, u), u));
                 }
             }
 

@@ -392,7 +392,7 @@ namespace Swing.UnityPort
             _meetStaged = true;
             _meetT = 0f;
             SwingSides.Side side = _side0;
-            Vector3[] looks = MeetLooks(side);
+            var looks = MeetLooks(side);
             if (_spareFor != side)
             {
                 DropSpares();

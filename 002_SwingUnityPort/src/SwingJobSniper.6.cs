@@ -107,7 +107,7 @@ namespace Swing.UnityPort
             this._set.SetParent(this.transform, false);
             this._set.SetPositionAndRotation(this._o + (Vector3.up * SlabTop), Quaternion.Euler(0f, this.SetYaw, 0f));
 
-            var b = new SetBuild { root = this._set };
+            var b = new RoomKit { root = this._set };
             var deck = SwingLairKit.Std("Glasshouse deck", Color.white, 0.2f);
             deck.mainTexture = SwingLairKit.Planks(new Color(0.36f, 0.26f, 0.18f), new Color(0.27f, 0.19f, 0.13f), 11);
             deck.mainTextureScale = new Vector2(7f, 2f);
@@ -137,41 +137,41 @@ namespace Swing.UnityPort
             this._clothTrim = SwingLairKit.Std("Glasshouse cloth trim", Color.white, 0.15f);
 
             // The floors: terrace, dining room, kitchen, and the brass threshold.
-            Slab(-LeftFor, LeftFor, -0.22f, 0f, 1.7f, 9f, deck, true, "Terrace", ref b);
-            Slab(-8.2f, 8.2f, -0.22f, 0f, 9f, 17.2f, b.marble, true, "Dining room floor", ref b);
-            Slab(1.8f, 8.2f, -0.22f, 0f, 17.2f, 21.2f, tile, true, "Kitchen floor", ref b);
-            Slab(-8.2f, 8.2f, 0f, 0.012f, 9f, 9.16f, b.brass, false, "Threshold", ref b);
+            Block(ref b, -LeftFor, LeftFor, -0.22f, 0f, 1.7f, 9f, deck, true, "Terrace");
+            Block(ref b, -8.2f, 8.2f, -0.22f, 0f, 9f, 17.2f, b.marble, true, "Dining room floor");
+            Block(ref b, 1.8f, 8.2f, -0.22f, 0f, 17.2f, 21.2f, tile, true, "Kitchen floor");
+            Block(ref b, -8.2f, 8.2f, 0f, 0.012f, 9f, 9.16f, b.brass, false, "Threshold");
 
             // The glass sides: a panelled plinth under paned walls and a flat
             // glass eave.
             foreach (float x in new[] { -1f, 1f })
             {
                 float px = x * 8.1f;
-                Slab(px - 0.15f, px + 0.15f, 0f, 0.9f, 9.2f, 17f, brick, true, "Plinth", ref b);
-                Slab(px - 0.2f, px + 0.2f, 0.9f, 0.98f, 9.2f, 17f, b.walnut, false, "Sill", ref b);
-                Slab(px - 0.02f, px + 0.02f, 0.98f, EaveY, 9.2f, 17f, glass, false, "Pane", ref b);
+                Block(ref b, px - 0.15f, px + 0.15f, 0f, 0.9f, 9.2f, 17f, brick, true, "Plinth");
+                Block(ref b, px - 0.2f, px + 0.2f, 0.9f, 0.98f, 9.2f, 17f, b.walnut, false, "Sill");
+                Block(ref b, px - 0.02f, px + 0.02f, 0.98f, EaveY, 9.2f, 17f, glass, false, "Pane");
                 // The bound is 17.01 rather than 17 so that float drift over six 1.3 steps still
                 // places the last mullion at 17.0. That gives seven mullions per side, at 9.2,
                 // 10.5, and so on up to 17.0.
                 for (float g = 9.2f; g <= 17.01f; g += 1.3f)
                 {
-                    Slab(px - 0.06f, px + 0.06f, 0.98f, DriveClear, g - 0.05f, g + 0.05f, b.bronze, true, "Mullion", ref b);
+                    Block(ref b, px - 0.06f, px + 0.06f, 0.98f, DriveClear, g - 0.05f, g + 0.05f, b.bronze, true, "Mullion");
                 }
 
-                Slab(px - 0.08f, px + 0.08f, 2.5f, 2.58f, 9.2f, 17f, b.bronze, false, "Transom", ref b);
+                Block(ref b, px - 0.08f, px + 0.08f, 2.5f, 2.58f, 9.2f, 17f, b.bronze, false, "Transom");
             }
 
-            Slab(-8.25f, 3.8f, 0f, StepsOut, 17f, 17.25f, brick, true, "Back wall", ref b);
-            Slab(5.2f, 8.25f, 0f, StepsOut, 17f, 17.25f, brick, true, "Back wall", ref b);
-            Slab(3.8f, 5.2f, 2.3f, StepsOut, 17f, 17.25f, brick, true, "Over the door", ref b);
-            Slab(-8f, StepsOut, 0f, SawFor, 16.94f, 17f, b.walnut, false, "Panelling", ref b);
-            Slab(3.72f, 3.8f, 0f, 2.3f, 16.92f, 17.3f, b.bronze, false, "Jamb", ref b);
-            Slab(5.2f, 5.28f, 0f, 2.3f, 16.92f, 17.3f, b.bronze, false, "Jamb", ref b);
+            Block(ref b, -8.25f, 3.8f, 0f, StepsOut, 17f, 17.25f, brick, true, "Back wall");
+            Block(ref b, 5.2f, 8.25f, 0f, StepsOut, 17f, 17.25f, brick, true, "Back wall");
+            Block(ref b, 3.8f, 5.2f, 2.3f, StepsOut, 17f, 17.25f, brick, true, "Over the door");
+            Block(ref b, -8f, StepsOut, 0f, SawFor, 16.94f, 17f, b.walnut, false, "Panelling");
+            Block(ref b, 3.72f, 3.8f, 0f, 2.3f, 16.92f, 17.3f, b.bronze, false, "Jamb");
+            Block(ref b, 5.2f, 5.28f, 0f, 2.3f, 16.92f, 17.3f, b.bronze, false, "Jamb");
             SwingLairKit.Box(b.root, new Vector3(5f, 1.12f, 17.75f), new Vector3(0.06f, BodyFor, SawFor), b.walnut, false, SeesBodyFrom, "Kitchen door, ajar");
             foreach (float x in new[] { -8.1f, -4.05f, 4.05f, 8.1f })
             {
-                Slab(x - SlabTop, x + SlabTop, 0f, StepsOut, 8.95f, 9.17f, b.bronze, true, "Column", ref b);
-                Slab(x - 0.17f, x + 0.17f, 0f, 0.22f, 8.89f, 9.23f, b.brass, false, "Column foot", ref b);
+                Block(ref b, x - SlabTop, x + SlabTop, 0f, StepsOut, 8.95f, 9.17f, b.bronze, true, "Column");
+                Block(ref b, x - 0.17f, x + 0.17f, 0f, 0.22f, 8.89f, 9.23f, b.brass, false, "Column foot");
                 for (int f = 0; f < 3; f++)
                 {
                     // Panels are offset 0.6 × 0.22 per fold towards the room's centre, and the
@@ -180,37 +180,37 @@ namespace Swing.UnityPort
                 }
             }
 
-            Slab(-8.3f, 8.3f, EaveY, 3.65f, EaveZ, 9.2f, b.bronze, true, "Beam", ref b);
-            Slab(-2.2f, BodyFor, 3.65f, 4.15f, 8.82f, 8.9f, b.walnut, false, "Sign board", ref b);
+            Block(ref b, -8.3f, 8.3f, EaveY, 3.65f, EaveZ, 9.2f, b.bronze, true, "Beam");
+            Block(ref b, -2.2f, BodyFor, 3.65f, 4.15f, 8.82f, 8.9f, b.walnut, false, "Sign board");
             SwingLairKit.Shape(b.root, PrimitiveType.Cylinder, new Vector3(0f, 3.9f, EaveZ), new Vector3(0.42f, 0.02f, 0.42f), b.brass, new Vector3(90f, 0f, 0f), "The house's mark");
             SwingLairKit.Shape(b.root, PrimitiveType.Cylinder, new Vector3(0f, 3.9f, 8.77f), new Vector3(0.3f, 0.02f, 0.3f), leaf, new Vector3(90f, 0f, 0f), "The house's mark");
             foreach (float x in new[] { -1f, 1f })
             {
-                Slab((x * LookTurn) - 0.7f, (x * LookTurn) + 0.7f, 3.89f, 3.92f, 8.79f, 8.82f, b.brass, false, "Sign rule", ref b);
+                Block(ref b, (x * LookTurn) - 0.7f, (x * LookTurn) + 0.7f, 3.89f, 3.92f, 8.79f, 8.82f, b.brass, false, "Sign rule");
             }
 
             // The roof, in four pieces around the lantern.
-            Slab(-8.5f, 8.5f, 3.65f, RoofTop, 8.9f, 12.2f, roof, true, "Roof", ref b);
-            Slab(-8.5f, 8.5f, 3.65f, RoofTop, 14.2f, 17.4f, roof, true, "Roof", ref b);
-            Slab(-8.5f, -6f, 3.65f, RoofTop, 12.2f, 14.2f, roof, true, "Roof", ref b);
-            Slab(6f, 8.5f, 3.65f, RoofTop, 12.2f, 14.2f, roof, true, "Roof", ref b);
-            Slab(-6f, 6f, NestInset, 4.46f, 12.1f, 14.3f, glass, false, "Lantern", ref b);
+            Block(ref b, -8.5f, 8.5f, 3.65f, RoofTop, 8.9f, 12.2f, roof, true, "Roof");
+            Block(ref b, -8.5f, 8.5f, 3.65f, RoofTop, 14.2f, 17.4f, roof, true, "Roof");
+            Block(ref b, -8.5f, -6f, 3.65f, RoofTop, 12.2f, 14.2f, roof, true, "Roof");
+            Block(ref b, 6f, 8.5f, 3.65f, RoofTop, 12.2f, 14.2f, roof, true, "Roof");
+            Block(ref b, -6f, 6f, NestInset, 4.46f, 12.1f, 14.3f, glass, false, "Lantern");
             // The bound is 6.01 so the bar at 6 survives float drift. That gives seven bars, at
             // -6, -4, and so on up to 6, on each side of the lantern.
             for (float bx = -6f; bx <= 6.01f; bx += 2f)
             {
-                Slab(bx - 0.04f, bx + 0.04f, 3.8f, CardFor, 12.2f, 12.28f, b.bronze, false, "Lantern bar", ref b);
-                Slab(bx - 0.04f, bx + 0.04f, 3.8f, CardFor, 14.12f, 14.2f, b.bronze, false, "Lantern bar", ref b);
+                Block(ref b, bx - 0.04f, bx + 0.04f, 3.8f, CardFor, 12.2f, 12.28f, b.bronze, false, "Lantern bar");
+                Block(ref b, bx - 0.04f, bx + 0.04f, 3.8f, CardFor, 14.12f, 14.2f, b.bronze, false, "Lantern bar");
             }
 
             // The bar, its shelves of bottles and its stools.
-            Slab(-6.8f, LookTurn, 0f, 1.02f, 14.7f, 15.4f, b.walnut, true, "Bar", ref b);
-            Slab(-6.9f, 1.3f, 1.02f, 1.09f, 14.6f, 15.5f, b.marble, false, "Bar top", ref b);
-            Slab(-6.8f, LookTurn, 0.18f, 0.22f, 14.56f, 14.62f, b.brass, false, "Foot rail", ref b);
+            Block(ref b, -6.8f, LookTurn, 0f, 1.02f, 14.7f, 15.4f, b.walnut, true, "Bar");
+            Block(ref b, -6.9f, 1.3f, 1.02f, 1.09f, 14.6f, 15.5f, b.marble, false, "Bar top");
+            Block(ref b, -6.8f, LookTurn, 0.18f, 0.22f, 14.56f, 14.62f, b.brass, false, "Foot rail");
             for (int s = 0; s < 3; s++)
             {
                 float shy = 1.3f + (s * 0.5f);
-                Slab(-6.8f, LookTurn, shy, shy + 0.05f, 16.6f, 16.94f, b.walnut, false, "Shelf", ref b);
+                Block(ref b, -6.8f, LookTurn, shy, shy + 0.05f, 16.6f, 16.94f, b.walnut, false, "Shelf");
                 for (int i = 0; i < 20; i++)
                 {
                     // Bottle heights run from 0.2 to 0.34 in five steps. For example, i=1 and s=0
@@ -218,14 +218,14 @@ namespace Swing.UnityPort
                     float h = 0.2f + (((i * 7) + (s * 3)) % 5 * 0.035f);
                     // (3i + s) mod 4 varies the colour along each shelf and shifts the sequence
                     // from one shelf to the next.
-                    Drum(-6.5f + (i * 0.39f), shy + 0.05f, 16.76f, 0.09f, h, wine[(i * 3 + s) % wine.Length], "Bottle", ref b);
+                    Rounded(ref b, -6.5f + (i * 0.39f), shy + 0.05f, 16.76f, 0.09f, h, wine[(i * 3 + s) % wine.Length], "Bottle");
                 }
             }
 
             for (float x = -6.2f; x <= 0.8f; x += BeatPace)
             {
-                Drum(x, 0f, 14.1f, 0.07f, 0.7f, b.brass, "Stool post", ref b);
-                Drum(x, 0.7f, 14.1f, 0.38f, 0.07f, leather, "Stool", ref b);
+                Rounded(ref b, x, 0f, 14.1f, 0.07f, 0.7f, b.brass, "Stool post");
+                Rounded(ref b, x, 0.7f, 14.1f, 0.38f, 0.07f, leather, "Stool");
             }
 
             // The dining room: one table for each entry in Tables.
@@ -233,30 +233,30 @@ namespace Swing.UnityPort
             {
                 // A table's y is used only as a flag, with any positive value meaning true; its
                 // height comes from elsewhere.
-                DiningTable(t.x, t.z, t.y > 0f, ref b);
+                DiningTable(ref b, t.x, t.z, t.y > 0f);
             }
 
             // The kitchen.
-            Slab(1.8f, 2.05f, 0f, 3.2f, 17.25f, 21.2f, brick, true, "Kitchen wall", ref b);
-            Slab(8f, 8.25f, 0f, 3.2f, 17.25f, 21.2f, brick, true, "Kitchen wall", ref b);
-            Slab(1.8f, NestInset, 0f, 3.2f, 21f, 21.25f, brick, true, "Kitchen back", ref b);
-            Slab(5.6f, 8.25f, 0f, 3.2f, 21f, 21.25f, brick, true, "Kitchen back", ref b);
-            Slab(NestInset, 5.6f, 2.3f, 3.2f, 21f, 21.25f, brick, true, "Over the back door", ref b);
-            Slab(1.8f, 8.25f, 3.2f, 3.34f, 17.25f, 21.3f, roof, true, "Kitchen roof", ref b);
-            Slab(2.1f, 3f, 0f, 0.92f, 17.6f, 20.6f, steel, true, "Range", ref b);
-            Slab(2.1f, 3.1f, 2f, 2.5f, 17.8f, 20.4f, steel, false, "Hood", ref b);
-            Slab(6.9f, 7.95f, 0f, 0.92f, 17.6f, 20.2f, steel, true, "Counter", ref b);
+            Block(ref b, 1.8f, 2.05f, 0f, 3.2f, 17.25f, 21.2f, brick, true, "Kitchen wall");
+            Block(ref b, 8f, 8.25f, 0f, 3.2f, 17.25f, 21.2f, brick, true, "Kitchen wall");
+            Block(ref b, 1.8f, NestInset, 0f, 3.2f, 21f, 21.25f, brick, true, "Kitchen back");
+            Block(ref b, 5.6f, 8.25f, 0f, 3.2f, 21f, 21.25f, brick, true, "Kitchen back");
+            Block(ref b, NestInset, 5.6f, 2.3f, 3.2f, 21f, 21.25f, brick, true, "Over the back door");
+            Block(ref b, 1.8f, 8.25f, 3.2f, 3.34f, 17.25f, 21.3f, roof, true, "Kitchen roof");
+            Block(ref b, 2.1f, 3f, 0f, 0.92f, 17.6f, 20.6f, steel, true, "Range");
+            Block(ref b, 2.1f, 3.1f, 2f, 2.5f, 17.8f, 20.4f, steel, false, "Hood");
+            Block(ref b, 6.9f, 7.95f, 0f, 0.92f, 17.6f, 20.2f, steel, true, "Counter");
             for (int i = 0; i < 4; i++)
             {
-                Drum(2.55f, 0.92f, 18f + (i * 0.7f), 0.34f, 0.22f, steel, "Pot", ref b);
-                Drum(7.4f, 0.92f, 17.9f + (i * 0.62f), 0.3f, 0.06f, b.marble, "Plates", ref b);
+                Rounded(ref b, 2.55f, 0.92f, 18f + (i * 0.7f), 0.34f, 0.22f, steel, "Pot");
+                Rounded(ref b, 7.4f, 0.92f, 17.9f + (i * 0.62f), 0.3f, 0.06f, b.marble, "Plates");
             }
 
             // Planting: big pots with a leafed square of hedge in them.
             foreach (float x in new[] { -LeftFor - 0.25f, LeftFor + 0.25f })
             {
-                Slab(x - 0.3f, x + 0.3f, 0f, 0.5f, 4.8f, EaveZ, pot, true, "Planter", ref b);
-                Slab(x - 0.26f, x + 0.26f, 0.5f, 0.9f, 4.9f, 8.7f, leaf, false, "Hedge", ref b);
+                Block(ref b, x - 0.3f, x + 0.3f, 0f, 0.5f, 4.8f, EaveZ, pot, true, "Planter");
+                Block(ref b, x - 0.26f, x + 0.26f, 0.5f, 0.9f, 4.9f, 8.7f, leaf, false, "Hedge");
             }
 
             SwingLairKit.Plant(b.root, new Vector3(-7.5f, 0f, 9.8f), 1.5f, leaf, pot, 3);
@@ -270,31 +270,31 @@ namespace Swing.UnityPort
             // Two banners hung from the eave, in the side's colours.
             foreach (float x in new[] { -8.1f, 8.1f })
             {
-                Slab(x - 0.4f, x + 0.4f, LaneClear, EaveY, 8.86f, 8.9f, this._cloth, false, "Banner", ref b);
-                Slab(x - 0.4f, x + 0.4f, 2f, 2.14f, 8.84f, 8.86f, this._clothTrim, false, "Banner band", ref b);
+                Block(ref b, x - 0.4f, x + 0.4f, LaneClear, EaveY, 8.86f, 8.9f, this._cloth, false, "Banner");
+                Block(ref b, x - 0.4f, x + 0.4f, 2f, 2.14f, 8.84f, 8.86f, this._clothTrim, false, "Banner band");
             }
 
             // The awning's own under edge.
-            Slab(-8.3f, 8.3f, 3.22f, EaveY, EaveZ - 0.04f, EaveZ, this._cloth, false, "Awning edge", ref b);
+            Block(ref b, -8.3f, 8.3f, 3.22f, EaveY, EaveZ - 0.04f, EaveZ, this._cloth, false, "Awning edge");
 
             // The entrance runner, in the side's cloth.
-            Slab(-1.2f, LookTurn, 0f, 0.015f, 1.8f, 4.9f, this._cloth, false, "Entrance runner", ref b);
+            Block(ref b, -1.2f, LookTurn, 0f, 0.015f, 1.8f, 4.9f, this._cloth, false, "Entrance runner");
 
             // Light: warm hanging bulbs, and a cool one in the kitchen.
             b.warm = new Color(1f, 0.76f, 0.5f);
-            HangingLamp(-5.5f, 11.5f, true, ref b);
-            HangingLamp(0f, 11.2f, true, ref b);
-            HangingLamp(5.5f, 11.8f, true, ref b);
-            HangingLamp(-3f, 14.8f, true, ref b);
-            HangingLamp(0.4f, 14.8f, false, ref b);
-            HangingLamp(-6f, 14.8f, false, ref b);
+            Pendant(ref b, -5.5f, 11.5f, true);
+            Pendant(ref b, 0f, 11.2f, true);
+            Pendant(ref b, 5.5f, 11.8f, true);
+            Pendant(ref b, -3f, 14.8f, true);
+            Pendant(ref b, 0.4f, 14.8f, false);
+            Pendant(ref b, -6f, 14.8f, false);
             SwingLairKit.Point(b.root, new Vector3(5f, 2.7f, 19f), new Color(0.85f, 0.93f, 1f), LookTurn, 6f, "Kitchen");
 
             // The terrace's own light: a lamp at each end, and a warm one over
             // the entrance.
             foreach (float x in new[] { -LeftFor + 0.3f, LeftFor - 0.3f })
             {
-                Drum(x, 0f, 4.2f, 0.07f, 2.3f, b.bronze, "Terrace lamp post", ref b);
+                Rounded(ref b, x, 0f, 4.2f, 0.07f, 2.3f, b.bronze, "Terrace lamp post");
                 SwingLairKit.Shape(b.root, PrimitiveType.Sphere, new Vector3(x, 2.42f, 4.2f), Vector3.one * 0.34f, b.bulb, default, "Terrace lamp");
                 SwingLairKit.Point(b.root, new Vector3(x * 0.8f, 2.6f, 4.6f), b.warm, 1.7f, 9f, "Terrace");
             }

@@ -701,7 +701,7 @@ namespace Swing.UnityPort
             Note("the chase: the " + p.kind + " tore free");
         }
 
-        void Wrap(Prowler p, bool on)
+        void Wrap(Prowler p, bool on = false)
         {
             if (!on)
             {

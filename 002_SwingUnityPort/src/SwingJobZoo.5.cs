@@ -27,7 +27,7 @@ namespace Swing.UnityPort
             None = Off,     // SwingJobZoo.cs calls the job's off state None
         }
 
-        enum Mode { Coming, Roam, Stalk, AtHim, Bolt, Bound, Crated, Dead, Gone }
+        enum Mode { Coming, Roam, Stalk, AtHim, Bolt, Bound, Crated, Dead, Gone, None }
 
         // One van, one cage, one animal.
         sealed class Rig

@@ -107,7 +107,7 @@ namespace Swing.UnityPort
             _gore.Takes = NotInAFilm;
             // The node pairs given to Drive must match the indices ReadBody writes: 0 hips, 1 mid
             // back, 2 shoulders, 3 neck, 4 head, Leg(i)..Leg(i)+3 per leg, 21..23 the tail.
-            _gore.Drive(_model, 1, 2, pivot: true);
+            _gore.Drive(_model, 1, 2, trunk: true);
             _gore.Drive(_head, 3, 4);
             _gore.Drive(_tail, 21, 22);
             for (int i = 0; i < 4; i++)
@@ -115,13 +115,13 @@ namespace Swing.UnityPort
                 int k = SwingBodyPlan.Q.Leg(i);
                 _gore.Drive(_legs[i], k, k + 1); _gore.Drive(_shins[i], k + 1, k + 3);
             }
-            _gore.Drive(_hips, 0, 1, pivot: true);
-            _gore.Drive(_back[0], 0, 1, pivot: true);
-            _gore.Drive(_back[1], 1, 2, pivot: true);
-            _gore.Drive(_back[2], 1, 2, pivot: true);
+            _gore.Drive(_hips, 0, 1, trunk: true);
+            _gore.Drive(_back[0], 0, 1, trunk: true);
+            _gore.Drive(_back[1], 1, 2, trunk: true);
+            _gore.Drive(_back[2], 1, 2, trunk: true);
             // The shoulders are driven from node 2 toward node 1, the reverse of the back pieces,
             // so they turn about the front end.
-            _gore.Drive(_shoulders, 2, 1, pivot: true);
+            _gore.Drive(_shoulders, 2, 1, trunk: true);
             _gore.Drive(_neck, 3, 4);
             // Tail segments 1 and 2 follow the first tail bone, 21 to 22, and 3 and 4 the second,
             // 22 to 23; segment 0 is _tail, driven above.
@@ -324,7 +324,7 @@ namespace Swing.UnityPort
             h.Ell(new Vector3(0f, .018f, .244f), new Vector3(.020f, .016f, .012f), .010f); // nose
             // Each eye is cut square onto the wall it points at: it sits where a line
             // along its own axis leaves the surface, a little above that.
-            for (int s = -1; s <= 1; s += 2) { Vector3 c = new Vector3(EyeAtR.x * s, EyeAtR.y, EyeAtR.z), d = EyeQ(s) * Vector3.forward; float k = h.Exit(c - d * .03f, d, 0f) - .03f; Vector3 k1 = c + d * (k - EyeH.z + .0028f); if (s < 0) eL = k1; else eR = k1; }
+            for (int s = -1; s <= 1; s += 2) { Vector3 c = new Vector3(EyeAtR.x * s, EyeAtR.y, EyeAtR.z), d = EyeQ(s) * Vector3.forward; float k = h.Exit(c - d * .03f, d, 0f, .3f) - .03f; Vector3 k1 = c + d * (k - EyeH.z + .0028f); if (s < 0) eL = k1; else eR = k1; }
             // The socket is cut a little narrower and nearly twice as deep as the eye, so the eye
             // fills it.
             for (int s = -1; s <= 1; s += 2) h.Dent(s < 0 ? eL : eR, new Vector3(EyeH.x * .97f, EyeH.y * .93f, EyeH.z * 1.8f), EyeQ(s), .004f);
@@ -347,7 +347,7 @@ namespace Swing.UnityPort
                 // Perlin noise brightens or dims each vertex by up to 18 percent around 0.9, so
                 // the coat does not look flat.
                 return Vc(Mul(c, .9f + .18f * pz));
-            }))) { }
+            }), 0)) { }
             for (int s = -1; s <= 1; s += 2)
             {
                 Vector3 c = s < 0 ? eL : eR;
@@ -359,7 +359,7 @@ namespace Swing.UnityPort
                     // The back of the eye, u.z under 0.2, is dark.
                     if (u.z < .2f) ec = new Color(.05f, .04f, .035f);
                     return Vc(ec);
-                });
+                }, 0);
             }
             // the nose leather, with its nostrils
             Color leather = coat == 2 ? new Color(.26f, .15f, .11f) : new Color(.06f, .05f, .05f);
@@ -370,7 +370,7 @@ namespace Swing.UnityPort
                 float d = Mathf.Max(SwingSculpt.Smooth(.26f, .12f, new Vector2(u.x - .42f, (u.y + .15f) * .8f).magnitude),
                     SwingSculpt.Smooth(.26f, .12f, new Vector2(u.x + .42f, (u.y + .15f) * .8f).magnitude));
                 return Vc(Color.Lerp(Mul(leather, 1f + .4f * Mathf.PerlinNoise(u.x * 9f, u.y * 9f)), new Color(.01f, .01f, .01f), d * SwingSculpt.Smooth(.2f, .6f, u.z)));
-            });
+            }, 0);
             fm = ToMesh(bd, "ParkDogFace");
             _faces[coat] = fm;
             return fm;
@@ -404,13 +404,13 @@ namespace Swing.UnityPort
                 SwingSculpt.Egg(bd, new Vector3(.012f * sd, -.045f, -.004f),
                     Quaternion.Euler(-6f, 0, 180f + 12f * sd), new Vector3(.0085f, .05f, 31f / 1000f),
                     10, 14, 0, .35f, (u, p) =>
-                        Vc(Mul(Color.Lerp(ear, inner, .35f * SwingSculpt.Smooth(.2f, .8f, u.x * sd)), .92f + .14f * Mathf.PerlinNoise(p.y * 120f, p.z * 120f))));
+                        Vc(Mul(Color.Lerp(ear, inner, .35f * SwingSculpt.Smooth(.2f, .8f, u.x * sd)), .92f + .14f * Mathf.PerlinNoise(p.y * 120f, p.z * 120f))), 0);
             }
             else
             {
                 SwingSculpt.Egg(bd, new Vector3(.006f * sd, .035f, 0),
                     Quaternion.Euler(-10f, 15f * sd, -10f * sd), new Vector3(.025f, .038f, .007f),
-                    10, 14, 1.1f, .8f, (u, p) => Vc(u.z > .2f ? Color.Lerp(inner, ear, SwingSculpt.Smooth(.6f, .95f, new Vector2(u.x, u.y).magnitude)) : Mul(body, .95f)));
+                    10, 14, 1.1f, .8f, (u, p) => Vc(u.z > .2f ? Color.Lerp(inner, ear, SwingSculpt.Smooth(.6f, .95f, new Vector2(u.x, u.y).magnitude)) : Mul(body, .95f)), 0);
             }
             m = ToMesh(bd, "ParkDogEar");
             _ears[key] = m;

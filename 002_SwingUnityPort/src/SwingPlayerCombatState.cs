@@ -232,7 +232,7 @@ public sealed class SwingPlayerCombatState : MonoBehaviour, ISwingMeleeVictim {
         GoDown(dx, dz, downTime, shove, force, null);
     }
 
-    public void Dive(float dx, float dz, float downTime, float shove, float force, float up) {
+    public void Dive(float dx, float dz, float downTime, float shove = 12f, float force = 54f, float up = 0f) { // defaults chosen: a flat fling
         GoDown(dx, dz, downTime, shove, force, up);
     }
 

@@ -536,13 +536,13 @@ namespace Swing.UnityPort
         // ------------------------------------------------------------ penetration
 
         public int PenetrationsThisStep { get; private set; }
-        public Vector3 LastPenetrationPush { get; private set; }
+        public float LastPenetrationPush { get; private set; }
 
         /// <summary>Pushes the capsule out of any world geometry it overlaps.</summary>
         public void ResolveWorldPenetration()
         {
             PenetrationsThisStep = 0;
-            LastPenetrationPush = Vector3.zero;
+            LastPenetrationPush = 0f;
             if (_rb == null || _capsule == null) return;
             Vector3 pos = _rb.position;
             float r = _capsule.radius;
@@ -562,13 +562,238 @@ namespace Swing.UnityPort
                 }
             }
             if (push == Vector3.zero) return;
-            LastPenetrationPush = push;
+            LastPenetrationPush = push.magnitude;
             _rb.position = pos + push;
             transform.position = pos + push;
             Vector3 v = _rb.linearVelocity;
             Vector3 n0 = push.normalized;
             float into = Vector3.Dot(v, n0);
             if (into < 0f) _rb.linearVelocity = v - n0 * into;
+        }
+
+        // ------------------------------------------------------------ the step
+
+        private readonly RaycastHit[] _groundHits = new RaycastHit[8];
+        private SwingPlayerCombatState _combatState;
+
+        void Awake()
+        {
+            _rb = GetComponent<Rigidbody>();
+            _capsule = GetComponent<CapsuleCollider>();
+            if (input == null) input = GetComponent<SwingInput>();
+            // The motor moves the body itself: its own gravity, and the body never tips over.
+            _rb.useGravity = false;
+            _rb.constraints = RigidbodyConstraints.FreezeRotation;
+            // A capsule left at its default stands on the root, as every piece reads the root as
+            // the feet. 1.8 m tall by 0.35 m is a chosen size.
+            if (_capsule.center == Vector3.zero)
+            {
+                _capsule.height = 1.8f;
+                _capsule.radius = 0.35f;
+                _capsule.center = Vector3.up * 0.9f;
+            }
+            _facingYaw = transform.eulerAngles.y;
+        }
+
+        /// <summary>The components added after the motor are looked up once they are all there.</summary>
+        void Start()
+        {
+            if (input == null) input = GetComponent<SwingInput>();
+            if (webs == null) webs = GetComponent<SwingWebSystem>();
+            if (tricks == null) tricks = GetComponent<SwingAirTricks>();
+            _combat = GetComponent<SwingCombat>();
+            _gunner = GetComponent<SwingGunner>();
+            _pointLock = GetComponent<SwingLockOn>();
+            _combatState = GetComponent<SwingPlayerCombatState>();
+        }
+
+        /// <summary>One physics step: read the stick, find the ground, then hand the step to the
+        /// state that owns the body (arc, roll, hang, wall, hop, web run, flight, or the feet).</summary>
+        void FixedUpdate()
+        {
+            float dt = Time.fixedDeltaTime;
+            if (_rb == null || _capsule == null || dt <= 0f) return;
+            ReadMove();
+            if (Seated) { StandDownAir(true); UpdateFacing(dt); EndStep(dt); return; }
+            // Something else moves him: a car, a ride, a boat, a plane, the shark, the water, the
+            // giant or the chute.
+            if (_rb.isKinematic || SwingDriver.Active || SwingRide.On || SwingBoats.AtHelm || SwingAircraft.Piloting
+                || SwingShark.Holding || SwingSwim.Holding || SwingGiantRide.Holding || SwingParachute.Holding)
+            {
+                StandDownAir(false);
+                ClearFall();
+                EndStep(dt);
+                return;
+            }
+            if (_filmHold || (_filmCarry && TickFilmCarry(dt)))
+            {
+                if (_filmHold) TickFilmHold(dt);
+                UpdateFacing(dt);
+                EndStep(dt);
+                return;
+            }
+            // An arc or a hang passes through what it ignores, so it is not pushed out of it.
+            if (!Vaulting && !BarHanging) ResolveWorldPenetration();
+            SuppressRivalWallSystems();
+            TickIndoor(dt);
+            if (!Vaulting && !Rolling && !BarHanging && !Climbing && !WallHopping && !WebWallRunning) ProbeGround(dt);
+            TickFlight(dt);
+            UpdateWallDetachHold(dt);
+            TickAirWebSlam(dt);
+
+            if (Vaulting) TickVault(dt);
+            else if (Rolling) TickRoll(dt);
+            else if (BarHanging) TickHang(dt);
+            else if (Climbing) TickClimb(dt);
+            else if (WallHopping) TickWallHop(dt);
+            else if (WebWallRunning) TickWebWallRun(dt);
+            else if (_flying) TickFlyMovement(dt);
+            else
+            {
+                // Free-run entries first: on the ground the arcs and the leap, in the air the
+                // catches and the kick; a wall aimed at is climbed either way.
+                if (Grounded)
+                {
+                    TryEnterVault();
+                    if (!Vaulting) TryEnterMantle();
+                    if (!Vaulting) TryAutoLeap();
+                }
+                else if (!TryEnterBarHang() && !TryEnterRope() && !TryEnterZip() && !TryEnterWebWallRun())
+                {
+                    TryEnterLedgeCatch();
+                    if (!Vaulting) TryTicTac();
+                }
+                if (!Vaulting && !BarHanging && !WebWallRunning && _ticTacAt != Time.time) TryEnterClimb();
+                if (!Vaulting && !BarHanging && !WebWallRunning && !Climbing)
+                {
+                    TickSkidDrift(dt);
+                    TickBoost(dt);
+                    TickFreeMovement(dt);
+                    UpdateAntennaPerch(dt);
+                    RideRoof();
+                    KeepOffWater();
+                }
+            }
+            TickAutoWallRun(dt);
+            TickFlightSmash(dt);
+            TickElectricSlamDive(dt);
+            TickGroundSlam(dt);
+            UpdateFacing(dt);
+            EndStep(dt);
+        }
+
+        /// <summary>The stick, turned by the camera's yaw: WishDirection flat and unit, InputMagnitude
+        /// 0..1, and a jump press buffered. Menus, a story hold, death and a knock-down give none.</summary>
+        void ReadMove()
+        {
+            if (movementCamera == null) movementCamera = Camera.main;
+            bool gated = input == null || input.MenuOpen || input.SettingsOpen || input.CharacterStudioActive
+                || StoryHold || SwingPlayerDamage.Dead || (_combatState != null && _combatState.ControlLocked);
+            Vector2 move = gated ? Vector2.zero : input.Move;
+            InputMagnitude = Mathf.Clamp01(move.magnitude);
+            Vector3 wish = InputMagnitude > 0f ? WishDirectionFor(move) : Vector3.zero;
+            WishDirection = wish.sqrMagnitude > 1e-6f ? wish.normalized : Vector3.zero;
+            if (gated || !input.JumpPressed) return;
+            _jumpBuffer = CourseAssist ? Mathf.Max(jumpBufferTime, CourseJumpBuffer) : jumpBufferTime;
+            if (Vaulting) _arcJumpQueued = true;   // re-buffered for the landing by FinishVault
+        }
+
+        /// <summary>Walkable ground within groundProbeDistance under the feet, not while rising off
+        /// a jump. On it: coyote time, no sinking, the feet set on it. Off it: the fall is measured.</summary>
+        void ProbeGround(float dt)
+        {
+            Vector3 p = _rb.position;
+            Vector3 v = _rb.linearVelocity;
+            float lift = _capsule.radius + StepEaseTime;
+            int n = Physics.SphereCastNonAlloc(p + Vector3.up * lift, Mathf.Max(0.05f, _capsule.radius * 0.88f), Vector3.down,
+                _groundHits, lift + groundProbeDistance, environmentMask, QueryTriggerInteraction.Ignore);
+            bool found = false;
+            float top = float.NegativeInfinity;
+            for (int i = 0; i < n; i++)
+            {
+                RaycastHit h = _groundHits[i];
+                if (h.collider == null || h.collider.transform.IsChildOf(transform)) continue;
+                if (Vector3.Angle(h.normal, Vector3.up) > maxGroundSlope) continue;
+                float y = h.distance <= 0f ? p.y : h.point.y;   // already touching at the start
+                if (y > p.y + 0.35f || y < p.y - groundProbeDistance) continue;
+                if (y > top) { top = y; found = true; }
+            }
+            bool rising = v.y > StairExitRise || (_takeoffTimer > 0f && v.y > 0f);
+            Grounded = found && !rising;
+            if (Grounded)
+            {
+                _coyote = coyoteTime;
+                _airSteps = 0;
+                if (v.y < 0f) { v.y = 0f; _rb.linearVelocity = v; }
+                if (Mathf.Abs(p.y - top) > 0.01f) SnapFeetRootToSurface(top);
+                _safePos = _rb.position;
+                _safeHad = true;
+            }
+            else
+            {
+                _coyote = Mathf.Max(0f, _coyote - dt);
+                _airSteps++;
+                _descentPrev = _descentNow;
+                _descentNow = Mathf.Max(0f, -v.y);
+                _fallSpeed = Mathf.Max(_fallSpeed, -v.y);
+            }
+            if (!_groundStateInitialized) { _wasGrounded = Grounded; _groundStateInitialized = true; }
+        }
+
+        /// <summary>End of the step: the timers run down, and the ground and velocity are kept for the next.</summary>
+        void EndStep(float dt)
+        {
+            _jumpBuffer = Mathf.Max(0f, _jumpBuffer - dt);
+            _takeoffTimer = Mathf.Max(0f, _takeoffTimer - dt);
+            _landingTimer = Mathf.Max(0f, _landingTimer - dt);
+            _comboWindow = Mathf.Max(0f, _comboWindow - dt);
+            _wallComboWindow = Mathf.Max(0f, _wallComboWindow - dt);
+            _wallDetachLock = Mathf.Max(0f, _wallDetachLock - dt);
+            _wasGrounded = Grounded;
+            Vector3 v = _rb.linearVelocity;
+            Acceleration = _accelerationPrimed ? (v - _previousStepVelocity) / dt : Vector3.zero;
+            _previousStepVelocity = v;
+            _accelerationPrimed = true;
+        }
+
+        /// <summary>Catches a zip line near his hands while free running in the air.</summary>
+        bool TryEnterZip()
+        {
+            if (!FreeRunning || Grounded || BarHanging || Vaulting || Climbing || WallHopping || Seated) return false;
+            if (Time.time < _barCooldownUntil) return false;
+            Vector3 hands = _rb.position + Vector3.up * 2f;
+            SwingZipLine zip = null;
+            float at = 0f;
+            float best = ZipReach + (CourseAssist ? CourseExtraReach : 0f);
+            foreach (var z in SwingZipLine.All)
+            {
+                if (z == null || z.ridersOnly || (z == _lastZip && Time.time < _lastBarUntil)) continue;
+                float d = Vector3.Distance(z.Closest(hands, out float t), hands);
+                if (d < best) { best = d; zip = z; at = t; }
+            }
+            if (zip == null) return false;
+            _zip = zip;
+            _zipT = at;
+            _zipSpeed = Mathf.Max(1f, Vector3.Dot(_rb.linearVelocity, (zip.b - zip.a).normalized));
+            _hangKind = HangKind.Zip;
+            BarHanging = true;
+            _barTime = 0f;
+            Grounded = false;
+            _coyote = 0f;
+            _jumpBuffer = 0f;
+            ResetWallChain();
+            FlowBeat("zip line");
+            FreeRunTrace("WIRE CATCH '" + zip.name + "' · " + _zipSpeed.ToString("0.0") + " m/s");
+            return true;
+        }
+
+        void OnCollisionEnter(Collision c) => OnCollisionStay(c);
+
+        /// <summary>Contacts mark step edges and stairs for the step and stair easing.</summary>
+        void OnCollisionStay(Collision c)
+        {
+            NoteStepEdge(c);
+            if (IsStairs(c.collider)) _onStairAt = Time.fixedTime;
         }
 
         /// <summary>Flight that rights itself less: auto-level eased off to a third.

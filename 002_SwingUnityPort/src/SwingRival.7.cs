@@ -557,7 +557,7 @@ namespace Swing.UnityPort
             // A new player swing resets the stage mark, so each stage of each combo can land once.
             if (!_playerAttack.Active) _struckStage = -1;
             float pa = _playerAttack.Progress;
-            bool leverHit   = _playerAttack.Active && _playerAttack.ComboKind == SwingCombat.Kind.Lever     && pa >= 0.18f && pa < 0.82f;
+            bool leverHit   = _playerAttack.Active && _playerAttack.ComboKind == SwingCombat.Kind.Punch     && pa >= 0.18f && pa < 0.82f;
             bool crescentHit = _playerAttack.Active && _playerAttack.ComboKind == SwingCombat.Kind.Kick      && pa >= 0.30f && pa < 0.74f;
             int stage = Mathf.Clamp(_playerAttack.Stage, 0, 2);
             float torsoY = pos.y + RigTorsoY;

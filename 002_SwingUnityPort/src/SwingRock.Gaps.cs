@@ -509,6 +509,17 @@ namespace Swing.UnityPort
             return true;
         }
 
+        /// <summary>A cell's door: just inside its bars, and a metre and a half out through them
+        /// on the walkway (see CellLocal).</summary>
+        public static bool CellDoor(int tier, bool north, int n, out Vector3 inside, out Vector3 outside)
+        {
+            inside = outside = Vector3.zero;
+            if (!Built || !CellLocal(tier, north, n, true, out Vector3 l, out _)) return false;
+            inside = W(l);
+            outside = W(l + V(0f, 0f, north ? -1.5f : 1.5f));
+            return true;
+        }
+
         // ------------------------------------------------------------- build ---
 
         /// <summary>Builds the island prison for this city under parent; a failed build is logged

@@ -210,21 +210,21 @@ namespace Swing.UnityPort
             // The man's voice in a giant's body: the gorilla's depth and size,
             // the snake's S's and hiss, the shark's under the water.
             T("world", "the man's voice: a giant's voice in a giant form",
-              () => SwingGiantVoice.Enabled, v => SwingGiantVoice.Enabled = v);
+              () => SwingGiantVoice.On, v => SwingGiantVoice.On = v);
             Def(1);
             Move("enemies");
             V("world", "the man's voice: the gorilla, deeper", 0f, 9f, 0.5f,
-              () => SwingGiantVoice.GorillaPitch, v => SwingGiantVoice.GorillaPitch = v,
+              () => SwingGiantVoice.ApeDeeper, v => SwingGiantVoice.ApeDeeper = v,
               v => "×" + v.ToString("0.0"));
             Def(4);
             Move("enemies");
             V("world", "the man's voice: the gorilla, size", 0f, 1f, 0.05f,
-              () => SwingGiantVoice.GorillaSlow, v => SwingGiantVoice.GorillaSlow = v,
+              () => SwingGiantVoice.ApeSize, v => SwingGiantVoice.ApeSize = v,
               v => v.ToString("0.0"));
             Def(0.7f);
             Move("enemies");
             V("world", "the man's voice: the snake, its S's", 1f, 3f, 0.1f,
-              () => SwingGiantVoice.SnakeSibilance, v => SwingGiantVoice.SnakeSibilance = v,
+              () => SwingGiantVoice.SnakeS, v => SwingGiantVoice.SnakeS = v,
               v => "×" + v.ToString("0.0"));
             Def(1.7f);
             Move("enemies");
@@ -234,15 +234,15 @@ namespace Swing.UnityPort
             Def(0.5f);
             Move("enemies");
             V("world", "the man's voice: the shark, both under the water", 0f, 1f, 0.05f,
-              () => SwingGiantVoice.SharkClip, v => SwingGiantVoice.SharkClip = v,
+              () => SwingGiantVoice.SharkClearer, v => SwingGiantVoice.SharkClearer = v,
               v => v.ToString("0.0"));
             Def(0.45f);
             Move("enemies");
             var forms = SwingGiantVoice.Forms.Length;
             // The range is 0 to the number of forms. 0 means off, and i means Forms[i - 1].
             V("world", "the man's voice: hear it as", 0f, forms, 1f,
-              () => SwingGiantVoice.ListenAs,
-              v => SwingGiantVoice.ListenAs = Mathf.Clamp(Mathf.RoundToInt(v), 0, forms),
+              () => SwingGiantVoice.HearAs,
+              v => SwingGiantVoice.HearAs = Mathf.Clamp(Mathf.RoundToInt(v), 0, forms),
               v =>
               {
                   // The label repeats the setter's clamp, so the text matches what gets stored.
@@ -254,10 +254,10 @@ namespace Swing.UnityPort
             // These buttons set the same index the slider above uses, with 1 and 2 picking
             // Forms[0] and Forms[1].
             A("world", "the man's voice: hear the shark man", "HEAR HIM",
-              () => SwingGiantVoice.ListenAs = 1);
+              () => SwingGiantVoice.HearAs = 1);
             Move("enemies");
             A("world", "the man's voice: hear the colonel", "HEAR HIM",
-              () => SwingGiantVoice.ListenAs = 2);
+              () => SwingGiantVoice.HearAs = 2);
             Move("enemies");
         }
         void GunLightRows()

@@ -196,6 +196,16 @@ namespace Swing.UnityPort
             return !ear.HasValue || (ear.Value - at).sqrMagnitude <= far * far;
         }
 
+        /// <summary>How many pool voices are playing the named sound now.</summary>
+        static int Sounding(string name)
+        {
+            SwingSfx it = It;
+            int n = 0;
+            for (int i = 0; i < PoolSize; i++)
+                if (it._pool[i].isPlaying && it._pool[i].clip != null && it._pool[i].clip.name == name) n++;
+            return n;
+        }
+
         /// <summary>Plays a one-shot; at null is a flat (unplaced) sound. Returns the source, or null if not heard.</summary>
         static AudioSource Play(string name, Vector3? at, float loud, float near, Bus bus, float pitch = 1f,
             float cutoff = 22000f, float spatial = 1f, float delay = 0f, float reverb = 1f)
@@ -247,11 +257,13 @@ namespace Swing.UnityPort
 
         public static void Subway(string name, Vector3 at, float near) => Play(name, at, 1f, near, Bus.City);
 
-        /// <summary>An animal's call; gap (when above zero) keeps the same call from repeating sooner.</summary>
-        public static AudioSource Animal(string name, Vector3 at, float loud = 1f, float near = 15f, float pitch = 1f, float gap = -1f)
+        /// <summary>An animal's call; gap (when above zero) keeps the same call from repeating sooner;
+        /// voices (when above zero) caps how many of the same call sound at once.</summary>
+        public static AudioSource Animal(string name, Vector3 at, float loud = 1f, float near = 15f, float pitch = 1f, float gap = -1f, int voices = -1)
         {
             float now = Time.time;
             if (gap > 0f && _gapUntil.TryGetValue(name, out float until) && now < until) return null;
+            if (voices > 0 && Sounding(name) >= voices) return null;
             AudioSource s = Play(name, at, loud, near, Bus.City, pitch);
             if (s != null && gap > 0f) _gapUntil[name] = now + gap;
             return s;

@@ -12,7 +12,8 @@ namespace Swing.UnityPort
         /// One object a row: its name, then its components, in the order they are added.
         static readonly string[][] Scene = {
             new[] { "Player", "SwingPlayerMotor", "SwingInput", "SwingPlayerCombatState", "SwingPlayerDamage",
-                "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc" },
+                "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc",
+                "SwingGunner", "SwingProceduralRig" },
             new[] { "Main Camera", "SwingCameraRig" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },
             new[] { "SwingWorldSession", "SwingWorldSession" },
@@ -22,7 +23,6 @@ namespace Swing.UnityPort
             new[] { "SwingBroadwayCars", "SwingBroadwayCars" },
             new[] { "SwingBystanders", "SwingBystanders" },
             new[] { "SwingRival", "SwingRival" },
-            new[] { "SwingGunner", "SwingGunner" },
             new[] { "SwingSignage", "SwingSignage" },
             new[] { "SwingOpponentDirector", "SwingOpponentDirector" },
             new[] { "SwingOcean", "SwingOcean" },

@@ -325,7 +325,7 @@ namespace Swing.UnityPort
                     _made.Add(_hoseMesh);
                     go.GetComponent<MeshFilter>().sharedMesh = _hoseMesh;
                     var mr = go.GetComponent<MeshRenderer>();
-                    mr.sharedMaterial = Mat("Hose red", 0x9B1B1B, 0.3f);
+                    mr.sharedMaterial = Mat("Hose red", 0x9B1B1B, 0.3f, 0f);
                     mr.shadowCastingMode = ShadowCastingMode.Off;
                 }
                 _hosePts.Clear();
@@ -408,7 +408,7 @@ namespace Swing.UnityPort
                 // The stack of hose the line is laid out from: four red flakes.
                 var bundle = new GameObject("Hose bundle").transform;
                 bundle.SetParent(_root, false);
-                var red = Mat("Hose red", 0x9B1B1B, 0.3f);
+                var red = Mat("Hose red", 0x9B1B1B, 0.3f, 0f);
                 for (int i = 0; i < 4; i++)
                     B(bundle, "Hose flake", red, 0.9f, 0.45f, 3.2f,
                         (i - 1.5f) * HoseLevel, -i * SirenPeak, 0f, 0f, 0f, 0f);
@@ -420,9 +420,9 @@ namespace Swing.UnityPort
                 nozzle.SetParent(parent, false);
                 var chrome = Mat("Engine chrome", 0xD4D9DE, 0.88f, 0.92f);
                 var black = Mat("Engine black", 0x121315, 0.35f, 0.2f);
-                C(nozzle, "Nozzle body", chrome, 0.24f, 1.6f, 0f, 0f, 0f);
-                C(nozzle, "Nozzle tip", black, 0.3f, 0.5f, 0f, 0f, 1f);
-                C(nozzle, "Coupling", chrome, 0.3f, 0.4f, 0f, 0f, -0.95f);
+                C(nozzle, "Nozzle body", chrome, 0.24f, 1.6f, 0f, 0f, 0f, 2);
+                C(nozzle, "Nozzle tip", black, 0.3f, 0.5f, 0f, 0f, 1f, 2);
+                C(nozzle, "Coupling", chrome, 0.3f, 0.4f, 0f, 0f, -0.95f, 2);
                 B(nozzle, "Pistol grip", black, 0.26f, 0.9f, 0.36f, 0f, -0.5f, -0.35f, -15f, 0f, 0f);
                 // The bail the boy's hand fits under.
                 B(nozzle, "Bail", black, HoseLevel, HoseLevel, 0.9f, 0.3f, 0.32f, 0.2f, 0f, 0f, 0f);

@@ -55,7 +55,7 @@ namespace Swing.UnityPort
                     Vector3 wp = P(side * d, z);
                     float wx = wp.x * U, wz = wp.z * U;
                     if (!SwingRoads.RoadAllowed(wx, wz, 9f) || SwingRoads.OnBroadwayStreet(wx, wz, 40f)
-                        || SwingCityBoxes.FootprintAt(wx, wz) || SwingCityBoxes.StreetSurfaceHeightAt(wx, wz) > 0.4f
+                        || SwingCityBoxes.FootprintAt(wx, wz, 0f) || SwingCityBoxes.StreetSurfaceHeightAt(wx, wz) > 0.4f
                         || !SwingRoads.Dry(wx, wz))
                         break;
                     len = d;
@@ -192,7 +192,7 @@ namespace Swing.UnityPort
                 for (int k = 0; k < 4; k++)
                 {
                     Vector3 wp = P(_c4[k].x, _c4[k].y);
-                    if (!SwingRoads.RoadAllowed(wp.x * U, wp.z * U) || SwingCityBoxes.FootprintAt(wp.x * U, wp.z * U)) return false;
+                    if (!SwingRoads.RoadAllowed(wp.x * U, wp.z * U) || SwingCityBoxes.FootprintAt(wp.x * U, wp.z * U, 0f)) return false;
                 }
                 Vector3 ctr = P(c.x, c.y);
                 float y = RoadY(ctr);
@@ -359,7 +359,7 @@ namespace Swing.UnityPort
                 tr.spawned = true; tr.s = 0f; tr.v = tr.speed; tr.lastV = tr.v;
                 tr.root.gameObject.SetActive(true);
                 PlaceOnPath(tr, 0.02f, 0f);
-                tr.siren = Loop(tr.root, tr.kind == Kind.Police ? "siren_police" : tr.kind == Kind.Engine ? "siren_fire" : "siren_ambulance", SightWait, 420f, out tr.sirenLp);
+                tr.siren = Loop(tr.root, tr.kind == Kind.Cruiser ? "siren_police" : tr.kind == Kind.Engine ? "siren_fire" : "siren_ambulance", SightWait, 420f, out tr.sirenLp);
                 if (tr.siren != null)
                 {
                     tr.siren.dopplerLevel = 0.45f;

@@ -196,7 +196,7 @@ public sealed partial class SwingStoreResponders : MonoBehaviour {
                 Truck v = _trucks[i];
                 // Patrol cars and vehicles not parked, leaving, gone or without a root put down no
                 // walk blocker.
-                if (v.kind == Kind.Patrol || !v.parked || v.leaving || v.gone || v.root == null) {
+                if (v.kind == Kind.Cruiser || !v.parked || v.leaving || v.gone || v.root == null) {
                     continue;
                 }
                 // The box centre is raised half the vehicle's height so the box sits on the

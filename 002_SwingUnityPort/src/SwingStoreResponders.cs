@@ -107,7 +107,7 @@ namespace Swing.UnityPort
         private const float ArmUpper = 3.04f;
         private const float ArmLower = 2.64f;
 
-        private static readonly Pose Duck = new Pose
+        private static readonly Pose Duck = new Crouch
         {
             bodyRx = 10f,
             headRx = -7f,

@@ -84,7 +84,7 @@ namespace Swing.UnityPort
             if (i >= line.Length) { _vLullAt = now + 5f; return; }
             string id = line[i];
             SwingGiantVoice.Said said = SwingGiantVoice.Say(id, Who, ManText(id));
-            if (said == SwingGiantVoice.Said.Talked)
+            if (said == SwingGiantVoice.Said.Said)
             {
                 // The place advances only when the line truly played; a busy voice retries in 0.5
                 // s, any other refusal in 1 s.
@@ -107,7 +107,7 @@ namespace Swing.UnityPort
             // Low is always tried; every other bark plays only with its listed chance.
             if (b != Bark.Low && UnityEngine.Random.value > BarkChance[(int)b]) return false;
             string id = Barks[(int)b];
-            if (SwingGiantVoice.Say(id, Who, ManText(id)) != SwingGiantVoice.Said.Talked) return false;
+            if (SwingGiantVoice.Say(id, Who, ManText(id)) != SwingGiantVoice.Said.Said) return false;
             float len = SwingGiantVoice.Length(id, _vForm);
             // After a bark, the next bark waits 8 to 11 s past its end and story lines wait 8 s
             // past its end.

@@ -450,7 +450,7 @@ namespace Swing.UnityPort
                 FireReceiverBeam(hand, chest);
                 SwingRumble.Slam();
                 _motor.GetComponent<SwingPlayerCombatState>()?.AddShake(1f);
-                damMan.Seize(1, .05f); damMan.Jolt(1); strikeFrom = damMan.Feet; SwingFinalVillain.Award(_hero ? SwingFinalVillain.Who.ScarletHero : SwingFinalVillain.Who.ScarletVillain); Last(LastBeat.Struck);
+                damMan.Seize(1, .05f); damMan.Jolt(1); strikeFrom = damMan.Feet; SwingFinalVillain.Award(_hero ? SwingFinalVillain.Who.Colonel : SwingFinalVillain.Who.SharkMan); Last(LastBeat.Struck);
                 return;
             }
             if (lastBeat == LastBeat.Struck)

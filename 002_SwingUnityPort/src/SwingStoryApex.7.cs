@@ -116,7 +116,7 @@ public sealed partial class SwingStoryApex : MonoBehaviour, IThing {
         _growing = false;
         if (firstTime) {
             SwingJobCut.Put(_motor, _revealStand, _revealMan + Vector3.up * RevealStandFor);
-            revealActor = SwingActor.Create(Who, SwingFinalVillain.LookOf(_hero ? SwingFinalVillain.Who.Hero : SwingFinalVillain.Who.Rival),
+            revealActor = SwingActor.Create(Who, SwingFinalVillain.LookOf(_hero ? SwingFinalVillain.Who.Colonel : SwingFinalVillain.Who.SharkMan),
                 _revealMan, YawOf(_revealStand - _revealMan), null);
             revealActor.LookAt(_revealStand + Vector3.up * RevealStandFor, 0f, 75f);
             revealActor.Show(false);

@@ -181,7 +181,7 @@ namespace Swing.UnityPort
             {
                 // A failed create is logged and treated like no man at all.
                 _seaMan = SwingActor.Create(Who, SwingFinalVillain.LookOf(_hero
-                    ? SwingFinalVillain.Who.Megalodon : SwingFinalVillain.Who.Tarball),
+                    ? SwingFinalVillain.Who.SharkMan : SwingFinalVillain.Who.Colonel),
                     SeaManFeetNow(), _seaManYaw, null);
             }
             catch (Exception e) { Debug.LogException(e); _seaMan = null; }

@@ -372,7 +372,7 @@ namespace Swing.UnityPort
             if (!checkpoint) damMan = TakeSeaMan();
             if (!damMan)
             {
-                damMan = SwingActor.Create(Who, SwingFinalVillain.LookOf(_hero ? SwingFinalVillain.Who.Rival : SwingFinalVillain.Who.Hero), DamLedge, 0f, null);
+                damMan = SwingActor.Create(Who, SwingFinalVillain.LookOf(_hero ? SwingFinalVillain.Who.SharkMan : SwingFinalVillain.Who.Colonel), DamLedge, 0f, null);
                 if (!damMan) return;
             }
             damMan.Show(true); damMan.Reach(null, 0.4f); damMan.HandsUp(false, 0.45f);

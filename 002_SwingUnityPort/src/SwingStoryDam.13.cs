@@ -90,7 +90,7 @@ namespace Swing.UnityPort
             bFoot.y = lift;
             float yaw = YawTo(centre + inward, centre);
             List<Vector3> feet = new List<Vector3> { centre, bFoot };
-            _ohUnit = SwingArmy.AddUnit("hallway", SwingArmy.Kind.Man, feet, yaw, faceOff: false, retreat: false);
+            _ohUnit = SwingArmy.AddUnit("hallway", SwingArmy.Kind.Foot, feet, yaw, false, false);
             SwingArmy.Man(_ohUnit, 2, true, true);
             IReadOnlyList<SwingArmy.Slot> slots = SwingArmy.Slots;
             for (int i = 0; i < slots.Count; i++)
@@ -265,10 +265,10 @@ namespace Swing.UnityPort
                 {
                     if (climbing)
                     {
-                        Do("crawl", OutKeyStick, "CRAWL", owner: null, () => _owCrawl > 0.6f);
-                        Do("letgo", OutKeyB, "JUMP OFF THE WALL", owner: null, () =>
+                        Do("crawl", OutKeyStick, "CRAWL", mark: null, () => _owCrawl > 0.6f);
+                        Do("letgo", OutKeyB, "JUMP OFF THE WALL", mark: null, () =>
                             _owWasClimbing && _motor != null && !_motor.Climbing);
-                        Do("slam", OutKeySlam, "SLAM", owner: null, () => _motor != null && _motor.AirSlamActive);
+                        Do("slam", OutKeySlam, "SLAM", mark: null, () => _motor != null && _motor.AirSlamActive);
                     }
                     Do("shoot", SwingPrompt.RT, "SHOOT AT HIM", _owBossMark, () => _owHits > 0);
                 }
@@ -626,7 +626,7 @@ namespace Swing.UnityPort
                 Undo("grab");
                 Undo("throw");
                 SwingCombatWeb.StoryMark = null;
-                Do("pick", WheelKey, "HOLD  ·  PICK SWING", owner: null, null);
+                Do("pick", WheelKey, "HOLD  ·  PICK SWING", mark: null, null);
                 return;
             }
             Undo("pick");

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using SwingWeb;
+using Swing;
 
 namespace Swing.UnityPort
 {

@@ -226,7 +226,7 @@ namespace Swing.UnityPort
             IReadOnlyList<SwingArmy.Slot> slots = SwingArmy.Slots;
             for (int i = 0; i < slots.Count; i++)
             {
-                if (slots[i].unit == unit && slots[i].state != SwingArmy.State.Off) { return true; }
+                if (slots[i].unit == unit && slots[i].state != SwingArmy.State.Dead) { return true; }
             }
             return false;
         }
@@ -356,7 +356,7 @@ namespace Swing.UnityPort
             {
                 SwingArmy.Slot s = slots[i];
                 // Slots turned off drop their clocks so a reused slot starts fresh.
-                if (s.state == SwingArmy.State.Off) { if (_oyClock.Count > 0) { _oyClock.Remove(s); } continue; }
+                if (s.state == SwingArmy.State.Dead) { if (_oyClock.Count > 0) { _oyClock.Remove(s); } continue; }
                 if (!s.counted || s.state != SwingArmy.State.Real) { continue; }
                 SwingOpponent o = s.man;
                 if (o == null || o.Dead) { continue; }

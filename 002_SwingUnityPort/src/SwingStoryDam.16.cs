@@ -622,10 +622,10 @@ namespace Swing.UnityPort
             if (top.Count < 6 || send.Count < 6) return false;
             _wayLine.Clear();
             _wayAt.Clear();
-            for (int i = 0; i < top.Count; i++) dfs(top[i]);
+            for (int i = 0; i < top.Count; i++) AddWayPoint(top[i]);
             int fromSend = Nearest(send, SwingDam.ReceivingDoor);
             int toSend = Nearest(send, SwingDam.CoreDoor);
-            for (int i = fromSend; i <= toSend; i++) dfs(send[i]);
+            for (int i = fromSend; i <= toSend; i++) AddWayPoint(send[i]);
             _wayLen = _wayAt[_wayAt.Count - 1];
             _mPortal = Mark(top[4]);
             _mSeaHall = Mark(SwingDam.SeaHallStart);

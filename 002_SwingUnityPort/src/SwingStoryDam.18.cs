@@ -30,7 +30,7 @@ public sealed partial class SwingStoryDam : MonoBehaviour {
     int _hvUp = -1, _hvFlicks0 = -1, _hvDrops0 = -1, _hvPickMask = -1;
     float _hvLastAt = -1f, _flyToldFor = -1f;
     readonly List<Horn> _horns = new List<Horn>(20);
-    readonly List<(string key, string clip, int side, System.Func<bool> drop)> _barkQueue = new List<(string, string, int, System.Func<bool>)>(4);
+    readonly List<(string clip, string text, int last, System.Func<bool> ok)> _barkQueue = new List<(string, string, int, System.Func<bool>)>(4);
     readonly HashSet<string> _barked = new HashSet<string>();
     float _barkStartAt = -99f;
     float _deadUntil = -1f, _stutterUntil = -1f;

@@ -64,7 +64,7 @@ namespace Swing.UnityPort
             var rig = UnityEngine.Object.FindFirstObjectByType<SwingCameraRig>();
             // Faces the camera the way the player is facing, so control does not resume looking at
             // the window.
-            if (rig != null && _motor != null) rig.SnapLook(_motor.FacingYaw);
+            if (rig != null && _motor != null) rig.SnapLook(_motor.FacingYaw, 0f);
         }
 
         void StrikeChamber()

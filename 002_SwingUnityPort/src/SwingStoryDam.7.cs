@@ -232,7 +232,7 @@ namespace Swing.UnityPort
             Vector3 me = _motor.transform.position;
             if (!Villain)
             {
-                Choppers(3);
+                Choppers(3, false);
                 foreach (var c in _choppers)
                     if (c != null && !c.Down && !c.police)
                     { c.focus = null; c.plan = SwingStoryDamChopper.Plan.Circle; c.topSpeed = 34f; }

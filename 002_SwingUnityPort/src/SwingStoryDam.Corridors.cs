@@ -164,7 +164,7 @@ namespace Swing.UnityPort
         //   `move` = answered key for PlayerPrefs, `key` = the button drawn, `what` = its
         //   name, `mark` = the body to bracket (optional), `done` (optional) = a predicate
         //   that completes the move without the button.
-        private void Do(string move, string key, string what, Func<Vector3?> mark, Func<bool> done)
+        private void Do(string move, string key, string what, Func<Vector3?> mark = null, Func<bool> done = null)
         {
             try
             {
@@ -255,7 +255,7 @@ namespace Swing.UnityPort
             if (string.IsNullOrEmpty(power)) return;
             _ogWheel = power + " IS ON YOUR WHEEL";
             _ogWheelAt = Time.unscaledTime;
-            SwingToast.Say(_ogWheel, SwingToast.Rank.Info, 4f, cooldownKey: "dam.wheel");
+            SwingToast.Say(_ogWheel, SwingToast.Rank.Info, 4f, key: "dam.wheel");
             OutLog("the wheel line · " + _ogWheel);
         }
         private bool GivePrompt(out string key, out string what)
@@ -702,7 +702,7 @@ namespace Swing.UnityPort
                 // `n` is the slot's index within the hall's unit, counted from its first slot id.
                 // Indexes outside `_otManWet` are skipped rather than trusted.
                 int n = s.id - _otFirst;
-                if (s.state == SwingArmy.State.Empty)
+                if (s.state == SwingArmy.State.Waiting)
                 {
                     // Only the first empty slot is kept as the refill target. Its index is what
                     // the log reports.

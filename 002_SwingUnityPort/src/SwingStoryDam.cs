@@ -467,13 +467,13 @@ namespace Swing.UnityPort
                 SwingSides.Side m = SwingSides.MeterSide;
                 // An unset meter falls back to the opening's answer, and path 2 counts as the
                 // shark side.
-                bool mdl = m == SwingSides.Side.Shark || (m == SwingSides.Side.Unset && SwingStoryOpening.Path == 2);
+                bool mdl = m == SwingSides.Side.Shark || (m == SwingSides.Side.None && SwingStoryOpening.Path == 2);
                 // Outside the way out (before it or after Done) the side is read live from the
                 // meter each frame, and the held choice is cleared so the next way out fixes it
                 // again.
                 if (_it == null || _it._step < WayOut || _it._step >= Done) { _sideFixed = -1; return mdl; }
                 // Who comes for him is fixed the frame the way out began.
-                if (_sideFixed < 0) { _sideFixed = mdl ? 1 : 0; Debug.Log("[SWING] dam mission · who comes for him is fixed: " + (mdl ? "the police" : "the militia") + " (" + (m == SwingSides.Side.Unset ? "his answer" : "the meter") + ")"); }
+                if (_sideFixed < 0) { _sideFixed = mdl ? 1 : 0; Debug.Log("[SWING] dam mission · who comes for him is fixed: " + (mdl ? "the police" : "the militia") + " (" + (m == SwingSides.Side.None ? "his answer" : "the meter") + ")"); }
                 return _sideFixed == 1;
             }
         }

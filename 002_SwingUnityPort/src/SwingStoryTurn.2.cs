@@ -442,7 +442,7 @@ namespace Swing.UnityPort
             // Drawn only on Repaint so the overlays are painted once per frame and not for layout
             // or input events.
             if (UnityEngine.Event.current.type != EventType.Repaint) return;
-            if (_part == Part.None) return;
+            if (_part == Part.Idle) return;
             float w = Screen.width, h = Screen.height, k = SwingUI.K;
             GUI.depth = -70;
 

@@ -605,7 +605,7 @@ namespace Swing.UnityPort
             _eyesEar = null;
             EyesPose(0f, out _eyesEye, out _eyesRot);
             _film = SwingCutscene.Play("THE TURN · HIS EYES", shots, new List<SwingCutscene.Cue>(0),
-                    track: null, fallFrom: () => HisHead, after: EyesDone, clamps: null)
+                    lines: null, ear: () => HisHead, end: EyesDone, skip: null)
                 .Fades(0f, 0.35f)
                 .Exposed()
                 .WaitAt(0f, () => !SwingTitleCard.Up);

@@ -8,7 +8,7 @@ namespace Swing.UnityPort
         /// Story phases of the scripted level, listed in order from idle through the beam to the
         /// cards.
         /// </summary>
-        private enum Part { Idle, Call, ToDam, Walk, Desk, Waking, Contained, Beam, White, Card, Grant, Escape, Out, Float, Cards }
+        private enum Part { Idle, Call, ToDam, Walk, Desk, Waking, Contained, Beam, White, Card, Grant, Escape, Out, Float, Black, Cards, Off }
         private enum Score { Game, Hush, Drone, Dread, Float, Beam }
 
         /// <summary>

@@ -526,9 +526,9 @@ namespace Swing.UnityPort
                 // With the couch deal taken, refusing retracts it and joining holds it. Without
                 // it, joining records a new pledge, while joining after the couch deal retracts
                 // the separate office entry.
-                if (tookScene2 && pick == 2) SwingMorality.Retract("couch", held: true);
+                if (tookScene2 && pick == 2) SwingMorality.Retract("couch", quiet: true);
                 else if (tookScene2) SwingMorality.Pledge(true,
-                        "took the Shark Man's deal, and held to it at the glass", "couch", held: true);
+                        "took the Shark Man's deal, and held to it at the glass", "couch", quiet: true);
                 if (pick == 2) SwingMorality.Choice(true, SwingMorality.Weight.Step,
                         "refused the Shark Man: \"I'll take my chances.\"", "office");
                 else if (!tookScene2) SwingMorality.Pledge(true, "joined the Shark Man at the glass", "office");

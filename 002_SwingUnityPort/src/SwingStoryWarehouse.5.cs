@@ -64,6 +64,25 @@ namespace Swing.UnityPort
                     gtris.Add(j + i0); gtris.Add(j + i1); gtris.Add(j + i3);
                 }
             }
+            // One rim strip: each node along an edge gets its own front and back vertex, sharing
+            // the node's grid index, and neighbouring pairs are stitched into quads.
+            void Bind(System.Func<int, int> node, int count)
+            {
+                var first = rest.Count;
+                for (var k = 0; k < count; k++)
+                {
+                    var g = node(k);
+                    var p = rest[g];
+                    rest.Add(new Vector3(_gHalf, p.y, p.z)); uvs.Add(Vector2.zero); gidx.Add(g);
+                    rest.Add(new Vector3(-_gHalf, p.y, p.z)); uvs.Add(Vector2.zero); gidx.Add(g);
+                }
+                for (var k = 0; k + 1 < count; k++)
+                {
+                    var a = first + k * 2;
+                    gtris.Add(a); gtris.Add(a + 1); gtris.Add(a + 3);
+                    gtris.Add(a); gtris.Add(a + 3); gtris.Add(a + 2);
+                }
+            }
             // Ties the top, bottom, and both end rows of nodes; called after both faces exist.
             Bind(c => (_gy - 1) * _gz + c, _gz);
             Bind(c => c, _gz);

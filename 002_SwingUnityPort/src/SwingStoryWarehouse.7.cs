@@ -90,7 +90,7 @@ namespace Swing.UnityPort
             Vector3 hit = at;
             Vector3 outward = _glass.TransformDirection(new Vector3(-side, 0f, 0f));
             // Only fist and ram breaks get the impact-point shard pattern; other ways break plain.
-            Shatter(hit, outward, way, way == Way.Fists || way == Way.Rammed ? SwingGlassShards.Style.ImpactPoint : SwingGlassShards.Style.Plain);
+            Shatter(hit, outward, way, way == Way.Fists || way == Way.Rammed ? SwingGlassShards.Style.Punch : SwingGlassShards.Style.Plain);
         }
         private float HisSide()
         {
@@ -117,9 +117,9 @@ namespace Swing.UnityPort
                     // glass to copy, and is destroyed right after.
                     q.GetComponent<MeshFilter>().sharedMesh = SwingPrimitives.Cube;
                     SwingGlassShards.Break(new Bounds(q.position, Vector3.one), at, dir,
-                        motion: 1f, warmed: false,
+                        scale: 1f, tempered: false,
                         style: c == colAt && r == rowAt ? style : SwingGlassShards.Style.Plain,
-                        glassOf: q);
+                        glass: q);
                     Destroy(q.gameObject);
                 }
             }

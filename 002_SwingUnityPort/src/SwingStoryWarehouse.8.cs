@@ -115,7 +115,7 @@ namespace Swing.UnityPort
             SwingGlassShards.Break(
                 new Bounds(fk.position, Vector3.one * 0.13f), fk.position,
                 _glass.TransformDirection(new Vector3(side, 0f, 0f)), GStep, false, null,
-                SwingGlassShards.Style.Melt, null, default, null, fk);
+                SwingGlassShards.Style.Blow, null, default, null, fk);
             // The temporary cube only seeds the shards' bounds and parent; it is destroyed the
             // same frame.
             Destroy(fk.gameObject);

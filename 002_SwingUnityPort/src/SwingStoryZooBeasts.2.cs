@@ -412,7 +412,7 @@ namespace Swing.UnityPort {
 				k.charging = false;
 				k.limp = false;
 				SwingLooseAnimals.Loose(k.mark, i == 0 ? SwingLooseAnimals.Kind.Lion
-					: i == 1 ? SwingLooseAnimals.Kind.Gorilla : SwingLooseAnimals.Kind.Croc, k.where);
+					: i == 1 ? SwingLooseAnimals.Kind.Gorilla : SwingLooseAnimals.Kind.Crocodile, k.where);
 				Grab(k);
 				eyes++;
 			}

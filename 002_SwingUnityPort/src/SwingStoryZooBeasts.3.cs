@@ -208,7 +208,7 @@ public sealed partial class SwingStoryZooBeasts : MonoBehaviour
 
     // Ground the lion may use: in its region, near its field, and dry.
     bool FieldOk(Vector3 p) =>
-        _hasField && Region(p) == PlayArea.Region.The2 && Flat(p - _field) < FieldR && Dry(p);
+        _hasField && Region(p) == Where.Out && Flat(p - _field) < FieldR && Dry(p);
 
     // Round to the next mark on a ring about him, in `_lionDir`. The ring tightens
     // the longer it works him; where the field can't carry a mark it tries the
@@ -390,7 +390,7 @@ public sealed partial class SwingStoryZooBeasts : MonoBehaviour
                 {
                     _crocSt = CrocSt.HuntLunge; _crocT = 0f;
                     b.charging = true;
-                    SwingSfx.Animal("croc_hiss", c.HeadAt, 1f, spatial: 10f, minDist: 1f, maxDist: -1f);
+                    SwingSfx.Animal("croc_hiss", c.HeadAt, 1f, near: 10f);
                     // The bite is its own contact.
                     SwingContact.Close(_crocBite);
                     _crocBite = SwingContact.Animal(c.root, SwingContact.Of(c.body, SwingContact.Strikes.Jaws, _crocJaws), 0f, 0.70000005f,
@@ -420,7 +420,7 @@ public sealed partial class SwingStoryZooBeasts : MonoBehaviour
                 if (_crocT >= 0.6f || struck)
                 {
                     c.gapeTo = 0f; c.frontTo = 0f;
-                    SwingSfx.Animal("croc_snap", c.Snout, 1f, spatial: 9f, minDist: 1f, maxDist: -1f);
+                    SwingSfx.Animal("croc_snap", c.Snout, 1f, near: 9f);
                     SwingContact.Close(_crocBite);
                     _crocBite = null;
                     _crocCool = 1.5f;
@@ -461,7 +461,7 @@ public sealed partial class SwingStoryZooBeasts : MonoBehaviour
         _crocWay.Clear();
         _crocWay.pts.Add(_crocSpot);
         _crocSt = CrocSt.Out; _crocT = 0f;
-        SwingSfx.Animal("croc_hiss", c.HeadAt, 1f, spatial: 10f, minDist: 1f, maxDist: -1f);
+        SwingSfx.Animal("croc_hiss", c.HeadAt, 1f, near: 10f);
         Say(Who.Crocodile, $"off along the shore to lie up again, {Flat(_crocSpot - c.pos):0} m");
     }
 

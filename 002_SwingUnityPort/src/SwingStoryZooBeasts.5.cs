@@ -401,7 +401,7 @@ namespace Swing.UnityPort
         }
 
         /// A named call at the given volume, and the mouth held open while it sounds.
-        void ApeVoice(string name, float loud, float near, float mouth)
+        void ApeVoice(string name, float loud, float near, float mouth = 1f)
         {
             var a = _ape;
             if (a == null || a.root == null) return;

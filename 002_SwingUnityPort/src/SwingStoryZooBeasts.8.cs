@@ -220,27 +220,27 @@ namespace Swing.UnityPort
         enum ApeSt
         {
             None, Top, Still, Down, ToGlass, Beat, Chest, Back, Den, ToFood,
-            Eat, Door, Out, ToRoof, Climb, Roof, ComeDown, Charge, Blow, Caged,
+            Eat, Door, Out, ToRoof, Climb, Roof, ComeDown, Charge, Blow, Caged, Hunt = Door,
         }
 
         enum CrocSt
         {
             None, Rest, Wait, Still, Lunge, OnGlass, Slide, ToFood, Feed, Door,
-            Out, Settle, Ambush, HuntLunge, HuntBack, Caged,
+            Out, Settle, Ambush, HuntLunge, HuntBack, Caged, Hunt = Door,
         }
 
         enum LionSt
         {
             None, Lair, Still, Charge, Leap, AtGlass, Pace, ToFood, Eat, Door,
-            Out, Prowl, Stare, Charging, Pounce, Bolt, Caged,
+            Out, Prowl, Stare, Charging, Pounce, Bolt, Caged, Hunt = Door, Eating = Eat,
         }
 
         enum MonkeySt
         {
             None, Ready, NoWay, Climb, Run, ToBox, Fiddle, Perch, Pull, Jolt,
-            Up, Flee, Over, Gone,
+            Up, Flee, Over, Gone, Idle = None, Unborn = None, Done = Gone,
         }
 
-        enum SwimSt { None, Ready, Pass, Away, Done }
+        enum SwimSt { None, Ready, Pass, Away, Done, Idle = None, Gone = Done }
     }
 }

@@ -244,7 +244,7 @@ namespace Swing.UnityPort
                     break;
                 case Beat.FirstPass:
                     SwingJobs.Objective("FIGHT THE PYTHON ON THE TRACKS");
-                    SwingMarker.Post(snake.Head, "THE SNAKE");
+                    SwingMarker.Post(snake.Head, "THE SNAKE", SwingMarker.Kind.Danger);
                     // Nothing happens until the player comes within 25 units of the head.
                     if (Vector3.Distance(feet, snake.Head) > 25f) break;
                     {
@@ -437,7 +437,7 @@ namespace Swing.UnityPort
         {
             SwingJobs.Objective(on ? "RIDE THE SNAKE" : "CATCH THE SNAKE");
             if (on && !SwingGiantRide.GripHard) SwingHud.Prompt(SwingAsk.Hold(SwingBtn.RB, "ALT", "HOLD ON", -1f), SwingHud.Pri.Interact);
-            if (!on) SwingMarker.Post(snake.Body.Middle, "THE SNAKE");
+            if (!on) SwingMarker.Post(snake.Body.Middle, "THE SNAKE", SwingMarker.Kind.Danger);
             // When ridden, speed climbs from 23 to 65 as along goes from 40 to 160. When not
             // ridden, the snake keeps about 12 ahead of the player and never goes past 13.
             float target = on ? Mathf.Lerp(23f, 65f, Mathf.InverseLerp(40f, 160f, along)) : Mathf.Clamp((p.z + 12f - along) * 1.5f, 0f, 13f);

@@ -459,7 +459,7 @@ namespace Swing.UnityPort
             lk.Box(new Vector3(hw, 0.12f, 0f), new Vector3(fx, 0.12f * hh, fz), 4);
             lk.Box(new Vector3(hw, 0.2f, 0f), new Vector3(fx - 1.2f, 0.12f * hh, fz - 1.2f), 0);
             lk.Prism(new Vector3(1.6f * hw, 0.45f * hh, -2.2f), new Vector3(1.6f * hw, 0.45f * hh, 2.2f),
-                     0.22f, 6, 9, tow: true);
+                     0.22f, 6, 9, caps: true);
             car.hatchHinge = new GameObject("HatchHinge").transform;
             car.hatchHinge.SetParent(car.body, false);
             car.hatchHinge.localPosition = (co + pivot) / U;

@@ -161,7 +161,7 @@ namespace Swing.UnityPort
             FenceRun(new Vector2(c.x + 1.6f, dy0), new Vector2(c.x + 1.6f, dy1), 2.8f, _m.weld);
             Span(_m.iron, c.x - 1.7f, c.x + 1.7f, 2.8f, 2.95f, dy0, dy1);
             Span(_m.iron, c.x - 1.6f, c.x - 0.7f, 0f, 2.3f, dy0 - 0.03f, dy0 + 0.03f);
-            Sign("THE RAPTOR AVIARY", new Vector2(c.x + 3.4f, dy0 - 1f));
+            Sign("THE RAPTOR AVIARY", new Vector2(c.x + 3.4f, dy0 - 1f), 0f);
             // A flood lighting the dome from inside.
             Flood(L3(c.x, 0.6f, c.y - 6f), L3(c.x, Roof, c.y), 1.1f, 26f, 50f, "the aviary");
 

@@ -43,7 +43,7 @@ namespace Swing.UnityPort
         // ------------------------------------------------------------------
         static void RopeBridge()
         {
-            Begin("The rope bridge", solid: true);
+            Begin("The rope bridge", cull: true);
             Vector2 w = SwingZooPlan.BridgeW, e = SwingZooPlan.BridgeE;
             Vector2 dir = (e - w).normalized;
             Vector2 perp = new Vector2(-dir.y, dir.x);
@@ -131,7 +131,7 @@ namespace Swing.UnityPort
         // ------------------------------------------------------------------
         static void Cover()
         {
-            Begin("The yard's cover", solid: true);
+            Begin("The yard's cover", cull: true);
             float zn = SwingZooPlan.SouthRoadV - 4f;
             void Jersey(Vector2 f, float yaw)
             {
@@ -177,7 +177,7 @@ namespace Swing.UnityPort
         // ------------------------------------------------------------------
         static void Junctions()
         {
-            Begin("The loop's fingerposts", solid: true);
+            Begin("The loop's fingerposts", cull: true);
             Fingerpost(new Vector2(118.2f, -83f), new[]
             {
                 ("TIGERS", new Vector2(121, -104)), ("BEARS", new Vector2(212, -92)),
@@ -217,7 +217,7 @@ namespace Swing.UnityPort
         // ------------------------------------------------------------------
         static void Thicket()
         {
-            Begin("The thicket", solid: true);
+            Begin("The thicket", cull: true);
             Rect th = SwingZooPlan.Thicket;
             var rng = new System.Random(7307);
             for (int i = 0; i < 90; i++)

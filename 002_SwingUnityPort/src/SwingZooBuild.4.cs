@@ -140,7 +140,7 @@ namespace Swing.UnityPort
         }
         private static void Grounds()
         {
-            Begin("The grounds' dressing", defaults: true);
+            Begin("The grounds' dressing", cull: true);
             _bedsForMap.Clear();
             // A fixed seed gives the same shrub sizes, kinds and turns on every build, as long as
             // the draws keep this order.
@@ -277,7 +277,7 @@ namespace Swing.UnityPort
         }
 
         // Wire netting: the shader takes half the cell and half the wire width.
-        private static Material Wire(string name, int kind, Color c, float cell, float wire, Material fallback)
+        private static Material Wire(string name, int kind, Color c, float cell, float wire, Material fallback = null)
         {
             LookShaders();
             if (_meshSh == null) return fallback;

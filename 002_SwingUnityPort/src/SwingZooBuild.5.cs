@@ -461,7 +461,7 @@ public static partial class SwingZooBuild
             // End heights are extrapolated along the segment's slope, so the extended ends keep
             // its rise.
             float yA = Mathf.LerpUnclamped(cbY, cnY, -ext / slen), yD = Mathf.LerpUnclamped(cbY, cnY, (slen + exd) / slen);
-            legs.Add(MakeLeg(prims, baseY - 0.3f, new Vector3(pA.x, yA, pA.y), new Vector3(pD.x, yD, pD.y), step, around, capA: true, capB: true, extent: mouthBand + depth));
+            legs.Add(MakeLeg(prims, baseY - 0.3f, new Vector3(pA.x, yA, pA.y), new Vector3(pD.x, yD, pD.y), step, around, capA: true, capB: true, tMax: mouthBand + depth));
         }
         return legs;
     }
@@ -514,8 +514,8 @@ public static partial class SwingZooBuild
         if (cuts != null) // a cut meant to be reachable rides mostly above the ledge it threads: keep the axis above it
             foreach (var cu in cuts) mid = Mathf.Max(mid, cu.c.y + cu.h.y + 0.35f);
         // The leg spans 0.6 of r.x along the long axis, centred on the mass.
-        var pMid = new Vector3(c.x, mid, c.y) - dir * (r.x * 0.3f), pNext = new Vector3(c.x, mid, c.y) + dir * (r.x * 0.3f);
-        return MakeLeg(prims, baseY - 0.3f, pMid, pNext, step: 0.3f, around, capA: true, capB: true, extent: Mathf.Max(r.x, r.y) * 2.5f + h);
+        Vector3 pMid = new Vector3(c.x, mid, c.y) - dir * (r.x * 0.3f), pNext = new Vector3(c.x, mid, c.y) + dir * (r.x * 0.3f);
+        return MakeLeg(prims, baseY - 0.3f, pMid, pNext, step: 0.3f, around, capA: true, capB: true, tMax: Mathf.Max(r.x, r.y) * 2.5f + h);
     }
 }
 }

@@ -67,7 +67,7 @@ namespace Swing.UnityPort
             var cc = new List<Leg>(axis.Length);
             // A spine of n points gives n-1 legs. With one point, no legs are made.
             for (int i = 0; axis.Length > i + 1; i++)
-                cc.Add(MakeLeg(prim, V: -0.3f, A: axis[i], B: axis[i + 1], rad: 0.34f, seg: 40, surf: true, tri: true, tile: 12f));
+                cc.Add(MakeLeg(prim, cutY: -0.3f, a: axis[i], b: axis[i + 1], step: 0.34f, around: 40, capA: true, capB: true, tMax: 12f));
             Defer(m, key, cc, true, "Crag", null);
         }
 
@@ -118,9 +118,9 @@ namespace Swing.UnityPort
                 if (rs.NextDouble() < 0.7)
                     prim.Add(Joint(new Vector3(R(-0.3f, 0.3f), 0.1f, 0.6f), new Vector3(0.05f, 0.9f, 0.38f),
                                    Quaternion.Euler(R(-10f, 10f), R(-30f, 30f), 0f), 0.02f, 0.04f));
-                _boulders[i] = Skin(MakeLeg(prim, V: -0.72f, A: new Vector3(-0.8f, 0f, 0f),
-                                            B: new Vector3(0.8f, 0f, 0f), rad: 0.2f, seg: 18,
-                                            surf: true, tri: true, tile: 3f));
+                _boulders[i] = Skin(MakeLeg(prim, cutY: -0.72f, a: new Vector3(-0.8f, 0f, 0f),
+                                            b: new Vector3(0.8f, 0f, 0f), step: 0.2f, around: 18,
+                                            capA: true, capB: true, tMax: 3f));
             }
             // Boulder variants are built at unit scale around the origin; position, yaw and
             // per-axis scale are applied per instance here.
@@ -449,7 +449,7 @@ namespace Swing.UnityPort
         static void Drum(Material m, Vector3 f, float r, float h, int sides = 16) => Rod(m, f, f + Vector3.up * h, r, sides);
 
         /// <summary>Icosphere lump at c scaled by radii; yaw and tip rotate it in place.</summary>
-        static void Lump(Material m, Vector3 c, Vector3 radii, float yaw, float tip = 0f)
+        static void Lump(Material m, Vector3 c, Vector3 radii, float yaw = 0f, float tip = 0f)
         {
             // The unit icosphere is built once and shared by every lump.
             if (_icoV == null) { _icoV = new List<Vector3>(); _icoT = new List<int>(); SwingCentralPark.AddIco(_icoV, _icoT, Vector3.zero, 1f, 1f, 0f); }

@@ -82,8 +82,8 @@ namespace Swing.UnityPort
             // build must not stay in it.
             _quiet.Clear();
             var z = new Mats();
-            z.lawn = SwingCentralPark.LendGrass("Zoo lawn", ruffled: true);
-            z.rough = SwingCentralPark.LendGrass("Zoo grass", ruffled: false);
+            z.lawn = SwingCentralPark.LendGrass("Zoo lawn", mown: true);
+            z.rough = SwingCentralPark.LendGrass("Zoo grass", mown: false);
             z.meadow = SwingCentralPark.LendGrass("Zoo long grass", 7307075);
             z.gravel = SwingCentralPark.LendGravel("Zoo path", 12102289);
             // The city's sidewalk material, or a stand-in if there is none.
@@ -95,11 +95,11 @@ namespace Swing.UnityPort
             z.kerb = Surf("Zoo kerb", 9, C(0.62f, 0.62f, 0.60f), C(0.55f, 0.55f, 0.53f), 0.7f, 0.22f, 0.4f);
             z.concrete = Surf("Zoo concrete", 1, C(0.60f, 0.59f, 0.56f), C(0.55f, 0.54f, 0.51f), 1f, 0.12f, 0.6f);
             z.concreteMoat = Surf("Zoo moat's concrete", 1, C(0.58f, 0.57f, 0.54f), C(0.55f, 0.54f, 0.51f), 1f, 0.12f, 0.6f,
-                wetFrom: -1f, lift: 0.5f);
+                wetLine: -1f, wetBand: 0.5f);
             z.brick = Surf("Zoo brick", 2, C(0.52f, 0.25f, 0.17f), C(0.40f, 0.18f, 0.12f), 1f, 0.12f, 0.6f);
             z.stone = Surf("Zoo stone", 9, C(0.70f, 0.66f, 0.58f), C(0.62f, 0.58f, 0.50f), 1f, 0.18f, 0.5f);
             z.stoneMoat = Surf("Zoo moat's stone", 9, C(0.68f, 0.64f, 0.56f), C(0.60f, 0.56f, 0.48f), 1f, 0.18f, 0.5f,
-                wetFrom: -1f, lift: 0.5f);
+                wetLine: -1f, wetBand: 0.5f);
             z.coping = Surf("Zoo coping", 9, C(0.77f, 0.74f, 0.67f), C(0.71f, 0.68f, 0.61f), 1.3f, 0.22f, 0.45f);
             z.render = Surf("Zoo render", 5, C(0.86f, 0.83f, 0.76f), C(0.86f, 0.83f, 0.76f), 1f, 0.1f, 0.5f);
             z.timber = Surf("Zoo timber", 3, C(0.44f, 0.30f, 0.18f), C(0.34f, 0.23f, 0.13f), 1f, 0.16f, 0.6f);
@@ -118,12 +118,12 @@ namespace Swing.UnityPort
             z.rockDark = Surf("Zoo rock in shade", 0, C(0.45f, 0.39f, 0.31f), C(0.34f, 0.29f, 0.23f), 1f, 0.08f, 0.65f);
             // The moat's bed: the same rock, wet from the start.
             z.rockMoat = Surf("Zoo rock in the moat", 0, C(0.56f, 0.47f, 0.36f), C(0.42f, 0.34f, 0.25f), 1f, 0.08f, 0.65f,
-                wetFrom: -1f, lift: 0.55f);
+                wetLine: -1f, wetBand: 0.55f);
             // The rock by the water, wet from 0.08.
             z.rockPool = Surf("Zoo rock by the water", 0, C(0.56f, 0.47f, 0.36f), C(0.42f, 0.34f, 0.25f), 1f, 0.08f, 0.65f,
-                wetFrom: 0.08f, lift: 0.32f);
+                wetLine: 0.08f, wetBand: 0.32f);
             z.earth = Surf("Zoo earth", 6, C(0.40f, 0.32f, 0.22f), C(0.30f, 0.24f, 0.16f), 1f, 0.05f, 0.75f, true);
-            z.mud = Surf("Zoo mud", 6, C(0.27f, 0.23f, 0.17f), C(0.20f, 0.17f, 0.12f), 1f, 0.30f, MapCellM, true, wetFrom: 0.25f, lift: 0.5f);
+            z.mud = Surf("Zoo mud", 6, C(0.27f, 0.23f, 0.17f), C(0.20f, 0.17f, 0.12f), 1f, 0.30f, MapCellM, true, wetLine: 0.25f, wetBand: 0.5f);
             z.mulch = Surf("Zoo bark mulch", 6, C(0.33f, 0.21f, 0.13f), C(0.22f, 0.14f, 0.09f), 0.6f, 0.05f, 0.75f, true);
             z.straw = SwingLairKit.Std("Zoo straw", new Color(0.72f, 0.58f, 0.30f), 0.05f);
             z.hay = SwingLairKit.Std("Zoo hay", new Color(0.62f, 0.52f, 0.28f), 0.05f);

@@ -127,7 +127,7 @@ namespace Swing.UnityPort
         static void Paths()
         {
             // Culling is off for the path meshes.
-            Begin("Paths and roads", cull: false, rock: 0f);
+            Begin("Paths and roads", cull: false, y: 0f);
             // how far each surface stands above the ground
             const float Pave = 0.018f, Turf = 0.028f;
             foreach (var p in SwingZooPlan.Paths)
@@ -236,7 +236,7 @@ namespace Swing.UnityPort
         /// The perimeters, with a service gate in the south run.
         static void Fences()
         {
-            Begin("Fences", true, rock: 0f);
+            Begin("Fences", true, y: 0f);
             float x = 48f, nv = SwingZooLand.NorthV;
             float bay = SwingZooPlan.SouthRoadV;
 
@@ -288,7 +288,7 @@ namespace Swing.UnityPort
         /// wolves, the elephant yard and the keep-out areas.
         static void Forest()
         {
-            Begin("Trees", rock: 0);
+            Begin("Trees", y: 0);
             var o = SwingZooLand.Origin;
             var loop = SwingZooLand.Outline;
             // If the outline is empty, the bounds stay inverted, neither loop runs, and no trees
@@ -329,7 +329,7 @@ namespace Swing.UnityPort
                     if (SwingZooPlan.InLake(at, 12f) && keep < 0.6f) sp = 3;
                     else if (carLot && stage == 2) sp = 4;
                     else if (!nwOpen && keep < 0.05f) sp = 5;
-                    ParkTree(at, h, sp, yaw, painted: true);
+                    ParkTree(at, h, sp, yaw, solid: true);
                     kept++;
                 }
             End();
@@ -389,7 +389,7 @@ namespace Swing.UnityPort
         }
 
         /// Text in the built-in font, standing at `local` under `under`, culled when small on screen.
-        static void Label(Transform under, string text, Vector3 local, float yaw, float tall, Color ink, bool lit)
+        static void Label(Transform under, string text, Vector3 local, float yaw, float tall, Color ink, bool lit = false)
         {
             if (_font == null) _font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             // Without the built-in font, no label is made at all.

@@ -190,7 +190,7 @@ namespace Swing.UnityPort
                 // so nobody starts on a bar or rope.
                 var spot = isl[(k * 7 + 3) % isl.Count];
                 Vector3 at = spot.at;
-                if (_island.surfs[spot.surf].kind != SwingMonkeyGym.Kind.Floor) at = _island.spots[isl.Count - 1 - k % 6].at;
+                if (_island.surfs[spot.surf].kind != SwingMonkeyGym.Kind.Ground) at = _island.spots[isl.Count - 1 - k % 6].at;
                 var p = SwingPrimate.Make(_root, SwingPrimateBody.Kind.Macaque, 0, size, head, 961 + k * 977,
                     "a macaque (" + role + ")", _island, at, Rnd(0f, 360f));
                 p.male = male; p.young = young; p.infant = infant;
@@ -205,7 +205,7 @@ namespace Swing.UnityPort
                 // floor centre.
                 var spot = _house.spots[(_house.spots.Count - 1 - k) % _house.spots.Count];
                 Vector3 at = spot.at;
-                if (_house.surfs[spot.surf].kind != SwingMonkeyGym.Kind.Floor)
+                if (_house.surfs[spot.surf].kind != SwingMonkeyGym.Kind.Ground)
                     at = new Vector3(_house.floor.center.x + (k - 1) * 3f, _house.floorY, _house.floor.yMin + 3f);
                 var p = SwingPrimate.Make(_root, SwingPrimateBody.Kind.Gibbon, coat, size, head, 2331 + k * 1291,
                     "a gibbon (" + role + ")", _house, at, Rnd(0f, 360f));
@@ -733,7 +733,7 @@ namespace Swing.UnityPort
                 if (sill && !s.sill) continue;
                 // Score is up to 3 of noise, minus 0.08 per metre of travel.
                 float sdd = Rnd() * 3f - Flat(s.at - m.p.Pos).magnitude * 0.08f;
-                if (shore) sdd += (s.edge && g.surfs[s.surf].kind == SwingMonkeyGym.Kind.Floor)
+                if (shore) sdd += (s.edge && g.surfs[s.surf].kind == SwingMonkeyGym.Kind.Ground)
                     ? 6f - Flat(s.at - lakeP).magnitude * 0.25f : -100f;
                 if (sdd > ban) { ban = sdd; best = i; }
             }
@@ -743,7 +743,7 @@ namespace Swing.UnityPort
             // ground wander: a jittered ground point
             Vector3 dest = sp.at;
             // A wander on the floor ends at a point jittered up to 2 m, kept inside the floor.
-            if (what == Do.Wander && g.surfs[sp.surf].kind == SwingMonkeyGym.Kind.Floor)
+            if (what == Do.Wander && g.surfs[sp.surf].kind == SwingMonkeyGym.Kind.Ground)
                 dest = g.KeepOnFloor(dest + new Vector3(Rnd(-2f, 2f), 0f, Rnd(-2f, 2f)), 0.5f);
             float yaw = sp.yaw;
             // at the shore, face the water
@@ -951,7 +951,7 @@ namespace Swing.UnityPort
                 if (roof >= 0) { var spr = g.spots[roof]; m.p.GoTo(spr.surf, spr.at, 2.4f, true, float.NaN); return; }
             }
             // Off the floor, the animal goes back down to a floor point 3 m away.
-            if (g.surfs[m.p.surf].kind != SwingMonkeyGym.Kind.Floor)
+            if (g.surfs[m.p.surf].kind != SwingMonkeyGym.Kind.Ground)
             { m.p.GoTo(0, g.KeepOnFloor(m.p.Pos + away * 3f, 1f), 2.4f, true, float.NaN); return; }
             m.p.GoTo(0, g.KeepOnFloor(m.p.Pos + away * Rnd(2.5f, 5f), 0.8f), 2.5f, true, float.NaN);
         }
@@ -1102,7 +1102,7 @@ namespace Swing.UnityPort
                 SwingPrimate p = m.p;
                 // The dead and the gone aren't registered as loose.
                 if (p == null || p.root == null || p.Dead || p.Gone) continue;
-                SwingLooseAnimals.Loose(p.root, m.house ? SwingLooseAnimals.Kind.Gibbon : SwingLooseAnimals.Kind.Macaque,
+                SwingLooseAnimals.Loose(p.root, m.house ? SwingLooseAnimals.Kind.Gibbon : SwingLooseAnimals.Kind.Monkey,
                     () => p.Pos);
             }
         }

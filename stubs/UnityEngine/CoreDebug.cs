@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine (not Unity): Debug logging, written to standard output and handed to Application.logMessageReceived.
+using System.Linq;
 using System;
 
 namespace UnityEngine
@@ -32,6 +33,9 @@ namespace UnityEngine
             lock (gate)
             {
                 Console.Out.WriteLine("[" + type + "] " + message);
+                // An exception names where it was thrown: the top frames of its trace.
+                if (type == LogType.Exception && !string.IsNullOrEmpty(stackTrace))
+                    foreach (var line in stackTrace.Split('\n').Take(3)) Console.Out.WriteLine("  " + line.Trim());
             }
             Application.StandInLogged(message, stackTrace ?? "", type);
         }

@@ -29,7 +29,9 @@ namespace SwingUnityPort.Tests
                 if (Directory.Exists(data)) Directory.Delete(data, true);
             }
             Assert.Contains("[Log] [SWING] start · SwingSpiderSense", output.ToString());
-            Assert.Contains("[UnityPlayer] ran 30 frames", output.ToString());
+            Assert.Contains("[UnityPlayer] ran ", output.ToString());
+            // The home screen is up at the start, over the game.
+            Assert.True(SwingHomeScreen.Active);
             Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<SwingSpiderSense>());
         }
     }

@@ -18,7 +18,11 @@ var engine = CSharpCompilation.Create("UnityEngine", Parse(args[0]), platform, c
 var engineErrors = engine.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error).ToList();
 foreach (var d in engineErrors.Take(20)) Console.Error.WriteLine("stand-in: " + d);
 if (engineErrors.Count > 0) return 1;
-var refs = platform.Append(engine.ToMetadataReference()).ToList();
+// The engine goes in as a built image, as the real build sees it (an empty namespace, say, is
+// not seen from another assembly).
+var image = new MemoryStream();
+engine.Emit(image);
+var refs = platform.Append(MetadataReference.CreateFromImage(image.ToArray())).ToList();
 var trees = Parse(args[1]).ToList();
 var left = new List<string>();
 while (true)

@@ -7,6 +7,30 @@ namespace Swing.UnityPort
     {
         private static Vector2 v2(float x, float y) => new Vector2(x, y);
 
+        static SwingAnatomyCar()
+        {
+            // Boat kinds (SwingBoats' designs) with a saloon below, and those with a small cuddy.
+            // chosen: which kinds get which
+            _berthed = new HashSet<string> { "Yacht", "Police" };
+            _cuddy = new HashSet<string> { "Speedboat", "Fishing" };
+            // The frame rail's hollow section, the same point count outside and in (SweepHollow
+            // builds nothing otherwise); about 0.9 wide and 0.8 tall, inside the crumple part's
+            // 0.95 x 0.8. chosen: the wall thickness
+            RailOut = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.9f, 0.8f), 0.08f, 1);
+            RailIn = AnatomyMesh.RoundRect(Vector2.zero, new Vector2(0.76f, 0.66f), 0.04f, 1);
+            // The helicopter's own cabin renderer the cabin parts stand in for (SwingHeliBuild).
+            HeliCabinHides = new[] { "Cabin solid" };
+            // Liner stations along the cabin hull, tail to nose, with stations on the openings'
+            // edges (HeliOpening) so each band breaks cleanly; the last one stays where the
+            // floor still clears the hull bottom. chosen: the stations between
+            LinerZ = new[] { -1.6f, -1.32f, -0.6f, -0.12f, 0.05f, 0.8f, 1.5f, 1.62f, 2.1f, 2.56f, 2.68f, 3.28f, 3.65f };
+            // Band heights from the keel sentinel (-9) to the crown sentinel (9), rising, split at
+            // the openings' heights.
+            LinerA = new[] { -9f, -0.56f, -0.15f, 0.13f, 0.71f, 9f };
+            // chosen: the baked truck seat renderers, named as the car's front seats are
+            TruckHides = new[] { "Seat (driver)", "Seat (left)", "3-point seatbelt" };
+        }
+
         /// <summary>The jet's plan: skeleton, cockpit, engines, wings and tanks, in metres (scale 1).</summary>
         public static SwingAnatomy.Plan MakeJet(SwingAircraftBuild.Type type)
         {

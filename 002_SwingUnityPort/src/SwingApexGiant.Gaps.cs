@@ -761,6 +761,53 @@ namespace Swing.UnityPort
             CrocDiveRate = 1.6f;   // the menu's reset value
             // chosen: the chase lens's framing every form falls back to (FrameOf)
             Frames["CAT"] = new Frame { back = 2.2f, upH = 0.9f, upL = 0.1f, ahead = 0.3f, aimH = 0.6f, aimL = 0f, wider = 0f, side = 0f };
+
+            // The shark plan's nine joints in its order (middle, front, head, back, tail, fluke,
+            // fin L, fin R, dorsal), in body lengths from his root: +z nose, +x starboard, +y up,
+            // so front - back runs along the spine and fin R - fin L across it (AirRagMega).
+            // chosen: the spacing along the body
+            MegaJointAt = new Vector3[]
+            {
+                new Vector3(0f, 0f, 0f),
+                new Vector3(0f, 0.01f, 0.18f),
+                new Vector3(0f, 0f, 0.38f),
+                new Vector3(0f, 0f, -0.18f),
+                new Vector3(0f, 0f, -0.34f),
+                new Vector3(0f, 0.02f, -0.48f),
+                new Vector3(-0.09f, -0.04f, 0.12f),
+                new Vector3(0.09f, -0.04f, 0.12f),
+                new Vector3(0f, 0.12f, 0.02f),
+            };
+            // The ape's three blows (0 and 1 one fist each, 2 the hammer), in seconds at ApeT 1.
+            // chosen: the hammer winds and recovers longer
+            FistWind = new float[] { 0.22f, 0.24f, 0.38f };
+            FistStrike = new float[] { 0.12f, 0.12f, 0.16f };
+            FistFollow = new float[] { 0.14f, 0.14f, 0.2f };
+            FistRecover = new float[] { 0.3f, 0.3f, 0.45f };
+            _bwLead = new Dictionary<string, float>();
+            _bwLensHits = new RaycastHit[16];   // chosen
+            // The three gore beats: tusk hook, the toss (beat 1 throws cars), the head shove.
+            ElGores = new SwingElephantRig.Move[] { SwingElephantRig.Move.Hook, SwingElephantRig.Move.Toss, SwingElephantRig.Move.Shove };
+            _wallSaid = new HashSet<Wall>();
+            // Every beast the settings give camera rows; back, up and wider are the menu's reset
+            // values. chosen: at, the reference body length the wide view is scaled by
+            Lenses = new Dictionary<string, Lens>
+            {
+                { "CAT",       new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 8f } },
+                { "SNAKE",     new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 24f } },
+                { "MEGALODON", new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 18f } },
+                { "BEAR",      new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 8f } },
+                { "WOLF",      new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 8f } },
+                { "ELEPHANT",  new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 10f } },
+                { "APE",       new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 18f } },
+                { "CROCODILE", new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 10f } },
+                { "EAGLE",     new Lens { back = DefCamBack, up = DefCamUp, wider = 0.3f, at = 8f } },
+            };
+            _forms = new List<Form>();
+            // The ragdoll's 15 joints in their own order, as SwingCarry and SwingRigRagdoll map them.
+            KMap = new int[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14 };
+            // The APEX glow, the same colour the villain's and the rival's palms use.
+            Apex = new Color(0.95f, 0.78f, 0.38f);
         }
 
         /// <summary>One of the ape's two hands on the city: 0 free, 1 reaching, 2 holding.</summary>

@@ -39,6 +39,7 @@ namespace Swing.UnityPort
             StainK = 1f;
             SoftStreams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
             GoopStreams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV, ParticleSystemVertexStream.UV2 };
+            IdNow = Shader.PropertyToID("_Now");   // chosen: no piece reads it
         }
 
         // ----- the settings' switches

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 namespace Swing.UnityPort
@@ -13,7 +15,8 @@ namespace Swing.UnityPort
         static readonly string[][] Scene = {
             new[] { "Player", "SwingPlayerMotor", "SwingInput", "SwingPlayerCombatState", "SwingPlayerDamage",
                 "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc",
-                "SwingGunner", "SwingProceduralRig" },
+                "SwingGunner" },
+            new[] { "Player/Model", "SwingProceduralRig" },
             new[] { "Main Camera", "SwingCameraRig" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },
             new[] { "SwingWorldSession", "SwingWorldSession" },
@@ -32,9 +35,20 @@ namespace Swing.UnityPort
             new[] { "SwingBeacons", "SwingBeacons" },
         };
 
+        /// The scene's references that name an object rather than a type: class, field, object.
+        static readonly string[][] Links = {
+            new[] { "SwingWorldSession", "player", "Player" },
+            new[] { "SwingCameraRig", "target", "Player" },
+            new[] { "SwingPlayerMotor", "facingRoot", "Player/Model" },
+        };
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Boot()
         {
+            // The objects are made inactive, as a scene is loaded: their Awake runs once the
+            // references between them are in, when they are switched on in the table's order.
+            var made = new List<(string name, GameObject go)>();
+            var parts = new List<Component>();
             foreach (var row in Scene)
             {
                 GameObject go = null;
@@ -44,13 +58,44 @@ namespace Swing.UnityPort
                     if (t == null) continue;
                     if (go == null)
                     {
-                        go = new GameObject(row[0]);
+                        int slash = row[0].LastIndexOf('/');
+                        go = new GameObject(row[0].Substring(slash + 1));
+                        go.SetActive(false);
+                        if (slash > 0) go.transform.SetParent(made.Find(m => m.name == row[0].Substring(0, slash)).go.transform, false);
                         if (row[0] == "Main Camera") { go.tag = "MainCamera"; go.AddComponent<Camera>(); go.AddComponent<AudioListener>(); }
                         if (row[0] == "Player") go.tag = "Player";
+                        made.Add((row[0], go));
                     }
-                    go.AddComponent(t);
+                    parts.Add(go.AddComponent(t));
                 }
-                if (go != null) Debug.Log("[SWING] start · " + row[0]);
+            }
+            foreach (var c in parts) Link(c, made, parts);
+            foreach (var (name, go) in made)
+            {
+                go.SetActive(true);
+                Debug.Log("[SWING] start · " + name);
+            }
+        }
+
+        /// Fills a component's empty scene fields (public, or marked SerializeField) that hold a
+        /// component: the one of that type on its own object, else on any of the start's objects;
+        /// a Camera is the main camera's. Fields that name an object come from Links.
+        static void Link(Component c, List<(string name, GameObject go)> made, List<Component> parts)
+        {
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            foreach (FieldInfo f in c.GetType().GetFields(all))
+            {
+                if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                if (!typeof(Component).IsAssignableFrom(f.FieldType) || f.GetValue(c) as UnityEngine.Object != null) continue;
+                Component v = null;
+                if (f.FieldType == typeof(Transform))
+                {
+                    foreach (var l in Links)
+                        if (l[0] == c.GetType().Name && l[1] == f.Name) v = made.Find(m => m.name == l[2]).go?.transform;
+                }
+                else v = c.GetComponent(f.FieldType) ?? parts.Find(p => f.FieldType.IsInstanceOfType(p))
+                    ?? (f.FieldType == typeof(Camera) ? made.Find(m => m.name == "Main Camera").go?.GetComponent<Camera>() : null);
+                if (v != null) f.SetValue(c, v);
             }
         }
     }

@@ -5,6 +5,34 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingStoreResponders : MonoBehaviour
     {
+        static SwingStoreResponders()
+        {
+            // The three store voices (0 the captain, 1 the nozzle, 2 the pump), each with a tier
+            // of lines per Phase(): 0 arriving, 1 working, 2 over with someone saved.
+            // chosen: every clip name and line
+            Lines = new Line[][][]
+            {
+                new Line[][]
+                {
+                    new[] { new Line("store_captain_0a", "Keep back! Let us work."), new Line("store_captain_0b", "Anyone still inside?") },
+                    new[] { new Line("store_captain_1a", "Get water on that door!"), new Line("store_captain_1b", "Stay clear of the front.") },
+                    new[] { new Line("store_captain_2a", "Good work getting them out."), new Line("store_captain_2b", "We'll take it from here.") },
+                },
+                new Line[][]
+                {
+                    new[] { new Line("store_nozzle_0a", "Charging the line!"), new Line("store_nozzle_0b", "Move, coming through!") },
+                    new[] { new Line("store_nozzle_1a", "It's spreading to the back!"), new Line("store_nozzle_1b", "Knocking it down!") },
+                    new[] { new Line("store_nozzle_2a", "Almost out."), new Line("store_nozzle_2b", "Nice save back there.") },
+                },
+                new Line[][]
+                {
+                    new[] { new Line("store_pump_0a", "Pump's up!"), new Line("store_pump_0b", "Hooking the hydrant!") },
+                    new[] { new Line("store_pump_1a", "Pressure's holding."), new Line("store_pump_1b", "Watch the hose!") },
+                    new[] { new Line("store_pump_2a", "That was close."), new Line("store_pump_2b", "Everyone's out.") },
+                },
+            };
+        }
+
         /// <summary>
         /// A crouch written as joint angles (degrees), turned into the body's Pose (feet, knee
         /// poles and torso in the rig's frame) by working the legs down from the hips.

@@ -276,7 +276,7 @@ namespace Swing.UnityPort
         private float _bufX;
         private int _bwDrawnN;
         private float _bwKickAt;
-        private List<Collider> _bwPolesOff;
+        private List<Collider> _bwPolesOff = new List<Collider>();
         private float _bwSayAt;
         private float _bwScrapeSeen;
         private float _bwStagUntil;

@@ -15,7 +15,7 @@ namespace Swing.UnityPort
         static readonly string[][] Scene = {
             new[] { "Player", "SwingPlayerMotor", "SwingInput", "SwingPlayerCombatState", "SwingPlayerDamage",
                 "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc",
-                "SwingGunner" },
+                "SwingGunner", "SwingFirePower", "SwingSpeedSurface" },
             new[] { "Player/Model", "SwingProceduralRig" },
             new[] { "Main Camera", "SwingCameraRig" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },
@@ -33,6 +33,17 @@ namespace Swing.UnityPort
             new[] { "SwingSpiderSense", "SwingSpiderSense" },
             new[] { "SwingPigeons", "SwingPigeons" },
             new[] { "SwingBeacons", "SwingBeacons" },
+            new[] { "SwingNet", "SwingNet" },
+            new[] { "SwingDriver", "SwingDriver" },
+            new[] { "SwingBullets", "SwingBullets" },
+            new[] { "SwingCourseMission", "SwingCourseMission" },
+            new[] { "SwingRangeMission", "SwingRangeMission" },
+            new[] { "SwingRingRun", "SwingRingRun" },
+            new[] { "SwingFlowHud", "SwingFlowHud" },
+            new[] { "SwingSub", "SwingSub" },
+            new[] { "SwingSpaceplaneBay", "SwingSpaceplaneBay" },
+            new[] { "SwingShaderWarm", "SwingShaderWarm" },
+            new[] { "SwingAlleyCourseHotkey", "SwingAlleyCourseHotkey" },
         };
 
         /// The scene's references that name an object rather than a type: class, field, object.

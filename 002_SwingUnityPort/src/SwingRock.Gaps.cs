@@ -530,6 +530,28 @@ namespace Swing.UnityPort
             catch (System.Exception e) { Debug.LogError("[SWING] rock · the build failed — the city carries on without it: " + e); }
         }
 
+        /// <summary>The island's plain palette (the one LookMaterials does not make), made once.</summary>
+        static void BaseMaterials()
+        {
+            if (_rockM != null) return;
+            _rockM = SwingLairKit.Std("Rock cliff", new Color(0.42f, 0.4f, 0.37f), 0.15f); _rockWet = SwingLairKit.Std("Rock cliff, wet", new Color(0.28f, 0.27f, 0.25f), 0.6f);
+            _ground = SwingLairKit.Std("Rock ground", new Color(0.45f, 0.42f, 0.35f), 0.1f); _conc = SwingLairKit.Std("Rock concrete", new Color(0.65f, 0.63f, 0.6f), 0.2f);
+            _concDark = SwingLairKit.Std("Rock concrete, dark", new Color(0.45f, 0.44f, 0.42f), 0.2f); _block = SwingLairKit.Std("Rock blockwork", new Color(0.7f, 0.68f, 0.62f), 0.2f);
+            _floor = SwingLairKit.Std("Rock floor", new Color(0.5f, 0.49f, 0.46f), 0.35f); _asphalt = SwingLairKit.Std("Rock asphalt", new Color(0.18f, 0.18f, 0.19f), 0.2f);
+            _paint = SwingLairKit.Std("Rock white paint", new Color(0.85f, 0.85f, 0.82f), 0.3f); _yellow = SwingLairKit.Std("Rock yellow paint", new Color(0.9f, 0.75f, 0.1f), 0.3f);
+            _steel = SwingLairKit.Std("Rock steel", new Color(0.55f, 0.56f, 0.58f), 0.5f, 0.8f); _steelDark = SwingLairKit.Std("Rock steel, dark", new Color(0.22f, 0.23f, 0.25f), 0.45f, 0.8f);
+            _bars = SwingLairKit.Std("Rock cell bars", new Color(0.3f, 0.31f, 0.33f), 0.5f, 0.9f); _wire = SwingLairKit.Std("Rock wire", new Color(0.4f, 0.41f, 0.42f), 0.5f, 0.9f);
+            _green = SwingLairKit.Std("Rock green paint", new Color(0.25f, 0.4f, 0.3f), 0.3f); _cream = SwingLairKit.Std("Rock cream paint", new Color(0.88f, 0.84f, 0.72f), 0.3f);
+            _wood = SwingLairKit.Std("Rock wood", new Color(0.45f, 0.33f, 0.22f), 0.3f); _linen = SwingLairKit.Std("Rock linen", new Color(0.9f, 0.9f, 0.86f), 0.1f);
+            _glassDark = SwingLairKit.Glass("Rock glass, dark", new Color(0.1f, 0.12f, 0.14f, 0.6f)); _glass = SwingLairKit.Glass("Rock glass", new Color(0.6f, 0.7f, 0.75f, 0.3f));
+            _tube = SwingLairKit.Glow("Rock strip light", new Color(1f, 1f, 0.95f) * 2f); _warm = SwingLairKit.Glow("Rock warm light", new Color(1f, 0.8f, 0.5f) * 2f);
+            _sky = SwingLairKit.Glow("Rock window sky", new Color(0.6f, 0.75f, 0.9f)); _white = SwingLairKit.Std("Rock white", Color.white, 0.3f);
+            _redPaint = SwingLairKit.Std("Rock red paint", new Color(0.6f, 0.12f, 0.1f), 0.3f); _lantern = SwingLairKit.Glow("Rock lantern", new Color(1f, 0.85f, 0.6f) * 2f);
+            _rope = SwingLairKit.Std("Rock rope", new Color(0.6f, 0.52f, 0.38f), 0.1f); _float = SwingLairKit.Std("Rock net float", new Color(0.9f, 0.4f, 0.1f), 0.4f);
+            _redOff = SwingLairKit.Std("Rock red lens, off", new Color(0.35f, 0.05f, 0.05f), 0.8f); _redOn = SwingLairKit.Glow("Rock red lens, on", new Color(1f, 0.1f, 0.08f) * 3f);
+            _lensDark = SwingLairKit.Std("Rock lamp lens, off", new Color(0.3f, 0.3f, 0.28f), 0.9f); _lensLit = SwingLairKit.Glow("Rock lamp lens, lit", new Color(1f, 0.95f, 0.8f) * 3f);
+        }
+
         static void BeginInner(Transform parent)
         {
             if (_it != null) Destroy(_it.gameObject);
@@ -552,7 +574,7 @@ namespace Swing.UnityPort
             _moving = Group("Moving~nomerge", _root);
             _cellDoors = Group("Cell doors~nomerge", _root);
             _dressShown = true;
-            LookMaterials();
+            BaseMaterials(); LookMaterials();
             Terrain(); Hillside(); Dock(); OuterWall(); Towers();
             Block(); Cells(); Processing(); Mess(); Yard(); Lighthouse(); Nets(); SurfLine(); Beacons();
             FlushSkins();

@@ -19,8 +19,8 @@ namespace Swing.UnityPort
             new[] { "Player/Model", "SwingProceduralRig" },
             new[] { "Main Camera", "SwingCameraRig" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },
-            new[] { "SwingWorldSession", "SwingWorldSession" },
             new[] { "SwingCityGenerator", "SwingCityGenerator" },
+            new[] { "SwingWorldSession", "SwingWorldSession" },
             new[] { "SwingTraffic", "SwingTraffic" },
             new[] { "SwingParkedCars", "SwingParkedCars" },
             new[] { "SwingBroadwayCars", "SwingBroadwayCars" },
@@ -90,13 +90,17 @@ namespace Swing.UnityPort
 
         /// Fills a component's empty scene fields (public, or marked SerializeField) that hold a
         /// component: the one of that type on its own object, else on any of the start's objects;
-        /// a Camera is the main camera's. Fields that name an object come from Links.
+        /// a Camera is the main camera's. Fields that name an object come from Links; an empty
+        /// material is a blank placeholder.
         static void Link(Component c, List<(string name, GameObject go)> made, List<Component> parts)
         {
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             foreach (FieldInfo f in c.GetType().GetFields(all))
             {
                 if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                // Art the scene gave and no file holds: a blank placeholder material.
+                if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null)
+                    f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
                 if (!typeof(Component).IsAssignableFrom(f.FieldType) || f.GetValue(c) as UnityEngine.Object != null) continue;
                 Component v = null;
                 if (f.FieldType == typeof(Transform))

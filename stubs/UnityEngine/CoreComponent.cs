@@ -75,6 +75,8 @@ namespace UnityEngine
             Component c = (Component)MemberwiseClone();
             c.standInId = StandInNextId();
             c.standInDestroyed = false;
+            // A copied collider is not yet in the physics world: its place there is its own.
+            if (c is Collider col) { col.sIndex = -1; col.sLive = false; col.sInGrid = false; col.sBody = null; }
             return c;
         }
 

@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using Swing.UnityPort;
+using UnityEngine;
+using Xunit;
+
+namespace SwingUnityPort.Tests
+{
+    public class CityJobTests
+    {
+        [Fact]
+        public void SandboxBuildsTheCityAndItsGlassBreaksWhenHit()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("SWING_DATA", data);
+            var output = new StringWriter();
+            TextWriter was = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "200" }));
+            }
+            finally
+            {
+                Console.SetOut(was);
+                if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
+            string log = output.ToString();
+            // The city, the dam and the rock are built from the start, under the home screen.
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<SwingCityGenerator>().GeneratedBuildings > 0);
+            Assert.DoesNotContain("the build failed", log);
+            Assert.Contains("[SWING] rock · ", log);
+
+            // A facade window struck from outside breaks, and is open when struck again.
+            bool broke = false;
+            foreach (SwingFacadeWindows f in UnityEngine.Object.FindObjectsByType<SwingFacadeWindows>(FindObjectsSortMode.None))
+            {
+                Collider col = f.GetComponent<Collider>();
+                if (col == null) continue;
+                Bounds b = col.bounds;
+                for (float y = b.min.y + 2f; y < b.max.y && !broke; y += 1.3f)
+                    for (float t = 0.1f; t < 0.9f && !broke; t += 0.07f)
+                    {
+                        Vector3 from = new Vector3(Mathf.Lerp(b.min.x, b.max.x, t), y, b.min.z - 5f);
+                        if (col.Raycast(new Ray(from, Vector3.forward), out RaycastHit hit, 50f) && SwingWindowBreak.TryBreak(hit, Vector3.forward))
+                        {
+                            broke = true;
+                            Assert.True(SwingWindowBreak.TryBreak(hit, Vector3.forward));
+                            Assert.True(SwingWindowBreak.LastWasOpen);
+                        }
+                    }
+                if (broke) break;
+            }
+            Assert.True(broke);
+
+            // A wooden breakable hit through the game's shot path breaks into debris.
+            int debris = UnityEngine.Object.FindObjectsByType<SwingDebris>(FindObjectsSortMode.None).Length;
+            SwingBreakable wood = Array.Find(UnityEngine.Object.FindObjectsByType<SwingBreakable>(FindObjectsSortMode.None),
+                k => k.stuff == SwingBreakable.Stuff.Wood && k.GetComponentInChildren<Collider>() != null);
+            Assert.NotNull(wood);
+            Collider part = wood.GetComponentInChildren<Collider>();
+            Assert.True(SwingBreakable.HitCollider(part, part.bounds.center, Vector3.forward, 40f));
+            Assert.True(UnityEngine.Object.FindObjectsByType<SwingDebris>(FindObjectsSortMode.None).Length > debris);
+        }
+    }
+}

@@ -329,7 +329,7 @@ namespace Swing.UnityPort
         private float _fsUp;
         private float _grabAt;
         private float _heldSide;
-        private List<Renderer> _hidden;
+        private readonly List<Renderer> _hidden = new List<Renderer>();
         private int _highlight;
         private float _hurtSeen;
         private float _landAt;

@@ -137,6 +137,16 @@ namespace UnityEngine.StandIn
         // Calls every [RuntimeInitializeOnLoadMethod] static method of the game's assemblies, in load-type order.
         public static void Load(params Assembly[] game)
         {
+            // A new play starts clean, as when play starts again in the editor: what an earlier
+            // play in this process left is destroyed and the quit is taken back.
+            foreach (GameObject go in GameObject.StandInAll.ToArray())
+            {
+                if (go != null && !go.standInDestroyed && go.transform.parent == null) Object.DestroyImmediate(go);
+            }
+            RunDestroys();
+            coroutines.Clear();
+            QuitRequested = false;
+            quitting = false;
             RuntimeInitializeLoadType[] phases =
             {
                 RuntimeInitializeLoadType.SubsystemRegistration,

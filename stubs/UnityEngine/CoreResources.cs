@@ -15,10 +15,10 @@ namespace UnityEngine
         }
     }
 
-    // A text or bytes asset; the stand-in has no asset files, so a loaded one is empty.
+    // A text or bytes asset: the bytes of a file under Resources/ beside the game, or empty.
     public class TextAsset : Object
     {
-        private readonly byte[] data = new byte[0];
+        internal byte[] data = new byte[0];
 
         public string text
         {
@@ -62,9 +62,32 @@ namespace UnityEngine
             return o;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static T Load<T>(string path) where T : Object
         {
-            return (T)Placeholder(path, typeof(T));
+            Object o = Placeholder(path, typeof(T));
+            if (o is TextAsset text && text.data.Length == 0)
+            {
+                text.data = ReadFile(System.Reflection.Assembly.GetCallingAssembly(), path);
+            }
+            return (T)o;
+        }
+
+        // Resources/<path>.json, .txt or .bytes (the first that exists) beside the calling game assembly, else beside the host.
+        private static byte[] ReadFile(System.Reflection.Assembly game, string path)
+        {
+            foreach (string dir in new[] { System.IO.Path.GetDirectoryName(game.Location), AppContext.BaseDirectory })
+            {
+                foreach (string ext in new[] { ".json", ".txt", ".bytes" })
+                {
+                    string file = System.IO.Path.Combine(dir ?? "", "Resources", path + ext);
+                    if (System.IO.File.Exists(file))
+                    {
+                        return System.IO.File.ReadAllBytes(file);
+                    }
+                }
+            }
+            return new byte[0];
         }
 
         public static T[] LoadAll<T>(string path) where T : Object

@@ -59,7 +59,15 @@ namespace UnityPlayer
                 if (at.TryGetValue(f, out var due)) foreach (var a in due) a();
                 Player.Frame();
             }
-            Console.WriteLine("[UnityPlayer] ran " + Time.frameCount + " frames" + (Player.QuitRequested ? ", quit" : ""));
+            int ran = Time.frameCount;
+            bool quit = Player.QuitRequested;
+            // The run's end closes the game as closing its window would: one more frame takes the quit.
+            if (!quit)
+            {
+                Application.Quit();
+                Player.Frame();
+            }
+            Console.WriteLine("[UnityPlayer] ran " + ran + " frames" + (quit ? ", quit" : ""));
             return 0;
         }
     }

@@ -34,8 +34,8 @@ namespace SwingUnityPort.Tests
             // A key skips the studio ident; once it is gone, Backspace steps back off the account
             // page and Return takes the first card, SANDBOX. After the 2.2 s swoop W is held, and
             // Space is pressed while he runs.
-            Run("--frames", "1245", "--key", "20:Backspace", "--key", "1000:Backspace", "--key", "1010:Return",
-                "--key", "1160:W:90", "--key", "1238:Space");
+            Run("--frames", "645", "--key", "20:Backspace", "--key", "400:Backspace", "--key", "410:Return",
+                "--key", "560:W:90", "--key", "638:Space");
             Assert.False(SwingHomeScreen.Active);
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
             Assert.NotNull(motor);

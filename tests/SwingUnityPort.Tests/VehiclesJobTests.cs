@@ -43,8 +43,8 @@ namespace SwingUnityPort.Tests
             try
             {
                 // Return opens the account form asked on the cover; Escape and Backspace back out to the cards, Return takes SANDBOX.
-                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "200", "--key", "30:Return",
-                    "--key", "120:Escape", "--key", "140:Escape", "--key", "160:Backspace", "--key", "180:Return" }));
+                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "500", "--key", "30:Return",
+                    "--key", "420:Escape", "--key", "440:Escape", "--key", "460:Backspace", "--key", "480:Return" }));
                 Assert.False(SwingHomeScreen.Active);
                 var traffic = SwingTraffic.Instance;
                 var before = new Dictionary<SwingTraffic.Car, (bool alongZ, float lane, float pos, Vector3 at)>();

@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using Swing.UnityPort;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace SwingUnityPort.Tests
+{
+    /// One run of the game from its start into SANDBOX, shared by the people's jobs.
+    public sealed class PeopleRun : IDisposable
+    {
+        readonly string _data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
+        readonly TextWriter _was = Console.Out;
+        public readonly StringWriter Output = new StringWriter();
+
+        public PeopleRun()
+        {
+            Environment.SetEnvironmentVariable("SWING_DATA", _data);
+            Console.SetOut(Output);
+            // Return skips the studio ident; once it is gone, Backspace leaves the sign-in
+            // offer and Return takes the SANDBOX card.
+            UnityPlayer.Program.Main(new[] { "--frames", "60", "--key", "30:Return" });
+            for (int i = 0; i < 1200 && SwingStudioIdent.Up; i++) Player.Frame();
+            Frames(5);
+            Key(KeyCode.Backspace);
+            Frames(5);
+            Key(KeyCode.Return);
+            Frames(120);
+            // The scene's bullets (SwingStart's table does not make them yet).
+            if (SwingBullets.Instance == null) new GameObject("SwingBullets").AddComponent<SwingBullets>();
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) Player.Frame();
+        }
+
+        public static void Key(KeyCode k)
+        {
+            Keys.Down(k);
+            Player.Frame();
+            Keys.Up(k);
+            Player.Frame();
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(_was);
+            if (Directory.Exists(_data)) Directory.Delete(_data, true);
+        }
+    }
+
+    public class PeopleJobTests : IClassFixture<PeopleRun>
+    {
+        readonly PeopleRun _run;
+
+        public PeopleJobTests(PeopleRun run)
+        {
+            _run = run;
+        }
+
+        static SwingOpponent Standing(int skip)
+        {
+            return SwingOpponentDirector.Live.Opponents.Where(o => !SwingOpponentDirector.Off(o) && o.state == "stand").Skip(skip).First();
+        }
+
+        [Fact]
+        public void SandboxIsChosenAndTheMenAreOut()
+        {
+            Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
+            Assert.Contains("[SWING] men on foot · 28 bodies", _run.Output.ToString());
+        }
+
+        [Fact]
+        public void BystandersWalk()
+        {
+            var by = UnityEngine.Object.FindFirstObjectByType<SwingBystanders>();
+            var civs = by.Civs.ToArray();
+            var before = civs.Select(c => c.pos).ToArray();
+            PeopleRun.Frames(60);
+            Assert.True(civs.Where((c, i) => (c.pos - before[i]).magnitude > 0.5f).Count() > 5);
+        }
+
+        [Fact]
+        public void ABlowFellsAManIntoARagdoll()
+        {
+            var o = Standing(0);
+            Vector3 at = o.N[1].pos;
+            SwingOpponentDamage.Hit(o, 1f, 0f, 120f, 40f);
+            Assert.True(o.health < o.maxHealth);
+            PeopleRun.Frames(30);
+            Assert.NotEqual("stand", o.state);
+            Assert.True((o.N[1].pos - at).magnitude > 1f);
+        }
+
+        [Fact]
+        public void ARoundHurtsAMan()
+        {
+            var o = Standing(1);
+            float hp = o.health;
+            SwingBullets.Instance.FireFrom(o.N[1].pos + new Vector3(30f, 0f, 0f), new Vector3(-1f, 0f, 0f), 100f, 0f);
+            PeopleRun.Frames(10);
+            Assert.True(o.health < hp);
+        }
+
+        [Fact]
+        public void AGrenadeBlastKillsAManBeside()
+        {
+            var o = Standing(2);
+            var g = SwingGrenade.Make();
+            g.transform.position = o.N[0].pos / 6.76f + Vector3.right;
+            g.Arm(null);
+            PeopleRun.Frames(300);
+            Assert.Contains("his grenade went off", _run.Output.ToString());
+            Assert.True(o.health < o.maxHealth);
+            Assert.NotEqual("stand", o.state);
+        }
+
+        [Fact]
+        public void TheRivalComesForHim()
+        {
+            var rival = UnityEngine.Object.FindFirstObjectByType<SwingRival>();
+            var player = GameObject.Find("Player");
+            Vector3 to = rival.pos / 6.76f + new Vector3(8f, 1f, 0f);
+            var rb = player.GetComponent<Rigidbody>();
+            if (rb != null) rb.position = to;
+            player.transform.position = to;
+            PeopleRun.Frames(120);
+            Assert.Contains("[SWING] rival · " + SwingRival.VillainName + " comes for him", _run.Output.ToString());
+        }
+    }
+}

@@ -66,7 +66,7 @@ namespace SwingUnityPort.Tests
             Assert.False(SwingHomeScreen.HudSuppressed);
             Assert.True(SwingHud.Play);
             // Time of day, sky and weather: the clock has left the menu's hour and runs on.
-            Assert.Contains("[SWING] sky · on", log);
+            Assert.NotNull(SwingSky.Material);
             var tod = UnityEngine.Object.FindFirstObjectByType<SwingTimeOfDay>();
             Assert.NotEqual(44f, tod.GetTOD());
             Assert.False(string.IsNullOrEmpty(SwingWeather.Now));

@@ -24,6 +24,12 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
+        // A new play reads $SWING_DATA again.
+        internal static void StandInNewPlay()
+        {
+            persistent = null;
+        }
+
         // The folder for saves and settings: $SWING_DATA, else ~/.local/share/SWING-standin.
         public static string persistentDataPath
         {

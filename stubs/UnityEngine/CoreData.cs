@@ -20,6 +20,12 @@ namespace UnityEngine
 
         private static Store store;
 
+        // A new play reads the file of its own data folder.
+        internal static void StandInNewPlay()
+        {
+            store = null;
+        }
+
         private static string FilePath
         {
             get { return Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"); }

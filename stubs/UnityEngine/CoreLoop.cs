@@ -147,6 +147,8 @@ namespace UnityEngine.StandIn
             coroutines.Clear();
             QuitRequested = false;
             quitting = false;
+            Application.StandInNewPlay();
+            PlayerPrefs.StandInNewPlay();
             RuntimeInitializeLoadType[] phases =
             {
                 RuntimeInitializeLoadType.SubsystemRegistration,
@@ -273,6 +275,8 @@ namespace UnityEngine.StandIn
                         CallMethod(mb, m.OnApplicationQuit, null);
                     }
                 }
+                // The engine writes the prefs as the game closes.
+                PlayerPrefs.Save();
             }
         }
 

@@ -20,18 +20,13 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void PlayIsRecordedAndTheDirectorFilmsTheTake()
         {
-            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            TextWriter was = Console.Out;
-            Console.SetOut(new StringWriter());
-            try
+            if (Apart.Ran(this)) return;
+            using (var play = new Play())
             {
                 // SANDBOX; K starts a take, he runs on W, L stops it; J saves the last minute and
                 // opens it in the director, and 3 picks its orbit camera.
-                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "820",
-                    "--key", "20:Backspace", "--key", "400:Backspace", "--key", "410:Return",
-                    "--key", "560:K", "--key", "570:W:120", "--key", "750:L", "--key", "780:J",
-                    "--key", "800:Alpha3" }));
+                play.ToCards();
+                play.Keys(410, "0:Return", "150:K", "160:W:120", "340:L", "370:J", "390:Alpha3");
                 Assert.True(File.Exists(SwingPathRecorder.LastFile), "take " + SwingPathRecorder.LastFile);
                 Assert.True(Directory.GetFiles(SwingPathRecorder.Folder, "*.json").Length >= 2);
                 Assert.True(SwingPathRecorder.LastSeconds > 2f, "seconds " + SwingPathRecorder.LastSeconds);
@@ -40,11 +35,6 @@ namespace SwingUnityPort.Tests
                 // Escape shuts the director and puts him back in the city.
                 Press(KeyCode.Escape);
                 Assert.False(SwingDirector.On);
-            }
-            finally
-            {
-                Console.SetOut(was);
-                if (Directory.Exists(data)) Directory.Delete(data, true);
             }
         }
     }

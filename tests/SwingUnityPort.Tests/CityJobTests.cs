@@ -11,6 +11,7 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void SandboxBuildsTheCityAndItsGlassBreaksWhenHit()
         {
+            if (Apart.Ran(this)) return;
             string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("SWING_DATA", data);
             var output = new StringWriter();

@@ -26,14 +26,12 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void InSandboxEffectsEmitWhereTheGameAsks()
         {
-            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            var log = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(log);
-            try
+            if (Apart.Ran(this, new object[] { _out })) return;
+            string text;
+            using (var play = new Play())
             {
-                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "400", "--key", "30:Return", "--key", "110:Backspace", "--key", "120:Return" }));
+                play.ToCards();
+                play.Keys(280, "0:Return");
                 Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
 
                 // effects: each call emits particles at the point it was given
@@ -50,13 +48,8 @@ namespace SwingUnityPort.Tests
                 int gore = ParticlesNear(at);
                 _out.WriteLine("particles near " + near0 + " → glass " + glass + " → sparks " + sparks + " → blast " + blast + " → gore " + gore);
                 Assert.True(glass > near0 && sparks > glass && blast > sparks && gore > blast);
+                text = play.Log;
             }
-            finally
-            {
-                Console.SetOut(was);
-                if (Directory.Exists(data)) Directory.Delete(data, true);
-            }
-            string text = log.ToString();
             foreach (string line in text.Split('\n'))
                 if (line.Contains("Exception") || line.Contains("effects layer")) _out.WriteLine(line);
             Assert.DoesNotContain("effects layer", text);

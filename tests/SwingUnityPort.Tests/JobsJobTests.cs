@@ -25,20 +25,11 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void AJobAndTheAlleyCourseRunFromTheirRings()
         {
-            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            var output = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(output);
-            try
+            if (Apart.Ran(this)) return;
+            string log;
+            using (var play = new Play())
             {
-                // The studio ident holds the cover while the city builds; then the account
-                // choices come up once: Backspace leaves them and Return takes SANDBOX.
-                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "100" }));
-                for (int f = 0; f < 600 && SwingStudioIdent.Up; f++) Player.Frame();
-                Frames(10);
-                Tap(KeyCode.Backspace);
-                Frames(10);
+                play.ToCards();
                 Tap(KeyCode.Return);
                 Frames(120);
                 Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
@@ -73,13 +64,8 @@ namespace SwingUnityPort.Tests
                 Keys.Up(KeyCode.T);
                 Frames(5);
                 Assert.False(SwingCourseMission.Running);
+                log = play.Log;
             }
-            finally
-            {
-                Console.SetOut(was);
-                if (Directory.Exists(data)) Directory.Delete(data, true);
-            }
-            string log = output.ToString();
             Assert.Contains("[SWING] jobs · swing.job.bus", log);
             Assert.Contains("course mission · start:", log);
             Assert.Contains("course mission · COURSE QUIT", log);

@@ -18,6 +18,7 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void ACreatedRoomIsJoinedByItsCodeAndBothHearEachOther()
         {
+            if (Apart.Ran(this)) return;
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;

@@ -11,21 +11,12 @@ namespace SwingUnityPort.Tests
     /// One run of the game from its start into SANDBOX, shared by the people's jobs.
     public sealed class PeopleRun : IDisposable
     {
-        readonly string _data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
-        readonly TextWriter _was = Console.Out;
-        public readonly StringWriter Output = new StringWriter();
+        readonly Play _play = new Play();
+        public string Output => _play.Log;
 
         public PeopleRun()
         {
-            Environment.SetEnvironmentVariable("SWING_DATA", _data);
-            Console.SetOut(Output);
-            // Return skips the studio ident; once it is gone, Backspace leaves the sign-in
-            // offer and Return takes the SANDBOX card.
-            UnityPlayer.Program.Main(new[] { "--frames", "60", "--key", "30:Return" });
-            for (int i = 0; i < 1200 && SwingStudioIdent.Up; i++) Player.Frame();
-            Frames(5);
-            Key(KeyCode.Backspace);
-            Frames(5);
+            _play.ToCards();
             Key(KeyCode.Return);
             Frames(120);
             // The scene's bullets (SwingStart's table does not make them yet).
@@ -47,8 +38,7 @@ namespace SwingUnityPort.Tests
 
         public void Dispose()
         {
-            Console.SetOut(_was);
-            if (Directory.Exists(_data)) Directory.Delete(_data, true);
+            _play.Dispose();
         }
     }
 
@@ -70,7 +60,7 @@ namespace SwingUnityPort.Tests
         public void SandboxIsChosenAndTheMenAreOut()
         {
             Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
-            Assert.Contains("[SWING] men on foot · 28 bodies", _run.Output.ToString());
+            Assert.Contains("[SWING] men on foot · 28 bodies", _run.Output);
         }
 
         [Fact]
@@ -113,7 +103,7 @@ namespace SwingUnityPort.Tests
             g.transform.position = o.N[0].pos / 6.76f + Vector3.right;
             g.Arm(null);
             PeopleRun.Frames(300);
-            Assert.Contains("his grenade went off", _run.Output.ToString());
+            Assert.Contains("his grenade went off", _run.Output);
             Assert.True(o.health < o.maxHealth);
             Assert.NotEqual("stand", o.state);
         }
@@ -128,7 +118,7 @@ namespace SwingUnityPort.Tests
             if (rb != null) rb.position = to;
             player.transform.position = to;
             PeopleRun.Frames(120);
-            Assert.Contains("[SWING] rival · " + SwingRival.VillainName + " comes for him", _run.Output.ToString());
+            Assert.Contains("[SWING] rival · " + SwingRival.VillainName + " comes for him", _run.Output);
         }
     }
 }

@@ -1,31 +1,26 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
 
 namespace SwingUnityPort.Tests
 {
-    /// The start part's jobs, each run from the host's start on keys. LeftShift at frame 105
-    /// skips the studio's ident to its wait for the city, which lets the home screen have the
-    /// keys once the city is in (before frame 300). Signed out, the cover opens the account page
-    /// first: Backspace at 440 steps back to the cards. The path's keys come from frame 450 on.
+    /// The start part's jobs, each run from the game's start on keys. Keys are counted from the
+    /// moment the cover's cards have them (see Play.ToCards).
     public class StartJobTests
     {
-        const string Skip = "105:LeftShift", Cards = "440:Backspace";
+        static bool _quitItself;
 
         static string Run(string data, int frames, params string[] keys)
         {
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            var args = new System.Collections.Generic.List<string> { "--frames", frames.ToString() };
-            foreach (var k in keys) { args.Add("--key"); args.Add(k); }
-            var output = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(output);
-            try { Assert.Equal(0, UnityPlayer.Program.Main(args.ToArray())); }
-            finally { Console.SetOut(was); }
-            return output.ToString();
+            using (var play = new Play(data))
+            {
+                play.ToCards();
+                play.Keys(frames, keys);
+                _quitItself = play.Quit;
+                return play.Log;
+            }
         }
 
         /// No exception on the path came out of the start part's own code.
@@ -36,31 +31,31 @@ namespace SwingUnityPort.Tests
 
         static string NewData() => Path.Combine(Path.GetTempPath(), "swing-start-" + Guid.NewGuid().ToString("N"));
 
-        static object Page() => typeof(SwingHomeScreen).GetField("_page", BindingFlags.Instance | BindingFlags.NonPublic)
-            .GetValue(UnityEngine.Object.FindFirstObjectByType<SwingHomeScreen>()).ToString();
-
         [Fact]
         public void TheHomeScreenIsUpAtTheStartWithItsCards()
         {
-            Run(NewData(), 450, Skip, Cards);
+            if (Apart.Ran(this)) return;
+            Run(NewData(), 0);
             Assert.True(SwingHomeScreen.Active);
             Assert.True(SwingHomeScreen.HudSuppressed);
             Assert.Equal(SwingHomeScreen.Mode.None, SwingHomeScreen.Chosen);
-            Assert.Equal("Cards", Page());
+            Assert.Equal("Cards", Play.Page);
         }
 
         [Fact]
         public void TabOpensTheAccountPage()
         {
-            Run(NewData(), 460, Skip, Cards, "450:Tab");
+            if (Apart.Ran(this)) return;
+            Run(NewData(), 10, "0:Tab");
             Assert.True(SwingHomeScreen.Active);
-            Assert.Equal("Account", Page());
+            Assert.Equal("Account", Play.Page);
         }
 
         [Fact]
         public void EnterOnSandboxGivesWayToTheGameAndItsHudAndTheClockAndSkyRun()
         {
-            string log = Run(NewData(), 720, Skip, Cards, "450:Return");
+            if (Apart.Ran(this)) return;
+            string log = Run(NewData(), 270, "0:Return");
             Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
             Assert.False(SwingHomeScreen.Active);
             Assert.False(SwingHomeScreen.HudSuppressed);
@@ -76,27 +71,29 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void EscapeInPlayOpensThePauseMenuAndGoesHome_ThenQuitAsksAndQuits()
         {
-            string log = Run(NewData(), 1000, Skip, Cards, "450:Return",
-                "650:Escape", "660:UpArrow", "670:UpArrow", "680:Return", "690:UpArrow", "700:Return",
-                "850:LeftArrow", "865:Return", "875:UpArrow", "885:Return");
+            if (Apart.Ran(this)) return;
+            string log = Run(NewData(), 550, "0:Return",
+                "200:Escape", "210:UpArrow", "220:UpArrow", "230:Return", "240:UpArrow", "250:Return",
+                "400:LeftArrow", "415:Return", "425:UpArrow", "435:Return");
             Assert.Contains("[SWING] save · quit to home", log);
             Assert.Contains("[SWING] home · back to the cards from SANDBOX", log);
-            Assert.Matches(@"\[UnityPlayer\] ran \d+ frames, quit", log);
+            Assert.True(_quitItself);
             NoThrowFrom(log, "SwingHomeScreen", "SwingPauseMenu", "SwingSaveGame", "SwingInput");
         }
 
         [Fact]
         public void StoryStartsANewGameCarriesOnAndStartsOverAfterTheQuestion()
         {
-            string log = Run(NewData(), 1650, Skip, Cards,
+            if (Apart.Ran(this)) return;
+            string log = Run(NewData(), 1200,
                 // STORY, NEW GAME in the empty Slot 1: the opening, his side, then play.
-                "450:RightArrow", "585:Return", "600:Return", "670:Return", "720:LeftArrow",
-                "800:Escape", "810:UpArrow", "820:UpArrow", "830:Return", "840:UpArrow", "850:Return",
+                "0:RightArrow", "135:Return", "150:Return", "220:Return", "270:LeftArrow",
+                "350:Escape", "360:UpArrow", "370:UpArrow", "380:Return", "390:UpArrow", "400:Return",
                 // Carry on in Slot 1.
-                "1000:Return", "1015:Return",
-                "1200:Escape", "1210:UpArrow", "1220:UpArrow", "1230:Return", "1240:UpArrow", "1250:Return",
+                "550:Return", "565:Return",
+                "750:Escape", "760:UpArrow", "770:UpArrow", "780:Return", "790:UpArrow", "800:Return",
                 // Start over in Slot 1, after YES.
-                "1400:Return", "1410:RightArrow", "1425:Return", "1435:UpArrow", "1445:Return", "1520:Return", "1570:LeftArrow");
+                "950:Return", "960:RightArrow", "975:Return", "985:UpArrow", "995:Return", "1070:Return", "1120:LeftArrow");
             Assert.Contains("[SWING] save · a new story game in Slot 1", log);
             Assert.Contains("[SWING] save · loaded Slot 1", log);
             int first = log.IndexOf("[SWING] save · a new story game in Slot 1", StringComparison.Ordinal);
@@ -109,27 +106,29 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void ASettingChangedIsKeptAfterARestart()
         {
+            if (Apart.Ran(this)) return;
             string data = NewData();
             // SETTINGS, into GAME's rows, down to the camera distance (the first rows are locked
             // until the story opens them), one step, then out.
-            Run(data, 560, Skip, Cards, "450:LeftArrow", "465:LeftArrow", "480:Return", "490:Return",
-                "500:DownArrow", "510:DownArrow", "520:RightArrow", "535:Backspace", "545:Backspace");
+            Run(data, 110, "0:LeftArrow", "15:LeftArrow", "30:Return", "40:Return",
+                "50:DownArrow", "60:DownArrow", "70:RightArrow", "85:Backspace", "95:Backspace");
             var kept = new System.Collections.Generic.Dictionary<string, float>();
             using (var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"))))
                 foreach (var p in doc.RootElement.GetProperty("floats").EnumerateObject())
                     if (p.Name.StartsWith("swingCfg.game.", StringComparison.Ordinal)) kept[p.Name] = p.Value.GetSingle();
             Assert.NotEmpty(kept);
             // A second start on the same data reads it back.
-            Run(data, 30);
+            using (var again = new Play(data)) again.Frames(30);
             foreach (var kv in kept) Assert.Equal(kv.Value, PlayerPrefs.GetFloat(kv.Key));
         }
 
         [Fact]
         public void TheCharacterEditorOpensAndTheChangedLookIsSavedAndWorn()
         {
+            if (Apart.Ran(this)) return;
             string data = NewData();
-            string log = Run(data, 820, Skip, Cards, "450:Return", "650:Escape", "660:DownArrow", "670:Return",
-                "720:RightArrow", "730:Return", "740:Escape", "760:Backspace");
+            string log = Run(data, 370, "0:Return", "200:Escape", "210:DownArrow", "220:Return",
+                "270:RightArrow", "280:Return", "290:Escape", "310:Backspace");
             Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<SwingCharacterStudio>());
             Assert.False(SwingCharacterEditor.Active);
             Assert.True(SwingCharacterSkin.PlayerLookVersion > 0);

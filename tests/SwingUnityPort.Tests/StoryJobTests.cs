@@ -8,42 +8,33 @@ namespace SwingUnityPort.Tests
 {
     public class StoryJobTests
     {
-        // The home screen asks for an account once the studio ident is gone: Backspace steps back to
-        // the cards, RightArrow goes to STORY, Return opens its slots and Return picks the lit row.
-        static string Run(string data, params string[] args)
+        // RightArrow goes from SANDBOX to STORY, Return opens its slots and Return picks the lit row.
+        static string Run(string data, int frames, params string[] keys)
         {
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            var output = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(output);
-            try
+            using (var play = new Play(data))
             {
-                Assert.Equal(0, UnityPlayer.Program.Main(args));
+                play.ToCards();
+                play.Keys(frames, keys);
+                return play.Log;
             }
-            finally
-            {
-                Console.SetOut(was);
-            }
-            return output.ToString();
         }
 
         [Fact]
         public void ANewGameInASlotStartsTheOpeningAndASecondRunCarriesOn()
         {
+            if (Apart.Ran(this)) return;
             string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
             try
             {
                 // NEW GAME (Slot 1): the opening's sketch, then Q picks the hero's side.
-                string first = Run(data, "--frames", "1000", "--key", "400:Backspace", "--key", "420:RightArrow",
-                                   "--key", "440:Return", "--key", "460:Return", "--key", "880:Q");
+                string first = Run(data, 600, "0:RightArrow", "20:Return", "40:Return", "460:Q");
                 Assert.Contains("[SWING] save · a new story game in Slot 1", first);
                 Assert.Contains("[SWING] opening · the sketch on the dark, then his side", first);
                 Assert.Contains("[SWING] opening · his side: hero", first);
                 Assert.Equal(SwingHomeScreen.Mode.Story, SwingHomeScreen.Chosen);
 
                 // The same SWING_DATA: STORY lights Slot 1 and Return carries it on, with no opening.
-                string second = Run(data, "--frames", "600", "--key", "400:Backspace", "--key", "420:RightArrow",
-                                    "--key", "440:Return", "--key", "460:Return");
+                string second = Run(data, 200, "0:RightArrow", "20:Return", "40:Return");
                 Assert.Contains("[SWING] save · loaded Slot 1", second);
                 Assert.DoesNotContain("[SWING] opening ·", second);
                 Assert.Equal(1, SwingSaveGame.Current);

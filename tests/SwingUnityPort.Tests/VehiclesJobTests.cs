@@ -35,16 +35,13 @@ namespace SwingUnityPort.Tests
         [Fact]
         public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatAndHeDrivesACar()
         {
-            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            var output = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(output);
-            try
+            if (Apart.Ran(this)) return;
+            using (var play = new Play())
             {
-                // Return opens the account form asked on the cover; Escape and Backspace back out to the cards, Return takes SANDBOX.
-                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "500", "--key", "30:Return",
-                    "--key", "420:Escape", "--key", "440:Escape", "--key", "460:Backspace", "--key", "480:Return" }));
+                play.ToCards();
+                play.Tap(KeyCode.Return);
+                Frames(60);
+                Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
                 Assert.False(SwingHomeScreen.Active);
                 var traffic = SwingTraffic.Instance;
                 var before = new Dictionary<SwingTraffic.Car, (bool alongZ, float lane, float pos, Vector3 at)>();
@@ -96,11 +93,6 @@ namespace SwingUnityPort.Tests
                 Vector3 at = his.root.position;
                 Keys.Down(KeyCode.W); Frames(180); Keys.Up(KeyCode.W);
                 Assert.True((his.root.position - at).magnitude > 5f, "drove " + (his.root.position - at).magnitude);
-            }
-            finally
-            {
-                Console.SetOut(was);
-                if (Directory.Exists(data)) Directory.Delete(data, true);
             }
         }
     }

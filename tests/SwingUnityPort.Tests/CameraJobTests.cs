@@ -35,6 +35,24 @@ namespace SwingUnityPort.Tests
                 // Escape shuts the director and puts him back in the city.
                 Press(KeyCode.Escape);
                 Assert.False(SwingDirector.On);
+
+                // The CAMERA card: home from the pause menu, three cards on, Return. After the swoop
+                // the director opens on the recordings and plays the first back; Space pauses it.
+                int opened = play.Log.Length;
+                play.Keys(420, "0:Escape", "10:UpArrow", "20:UpArrow", "30:Return", "40:UpArrow", "50:Return",
+                    "200:RightArrow", "215:RightArrow", "230:RightArrow", "245:Return");
+                Assert.Equal(SwingHomeScreen.Mode.Camera, SwingHomeScreen.Chosen);
+                Assert.True(SwingDirector.On);
+                Assert.Contains("[SWING] director · recordings open", play.Log.Substring(opened));
+                var t = typeof(SwingDirector).GetField("_t", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                var director = UnityEngine.Object.FindFirstObjectByType<SwingDirector>();
+                float from = (float)t.GetValue(director);
+                play.Frames(20);
+                Assert.True((float)t.GetValue(director) > from, "the take's time " + from + " -> " + t.GetValue(director));
+                Press(KeyCode.Space);
+                from = (float)t.GetValue(director);
+                play.Frames(20);
+                Assert.Equal(from, (float)t.GetValue(director));
             }
         }
     }

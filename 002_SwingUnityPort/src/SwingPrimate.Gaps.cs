@@ -809,6 +809,19 @@ namespace Swing.UnityPort
             var p = new SwingPrimate();
             p.kind = kind; p.coat = coat; p.size = size; p.headK = head; p.seed = seed; p.what = what; p.gym = gym;
             p.a = SwingPrimateBody.Of(kind);
+            // Aim turns a bone's long axis and twist reference (BoneAxes, in the unrotated bind
+            // pose) onto the wanted ones: its inverse bind is the inverse of that frame.
+            if (_invBind[(int)kind] == null)
+            {
+                var inv = new Quaternion[SwingPrimateBody.Count];
+                for (int b = 0; b < inv.Length; b++)
+                {
+                    p.a.BoneAxes(b, out Vector3 dir, out Vector3 refAx);
+                    refAx -= dir * Vector3.Dot(refAx, dir);
+                    inv[b] = Quaternion.Inverse(Quaternion.LookRotation(refAx.normalized, dir));
+                }
+                _invBind[(int)kind] = inv;
+            }
             var go = new GameObject(what ?? "a primate");
             go.transform.SetParent(parent, false);
             p.root = go.transform;

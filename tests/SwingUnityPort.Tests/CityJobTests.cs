@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
@@ -12,21 +11,9 @@ namespace SwingUnityPort.Tests
         public void SandboxBuildsTheCityAndItsGlassBreaksWhenHit()
         {
             if (Apart.Ran(this)) return;
-            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("SWING_DATA", data);
-            var output = new StringWriter();
-            TextWriter was = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.Equal(0, UnityPlayer.Program.Main(new[] { "--frames", "200" }));
-            }
-            finally
-            {
-                Console.SetOut(was);
-                if (Directory.Exists(data)) Directory.Delete(data, true);
-            }
-            string log = output.ToString();
+            using var play = new Play();
+            play.Frames(200);
+            string log = play.Log;
             // The city, the dam and the rock are built from the start, under the home screen.
             Assert.True(UnityEngine.Object.FindFirstObjectByType<SwingCityGenerator>().GeneratedBuildings > 0);
             Assert.DoesNotContain("the build failed", log);
@@ -62,6 +49,39 @@ namespace SwingUnityPort.Tests
             Collider part = wood.GetComponentInChildren<Collider>();
             Assert.True(SwingBreakable.HitCollider(part, part.bounds.center, Vector3.forward, 40f));
             Assert.True(UnityEngine.Object.FindObjectsByType<SwingDebris>(FindObjectsSortMode.None).Length > debris);
+
+            // The subway from the station spec: stations on the line, each with a train that leaves its platform
+            // once its 7 s dwell is out (about 8.5 s after it is built) and runs down the line.
+            Assert.Contains("[SWING] station spec · 4 entrances, 4 cars", log);
+            Assert.True(SwingSubway.Stations.Count > 0);
+            Assert.Contains("SWING SUBWAY: station built", log);
+            Transform train = UnityEngine.Object.FindFirstObjectByType<SwingSubwayEntrance>().transform.Find("SubwayStation0/Train");
+            Assert.NotNull(train);
+            Vector3 docked = train.position;
+
+            // The apartment's lift, called to its upper stop, rides there while the train waits out its dwell.
+            SwingApartmentLift lift = Array.Find(UnityEngine.Object.FindObjectsByType<SwingApartmentLift>(FindObjectsSortMode.None),
+                l => l.StopCount > 1 && l.AtStop(0));
+            Assert.NotNull(lift);
+            float ground = lift.transform.position.y;
+            lift.RequestStop(1);
+            float run = 0f;
+            for (int i = 0; i < 6; i++)
+            {
+                play.Frames(100);
+                run = Mathf.Max(run, Vector3.Distance(train.position, docked));
+            }
+            Assert.True(run > 10f);
+            Assert.True(lift.AtStop(1) && lift.transform.position.y > ground + 2f);
+
+            // A light switch of the flat puts its fixture's panel out, and lights it again.
+            SwingLightSwitch light = Array.Find(UnityEngine.Object.FindObjectsByType<SwingLightSwitch>(FindObjectsSortMode.None), k => k.FixtureCount > 0);
+            Assert.NotNull(light);
+            if (light.On) light.Interact();
+            int dark = Array.FindAll(UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None), r => r.sharedMaterial != null && r.sharedMaterial.name == "FixtureOff").Length;
+            Assert.True(dark > 0);
+            light.Interact();
+            Assert.True(Array.FindAll(UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None), r => r.sharedMaterial != null && r.sharedMaterial.name == "FixtureOff").Length < dark);
         }
     }
 }

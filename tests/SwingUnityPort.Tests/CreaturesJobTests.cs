@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using Swing.UnityPort;
+using UnityEngine;
+using Xunit;
+
+namespace SwingUnityPort.Tests
+{
+    public class CreaturesJobTests
+    {
+        /// Where the zoo's bears and wolves stand, the bodies of the listed animals (monkeys,
+        /// reptiles) and each bird of the flocks (pigeons, gulls), each by who it is.
+        static Dictionary<object, Vector3>[] Where()
+        {
+            var at = new[] { new Dictionary<object, Vector3>(), new Dictionary<object, Vector3>(), new Dictionary<object, Vector3>() };
+            foreach (var b in SwingZooBeasts.Animals) if (b != null) at[0][b] = b.Feet;
+            foreach (var b in SwingAnimals.Bodies) if (b.root != null) at[1][b] = b.root.position;
+            foreach (var f in SwingAnimals.Flocks)
+                for (int i = 0; i < f.Count; i++) at[2][(f, i)] = f.At(i);
+            return at;
+        }
+
+        /// How many of a group moved over 10 cm between the two looks.
+        static int Moved(Dictionary<object, Vector3>[] a, Dictionary<object, Vector3>[] b, int group)
+        {
+            int n = 0;
+            foreach (var kv in a[group])
+                if (b[group].TryGetValue(kv.Key, out Vector3 now) && (now - kv.Value).sqrMagnitude > 0.01f) n++;
+            return n;
+        }
+
+        [Fact]
+        public void AtTheZooItsAnimalsAndTheBirdsMove()
+        {
+            if (Apart.Ran(this)) return;
+            using var play = new Play();
+            play.ToCards();
+            play.Keys(140, "0:Return");
+            Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
+
+            // On the ground at the zoo's plaza by its avenue, as fast travel puts him.
+            var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            Vector3 plaza = SwingZooLand.W(0f, 0f, 0f);
+            Assert.True(SwingFastTravel.To(motor, plaza.x * 6.76f, plaza.z * 6.76f, out string why), why);
+            play.Frames(200);
+            var before = Where();
+            play.Frames(120);
+            var after = Where();
+            int beasts = Moved(before, after, 0), bodies = Moved(before, after, 1), birds = Moved(before, after, 2);
+            long memory = GC.GetTotalMemory(false);
+            string log = play.Log;
+
+            Assert.True(beasts > 0, $"zoo beasts moved: {beasts} of {after[0].Count}");
+            Assert.True(bodies > 0, $"animal bodies moved: {bodies} of {after[1].Count}");
+            Assert.True(birds > 0, $"birds moved: {birds} of {after[2].Count}");
+            Assert.True(memory < 2500L << 20, $"memory {memory >> 20} MB");
+            // The zoo job's army trucks read the dam yard's points on the way: a runaway list there
+            // ends in OutOfMemoryException (caught and logged), the monkeys' arms must pose.
+            Assert.False(log.Contains("OutOfMemoryException"), "a runaway allocation: OutOfMemoryException in the log");
+            Assert.False(log.Contains("SwingPrimate.Aim"), "a primate's pose threw");
+            Assert.Contains("[SWING] zoo beasts · awake", log);
+        }
+    }
+}

@@ -168,8 +168,9 @@ namespace Swing.UnityPort
             float best = rangeWorld;
             // The 0.08 backoff lets a body right at a wall surface still win over the wall, while
             // bodies behind world geometry are cut off.
-            if (Physics.Raycast(ray, out RaycastHit hit, rangeWorld, worldMask, QueryTriggerInteraction.Ignore))
-                best = hit.distance - 0.08f;
+            // His own body is not the world in the way.
+            foreach (RaycastHit hit in Physics.RaycastAll(ray, rangeWorld, worldMask, QueryTriggerInteraction.Ignore))
+                if (hit.collider.GetComponentInParent<SwingPlayerMotor>() == null) best = Mathf.Min(best, hit.distance - 0.08f);
 
             Grab found = null;
             if (opps != null)

@@ -41,6 +41,7 @@ namespace Swing.UnityPort
             new[] { "SwingRingRun", "SwingRingRun" },
             new[] { "SwingFlowHud", "SwingFlowHud" },
             new[] { "SwingSub", "SwingSub" },
+            new[] { "Helicopter_0", "SwingHeli" },
             new[] { "SwingSpaceplaneBay", "SwingSpaceplaneBay" },
             new[] { "SwingShaderWarm", "SwingShaderWarm" },
             new[] { "SwingAlleyCourseHotkey", "SwingAlleyCourseHotkey" },

@@ -218,6 +218,48 @@ namespace Swing.UnityPort
             headPitch = 8f,
         };
 
+        // ---------- her own run: the one sub, built alongside the old pier, stepped each frame ----------
+        void Awake() { _it = this; }
+
+        void OnDestroy() { if (_it == this) _it = null; }
+
+        void Update()
+        {
+            if (_root == null)
+            {
+                // She waits for the open sea to say where the old pier lies, then lies alongside it.
+                if (!SwingOpenSea.Ready || !FindOldPier()) return;
+                Build();
+                Berth(_alongside, Quaternion.Euler(0f, _alongYaw, 0f));
+                Debug.Log("[SWING] sub · alongside the old pier at " + _pos);
+                return;
+            }
+            float dt = Time.deltaTime;
+            // Seating and stepping out happen under the fade (Dip): the work runs once it is black.
+            _black = Mathf.MoveTowards(_black, _blackWant, dt / 0.35f);
+            if (_black >= 1f && _underBlack != null)
+            {
+                var work = _underBlack;
+                _underBlack = null;
+                _blackWant = 0f;
+                work();
+            }
+            _hatchOpen = Mathf.MoveTowards(_hatchOpen, _hatchWant, dt);
+            if (_in == In.Helm && _drive == Drive.Player) HelmInput(dt);
+            RideUpdate(dt);
+            Step(dt);
+        }
+
+        void LateUpdate()
+        {
+            if (_root == null) return;
+            float dt = Time.deltaTime;
+            Pin(dt);
+            PlaceStandIns();
+            PoseStandIns(dt);
+            if (_in != In.Out) HelmCamera();
+        }
+
         // ---------- what other files read ---------------------------------
         public static Transform Root => _it != null ? _it._root : null;
         public static bool Built => _it != null && _it._root != null;
@@ -338,15 +380,16 @@ namespace Swing.UnityPort
             return _prb != null;
         }
 
-        /// <summary>Finds the old pier among the open sea's landmarks and works out where she lies alongside it.</summary>
+        /// <summary>Finds the old pier among the waterfront's piers and works out where she lies alongside it.</summary>
         bool FindOldPier()
         {
-            var names = SwingOpenSea.LandmarkNames;
-            var marks = SwingOpenSea.Landmarks;
-            for (int i = 0; i < names.Count && i < marks.Count; i++)
+            // The open sea lays its "pier N" landmarks only once it is drawn; the piers themselves are
+            // the waterfront's from the start, and a landmark's feet are the pier's centre on the bed.
+            var piers = SwingWaterfront.Piers;
+            for (int i = 0; i < piers.Count; i++)
             {
-                if (names[i] == null || names[i].IndexOf("pier", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                Vector3 feet = marks[i];
+                Vector3 feet = piers[i].centre;
+                feet.y = SwingOpenSea.BedY(feet.x, feet.z);
                 // The pier runs out from the shore; the city's middle is taken as landward.
                 Vector3 toPier = new Vector3(-feet.x, 0f, -feet.z);
                 toPier = toPier.sqrMagnitude > 1e-4f ? toPier.normalized : Vector3.forward;

@@ -111,8 +111,13 @@ namespace Swing.UnityPort
             // Without a web system, the reticle ray reaches 992 / U, about 146.7 m.
             float reel = webs ? webs.grappleRange * 1.6f : 992f / U;
             Vector2 aimPoint = new Vector2(0.5f, webs ? webs.aimViewportY : 0.66f);
-            if (Physics.Raycast(aimCamera.ViewportPointToRay(aimPoint), out var reticle, reel,
+            // His own body is not the reticle's point: the nearest hit that is not him.
+            bool onReticle = false;
+            RaycastHit reticle = default;
+            foreach (RaycastHit h in Physics.RaycastAll(aimCamera.ViewportPointToRay(aimPoint), reel,
                     webs ? webs.grappleMask : stripMask, QueryTriggerInteraction.Ignore))
+                if (!h.collider.transform.IsChildOf(transform) && (!onReticle || h.distance < reticle.distance)) { reticle = h; onReticle = true; }
+            if (onReticle)
             {
                 target = reticle.point;
             }

@@ -1337,7 +1337,11 @@ namespace Swing.UnityPort
             float seaD = span > maxD ? SwingGiantRide.SeaWebDistance(aim, span) : 0f;
             if (seaD > maxD && !Physics.Raycast(aim, seaD, grappleMask, QueryTriggerInteraction.Ignore))
                 maxD = seaD + 0.05f; // a clear span reaches it; anything in the way still refuses
-            bool mapHit = Physics.Raycast(aim, out var hit, maxD, grappleMask, QueryTriggerInteraction.Ignore);
+            // His own body is no place for a line: the nearest hit that is not him.
+            bool mapHit = false;
+            RaycastHit hit = default;
+            foreach (RaycastHit h in Physics.RaycastAll(aim, maxD, grappleMask, QueryTriggerInteraction.Ignore))
+                if (!h.collider.transform.IsChildOf(transform) && (!mapHit || h.distance < hit.distance)) { hit = h; mapHit = true; }
             // Cars and rider lines are picked only nearer than the world hit, so a wall blocks
             // them.
             float cap = mapHit ? hit.distance : maxD;

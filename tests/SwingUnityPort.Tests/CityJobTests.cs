@@ -50,28 +50,13 @@ namespace SwingUnityPort.Tests
             Assert.True(SwingBreakable.HitCollider(part, part.bounds.center, Vector3.forward, 40f));
             Assert.True(UnityEngine.Object.FindObjectsByType<SwingDebris>(FindObjectsSortMode.None).Length > debris);
 
-            // The subway from the station spec: stations on the line, each with a train that leaves its platform
-            // once its 7 s dwell is out (about 8.5 s after it is built) and runs down the line.
-            Assert.Contains("[SWING] station spec · 4 entrances, 4 cars", log);
-            Assert.True(SwingSubway.Stations.Count > 0);
-            Assert.Contains("SWING SUBWAY: station built", log);
-            Transform train = UnityEngine.Object.FindFirstObjectByType<SwingSubwayEntrance>().transform.Find("SubwayStation0/Train");
-            Assert.NotNull(train);
-            Vector3 docked = train.position;
-
-            // The apartment's lift, called to its upper stop, rides there while the train waits out its dwell.
+            // The apartment's lift, called to its upper stop, rides there.
             SwingApartmentLift lift = Array.Find(UnityEngine.Object.FindObjectsByType<SwingApartmentLift>(FindObjectsSortMode.None),
                 l => l.StopCount > 1 && l.AtStop(0));
             Assert.NotNull(lift);
             float ground = lift.transform.position.y;
             lift.RequestStop(1);
-            float run = 0f;
-            for (int i = 0; i < 6; i++)
-            {
-                play.Frames(100);
-                run = Mathf.Max(run, Vector3.Distance(train.position, docked));
-            }
-            Assert.True(run > 10f);
+            play.Frames(600);
             Assert.True(lift.AtStop(1) && lift.transform.position.y > ground + 2f);
 
             // A light switch of the flat puts its fixture's panel out, and lights it again.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Swing.UnityPort;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -22,8 +23,13 @@ namespace SwingUnityPort.Tests
             Frames(2);
         }
 
+        static object Field(object o, string name)
+        {
+            return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
         [Fact]
-        public void AJobAndTheAlleyCourseRunFromTheirRings()
+        public void JobsCrimeRangeRingRunAndNews6StartFromTheirRings()
         {
             if (Apart.Ran(this)) return;
             string log;
@@ -35,8 +41,18 @@ namespace SwingUnityPort.Tests
                 Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
                 var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
 
-                // The prison bus job: he stands in its ring and takes it with T, then quits it
-                // from the pause menu's mission row.
+                // A street crime: its clock brought near as the bus job's crime wave does, it is
+                // staged away from him; fast travel takes him to it and he counts as there.
+                SwingCrime.Soon(1f);
+                for (int f = 0; f < 1500 && !SwingCrime.Active; f++) Frames(1);
+                Assert.True(SwingCrime.Active);
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingCrime.Site + Vector3.up * 0.5f, out string whyCrime), whyCrime);
+                Frames(30);
+                var crime = UnityEngine.Object.FindFirstObjectByType<SwingCrime>();
+                Assert.True((bool)Field(crime, "_heThere"));
+
+                // The prison bus job: he stands in its ring and takes it with T (the crime is
+                // stood down for it), then quits it from the pause menu's mission row.
                 SwingJobs.Job bus = null;
                 foreach (var j in SwingJobs.All) if (j.key == SwingJobs.BusKey) bus = j;
                 Assert.NotNull(bus);
@@ -46,6 +62,7 @@ namespace SwingUnityPort.Tests
                 Tap(KeyCode.T);
                 Frames(10);
                 Assert.Equal(SwingJobs.BusKey, SwingJobs.Now);
+                Assert.False(SwingCrime.Active);
                 Frames(120);
                 Assert.True(SwingJobs.Running);
                 SwingMissionMenu.DoQuit();
@@ -64,11 +81,56 @@ namespace SwingUnityPort.Tests
                 Keys.Up(KeyCode.T);
                 Frames(5);
                 Assert.False(SwingCourseMission.Running);
+
+                // The gun range: in the lesson ring T starts the lesson; the pause menu's quit ends it.
+                Assert.True(SwingGunRange.Built);
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingGunRange.LessonRing + Vector3.up * 0.1f, out string whyRange), whyRange);
+                Frames(20);
+                Tap(KeyCode.T);
+                Frames(5);
+                Assert.True(SwingRangeMission.Running);
+                SwingRangeMission.MenuQuit();
+                Frames(5);
+                Assert.False(SwingRangeMission.Running);
+
+                // The ring run: on its start pad T starts it; the pause menu's quit ends it.
+                Assert.True(SwingRingRun.StartPoint.HasValue);
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingRingRun.StartPoint.Value + Vector3.up * 0.1f, out string whyRing), whyRing);
+                Frames(20);
+                Tap(KeyCode.T);
+                Frames(5);
+                Assert.True(SwingRingRun.Running);
+                SwingRingRun.Instance.MenuQuit();
+                Frames(5);
+                Assert.False(SwingRingRun.Running);
+
+                // News 6: near its truck the truck parks with its ring; in the ring T takes the job
+                // (tried again while no crew is free yet).
+                Assert.NotEqual(Vector3.zero, SwingSideJobs.NewsAt);
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingSideJobs.NewsAt + Vector3.right * 8f + Vector3.up * 0.5f, out string whyNews), whyNews);
+                var side = UnityEngine.Object.FindFirstObjectByType<SwingSideJobs>();
+                for (int f = 0; f < 600 && Field(side, "_truck").ToString() != "Parked"; f++) Frames(1);
+                Assert.Equal("Parked", Field(side, "_truck").ToString());
+                Vector3 ring = (Vector3)Field(side, "_newsRingAt");
+                Assert.NotEqual(Vector3.zero, ring);
+                Assert.True(SwingFastTravel.ToSpot(motor, ring + Vector3.up * 0.1f, out whyNews), whyNews);
+                Frames(20);
+                for (int i = 0; i < 10 && !SwingSideJobs.Running; i++)
+                {
+                    Tap(KeyCode.T);
+                    Frames(120);
+                }
+                Assert.True(SwingSideJobs.Running);
+
                 log = play.Log;
             }
             Assert.Contains("[SWING] jobs · swing.job.bus", log);
             Assert.Contains("course mission · start:", log);
             Assert.Contains("course mission · COURSE QUIT", log);
+            Assert.Contains("[SWING] crime · ", log);
+            Assert.Contains("[SWING] range · lesson started", log);
+            Assert.Contains("[SWING] side job · news 6: accepted", log);
+            Assert.Contains("[SWING] ring run · start", log);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
-        public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatAndHeDrivesACar()
+        public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatHeDrivesAndCrashesACarHelicoptersFlyAndTheSubDives()
         {
             if (Apart.Ran(this)) return;
             using (var play = new Play())
@@ -93,6 +93,62 @@ namespace SwingUnityPort.Tests
                 Vector3 at = his.root.position;
                 Keys.Down(KeyCode.W); Frames(180); Keys.Up(KeyCode.W);
                 Assert.True((his.root.position - at).magnitude > 5f, "drove " + (his.root.position - at).magnitude);
+
+                // Crash: set him in a street facing a building's wall and drive into it; the hit dents and wears the car.
+                bool Solid(Vector3 p)
+                {
+                    foreach (var b in SwingCityBoxes.Boxes)
+                        if (!b.floorOnly && b.baseY <= 0f && b.top > 20f && p.x > b.MinX && p.x < b.MaxX && p.z > b.MinZ && p.z < b.MaxZ) return true;
+                    return false;
+                }
+                var axes = new[] { Vector3.forward, Vector3.back, Vector3.right, Vector3.left };
+                Vector3 wall = Vector3.zero, start = Vector3.zero;
+                int way = -1;
+                foreach (var b in SwingCityBoxes.Boxes)
+                {
+                    if (b.floorOnly || b.baseY > 0f || b.top <= 20f || way >= 0) continue;
+                    for (int k = 0; k < 4 && way < 0; k++)
+                    {
+                        // The middle of the face that looks against axes[k], and 200 units (30 m) out from it.
+                        Vector3 face = new Vector3(b.x - axes[k].x * b.w * 0.5f, 0f, b.z - axes[k].z * b.d * 0.5f);
+                        Vector3 p = face - axes[k] * 200f;
+                        bool clear = true;
+                        for (float t = 10f; t <= 200f && clear; t += 10f) clear = !Solid(face - axes[k] * t);
+                        if (clear) { wall = face; start = p; way = k; }
+                    }
+                }
+                Assert.True(way >= 0, "no open street before a wall among " + SwingCityBoxes.Boxes.Count + " boxes");
+                float run = 200f;
+                SwingDriver.Instance.PlaceCar(start / 6.76f, Mathf.Atan2(axes[way].x, axes[way].z) * Mathf.Rad2Deg);
+                Keys.Down(KeyCode.W);
+                for (int i = 0; i < 300 && !SwingCarDamage.Bent(his); i++) Frames(1);
+                Keys.Up(KeyCode.W);
+                Assert.True(SwingCarDamage.Bent(his) && SwingCarDamage.Wear(his) > 0f, "crash: bent " + SwingCarDamage.Bent(his) + ", wear " + SwingCarDamage.Wear(his) + ", at " + his.root.position * 6.76f + " wall " + wall + " run " + run);
+
+                // Helicopters: the city's two police ships fly their lap high over the blocks.
+                Assert.True(SwingHeli.Ships.Count >= 2, "police ships: " + SwingHeli.Ships.Count);
+                var lap = new Vector3[SwingHeli.Ships.Count];
+                for (int i = 0; i < lap.Length; i++) lap[i] = SwingHeli.Ships[i].ShipSource;
+                Frames(120);
+                for (int i = 0; i < lap.Length; i++)
+                {
+                    Vector3 now = SwingHeli.Ships[i].ShipSource;
+                    Assert.True((now - lap[i]).magnitude > 30f && now.y > SwingHeli.MaxRoof, "ship " + i + " from " + lap[i] + " to " + now);
+                }
+
+                // The sub: she lies alongside the old pier; T at her hatch takes her, and Q floods her tanks and takes her down.
+                Assert.True(SwingSub.Built, "the sub is not built");
+                SwingDriver.Instance.Eject();
+                Frames(60);
+                Assert.False(SwingDriver.Active);
+                motor.transform.position = SwingSub.Root.TransformPoint(new Vector3(0f, 3.375f, 0.8f));
+                if (rb) rb.position = motor.transform.position;
+                Keys.Down(KeyCode.T); Frames(2); Keys.Up(KeyCode.T); Frames(90);
+                Assert.True(SwingSub.AtHelm, "at the sub's helm: " + SwingSub.AtHelm);
+                Keys.Down(KeyCode.Q);
+                for (int i = 0; i < 600 && SwingSub.Depth <= 3f; i++) Frames(1);
+                Keys.Up(KeyCode.Q);
+                Assert.True(SwingSub.Depth > 3f && !SwingSub.Surfaced, "the sub's depth " + SwingSub.Depth + " at " + SwingSub.Position);
             }
         }
     }

@@ -40,6 +40,7 @@ namespace SwingUnityPort.Tests
 
             // On the ground at the zoo's plaza by its avenue, as fast travel puts him.
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            long was = GC.GetTotalMemory(true);
             Vector3 plaza = SwingZooLand.W(0f, 0f, 0f);
             Assert.True(SwingFastTravel.To(motor, plaza.x * 6.76f, plaza.z * 6.76f, out string why), why);
             play.Frames(200);
@@ -47,13 +48,13 @@ namespace SwingUnityPort.Tests
             play.Frames(120);
             var after = Where();
             int beasts = Moved(before, after, 0), bodies = Moved(before, after, 1), birds = Moved(before, after, 2);
-            long memory = GC.GetTotalMemory(false);
+            long memory = GC.GetTotalMemory(true) - was;
             string log = play.Log;
 
             Assert.True(beasts > 0, $"zoo beasts moved: {beasts} of {after[0].Count}");
             Assert.True(bodies > 0, $"animal bodies moved: {bodies} of {after[1].Count}");
             Assert.True(birds > 0, $"birds moved: {birds} of {after[2].Count}");
-            Assert.True(memory < 2500L << 20, $"memory {memory >> 20} MB");
+            Assert.True(memory < 1500L << 20, $"memory grew {memory >> 20} MB at the zoo");
             // The zoo job's army trucks read the dam yard's points on the way: a runaway list there
             // ends in OutOfMemoryException (caught and logged), the monkeys' arms must pose.
             Assert.False(log.Contains("OutOfMemoryException"), "a runaway allocation: OutOfMemoryException in the log");

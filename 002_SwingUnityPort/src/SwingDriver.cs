@@ -32,6 +32,7 @@ namespace Swing.UnityPort
         bool[] _playerRendererStates;
         bool[] _seatPart, _seatForce;
         SwingCarEntryAnimation _entryAnimation;
+        static SwingCarSynth _synth;
         SwingProceduralRig _hisRig;
         const float MphToU = 3.0219908f;
         const float Over = 1.06f, FastU = 165f * MphToU, BrakeWindow = 1.5f;
@@ -194,6 +195,8 @@ namespace Swing.UnityPort
         {
             Mph = 0f; Gear = "N"; Throttle = 0f; BrakePedal = 0f; HandBrake = 0f;
             DriftHeat = 0f; Slip = 0f; SpeedSource = 0f;
+            SwingCarSamples.Stop();
+            if (_synth != null) _synth.Set(new SwingCarSoundState { rpm = SwingCarSynthCore.IdleRpm, health = 1f });
         }
 
         void Awake()
@@ -478,6 +481,8 @@ namespace Swing.UnityPort
             _lastSafe = chosen.root.position * U;
             SwingFidelityCar.Build(chosen);
             SwingFidelityCar.SetCockpitVisible(chosen, true);
+            // The engine's voice rides on the car's body, which keeps it for the next time it is driven.
+            if (!chosen.root.TryGetComponent(out _synth)) { chosen.root.gameObject.AddComponent<AudioSource>().Play(); _synth = chosen.root.gameObject.AddComponent<SwingCarSynth>(); }
             // Must run after the root is placed, so overlaps already present at entry are noted
             // before the first Step.
             NoteHandedIn();
@@ -1049,7 +1054,9 @@ namespace Swing.UnityPort
                 _toppedSaid = true;
                 Debug.Log($"[SWING] driver · at its top: {Mph:0} mph");
             }
-            Gear = forward < -2f ? "R" : Abs(forward) < 2f ? "N" : "D";
+            string gear = forward < -2f ? "R" : Abs(forward) < 2f ? "N" : "D";
+            if (gear != Gear) _synth.Shift();
+            Gear = gear;
             Throttle = throttle;
             BrakePedal = brake;
             HandBrake = _handPull;
@@ -1057,12 +1064,19 @@ namespace Swing.UnityPort
             DriftHeat = _driftHeat;
             Slip = Abs(side);
             SpeedSource = Abs(forward);
+            // No gearbox is modelled: the revs climb from idle to the red line with the speed over
+            // this car's top (in reverse, over its reverse top).
+            float rpm = Lerp(SwingCarSynthCore.IdleRpm, SwingCarSynthCore.RedlineRpm, Abs(forward) / (forward < 0f ? _revTop : _topU));
+            var sound = new SwingCarSoundState { rpm = rpm, load = throttle, mph = Mph, squeal = _driftHeat, slip = Clamp01(Slip / 55f), handbrake = _handPull,
+                health = engine, reverse = Gear == "R", interior = SwingDriverCamera.Mode == 0 ? 1f : 0f, gain = Pow(10f, SwingSfx.TrimEngine / 20f) };
+            SwingCarSamples.Step(rpm, throttle, Mph, _driftHeat, sound.gain, sound.interior > 0.5f);
+            _synth.Set(sound);
             // Jolt is the drop in horizontal velocity across collision resolution: 1.2 to 9 counts
             // as a scrape, above 9 as a crash that kicks the camera, fires Crash and damages the
             // car.
             float jolt = new Vector2(before.x - _vel.x, before.z - _vel.z).magnitude;
             if (jolt > 1.2f && jolt <= 9f) _scrapeUntil = Time.time + 0.12f;
-            if (jolt > 1.2f) SwingSfx.CarThump(InverseLerp(1.2f, 12f, jolt));
+            if (jolt > 1.2f) { SwingSfx.CarThump(InverseLerp(1.2f, 12f, jolt)); _synth.Thump(InverseLerp(1.2f, 12f, jolt)); }
             if (jolt > 9f)
             {
                 SwingDriverCamera.Kick(jolt);

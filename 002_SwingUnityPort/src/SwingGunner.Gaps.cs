@@ -148,6 +148,17 @@ namespace Swing.UnityPort
             if (View == GunnerView.Scope) View = GunnerView.FirstPerson;
         }
 
+        /// The view button (middle mouse, a tap of the right stick) steps the armed view as the
+        /// camera's own button does: third person -> first person -> the scope -> third person.
+        void StepView()
+        {
+            bool press = Input.GetMouseButton(2) || _input.ViewTapPressed;
+            if (press && !_rsPrev)
+                View = View == GunnerView.ThirdPerson ? GunnerView.FirstPerson
+                    : View == GunnerView.FirstPerson ? GunnerView.Scope : GunnerView.ThirdPerson;
+            _rsPrev = press;
+        }
+
         /// The recoil kick for the camera, degrees, of the gun in hand.
         public float recoilKickPitch
         {

@@ -87,6 +87,7 @@ namespace Swing.UnityPort
             // Holding the dart gun: teach its buttons.
             if (Current == Weapon.Dart && !IsSwapping) TeachDart();
             StepWeaponWheel(SwingWheelArbiter.Gate(_input.PoseModifierHeld, ref _answerSwallow));
+            StepView();
 
             // Aim while either aim/fire button is held or a raise is pending; never with the wheel up.
             bool wantAim = !_wheelOpen && (_input.WallRunLeftHeld || _input.WallRunRightHeld ||

@@ -31,6 +31,9 @@ namespace Swing.UnityPort
         Transform _player;
         Rigidbody _playerRb;
         SwingPlayerCombatState _combat;
+        SwingPlayerMotor _motor;
+        SwingCombat _strikes;
+        int _struckStage = -1;
         float _lookT;
 
         public IReadOnlyList<SwingOpponent> Opponents => _men;
@@ -243,6 +246,28 @@ namespace Swing.UnityPort
             _player = m.transform;
             _playerRb = m.GetComponent<Rigidbody>();
             _combat = m.GetComponent<SwingPlayerCombatState>();
+            _motor = m;
+            _strikes = m.GetComponent<SwingCombat>();
+        }
+
+        /// His punches and kicks: each stage of a swing lands once, at 48% of it (the men's guard
+        /// reads the wind-up before that), on the standing men in reach in front of him.
+        void TakeStrikes(Vector3 pp)
+        {
+            if (_strikes == null || !_strikes.Active || _strikes.ComboKind == SwingCombat.Kind.Web) { _struckStage = -1; return; }
+            if (_strikes.Progress < 0.48f || _struckStage == _strikes.Stage) return;
+            _struckStage = _strikes.Stage;
+            bool kick = _strikes.ComboKind == SwingCombat.Kind.Kick;
+            float r = _motor.FacingYaw * Mathf.Deg2Rad, fx = Mathf.Sin(r), fz = Mathf.Cos(r);
+            foreach (SwingOpponent o in _men)
+            {
+                if (Off(o) || o.state != "stand" || o.vanPassenger || o.carried) continue;
+                float dx = o.N[1].pos.x - pp.x, dz = o.N[1].pos.z - pp.z, d = Mathf.Sqrt(dx * dx + dz * dz);
+                if (d > (kick ? 9.5f : 8.5f) || Mathf.Abs(pp.y + 6f - o.N[1].pos.y) > (kick ? 6f : 5f)) continue;
+                if (d < 0.001f) { dx = fx; dz = fz; d = 1f; }
+                if ((dx * fx + dz * fz) / d < 0.3f) continue;
+                SwingOpponentDamage.Hit(o, dx / d, dz / d, kick ? SwingRagConfig.KickForce : SwingRagConfig.PunchForce, SwingRagConfig.Up);
+            }
         }
 
         void Update()
@@ -252,6 +277,7 @@ namespace Swing.UnityPort
             Vector3 pp = Centre();
             Vector3 pv = _playerRb != null ? _playerRb.linearVelocity * U : Vector3.zero;
             SwingOpponent.PlayerPos = pp;
+            if (_player != null) TakeStrikes(pp);
             // The nearest few standing men are the ones who fight just now.
             _near.Clear();
             foreach (SwingOpponent o in _men) if (!Off(o) && !o.Dead && o.state == "stand") _near.Add((o.anchor - pp).sqrMagnitude);

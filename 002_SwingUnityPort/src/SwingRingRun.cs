@@ -80,6 +80,8 @@ namespace Swing.UnityPort
         private string _rangeName;
         private float _resultsAt;
         private bool _newBest;
+        // Set once T is let go after Begin, so the press that started the run can't count as a tap.
+        private bool _armed;
 
         private string BestTimeKey { get { return "swing." + key + ".bestTime"; } }
         private string BestScoreKey { get { return "swing." + key + ".bestScore"; } }
@@ -753,7 +755,7 @@ namespace Swing.UnityPort
             _t0 = Time.time;
             _clock = 0f;
             _next = 0; _hit = 0; _missed = 0; _points = 0;
-            _accSum = 0f; _offFor = 0f; _holdY = 0f;
+            _accSum = 0f; _offFor = 0f; _holdY = 0f; _armed = false;
             _lastPos = _motor.transform.position;
             _tauIdx = 0; _tau = 0f;
             _cueNow = -1;
@@ -781,7 +783,8 @@ namespace Swing.UnityPort
             // T tapped restarts, held quits.
             if (_input != null)
             {
-                if (_input.InteractHeld)
+                if (!_armed) _armed = !_input.InteractHeld;
+                else if (_input.InteractHeld)
                 {
                     // Counted in scaled time, so in slow motion the quit hold takes longer in real
                     // time.

@@ -50,6 +50,10 @@ namespace Swing.UnityPort
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Boot()
         {
+            if (Instance != null) return;
+            var go = new GameObject("~SwingRooftopRun");
+            DontDestroyOnLoad(go);
+            go.AddComponent<SwingRooftopRun>();
         }
 
         void Start()

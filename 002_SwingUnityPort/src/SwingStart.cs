@@ -17,7 +17,7 @@ namespace Swing.UnityPort
                 "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc",
                 "SwingGunner", "SwingFirePower", "SwingSpeedSurface" },
             new[] { "Player/Model", "SwingProceduralRig" },
-            new[] { "Main Camera", "SwingCameraRig" },
+            new[] { "Main Camera", "SwingCameraRig", "SwingCabinMuffle" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },
             new[] { "SwingCityGenerator", "SwingCityGenerator" },
             new[] { "SwingWorldSession", "SwingWorldSession" },

@@ -12,7 +12,7 @@ namespace Swing.UnityPort
     {
         const string StepKey = "swing.story.step", StageKey = "swing.story.stage", CpKey = "swing.story.cp";
         // Steps of the chapters the guide runs itself; the dam's own steps sit between Drive and Passed.
-        const int Zoo = 10, Couch = 20, Trap = 22, Free = 100;
+        const int Zoo = 10, Couch = 20, Warehouse = 21, Trap = 22, Free = 100;
 
         struct Chapter { public string name, note; public int step; }
         static readonly Chapter[] Chapters =
@@ -269,8 +269,14 @@ namespace Swing.UnityPort
             else if (s == Couch)
             {
                 if (fresh) SwingStoryCouch.Stage();
-                if (SwingStoryCouch.Over) next = Trap;
+                if (SwingStoryCouch.Over) next = Warehouse;
                 _line = SwingStoryCouch.Running ? null : "GO HOME";
+            }
+            else if (s == Warehouse)
+            {
+                if (fresh) SwingStoryWarehouse.Begin(SwingStoryWarehouse.PathOn);
+                _line = SwingStoryWarehouse.Objective(me);
+                if (SwingStoryWarehouse.Done) next = Trap;
             }
             else if (s == Trap)
             {

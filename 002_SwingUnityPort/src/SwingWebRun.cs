@@ -50,6 +50,8 @@ namespace Swing.UnityPort
         private int _next, _resets;
         private float _t0, _clock, _penalty, _resultsAt, _holdY, _needSwing = -9f;
         private bool _newBest;
+        // Set once T is let go after Begin, so the press that started the run can't count as a tap.
+        private bool _armed;
         private Vector3 _prevP;
         private bool _prevSet;
 
@@ -69,6 +71,10 @@ namespace Swing.UnityPort
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Boot()
         {
+            if (Instance != null) return;
+            var go = new GameObject("~SwingWebRun");
+            DontDestroyOnLoad(go);
+            go.AddComponent<SwingWebRun>();
         }
 
         private void Start()
@@ -286,7 +292,7 @@ namespace Swing.UnityPort
 
         private void Begin()
         {
-            _state = State.Running; _next = 0; _t0 = Time.time; _clock = 0f; _penalty = 0f; _resets = 0; _holdY = 0f;
+            _state = State.Running; _next = 0; _t0 = Time.time; _clock = 0f; _penalty = 0f; _resets = 0; _holdY = 0f; _armed = false;
             _prevSet = false;
             Show(true);
             SwingSfx.Ui("checkpoint");
@@ -312,7 +318,8 @@ namespace Swing.UnityPort
                 }
 
             // A short tap puts the player back with a time penalty; holding quits the run.
-            if (_input != null && _input.InteractHeld)
+            if (!_armed) _armed = _input != null && !_input.InteractHeld;
+            else if (_input != null && _input.InteractHeld)
             {
                 _holdY += Time.deltaTime;
                 if (_holdY > 0.9f) { Quit(); return; }

@@ -50,13 +50,28 @@ namespace SwingUnityPort.Tests
             Assert.True(SwingBreakable.HitCollider(part, part.bounds.center, Vector3.forward, 40f));
             Assert.True(UnityEngine.Object.FindObjectsByType<SwingDebris>(FindObjectsSortMode.None).Length > debris);
 
-            // The apartment's lift, called to its upper stop, rides there.
+            // The subway from the station spec: stations on the line, each with a train that leaves its platform
+            // once its 7 s dwell is out (about 8.5 s after it is built) and runs down the line.
+            Assert.Contains("[SWING] station spec · 4 entrances, 4 cars", log);
+            Assert.True(SwingSubway.Stations.Count > 0);
+            Assert.Contains("SWING SUBWAY: station built", log);
+            Transform train = UnityEngine.Object.FindFirstObjectByType<SwingSubwayEntrance>().transform.Find("SubwayStation0/Train");
+            Assert.NotNull(train);
+            Vector3 docked = train.position;
+
+            // The apartment's lift, called to its upper stop, rides there while the train waits out its dwell.
             SwingApartmentLift lift = Array.Find(UnityEngine.Object.FindObjectsByType<SwingApartmentLift>(FindObjectsSortMode.None),
                 l => l.StopCount > 1 && l.AtStop(0));
             Assert.NotNull(lift);
             float ground = lift.transform.position.y;
             lift.RequestStop(1);
-            play.Frames(600);
+            float run = 0f;
+            for (int i = 0; i < 6; i++)
+            {
+                play.Frames(100);
+                run = Mathf.Max(run, Vector3.Distance(train.position, docked));
+            }
+            Assert.True(run > 10f, "the train ran " + run);
             Assert.True(lift.AtStop(1) && lift.transform.position.y > ground + 2f);
 
             // A light switch of the flat puts its fixture's panel out, and lights it again.
@@ -67,6 +82,14 @@ namespace SwingUnityPort.Tests
             Assert.True(dark > 0);
             light.Interact();
             Assert.True(Array.FindAll(UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None), r => r.sharedMaterial != null && r.sharedMaterial.name == "FixtureOff").Length < dark);
+
+            // In SANDBOX, with the subway in the city, W still walks him across the roof he starts on.
+            play.ToCards();
+            play.Keys(150, "0:Return");
+            Rigidbody him = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>().GetComponent<Rigidbody>();
+            Vector3 stood = him.position;
+            play.Keys(60, "0:W:60");
+            Assert.True(new Vector3(him.position.x - stood.x, 0f, him.position.z - stood.z).magnitude > 2f, "walked from " + stood + " to " + him.position);
         }
     }
 }

@@ -100,9 +100,43 @@ namespace SwingUnityPort.Tests
                 Tap(KeyCode.T);
                 Frames(5);
                 Assert.True(SwingRingRun.Running);
+                // The start press let go is no tap: the run started once.
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(play.Log, @"\[SWING\] ring run · start"));
                 SwingRingRun.Instance.MenuQuit();
                 Frames(5);
                 Assert.False(SwingRingRun.Running);
+
+                // The rooftop run: on its start roof T starts it; landing on each roof's pad in turn
+                // finishes it with its time.
+                Assert.True(SwingRooftopRun.Start0.HasValue);
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingRooftopRun.Start0.Value + Vector3.up * 0.1f, out string whyRoof), whyRoof);
+                Frames(20);
+                Tap(KeyCode.T);
+                Frames(5);
+                Assert.True(SwingRooftopRun.Running);
+                var roofRun = UnityEngine.Object.FindFirstObjectByType<SwingRooftopRun>();
+                foreach (Vector3 pad in (System.Collections.Generic.List<Vector3>)Field(roofRun, "_pads"))
+                {
+                    Assert.True(SwingFastTravel.ToSpot(motor, pad + Vector3.up * 0.1f, out whyRoof), whyRoof);
+                    Frames(10);
+                }
+                Assert.False(SwingRooftopRun.Running);
+
+                // The web run: on its start roof T starts it (the press is not taken for a tap that
+                // puts him back); passing each ring in turn finishes it.
+                Assert.True(SwingWebRun.Start0.HasValue);
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingWebRun.Start0.Value + Vector3.up * 0.1f, out string whyWeb), whyWeb);
+                Frames(20);
+                Tap(KeyCode.T);
+                Frames(5);
+                Assert.True(SwingWebRun.Running);
+                foreach (Vector3 gate in (System.Collections.Generic.List<Vector3>)Field(SwingWebRun.Instance, "_ring"))
+                {
+                    Assert.True(SwingFastTravel.ToSpot(motor, gate - Vector3.up * 0.9f, out whyWeb), whyWeb);
+                    Frames(2);
+                }
+                Assert.False(SwingWebRun.Running);
+                Assert.Matches(@"\[SWING\] web run · finish [0-9.]+ s \(his 14\.0\), 0 put back", play.Log);
 
                 // News 6: near its truck the truck parks with its ring; in the ring T takes the job
                 // (tried again while no crew is free yet).
@@ -131,6 +165,7 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] range · lesson started", log);
             Assert.Contains("[SWING] side job · news 6: accepted", log);
             Assert.Contains("[SWING] ring run · start", log);
+            Assert.Contains("[SWING] rooftop run · finish", log);
         }
     }
 }

@@ -109,6 +109,33 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
+        public void TheScopeRidesTheBullet()
+        {
+            var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            var gun = motor.GetComponent<SwingGunner>();
+            string had = SwingAbilityWheel.SelectedName;
+
+            // Through the scope (the view button, middle mouse, twice) the camera rides the round.
+            var civ = SwingBystanders.Instance.Civs.First(c => c.routeActive && c.state == "stand" && !c.isDead && !c.posted && c.panicT <= 0f);
+            Assert.True(SwingFastTravel.ToSpot(motor, civ.pos / 6.76f + Vector3.up * 0.5f, out string why), why);
+            SwingAbilityWheel.Reselect("GUNNER");
+            PeopleRun.Frames(30);
+            PeopleRun.Key(KeyCode.Mouse2);
+            PeopleRun.Key(KeyCode.Mouse2);
+            bool scoped = gun.Scoped;
+            Keys.Down(KeyCode.Mouse0);
+            for (int f = 0; f < 60 && !SwingBulletCam.Active; f++) PeopleRun.Frames(1);
+            Keys.Up(KeyCode.Mouse0);
+            bool rides = SwingBulletCam.Active;
+            PeopleRun.Frames(5);
+            for (int f = 0; f < 900 && SwingBulletCam.Active; f++) PeopleRun.Frames(1);
+            SwingAbilityWheel.Reselect(had);
+            PeopleRun.Frames(10);
+            Assert.True(scoped);
+            Assert.True(rides);
+        }
+
+        [Fact]
         public void TheRivalComesForHim()
         {
             var rival = UnityEngine.Object.FindFirstObjectByType<SwingRival>();

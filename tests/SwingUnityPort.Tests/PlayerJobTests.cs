@@ -12,11 +12,11 @@ namespace SwingUnityPort.Tests
         public void InSandboxWMovesHimAndSpaceJumps()
         {
             if (Apart.Ran(this)) return;
-            // Return takes the first card, SANDBOX. After the 2.2 s swoop W is held, and Space is
-            // pressed while he runs.
+            // Return takes the first card, SANDBOX. After the 2.2 s swoop A takes him aside, past
+            // the roof's water tank, then W is held, and Space is pressed while he runs.
             using var play = new Play();
             play.ToCards();
-            play.Keys(235, "0:Return", "150:W:90", "228:Space");
+            play.Keys(315, "0:Return", "150:A:60", "220:W:100", "310:Space");
             Assert.False(SwingHomeScreen.Active);
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
             Assert.NotNull(motor);
@@ -52,8 +52,7 @@ namespace SwingUnityPort.Tests
             play.Frames(90);
             Assert.False(web.HasAnyWeb);
 
-            // On the roof he lands on, X punches; V, once the punch is over (and before he runs into
-            // the wall ahead and climbs, where strikes are off), web-strikes.
+            // Where he lands, X punches; V, once the punch is over, web-strikes.
             var combat = motor.GetComponent<SwingCombat>();
             play.Tap(KeyCode.X, 2);
             Assert.True(combat.Active && combat.ComboKind == SwingCombat.Kind.Punch, "no punch");

@@ -40,6 +40,21 @@ namespace SwingUnityPort.Tests
                 Assert.Equal(1, SwingSaveGame.Current);
                 Assert.True(SwingSaveGame.InStory);
                 Assert.Equal(1, SwingStoryOpening.Path);
+
+                // A Slot 2 in the game's own save format, its story at step 21 (the warehouse, after
+                // the couch): DownArrow lights it under Slot 1, Return loads it, and the chapter opens
+                // on its arrival cutscene, under the camera's cutscene lens.
+                File.WriteAllText(Path.Combine(data, "Saves", "slot2.json"), "{ \"version\": 1, \"prefs\": ["
+                    + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 21 } ] }");
+                string third = Run(data, 700, "0:RightArrow", "20:Return", "40:DownArrow", "60:Return");
+                Assert.Contains("[SWING] save · loaded Slot 2", third);
+                Assert.Contains("[SWING] cutscene · the warehouse: arrival over", third);
+                Assert.Contains("[SWING] warehouse · out of the car: the floor", third);
+                Assert.NotNull(Camera.main.GetComponent<SwingCutsceneLens>());
+                // Quitting wrote the slot again, the chapter kept in it for the next start.
+                var kept = SwingSaveGame.Peek(2);
+                Assert.NotEqual("", kept.savedAt);
+                Assert.Contains(kept.prefs, p => p.k == "swing.story.step" && p.i == 21);
             }
             finally
             {

@@ -91,8 +91,17 @@ namespace SwingUnityPort.Tests
                 Assert.True(SwingDriver.Active, "in the car: " + SwingDriver.Active + ", hud " + SwingHomeScreen.HudSuppressed);
                 SwingTraffic.Car his = SwingDriver.Instance.Car;
                 Vector3 at = his.root.position;
-                Keys.Down(KeyCode.W); Frames(180); Keys.Up(KeyCode.W);
+                // His car's engine sounds from its revs: they climb on the throttle and fall when it is let go.
+                Assert.NotNull(his.root.GetComponent<SwingCarSynth>());
+                Assert.True(SwingCarSynth.State(out var idle), "no engine in his car");
+                Assert.True(idle.gain > 0f, "his engine is silent");
+                Keys.Down(KeyCode.W); Frames(180);
+                SwingCarSynth.State(out var revved);
+                Keys.Up(KeyCode.W);
                 Assert.True((his.root.position - at).magnitude > 5f, "drove " + (his.root.position - at).magnitude);
+                Frames(60);
+                SwingCarSynth.State(out var eased);
+                Assert.True(revved.load > 0.5f && revved.rpm > idle.rpm + 250f && eased.rpm < revved.rpm - 150f, "engine rpm " + idle.rpm + " -> throttle " + revved.rpm + " -> let go " + eased.rpm);
 
                 // Crash: set him in a street facing a building's wall and drive into it; the hit dents and wears the car.
                 bool Solid(Vector3 p)
@@ -109,11 +118,11 @@ namespace SwingUnityPort.Tests
                     if (b.floorOnly || b.baseY > 0f || b.top <= 20f || way >= 0) continue;
                     for (int k = 0; k < 4 && way < 0; k++)
                     {
-                        // The middle of the face that looks against axes[k], and 200 units (30 m) out from it.
+                        // The middle of the face that looks against axes[k], and 200 units (30 m) of land out from it.
                         Vector3 face = new Vector3(b.x - axes[k].x * b.w * 0.5f, 0f, b.z - axes[k].z * b.d * 0.5f);
                         Vector3 p = face - axes[k] * 200f;
                         bool clear = true;
-                        for (float t = 10f; t <= 200f && clear; t += 10f) clear = !Solid(face - axes[k] * t);
+                        for (float t = 10f; t <= 200f && clear; t += 10f) { Vector3 q = face - axes[k] * t; clear = !Solid(q) && SwingOcean.IsLand(q.x, q.z); }
                         if (clear) { wall = face; start = p; way = k; }
                     }
                 }

@@ -225,7 +225,7 @@ namespace Swing.UnityPort
             SwingCharacterRegion.Thigh, SwingCharacterRegion.Knee, SwingCharacterRegion.Shin,
         };
 
-        /// <summary>The colour a surface wears: its boots, its clothes, or its own entry's colour.</summary>
+        /// <summary>The colour a surface wears: its boots, its clothes, the skin, or under paint its own entry's colour.</summary>
         static Color Surface(SwingCharacterSkinData d, SwingCharacterPart part, string key, out SwingCharacterSkinEntry entry)
         {
             entry = null;
@@ -233,7 +233,7 @@ namespace Swing.UnityPort
             Color skin = Parse(d.skinColor, Color.gray);
             if (part.region == SwingCharacterRegion.Foot) return Parse(d.accessoryColor, Color.black);
             if (Clothed.Contains(part.region) && !string.IsNullOrEmpty(d.clothingColor)) return Parse(d.clothingColor, skin);
-            return entry != null ? Parse(entry.color, skin) : skin;
+            return entry != null && !string.IsNullOrEmpty(entry.paintPng) ? Parse(entry.color, skin) : skin;
         }
 
         /// <summary>Puts a look on a rig at once.</summary>

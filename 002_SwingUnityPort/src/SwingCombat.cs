@@ -416,6 +416,11 @@ namespace Swing.UnityPort
                         transform.position + Vector3.up * (3f / U)
                         + propDir * 0.9f, propDir, 1.4f, propForce);
                     SwingImpactFlash.Fire(1f);
+                    // ...and another player in reach takes it through the room.
+                    Vector3 fist = transform.position + Vector3.up * (5f / U);
+                    if (ComboKind != Kind.Web)
+                        SwingNet.Blow(fist, fist + Quaternion.Euler(0f, kickYaw, 0f) * Vector3.forward * 2.2f,
+                            ComboKind == Kind.Kick, Stage == 2, transform.position, Time.frameCount, out _);
                 }
 
                 if (Timer <= 0f)

@@ -167,7 +167,7 @@ namespace Swing.UnityPort
         }
 
         static string MoviesDir =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Movies", "SWING");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Movies", "SWING");
 
         // --- the movie ---
 
@@ -528,7 +528,7 @@ namespace Swing.UnityPort
                 if (!On) { SwingCompass.Say("THE FILE DIDN'T FINISH  ·  SEE THE CONSOLE", SwingUI.DangerC, 5f); }
                 return;
             }
-            string shown = j.path.Replace(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "~");
+            string shown = j.path.Replace(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "~");
             Say("SAVED  ·  " + shown, 8f);
             if (!On) { SwingCompass.Say("SAVED  ·  " + shown, SwingUI.GoodC, 6f); }
             Debug.Log(string.Format("[SWING] director · {0} frames in {1:0} s to {2}", j.frames, took, j.path));

@@ -89,6 +89,7 @@ namespace Swing.UnityPort
             for (int s = -1; s <= 1; s += 2)
             {
                 string n = s < 0 ? "L" : "R";
+                var side = s < 0 ? SwingCharacterSide.Left : SwingCharacterSide.Right;
                 Transform sh = Bone("Shoulder" + n, BoneUpperBody, s * 1.45f, 0.4f, 0f);
                 Transform el = Bone("Elbow" + n, sh, 0f, -3.1f, 0f);
                 Transform wr = Bone("Wrist" + n, el, 0f, -2.9f, 0f);
@@ -97,17 +98,17 @@ namespace Swing.UnityPort
                 Transform an = Bone("Ankle" + n, kn, 0f, -3.3f, 0f);
                 if (s < 0) { BoneShoulderL = sh; BoneElbowL = el; BoneWristL = wr; BoneHipL = hp; BoneKneeL = kn; BoneAnkleL = an; }
                 else { BoneShoulderR = sh; BoneElbowR = el; BoneWristR = wr; BoneHipR = hp; BoneKneeR = kn; BoneAnkleR = an; }
-                Piece(_limb, sh, PrimitiveType.Capsule, new Vector3(0f, -1.55f, 0f), new Vector3(0.9f, 1.7f, 0.9f));
-                Piece(_limb, el, PrimitiveType.Capsule, new Vector3(0f, -1.45f, 0f), new Vector3(0.75f, 1.6f, 0.75f));
-                Piece(_limb, wr, PrimitiveType.Sphere, new Vector3(0f, -0.45f, 0f), new Vector3(0.55f, 0.8f, 0.35f));
-                Piece(_limb, hp, PrimitiveType.Capsule, new Vector3(0f, -1.9f, 0f), new Vector3(1.2f, 2.1f, 1.2f));
-                Piece(_limb, kn, PrimitiveType.Capsule, new Vector3(0f, -1.65f, 0f), new Vector3(0.95f, 1.8f, 0.95f));
-                Piece(_limb, an, PrimitiveType.Cube, new Vector3(0f, -0.3f, 0.45f), new Vector3(0.8f, 0.5f, 1.8f));
+                Piece(_limb, sh, PrimitiveType.Capsule, new Vector3(0f, -1.55f, 0f), new Vector3(0.9f, 1.7f, 0.9f), SwingCharacterRegion.UpperArm, side);
+                Piece(_limb, el, PrimitiveType.Capsule, new Vector3(0f, -1.45f, 0f), new Vector3(0.75f, 1.6f, 0.75f), SwingCharacterRegion.Forearm, side);
+                Piece(_limb, wr, PrimitiveType.Sphere, new Vector3(0f, -0.45f, 0f), new Vector3(0.55f, 0.8f, 0.35f), SwingCharacterRegion.Hand, side);
+                Piece(_limb, hp, PrimitiveType.Capsule, new Vector3(0f, -1.9f, 0f), new Vector3(1.2f, 2.1f, 1.2f), SwingCharacterRegion.Thigh, side);
+                Piece(_limb, kn, PrimitiveType.Capsule, new Vector3(0f, -1.65f, 0f), new Vector3(0.95f, 1.8f, 0.95f), SwingCharacterRegion.Shin, side);
+                Piece(_limb, an, PrimitiveType.Cube, new Vector3(0f, -0.3f, 0.45f), new Vector3(0.8f, 0.5f, 1.8f), SwingCharacterRegion.Foot, side);
             }
-            Piece(_body, BoneRoot, PrimitiveType.Cube, new Vector3(0f, -0.9f, 0f), new Vector3(3.2f, 1.8f, 1.8f));
-            Piece(_body, BoneLumbar, PrimitiveType.Cube, new Vector3(0f, 0.4f, 0f), new Vector3(2.8f, 1.2f, 1.7f));
-            Piece(_body, BoneUpperBody, PrimitiveType.Cube, new Vector3(0f, -0.1f, 0f), new Vector3(3.5f, 1.6f, 1.9f));
-            Piece(_head, BoneHead, PrimitiveType.Sphere, new Vector3(0f, 0.85f, 0.1f), new Vector3(1.5f, 1.8f, 1.6f));
+            Piece(_body, BoneRoot, PrimitiveType.Cube, new Vector3(0f, -0.9f, 0f), new Vector3(3.2f, 1.8f, 1.8f), SwingCharacterRegion.Pelvis);
+            Piece(_body, BoneLumbar, PrimitiveType.Cube, new Vector3(0f, 0.4f, 0f), new Vector3(2.8f, 1.2f, 1.7f), SwingCharacterRegion.Waist);
+            Piece(_body, BoneUpperBody, PrimitiveType.Cube, new Vector3(0f, -0.1f, 0f), new Vector3(3.5f, 1.6f, 1.9f), SwingCharacterRegion.Chest);
+            Piece(_head, BoneHead, PrimitiveType.Sphere, new Vector3(0f, 0.85f, 0.1f), new Vector3(1.5f, 1.8f, 1.6f), SwingCharacterRegion.Head);
             RigBuilt = true;
         }
 
@@ -119,12 +120,16 @@ namespace Swing.UnityPort
             return t;
         }
 
-        private static void Piece(List<Renderer> into, Transform bone, PrimitiveType type, Vector3 at, Vector3 size)
+        private static void Piece(List<Renderer> into, Transform bone, PrimitiveType type, Vector3 at, Vector3 size,
+            SwingCharacterRegion region, SwingCharacterSide side = SwingCharacterSide.Centre)
         {
             Transform t = SwingPrimitives.Create(bone, bone.name + " skin", type, new Material(Shader.Find("Standard")));
             t.localPosition = at / U;
             t.localScale = size / U;
             into.Add(t.GetComponent<Renderer>());
+            // Tagged with its region and side, so a look (SwingCharacterSkin.Apply) finds it.
+            var part = t.gameObject.AddComponent<SwingCharacterPart>();
+            part.region = region; part.side = side;
         }
 
         /// The renderers of the trunk, the limbs and the head, for painting.

@@ -460,7 +460,7 @@ namespace Swing.UnityPort
             return d.sqrMagnitude > 0.0001f ? Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg : 0;
         }
 
-        private static bool Villain
+        internal static bool Villain
         {
             get
             {

@@ -223,7 +223,7 @@ namespace Swing.UnityPort
             Ensure();
             // Read before MakeRoom: a scene already past Look is staged again on the new frame
             // with the same path, while a resting scene stays at rest.
-            bool was = _it._phase != Phase.Look;
+            bool was = _it._phase > Phase.Look;
             _it.MakeRoom();
             if (was) _it.Restage(_it._path);
         }

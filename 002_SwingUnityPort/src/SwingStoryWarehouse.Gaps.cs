@@ -132,6 +132,7 @@ namespace Swing.UnityPort
                 ToOffice();
                 return;
             }
+            SwingArmy.Begin(SwingStoryDam.Villain);
             StandGuards();
             _menAt = SwingArmy.LeftIn(_guardUnit);
             _phase = Phase.Arrive; _phaseT = 0f;

@@ -60,6 +60,20 @@ namespace SwingUnityPort.Tests
             Assert.False(log.Contains("OutOfMemoryException"), "a runaway allocation: OutOfMemoryException in the log");
             Assert.False(log.Contains("SwingPrimate.Aim"), "a primate's pose threw");
             Assert.Contains("[SWING] zoo beasts · awake", log);
+
+            // Put down in the grotto 3 m from a bear, he is threatened: its mood goes dark (< -0.5).
+            Vector3 mid = SwingZooPlan.W(215f, 0f, -111f);
+            SwingBeast bear = null;
+            foreach (var b in SwingZooBeasts.Animals)
+            {
+                if (b == null || b.kind != SwingBeast.Kind.Bear || !b.Shown || b.Down) continue;
+                Vector3 by = b.Feet + (new Vector3(mid.x, b.Feet.y, mid.z) - b.Feet).normalized * 3f;
+                Assert.True(SwingFastTravel.To(motor, by.x * 6.76f, by.z * 6.76f, out why), why);
+                play.Frames(90);
+                bear = b;
+                if (b.Mood < -0.5f) break;
+            }
+            Assert.True(bear != null && bear.Mood < -0.5f, $"a bear by him, its mood: {bear?.Mood}");
         }
     }
 }

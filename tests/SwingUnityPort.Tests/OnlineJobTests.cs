@@ -99,6 +99,11 @@ namespace SwingUnityPort.Tests
                     Vector3 walked = ann.Me - annFrom, seen = Vec(toBob("Seen", new object[0])) - bobSawFrom;
                     Assert.True(walked.magnitude > 2f, "ANN did not walk: " + walked);
                     Assert.True((seen - walked).magnitude < 0.5f, "BOB saw ANN move " + seen + ", she walked " + walked);
+                    // BOB is put a step in front of her; her punch (X) lands on his copy.
+                    Vector3 at = ann.Me + Quaternion.Euler(0f, UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>().FacingYaw, 0f) * Vector3.forward;
+                    toBob("To", new object[] { at.x, at.y, at.z });
+                    for (int f = 0; f < 150; f++) { ann.Step(f, "60:X:3"); toBob("Step", new object[] { -1, new string[0] }); }
+                    Assert.Contains("damage · ANN", (string)toBob("Log", new object[0]));
                 }
                 finally
                 {
@@ -152,6 +157,8 @@ namespace SwingUnityPort.Tests
             public bool Seated() => SwingNet.Inside && !SwingHomeScreen.Active;
             public string Room() => SwingNet.RoomCode;
             public Vector3 Me => UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>().transform.position;
+            public void To(float x, float y, float z) => SwingFastTravel.ToSpot(UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>(), new Vector3(x, y, z), out _);
+            public string Log() => _play.Log;
 
             /// Where this copy shows the other player.
             public float[] Seen()

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Swing.UnityPort;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -106,6 +107,35 @@ namespace SwingUnityPort.Tests
             Assert.Contains("his grenade went off", _run.Output);
             Assert.True(o.health < o.maxHealth);
             Assert.NotEqual("stand", o.state);
+        }
+
+        [Fact]
+        public void HisPunchFellsAManOfAGangFight()
+        {
+            // Past the swoop in, a gang fight called in as the tutorial calls it, again every
+            // second till one is: its men stand idle, not on guard. He is put a metre west of
+            // one, facing him, and X punches.
+            PeopleRun.Frames(60);
+            SwingCrime.StandDown();
+            typeof(SwingCrime).GetField("NextKind", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, "GANG FIGHT");
+            bool on = false;
+            for (int i = 0; i < 20 && !(on = SwingCrime.CallIn(500f, 1300f)); i++) PeopleRun.Frames(60);
+            Assert.True(on, SwingCrime.Name + " " + SwingOpponentDirector.Live.enemiesEnabled);
+            var o = SwingOpponentDirector.Live.Opponents.First(m => m.crimeMan && m.state == "stand" && !m.Dead);
+            var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f, o.N[1].pos.z, out string why), why);
+            motor.FaceYaw(90f);
+            float hp = o.health;
+            Keys.Down(KeyCode.X);
+            PeopleRun.Frames(2);
+            Keys.Up(KeyCode.X);
+            PeopleRun.Frames(30);
+            float now = o.health;
+            string state = o.state;
+            // The fight is called off, so its men don't roam into the other facts.
+            SwingCrime.StandDown();
+            Assert.True(now < hp);
+            Assert.NotEqual("stand", state);
         }
 
         [Fact]

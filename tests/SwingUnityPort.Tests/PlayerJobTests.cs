@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
@@ -61,6 +62,64 @@ namespace SwingUnityPort.Tests
             play.Tap(KeyCode.V, 2);
             play.Frames(20);
             Assert.True(play.Log.Contains("[SWING] Web strike stage 0:"), "no web strike; climbing " + motor.Climbing);
+        }
+
+        [Fact]
+        public void OffNoneSpacePullsHisChuteWSwimsAndShiftLocksOn()
+        {
+            if (Apart.Ran(this)) return;
+            using var play = new Play();
+            play.ToCards();
+            play.Keys(200, "0:Return");
+            var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            var rb = motor.GetComponent<Rigidbody>();
+            // Tab held and the mouse pushed up picks NONE at the wheel's top: no power, his own chute.
+            UnityEngine.StandIn.Keys.Down(KeyCode.Tab);
+            play.Frames(2);
+            UnityEngine.StandIn.Keys.MouseMove((Vector2)Input.mousePosition + Vector2.up * 100f);
+            play.Frames(2);
+            UnityEngine.StandIn.Keys.Up(KeyCode.Tab);
+            play.Frames(2);
+            Assert.True(SwingAbilityWheel.NoAbility, SwingAbilityWheel.SelectedName);
+
+            // 80 m over the sea off the east shore he falls; Space opens the chute and the fall slows.
+            float x = SwingShoreline.EastEdge(0f) + 400f;
+            Assert.False(SwingOcean.IsLand(x, 0f));
+            Assert.True(SwingFastTravel.ToSpot(motor, new Vector3(x / 6.76f, 80f, 0f), out string why), why);
+            play.Frames(60);
+            float y0 = rb.position.y;
+            play.Frames(10);
+            float freeFall = (y0 - rb.position.y) / 10f;
+            play.Tap(KeyCode.Space, 2);
+            play.Frames(150);
+            Assert.True(SwingParachute.Deployed, "no chute at " + rb.position);
+            y0 = rb.position.y;
+            play.Frames(10);
+            float underCanopy = (y0 - rb.position.y) / 10f;
+            Assert.True(underCanopy < freeFall * 0.6f, "falling " + freeFall + " a frame, then " + underCanopy);
+
+            // Down in the sea he swims, and W strokes him along.
+            for (int f = 0; f < 1500 && !SwingSwim.Holding; f++) play.Frames(1);
+            Assert.True(SwingSwim.Holding, "not swimming at " + rb.position);
+            Assert.Contains("[SWING] parachute · landed in the water", play.Log);
+            play.Frames(30);
+            Vector3 at = rb.position;
+            play.Frames(90);
+            Vector3 drift = rb.position - at;
+            at = rb.position;
+            play.Keys(90, "0:W:90");
+            Vector3 d = rb.position - at;
+            Assert.True(SwingSwim.Holding && new Vector2(d.x, d.z).magnitude > new Vector2(drift.x, drift.z).magnitude + 1f, "drifted " + drift + ", stroked " + d);
+
+            // Shift turns targeting on: a passer-by 4 m ahead of his look is locked.
+            var civ = SwingBystanders.Instance.Civs.First(c => c.routeActive && c.state == "stand" && !c.isDead && !c.posted && c.panicT <= 0f);
+            Vector3 ahead = Camera.main.transform.forward;
+            ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
+            Assert.True(SwingFastTravel.ToSpot(motor, civ.pos / 6.76f - ahead * 4f + Vector3.up * 0.5f, out why), why);
+            for (int f = 0; f < 120 && !motor.Grounded; f++) play.Frames(1);
+            play.Tap(KeyCode.LeftShift, 2);
+            play.Frames(5);
+            Assert.Contains("[SWING] lock · on a passer-by", play.Log);
         }
     }
 }

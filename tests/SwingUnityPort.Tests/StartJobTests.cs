@@ -127,12 +127,20 @@ namespace SwingUnityPort.Tests
         {
             if (Apart.Ran(this)) return;
             string data = NewData();
-            string log = Run(data, 370, "0:Return", "200:Escape", "210:DownArrow", "220:Return",
-                "270:RightArrow", "280:Return", "290:Escape", "310:Backspace");
+            // Down the editor's rows to the body colour, two steps right, then out.
+            string log = Run(data, 420, "0:Return", "200:Escape", "210:DownArrow", "220:Return",
+                "270:LeftArrow", "280:DownArrow", "290:DownArrow", "300:DownArrow", "310:RightArrow",
+                "320:RightArrow", "330:Return", "340:Escape", "360:Backspace");
             Assert.NotNull(UnityEngine.Object.FindFirstObjectByType<SwingCharacterStudio>());
             Assert.False(SwingCharacterEditor.Active);
             Assert.True(SwingCharacterSkin.PlayerLookVersion > 0);
             Assert.Contains("swing.skin", File.ReadAllText(Path.Combine(data, "PlayerPrefs.json")));
+            // The saved skin is the changed one, and his head wears it.
+            var saved = SwingCharacterSkin.Load();
+            Assert.NotEqual("#B97854", saved.skinColor);
+            var head = Array.Find(UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>().GetComponentsInChildren<SwingCharacterPart>(true),
+                p => p.region == SwingCharacterRegion.Head);
+            Assert.Equal(SwingCharacterSkin.Parse(saved.skinColor, Color.clear), head.GetComponent<Renderer>().sharedMaterial.color);
             NoThrowFrom(log, "SwingCharacterEditor", "SwingCharacterStudio", "SwingCharacterSkin", "SwingPauseMenu");
         }
     }

@@ -31,6 +31,8 @@ namespace SwingUnityPort.Tests
                 Assert.Contains("[SWING] save · a new story game in Slot 1", first);
                 Assert.Contains("[SWING] opening · the sketch on the dark, then his side", first);
                 Assert.Contains("[SWING] opening · his side: hero", first);
+                // The dam's sea cast, made at load, is posed whole (its barracuda school included).
+                Assert.Contains("[SWING] dam · sea cast: 3 mantas", first);
                 Assert.Equal(SwingHomeScreen.Mode.Story, SwingHomeScreen.Chosen);
 
                 // The same SWING_DATA: STORY lights Slot 1 and Return carries it on, with no opening.
@@ -50,6 +52,8 @@ namespace SwingUnityPort.Tests
                 Assert.Contains("[SWING] save · loaded Slot 2", third);
                 Assert.Contains("[SWING] cutscene · the warehouse: arrival over", third);
                 Assert.Contains("[SWING] warehouse · out of the car: the floor", third);
+                // The floor's guards are stood up by the army: its men are made real on their posts.
+                Assert.Contains("[SWING] army · made real · the warehouse floor man", third);
                 Assert.NotNull(Camera.main.GetComponent<SwingCutsceneLens>());
                 // Quitting wrote the slot again, the chapter kept in it for the next start.
                 var kept = SwingSaveGame.Peek(2);

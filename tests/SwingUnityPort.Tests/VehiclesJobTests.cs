@@ -33,7 +33,7 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
-        public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatHeDrivesAndCrashesACarHelicoptersFlyAndTheSubDives()
+        public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatHeDrivesAndCrashesACarAJetAndHelicoptersFlyAndTheSubDives()
         {
             if (Apart.Ran(this)) return;
             using (var play = new Play())
@@ -150,6 +150,19 @@ namespace SwingUnityPort.Tests
                 SwingDriver.Instance.Eject();
                 Frames(60);
                 Assert.False(SwingDriver.Active);
+
+                // Aircraft: F at the seat of the carrier's jet on her first catapult takes it; Shift runs the throttle up, Space fires the catapult, and S (back stick) climbs her away.
+                var jet = SwingAircraft.All.Find(j => j.cat == 0);
+                Assert.NotNull(jet);
+                motor.transform.position = jet.transform.TransformPoint(jet.rig.seat);
+                if (rb) rb.position = motor.transform.position;
+                Keys.Down(KeyCode.F); Frames(2); Keys.Up(KeyCode.F);
+                Assert.Equal(jet, SwingAircraft.Flown);
+                Vector3 deck = jet.transform.position;
+                Keys.Down(KeyCode.LeftShift); Frames(120); Keys.Down(KeyCode.Space); Frames(2); Keys.Up(KeyCode.Space); Frames(150);
+                Keys.Down(KeyCode.S); Frames(60); Keys.Up(KeyCode.S); Frames(120); Keys.Up(KeyCode.LeftShift);
+                Assert.True(jet.transform.position.y > deck.y + 15f && (jet.transform.position - deck).magnitude > 150f, "the jet from " + deck + " to " + jet.transform.position);
+                SwingAircraft.LetGo();
                 motor.transform.position = SwingSub.Root.TransformPoint(new Vector3(0f, 3.375f, 0.8f));
                 if (rb) rb.position = motor.transform.position;
                 Keys.Down(KeyCode.T); Frames(2); Keys.Up(KeyCode.T); Frames(90);

@@ -36,6 +36,11 @@ namespace Swing.UnityPort
         private static readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
         private static bool _pending;
         private static Runner _runner;
+        // The emitters by ground cell (source units), so a point sums only those that can reach
+        // it; rebuilt when an emitter is added or cleared.
+        private const float Cell = 128f;
+        private static readonly Dictionary<long, List<Emitter>> _cells = new Dictionary<long, List<Emitter>>();
+        private static bool _cellsStale = true;
 
         /// <summary>Scale on every baked light; the settings menu sets it.</summary>
         public static float Gain = 1f;
@@ -43,9 +48,9 @@ namespace Swing.UnityPort
         /// <summary>How many renderers the last bake lit (and so took out of batching).</summary>
         public static int BakedRenderers { get; private set; }
 
-        public static void ClearWindowGlow() => _glow.Clear();
+        public static void ClearWindowGlow() { _glow.Clear(); _cellsStale = true; }
 
-        public static void ClearExtraEmitters() => _extra.Clear();
+        public static void ClearExtraEmitters() { _extra.Clear(); _cellsStale = true; }
 
         /// <summary>A window glow point in source units, weighted by the face's width.</summary>
         public static void AddWindowGlow(Vector3 at, float weight)
@@ -55,12 +60,14 @@ namespace Swing.UnityPort
                 at = at, colour = GlowColour, strength = GlowStrength * weight,
                 range = GlowRange * weight, falloff = 2f
             });
+            _cellsStale = true;
         }
 
         /// <summary>A fixed lamp in source units: its colour, strength, reach and falloff power.</summary>
         public static void AddEmitter(Vector3 at, Color colour, float strength, float range, float falloff)
         {
             _extra.Add(new Emitter { at = at, colour = colour, strength = strength, range = range, falloff = falloff });
+            _cellsStale = true;
         }
 
         /// <summary>Asks for a bake; requests in one frame share one bake.</summary>
@@ -78,10 +85,33 @@ namespace Swing.UnityPort
         /// <summary>The light the bake gives a point in source units.</summary>
         public static Color LightAt(Vector3 at)
         {
+            if (_cellsStale) FileCells();
             Color sum = Color.black;
-            Add(_glow, at, ref sum);
-            Add(_extra, at, ref sum);
+            if (_cells.TryGetValue(Key(Mathf.FloorToInt(at.x / Cell), Mathf.FloorToInt(at.z / Cell)), out List<Emitter> near))
+                Add(near, at, ref sum);
             return sum * Gain;
+        }
+
+        private static long Key(int x, int z) => ((long)x << 32) ^ (uint)z;
+
+        private static void FileCells()
+        {
+            _cellsStale = false;
+            _cells.Clear();
+            foreach (List<Emitter> list in new[] { _glow, _extra })
+                foreach (Emitter e in list)
+                {
+                    if (e.range <= 0f) continue;
+                    int x0 = Mathf.FloorToInt((e.at.x - e.range) / Cell), x1 = Mathf.FloorToInt((e.at.x + e.range) / Cell);
+                    int z0 = Mathf.FloorToInt((e.at.z - e.range) / Cell), z1 = Mathf.FloorToInt((e.at.z + e.range) / Cell);
+                    for (int x = x0; x <= x1; x++)
+                        for (int z = z0; z <= z1; z++)
+                        {
+                            long k = Key(x, z);
+                            if (!_cells.TryGetValue(k, out List<Emitter> cell)) _cells[k] = cell = new List<Emitter>();
+                            cell.Add(e);
+                        }
+                }
         }
 
         private static void Add(List<Emitter> list, Vector3 at, ref Color sum)

@@ -31,6 +31,25 @@ namespace UnityEngine
             changeStamp = ++changeCounter;
         }
 
+        /// <summary>The change counter now: a stamp to ask StandInMovedSince about later.</summary>
+        internal static long StandInNow
+        {
+            get { return changeCounter; }
+        }
+
+        /// <summary>Whether this transform or a parent was changed after the stamp.</summary>
+        internal bool StandInMovedSince(long stamp)
+        {
+            for (Transform t = this; t != null; t = t.standInParent)
+            {
+                if (t.changeStamp > stamp)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         // ---- local space ----
 
         public Vector3 localPosition

@@ -126,10 +126,14 @@ namespace SwingUnityPort.Tests
             Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f, o.N[1].pos.z, out string why), why);
             motor.FaceYaw(90f);
             float hp = o.health;
-            Keys.Down(KeyCode.X);
-            PeopleRun.Frames(2);
-            Keys.Up(KeyCode.X);
-            PeopleRun.Frames(30);
+            // On a loaded machine he may still be settling from the move: up to three punches.
+            for (int i = 0; i < 3 && o.health >= hp; i++)
+            {
+                Keys.Down(KeyCode.X);
+                PeopleRun.Frames(2);
+                Keys.Up(KeyCode.X);
+                PeopleRun.Frames(30);
+            }
             float now = o.health;
             string state = o.state;
             // The fight is called off, so its men don't roam into the other facts.

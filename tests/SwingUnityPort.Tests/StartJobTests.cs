@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
@@ -55,7 +56,9 @@ namespace SwingUnityPort.Tests
         public void EnterOnSandboxGivesWayToTheGameAndItsHudAndTheClockAndSkyRun()
         {
             if (Apart.Ran(this)) return;
-            string log = Run(NewData(), 270, "0:Return");
+            using var play = new Play(NewData());
+            play.ToCards();
+            play.Keys(270, "0:Return");
             Assert.Equal(SwingHomeScreen.Mode.Sandbox, SwingHomeScreen.Chosen);
             Assert.False(SwingHomeScreen.Active);
             Assert.False(SwingHomeScreen.HudSuppressed);
@@ -65,7 +68,15 @@ namespace SwingUnityPort.Tests
             var tod = UnityEngine.Object.FindFirstObjectByType<SwingTimeOfDay>();
             Assert.NotEqual(44f, tod.GetTOD());
             Assert.False(string.IsNullOrEmpty(SwingWeather.Now));
-            NoThrowFrom(log, "SwingHomeScreen", "SwingHud", "SwingTimeOfDay", "SwingSky", "SwingWeather", "SwingInput");
+            // The weather turns by its own timer, the first time 150 to 260 s in: its time brought
+            // near, it turns, and the sky's cover eases towards the new state.
+            float cloud = SwingWeather.Cloud;
+            var weather = UnityEngine.Object.FindFirstObjectByType<SwingWeather>();
+            typeof(SwingWeather).GetField("_nextChange", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(weather, Time.time + 1f);
+            play.Frames(240);
+            Assert.Contains("[SWING] weather · turning", play.Log);
+            Assert.NotEqual(cloud, SwingWeather.Cloud);
+            NoThrowFrom(play.Log, "SwingHomeScreen", "SwingHud", "SwingTimeOfDay", "SwingSky", "SwingWeather", "SwingInput");
         }
 
         [Fact]

@@ -15,7 +15,9 @@ namespace Swing.UnityPort
     {
         private const float U = 6.76f;
 
-        public enum Kind { Lion, Lioness, Tiger, Panther, House, Cat, Gorilla }
+        // The four kinds with a body kit of their own come first: SwingBigCatBody keeps four kits
+        // by kind, and the house cat's coats are read off its kit.
+        public enum Kind { Lion, Lioness, Tiger, House, Panther, Cat, Gorilla }
 
         /// <summary>Resting poses, in the rig's order (DoStand .. DoEat).</summary>
         public enum Doing { Stand, Sit, Lie, Sleep, Crouch, Eat }
@@ -51,6 +53,8 @@ namespace Swing.UnityPort
             var go = new GameObject("Big cat (" + k + ")");
             if (parent != null) go.transform.SetParent(parent, true);
             go.transform.SetPositionAndRotation(at, Quaternion.Euler(0f, yaw, 0f));
+            // The body first: a kind it can't make throws before the cat is live.
+            var skin = new SwingBigCatBody(go.transform, k, scale);
             var cat = go.AddComponent<SwingBigCat>();
             cat.kind = k;
             cat._scale = scale;
@@ -59,7 +63,7 @@ namespace Swing.UnityPort
             cat._rig = new SwingBigCatRig(a, cat._size, seed);
             cat._rig.ground = p => cat._rig.C.y;
             cat._rig.Reset(at, yaw);
-            cat._skin = new SwingBigCatBody(go.transform, k, cat._size);
+            cat._skin = skin;
             cat._skin.Apply(cat._rig, null);
             cat.MakeGore(a);
             return cat;

@@ -442,6 +442,9 @@ namespace Swing.UnityPort
                 { "stair", new MarkL(49f, 3f, StairFootV + 1f, 180f) },
                 { "gate", new MarkL((GateU0 + GateU1) * 0.5f, 12f, WN - 4f, 0f) },
                 { "yard", new MarkL(0f, PY, -40f, 0f) },
+                { "wall", new MarkL(0f, WalkY, -80.8f, 180f) },
+                { "cliff", new MarkL((PathHeadU0 + PathHeadU1) * 0.5f, PathTopY, PathV0, 180f) },
+                { "pickup", new MarkL(0f, SeaY, PickV, 180f) },
             };
             CellLocal(0, true, CN / 2, false, out Vector3 c, out float cy);
             _marks["cell"] = new MarkL(c.x, c.y, c.z, cy);

@@ -17,7 +17,10 @@ namespace SwingUnityPort.Tests
             // The city, the dam and the rock are built from the start, under the home screen.
             Assert.True(UnityEngine.Object.FindFirstObjectByType<SwingCityGenerator>().GeneratedBuildings > 0);
             Assert.DoesNotContain("the build failed", log);
-            Assert.Contains("[SWING] rock · ", log);
+            Assert.Contains("[SWING] rock · SWING DISTRICT CORRECTIONAL FACILITY built", log);
+            // The shore: the waterfront laid along the coast, land a step inside the east edge and sea a step past it.
+            Assert.Contains("[SWING] waterfront · ", log);
+            Assert.True(SwingOcean.IsLand(SwingShoreline.EastEdge(0f) - 5f, 0f) && !SwingOcean.IsLand(SwingShoreline.EastEdge(0f) + 5f, 0f));
 
             // A facade window struck from outside breaks, and is open when struck again.
             bool broke = false;
@@ -54,6 +57,8 @@ namespace SwingUnityPort.Tests
             // once its 7 s dwell is out (about 8.5 s after it is built) and runs down the line.
             Assert.Contains("[SWING] station spec · 4 entrances, 4 cars", log);
             Assert.True(SwingSubway.Stations.Count > 0);
+            // The middle one at Times Square's row, where the drop wants it (the landmarks' row 0 holds no mouths).
+            Assert.Equal(-140.53f, SwingSubway.Stations[SwingSubway.Stations.Count / 2].z / 6.76f, 1);
             Assert.Contains("SWING SUBWAY: station built", log);
             Transform train = UnityEngine.Object.FindFirstObjectByType<SwingSubwayEntrance>().transform.Find("SubwayStation0/Train");
             Assert.NotNull(train);
@@ -73,6 +78,17 @@ namespace SwingUnityPort.Tests
             }
             Assert.True(run > 10f, "the train ran " + run);
             Assert.True(lift.AtStop(1) && lift.transform.position.y > ground + 2f);
+
+            // The tower's street door: shut, it stops a look in from the street; opened, the look goes on into the lobby.
+            SwingApartmentDoor door = Array.Find(UnityEngine.Object.FindObjectsByType<SwingApartmentDoor>(FindObjectsSortMode.None),
+                d => d.Middle.y < 2f && SwingApartment.IsApartmentWorld(d.Middle.x * 6.76f, d.Middle.z * 6.76f));
+            Assert.NotNull(door);
+            Vector3 way = door.Middle - lift.transform.position;
+            way = Mathf.Abs(way.x) > Mathf.Abs(way.z) ? new Vector3(Mathf.Sign(way.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(way.z));
+            Assert.True(Physics.Raycast(door.Middle + way * 4f, -way, out RaycastHit seen, 8f) && seen.transform.IsChildOf(door.transform));
+            door.Interact();
+            play.Frames(60);
+            Assert.True(!Physics.Raycast(door.Middle + way * 4f, -way, out seen, 8f) || !seen.transform.IsChildOf(door.transform), "the street door's leaf still stands in the way");
 
             // A light switch of the flat puts its fixture's panel out, and lights it again.
             SwingLightSwitch light = Array.Find(UnityEngine.Object.FindObjectsByType<SwingLightSwitch>(FindObjectsSortMode.None), k => k.FixtureCount > 0);

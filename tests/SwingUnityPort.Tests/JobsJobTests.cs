@@ -29,7 +29,7 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
-        public void JobsCrimeRangeRingRunAndNews6StartFromTheirRings()
+        public void JobsCrimeRangeRingRunNews6AndTheJobsStartFromTheirRings()
         {
             if (Apart.Ran(this)) return;
             string log;
@@ -137,6 +137,28 @@ namespace SwingUnityPort.Tests
                 }
                 Assert.False(SwingWebRun.Running);
                 Assert.Matches(@"\[SWING\] web run · finish [0-9.]+ s \(his 14\.0\), 0 put back", play.Log);
+
+                // The other jobs (the convoy's ring needs the island's wall, cliff and pickup marks):
+                // once the last one's film is over, T in each ring takes the job (tried again while
+                // it gets ready), and the pause menu's quit lets it go.
+                var started = new System.Collections.Generic.List<string>();
+                foreach (var j in SwingJobs.All)
+                {
+                    if (j.key == SwingJobs.BusKey || j.key == SwingJobs.TowerKey || j.ringAt == Vector3.zero) continue;
+                    for (int f = 0; f < 1200 && SwingCutscene.Playing; f++) Frames(1);
+                    Assert.True(SwingFastTravel.ToSpot(motor, j.ringAt + Vector3.up * 0.1f, out string whyJob), whyJob);
+                    Frames(20);
+                    for (int i = 0; i < 10 && SwingJobs.Now != j.key; i++)
+                    {
+                        Tap(KeyCode.T);
+                        Frames(60);
+                    }
+                    if (SwingJobs.Now == j.key) started.Add(j.key);
+                    SwingMissionMenu.DoQuit();
+                    Frames(5);
+                    Assert.False(SwingJobs.Running);
+                }
+                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey }, started);
 
                 // News 6: near its truck the truck parks with its ring; in the ring T takes the job
                 // (tried again while no crew is free yet).

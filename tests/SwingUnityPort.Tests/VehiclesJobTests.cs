@@ -33,7 +33,7 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
-        public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatHeDrivesAndCrashesACarAJetAndHelicoptersFlyAndTheSubDives()
+        public void TrafficDrivesAndStopsAtRedParkedCarsStandBroadwayRunsBoatsFloatHeDrivesAndCrashesACarAJetAStarfighterAndHelicoptersFlyAndTheSubDives()
         {
             if (Apart.Ran(this)) return;
             using (var play = new Play())
@@ -162,6 +162,31 @@ namespace SwingUnityPort.Tests
                 Keys.Down(KeyCode.LeftShift); Frames(120); Keys.Down(KeyCode.Space); Frames(2); Keys.Up(KeyCode.Space); Frames(150);
                 Keys.Down(KeyCode.S); Frames(60); Keys.Up(KeyCode.S); Frames(120); Keys.Up(KeyCode.LeftShift);
                 Assert.True(jet.transform.position.y > deck.y + 15f && (jet.transform.position - deck).magnitude > 150f, "the jet from " + deck + " to " + jet.transform.position);
+                SwingAircraft.LetGo();
+
+                // The Starfighter on the carrier's deck: F at her seat takes her; W thrusts and Space lifts her up and away.
+                for (int i = 0; i < 300 && SwingSpaceplane.CraftOn(2) == null; i++) Frames(1);
+                var sf = SwingSpaceplane.CraftOn(2);
+                motor.transform.position = sf.transform.TransformPoint(sf.rig.seat);
+                if (rb) rb.position = motor.transform.position;
+                Keys.Down(KeyCode.F); Frames(2); Keys.Up(KeyCode.F);
+                Assert.Equal(sf, SwingAircraft.Flown);
+                Vector3 berth = sf.transform.position;
+                Keys.Down(KeyCode.W); Keys.Down(KeyCode.Space); Frames(120); Keys.Up(KeyCode.Space); Keys.Up(KeyCode.W);
+                Assert.True(sf.transform.position.y > berth.y + 30f && SwingAircraft.FlownVelocity.magnitude > 40f, "the Starfighter from " + berth + " to " + sf.transform.position + " at " + SwingAircraft.FlownVelocity);
+                SwingAircraft.LetGo();
+
+                // The dam's helicopter on its pad: F at her door takes her; Space spools her rotor up and lifts her off.
+                var dh = SwingDam.ParkedHeli.GetComponentInChildren<SwingHeliFlight>();
+                motor.transform.position = dh.transform.TransformPoint(new Vector3(2.2f, -0.6f, 2.1f));
+                if (rb) rb.position = motor.transform.position;
+                Frames(30); Keys.Down(KeyCode.F); Frames(2); Keys.Up(KeyCode.F);
+                Assert.Equal(dh, SwingHeliFlight.Flown);
+                Vector3 pad = dh.transform.position;
+                Keys.Down(KeyCode.Space);
+                for (int i = 0; i < 600 && dh.transform.position.y < pad.y + 5f; i++) Frames(1);
+                Keys.Up(KeyCode.Space);
+                Assert.True(dh.transform.position.y > pad.y + 5f, "the dam's helicopter from " + pad + " to " + dh.transform.position);
                 SwingAircraft.LetGo();
                 motor.transform.position = SwingSub.Root.TransformPoint(new Vector3(0f, 3.375f, 0.8f));
                 if (rb) rb.position = motor.transform.position;

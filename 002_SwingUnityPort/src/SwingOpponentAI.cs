@@ -372,6 +372,8 @@ namespace Swing.UnityPort
             float cz = policeCover.HasValue ? policeCover.Value.z - o.anchor.z : 0f;
             float coverDist = policeCover.HasValue ? Mathf.Sqrt(cx * cx + cz * cz) : 0f;
             o.thinkT = Mathf.Max(0f, o.thinkT - dt);
+            o.attackCool = Mathf.Max(0f, o.attackCool - dt);
+            o.cd = Mathf.Max(0f, o.cd - dt);
             o.recoilT = Mathf.Max(0f, o.recoilT - dt * 7f);
             if (o.gun && !noTarget && !holding)
             {

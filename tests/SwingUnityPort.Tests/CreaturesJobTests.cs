@@ -44,6 +44,9 @@ namespace SwingUnityPort.Tests
             Vector3 plaza = SwingZooLand.W(0f, 0f, 0f);
             Assert.True(SwingFastTravel.To(motor, plaza.x * 6.76f, plaza.z * 6.76f, out string why), why);
             play.Frames(200);
+            // A blast the game sets off breaks the woods' back wall by the wolves' ramp: the wolves
+            // start out through the hole (asked after below).
+            SwingAircraft.Detonate(SwingZooPlan.W(136f, 0f, SwingZooPlan.WolfV1 - 1f), 6f, false, "car_explode");
             var before = Where();
             play.Frames(120);
             var after = Where();
@@ -74,6 +77,16 @@ namespace SwingUnityPort.Tests
                 if (b.Mood < -0.5f) break;
             }
             Assert.True(bear != null && bear.Mood < -0.5f, $"a bear by him, its mood: {bear?.Mood}");
+
+            // Back on the plaza: a wolf out through the hole is loose, and it walks on.
+            Assert.True(SwingFastTravel.To(motor, plaza.x * 6.76f, plaza.z * 6.76f, out why), why);
+            for (int i = 0; i < 80 && SwingZooBeasts.LooseCount == 0; i++) play.Frames(30);
+            SwingBeast wolf = null;
+            foreach (var b in SwingZooBeasts.Animals) if (b != null && SwingLooseAnimals.IsLoose(b.transform)) wolf = b;
+            Assert.True(wolf != null, "no wolf loose after the blast");
+            Vector3 at = wolf.Feet;
+            play.Frames(60);
+            Assert.True((wolf.Feet - at).sqrMagnitude > 0.25f, $"the loose wolf stood: {at} {wolf.Feet}");
         }
     }
 }

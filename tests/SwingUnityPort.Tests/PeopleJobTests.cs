@@ -181,5 +181,39 @@ namespace SwingUnityPort.Tests
             PeopleRun.Frames(120);
             Assert.Contains("[SWING] rival · " + SwingRival.VillainName + " comes for him", _run.Output);
         }
+
+        [Fact]
+        public void TheArmyComesAtHimAndShootsAndThePoliceTakeCover()
+        {
+            // He is put down on a street spot; a unit of three, begun as the warehouse chapter
+            // begins the army, is made real on street spots 20 to 35 m round him, free and firing.
+            var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            var me = motor.GetComponent<SwingPlayerCombatState>();
+            Vector3? at = null;
+            while (!at.HasValue) at = SwingOpponentDirector.CrimeSpot(motor.transform.position * 6.76f, 0f, 200f);
+            Assert.True(SwingFastTravel.ToSpot(motor, at.Value / 6.76f + Vector3.up * 0.1f, out string why), why);
+            PeopleRun.Frames(30);
+            var posts = new System.Collections.Generic.List<Vector3>();
+            while (posts.Count < 3) { var q = SwingOpponentDirector.CrimeSpot(at.Value, 135f, 236f); if (q.HasValue) posts.Add(q.Value / 6.76f); }
+            SwingArmy.Begin(false);
+            int u = SwingArmy.AddUnit("the street", SwingArmy.Kind.Foot, posts, 0f, false);
+            for (int i = 0; i < 3; i++) SwingArmy.ManNext(u, false, false, true);
+            Func<float> nearest = () => SwingArmy.Slots.Where(q => q.unit == u).Min(q => (q.man.anchor - at.Value).magnitude);
+            float hp = me.health, far = nearest();
+            for (int f = 0; f < 1200 && me.health >= hp; f++) PeopleRun.Frames(1);
+            float near = nearest(), hurt = me.health;
+            SwingArmy.Clear();
+            // Their shots set the street running; the police near him go for the city's crooks, from cover.
+            Func<int> scared = () => SwingBystanders.Instance.Civs.Count(c => c.panicT > 0f);
+            int calm = scared(), most = calm;
+            for (int f = 0; f < 1200 && !SwingOpponentDirector.Live.Opponents.Any(o => o.faction == "cop" && o.hasCover); f++)
+            {
+                PeopleRun.Frames(1);
+                most = Math.Max(most, scared());
+            }
+            Assert.True(near < far);
+            Assert.True(hurt < hp);
+            Assert.Contains(SwingOpponentDirector.Live.Opponents, o => o.faction == "cop" && o.hasCover && o.tac == "cover");
+        }
     }
 }

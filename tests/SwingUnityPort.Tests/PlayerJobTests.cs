@@ -111,15 +111,52 @@ namespace SwingUnityPort.Tests
             Vector3 d = rb.position - at;
             Assert.True(SwingSwim.Holding && new Vector2(d.x, d.z).magnitude > new Vector2(drift.x, drift.z).magnitude + 1f, "drifted " + drift + ", stroked " + d);
 
-            // Shift turns targeting on: a passer-by 4 m ahead of his look is locked.
-            var civ = SwingBystanders.Instance.Civs.First(c => c.routeActive && c.state == "stand" && !c.isDead && !c.posted && c.panicT <= 0f);
+            // In a lobby, W with E held (free run) takes him over the sofa before him.
+            var sofa = UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.name == "Sofa")
+                .OrderBy(c => Vector3.Distance(c.bounds.center, rb.position)).First().bounds;
             Vector3 ahead = Camera.main.transform.forward;
+            ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
+            Vector3 from = new Vector3(sofa.center.x, sofa.min.y + 0.3f, sofa.center.z) - ahead * 2.2f;
+            Assert.True(SwingFastTravel.ToSpot(motor, from, out why), why);
+            play.Frames(30);
+            UnityEngine.StandIn.Keys.Down(KeyCode.W);
+            UnityEngine.StandIn.Keys.Down(KeyCode.E);
+            for (int f = 0; f < 120 && !motor.Vaulting; f++) play.Frames(1);
+            UnityEngine.StandIn.Keys.Up(KeyCode.W);
+            UnityEngine.StandIn.Keys.Up(KeyCode.E);
+            Assert.True(motor.Vaulting && motor.LastFreeRunTrace.StartsWith("VAULT"), motor.LastFreeRunTrace + " at " + rb.position);
+
+            // Shift turns targeting on: a passer-by 4 m ahead of his look is locked.
+            Func<SwingBystanders.Civ, bool> free = c => c.routeActive && c.state == "stand" && !c.isDead && !c.posted && c.panicT <= 0f;
+            SwingBystanders.Civ civ = null;
+            for (int f = 0; f < 600 && (civ = SwingBystanders.Instance.Civs.FirstOrDefault(free)) == null; f++) play.Frames(1);
+            Assert.True(civ != null, string.Join(" ", SwingBystanders.Instance.Civs.Select(c => c.state + (c.panicT > 0f ? "!" : ""))));
+            ahead = Camera.main.transform.forward;
             ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
             Assert.True(SwingFastTravel.ToSpot(motor, civ.pos / 6.76f - ahead * 4f + Vector3.up * 0.5f, out why), why);
             for (int f = 0; f < 120 && !motor.Grounded; f++) play.Frames(1);
             play.Tap(KeyCode.LeftShift, 2);
             play.Frames(5);
             Assert.Contains("[SWING] lock · on a passer-by", play.Log);
+
+            // By another passer-by T picks him up (pressed again while he lands); with Q held E
+            // throws him off the shoulder.
+            var locked = civ;
+            for (int f = 0; f < 600 && (civ = SwingBystanders.Instance.Civs.FirstOrDefault(c => c != locked && free(c))) == null; f++) play.Frames(1);
+            Assert.True(SwingFastTravel.ToSpot(motor, civ.pos / 6.76f - ahead * 1.2f + Vector3.up * 0.5f, out why), why);
+            for (int i = 0; i < 6 && !civ.carried; i++)
+            {
+                play.Frames(20);
+                play.Tap(KeyCode.T, 2);
+            }
+            Assert.True(civ.carried, "not picked up at " + rb.position);
+            play.Frames(30);
+            UnityEngine.StandIn.Keys.Down(KeyCode.Q);
+            play.Frames(10);
+            play.Tap(KeyCode.E, 2);
+            UnityEngine.StandIn.Keys.Up(KeyCode.Q);
+            Assert.True(!civ.carried && civ.state == "ragdoll", "not thrown");
+            Assert.Contains("[SWING] carry · one of the street thrown at", play.Log);
         }
     }
 }

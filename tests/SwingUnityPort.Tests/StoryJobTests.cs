@@ -8,13 +8,15 @@ namespace SwingUnityPort.Tests
 {
     public class StoryJobTests
     {
-        // RightArrow goes from SANDBOX to STORY, Return opens its slots and Return picks the lit row.
-        static string Run(string data, int frames, params string[] keys)
+        // RightArrow goes from SANDBOX to STORY, Return opens its slots and Return picks the lit row;
+        // then up to 1800 frames more till the log holds <until>.
+        static string Run(string data, int frames, string until, params string[] keys)
         {
             using (var play = new Play(data))
             {
                 play.ToCards();
                 play.Keys(frames, keys);
+                for (int f = 0; f < 60 && until != null && !play.Log.Contains(until); f++) play.Frames(30);
                 return play.Log;
             }
         }
@@ -27,7 +29,7 @@ namespace SwingUnityPort.Tests
             try
             {
                 // NEW GAME (Slot 1): the opening's sketch, then Q picks the hero's side.
-                string first = Run(data, 600, "0:RightArrow", "20:Return", "40:Return", "460:Q");
+                string first = Run(data, 600, null, "0:RightArrow", "20:Return", "40:Return", "460:Q");
                 Assert.Contains("[SWING] save · a new story game in Slot 1", first);
                 Assert.Contains("[SWING] opening · the sketch on the dark, then his side", first);
                 Assert.Contains("[SWING] opening · his side: hero", first);
@@ -36,7 +38,7 @@ namespace SwingUnityPort.Tests
                 Assert.Equal(SwingHomeScreen.Mode.Story, SwingHomeScreen.Chosen);
 
                 // The same SWING_DATA: STORY lights Slot 1 and Return carries it on, with no opening.
-                string second = Run(data, 200, "0:RightArrow", "20:Return", "40:Return");
+                string second = Run(data, 200, null, "0:RightArrow", "20:Return", "40:Return");
                 Assert.Contains("[SWING] save · loaded Slot 1", second);
                 Assert.DoesNotContain("[SWING] opening ·", second);
                 Assert.Equal(1, SwingSaveGame.Current);
@@ -48,7 +50,7 @@ namespace SwingUnityPort.Tests
                 // on its arrival cutscene, under the camera's cutscene lens.
                 File.WriteAllText(Path.Combine(data, "Saves", "slot2.json"), "{ \"version\": 1, \"prefs\": ["
                     + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 21 } ] }");
-                string third = Run(data, 700, "0:RightArrow", "20:Return", "40:DownArrow", "60:Return");
+                string third = Run(data, 100, "[SWING] warehouse · out of the car: the floor", "0:RightArrow", "20:Return", "40:DownArrow", "60:Return");
                 Assert.Contains("[SWING] save · loaded Slot 2", third);
                 Assert.Contains("[SWING] cutscene · the warehouse: arrival over", third);
                 Assert.Contains("[SWING] warehouse · out of the car: the floor", third);
@@ -59,6 +61,13 @@ namespace SwingUnityPort.Tests
                 var kept = SwingSaveGame.Peek(2);
                 Assert.NotEqual("", kept.savedAt);
                 Assert.Contains(kept.prefs, p => p.k == "swing.story.step" && p.i == 21);
+
+                // Slot 3 at step 22, lit under the warehouse's Slot 2: the trap starts from its step.
+                File.WriteAllText(Path.Combine(data, "Saves", "slot3.json"), "{ \"version\": 1, \"prefs\": ["
+                    + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 22 } ] }");
+                string trap = Run(data, 100, "[SWING] trap · begun", "0:RightArrow", "20:Return", "40:DownArrow", "60:Return");
+                Assert.Contains("[SWING] trap · begun (path 1)", trap);
+                Assert.DoesNotContain("Exception", trap);
             }
             finally
             {

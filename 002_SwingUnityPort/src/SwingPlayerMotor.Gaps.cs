@@ -671,7 +671,6 @@ namespace Swing.UnityPort
                     TickFreeMovement(dt);
                     UpdateAntennaPerch(dt);
                     RideRoof();
-                    KeepOffWater();
                 }
             }
             TickAutoWallRun(dt);

@@ -345,7 +345,7 @@ namespace Swing.UnityPort
         public float climbLimbPhase;
         public float climbHz;
         public float climbDuty;
-        public BlowPose blow;
+        public BlowPose blow = new BlowPose();
         float _turnLeadV;
         float _trkTone;
         float _trkHeadY;

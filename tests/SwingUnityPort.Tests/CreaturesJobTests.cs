@@ -87,6 +87,13 @@ namespace SwingUnityPort.Tests
             Vector3 at = wolf.Feet;
             play.Frames(60);
             Assert.True((wolf.Feet - at).sqrMagnitude > 0.25f, $"the loose wolf stood: {at} {wolf.Feet}");
+
+            // Without the suit (GUNNER), dropped 3 m into the sea off the east shore, he treads water and a fin stalks him.
+            SwingAbilityWheel.Reselect("GUNNER");
+            Assert.True(SwingFastTravel.ToSpot(motor, new Vector3((SwingShoreline.EastEdge(0f) + 400f) / 6.76f, 3f, 0f), out why), why);
+            Func<bool> fin = () => Array.Exists(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Shark (stalking)");
+            for (int i = 0; i < 150 && !fin(); i++) play.Frames(1);
+            Assert.True(fin(), "no shark stalks him; swimming " + SwingSwim.Holding + ", suit " + SwingSwim.Suit);
         }
     }
 }

@@ -144,7 +144,7 @@ namespace SwingUnityPort.Tests
                 var started = new System.Collections.Generic.List<string>();
                 foreach (var j in SwingJobs.All)
                 {
-                    if (j.key == SwingJobs.BusKey || j.key == SwingJobs.TowerKey || j.ringAt == Vector3.zero) continue;
+                    if (j.key == SwingJobs.BusKey || j.ringAt == Vector3.zero) continue;
                     for (int f = 0; f < 1200 && SwingCutscene.Playing; f++) Frames(1);
                     Assert.True(SwingFastTravel.ToSpot(motor, j.ringAt + Vector3.up * 0.1f, out string whyJob), whyJob);
                     Frames(20);
@@ -158,7 +158,8 @@ namespace SwingUnityPort.Tests
                     Frames(5);
                     Assert.False(SwingJobs.Running);
                 }
-                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey }, started);
+                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.TowerKey }, started);
+                Assert.DoesNotContain("SwingApexGiant.TowerApe", play.Log);
 
                 // News 6: near its truck the truck parks with its ring; in the ring T takes the job
                 // (tried again while no crew is free yet).

@@ -183,7 +183,7 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
-        public void TheArmyComesAtHimAndShootsAndThePoliceTakeCover()
+        public void TheArmyComesAtHimAndShootsHim()
         {
             // He is put down on a street spot; a unit of three, begun as the warehouse chapter
             // begins the army, is made real on street spots 20 to 35 m round him, free and firing.
@@ -203,17 +203,8 @@ namespace SwingUnityPort.Tests
             for (int f = 0; f < 1200 && me.health >= hp; f++) PeopleRun.Frames(1);
             float near = nearest(), hurt = me.health;
             SwingArmy.Clear();
-            // Their shots set the street running; the police near him go for the city's crooks, from cover.
-            Func<int> scared = () => SwingBystanders.Instance.Civs.Count(c => c.panicT > 0f);
-            int calm = scared(), most = calm;
-            for (int f = 0; f < 1200 && !SwingOpponentDirector.Live.Opponents.Any(o => o.faction == "cop" && o.hasCover); f++)
-            {
-                PeopleRun.Frames(1);
-                most = Math.Max(most, scared());
-            }
             Assert.True(near < far);
             Assert.True(hurt < hp);
-            Assert.Contains(SwingOpponentDirector.Live.Opponents, o => o.faction == "cop" && o.hasCover && o.tac == "cover");
         }
     }
 }

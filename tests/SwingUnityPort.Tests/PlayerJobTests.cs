@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
@@ -62,6 +63,15 @@ namespace SwingUnityPort.Tests
             play.Tap(KeyCode.V, 2);
             play.Frames(20);
             Assert.True(play.Log.Contains("[SWING] Web strike stage 0:"), "no web strike; climbing " + motor.Climbing);
+
+            // A man's heavy blow wounds him, and left alone a few seconds the wounds heal.
+            var wounds = typeof(SwingPlayerDamage).GetField("_wounds", BindingFlags.Instance | BindingFlags.NonPublic);
+            play.Frames(60);
+            motor.GetComponent<SwingPlayerCombatState>().TakeMeleeBlow(1f, 0f, 3f, 2f, true);
+            float hurt = (float)wounds.GetValue(SwingPlayerDamage.Instance);
+            play.Frames(300);
+            Assert.Contains("[SWING] damage · a heavy blow", play.Log);
+            Assert.True(hurt > 0f && (float)wounds.GetValue(SwingPlayerDamage.Instance) < hurt, "wounds " + hurt + ", then " + wounds.GetValue(SwingPlayerDamage.Instance));
         }
 
         [Fact]

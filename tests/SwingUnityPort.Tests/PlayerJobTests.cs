@@ -144,6 +144,8 @@ namespace SwingUnityPort.Tests
             ahead = Camera.main.transform.forward;
             ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
             Assert.True(SwingFastTravel.ToSpot(motor, civ.pos / 6.76f - ahead * 4f + Vector3.up * 0.5f, out why), why);
+            // Grounded is last step's until a step has run since the move: in the air Shift hovers.
+            play.Frames(10);
             for (int f = 0; f < 120 && !motor.Grounded; f++) play.Frames(1);
             play.Tap(KeyCode.LeftShift, 2);
             play.Frames(5);

@@ -82,7 +82,7 @@ namespace Swing.UnityPort
             public bool his;
             public bool people = true, animals = true, things = true, cars, lethal = true, floored;
             /// The window strikes only while this holds.
-            public Func<bool> alive;
+            public Func<bool> alive = () => true;
             public Action<Touch> landed;
             /// Aimed at: a near miss on it is bent onto it. Null: no help.
             public Transform assist;

@@ -224,6 +224,7 @@ namespace Swing.UnityPort
             self._cityMark = CityMark();
             SwingSettingsMenu.RoomDoorNow();
             SwingRoomStart.Begin(Id);
+            SwingRoomStart.PlayersNow(Roster);     // the roster heard at the door seats him
             if (self._hud == null) self._hud = self.gameObject.AddComponent<Hud>();
             self._panelUntil = Time.unscaledTime + 8f;
             if (On) self.SendHi();

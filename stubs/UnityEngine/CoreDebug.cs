@@ -23,9 +23,10 @@ namespace UnityEngine
     {
         private static readonly object gate = new object();
 
+        // A development build when SWING_DEVELOPMENT_BUILD is 1 (the game's dev keys then work).
         public static bool isDebugBuild
         {
-            get { return false; }
+            get { return Environment.GetEnvironmentVariable("SWING_DEVELOPMENT_BUILD") == "1"; }
         }
 
         internal static void Write(LogType type, string message, string stackTrace)

@@ -147,6 +147,7 @@ namespace UnityEngine.StandIn
             coroutines.Clear();
             QuitRequested = false;
             quitting = false;
+            Time.timeScale = 1f;
             Application.StandInNewPlay();
             PlayerPrefs.StandInNewPlay();
             RuntimeInitializeLoadType[] phases =

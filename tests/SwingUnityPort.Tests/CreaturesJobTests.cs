@@ -94,6 +94,23 @@ namespace SwingUnityPort.Tests
             Func<bool> fin = () => Array.Exists(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Shark (stalking)");
             for (int i = 0; i < 150 && !fin(); i++) play.Frames(1);
             Assert.True(fin(), "no shark stalks him; swimming " + SwingSwim.Holding + ", suit " + SwingSwim.Suit);
+
+            // Back on the plaza as the Shark Man (earned, picked as the settings' character row does),
+            // CHANGE FORM in hand, he grows into the giant ape and X swings its fist home.
+            SwingFinalVillain.Award(SwingFinalVillain.Who.SharkMan);
+            SwingFinalVillain.Wanted = 1;
+            Assert.True(SwingFastTravel.To(motor, plaza.x * 6.76f, plaza.z * 6.76f, out why), why);
+            for (int i = 0; i < 600 && !SwingFinalVillain.On; i++) play.Frames(1);
+            SwingAbilityWheel.Reselect(SwingApexGiant.SetName);
+            Assert.True(SwingApexGiant.LabPick("APE"), "no giant ape to pick");
+            for (int i = 0; i < 600 && SwingApexGiant.LabForm != "APE"; i++) play.Frames(1);
+            play.Tap(KeyCode.X, 2);
+            var hitAt = typeof(SwingApexGiant).GetField("_apeLastHit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var ape = UnityEngine.Object.FindFirstObjectByType<SwingApexGiant>();
+            for (int i = 0; i < 120 && (float)hitAt.GetValue(ape) == 0f; i++) play.Frames(1);
+            Assert.True((float)hitAt.GetValue(ape) > 0f, "the giant ape's fist never landed; form " + SwingApexGiant.LabForm);
+            play.Frames(20);
+            Assert.DoesNotContain("at Swing.UnityPort.SwingApexGiant.", play.Log);
         }
     }
 }

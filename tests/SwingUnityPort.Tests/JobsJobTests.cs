@@ -179,6 +179,14 @@ namespace SwingUnityPort.Tests
                 }
                 Assert.True(SwingSideJobs.Running);
 
+                // The store fire: in a development build F10 takes him down the street from the
+                // jewelry store and its run begins; the three trapped inside are set.
+                Environment.SetEnvironmentVariable("SWING_DEVELOPMENT_BUILD", "1");
+                Tap(KeyCode.F10);
+                Environment.SetEnvironmentVariable("SWING_DEVELOPMENT_BUILD", null);
+                Assert.True(SwingStoreFire.Running);
+                for (int f = 0; f < 600 && !play.Log.Contains("store fire · the three are in"); f++) Frames(1);
+
                 log = play.Log;
             }
             Assert.Contains("[SWING] jobs · swing.job.bus", log);
@@ -189,6 +197,7 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] side job · news 6: accepted", log);
             Assert.Contains("[SWING] ring run · start", log);
             Assert.Contains("[SWING] rooftop run · finish", log);
+            Assert.Contains("[SWING] store fire · the three are in", log);
         }
     }
 }

@@ -93,6 +93,7 @@ namespace SwingUnityPort.Tests
                     Assert.Equal(code, (string)toBob("Room", new object[0]));
                     Assert.True((bool)toBob("Seated", new object[0]), "BOB did not get into room '" + code + "'");
                     for (int f = 0; f < 200; f++) { ann.Step(-1); toBob("Step", new object[] { -1, new string[0] }); }
+                    Assert.Contains("room start · seat 1 of 2", (string)toBob("Log", new object[0]));   // his own spot by hers
                     // ANN walks with W; BOB's figure of her moves as she does.
                     Vector3 annFrom = ann.Me, bobSawFrom = Vec(toBob("Seen", new object[0]));
                     for (int f = 0; f < 150; f++) { ann.Step(f, "0:W:90"); toBob("Step", new object[] { -1, new string[0] }); }

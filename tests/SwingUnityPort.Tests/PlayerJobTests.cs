@@ -50,9 +50,21 @@ namespace SwingUnityPort.Tests
                 rise = Mathf.Max(rise, rb.linearVelocity.y);
             }
             Assert.True(fallAtShot < -10f && rise > fallAtShot + 20f, "falling " + fallAtShot + " at the shot, then " + rise);
+            // W held on the line, he runs to the building under the catch and climbs it. Set 2 m off
+            // that wall in the air, the line pulls him back to it and W runs him up it.
+            for (int f = 0; f < 200 && !(motor.Grounded && rb.linearVelocity.magnitude < 1f); f++) play.Frames(1);
+            play.Tap(KeyCode.Space, 2);
+            for (int f = 0; f < 600 && !motor.Climbing; f++) play.Frames(1);
+            Assert.True(SwingFastTravel.ToSpot(motor, motor.ClimbContactPoint + motor.ClimbNormal * 2f + Vector3.up * 2f, out string why), why);
+            for (int f = 0; f < 60 && !motor.WebWallRunning; f++) play.Frames(1);
+            Assert.True(motor.WebWallRunning, "no wall run at " + rb.position + ", climbing " + motor.Climbing);
+            float y1 = rb.position.y;
+            play.Frames(20);
+            Assert.True(motor.WebWallRunning && rb.position.y > y1 + 1f, "from " + y1 + " to " + rb.position);
             UnityEngine.StandIn.Keys.Up(KeyCode.Q);
             play.Frames(90);
             Assert.False(web.HasAnyWeb);
+            for (int f = 0; f < 300 && !motor.Grounded; f++) play.Frames(1);
 
             // Where he lands, X punches; V, once the punch is over, web-strikes.
             var combat = motor.GetComponent<SwingCombat>();

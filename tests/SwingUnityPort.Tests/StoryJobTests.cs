@@ -28,11 +28,15 @@ namespace SwingUnityPort.Tests
             string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
             try
             {
-                // NEW GAME (Slot 1): the opening's sketch, then Q picks the hero's side.
-                string first = Run(data, 600, null, "0:RightArrow", "20:Return", "40:Return", "460:Q");
+                // NEW GAME (Slot 1): the opening's sketch, then Q picks the hero's side; pause ->
+                // Character -> DELIVERY DRIVER -> OFF TO WORK dresses him and the delivery begins.
+                string first = Run(data, 760, null, "0:RightArrow", "20:Return", "40:Return", "460:Q", "520:Escape",
+                    "550:DownArrow", "565:DownArrow", "580:DownArrow", "600:Return", "640:RightArrow", "655:RightArrow", "670:Return", "700:Return");
                 Assert.Contains("[SWING] save · a new story game in Slot 1", first);
                 Assert.Contains("[SWING] opening · the sketch on the dark, then his side", first);
                 Assert.Contains("[SWING] opening · his side: hero", first);
+                Assert.Contains("[SWING] story · in uniform: off to work", first);
+                Assert.Contains("[SWING] zoo delivery · begun", first);
                 // The dam's sea cast, made at load, is posed whole (its barracuda school included).
                 Assert.Contains("[SWING] dam · sea cast: 3 mantas", first);
                 Assert.Equal(SwingHomeScreen.Mode.Story, SwingHomeScreen.Chosen);
@@ -68,6 +72,13 @@ namespace SwingUnityPort.Tests
                 string trap = Run(data, 100, "[SWING] trap · begun", "0:RightArrow", "20:Return", "40:DownArrow", "60:Return");
                 Assert.Contains("[SWING] trap · begun (path 1)", trap);
                 Assert.DoesNotContain("Exception", trap);
+
+                // Slot 2 (not the live Slot 3, whose running keys a load keeps) at step 25: the dam starts.
+                File.WriteAllText(Path.Combine(data, "Saves", "slot2.json"), "{ \"version\": 1, \"prefs\": ["
+                    + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 25 } ] }");
+                string dam = Run(data, 100, "[SWING] dam mission · step", "0:RightArrow", "20:Return", "40:UpArrow", "60:Return");
+                Assert.Contains("[SWING] save · loaded Slot 2", dam);
+                Assert.Contains("[SWING] dam mission · step the drive to the bridge", dam);
             }
             finally
             {

@@ -759,6 +759,20 @@ namespace Swing.UnityPort
                 { "MEGALODON", new Pace(20f, 2.0f, 0.6f, 0.6f, 0.8f, 60f,  0f,   0.5f, 3f,  1f, 2.5f, false) },
             };
             CrocDiveRate = 1.6f;   // the menu's reset value
+            // The lab's dials that own a character row start at that row's default (GiantRows' Def).
+            CatScale = 5f; SnakeLength = 24f; SharkScale = 2.6f; EagleScale = 8f; CrocScale = 5f;
+            MegaCruise = 24f; MegaTop = 46f; MegaTurn = 1f; CatClingFor = 1.4f; WallLeapK = 1f; LeapK = 1f;
+            CrocJump = 0.5f; CrocSwim = 6.5f; SnakeClimbK = 1f; ApeClimbK = 1f; Toughness = 4f;
+            // "× over the code's / its own": 1 is the code's own (the croc's blows test != 1)
+            TurnK = 1f; PivotGrip = 1f; CatClimbK = 1f; ApeReachK = 1f; ApeWindK = 1f; ApeRecoverK = 1f; ApeSwingRate = 1f;
+            CrocWindK = CrocRecoverK = SnakeWindK = SnakeRecoverK = EagleWindK = EagleRecoverK = MegaWindK = MegaRecoverK = 1f;
+            // the lab's and the code's own worked numbers
+            StickRunAt = 0.8f; ApeTopK = 1.05f; ApeArcMost = 85f; ApePowerK = 0.6f;
+            // the floor the code already holds them to
+            TurnAt = 10f; TurnGoFrom = 15f; PivotBrake = 1f; WingQuick = 1f;
+            // chosen: inside the lab's ranges, nothing names them
+            PivotAt = 135f; TreadSwing = 2f; ApeClimbRate = 6f; ApeSwingTop = 20f; ApeCatchSoft = 0.15f; ApeGripG = 3f;
+            ApeThrowSpeed = 25f; StrokePush = 1.5f; StrokeHeave = 3f; TopSpeed = 80f; PullG = 4f;
             // chosen: the chase lens's framing every form falls back to (FrameOf)
             Frames["CAT"] = new Frame { back = 2.2f, upH = 0.9f, upL = 0.1f, ahead = 0.3f, aimH = 0.6f, aimL = 0f, wider = 0f, side = 0f };
 

@@ -181,6 +181,23 @@ namespace SwingUnityPort.Tests
             UnityEngine.StandIn.Keys.Up(KeyCode.Q);
             Assert.True(!civ.carried && civ.state == "ragdoll", "not thrown");
             Assert.Contains("[SWING] carry · one of the street thrown at", play.Log);
+
+            // GUNNER in his hands, the right mouse button held raises the gun: stepping left with A
+            // he faces the camera's look, not his way; let go, the gun comes down.
+            SwingAbilityWheel.Reselect("GUNNER");
+            var gun = motor.GetComponent<SwingGunner>();
+            for (int f = 0; f < 300 && SwingCarry.GunAway; f++) play.Frames(1);
+            UnityEngine.StandIn.Keys.Down(KeyCode.A);
+            UnityEngine.StandIn.Keys.Down(KeyCode.Mouse1);
+            play.Frames(40);
+            Vector3 look = Camera.main.transform.forward;
+            float off = Mathf.DeltaAngle(motor.FacingYaw, Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg);
+            float fov = Camera.main.fieldOfView;
+            UnityEngine.StandIn.Keys.Up(KeyCode.Mouse1);
+            play.Frames(40);
+            UnityEngine.StandIn.Keys.Up(KeyCode.A);
+            Assert.True(SwingAbilityWheel.GunnerEnabled && Mathf.Abs(off) < 10f, SwingAbilityWheel.SelectedName + ", " + off + " deg off the look");
+            Assert.True(gun.AimBlend < 0.01f && fov < Camera.main.fieldOfView - 4f, "aim " + gun.AimBlend + ", fov " + fov + " then " + Camera.main.fieldOfView);
         }
     }
 }

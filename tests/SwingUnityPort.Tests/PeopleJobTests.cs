@@ -123,12 +123,14 @@ namespace SwingUnityPort.Tests
             Assert.True(on, SwingCrime.Name + " " + SwingOpponentDirector.Live.enemiesEnabled);
             var o = SwingOpponentDirector.Live.Opponents.First(m => m.crimeMan && m.state == "stand" && !m.Dead);
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
-            Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f, o.N[1].pos.z, out string why), why);
-            motor.FaceYaw(90f);
             float hp = o.health;
-            // On a loaded machine he may still be settling from the move: up to three punches.
-            for (int i = 0; i < 3 && o.health >= hp; i++)
+            // On a loaded machine he may still be settling from the move, or the man may have
+            // stepped off: put beside him again before each of up to five punches.
+            for (int i = 0; i < 5 && o.health >= hp; i++)
             {
+                Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f, o.N[1].pos.z, out string why), why);
+                motor.FaceYaw(90f);
+                PeopleRun.Frames(5);
                 Keys.Down(KeyCode.X);
                 PeopleRun.Frames(2);
                 Keys.Up(KeyCode.X);

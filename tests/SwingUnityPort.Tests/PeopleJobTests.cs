@@ -121,12 +121,16 @@ namespace SwingUnityPort.Tests
             bool on = false;
             for (int i = 0; i < 20 && !(on = SwingCrime.CallIn(500f, 1300f)); i++) PeopleRun.Frames(60);
             Assert.True(on, SwingCrime.Name + " " + SwingOpponentDirector.Live.enemiesEnabled);
-            var o = SwingOpponentDirector.Live.Opponents.First(m => m.crimeMan && m.state == "stand" && !m.Dead);
+            var men = SwingOpponentDirector.Live.Opponents.Where(m => m.crimeMan && !m.Dead).ToList();
+            var o = men.First(m => m.state == "stand");
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
-            float hp = o.health;
+            float Health() => men.Sum(m => m.health);
+            float hp = Health();
+            float[] had = men.Select(m => m.health).ToArray();
             // On a loaded machine he may still be settling from the move, or the man may have
-            // stepped off: put beside him again before each of up to five punches.
-            for (int i = 0; i < 5 && o.health >= hp; i++)
+            // stepped off: put beside him again before each of up to five punches. The blow may
+            // land on the man's mate beside him: it counts too.
+            for (int i = 0; i < 5 && Health() >= hp; i++)
             {
                 Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f, o.N[1].pos.z, out string why), why);
                 motor.FaceYaw(90f);
@@ -136,11 +140,12 @@ namespace SwingUnityPort.Tests
                 Keys.Up(KeyCode.X);
                 PeopleRun.Frames(30);
             }
-            float now = o.health;
-            string state = o.state;
+            float now = Health();
+            var hit = men.Where((m, i) => m.health < had[i]).FirstOrDefault() ?? o;
+            string state = hit.state, seen = string.Join("; ", men.Select(m => m.state + " " + m.health + " at " + (m.N[1].pos - motor.transform.position).magnitude.ToString("0.0")));
             // The fight is called off, so its men don't roam into the other facts.
             SwingCrime.StandDown();
-            Assert.True(now < hp);
+            Assert.True(now < hp, seen);
             Assert.NotEqual("stand", state);
         }
 

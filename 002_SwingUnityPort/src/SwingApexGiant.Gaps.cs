@@ -7,37 +7,38 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingApexGiant : MonoBehaviour
     {
-        // ---- Settings the menu tunes (defaults are the menu's reset values) ----
+        // ---- Settings the menu tunes (defaults are the menu's reset values); the rows' names for
+        // the fields the code reads are joined by the lab's own keys ("character.<row>") ----
         public static float SlamCount = 12f;
-        public static float MeVo = 1f;
+        public static float MeVo { get => SwingFinalVillain.Size; set => SwingFinalVillain.Size = value; }
         public static int GiantSize = 2;
         public static int GiantBodyMode = 0;
-        public static float CatSize = 5f;
-        public static float SnakeSize = 24f;
-        public static float MegPace = 2.6f;
-        public static float MegSwimSpeed = 46f;
-        public static float MegSprintForm = 60f;   // chosen: inside the menu's 15..90 range
-        public static float MegTurn = 1f;
-        public static float BearWolfSize = 5f;
-        public static float HerbSize = 5f;          // chosen: same as the bear/wolf size
-        public static float ElephantSize = 2.6f;
-        public static float GorillaSize = 17.5f;
-        public static float GorillaClimb = 1f;
-        public static float EagleSize = 8f;
-        public static float CrocSize = 5f;
-        public static float CrocCling = 1.4f;
+        public static float CatSize { get => CatScale; set => CatScale = value; }
+        public static float SnakeSize { get => SnakeLength; set => SnakeLength = value; }
+        public static float MegPace { get => SharkScale; set => SharkScale = value; }
+        public static float MegSwimSpeed { get => MegaCruise; set => MegaCruise = value; }
+        public static float MegSprintForm { get => MegaTop; set => MegaTop = value; }
+        public static float MegTurn { get => MegaTurn; set => MegaTurn = value; }
+        public static float BearWolfSize { get => BearScale; set => BearScale = value; }
+        public static float HerbSize { get => WolfScale; set => WolfScale = value; }
+        public static float ElephantSize { get => ElephantScale; set => ElephantScale = value; }
+        public static float GorillaSize { get => ApeScale; set => ApeScale = value; }
+        public static float GorillaClimb { get => ApeClimbK; set => ApeClimbK = value; }
+        public static float EagleSize { get => EagleScale; set => EagleScale = value; }
+        public static float CrocSize { get => CrocScale; set => CrocScale = value; }
+        public static float CrocCling { get => CatClingFor; set => CatClingFor = value; }
         public static float CrocJumps = 1f;
-        public static float SnakeClimb = 0.8f;
-        public static float GiantSnakeClimb = 1f;   // chosen
-        public static float WallPace = 1f;
-        public static float Jump = 1f;
-        public static float CrocSlowSwim = 6.5f;
-        public static float Alive = 24f;
-        public static float GiantTake = 4f;
-        public static float GiantCatch = 1f;        // chosen
-        public static int LionTake = 0;
-        public static float MegalodonCount = 1f;
-        public static float MegalodonSize = 2.5f;
+        public static float SnakeClimb { get => WallLeapK; set => WallLeapK = value; }
+        public static float GiantSnakeClimb { get => SnakeClimbK; set => SnakeClimbK = value; }
+        public static float WallPace { get => PaceK; set => PaceK = value; }
+        public static float Jump { get => LeapK; set => LeapK = value; }
+        public static float CrocSlowSwim { get => CrocSwim; set => CrocSwim = value; }
+        public static float Alive { get => SwingApexBeasts.WildMost; set => SwingApexBeasts.WildMost = Mathf.RoundToInt(value); }
+        public static float GiantTake { get => Toughness; set => Toughness = value; }
+        public static float GiantCatch { get => Stars; set => Stars = Mathf.RoundToInt(value); }
+        public static int LionTake { get => CatKind; set => CatKind = value; }
+        public static float MegalodonCount { get => SwingApexMegalodons.Count; set => SwingApexMegalodons.Count = Mathf.RoundToInt(value); }
+        public static float MegalodonSize { get => SwingApexMegalodons.Scale; set => SwingApexMegalodons.Scale = value; }
         /// <summary>The menu's name for the croc's dive rate (CrocDiveRate).</summary>
         public static float CrocDive { get => CrocDiveRate; set => CrocDiveRate = value; }
         public const float DefCamBack = 1f;         // chosen: a lens's default pull-back factor

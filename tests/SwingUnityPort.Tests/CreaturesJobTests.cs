@@ -44,6 +44,15 @@ namespace SwingUnityPort.Tests
             Vector3 plaza = SwingZooLand.W(0f, 0f, 0f);
             Assert.True(SwingFastTravel.To(motor, plaza.x * 6.76f, plaza.z * 6.76f, out string why), why);
             play.Frames(200);
+            // Escape, up to Settings, down to the SANDBOX page, into its rows, down to "Giant pace"
+            // and one step right: the giant forms' pace the giant's code reads (PaceK) is 1.05.
+            foreach (var k in new[] { KeyCode.Escape, KeyCode.UpArrow, KeyCode.UpArrow, KeyCode.UpArrow, KeyCode.UpArrow, KeyCode.Return,
+                KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.RightArrow,
+                KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow,
+                KeyCode.RightArrow, KeyCode.Backspace, KeyCode.Backspace, KeyCode.Escape })
+                play.Tap(k, 2);
+            Assert.Equal(1.05f, SwingApexGiant.PaceK, 3);
+            Assert.False(SwingPauseMenu.Showing || SwingSettingsMenu.IsOpen, "the pause or settings stayed up");
             // A blast the game sets off breaks the woods' back wall by the wolves' ramp: the wolves
             // start out through the hole (asked after below).
             SwingAircraft.Detonate(SwingZooPlan.W(136f, 0f, SwingZooPlan.WolfV1 - 1f), 6f, false, "car_explode");

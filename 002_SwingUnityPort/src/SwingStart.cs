@@ -15,7 +15,7 @@ namespace Swing.UnityPort
         static readonly string[][] Scene = {
             new[] { "Player", "SwingPlayerMotor", "SwingInput", "SwingPlayerCombatState", "SwingPlayerDamage",
                 "SwingCombat", "SwingWebSystem", "SwingWebThrow", "SwingWebStrike", "SwingAirTricks", "SwingLockOn", "SwingElectricArc",
-                "SwingGunner", "SwingFirePower", "SwingSpeedSurface" },
+                "SwingGunner", "SwingFirePower", "SwingSpeedSurface", "SwingSpinAttack" },
             new[] { "Player/Model", "SwingProceduralRig" },
             new[] { "Main Camera", "SwingCameraRig", "SwingCabinMuffle" },
             new[] { "SwingHomeScreen", "SwingHomeScreen" },

@@ -22,6 +22,8 @@ namespace SwingUnityPort.Tests
             Assert.False(SwingHomeScreen.Active);
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
             Assert.NotNull(motor);
+            // The wall run and the slide ride on him, as the motor and the camera look them up.
+            Assert.NotNull(motor.GetComponent<SwingSpinAttack>());
             Vector3 v = motor.GetComponent<Rigidbody>().linearVelocity;
             // W: he runs across the roof he stood on.
             Assert.True(new Vector3(v.x, 0f, v.z).magnitude > 1f, "horizontal speed " + v);

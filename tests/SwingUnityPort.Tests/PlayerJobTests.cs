@@ -58,11 +58,15 @@ namespace SwingUnityPort.Tests
             play.Tap(KeyCode.Space, 2);
             for (int f = 0; f < 600 && !motor.Climbing; f++) play.Frames(1);
             Assert.True(SwingFastTravel.ToSpot(motor, motor.ClimbContactPoint + motor.ClimbNormal * 2f + Vector3.up * 2f, out string why), why);
-            for (int f = 0; f < 60 && !motor.WebWallRunning; f++) play.Frames(1);
-            Assert.True(motor.WebWallRunning, "no wall run at " + rb.position + ", climbing " + motor.Climbing);
+            // The web's wall run, or his own when the pull brings him in fast (the motor hands it on).
+            var spin = motor.GetComponent<SwingSpinAttack>();
+            Func<bool> onWall = () => motor.WebWallRunning || spin.WallSliding;
+            for (int f = 0; f < 60 && !onWall(); f++) play.Frames(1);
+            Assert.True(onWall(), "no wall run at " + rb.position + ", climbing " + motor.Climbing + ", " + SwingSpinAttack.LastEndReason + " | "
+                + string.Join(" | ", play.Log.Split('\n').Where(l => l.Contains("WALL") || l.Contains("fast travel"))));
             float y1 = rb.position.y;
             play.Frames(20);
-            Assert.True(motor.WebWallRunning && rb.position.y > y1 + 1f, "from " + y1 + " to " + rb.position);
+            Assert.True(onWall() && rb.position.y > y1 + 1f, "from " + y1 + " to " + rb.position + ", " + SwingSpinAttack.LastEndReason);
             UnityEngine.StandIn.Keys.Up(KeyCode.Q);
             play.Frames(90);
             Assert.False(web.HasAnyWeb);

@@ -154,6 +154,16 @@ namespace SwingUnityPort.Tests
                         Frames(60);
                     }
                     if (SwingJobs.Now == j.key) started.Add(j.key);
+                    if (j.key == SwingJobs.GalaKey && SwingJobs.Now == j.key)
+                    {
+                        // The gala ends when he walks away: once its film is over, 10 s past its
+                        // range abandons it with the pause menu's quit.
+                        for (int f = 0; f < 600 && SwingCutscene.Playing; f++) Frames(1);
+                        Assert.True(SwingFastTravel.ToSpot(motor, j.ringAt + new Vector3(400f, 0.5f, 0f), out whyJob), whyJob);
+                        for (int f = 0; f < 800 && SwingJobs.Running; f++) Frames(1);
+                        Assert.False(SwingJobs.Running);
+                        Assert.Matches(@"mission range · THE ROOFTOP GALA: abandoned, \d+ m off \(its range 70 m\) for 10 s: QUIT MISSION", play.Log);
+                    }
                     SwingMissionMenu.DoQuit();
                     Frames(5);
                     Assert.False(SwingJobs.Running);

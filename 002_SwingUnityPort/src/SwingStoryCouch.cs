@@ -14,7 +14,7 @@ namespace Swing.UnityPort
     [DefaultExecutionOrder(72)]
     public sealed class SwingStoryCouch : MonoBehaviour {
 
-        public static bool Running => _it != null && _it._phase != Phase.Idle && _it._phase != Phase.Over;
+        public static bool Running => _it != null && _it._phase != Phase.Idle && _it._phase != Phase.Staged && _it._phase != Phase.Over;
         public static bool Over => _it != null && _it._phase == Phase.Over;
 
         /// 1 when he took the deal, 2 when he turned it down.

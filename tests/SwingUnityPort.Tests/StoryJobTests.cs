@@ -49,13 +49,19 @@ namespace SwingUnityPort.Tests
                 Assert.True(SwingSaveGame.InStory);
                 Assert.Equal(1, SwingStoryOpening.Path);
 
-                // A Slot 2 in the game's own save format, its story at step 21 (the warehouse, after
-                // the couch): DownArrow lights it under Slot 1, Return loads it, and the chapter opens
-                // on its arrival cutscene, under the camera's cutscene lens.
+                // A Slot 2 in the game's own save format, its story at step 20 (the couch): DownArrow
+                // lights it under Slot 1, Return loads it at home, where the Shark Man waits on the
+                // plan's sofa; Q takes both choices (the deal ACCEPTed), and step 21, the warehouse,
+                // opens on its arrival cutscene, under the camera's cutscene lens.
                 File.WriteAllText(Path.Combine(data, "Saves", "slot2.json"), "{ \"version\": 1, \"prefs\": ["
-                    + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 21 } ] }");
-                string third = Run(data, 100, "[SWING] warehouse · out of the car: the floor", "0:RightArrow", "20:Return", "40:DownArrow", "60:Return");
+                    + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 20 } ] }");
+                var couchKeys = new System.Collections.Generic.List<string> { "0:RightArrow", "20:Return", "40:DownArrow", "60:Return" };
+                for (int f = 400; f <= 1300; f += 50) couchKeys.Add(f + ":Q");
+                string third = Run(data, 1300, "[SWING] warehouse · out of the car: the floor", couchKeys.ToArray());
                 Assert.Contains("[SWING] save · loaded Slot 2", third);
+                Assert.Contains("[SWING] couch · he's in: the scene when he's seen the man, or comes up to him", third);
+                Assert.Contains("[SWING] couch · the couch: ACCEPT", third);
+                Assert.Contains("[SWING] story · step 20 → 21", third);
                 Assert.Contains("[SWING] cutscene · the warehouse: arrival over", third);
                 Assert.Contains("[SWING] warehouse · out of the car: the floor", third);
                 // The floor's guards are stood up by the army: its men are made real on their posts.
@@ -65,6 +71,7 @@ namespace SwingUnityPort.Tests
                 var kept = SwingSaveGame.Peek(2);
                 Assert.NotEqual("", kept.savedAt);
                 Assert.Contains(kept.prefs, p => p.k == "swing.story.step" && p.i == 21);
+                Assert.Contains(kept.prefs, p => p.k == SwingStoryCouch.AnswerKey && p.i == 1);
 
                 // Slot 3 at step 22, lit under the warehouse's Slot 2: the trap starts from its step.
                 File.WriteAllText(Path.Combine(data, "Saves", "slot3.json"), "{ \"version\": 1, \"prefs\": ["

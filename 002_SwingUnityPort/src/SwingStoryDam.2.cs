@@ -687,7 +687,7 @@ namespace Swing.UnityPort
                 SwingWeather.TurnTo(0, MorningFor);
         }
 
-        private static bool HeIsHome(Vector3 me)
+        internal static bool HeIsHome(Vector3 me)
         {
             if (!SwingApartment.Ready) return false;
             // The spawn point is divided by 6.76 to reach the same units as his position.

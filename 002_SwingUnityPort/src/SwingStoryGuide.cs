@@ -226,14 +226,6 @@ namespace Swing.UnityPort
 
         // ---------------------------------------------------------------- running the steps
 
-        /// <summary>He's in his flat: on its floor, near where the flat puts him.</summary>
-        static bool HeIsHome(Vector3 me)
-        {
-            if (!SwingApartment.Ready) return false;
-            Vector3 sp = SwingApartment.SpawnSource / 6.76f;
-            return Mathf.Abs(me.y - sp.y) < 2.2f && new Vector2(me.x - sp.x, me.z - sp.z).magnitude < 9f;
-        }
-
         void Update()
         {
             if (!InStory || SwingHomeScreen.Active) return;
@@ -278,7 +270,7 @@ namespace Swing.UnityPort
             {
                 if (fresh) SwingStoryCouch.Stage();
                 // Home, on his flat's floor: the scene staged ahead of him begins.
-                else if (!SwingStoryCouch.Running && !SwingStoryCouch.Over && HeIsHome(me)) SwingStoryCouch.Begin();
+                else if (!SwingStoryCouch.Running && !SwingStoryCouch.Over && SwingStoryDam.HeIsHome(me)) SwingStoryCouch.Begin();
                 if (SwingStoryCouch.Over) next = Warehouse;
                 _line = SwingStoryCouch.Running ? null : "GO HOME";
             }

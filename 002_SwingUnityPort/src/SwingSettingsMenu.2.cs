@@ -53,12 +53,12 @@ namespace Swing.UnityPort
                 SelectCharacter(0);
                 jumpBoost = 2.5f;
                 animalBurstEnabled = true;
-                animalSpeedMaxTime = 1f;
-                animalSpeedBoost = 2.5f;
-                animalSpeedGraceTime = 1.45f;
-                animalSpawnRate = 2f;
-                animalMaxCount = 6f;
-                animalSlamBurstCount = 80f;
+                animalSpeedMaxTime = 2.5f;
+                animalSpeedBoost = 1.45f;
+                animalSpeedGraceTime = 2f;
+                animalSpawnRate = 6f;
+                animalMaxCount = 80f;
+                animalSlamBurstCount = 12f;
                 SwingApexGiant.SlamCount = 12f;
                 SwingApexGiant.MeVo = 1f;
                 SwingApexGiant.GiantSize = 2;

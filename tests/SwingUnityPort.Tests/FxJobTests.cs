@@ -48,6 +48,16 @@ namespace SwingUnityPort.Tests
                 int gore = ParticlesNear(at);
                 _out.WriteLine("particles near " + near0 + " → glass " + glass + " → sparks " + sparks + " → blast " + blast + " → gore " + gore);
                 Assert.True(glass > near0 && sparks > glass && blast > sparks && gore > blast);
+
+                // and where the game asks itself: his grenade's blast, away from the points above
+                Vector3 off = at + Camera.main.transform.right * 30f;
+                int before = ParticlesNear(off);
+                var g = SwingGrenade.Make();
+                g.transform.position = off;
+                g.Arm(null);
+                for (int f = 0; f < 400 && !play.Log.Contains("his grenade went off"); f++) play.Frames(1);
+                Assert.Contains("his grenade went off", play.Log);
+                Assert.True(ParticlesNear(off) > before, "particles by the grenade " + before + " → " + ParticlesNear(off));
                 text = play.Log;
             }
             foreach (string line in text.Split('\n'))

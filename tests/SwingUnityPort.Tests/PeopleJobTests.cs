@@ -113,8 +113,8 @@ namespace SwingUnityPort.Tests
         public void HisPunchFellsAManOfAGangFight()
         {
             // Past the swoop in, a gang fight called in as the tutorial calls it, again every
-            // second till one is: its men stand idle, not on guard. He is put a metre west of
-            // one, facing him, and X punches.
+            // second till one is: its men stand idle, not on guard. He is put a metre off one,
+            // facing him, and X punches.
             PeopleRun.Frames(60);
             SwingCrime.StandDown();
             typeof(SwingCrime).GetField("NextKind", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, "GANG FIGHT");
@@ -124,25 +124,29 @@ namespace SwingUnityPort.Tests
             var men = SwingOpponentDirector.Live.Opponents.Where(m => m.crimeMan && !m.Dead).ToList();
             var o = men.First(m => m.state == "stand");
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            var combat = motor.GetComponent<SwingCombat>();
             float Health() => men.Sum(m => m.health);
             float hp = Health();
             float[] had = men.Select(m => m.health).ToArray();
-            // On a loaded machine he may still be settling from the move, or the man may have
-            // stepped off: put beside him again before each of up to five punches. The blow may
-            // land on the man's mate beside him: it counts too.
-            for (int i = 0; i < 5 && Health() >= hp; i++)
+            // He may still be settling from the move, the man may have stepped off, or a parked
+            // car may stand on that side (he'd be put on its roof): before each of up to eight
+            // punches he is put a metre off him again, each time on the next side round him,
+            // facing him. The blow may land on the man's mate beside him: it counts too.
+            for (int i = 0; i < 8 && Health() >= hp; i++)
             {
-                Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f, o.N[1].pos.z, out string why), why);
-                motor.FaceYaw(90f);
+                float yaw = 90f * i, r = yaw * Mathf.Deg2Rad;
+                Assert.True(SwingFastTravel.To(motor, o.N[1].pos.x - 6.76f * Mathf.Sin(r), o.N[1].pos.z - 6.76f * Mathf.Cos(r), out string why), why);
+                motor.FaceYaw(yaw);
                 PeopleRun.Frames(5);
+                // X is held till his swing starts (it is read on a physics step).
                 Keys.Down(KeyCode.X);
-                PeopleRun.Frames(2);
+                for (int f = 0; f < 10 && !combat.Active; f++) PeopleRun.Frames(1);
                 Keys.Up(KeyCode.X);
                 PeopleRun.Frames(30);
             }
             float now = Health();
             var hit = men.Where((m, i) => m.health < had[i]).FirstOrDefault() ?? o;
-            string state = hit.state, seen = string.Join("; ", men.Select(m => m.state + " " + m.health + " at " + (m.N[1].pos - motor.transform.position).magnitude.ToString("0.0")));
+            string state = hit.state, seen = "time ×" + Time.timeScale + ", " + string.Join("; ", men.Select(m => m.state + " " + m.health + " at " + (m.N[1].pos / 6.76f - motor.transform.position).ToString("F1")));
             // The fight is called off, so its men don't roam into the other facts.
             SwingCrime.StandDown();
             Assert.True(now < hp, seen);

@@ -59,6 +59,8 @@ namespace SwingUnityPort.Tests
                 for (int f = 400; f <= 1300; f += 50) couchKeys.Add(f + ":Q");
                 string third = Run(data, 1300, "[SWING] warehouse · out of the car: the floor", couchKeys.ToArray());
                 Assert.Contains("[SWING] save · loaded Slot 2", third);
+                // The plan's pane in his flat's wall is the window the Shark Man leaves by.
+                Assert.Contains("the set dark, the window found", third);
                 Assert.Contains("[SWING] couch · he's in: the scene when he's seen the man, or comes up to him", third);
                 Assert.Contains("[SWING] couch · the couch: ACCEPT", third);
                 Assert.Contains("[SWING] story · step 20 → 21", third);

@@ -354,7 +354,7 @@ namespace Swing.UnityPort
             };
         }
         // Sits a man at a table, sunk into the chair and held in the sitting pose.
-        private Diner SitDown(SwingActor a, int ti, float s, bool him)
+        private Diner SitDown(SwingActor a, int ti, float s, bool man)
         {
             Vector3 floor = W(Tables[ti].x + s * ChairOut, 0f, Tables[ti].z);
             // Placed Sink below the floor and turned to face across the table.
@@ -363,12 +363,12 @@ namespace Swing.UnityPort
             a.ghost = false;
             a.keepHeight = true;
             a.LookAway(0f);
-            Diner d = new Diner { a = a, floorFeet = floor, table = ti, side = s, him = him, seated = true, sunk = true };
+            Diner d = new Diner { a = a, floorFeet = floor, table = ti, side = s, him = a == _target, wrongMan = man && a != _target, woman = !man, seated = true, sunk = true };
             d.seat = new SwingStoreFire.Puppet(a) { calm = true, noFloor = true };
             SwingStoreFire.Pose pose = SitPose(Sink);
             d.seat.Hold(pose);
             // Only those not marked him get the down handler.
-            if (!him) a.onDown = x => DinerDown(d);
+            if (!d.him) a.onDown = x => DinerDown(d);
             _diners.Add(d);
             return d;
         }
@@ -410,7 +410,7 @@ namespace Swing.UnityPort
             }
             _targetAboard = false;
             SeatEmpty();
-            // Shark keeps the sides as they are; any other side swaps which diners are marked him
+            // Shark keeps the sides as they are; any other side swaps which diners are men
             // and which drinks they get.
             bool swapped = side != SwingSides.Side.Shark;
             _hisSeat = SitDown(_target, _planHis, _planSide, true);

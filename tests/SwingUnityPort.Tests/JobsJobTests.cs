@@ -154,6 +154,27 @@ namespace SwingUnityPort.Tests
                         Frames(60);
                     }
                     if (SwingJobs.Now == j.key) started.Add(j.key);
+                    if (j.key == SwingJobs.SniperKey && SwingJobs.Now == j.key)
+                    {
+                        // The sniper passes when his target goes down: once its film is over, put 4 m
+                        // short of him in the look from the nest, V's web strike downs him.
+                        for (int f = 0; f < 600 && SwingCutscene.Playing; f++) Frames(1);
+                        Frames(5);
+                        var target = (SwingActor)Field(UnityEngine.Object.FindFirstObjectByType<SwingJobSniper>(), "_target");
+                        Vector3 ahead = Camera.main.transform.forward;
+                        ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
+                        Assert.True(SwingFastTravel.ToSpot(motor, target.Feet - ahead * 4f + Vector3.up * 0.5f, out whyJob), whyJob);
+                        Frames(10);
+                        for (int f = 0; f < 120 && !motor.Grounded; f++) Frames(1);
+                        for (int i = 0; i < 4 && SwingJobs.Running; i++)
+                        {
+                            Tap(KeyCode.V);
+                            Frames(12);
+                        }
+                        Assert.False(SwingJobs.Running);
+                        Assert.Matches(@"\[SWING\] actor · The sniper's target (reeled in|thrown) by a web, down", play.Log);
+                        Assert.Matches(@"job · the sniper: passed, the target's down, after the alarm", play.Log);
+                    }
                     if (j.key == SwingJobs.GalaKey && SwingJobs.Now == j.key)
                     {
                         // The gala ends when he walks away: once its film is over, 10 s past its

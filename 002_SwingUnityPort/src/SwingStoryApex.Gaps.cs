@@ -116,9 +116,9 @@ namespace Swing.UnityPort
         private SwingActor damMan;
         private static Vector3 DamLedge => SwingDam.SpillwayShore; // chosen: the ledge is taken as the spillway shore
         private int _from;
-        private const string SeaKey = "swing.apex.sea"; // chosen: PlayerPrefs key of the sea checkpoint
+        private const string SeaKey = "swing.story.apex.sea"; // the sea checkpoint, as the save carries it
         public static bool StreetFromY;
-        private const string StreetKey = "swing.apex.street"; // chosen: PlayerPrefs key of the street checkpoint
+        private const string StreetKey = "swing.story.apex.street"; // the street checkpoint, as the save carries it
         private float _perchAt;
         private int _perched;
         private Vector3 perch;

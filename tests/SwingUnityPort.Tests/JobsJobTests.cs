@@ -189,7 +189,7 @@ namespace SwingUnityPort.Tests
                     Frames(5);
                     Assert.False(SwingJobs.Running);
                 }
-                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.TowerKey }, started);
+                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.TurnKey, SwingJobs.TowerKey }, started);
                 Assert.DoesNotContain("SwingApexGiant.TowerApe", play.Log);
 
                 // News 6: near its truck the truck parks with its ring; in the ring T takes the job

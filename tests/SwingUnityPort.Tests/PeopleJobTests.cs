@@ -128,8 +128,8 @@ namespace SwingUnityPort.Tests
             float Health() => men.Sum(m => m.health);
             float hp = Health();
             float[] had = men.Select(m => m.health).ToArray();
-            // He may still be settling from the move, the man may have stepped off, or a parked
-            // car may stand on that side (he'd be put on its roof): before each of up to eight
+            // He may still be settling from the move, the man may have stepped off, or something
+            // may stand on that side and lift him out of reach: before each of up to eight
             // punches he is put a metre off him again, each time on the next side round him,
             // facing him. The blow may land on the man's mate beside him: it counts too.
             for (int i = 0; i < 8 && Health() >= hp; i++)

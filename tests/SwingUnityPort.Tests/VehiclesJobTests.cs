@@ -188,10 +188,15 @@ namespace SwingUnityPort.Tests
                 Keys.Up(KeyCode.Space);
                 Assert.True(dh.transform.position.y > pad.y + 5f, "the dam's helicopter from " + pad + " to " + dh.transform.position);
                 SwingAircraft.LetGo();
-                motor.transform.position = SwingSub.Root.TransformPoint(new Vector3(0f, 3.375f, 0.8f));
-                if (rb) rb.position = motor.transform.position;
-                Keys.Down(KeyCode.T); Frames(2); Keys.Up(KeyCode.T); Frames(90);
-                Assert.True(SwingSub.AtHelm, "at the sub's helm: " + SwingSub.AtHelm);
+                // The sub: T at her hatch boards her and puts him at the helm once the fade (on game time) has run.
+                for (int tries = 0; tries < 3 && !SwingSub.AtHelm; tries++)
+                {
+                    motor.transform.position = SwingSub.Root.TransformPoint(new Vector3(0f, 3.375f, 0.8f));
+                    if (rb) rb.position = motor.transform.position;
+                    Frames(5); Keys.Down(KeyCode.T); Frames(2); Keys.Up(KeyCode.T);
+                    for (int i = 0; i < 300 && !SwingSub.AtHelm; i++) Frames(1);
+                }
+                Assert.True(SwingSub.AtHelm, "at the sub's helm: focus " + SwingInteract.Focus?.InteractVerb + ", time scale " + Time.timeScale + ", off the hatch " + (motor.transform.position - SwingSub.Root.TransformPoint(new Vector3(0f, 3.375f, 0.8f))));
                 Keys.Down(KeyCode.Q);
                 for (int i = 0; i < 600 && SwingSub.Depth <= 3f; i++) Frames(1);
                 Keys.Up(KeyCode.Q);

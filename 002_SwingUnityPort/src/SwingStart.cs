@@ -92,7 +92,7 @@ namespace Swing.UnityPort
         /// Fills a component's empty scene fields (public, or marked SerializeField) that hold a
         /// component: the one of that type on its own object, else on any of the start's objects;
         /// a Camera is the main camera's. Fields that name an object come from Links; an empty
-        /// material is a blank placeholder.
+        /// material, or list of them, is a blank placeholder.
         static void Link(Component c, List<(string name, GameObject go)> made, List<Component> parts)
         {
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -102,6 +102,10 @@ namespace Swing.UnityPort
                 // Art the scene gave and no file holds: a blank placeholder material.
                 if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null)
                     f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
+                // An empty list of them likewise, a slot each: the city's facade walls take four,
+                // one for each of SwingTimeOfDay's facade colours.
+                if (f.FieldType == typeof(Material[]) && !(f.GetValue(c) is Material[] list && list.Length > 0))
+                    f.SetValue(c, Array.ConvertAll(new[] { 0, 1, 2, 3 }, i => new Material(Shader.Find("Standard")) { name = f.Name + i }));
                 if (!typeof(Component).IsAssignableFrom(f.FieldType) || f.GetValue(c) as UnityEngine.Object != null) continue;
                 Component v = null;
                 if (f.FieldType == typeof(Transform))

@@ -22,12 +22,13 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] waterfront · ", log);
             Assert.True(SwingOcean.IsLand(SwingShoreline.EastEdge(0f) - 5f, 0f) && !SwingOcean.IsLand(SwingShoreline.EastEdge(0f) + 5f, 0f));
 
-            // A facade window struck from outside breaks, and is open when struck again.
+            // A facade window of a block's tower (walled in the city's building materials) struck from outside
+            // breaks, and is open when struck again.
             bool broke = false;
             foreach (SwingFacadeWindows f in UnityEngine.Object.FindObjectsByType<SwingFacadeWindows>(FindObjectsSortMode.None))
             {
                 Collider col = f.GetComponent<Collider>();
-                if (col == null) continue;
+                if (col == null || !f.name.StartsWith("Tower_")) continue;
                 Bounds b = col.bounds;
                 for (float y = b.min.y + 2f; y < b.max.y && !broke; y += 1.3f)
                     for (float t = 0.1f; t < 0.9f && !broke; t += 0.07f)

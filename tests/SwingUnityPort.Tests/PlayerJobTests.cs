@@ -14,11 +14,12 @@ namespace SwingUnityPort.Tests
         public void InSandboxWMovesHimAndSpaceJumps()
         {
             if (Apart.Ran(this)) return;
-            // Return takes the first card, SANDBOX. After the 2.2 s swoop A takes him aside, past
-            // the roof's water tank, then W is held, and Space is pressed while he runs.
+            // Return takes the first card, SANDBOX. After the 2.2 s swoop D takes him aside, right
+            // of the roof's water tank, then W is held, a touch of A turns him back toward the tower
+            // ahead, and Space is pressed while he runs at the roof's edge.
             using var play = new Play();
             play.ToCards();
-            play.Keys(315, "0:Return", "150:A:60", "220:W:100", "310:Space");
+            play.Keys(315, "0:Return", "150:D:25", "180:W:140", "262:A:20", "310:Space");
             Assert.False(SwingHomeScreen.Active);
             var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
             Assert.NotNull(motor);
@@ -52,8 +53,11 @@ namespace SwingUnityPort.Tests
                 rise = Mathf.Max(rise, rb.linearVelocity.y);
             }
             Assert.True(fallAtShot < -10f && rise > fallAtShot + 20f, "falling " + fallAtShot + " at the shot, then " + rise);
-            // W held on the line, he runs to the building under the catch and climbs it. Set 2 m off
-            // that wall in the air, the line pulls him back to it and W runs him up it.
+            // W held on the line, the pull runs him up the face of the building under the catch and
+            // leaves him hanging 30 m over its roof's edge; the waits for him to stand, then Space,
+            // then for a climb end at their bounds. No climb is taken, so ClimbContactPoint is still zero and he
+            // is set 2 m up at the city's middle: the line pulls him from there onto a tower's wall,
+            // and W runs him up it.
             for (int f = 0; f < 200 && !(motor.Grounded && rb.linearVelocity.magnitude < 1f); f++) play.Frames(1);
             play.Tap(KeyCode.Space, 2);
             for (int f = 0; f < 600 && !motor.Climbing; f++) play.Frames(1);

@@ -54,10 +54,10 @@ namespace SwingUnityPort.Tests
             }
             Assert.True(fallAtShot < -10f && rise > fallAtShot + 20f, "falling " + fallAtShot + " at the shot, then " + rise);
             // W held on the line, the pull runs him up the face of the building under the catch and
-            // leaves him hanging 30 m over its roof's edge; the waits for him to stand, then Space,
-            // then for a climb end at their bounds. No climb is taken, so ClimbContactPoint is still zero and he
-            // is set 2 m up at the city's middle: the line pulls him from there onto a tower's wall,
-            // and W runs him up it.
+            // leaves him hanging 30 m over its roof's edge, so the waits below (for him to stand,
+            // Space, a climb) run to their bounds. No climb is taken: ClimbContactPoint is still zero
+            // and he is set 2 m up at the city's middle, the line pulls him from there onto a
+            // tower's wall, and W runs him up it.
             for (int f = 0; f < 200 && !(motor.Grounded && rb.linearVelocity.magnitude < 1f); f++) play.Frames(1);
             play.Tap(KeyCode.Space, 2);
             for (int f = 0; f < 600 && !motor.Climbing; f++) play.Frames(1);

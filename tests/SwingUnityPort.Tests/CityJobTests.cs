@@ -87,6 +87,8 @@ namespace SwingUnityPort.Tests
             Vector3 way = door.Middle - lift.transform.position;
             way = Mathf.Abs(way.x) > Mathf.Abs(way.z) ? new Vector3(Mathf.Sign(way.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(way.z));
             Assert.True(Physics.Raycast(door.Middle + way * 4f, -way, out RaycastHit seen, 8f) && seen.transform.IsChildOf(door.transform));
+            // One storey up, over the street door, his flat's outer wall stands whole.
+            Assert.True(Physics.Raycast(door.Middle + Vector3.up * (lift.transform.position.y - ground) + way * 4f, -way, out RaycastHit wall, 5f), "a hole in his flat's wall");
             door.Interact();
             play.Frames(60);
             Assert.True(!Physics.Raycast(door.Middle + way * 4f, -way, out seen, 8f) || !seen.transform.IsChildOf(door.transform), "the street door's leaf still stands in the way");

@@ -146,7 +146,9 @@ namespace SwingUnityPort.Tests
                 {
                     if (j.key == SwingJobs.BusKey || j.ringAt == Vector3.zero) continue;
                     for (int f = 0; f < 1200 && SwingCutscene.Playing; f++) Frames(1);
-                    Assert.True(SwingFastTravel.ToSpot(motor, j.ringAt + Vector3.up * 0.1f, out string whyJob), whyJob);
+                    // The turn's ring, at the bridge's city end, is taken from the avenue's ground there.
+                    Assert.True(j.key == SwingJobs.TurnKey ? SwingFastTravel.To(motor, j.ringAt.x * 6.76f, j.ringAt.z * 6.76f, out string whyJob)
+                        : SwingFastTravel.ToSpot(motor, j.ringAt + Vector3.up * 0.1f, out whyJob), whyJob);
                     Frames(20);
                     for (int i = 0; i < 10 && SwingJobs.Now != j.key; i++)
                     {

@@ -21,6 +21,15 @@ namespace Swing.UnityPort
 
         public static bool Ready => _it != null;
 
+        /// <summary>The plant: its block's centre on the ground, in the world; the grid goes out from here.</summary>
+        public static Vector3 Plant => _o;
+
+        /// <summary>
+        /// The turbine hall's door, 3 m out from the middle of its end wall, facing the block's near
+        /// end: the job's ring, and where Y works the plant.
+        /// </summary>
+        public static Vector3 Door => _o + new Vector3((HallX0 + HallX1) * 0.5f, 0f, -HallZ - 3f);
+
         /// <summary>The intake's water face, in the world.</summary>
         private static float Face => _o.y + WaterDepth;
 

@@ -191,7 +191,7 @@ namespace SwingUnityPort.Tests
                     Frames(5);
                     Assert.False(SwingJobs.Running);
                 }
-                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.TurnKey, SwingJobs.TowerKey }, started);
+                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.PowerKey, SwingJobs.TurnKey, SwingJobs.TowerKey }, started);
                 Assert.DoesNotContain("SwingApexGiant.TowerApe", play.Log);
 
                 // News 6: near its truck the truck parks with its ring; in the ring T takes the job
@@ -231,6 +231,55 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] ring run · start", log);
             Assert.Contains("[SWING] rooftop run · finish", log);
             Assert.Contains("[SWING] store fire · the three are in", log);
+        }
+
+        [Fact]
+        public void ThePowerJobPutsTheCityOutAndBringsItBackAndTheTurnOpens()
+        {
+            if (Apart.Ran(this)) return;
+            // A story slot in the game's own save format: after the dam, the lair's card seen, the
+            // other nine jobs the turn waits on ended.
+            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "Saves"));
+            string prefs = "{ \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 100 }, "
+                + "{ \"k\": \"swing.story.lair\", \"t\": \"i\", \"i\": 3 }, { \"k\": \"swing.job.told\", \"t\": \"i\", \"i\": 1 }";
+            foreach (string k in new[] { SwingJobs.BankKey, SwingJobs.NewsKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey,
+                                         SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.BusKey })
+                prefs += ", { \"k\": \"" + k + "\", \"t\": \"i\", \"i\": 1 }";
+            File.WriteAllText(Path.Combine(data, "Saves", "slot1.json"), "{ \"version\": 1, \"prefs\": [ " + prefs + " ] }");
+            using (var play = new Play(data))
+            {
+                play.ToCards();
+                play.Keys(60, "0:RightArrow", "20:Return", "40:Return");
+                for (int f = 0; f < 900 && !play.Log.Contains("[SWING] save · loaded Slot 1"); f++) Frames(1);
+                Frames(60);
+                Assert.True(SwingJobs.Reached);
+                Assert.False(SwingJobs.TurnOpen);
+
+                // T in its ring at the plant takes it: the city goes dark out from the plant, the sky's glow with it.
+                SwingJobs.Job power = null;
+                foreach (var j in SwingJobs.All) if (j.key == SwingJobs.PowerKey) power = j;
+                Assert.NotEqual(Vector3.zero, power.ringAt);
+                var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+                Assert.True(SwingFastTravel.ToSpot(motor, power.ringAt + Vector3.up * 0.1f, out string why), why);
+                Frames(20);
+                Tap(KeyCode.T);
+                Assert.Equal(SwingJobs.PowerKey, SwingJobs.Now);
+                for (int f = 0; f < 900 && SwingJobPowerGrid.Dark < 1f; f++) Frames(1);
+                Assert.True(SwingJobPowerGrid.DarkAt(SwingJobPowerSet.Plant + Vector3.up));
+                Assert.Equal(0f, Shader.GetGlobalVector(Shader.PropertyToID("_SkyCityGlow")).x);
+
+                // Y at the plant brings it back, and the ending the turn waits for is kept.
+                Tap(KeyCode.Y);
+                for (int f = 0; f < 4000 && SwingJobs.Running; f++) Frames(1);
+                Assert.False(SwingJobPowerGrid.Live);
+                Assert.True(Shader.GetGlobalVector(Shader.PropertyToID("_SkyCityGlow")).x > 0f);
+                Assert.Equal(1, SwingJobs.Ending(SwingJobs.PowerKey));
+                Assert.True(SwingJobs.TurnOpen);
+                Assert.Contains("[SWING] grid · every light back", play.Log);
+                Assert.Contains("[SWING] jobs · swing.job.power: done, ending 1", play.Log);
+            }
+            Directory.Delete(data, true);
         }
     }
 }

@@ -807,10 +807,7 @@ namespace Swing.UnityPort
             // Economy is gun targets over rounds spent, capped at 1: 20 targets for 25 rounds is
             // 0.8.
             float economy = Mathf.Clamp01((float)conventional / shots);
-            // Quality weighs 70 percent and economy 30: 0.9 and 0.8 give 10000 × (0.63 + 0.24) =
-            // 8700, rank S.
-            _score = Mathf.RoundToInt(10000f * (0.7f * quality + 0.3f * economy));
-            _rank = _score >= 8600 ? "S" : _score >= 7200 ? "A" : _score >= 5600 ? "B" : _score >= 4000 ? "C" : "D";
+            _score = LessonScore(quality, economy, out _rank);
             _best = PlayerPrefs.GetFloat(BestLessonKey, 0f);
             // The lesson keeps the higher score; the first run beats zero when it scores above it.
             _newBest = _score > _best;
@@ -828,6 +825,16 @@ namespace Swing.UnityPort
             Debug.Log(string.Format("[SWING] range · lesson done: {0}/{1} hit with {2} rounds ({3:0}%), ",
                 _hits, possible, shots, _accuracy * 100f) + string.Format("quality {0:0.00}, score {1} rank {2}, {3:0.0} s", quality, _score, _rank, _houseTime));
             ToResults();
+        }
+
+        /// <summary>A lesson's score and rank from its hit quality and its economy (the sniper lesson's too).</summary>
+        public static int LessonScore(float quality, float economy, out string rank)
+        {
+            // Quality weighs 70 percent and economy 30: 0.9 and 0.8 give 10000 × (0.63 + 0.24) =
+            // 8700, rank S.
+            int score = Mathf.RoundToInt(10000f * (0.7f * quality + 0.3f * economy));
+            rank = score >= 8600 ? "S" : score >= 7200 ? "A" : score >= 5600 ? "B" : score >= 4000 ? "C" : "D";
+            return score;
         }
 
         // ==================================================================== RESULTS

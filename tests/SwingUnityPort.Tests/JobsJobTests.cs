@@ -232,5 +232,55 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] rooftop run · finish", log);
             Assert.Contains("[SWING] store fire · the three are in", log);
         }
+
+        [Fact]
+        public void SniperLessonFromTheNestScoresAndTheMapShowsTheBest()
+        {
+            if (Apart.Ran(this)) return;
+            using (var play = new Play())
+            {
+                play.ToCards();
+                Tap(KeyCode.Return);
+                Frames(120);
+                var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+                var gun = motor.GetComponent<SwingGunner>();
+                var rig = UnityEngine.Object.FindFirstObjectByType<SwingCameraRig>();
+
+                // At the nest (where the map's SNIPER LESSON takes him) Y starts the lesson: rooms
+                // open in a tower in view, a man in each.
+                Assert.True(SwingFastTravel.ToSpot(motor, SwingOverwatch.Nest.Value + Vector3.up * 0.1f, out string why), why);
+                Frames(20);
+                Tap(KeyCode.Y);
+                Assert.True(SwingOverwatch.Running);
+                Assert.Contains("[SWING] real cells · 3 windows opened on", play.Log);
+                var men = new System.Collections.Generic.List<SwingRangeTarget>();
+                foreach (var t in SwingRangeTarget.All)
+                    if (t.Up && t.transform.parent.GetComponent<SwingFacadeWindows>() != null) men.Add(t);
+                Assert.Equal(3, men.Count);
+
+                // Through the scope (middle mouse) he holds over each man by the round's drop and fires.
+                foreach (var man in men)
+                    for (int shot = 0; shot < 3 && man.Up; shot++)
+                    {
+                        for (int i = 0; i < 4 && !gun.Scoped; i++) Tap(KeyCode.Mouse2);
+                        for (int i = 0; i < 2; i++)
+                        {
+                            Vector3 eye = Camera.main.transform.position;
+                            float flight = (man.Centre - eye).magnitude / gun.sniperBulletSpeed;
+                            Vector3 aim = man.Centre + Vector3.up * (0.5f * gun.dropGravity * flight * flight) - eye;
+                            rig.SnapLook(Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg, Mathf.Asin(aim.normalized.y) * Mathf.Rad2Deg);
+                            Frames(5);
+                        }
+                        Tap(KeyCode.Mouse0);
+                        for (int f = 0; f < 900 && SwingBulletCam.Active; f++) Frames(1);
+                        Frames(60);
+                    }
+                Frames(10);
+                Assert.False(SwingOverwatch.Running);
+                var done = System.Text.RegularExpressions.Regex.Match(play.Log, @"\[SWING\] sniper lesson · done: 3/3 hit with \d+ rounds .* score (\d+) rank");
+                Assert.True(done.Success, play.Log.Substring(play.Log.LastIndexOf("sniper lesson")));
+                Assert.Equal("best " + done.Groups[1].Value, SwingOverwatch.BestText);
+            }
+        }
     }
 }

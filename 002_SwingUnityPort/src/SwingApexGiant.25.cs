@@ -504,6 +504,7 @@ namespace Swing.UnityPort
             private void Draw(float scale = 1f)
             {
                 if (_root == null) { return; }
+                _vis = scale; // its shadow and wake show as much of it as is drawn
                 _root.SetPositionAndRotation(_dp, _rot);
                 _root.localScale = Vector3.one * (_S * scale);
                 SwingSharkBody.Swim(_pieces, _jaw, _ph, _swim, _bend, _wave);

@@ -408,11 +408,20 @@ namespace Swing.UnityPort
 
         public sealed partial class SeaMega
         {
-            public float BackDepth;
-            public float Harm01;
-            public float RiseMost;
-            public Vector3 TopPoint;
-            public bool Up;
+            /// How deep its back is under the surface.
+            public float BackDepth => Top(_p) - (_p.y + Back * _S);
+            /// How much of its bar is filled (0 to 1), as the tower ape's.
+            public float Harm01 => HarmMost > 0f ? Mathf.Clamp01(_harm / HarmMost) : 0f;
+            // The fins' attack is held to -10..RiseMost degrees, the same either way.
+            private const float RiseMost = 10f;
+            /// The sea's surface over its middle.
+            public Vector3 TopPoint => new Vector3(_p.x, Top(_p), _p.z);
+            /// Up where he can hit it: in the air, or its back so near the surface that it leaves
+            /// the surface wake (Wake's depth under BwFat).
+            public bool Up => !_dead && (mode == Mode.Air || BackDepth < BwFat);
+            // Its back over its middle, in sizes: the swim keeps the middle at least 0.62 sizes
+            // under the surface (SwimTo), so the back stays in the water.
+            private const float Back = 0.62f;
             public float _H;
             public float _L;
             public float _S;
@@ -422,7 +431,7 @@ namespace Swing.UnityPort
             public bool _beaten;
             public float _bend;
             public float _bendV;
-            public float _biteT;
+            public float _biteT = -1f;
             public Vector3 _bloodAt;
             public bool _bloodOn;
             public Vector4 _bloodSet;
@@ -435,8 +444,8 @@ namespace Swing.UnityPort
             public float _deadT;
             public Vector3 _dp;
             public float _flinchSide;
-            public float _flinchT;
-            public float[] _gill;
+            public float _flinchT = -1f;
+            public float[] _gill = new float[5];
             public SwingGoreBody _gore;
             public float _harm;
             public float _harmAny;
@@ -449,23 +458,23 @@ namespace Swing.UnityPort
             public float _jawOut;
             public float _jawV;
             public SwingContact.Part[] _jaws;
-            public MaterialPropertyBlock _jmpb;
+            public MaterialPropertyBlock _jmpb = new MaterialPropertyBlock();
             public float _modeT;
             public float _now;
             public bool _outYet;
             public Vector3 _p;
-            public float[] _pa;
-            public float[] _pd;
+            public float[] _pa = new float[2];
+            public float[] _pd = new float[2];
             public float _ph;
             public float _pitchRate;
-            public float _pourFor;
+            public float _pourFor = -1f;
             public float _pourRoarAt;
-            public float[] _ps;
+            public float[] _ps = new float[2];
             public bool _ridden;
             public float _rideAt;
             public float _rollAmp;
             public float _rollSide;
-            public float _rollT;
+            public float _rollT = -1f;
             public Quaternion _rot;
             public float _s;
             public Vector4 _shadowSet;
@@ -962,10 +971,15 @@ namespace Swing.UnityPort
                 m._s = along;
                 m._depth = depth;
                 m._S = Size;
-                m._L = 6f * Size;          // chosen: about 19 m at the default size
-                m._H = 0.2f * m._L;        // chosen
+                m._L = 7.15f * Size;       // the megalodon's mesh is 7.15 long (his megalodon form's length)
+                m._H = BwFat * Size;       // and as high as his form's (Height)
                 m._root = new GameObject("The man's megalodon (THE SEA)").transform;
                 if (set != null) m._root.SetParent(set, true);
+                // Its look is the megalodons' own, built once from the shark's; its skin a copy of
+                // that mesh (as the take's drawer keeps).
+                if (SwingApexMegalodons.Look(out m._body, out m._jawMesh, out m._bodyMat, out m._jawMat))
+                    m._skin = new MegaSkin(m._body);
+                m.MakeGore();
                 Vector3 at = entry ?? m.PathAt(along);
                 at.y = SwingOpenSea.SeaLevel - depth;
                 m._p = at;
@@ -1061,6 +1075,12 @@ namespace Swing.UnityPort
 
             public void Dispose()
             {
+                ShadowOff();
+                BloodOff();
+                if (_gore != null) _gore.Dispose();
+                _gore = null;
+                if (_skin != null && _skin.mesh != null) UnityEngine.Object.Destroy(_skin.mesh);
+                _skin = null;
                 if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
                 _root = null;
                 _dead = true;
@@ -1733,6 +1753,39 @@ namespace Swing.UnityPort
         public sealed partial class SeaMega
         {
             private Transform[] _pieces;   // the rig's pieces when it is built from SwingSharkBody (none: drawn whole)
+            private readonly MaterialPropertyBlock _mpb = new MaterialPropertyBlock();
+
+            /// Its body for blows, as his megalodon form's (MegaGore): the shark plan at its
+            /// length and weight, its joints on the drawn pose. It takes blows only while it is up
+            /// or ridden and alive; a blow fills its bar as the tower ape's do (TowerApe.Gore).
+            private void MakeGore()
+            {
+                float kg = 1100f * _S * _S * _S;
+                var g = new SwingGoreBody(SwingBodyPlan.Shark("the man's megalodon", _L, kg), _root, "the man's megalodon", -1f)
+                {
+                    corpseStays = true,
+                    cheap = false
+                };
+                g.Takes = () => !_dead && (Up || _ridden);
+                g.ReadNodes = n =>
+                {
+                    for (int i = 0; i < n.Length && i < MegaJointAt.Length; i++) n[i] = _dp + _rot * (MegaJointAt[i] * _L);
+                };
+                g.GroundAt = q => Bed(q);
+                g.WaterAt = q => new Vector2(Top(q), float.NaN);
+                g.RoundBy = (at, dir, force, his, part, normal) =>
+                {
+                    Vector3 d = dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.forward;
+                    g.MarkRound(at - d * 1.5f, at + d * 1.5f, d, force);
+                    Hurt(0.35f * Mathf.Max(0.3f, force), his, d);
+                };
+                g.StruckBy = (nx, nz, force, up, lethal, at, by, his) =>
+                {
+                    Hurt(Mathf.Clamp(force / 120f, 0.2f, 3f) + (lethal ? 1f : 0f), his, new Vector3(nx, 0f, nz));
+                    return true;
+                };
+                _gore = g;
+            }
         }
 
         // ---- The ape's hands on holds ----

@@ -282,8 +282,10 @@ namespace Swing.UnityPort
             Lift,
             Throw,
             Sharks,
-            Dam,
             Light,
+            // The first beat under the name its step reads: StartDamEnding opens on Ascend, and
+            // StepDamEnding steps it as Dam (DROP THROUGH THE DISH INTO THE RECEIVER).
+            Dam = Ascend,
         }
 
         private enum Part

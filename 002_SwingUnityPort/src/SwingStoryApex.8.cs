@@ -695,6 +695,8 @@ namespace Swing.UnityPort
                 }
             };
             _sea.Show(10f);
+            SeaLog("the megalodon: " + _sea.Length.ToString("0.0") + " m, on the 8 at " + _sea.Middle.ToString("0")
+                + (SeaLand(_sea.Middle.x, _sea.Middle.z) ? " (under the land)" : "") + ", " + Flat(_sea.Middle - near).ToString("0") + " m from him");
             SwingApexMegalodons.SeaHunt = true;
             SwingApexMegalodons.SeaCentre = SeaCentre;
             ManSpeaks(() => _sea != null ? _sea.Head : _outfall, SeaForm,

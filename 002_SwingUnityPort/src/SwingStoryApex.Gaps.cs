@@ -76,8 +76,11 @@ namespace Swing.UnityPort
         private static readonly string[] StoryShark = new string[0];
         private const string FirstColonel = "colonel_first"; // chosen
         private const string FirstShark = "shark_first"; // chosen
-        private static readonly string[] BarksColonel = new string[0];
-        private static readonly string[] BarksShark = new string[0];
+        // His barks, one a Bark in its order (TryBark reads Barks[(int)b]), named as his first
+        // line is; their sound (Resources/VO) and words are not in the first commit, so they play
+        // as missing lines.
+        private static readonly string[] BarksColonel = { "colonel_on", "colonel_hit", "colonel_off", "colonel_still", "colonel_low" };
+        private static readonly string[] BarksShark = { "shark_on", "shark_hit", "shark_off", "shark_still", "shark_low" };
         private static readonly int[] _storyAt = new int[2];
         private static readonly HashSet<string> _heard = new HashSet<string>();
         public static bool ManTalks = true;
@@ -152,7 +155,14 @@ namespace Swing.UnityPort
         private SwingElectricArc damArc;
         private bool receiverPowered;
         private bool webHeld;
-        private IThing dishExit;
+        // What he webs up to after the core: the dish's exit, the ring of amber lamps over the
+        // chamber's aperture (SwingDam.DishExitMark), a lock-on target while that web is asked.
+        private readonly IThing dishExit = new DishExit();
+        private sealed class DishExit : IThing
+        {
+            public Vector3 LockPoint => SwingDam.DishExitMark;
+            public bool Lockable => DishReturn;
+        }
         private const float BreakGuard = 40f; // chosen: guard damage that breaks it
         private float staggerUntil;
         private float nextAttack;
@@ -241,8 +251,12 @@ namespace Swing.UnityPort
         private const float ChangeIn = 1.2f; // chosen: seconds into the fall of the change
         public static int RowPart = -1;
         public static bool RowTest;
-        public static readonly string[] PartNames = { "THE CLIMB", "THE TOP", "THE STREET", "THE UNDER", "THE SEA" }; // chosen
-        public static readonly bool[] PartBuilt = { true, true, true, true, true }; // chosen
+        // The legs the map offers, in PartNow's order (0 the climb ... 7 the sea, 8 the dam's end),
+        // named by the stages they retry from (the crown's, 1, has none); each is begun from the
+        // map's row (FromRowPart, BeginAtSea, StartDamEnding).
+        public static readonly string[] PartNames = { "THE CLIMB", "THE TOP", "THE GIANT EAGLE", "THE STREET", "THE WOLF",
+            "THE LINE", "THE FLOODED GATE", "THE SEA", "THE LAST STRIKE" };
+        public static readonly bool[] PartBuilt = { true, true, true, true, true, true, true, true, true };
         private int _seaNext;
         private int _round;
         private bool _revealed;
@@ -330,7 +344,21 @@ namespace Swing.UnityPort
         private float _eightStep;
         private static readonly float[] EightOffs = { -1f, 1f }; // chosen
         private Bounds _eightBox;
-        private static readonly Vector2 OutfallXZ = new Vector2(0f, 0f); // chosen: placeholder spot of the outfall
+        // The sewer's outfall: the flooded hall's bore ends over the sea at its lip; with no hall
+        // yet, where the hall the gate builds (169 m back from the line's first platform, turned
+        // round, BuildHallAt) ends its shortest bore, 108 + 72 m on (SwingCrocHall.BuildApproach).
+        // OutfallSpot walks from there to the shore. With no line there is no sewer, and the city's
+        // middle stands in.
+        private Vector2 OutfallXZ
+        {
+            get
+            {
+                if (sewerHall) return new Vector2(sewerHall.Lip.x, sewerHall.Lip.z);
+                if (!LineReady) return Vector2.zero;
+                Vector3 p = Platform(0);
+                return new Vector2(p.x, p.z - 169f - 108f - 72f);
+            }
+        }
         private float _seaDownAt;
         private SwingActor _seaMan;
         private float _seaManUp;
@@ -358,7 +386,7 @@ namespace Swing.UnityPort
         private Vector3 comboFrom;
         private LineRenderer damWeb;
         private Vector3 diveTarget;
-        public static readonly string[] PartNotes = { "", "", "", "", "" }; // chosen
+        public static readonly string[] PartNotes = { "", "", "", "", "", "", "", "", "" };
         public static readonly string[] TurnOpts = { "A THEN B", "A", "B", "B THEN A" };
         public static readonly string[] OneOpts = { "A", "B" };
 

@@ -94,5 +94,78 @@ namespace SwingUnityPort.Tests
                 if (Directory.Exists(data)) Directory.Delete(data, true);
             }
         }
+
+        [Fact]
+        public void TheApexFromItsRingAtTheSeaToTheDish()
+        {
+            if (Apart.Ran(this)) return;
+            const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+            object Field(object o, string name) => o.GetType().GetField(name, Own).GetValue(o);
+            Vector3 Dam(string name) => (Vector3)typeof(SwingDam).GetProperty(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(null);
+            using (var play = new Play())
+            {
+                // SANDBOX; M, the MISSIONS list, its 17th row (THE SEA, the eighth of THE APEX's legs after
+                // the nine jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
+                play.ToCards();
+                var keys = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "480:Return" };
+                for (int i = 0; i < 17; i++) keys.Add((290 + 10 * i) + ":DownArrow");
+                for (int f = 600; f <= 1000; f += 100) keys.Add(f + ":T");
+                play.Keys(1100, keys.ToArray());
+                for (int f = 0; f < 60 && !play.Log.Contains("the sea: begins at the outfall"); f++) play.Frames(30);
+                Assert.Contains("[SWING] apex tower · from the map's row: THE SEA", play.Log);
+                var apex = UnityEngine.Object.FindFirstObjectByType<SwingStoryApex>();
+                var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+                // He is put on the outfall rock: on the waterfront where the sewer comes out, the sea
+                // just south of him.
+                var outfall = (Vector3)Field(apex, "_outfall");
+                Assert.True(SwingOcean.IsLand(outfall.x * 6.76f, outfall.z * 6.76f) && !SwingOcean.IsLand(outfall.x * 6.76f, (outfall.z - 20f) * 6.76f), "outfall " + outfall);
+
+                // The megalodon is drawn with its own look, its top on the sea over it; once up, a
+                // blow on its body fills its bar, and the hold shown falls.
+                var sea = (SwingApexGiant.SeaMega)Field(apex, "_sea");
+                Assert.NotNull(Field(sea, "_body"));
+                Assert.NotNull(Field(sea, "_jawMesh"));
+                Assert.Equal(new Vector2(sea.Middle.x, sea.Middle.z), new Vector2(sea.TopPoint.x, sea.TopPoint.z));
+                Assert.Equal(SwingOpenSea.SeaLevel, sea.TopPoint.y);
+                for (int f = 0; f < 600 && !sea.Up; f++) play.Frames(1);
+                Assert.True(sea.Up);
+                var gore = (SwingGoreBody)Field(sea, "_gore");
+                Assert.True(gore.StruckBy(1f, 0f, 300f, 0f, false, sea.Middle, "a punch", true));
+                play.Frames(60);
+                Assert.InRange(sea.Harm01, 0.01f, 0.1f);
+
+                // Its bar full (the editor's row), it sinks, THE ROCKS plays and the dam's end begins.
+                SwingStoryApex.DevSeaBeat();
+                for (int f = 0; f < 60 && !play.Log.Contains("apex tower · part: DamEnd"); f++) play.Frames(30);
+                Assert.Contains("the sea: the megalodon's beaten (worn down from off it)", play.Log);
+                for (int f = 0; f < 600 && SwingCutscene.Playing; f++) play.Frames(1);
+
+                // Put on the dish's capped opening, he drops through to the core; T at its socket
+                // powers it.
+                Assert.True(SwingFastTravel.ToSpot(motor, Dam("LightTop") + Vector3.up, out string why), why);
+                play.Frames(240);
+                Assert.Equal("Core", Field(apex, "lastBeat").ToString());
+                Assert.True(SwingFastTravel.ToSpot(motor, Dam("ReceiverSocket") - Vector3.up, out why), why);
+                play.Frames(30);
+                play.Tap(KeyCode.T, 2);
+                play.Frames(10);
+                Assert.Equal("Return", Field(apex, "lastBeat").ToString());
+
+                // WEB UP TO THE DISH: a click takes the mouse, the mouse looks up, LeftShift locks on
+                // the dish's exit and a click webs him up to the dish.
+                UnityEngine.StandIn.Keys.MouseMove(Vector2.zero);
+                play.Tap(KeyCode.Mouse0);
+                UnityEngine.StandIn.Keys.MouseMove(new Vector2(0f, 1000f));
+                play.Frames(10);
+                play.Tap(KeyCode.LeftShift, 2);
+                play.Frames(10);
+                Assert.Contains("[SWING] lock · on DishExit", play.Log);
+                play.Tap(KeyCode.Mouse0, 2);
+                for (int f = 0; f < 600 && Field(apex, "lastBeat").ToString() == "Return"; f++) play.Frames(1);
+                Assert.Equal("Charge", Field(apex, "lastBeat").ToString());
+                Assert.True(motor.transform.position.y > Dam("LightTop").y, "him at " + motor.transform.position);
+                Assert.DoesNotContain("Exception", play.Log);
+            }
+        }
     }
 }

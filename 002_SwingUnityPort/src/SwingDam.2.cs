@@ -176,6 +176,7 @@ namespace Swing.UnityPort
             _it = o.AddComponent<SwingDam>();
             _blockers.Clear(); _rounds.Clear(); _insidePosts.Clear(); _flights.Clear(); _landings.Clear();
             _out = Group("Outside", null);
+            _in = Group("Inside", null);                                           // the rooms inside, which InsideOff hides
             Bridge();
             Approach();
             Pier();

@@ -122,6 +122,7 @@ namespace Swing.UnityPort
             }
             DishFace = MeshPiece(r, "Dish face", _dishWhite, face.Build("DamDishFace"), true, true).GetComponent<MeshCollider>();
             DishUnderside = MeshPiece(r, "Dish back", _dishBack, back.Build("DamDishBack"), true, true).GetComponent<MeshCollider>();
+            DishIsGround = true;                                                   // the floor query counts the dish now it stands
             MeshPiece(r, "Dish rim", _dishBack, RingWall(Tc.x, Tc.y, 14.95f, 15.25f, Y(DishR) - .5f, Y(DishR) + .05f, null, 7.5f, "DamDishRim", true, true), true, true);
             var web = new MeshB();
             for (int k = 0; k < SchSlots; k++)

@@ -146,6 +146,10 @@ namespace Swing.UnityPort
             _fenceB = new MeshB { uvScale = 1f / 1.2f };
             _postB = new MeshB();
             Transform p = Group("Perimeter", _out);
+            // The yard's end walls: its corner cameras stand 1.6 in from them (-108.81, 88.13),
+            // its corner towers 4.6 in (-105.81, 85.13), and ShoreNear skips the rectangle 1.5
+            // outside them (-111.91 to 91.23, to 53.64 past the top wall).
+            _ww = -110.41f; _we = 89.73f;
             float topW = 52.14f;
             WallRun(p, new Vector2(_ww, topW), new Vector2(-19.34f, topW), Vector3.forward);
             WallRun(p, new Vector2(-19.34f, topW), new Vector2(-19.34f, GateLine), Vector3.left);

@@ -160,6 +160,8 @@ namespace Swing.UnityPort
                 // motor when leaving fully open.
                 if (wasD == 0f) SwingSfx.Scene("turn_door_unlock", dAt, 1f, 14f);
                 else if (wasD == 1f) SwingSfx.Scene("gate_motor", dAt, 0.8f);
+                if (_apexDoorK == _apexDoorTo)
+                    Debug.Log($"[SWING] dam · THE DOOR {(_apexDoorK > 0.5f ? "open" : "shut")}: {dp.y - AxY - 1.125f:0.00} m up in the sea hall's end wall at ({ApexDoorAt.x:0.0}, {ApexDoorAt.y:0.0}, {ApexDoorAt.z:0.0})");
             }
 
             // THE WING, on and off: drawn when forced, when the door is open and you are

@@ -242,6 +242,13 @@ namespace Swing.UnityPort
             _launchRamp.gameObject.SetActive(_holdOpen);
             _crossingSpan.gameObject.SetActive(!_holdOpen);
             BuildSuspension(g);
+            // The wall BridgeShut raises for the yard's fight: unseen, across the deck 12 m out
+            // from the island's end and down both its sides to it, 30 m high (chosen).
+            _bridgeWall = Group("Bridge wall~nomerge", g);
+            DeckBox(_bridgeWall, "Bridge wall", BridgeLen - 12f, BridgeLen - 11.7f, -7.4f, 7.4f, -1f, 30f);
+            foreach (float side in new[] { -1f, 1f })
+                DeckBox(_bridgeWall, "Bridge wall", BridgeLen - 12f, BridgeLen, side * 7.2f - 0.15f, side * 7.2f + 0.15f, -1f, 30f);
+            _bridgeWall.gameObject.SetActive(_bridgeShut);
         }
 
         // one stretch of deck between s0 and s1: road, barriers, girder, rails, centre line and colliders

@@ -156,6 +156,18 @@ namespace SwingUnityPort.Tests
                         Frames(60);
                     }
                     if (SwingJobs.Now == j.key) started.Add(j.key);
+                    if (j.key == SwingJobs.TurnKey && SwingJobs.Now == j.key)
+                    {
+                        // THE TURN: on the island THE DOOR slides open in the sea hall's end wall,
+                        // and in the hall before it the APEX wing, at the hall's floor, is drawn.
+                        for (int f = 0; f < 600 && SwingCutscene.Playing; f++) Frames(1);
+                        Assert.True(SwingFastTravel.ToSpot(motor, SwingDam.BridgeIslandEnd + Vector3.up * 0.5f, out whyJob), whyJob);
+                        for (int f = 0; f < 300 && !play.Log.Contains("dam · THE DOOR open"); f++) Frames(1);
+                        Assert.Contains("[SWING] dam · THE DOOR open: 2.27 m up", play.Log);
+                        Assert.True(SwingFastTravel.ToSpot(motor, SwingDam.SeaHallStart + Vector3.up * 0.3f, out whyJob), whyJob);
+                        Frames(30);
+                        Assert.Contains("[SWING] dam · the APEX wing drawn", play.Log);
+                    }
                     if (j.key == SwingJobs.SniperKey && SwingJobs.Now == j.key)
                     {
                         // The sniper passes when his target goes down: once its film is over, put 4 m

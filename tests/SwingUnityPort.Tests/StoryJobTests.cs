@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
@@ -88,6 +89,17 @@ namespace SwingUnityPort.Tests
                 string dam = Run(data, 100, "[SWING] dam mission · step", "0:RightArrow", "20:Return", "40:UpArrow", "60:Return");
                 Assert.Contains("[SWING] save · loaded Slot 2", dam);
                 Assert.Contains("[SWING] dam mission · step the drive to the bridge", dam);
+
+                // Slot 1 at the yard (step 32) from outside: the army's posts on open ground, the
+                // door rank's twelve men each on his own spot.
+                File.WriteAllText(Path.Combine(data, "Saves", "slot1.json"), "{ \"version\": 1, \"prefs\": ["
+                    + " { \"k\": \"swing.story.path\", \"t\": \"i\", \"i\": 1 }, { \"k\": \"swing.story.step\", \"t\": \"i\", \"i\": 32 },"
+                    + " { \"k\": \"swing.story.damout\", \"t\": \"i\", \"i\": 1 } ] }");
+                string yard = Run(data, 100, "unit door rank: 12 posts, 12 real", "0:RightArrow", "20:Return", "40:UpArrow", "60:Return");
+                Assert.Contains("[SWING] army · the yard's points: rank 12, far 48, swat 10, column 24 (", yard);
+                Assert.DoesNotContain("NOT ON OPEN GROUND", yard);
+                var rank = System.Text.RegularExpressions.Regex.Matches(yard, @"made real · door rank man \d+ at (\([^)]*\))");
+                Assert.Equal(12, rank.Select(m => m.Groups[1].Value).Distinct().Count());
             }
             finally
             {

@@ -75,7 +75,7 @@ namespace Swing.UnityPort
             if (SwingApexGiant.Refuses(SwingApexGiant.Wall.KickOff)) return;
             strength *= SwingApexGiant.WallPushK;
             bool webRunLive = WebWallRunning;
-            Vector3 from = webRunLive ? WebRunNormal : ClimbNormal;
+            Vector3 from = webRunLive ? WebRunNormal : FreeWallRunning ? _fwrNormal : ClimbNormal;
             if (from.sqrMagnitude < 0.5f) return;
             Vector3 normal = from.normalized;
             if (webRunLive && webs) webs.ReleaseAll();
@@ -100,6 +100,7 @@ namespace Swing.UnityPort
             _wallGatherTotal = 0f;
             WebWallRunning = false;
             _webRunGrace = 0f;
+            FreeWallRunning = false;
             // While this lock is above zero, a web wall run cannot start again (see
             // TryEnterWebWallRun), so the player is not pulled straight back onto the wall.
             _wallDetachLock = 0.72f;

@@ -608,7 +608,7 @@ namespace Swing.UnityPort
         }
 
         /// <summary>One physics step: read the stick, find the ground, then hand the step to the
-        /// state that owns the body (arc, roll, hang, wall, hop, web run, flight, or the feet).</summary>
+        /// state that owns the body (arc, roll, hang, wall, hop, web run, free wall run, flight, or the feet).</summary>
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
@@ -647,6 +647,7 @@ namespace Swing.UnityPort
             else if (Climbing) TickClimb(dt);
             else if (WallHopping) TickWallHop(dt);
             else if (WebWallRunning) TickWebWallRun(dt);
+            else if (FreeWallRunning) TickFreeWallRun(dt);
             else if (_flying) TickFlyMovement(dt);
             else
             {
@@ -658,13 +659,13 @@ namespace Swing.UnityPort
                     if (!Vaulting) TryEnterMantle();
                     if (!Vaulting) TryAutoLeap();
                 }
-                else if (!TryEnterBarHang() && !TryEnterRope() && !TryEnterZip() && !TryEnterWebWallRun())
+                else if (!TryEnterBarHang() && !TryEnterRope() && !TryEnterZip() && !TryEnterWebWallRun() && !TryEnterFreeWallRun())
                 {
                     TryEnterLedgeCatch();
                     if (!Vaulting) TryTicTac();
                 }
-                if (!Vaulting && !BarHanging && !WebWallRunning && _ticTacAt != Time.time) TryEnterClimb();
-                if (!Vaulting && !BarHanging && !WebWallRunning && !Climbing)
+                if (!Vaulting && !BarHanging && !WebWallRunning && !FreeWallRunning && _ticTacAt != Time.time) TryEnterClimb();
+                if (!Vaulting && !BarHanging && !WebWallRunning && !FreeWallRunning && !Climbing)
                 {
                     TickSkidDrift(dt);
                     TickBoost(dt);
@@ -784,6 +785,91 @@ namespace Swing.UnityPort
             FlowBeat("zip line");
             FreeRunTrace("WIRE CATCH '" + zip.name + "' · " + _zipSpeed.ToString("0.0") + " m/s");
             return true;
+        }
+
+        // ------------------------------------------------------------ the free run's wall run
+
+        /// <summary>Free running in the air with a wall at his side, from his chest down to his feet,
+        /// and fast enough along it: he runs its face. A set with a wall run of its own
+        /// (SwingSpinAttack) keeps the wall to that one.</summary>
+        bool TryEnterFreeWallRun()
+        {
+            if (SwingApexGiant.Refuses(SwingApexGiant.Wall.FreeWallRun)) return false;
+            if (!FreeRunning || Grounded || SwingAbilityWheel.WallRunEnabled || Flying || Seated) return false;
+            if (Time.time < _fwrCooldownUntil || _wallDetachLock > 0f) return false;
+            Vector3 v = _rb.linearVelocity;
+            Vector3 flat = new Vector3(v.x, 0f, v.z);
+            // Falling faster than a run peels off at, there's no catching the wall.
+            if (flat.magnitude < freeWallRunMinSpeed || v.y < -freeWallRunPeelDrop) return false;
+            Vector3 right = Vector3.Cross(Vector3.up, flat.normalized);
+            Vector3 chest = _rb.position + Vector3.up * (_capsule.height * 0.52f);
+            Vector3 feet = _rb.position + Vector3.up * freeWallRunFootHeight;
+            for (int s = -1; s <= 1; s += 2)
+            {
+                if (!Physics.SphereCast(chest, _capsule.radius * 0.72f, right * s, out RaycastHit hit, wallProbeDistance,
+                        environmentMask, QueryTriggerInteraction.Ignore) || Mathf.Abs(hit.normal.y) > 0.38f) continue;
+                Vector3 n = new Vector3(hit.normal.x, 0f, hit.normal.z).normalized;
+                if (!Physics.Raycast(feet, -n, _capsule.radius + wallProbeDistance, environmentMask, QueryTriggerInteraction.Ignore)) continue;
+                Vector3 along = Vector3.ProjectOnPlane(flat, n);
+                if (along.magnitude < freeWallRunMinSpeed) continue;
+                FreeWallRunning = true;
+                _fwrNormal = n;
+                _fwrAlong = along.normalized;
+                // +1 with the wall on his right, -1 on his left (as TicTacSide).
+                _fwrSide = s;
+                // The face takes him at the wall run's speed, or faster if he came in faster.
+                _fwrEntryAlong = along.magnitude;
+                _fwrSpeed = _fwrAlongNow = Mathf.Max(_fwrEntryAlong, freeWallRunSpeed);
+                _fwrVy = v.y;
+                _fwrTime = 0f;
+                Grounded = false;
+                _jumpBuffer = 0f;
+                FlowBeat("wall run");
+                FreeRunTrace($"WALL RUN '{hit.collider.name}' · wall on his {(s > 0 ? "right" : "left")}, in at {_fwrEntryAlong:0.0} m/s, along at {_fwrSpeed:0.0}", log: false);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>Along the face: the speed bleeds, gravity grows from its start to its end scale over
+        /// the run's time, and the run ends when the wall does, too slow, falling past the peel drop,
+        /// out of time or on the ground. Jump climbs onto the top in reach, else kicks off.</summary>
+        void TickFreeWallRun(float dt)
+        {
+            _fwrTime += dt;
+            bool wall = Physics.SphereCast(_rb.position + Vector3.up * (_capsule.height * 0.52f), _capsule.radius * 0.72f,
+                    -_fwrNormal, out RaycastHit hit, wallProbeDistance + BarSweetAngle, environmentMask, QueryTriggerInteraction.Ignore)
+                && Mathf.Abs(hit.normal.y) <= 0.38f;
+            if (wall)
+            {
+                // A face within about 23° of the run's is followed, as the web's run does; a sharper
+                // corner ends it.
+                Vector3 nn = new Vector3(hit.normal.x, 0f, hit.normal.z).normalized;
+                wall = Vector3.Dot(nn, _fwrNormal) > 0.92f;
+                if (wall) _fwrNormal = nn;
+            }
+            if (wall && _jumpBuffer > 0f)
+            {
+                if (TryWallRunClimbUp()) return;
+                ForceWallKickOff();
+                if (!FreeWallRunning) FreeRunTrace($"WALL RUN KICK-OFF after {_fwrTime:0.00} s, {_rb.linearVelocity.y:0.0} m/s up", log: false);
+                return;
+            }
+            _fwrSpeed = Mathf.Max(0f, _fwrSpeed - freeWallRunBleed * dt);
+            _fwrAlongNow = _fwrSpeed;
+            _fwrVy -= gravity * Mathf.Lerp(freeWallRunGravityStart, freeWallRunGravityEnd, _fwrTime / freeWallRunSeconds) * dt;
+            string why = !wall ? "the wall ends" : Grounded ? "on the ground" : _fwrSpeed < freeWallRunMinSpeed ? "too slow"
+                : _fwrVy < -freeWallRunPeelDrop ? "peeled off" : _fwrTime >= freeWallRunSeconds ? "out of time" : null;
+            if (why != null)
+            {
+                FreeWallRunning = false;
+                _fwrCooldownUntil = Time.time + 0.4f;
+                FreeRunTrace($"WALL RUN END · {why} after {_fwrTime:0.00} s, {_fwrSpeed:0.0} m/s along", log: false);
+                return;
+            }
+            _fwrAlong = Vector3.ProjectOnPlane(_fwrAlong, _fwrNormal).normalized;
+            _rb.linearVelocity = _fwrAlong * _fwrSpeed + Vector3.up * _fwrVy;
+            _rb.AddForce(-_fwrNormal * wallStickAcceleration, ForceMode.Acceleration);
         }
 
         void OnCollisionEnter(Collision c) => OnCollisionStay(c);

@@ -158,6 +158,31 @@ namespace SwingUnityPort.Tests
             UnityEngine.StandIn.Keys.Up(KeyCode.E);
             Assert.True(motor.Vaulting && motor.LastFreeRunTrace.StartsWith("VAULT"), motor.LastFreeRunTrace + " at " + rb.position);
 
+            // Along THE ALLEY's tower, its face on his right, W with E held and Space take him onto
+            // it: the free run's wall run, which the camera rolls with and his body leans into.
+            play.Frames(60);
+            var face = UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).First(c => c.name == "Tower_-1_1_0").bounds;
+            Assert.True(SwingFastTravel.ToSpot(motor, new Vector3(face.max.x - 4f, 0.5f, face.min.z - 0.7f), out why), why + " " + face);
+            motor.FaceYaw(-90f);
+            UnityEngine.Object.FindFirstObjectByType<SwingCameraRig>().SnapLook(-90f, 8f);
+            play.Frames(20);
+            UnityEngine.StandIn.Keys.Down(KeyCode.W);
+            UnityEngine.StandIn.Keys.Down(KeyCode.E);
+            play.Frames(50);
+            play.Tap(KeyCode.Space, 2);
+            int held = 0;
+            for (int f = 0; f < 60 && held < 8; f++)
+            {
+                play.Frames(1);
+                held = motor.FreeWallRunning ? held + 1 : 0;
+            }
+            Assert.True(held == 8, motor.LastFreeRunTrace + " at " + rb.position + ", " + face);
+            float roll = (float)typeof(SwingCameraRig).GetField("_wallRoll", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Camera.main.GetComponent<SwingCameraRig>());
+            float lean = Vector3.Angle(motor.facingRoot.up, Vector3.up);
+            UnityEngine.StandIn.Keys.Up(KeyCode.W);
+            UnityEngine.StandIn.Keys.Up(KeyCode.E);
+            Assert.True(roll > 1f && lean > 5f, "the camera's roll " + roll + ", his lean " + lean + ", " + motor.LastFreeRunTrace);
+
             // Shift turns targeting on: a passer-by 4 m ahead of his look is locked.
             Func<SwingBystanders.Civ, bool> free = c => c.routeActive && c.state == "stand" && !c.isDead && !c.posted && c.panicT <= 0f;
             SwingBystanders.Civ civ = null;

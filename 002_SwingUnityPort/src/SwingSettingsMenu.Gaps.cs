@@ -135,14 +135,15 @@ namespace Swing.UnityPort
 
         /// <summary>
         /// Every tab's rows once: the builders (the villain row last, as it moves itself up), the
-        /// cape and parachute rows moved onto the chute tab, the real menu over them, then the
-        /// saved values.
+        /// cape and parachute rows moved onto the chute tab, the real menu over them, the tuned
+        /// defaults, then the saved values.
         /// </summary>
         void Build()
         {
             CharacterRows(); GiantRideRows(); DartRows(); GunLightRows(); FormChangeRows(); GiantVoiceRows(); TurnEscapeRows();
             ApexTowerRows(); FxRows(); SpaceplaneRows(); VehicleRows(); AnimalRows(); ClothTab(); VillainRow();
             BuildReal();
+            Dial();
             _built = true;
             _rowsBuilt++;
             LoadPrefs();
@@ -151,8 +152,14 @@ namespace Swing.UnityPort
 
         // ---- the character tab's own values (their defaults are the tab's Def values) ----
 
-        /// <summary>The chosen character: 0 MY GUY, 1 THE SHARK MAN, 2 THE COLONEL.</summary>
-        private int character;
+        /// <summary>The chosen character: 0 MY GUY, 1 THE SHARK MAN, 2 THE COLONEL. It is the one the
+        /// final villain's switch puts on him (SwingFinalVillain.Wanted), through the bindings' own
+        /// pair: a character not earned is refused there.</summary>
+        private int character
+        {
+            get => SettingBindings.Instance.GetFinalVillain();
+            set => SettingBindings.Instance.SetFinalVillain(value);
+        }
         private bool animalBurstEnabled = true;
         private float animalSpeedMaxTime = 2.5f;
         private float animalSpeedBoost = 1.45f;
@@ -169,11 +176,27 @@ namespace Swing.UnityPort
             set { _jumpBoost = value; if (motor != null) motor.jumpBoost = value; }
         }
 
-        /// <summary>Wear the chosen character.</summary>
+        /// <summary>The rows SwingSettingsDialed names (by group.key) take its tuned default and are
+        /// marked Dialed, so the saved values' load starts them on it.</summary>
+        void Dial()
+        {
+            int n = 0;
+            foreach (Row r in _rows)
+            {
+                if (r.Type == RowType.Act || !SwingSettingsDialed.TryGet(r.Group + "." + r.Key, out float v)) continue;
+                r.Default = v;
+                r.Dialed = true;
+                n++;
+            }
+            Debug.Log("[SWING] settings · " + n + " rows on their tuned defaults");
+        }
+
+        /// <summary>Wear the chosen character: SwingFinalVillain switches him over (MY GUY gives him his
+        /// own look, size and wheel back).</summary>
         private void SelectCharacter(int i)
         {
             character = Mathf.Clamp(i, 0, 2);
-            Debug.Log("[SWING] settings · character " + character);
+            Debug.Log("[SWING] settings · character " + SwingFinalVillain.Names[character]);
         }
 
         /// <summary>One screen size for the resolution list; a size already listed is skipped.</summary>

@@ -134,6 +134,33 @@ namespace SwingUnityPort.Tests
         }
 
         [Fact]
+        public void AFreshStartIsOnTheTunedDefaultsAndResetTabPutsMyGuyBack()
+        {
+            if (Apart.Ran(this)) return;
+            string data = NewData();
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "PlayerPrefs.json"), "{ \"ints\": { \"" + SwingFinalVillain.SharkReward + "\": 1 } }");
+            using var play = new Play(data);
+            play.ToCards();
+            // SANDBOX; Escape, Settings, into GAME's rows: the character row one step on, the shark
+            // man (his earned record is in the prefs).
+            play.Keys(400, "0:Return", "200:Escape", "220:UpArrow", "230:UpArrow", "240:UpArrow", "250:UpArrow",
+                "260:Return", "270:RightArrow", "280:RightArrow");
+            // The rows SwingSettingsDialed names started on its tuned defaults.
+            Assert.Equal(4500f, SwingFx.ParticleBudget);
+            Assert.Equal(300f, SwingFx.Reach);
+            Assert.Equal(0.95f, SwingCape.Stiffness);
+            Assert.Equal(SwingFinalVillain.Who.SharkMan, SwingFinalVillain.Worn);
+            // The character tab's RESET TAB (a developer row) puts MY GUY back on him.
+            var menu = UnityEngine.Object.FindFirstObjectByType<SwingSettingsMenu>();
+            foreach (object r in (System.Collections.IEnumerable)typeof(SwingSettingsMenu).GetField("_rows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu))
+                if ((string)r.GetType().GetField("ActText").GetValue(r) == "RESET TAB") ((Action)r.GetType().GetField("Act").GetValue(r))();
+            play.Frames(90);
+            Assert.Equal(SwingFinalVillain.Who.MyGuy, SwingFinalVillain.Worn);
+            Assert.Contains("[SWING] character · MY GUY: his own look", play.Log);
+        }
+
+        [Fact]
         public void TheCharacterEditorOpensAndTheChangedLookIsSavedAndWorn()
         {
             if (Apart.Ran(this)) return;

@@ -30,7 +30,8 @@ namespace Swing.UnityPort
         SwingGarments.Sheet _cloth;
         int _builtDetail = -1;
         Transform _him;
-        Vector3 _was;
+        Vector3 _was, _replayFrom;
+        bool _replayed;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void Fresh() => _it = null;
@@ -44,6 +45,8 @@ namespace Swing.UnityPort
             var go = new GameObject("~SwingCape") { hideFlags = HideFlags.HideInInspector };
             DontDestroyOnLoad(go);
             _it = go.AddComponent<SwingCape>();
+            // The tape beside it steps the cape while a replay shows.
+            go.AddComponent<SwingCapeTape>();
             return _it;
         }
 
@@ -109,12 +112,22 @@ namespace Swing.UnityPort
         /// <summary>While a replay shows, the cape follows him as the replay places him.</summary>
         public static void ReplayFrame()
         {
-            if (_it != null) _it.Tick(Time.unscaledDeltaTime);
+            if (_it == null) return;
+            _it.Tick(Time.unscaledDeltaTime);
+            if (_it._cloth == null || _it._replayed) return;
+            _it._replayed = true;
+            _it._replayFrom = _it._cloth.Middle;
+            UnityEngine.Debug.Log("[SWING] cape · stepped with the replay");
         }
 
         void LateUpdate()
         {
-            if (!SwingReplay.Showing) Tick(Time.deltaTime);
+            if (SwingReplay.Showing) return;
+            // The replay over: how far it carried the cape.
+            if (_replayed && _cloth != null)
+                UnityEngine.Debug.Log($"[SWING] cape · the replay carried it {Vector3.Distance(_cloth.Middle, _replayFrom):0.0} m");
+            _replayed = false;
+            Tick(Time.deltaTime);
         }
 
         void Tick(float dt)

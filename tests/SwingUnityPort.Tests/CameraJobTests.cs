@@ -26,6 +26,8 @@ namespace SwingUnityPort.Tests
                 // SANDBOX; K starts a take, he runs on W, L stops it; J saves the last minute and
                 // opens it in the director, and 3 picks its orbit camera.
                 play.ToCards();
+                // His cape on (the settings' cape row at ON).
+                SwingCape.Mode = 1;
                 play.Keys(410, "0:Return", "150:K", "160:W:120", "340:L", "370:J", "390:Alpha3");
                 Assert.True(File.Exists(SwingPathRecorder.LastFile), "take " + SwingPathRecorder.LastFile);
                 Assert.True(Directory.GetFiles(SwingPathRecorder.Folder, "*.json").Length >= 2);
@@ -47,8 +49,14 @@ namespace SwingUnityPort.Tests
                 var t = typeof(SwingDirector).GetField("_t", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 var director = UnityEngine.Object.FindFirstObjectByType<SwingDirector>();
                 float from = (float)t.GetValue(director);
+                var cape = typeof(SwingCape).GetField("_it", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+                var cloth = typeof(SwingCape).GetField("_cloth", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                Func<Vector3> capeAt = () => { var c = cloth.GetValue(cape); return (Vector3)c.GetType().GetProperty("Middle").GetValue(c); };
+                Vector3 capeFrom = capeAt();
                 play.Frames(20);
                 Assert.True((float)t.GetValue(director) > from, "the take's time " + from + " -> " + t.GetValue(director));
+                // The world plays from the tape, and the cape goes with him as the take places him.
+                Assert.True(SwingReplay.Showing && SwingCape.Live && Vector3.Distance(capeAt(), capeFrom) > 0.5f, "the cape " + capeFrom + " -> " + capeAt());
                 Press(KeyCode.Space);
                 from = (float)t.GetValue(director);
                 play.Frames(20);

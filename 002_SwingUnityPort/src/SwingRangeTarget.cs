@@ -108,7 +108,8 @@ namespace Swing.UnityPort
         /// <summary>How good a shot landing at <paramref name="at"/> is, 0 to 1.</summary>
         float ScoreAt(Vector3 at)
         {
-            Vector3 l = _board.InverseTransformPoint(at);
+            // A target put on a thing of its own (the store fire's padlock) has no board: its own frame.
+            Vector3 l = (_board != null ? _board : transform).InverseTransformPoint(at);
             switch (kind)
             {
                 case Kind.Bullseye:

@@ -144,12 +144,15 @@ namespace Swing.UnityPort
             return look;
         }
 
-        /// <summary>Puts one of the three in the store, with their body's puppet, their lines and where they stand.</summary>
+        /// <summary>Puts one of the three in the store, with their body's puppet, their lines, where they
+        /// stand and Y on them.</summary>
         Person Cast(int who, string name, string label, Color colour, SwingCharacterSkinData look, Vector3 at, float yaw,
             string[] lines, string[] texts, Fate fate)
         {
             SwingActor a = SwingActor.Create("Store fire · " + name, look, at, yaw, null);
             if (_set != null) a.transform.SetParent(_set, true);
+            // Y on them: what the fire's Y does for this one (SwingStoreFireRescue).
+            a.gameObject.AddComponent<SwingStoreFireRescue>().who = who;
             var p = new Person
             {
                 who = who, name = name, label = label, colour = colour, lines = lines, texts = texts,

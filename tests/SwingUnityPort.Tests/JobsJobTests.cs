@@ -219,6 +219,35 @@ namespace SwingUnityPort.Tests
                 Environment.SetEnvironmentVariable("SWING_DEVELOPMENT_BUILD", null);
                 Assert.True(SwingStoreFire.Running);
                 for (int f = 0; f < 600 && !play.Log.Contains("store fire · the three are in"); f++) Frames(1);
+                // Upstairs, from the stairs' top toward the barricade, Y kicks it down (the customer's
+                // free) and a round finds the padlock (the clerk's free); once both are down the line,
+                // #4 calls from the stock room. By him, facing him, Y talks, and Q (go back in for
+                // him) gets him up and on his way out.
+                Vector3 bar = SwingJewelryStore.BarricadeAt, up = SwingJewelryStore.StairsTop - bar;
+                up.y = 0f;
+                Assert.True(SwingFastTravel.ToSpot(motor, bar + up.normalized * 1.2f + Vector3.down * 0.7f, out string whyFire), whyFire);
+                for (int i = 0; i < 12 && !play.Log.Contains("the barricade's down"); i++)
+                {
+                    Frames(20);
+                    Tap(KeyCode.Y);
+                }
+                var padlock = SwingJewelryStore.Padlock.GetComponentInChildren<Collider>();
+                Assert.True(SwingRangeTarget.TryStrike(padlock, padlock.bounds.center, default));
+                for (int f = 0; f < 3000 && (!SwingStoreFire.HeardHelp || SwingCutscene.Playing); f++) Frames(1);
+                Vector3 four = GameObject.Find("Store fire · Number four").transform.position;
+                Assert.True(SwingFastTravel.ToSpot(motor, four + Quaternion.Euler(0f, SwingJewelryStore.FourYaw, 0f) * Vector3.forward * 1.2f, out whyFire), whyFire);
+                motor.FaceYaw(SwingJewelryStore.FourYaw + 180f);
+                for (int i = 0; i < 10 && !SwingStoreFire.Choosing; i++)
+                {
+                    Frames(26);
+                    Tap(KeyCode.Y);
+                }
+                for (int i = 0; i < 30 && !SwingStoreFire.SavedFour; i++)
+                {
+                    Frames(6);
+                    Tap(KeyCode.Q);
+                }
+                for (int f = 0; f < 600 && !play.Log.Contains("store fire · #4's up"); f++) Frames(1);
 
                 log = play.Log;
             }
@@ -231,6 +260,9 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] ring run · start", log);
             Assert.Contains("[SWING] rooftop run · finish", log);
             Assert.Contains("[SWING] store fire · the three are in", log);
+            Assert.Contains("[SWING] interact · TALK", log);
+            Assert.Contains("[SWING] store fire · he's getting #4 out", log);
+            Assert.Contains("[SWING] store fire · #4's up: following the way out", log);
         }
     }
 }

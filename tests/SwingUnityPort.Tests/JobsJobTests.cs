@@ -191,7 +191,7 @@ namespace SwingUnityPort.Tests
                     Frames(5);
                     Assert.False(SwingJobs.Running);
                 }
-                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.TurnKey, SwingJobs.TowerKey }, started);
+                Assert.Equal(new[] { SwingJobs.BankKey, SwingJobs.NewsKey, SwingJobs.SniperKey, SwingJobs.ConvoyKey, SwingJobs.SubwayKey, SwingJobs.GalaKey, SwingJobs.ZooKey, SwingJobs.CarrierKey, SwingJobs.TurnKey, SwingJobs.TowerKey }, started);
                 Assert.DoesNotContain("SwingApexGiant.TowerApe", play.Log);
 
                 // News 6: near its truck the truck parks with its ring; in the ring T takes the job
@@ -231,6 +231,93 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] ring run · start", log);
             Assert.Contains("[SWING] rooftop run · finish", log);
             Assert.Contains("[SWING] store fire · the three are in", log);
+        }
+
+        // News 6 in the field: the reporter in the takers' hands at the crates, once he's at the pier
+        // and the live film is over.
+        static SwingActor HeldOnThePier(Play play, SwingPlayerMotor motor)
+        {
+            Assert.True(SwingFastTravel.ToSpot(motor, SwingJobNews6Field.Start + Vector3.up * 0.1f, out string why), why);
+            for (int f = 0; f < 600 && !play.Log.Contains("the takers take her, live"); f++) Frames(1);
+            for (int f = 0; f < 1200 && (SwingCutscene.Playing || !play.Log.Contains("held at the crates")); f++) Frames(1);
+            Assert.Contains("job · news 6 in the field: held at the crates by 2 of his men", play.Log);
+            return (SwingActor)Field(UnityEngine.Object.FindFirstObjectByType<SwingJobNews6>(), "_reporter");
+        }
+
+        [Fact]
+        public void News6FromTheMapsMissionsFailsWhenTheReporterGoesDownAndItsEndingOpensTheTurn()
+        {
+            if (Apart.Ran(this)) return;
+            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var play = new Play(data))
+                {
+                    // SANDBOX; M, DownArrow and Return open the map's MISSIONS list, two DownArrows
+                    // and Return travel to NEWS 6's ring at the station, and T takes it (tried again
+                    // while it gets ready): the field is dressed on its pier with its people on their marks.
+                    play.ToCards();
+                    Tap(KeyCode.Return);
+                    Frames(120);
+                    var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+                    play.Keys(200, "0:M", "30:DownArrow", "60:Return", "90:DownArrow", "105:DownArrow", "120:Return");
+                    Assert.True((motor.transform.position - SwingJobNews6Station.RingAt).magnitude < 2f);
+                    for (int i = 0; i < 10 && SwingJobs.Now != SwingJobs.NewsKey; i++) { Tap(KeyCode.T); Frames(60); }
+                    Assert.Equal(SwingJobs.NewsKey, SwingJobs.Now);
+                    Assert.Matches(@"news 6 in the field: accepted, the hero's: get the reporter back; the field dressed, .* 2 takers by the crates, 6 of 6 guards on their posts", play.Log);
+                    Assert.True(SwingJobNews6Field.Up);
+
+                    // At the pier the takers lead her to the crates; his web strike downs her and the job fails.
+                    SwingActor her = HeldOnThePier(play, motor);
+                    Assert.True((her.Feet - SwingJobNews6Field.Held).magnitude < 0.5f);
+                    Vector3 ahead = Camera.main.transform.forward;
+                    ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
+                    float back = 4f;
+                    while (back > 1.5f && !SwingJobNews6Field.OverDeck(her.Feet - ahead * back)) back -= 0.5f;
+                    Assert.True(SwingFastTravel.ToSpot(motor, her.Feet - ahead * back + Vector3.up * 0.5f, out string why), why);
+                    for (int f = 0; f < 120 && !motor.Grounded; f++) Frames(1);
+                    for (int i = 0; i < 4 && SwingJobs.Running; i++) { Tap(KeyCode.V); Frames(12); }
+                    Assert.False(SwingJobs.Running);
+                    Assert.Contains("job · news 6 in the field: over, failed: THE REPORTER IS DOWN", play.Log);
+                }
+
+                // A STORY slot, in the game's own save format, past the dam with the colonel's lair
+                // card seen and every job but News 6 ended (the power job's too): THE TURN waits on it.
+                Directory.CreateDirectory(Path.Combine(data, "Saves"));
+                var prefs = new System.Text.StringBuilder("{ \"version\": 1, \"prefs\": [");
+                foreach (var (k, v) in new[] { ("swing.story.path", 1), ("swing.story.step", 100), ("swing.story.lair", 3), ("swing.story.lair.answer", 1),
+                    ("swing.job.told", 1), (SwingJobs.BankKey, 1), (SwingJobs.SniperKey, 1), (SwingJobs.ConvoyKey, 1), (SwingJobs.SubwayKey, 1),
+                    (SwingJobs.GalaKey, 1), (SwingJobs.ZooKey, 1), (SwingJobs.CarrierKey, 1), (SwingJobs.PowerKey, 1), (SwingJobs.BusKey, 1) })
+                    prefs.Append(" { \"k\": \"" + k + "\", \"t\": \"i\", \"i\": " + v + " },");
+                File.WriteAllText(Path.Combine(data, "Saves", "slot1.json"), prefs.ToString().TrimEnd(',') + " ] }");
+                using (var play = new Play(data))
+                {
+                    play.ToCards();
+                    play.Keys(200, "0:RightArrow", "20:Return", "40:Return");
+                    Assert.Contains("[SWING] save · loaded Slot 1", play.Log);
+                    Assert.False(SwingJobs.TurnOpen);
+                    var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+                    Assert.True(SwingFastTravel.ToSpot(motor, SwingJobNews6Station.RingAt + Vector3.up * 0.1f, out string why), why);
+                    Frames(20);
+                    for (int i = 0; i < 10 && SwingJobs.Now != SwingJobs.NewsKey; i++) { Tap(KeyCode.T); Frames(60); }
+                    Assert.Equal(SwingJobs.NewsKey, SwingJobs.Now);
+
+                    // Y (T) by her at the crates frees her: passed, ending 1, and THE TURN is open.
+                    SwingActor her = HeldOnThePier(play, motor);
+                    Vector3 by = her.Feet + (SwingJobNews6Field.Start - her.Feet).normalized * 1.5f;
+                    Assert.True(SwingFastTravel.ToSpot(motor, by + Vector3.up * 0.3f, out why), why);
+                    Frames(10);
+                    for (int i = 0; i < 4 && SwingJobs.Running; i++) { Tap(KeyCode.T); Frames(10); }
+                    Assert.False(SwingJobs.Running);
+                    Assert.Contains("[SWING] jobs · swing.job.news6: done, ending 1", play.Log);
+                    Assert.Equal(1, SwingJobs.Ending(SwingJobs.NewsKey));
+                    Assert.True(SwingJobs.TurnOpen);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
         }
     }
 }

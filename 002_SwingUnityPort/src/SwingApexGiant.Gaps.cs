@@ -190,22 +190,55 @@ namespace Swing.UnityPort
             }
         }
 
-        private float ApeArm;
-        private bool ApeCancellable;
-        private float ApeClear;
-        private float ApeHangLen;
-        private float ApeReach;
-        private float ApeReachFor;
-        private SwingWebSystem ApeWeb;
-        private float BwSmallS;
-        private float CatKg;
-        private float CatLen;
-        private bool CatOnFace;
-        private bool CatUp;
-        private float CrocWeightK;
-        private float HangFor;
-        private float LeaperK;
-        private float LeaperKg;
+        // ---- The forms' own measures, read from the body he is in ----
+        /// <summary>The ape's arm, shoulder to hand: its primate's ArmLen (the tower ape's climb and
+        /// top-out read p.ArmLen where his read this: 0.92 of it for a climb's reach, 0.97 over a top).</summary>
+        private float ApeArm => Ape != null && Ape.Primate != null ? Ape.Primate.ArmLen : 0f;
+        /// <summary>A grab or a spring at a wall may cut what he is doing: no smash, and no fist out
+        /// or one a fifth into its recovery (where ApeFists lets a queued swing cut in).</summary>
+        private bool ApeCancellable => _apeSmashT < 0f && (_apeKind < 0 || _apeT - (_apeTw + _apeTs + _apeTf) > 0.2f * _apeTr);
+        /// <summary>How far the low point of his swing keeps over the street. chosen: a tenth of his size.</summary>
+        private float ApeClear => 0.1f * ApeS;
+        /// <summary>His hang from a hold, hand to feet: its primate's HangLen (the lab's street-hold
+        /// row: "its arm's hangs, about 16 m each" at ×17.5).</summary>
+        private float ApeHangLen => Ape != null && Ape.Primate != null ? Ape.Primate.HangLen : 0f;
+        /// <summary>How far a hand searches for a hold: ApeReachK over his arm (the lab's "hold search reach").</summary>
+        private float ApeReach => ApeReachK * ApeArm;
+        /// <summary>How far ahead (s) the hold search takes his body: a hand's reach for a hold, as his climb's reachFor.</summary>
+        private float ApeReachFor => 0.2f * ApeT / ApeClimbQuick;
+        /// <summary>His web system: the hold search aims by its crosshair's height.</summary>
+        private SwingWebSystem ApeWeb => _apeWeb != null || _motor == null ? _apeWeb
+            : (_apeWeb = _motor.webs != null ? _motor.webs : _motor.GetComponent<SwingWebSystem>());
+        /// <summary>What in the street is small to the form (it goes through it, and steps up a kerb
+        /// a fifth of it): ApeSmallK of the ×17.5 ape's height on all fours (ApeSmallH), scaled by the
+        /// cube root of its weight over that ape's (ApeSmallKg, 17.2 kg × 17.5³): 1.75 m for that ape at 0.2.</summary>
+        private float BwSmallS => _body == null || ApeSmallK <= 0f ? 0f : ApeSmallK * ApeSmallH * Mathf.Pow(BwKg / ApeSmallKg, 1f / 3f);
+        /// <summary>The giant cat's weight: its breed's kg times its size cubed, as SwingBigCat weighs its own.</summary>
+        private float CatKg
+        {
+            get
+            {
+                float s = Mathf.Clamp(CatScale, RoomHeadroom, 12f);
+                return SwingBigCatRig.Anatomy.Of(CatKind == 1 ? SwingBigCat.Kind.Tiger : SwingBigCat.Kind.Lion).kg * s * s * s;
+            }
+        }
+        /// <summary>The length of the body he is in (the cat's own, nose to rump, while it is up).</summary>
+        private float CatLen => _body != null ? _body.Length : 0f;
+        /// <summary>The cat holds a face: climbing it, or clung on.</summary>
+        private bool CatOnFace => CatUp && _motor != null && (_motor.Climbing || _cling);
+        /// <summary>He is the giant cat (as MegaUp is the megalodon).</summary>
+        private bool CatUp => _body is CatBody && _form != null && _form.name == "CAT";
+        /// <summary>The croc's lunge, burst and jump over their own (0.22 and 0.36 lengths, CrocJump
+        /// heights). chosen: 1, nothing names a weight that scales them.</summary>
+        private float CrocWeightK = 1f;
+        /// <summary>How long the form holds a face it leaps onto: its WallLeapers cling, else the cat's
+        /// (CatClingFor, "giant cat clings").</summary>
+        private float HangFor => LeaperNow != null ? LeaperNow.cling : CatClingFor;
+        /// <summary>Its leaps off faces: the "wall leaps" dial (WallLeapK) times its WallLeapers
+        /// strength over the cat's.</summary>
+        private float LeaperK => Mathf.Clamp(WallLeapK, 0.3f, 3f) * (LeaperNow != null ? LeaperNow.strength : 1f);
+        /// <summary>The leaper's weight, as the body world weighs it.</summary>
+        private float LeaperKg => BwKg;
         private float _aStroke;
         private float[] _abDropUntil = new float[4];
         private float _abPinUntil;
@@ -768,7 +801,7 @@ namespace Swing.UnityPort
             TurnK = 1f; PivotGrip = 1f; CatClimbK = 1f; ApeReachK = 1f; ApeWindK = 1f; ApeRecoverK = 1f; ApeSwingRate = 1f;
             CrocWindK = CrocRecoverK = SnakeWindK = SnakeRecoverK = EagleWindK = EagleRecoverK = MegaWindK = MegaRecoverK = 1f;
             // the lab's and the code's own worked numbers
-            StickRunAt = 0.8f; ApeTopK = 1.05f; ApeArcMost = 85f; ApePowerK = 0.6f;
+            StickRunAt = 0.8f; ApeTopK = 1.05f; ApeArcMost = 85f; ApePowerK = 0.6f; ApeSmallK = 0.2f;
             // the floor the code already holds them to
             TurnAt = 10f; TurnGoFrom = 15f; PivotBrake = 1f; WingQuick = 1f;
             // chosen: inside the lab's ranges, nothing names them
@@ -1123,7 +1156,31 @@ namespace Swing.UnityPort
                     if (flat.sqrMagnitude > 1f) _faceYaw = Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg;
                     else _faceYaw = _p.Yaw;
                 }
+                // Off a face: no hold, so its Drive lets go (back to the ground); in the air its limbs
+                // reach for the ground instead of standing on it.
+                _p.grip[0] = _p.grip[1] = null;
+                _p.heldWall = null;
+                _p.airborne = air;
                 _p.Drive(at, _faceYaw);
+                Pose(dt);
+            }
+
+            /// Its asked rear, crouch, pitch and twist eased onto its primate (over 0.14 s, as the
+            /// zoo's ape), its fists, hands and look handed on, and the primate stepped: a driven
+            /// primate moves only when its driver steps it, as the zoo's ape is (Drive, then Step).
+            private void Pose(float dt)
+            {
+                if (_p == null || !(dt > 0f)) return;
+                _rear = Mathf.SmoothDamp(_rear, _rearTo, ref _rearV, 0.14f, float.PositiveInfinity, dt);
+                _crouch = Mathf.SmoothDamp(_crouch, Mathf.Max(_crouchTo, _squash), ref _crouchV, 0.14f, float.PositiveInfinity, dt);
+                _squash = Mathf.MoveTowards(_squash, 0f, dt / 0.14f);
+                _pitchA = Mathf.SmoothDamp(_pitchA, _pitchTo, ref _pitchAV, 0.14f, float.PositiveInfinity, dt);
+                _twist = Mathf.SmoothDamp(_twist, _twistTo, ref _twistV, 0.14f, float.PositiveInfinity, dt);
+                _p.rear = _rear; _p.crouch = _crouch; _p.pitch = _pitchA; _p.twist = _twist;
+                _p.fist[0] = _fl; _p.fist[1] = _fr;
+                _p.open[0] = _openL; _p.open[1] = _openR;
+                _p.LookAt(_look);
+                _p.Step(dt, false);
             }
 
             public override void Face(float yaw)
@@ -1151,6 +1208,17 @@ namespace Swing.UnityPort
                 if (_p == null) return;
                 var sm = Skin;
                 if (sm != null) sm.forceRenderingOff = false;
+                // Killed on a face: its hand keeps the hold it hung by as it falls limp (a dead
+                // grip lasts 0.5 to 1.6 s, as SwingPrimate's own), the body let go of the face.
+                int m = Mathf.Clamp(_p.heldMain, 0, 1);
+                if (!_p.grip[m].HasValue) m = 1 - m;
+                if (_p.grip[m].HasValue)
+                {
+                    _p.deathHold = _p.grip[m]; _p.deathHand = m; _p.deathHoldFor = UnityEngine.Random.Range(0.5f, 1.6f);
+                    Debug.Log(string.Format("[SWING] giant · the ape dies on the face: its {0} hand keeps its hold {1:0.0} s", m == 0 ? "left" : "right", _p.deathHoldFor));
+                    _p.grip[0] = _p.grip[1] = null; _p.heldWall = null;
+                    _p.Drive(_p.Feet);
+                }
                 _p.Undrive();
                 Vector3 o = Away(_p.Feet, from);
                 if (_p.Body != null) _p.Body.Die(o * 3f + Vector3.up, false, o);
@@ -1164,23 +1232,34 @@ namespace Swing.UnityPort
                 else SwingUnseen.PutAway(_p.root.gameObject, null);
             }
 
-            /// On a face: feet where they stand, hands on holds a and b (null = reaching), facing
-            /// into the face, lead the hand that leads, grip how much weight the hands take.
-            public void Held(Vector3 feet, Vector3? a, Vector3? b, Vector3 na, Vector3 nb, int lead, float grip,
-                Vector3 vel, Vector3? face, float sway, float dt)
+            /// On a face: feet where they stand, hands on holds a and b (null = off it) with their
+            /// faces' normals, lead the hand it hangs by, share the weight the other hand takes, face
+            /// the wall it braces on (null: hung free), tuck how far its legs draw up (the street near,
+            /// a haul over a top). Its primate holds on by them: a hold in either hand is its Drive's
+            /// hang (Act.Hang), the wall its on-wall pose and climb wave.
+            public void Held(Vector3 feet, Vector3? a, Vector3? b, Vector3 na, Vector3 nb, int lead, float share,
+                Vector3 vel, Vector3? face, float tuck, float dt)
             {
                 if (_p == null) return;
                 Vector3 n = face ?? na;
                 Fists(a, b);
-                _p.act = a.HasValue || b.HasValue ? SwingPrimate.Act.Climb : SwingPrimate.Act.Hang;
+                _p.grip[0] = a; _p.grip[1] = b;
+                if (_p.gripN == null) _p.gripN = new Vector3[2];
+                _p.gripN[0] = na; _p.gripN[1] = nb;
+                _p.heldMain = lead;
+                _p.heldShare = share;
+                _p.heldWall = face;
+                _p.heldTuck = tuck;
+                // The gravity its legs hang in: his motor's for his own giant (as his swing's), else the world's.
+                _p.heldGravity = _it != null && ReferenceEquals(_it._body, this) && _it._motor != null ? Mathf.Max(5f, _it._motor.gravity) : G;
                 Vector3 into = -(lead == 0 ? na : lead == 1 ? nb : n);
                 into.y = 0f;
                 if (into.sqrMagnitude < 1e-6f) { into = -n; into.y = 0f; }
                 if (into.sqrMagnitude > 1e-6f) Face(Mathf.Atan2(into.x, into.z) * Mathf.Rad2Deg);
-                // Hands that carry his weight pull him in; a swaying body leans with the swing.
-                Crouch(0.3f * Mathf.Clamp01(grip));
-                Lean(sway * Mathf.Clamp(Vector3.Dot(vel, Vector3.Cross(Vector3.up, into.normalized)), -1f, 1f));
+                // Hands that carry his weight pull him in.
+                Crouch(0.3f * Mathf.Clamp01(share));
                 _p.Drive(feet, _faceYaw);
+                Pose(dt);
                 _airFor = 0f;
             }
 
@@ -1195,7 +1274,6 @@ namespace Swing.UnityPort
             public void Hang(Vector3 at, Vector3 n)
             {
                 Held(at + Vector3.down * Height, at, at, n, n, 0, 1f, Vector3.zero, n, 0f, 0f);
-                _p.act = SwingPrimate.Act.Hang;
             }
 
             /// Kicks off the face with normal n: hands off, turning away from it.
@@ -1764,31 +1842,36 @@ namespace Swing.UnityPort
             for (int i = 0; i < 2; i++)
             {
                 ApeHandState h = _apeH[i];
-                if (h.state != 1 || Vector3.Distance(ap.Primate.SearchShoulder(i), h.at) <= 1.6f * ApeHangLen) continue;
+                if (h.state == 0 || Vector3.Distance(ap.Primate.SearchShoulder(i), h.at) <= 1.6f * ApeHangLen) continue;
                 h.state = 0; h.found = false; h.latched = false;
-                if (_apeMain == i && _apeHanging) { int o = 1 - i; if (_apeH[o].state == 1 && _apeH[o].latched) _apeMain = o; else _apeHanging = false; }
+                if (_apeMain == i && _apeHanging) { int o = 1 - i; if (_apeH[o].state == 2) _apeMain = o; else _apeHanging = false; }
             }
         }
 
-        /// <summary>The web triggers are the hands: a press reaches for the best hold, a release lets it go.</summary>
+        /// <summary>The giant's triggers are the hands (LT left, RT right, the rows' LEFT HAND and RIGHT
+        /// HAND): a press reaches for the best hold, a release lets it go. RT on the ground with no hold
+        /// in reach is the row's CHARGE.</summary>
         private void ApeTriggers(float now, bool grounded, bool climbing, Vector3 fwd)
         {
             ApeBody ap = Ape;
             if (ap == null || ap.Primate == null || _input == null) return;
             for (int i = 0; i < 2; i++)
             {
-                bool held = i == 0 ? _input.LeftWebHeld : _input.RightWebHeld;
+                bool held = i == 0 ? _input.GiantRoarHeld : _input.GiantPounceHeld;
                 bool pressed = held && !_apeTrigWas[i], released = !held && _apeTrigWas[i];
                 _apeTrigWas[i] = held;
                 ApeHandState h = _apeH[i];
-                if (released && h.state == 1) { h.state = 0; h.found = false; h.latched = false; if (_apeMain == i) _apeHanging = false; }
+                if (released && h.state != 0) { h.state = 0; h.found = false; h.latched = false; if (_apeMain == i) _apeHanging = false; }
                 if (!pressed || h.state != 0 || climbing) continue;
                 if (ApeFindHold(i, ap.Primate.SearchShoulder(i), ApeAhead(fwd), ApeReach + 0.30f * ApeS, grounded, out ApeHoldAt best))
                 {
                     h.state = 1; h.found = true; h.latched = false;
                     h.at = best.at; h.n = best.n; h.kind = best.kind;
                     h.handAt = ap.Primate.HandPos(i); h.open = 1f;
+                    Say(string.Format("ape · the {0} hand reaches for a {1} {2:0.0} m from its shoulder", i == 0 ? "left" : "right",
+                        best.kind.ToString().ToLowerInvariant(), Vector3.Distance(ap.Primate.SearchShoulder(i), h.at)));
                 }
+                else if (i == 1 && grounded) ApeChargeStart(now);
             }
         }
 
@@ -1807,21 +1890,26 @@ namespace Swing.UnityPort
             for (int i = 0; i < 2; i++)
             {
                 ApeHandState h = _apeH[i];
-                if (h.state != 1) { h.open = Mathf.MoveTowards(h.open, grounded ? 0f : 0.6f, 4f * dt); continue; }
-                h.handAt = Vector3.MoveTowards(h.handAt, h.at, speed * dt);
-                h.open = Mathf.MoveTowards(h.open, h.latched ? 0f : 1f, 6f * dt);
+                if (h.state == 0) { h.open = Mathf.MoveTowards(h.open, grounded ? 0f : 0.6f, 4f * dt); continue; }
+                if (h.state == 1) h.handAt = Vector3.MoveTowards(h.handAt, h.at, speed * dt);
+                h.open = Mathf.MoveTowards(h.open, h.state == 2 ? 0f : 1f, 6f * dt);
             }
         }
 
-        /// <summary>A hand that has reached its hold takes it: he hangs by it.</summary>
+        /// <summary>A hand that has reached its hold takes it (state 2, holding): he hangs by it.</summary>
         private void ApeAdoptCatch(float now)
         {
             for (int i = 0; i < 2; i++)
             {
                 ApeHandState h = _apeH[i];
-                if (h.state != 1 || !h.found || h.latched || ApeCatchEta(h, false) > 0.05f) continue;
-                h.latched = true;
-                if (!_apeHanging || !_apeMainHand.latched) { _apeMain = i; _apeHanging = true; _apeHangAt = h.at; _apeLastWallN = h.n; }
+                if (h.state != 1 || !h.found || ApeCatchEta(h, false) > 0.05f) continue;
+                h.state = 2; h.latched = true;
+                if (!_apeHanging || _apeMainHand.state != 2 || _apeMain == i)
+                {
+                    _apeMain = i; _apeHanging = true; _apeHangAt = h.at; _apeLastWallN = h.n; _apeHangSince = now;
+                    Say(string.Format("ape · hangs by its {0} hand from a {1} {2:0.0} m up, on a hang of {3:0.0} m", i == 0 ? "left" : "right",
+                        h.kind.ToString().ToLowerInvariant(), h.at.y, ApeHangLen));
+                }
             }
         }
 
@@ -1849,7 +1937,7 @@ namespace Swing.UnityPort
         private void ApeGripOf(int fi)
         {
             ApeHandState h = _apeH[fi];
-            if (h.state == 1 && h.found) ApeGripFrame(h);
+            if (h.state != 0 && h.found) ApeGripFrame(h);
         }
 
         /// <summary>The heaviest load in kg a hold of this kind bears; chosen values.</summary>
@@ -1880,7 +1968,7 @@ namespace Swing.UnityPort
         {
             if (!_apeHanging || _rb == null) return;
             ApeHandState h = _apeMainHand;
-            if (h.state != 1 || !h.latched) { _apeHanging = false; return; }
+            if (h.state != 2) { _apeHanging = false; return; }
             _apeHangAt = h.at;
             Vector3 d = _rb.position - h.at;
             float len = d.magnitude, hang = Mathf.Max(0.1f, ApeHangLen);

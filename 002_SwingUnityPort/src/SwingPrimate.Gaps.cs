@@ -206,7 +206,7 @@ namespace Swing.UnityPort
         float _crouch;
         int _climbTo;
         Quaternion _chestSteadyQ = Quaternion.identity;
-        Vector3[] _bendWas = new Vector3[2];
+        Vector3[] _bendWas = new Vector3[4];   // arms 0 and 1, legs 2 and 3 (IKKept, Leg)
         float _bellyFrom;
         Quaternion _Q1 = Quaternion.identity;
         Quaternion _Q0 = Quaternion.identity;
@@ -617,15 +617,63 @@ namespace Swing.UnityPort
             return Quaternion.FromToRotation(rest, now);
         }
 
-        /// <summary>Hanging from a holder's grip: the grip point is taken from the holder, then the hang runs.</summary>
+        /// <summary>Hung by its driver's grips (a giant on a face; no bar, so not Hang's swing): its
+        /// main hand on its grip and the body under it as Hang places it, the gripping shoulder an
+        /// arm's reach below the hand, its long axis from its driven feet up to the hold and its front
+        /// into the wall it braces on (else its driven yaw). A hand with a grip of its own takes it;
+        /// a free hand and the legs ease where Hang's own numbers put them, the legs hanging loose from
+        /// the hips (LegChains).</summary>
         void Held(float dt)
         {
             int m = Mathf.Clamp(heldMain, 0, 1);
-            if (grip[m].HasValue)
-                _G = grip[m].Value;
-            else if (grip[1 - m].HasValue)
-                _G = grip[1 - m].Value;
-            Hang(dt);
+            if (!grip[m].HasValue) m = 1 - m;
+            if (!grip[m].HasValue) return;
+            _G = grip[m].Value;
+            _grip = m;
+            _anchor = _driveAt;
+            _legSoft = true;
+            if (_heldFresh)
+            {
+                _heldFresh = false;
+                Debug.Log("[SWING] monkeys · " + what + " holds on by its " + (m == 0 ? "left" : "right") + " hand"
+                    + (heldWall.HasValue ? ", braced on a wall" : ", hung free"));
+            }
+            Vector3 ax = _G - _driveAt;
+            ax = ax.sqrMagnitude > 1e-6f ? ax.normalized : Up;
+            float yaw = float.IsNaN(_driveYaw) ? _yaw : _driveYaw;
+            Vector3 fwd = heldWall.HasValue && Flat(heldWall.Value).sqrMagnitude > 1e-6f ? -Flat(heldWall.Value).normalized
+                : new Vector3(Mathf.Sin(yaw * Mathf.Deg2Rad), 0f, Mathf.Cos(yaw * Mathf.Deg2Rad));
+            Vector3 lvl = fwd - ax * Vector3.Dot(fwd, ax);
+            if (lvl.sqrMagnitude < 1e-6f) lvl = Vector3.Cross(ax, Vector3.right);
+            Quaternion rot = Quaternion.LookRotation(lvl.normalized, ax);
+            Vector3 want = _G - ax * ArmReach;
+            _P = want - rot * (a.shoulder[m] - a.chest) * size - rot * (a.chest - a.pelvis) * size;
+            _Pv = Vector3.zero;
+            _Q = rot;
+            _yaw = Mathf.Atan2(lvl.x, lvl.z) * Mathf.Rad2Deg;
+            for (int i = 0; i < 2; i++)
+            {
+                Limb L = _L[i];
+                Vector3 n = gripN != null && i < gripN.Length && gripN[i].sqrMagnitude > 1e-6f ? gripN[i] : -fwd;
+                if (grip[i].HasValue)
+                {
+                    L.at = grip[i].Value; L.dir = ax; L.n = -n; L.curl = 0.95f; L.down = true; L.freeK = 0f;
+                    continue;
+                }
+                L.down = false;
+                L.wAt = _S[i] - ax * (ArmReach * 0.6f) + fwd * (0.08f * size);
+                L.wDir = -ax; L.wN = -fwd; L.wCurl = 0.45f;
+                FreeEase(L, dt, 0.09f);
+            }
+            for (int i = 2; i < 4; i++)
+            {
+                Limb G = _L[i];
+                G.wAt = _Hp[G.side] - ax * ((a.thigh + a.shin) * 0.78f * size) + fwd * (0.18f * size);
+                G.wDir = (fwd * 0.6f - ax * 0.8f).normalized;
+                G.wN = -fwd;
+                G.wCurl = 0.55f;
+                FreeEase(G, dt, 0.11f);
+            }
         }
 
         /// <summary>Riding on the mother's back: the body follows her chest.</summary>

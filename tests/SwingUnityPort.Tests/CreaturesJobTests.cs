@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
@@ -120,6 +121,59 @@ namespace SwingUnityPort.Tests
             Assert.True((float)hitAt.GetValue(ape) > 0f, "the giant ape's fist never landed; form " + SwingApexGiant.LabForm);
             play.Frames(20);
             Assert.DoesNotContain("at Swing.UnityPort.SwingApexGiant.", play.Log);
+        }
+        /// The giant forms' measures and a held primate's hold, as the Shark Man (earned, picked as the
+        /// settings' character row does) with CHANGE FORM in hand: the ape walked into the start roof's
+        /// block hauls over it, its body braced on the wall; on the street the cat's RT (E) pounces and
+        /// the crocodile's lunges it forward; the ape dropped by a tower's face reaches for it with RT
+        /// and hangs by that hand, and killed there its hand keeps the hold.
+        [Fact]
+        public void TheGiantApeHangsTheCatPouncesTheCrocodileLunges()
+        {
+            if (Apart.Ran(this)) return;
+            using var play = new Play();
+            play.ToCards();
+            play.Keys(140, "0:Return");
+            var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+            var giant = UnityEngine.Object.FindFirstObjectByType<SwingApexGiant>();
+            SwingFinalVillain.Award(SwingFinalVillain.Who.SharkMan);
+            SwingFinalVillain.Wanted = 1;
+            for (int i = 0; i < 600 && !SwingFinalVillain.On; i++) play.Frames(1);
+            void Become(string form)
+            {
+                SwingAbilityWheel.Reselect(SwingApexGiant.SetName);
+                Assert.True(SwingApexGiant.LabPick(form), "no giant " + form + " to pick");
+                for (int i = 0; i < 600 && SwingApexGiant.LabForm != form; i++) play.Frames(1);
+                Assert.Equal(form, SwingApexGiant.LabForm);
+            }
+            Become("APE");
+            play.Keys(150, "0:W:150");
+            Assert.Contains("braced on a wall", play.Log);
+
+            // The street between Tower_-9_0_0 and Tower_-8_0_0 (x -491.7 to -463.8 at z -27).
+            Assert.True(SwingFastTravel.To(motor, -477.7f * 6.76f, -27f * 6.76f, out string why), why);
+            Become("CAT");
+            play.Keys(60, "30:E:3");
+            Assert.Contains("cat · pounce at", play.Log);
+            Become("CROCODILE");
+            Vector3 from = motor.transform.position;
+            play.Keys(90, "30:E:3");
+            Assert.Contains("crocodile: lunge", play.Log);
+            Assert.True((motor.transform.position - from).magnitude > 2f, $"the lunge went {(motor.transform.position - from).magnitude:0.00} m");
+
+            // In the air 7 m off Tower_-8_0_0's west face, the right hand takes it: he hangs by it.
+            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+            Become("APE");
+            var ape = typeof(SwingApexGiant).GetProperty("Ape", Own).GetValue(giant);
+            var primate = (SwingPrimate)ape.GetType().GetProperty("Primate").GetValue(ape);
+            Assert.True(SwingFastTravel.ToSpot(motor, new Vector3(-470.7f, 50f, -27f), out why), why);
+            play.Keys(60, "20:E:40");
+            Assert.True((bool)typeof(SwingApexGiant).GetField("_apeHanging", Own).GetValue(giant), "the ape hangs from nothing");
+            Assert.True(primate.LegsHung && primate.grip[1].HasValue, "its body holds nothing: " + primate.act);
+            SwingPlayerDamage.Hurt(null, 1000f, "a test's blow");
+            play.Frames(5);
+            Assert.Contains("the ape dies on the face", play.Log);
+            Assert.False(primate.deathHold.HasValue, "its limp body never took the death hold");
         }
     }
 }

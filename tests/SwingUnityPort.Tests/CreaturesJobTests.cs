@@ -147,7 +147,7 @@ namespace SwingUnityPort.Tests
                 Assert.Equal(form, SwingApexGiant.LabForm);
             }
             Become("APE");
-            play.Keys(150, "0:W:150");
+            play.Keys(160, "0:W:150");
             Assert.Contains("braced on a wall", play.Log);
 
             // The street between Tower_-9_0_0 and Tower_-8_0_0 (x -491.7 to -463.8 at z -27).
@@ -156,8 +156,9 @@ namespace SwingUnityPort.Tests
             play.Keys(60, "30:E:3");
             Assert.Contains("cat · pounce at", play.Log);
             Become("CROCODILE");
+            play.Frames(90);
             Vector3 from = motor.transform.position;
-            play.Keys(90, "30:E:3");
+            play.Keys(60, "0:E:3");
             Assert.Contains("crocodile: lunge", play.Log);
             Assert.True((motor.transform.position - from).magnitude > 2f, $"the lunge went {(motor.transform.position - from).magnitude:0.00} m");
 

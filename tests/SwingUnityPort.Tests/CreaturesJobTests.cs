@@ -175,6 +175,7 @@ namespace SwingUnityPort.Tests
             play.Frames(5);
             Assert.Contains("the ape dies on the face", play.Log);
             Assert.False(primate.deathHold.HasValue, "its limp body never took the death hold");
+            Assert.DoesNotContain("at Swing.UnityPort.SwingPrimate.", play.Log);
         }
     }
 }

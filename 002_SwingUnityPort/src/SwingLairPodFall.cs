@@ -190,7 +190,8 @@ internal sealed class SwingLairPodFall : MonoBehaviour
     void Update()
     {
         float dt=Time.deltaTime;
-        if(_pod!=null&&!_done) Fall(dt);
+        // She falls only once Run has put her over the sea and shown her.
+        if(_pod!=null&&!_done&&_pod.gameObject.activeSelf) Fall(dt);
         if(_pulled && !_saved && _m!=null) WatchLanding();
         if(_done||_pod==null)
             if(_saved||_m==null||SwingPlayerDamage.Dead) Destroy(gameObject);

@@ -12,7 +12,7 @@ namespace Swing.UnityPort
     {
         const string StepKey = "swing.story.step", StageKey = "swing.story.stage", CpKey = "swing.story.cp";
         // Steps of the chapters the guide runs itself; the dam's own steps sit between Drive and Passed.
-        const int Zoo = 10, Couch = 20, Warehouse = 21, Trap = 22, Free = 100;
+        const int Zoo = 10, Couch = 20, Warehouse = 21, Trap = 22, Lair = 23, Free = 100;
 
         struct Chapter { public string name, note; public int step; }
         static readonly Chapter[] Chapters =
@@ -284,7 +284,14 @@ namespace Swing.UnityPort
             {
                 if (fresh) SwingStoryTrap.Begin(Mathf.Max(1, SwingStoryOpening.Path));
                 _line = SwingStoryTrap.Objective(me);
-                if (SwingStoryTrap.Done) next = SwingStoryDam.Drive;
+                if (SwingStoryTrap.Done) next = Lair;
+            }
+            else if (s == Lair)
+            {
+                // The trap's held black is the lair's to take over; he leaves it by its own way.
+                if (fresh) SwingLair.enter();
+                _line = SwingLair.Objective;
+                if (SwingLair.Over) next = SwingStoryDam.Drive;
             }
             if (next != s)
             {

@@ -11,10 +11,8 @@ namespace Swing.UnityPort
     {
         const string LairKey = "swing.story.lair", AnswerKey = "swing.story.lair.answer";
 
-        static SwingLairSet _set;
-
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        static void Fresh() { _set = null; }
+        /// <summary>The set SwingLair.enter stood, while it stands.</summary>
+        static SwingLairSet Set => SwingLair.Set;
 
         /// <summary>Whose lair called him: 0 none yet, 3 the colonel's, any other the Shark Man's.</summary>
         public static int Who => PlayerPrefs.GetInt(LairKey, 0) % 10;
@@ -24,22 +22,23 @@ namespace Swing.UnityPort
         public static int Side => PlayerPrefs.GetInt(AnswerKey, 0) != 1 || Who == 0 ? 0 : Who == 3 ? 1 : 2;
 
         /// <summary>The set whose air the lair's rooms breathe, while it stands.</summary>
-        internal static SwingLairSet AirSet => _set != null && _set.root != null ? _set : null;
+        internal static SwingLairSet AirSet => Set != null && Set.root != null ? Set : null;
 
-        static bool Inside(Vector3 p, float pad) => AirSet != null && (p - _set.middle).sqrMagnitude < (_set.radius + pad) * (_set.radius + pad);
+        static bool Inside(Vector3 p, float pad) => AirSet != null && (p - Set.middle).sqrMagnitude < (Set.radius + pad) * (Set.radius + pad);
 
         /// <summary>Inside the lair's rooms: no water there, whatever the sea outside.</summary>
-        public static bool DryAt(Vector3 p) => Inside(p, 0f) && p.y >= _set.floorY - 0.5f;
+        public static bool DryAt(Vector3 p) => Inside(p, 0f) && p.y >= Set.floorY - 0.5f;
         public static bool Holds(Vector3 p) => Inside(p, 2f);
-        /// <summary>A post in the lair is near enough to talk to: the Y button is the lair's.</summary>
+        /// <summary>A post in the lair is near enough to talk to, or he stands at the drop pod: the Y button is the lair's.</summary>
         public static bool OwnsY
         {
             get
             {
                 if (AirSet == null) return false;
+                if (SwingLair.AtPod) return true;
                 var m = Object.FindAnyObjectByType<SwingPlayerMotor>();
                 if (m == null) return false;
-                foreach (var p in _set.posts) if ((p.at - m.transform.position).sqrMagnitude < 2.2f * 2.2f) return true;
+                foreach (var p in Set.posts) if ((p.at - m.transform.position).sqrMagnitude < 2.2f * 2.2f) return true;
                 return false;
             }
         }
@@ -49,9 +48,9 @@ namespace Swing.UnityPort
             get
             {
                 var cam = Camera.main;
-                if (AirSet == null || !_set.sea || cam == null) return 0f;
-                float d = (cam.transform.position - _set.middle).magnitude;
-                return Mathf.Clamp01((_set.radius - d) / 4f);
+                if (AirSet == null || !Set.sea || cam == null) return 0f;
+                float d = (cam.transform.position - Set.middle).magnitude;
+                return Mathf.Clamp01((Set.radius - d) / 4f);
             }
         }
 
@@ -60,10 +59,10 @@ namespace Swing.UnityPort
         {
             name = note = null; at = Vector3.zero; yaw = 0f;
             if (k != 0 || AirSet == null) return false;
-            name = _set.sea ? "THE BASE" : "THE STATION";
+            name = Set.sea ? "THE BASE" : "THE STATION";
             note = Who == 3 ? "the colonel's" : "the Shark Man's";
-            at = _set.W(_set.stand);
-            yaw = _set.standYaw;
+            at = Set.W(Set.stand);
+            yaw = Set.standYaw;
             return true;
         }
 
@@ -83,12 +82,12 @@ namespace Swing.UnityPort
         public static bool ComeHome(SwingPlayerMotor motor)
         {
             if (motor == null || AirSet == null) return false;
-            Put(motor, _set.W(_set.home), _set.homeYaw);
-            Debug.Log("[SWING] lair · home in the lair at " + _set.W(_set.home).ToString("0"));
+            Put(motor, Set.W(Set.home), Set.homeYaw);
+            Debug.Log("[SWING] lair · home in the lair at " + Set.W(Set.home).ToString("0"));
             return true;
         }
 
-        static void Put(SwingPlayerMotor motor, Vector3 at, float yaw)
+        internal static void Put(SwingPlayerMotor motor, Vector3 at, float yaw)
         {
             var rb = motor.GetComponent<Rigidbody>();
             if (rb != null) { rb.position = at; rb.linearVelocity = Vector3.zero; }

@@ -51,7 +51,7 @@ namespace Swing.UnityPort
                 }
                 else if (t > BlackHold)
                 {
-                    Debug.LogWarning($"[SWING] trap · nothing took the black over in {BlackHold:0} s (the lairs not wired yet?): back up where he lay");
+                    Debug.LogWarning($"[SWING] trap · nothing took the black over in {BlackHold:0} s: back up where he lay");
                     TakeDown(true);
                 }
             }

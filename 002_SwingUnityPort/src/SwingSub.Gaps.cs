@@ -298,6 +298,19 @@ namespace Swing.UnityPort
             s.Place(at, yaw);
         }
 
+        /// <summary>
+        /// The lair's pen: she is berthed at its first way point and leaves by its way out when
+        /// boarded there; null lets the pen go and sends her back alongside the old pier.
+        /// </summary>
+        internal static void Pen(PenBerth pen, float yaw)
+        {
+            var s = _it;
+            if (s == null || s._root == null) return;
+            s._pen = pen;
+            if (pen != null) Berth(pen.wayOut[0], Quaternion.Euler(0f, yaw, 0f));
+            else if (s.FindOldPier() && !s.InUse) Berth(s._alongside, Quaternion.Euler(0f, s._alongYaw, 0f));
+        }
+
         void Place(Vector3 at, float yaw)
         {
             _pos = at; _yaw = yaw; _pitch = 0f; _roll = 0f;

@@ -94,5 +94,71 @@ namespace SwingUnityPort.Tests
                 if (Directory.Exists(data)) Directory.Delete(data, true);
             }
         }
+
+        static void Slot(string data, int n, string prefs)
+        {
+            Directory.CreateDirectory(Path.Combine(data, "Saves"));
+            File.WriteAllText(Path.Combine(data, "Saves", "slot" + n + ".json"), "{ \"version\": 1, \"power\": \"NONE\", \"prefs\": [ " + prefs + " ] }");
+        }
+
+        static string Pref(string k, int i) => "{ \"k\": \"" + k + "\", \"t\": \"i\", \"i\": " + i + " }";
+
+        static int Kept(int slot, string key) => Array.Find(SwingSaveGame.Peek(slot).prefs, p => p.k == key)?.i ?? 0;
+
+        static string[] Every(string first, int from, int to, string key)
+        {
+            var keys = new System.Collections.Generic.List<string>(first.Split(' '));
+            for (int f = from; f <= to; f += 40) keys.Add(f + ":" + key);
+            return keys.ToArray();
+        }
+
+        [Fact]
+        public void TheTrapsBlackHandsOverToTheLairWhereHisAnswerNamesHisSide()
+        {
+            if (Apart.Ran(this)) return;
+            string data = Path.Combine(Path.GetTempPath(), "swing-test-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                // Two slots at the trap, NONE in hand: on the hero's path the military take him, on
+                // the villain's, joined at the glass, his men do (with his apology).
+                Slot(data, 1, Pref("swing.story.path", 1) + ", " + Pref("swing.story.step", 22));
+                Slot(data, 2, Pref("swing.story.path", 2) + ", " + Pref("swing.story.step", 22) + ", " + Pref("swing.story.office", 1));
+                string station = Run(data, 3000, "[SWING] lair · free in the lair", Every("0:RightArrow 20:Return 40:Return", 1200, 3000, "Q"));
+                Assert.Contains("[SWING] lair · the trap's black handed over: the military took him to the colonel's station", station);
+                Assert.Contains("[SWING] lair · the card: THE COLONEL · THE STATION (swing.story.lair 3)", station);
+                Assert.Contains("[SWING] lair · his answer: \"Yes, sir.\" to the colonel (swing.story.lair.answer 1)", station);
+                Assert.DoesNotContain("nothing took the black over", station);
+                Assert.Equal(SwingSides.Side.Military, SwingSides.Words(out string why));
+                Assert.Contains("\"Yes, sir.\" to the colonel", why);
+                Assert.Equal(3, Kept(1, "swing.story.lair"));
+                Assert.Equal(1, Kept(1, "swing.story.lair.answer"));
+
+                string sea = Run(data, 2400, "[SWING] lair · free in the lair", Every("0:RightArrow 20:Return 40:DownArrow 60:Return", 900, 2400, "E"));
+                Assert.Contains("[SWING] lair · the trap's black handed over: his men took him to the Shark Man's base", sea);
+                Assert.Contains("[SWING] lair · the card: THE SHARK MAN · THE BASE (swing.story.lair 1)", sea);
+                Assert.Contains("[SWING] lair · the sub in the pen", sea);
+                Assert.Contains("[SWING] lair · his answer: \"Not for you.\" to the Shark Man (swing.story.lair.answer 2)", sea);
+                Assert.Equal(SwingSides.Side.None, SwingSides.Words(out why));
+                Assert.Contains("\"Not for you.\" to the Shark Man", why);
+                Assert.Equal(1, Kept(2, "swing.story.lair"));
+                Assert.Equal(2, Kept(2, "swing.story.lair.answer"));
+
+                // After the dam (step 100), with the station's keys and the jobs' map seen: the
+                // side-job rings are up, and the map's lair entry (the third row, under HOME) takes
+                // him back into the station.
+                Slot(data, 3, Pref("swing.story.path", 1) + ", " + Pref("swing.story.step", 100) + ", " + Pref("swing.job.told", 1)
+                    + ", " + Pref("swing.story.lair", 3) + ", " + Pref("swing.story.lair.answer", 1));
+                string back = Run(data, 600, "[SWING] lair · in at", "0:RightArrow", "20:Return", "40:DownArrow", "60:Return",
+                    "300:M", "340:DownArrow", "360:DownArrow", "380:DownArrow", "410:Return", "450:Return");
+                Assert.True(SwingJobs.Reached);
+                Assert.Contains(SwingJobs.All, j => j.ringAt != Vector3.zero);
+                Assert.Contains("[SWING] lair · in at the station", back);
+                Assert.DoesNotContain("Exception", station + sea + back);
+            }
+            finally
+            {
+                if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
+        }
     }
 }

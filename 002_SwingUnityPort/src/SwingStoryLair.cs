@@ -26,8 +26,8 @@ namespace Swing.UnityPort
 
         static bool Inside(Vector3 p, float pad) => AirSet != null && (p - Set.middle).sqrMagnitude < (Set.radius + pad) * (Set.radius + pad);
 
-        /// <summary>Inside the lair's rooms: no water there, whatever the sea outside.</summary>
-        public static bool DryAt(Vector3 p) => Inside(p, 0f) && p.y >= Set.floorY - 0.5f;
+        /// <summary>Inside the lair's rooms (its house, from half a metre under the floor): no water there, whatever the sea outside.</summary>
+        public static bool DryAt(Vector3 p) => AirSet != null && SwingStoryLairHouse.Indoors(p - Set.centre, 0f) && p.y >= Set.floorY - 0.5f;
         public static bool Holds(Vector3 p) => Inside(p, 2f);
         /// <summary>A post in the lair is near enough to talk to, or he stands at the drop pod: the Y button is the lair's.</summary>
         public static bool OwnsY

@@ -814,8 +814,17 @@ namespace Swing.UnityPort
             }
 
             // The open loop's centre lies one island radius plus one open radius to the side, so
-            // the two rings meet at a single point and form an 8.
-            Vector2 open = new Vector2(island.x + IslandRadius + OpenRadius, island.y);
+            // the two rings meet at a single point and form an 8. The side is along the dam's
+            // coast, its frame's lateral: +x for an island off a south coast (as the fixed centre
+            // stands), down the coast for one off the west; with no dam, +x.
+            Vector2 side = Vector2.right;
+            if (SwingDam.Built && SwingDam.BridgeFoot(out _, out _, out Vector2 across, out _))
+            {
+                side = across;
+            }
+
+            float turn = Mathf.Atan2(side.y, side.x);
+            Vector2 open = island + side * (IslandRadius + OpenRadius);
             List<Vector3> ring = new List<Vector3>(512);
             int moved = 0;
             float most = 0f;
@@ -826,14 +835,14 @@ namespace Swing.UnityPort
 
             for (int i = 0; i < islandCount; i++)
             {
-                ring.Add(OffLand(island, IslandRadius, i * 2f * Mathf.PI / islandCount, ref moved, ref most));
+                ring.Add(OffLand(island, IslandRadius, turn + i * 2f * Mathf.PI / islandCount, ref moved, ref most));
             }
 
             for (int i = 0; i < openCount; i++)
             {
-                // The open loop starts at angle π, the meeting point, and runs the other way
+                // The open loop starts half a turn from the side, at the meeting point, and runs the other way
                 // round, so the route crosses over there as an 8 should.
-                ring.Add(OffLand(open, OpenRadius, Mathf.PI - i * 2f * Mathf.PI / openCount, ref moved, ref most));
+                ring.Add(OffLand(open, OpenRadius, turn + Mathf.PI - i * 2f * Mathf.PI / openCount, ref moved, ref most));
             }
 
             int count = ring.Count;
@@ -902,6 +911,11 @@ namespace Swing.UnityPort
             {
                 _eightBox.Encapsulate(p);
             }
+
+            // The harbour he is kept to holds the outfall he comes into the sea at: with the dam's
+            // island off another coast than the sewer's, the 8 may lie farther from it than the
+            // leash's 600 m.
+            _eightBox.Encapsulate(new Vector3(_outfall.x, 0f, _outfall.z));
 
             SeaLog("the 8: a loop round the dam island at (" + island.x.ToString("0") + ", " + island.y.ToString("0") + "), " +
                 IslandRadius.ToString("0") + " m round; a loop in the open at (" + open.x.ToString("0") + ", " +

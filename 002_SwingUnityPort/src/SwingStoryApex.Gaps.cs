@@ -342,7 +342,12 @@ namespace Swing.UnityPort
         private SwingFormChange seaChange;
         private const string SeaForm = "MEGALODON"; // chosen
         private float _eightStep;
-        private static readonly float[] EightOffs = { -1f, 1f }; // chosen
+        // The metres a point of the 8 is moved in (-) or out along its ring's radius, tried in this
+        // order until it has clear water round it (OffLand): on the ring first, then 20 m steps
+        // either way to 200 m, so the island's loop can run through the channel between the
+        // island and the city's coast.
+        private static readonly float[] EightOffs = { 0f, -20f, 20f, -40f, 40f, -60f, 60f, -80f, 80f, -100f, 100f,
+            -120f, 120f, -140f, 140f, -160f, 160f, -180f, 180f, -200f, 200f };
         private Bounds _eightBox;
         // The sewer's outfall: the flooded hall's bore ends over the sea at its lip; with no hall
         // yet, where the hall the gate builds (169 m back from the line's first platform, turned

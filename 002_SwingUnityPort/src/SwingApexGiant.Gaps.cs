@@ -1086,29 +1086,95 @@ namespace Swing.UnityPort
                 _dead = true;
             }
 
-            /// One step of its life: the mode's motion, the bar, the pose and the draw.
+            /// One step of its life: the mode's motion, the bar, the pose, the wake and the draw.
+            /// Along its route it takes him running across the water within BaitRange as bait: it
+            /// comes up at him and breaches at him (Rise), then turns back to him at the surface,
+            /// up, as long as it shows itself at first (Glide), and dives back to its depth (Dive).
+            /// With him on it, it swims its way with him (Ridden); when he is off it, it dives.
             public void Step(float dt)
             {
                 if (_root == null || dt <= 0f) return;
                 _now = Time.time;
                 _modeT += dt;
+                RideWho();
                 switch (mode)
                 {
                     case Mode.Dead: StepDead(dt); break;
                     case Mode.Ridden: StepRidden(dt); break;
                     case Mode.Air: StepAir(dt); break;
                     case Mode.Plunge: StepPlunge(dt); break;
+                    case Mode.Rise:
+                        if (_ridden) { Go(Mode.Ridden); break; }
+                        // It keeps on at him while he is over the sea.
+                        Vector3? on = him != null ? him() : null;
+                        if (!on.HasValue || SwingOcean.IsLand(on.Value.x * 6.76f, on.Value.z * 6.76f)) { Go(Mode.Dive); break; }
+                        Vector3 at = on.Value;
+                        SwimTo(at, Rush, UpDepth, 1f, 4f, dt);
+                        // Within its own length of him it leaps at him, its jaws open.
+                        if (new Vector2(at.x - _p.x, at.z - _p.z).magnitude < _L) Launch(at, 0.35f * _L, true);
+                        break;
+                    case Mode.Glide:
+                        // Out of the plunge it turns back to him at the plunge's own least speed, its
+                        // back at the surface.
+                        Vector3? back = him != null ? him() : null;
+                        SwimTo(back ?? Carrot(2f * _L), 4f, UpDepth, 1f, 2f, dt);
+                        if (_modeT > GlideFor) Go(Mode.Dive);
+                        break;
+                    case Mode.Dive:
+                        SwimTo(Carrot(2f * _L), Cruise, _depth, 1f, 2f, dt);
+                        if (Top(_p) - _p.y >= _depth - 1f) Go(Mode.Cruise);
+                        break;
                     default:
                         if (mode == Mode.Show && _now >= _showUntil) Go(Mode.Cruise);
                         // It keeps along the route; shown, it swims just under the surface.
-                        SwimTo(Carrot(2f * _L), Cruise, mode == Mode.Show ? 0.3f * _H + 1f : _depth, 1f, 2f, dt);
+                        SwimTo(Carrot(2f * _L), Cruise, mode == Mode.Show ? UpDepth : _depth, 1f, 2f, dt);
+                        if (Baited(out Vector3 bait))
+                        {
+                            Go(Mode.Rise);
+                            Say("the man's megalodon: he runs across the water " + new Vector2(bait.x - _p.x, bait.z - _p.z).magnitude.ToString("0") + " m off: it comes up at him");
+                        }
                         break;
                 }
                 if (!_dead) StepHarm(dt);
                 Pose(dt);
+                Wake(dt);
                 _root.position = _p;
                 _root.rotation = Quaternion.Euler(0f, _yaw, 0f);
                 Draw();
+            }
+
+            // Shown or up, its middle this far under the surface (its back then leaves the wake).
+            private float UpDepth => 0.3f * _H + 1f;
+            // Up after a breach for as long as the story first shows it (Show(10)).
+            private const float GlideFor = 10f;
+
+            /// He runs across the water (SwingWaterRun) within range of it: the bait that brings it
+            /// up at him.
+            private bool Baited(out Vector3 at)
+            {
+                Vector3? h = him != null ? him() : null;
+                at = h ?? _p;
+                return h.HasValue && !_dead && SwingWaterRun.Running && new Vector2(at.x - _p.x, at.z - _p.z).magnitude < BaitRange;
+            }
+
+            /// Whether he rides it: on, it swims its way with him; off, it dives.
+            private void RideWho()
+            {
+                bool on = !_dead && SwingGiantRide.Rides(_root);
+                if (on == _ridden) return;
+                _ridden = on;
+                if (on)
+                {
+                    _rideAt = _now;
+                    _thrashAt = _now + 2.4f;
+                    if (mode != Mode.Air && mode != Mode.Plunge) Go(Mode.Ridden);
+                    Say("the man's megalodon: he's on it");
+                }
+                else
+                {
+                    if (mode == Mode.Ridden) Go(Mode.Dive);
+                    Say("the man's megalodon: he's off it");
+                }
             }
         }
 

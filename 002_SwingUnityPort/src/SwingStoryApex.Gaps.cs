@@ -382,8 +382,10 @@ namespace Swing.UnityPort
         private const string SewerScore = "apex_sewer"; // chosen
         private bool enteredHall;
         private readonly List<Jet> _jets = new List<Jet>();
-        private bool FoeOk => _ape != null && _ape.Root != null;
-        private Vector3 FoeChest => FoeOk ? _ape.Root.position + Vector3.up * 4f : Vector3.zero; // chosen: 4 m up its root
+        // The army's foe: at sea the megalodon till it is down (its top on the water), else the ape.
+        private bool FoeOk => _part == Part.Sea ? _sea != null && !_seaDown : _ape != null && _ape.Root != null;
+        private Vector3 FoeChest => !FoeOk ? Vector3.zero : _part == Part.Sea ? _sea.TopPoint
+            : _ape.Root.position + Vector3.up * 4f; // chosen: 4 m up its root
         private const float JetSpeed = 170f; // chosen: metres per second of a pass
         private int damMove;
         private Vector3 comboPrev;

@@ -104,33 +104,51 @@ namespace SwingUnityPort.Tests
             Vector3 Dam(string name) => (Vector3)typeof(SwingDam).GetProperty(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(null);
             using (var play = new Play())
             {
-                // SANDBOX; M, the MISSIONS list, its 17th row (THE SEA, the eighth of THE APEX's legs after
-                // the nine jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
+                // SANDBOX; M, the MISSIONS list, its 18th row (THE SEA, the eighth of THE APEX's legs after
+                // the ten jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
                 play.ToCards();
-                var keys = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "480:Return" };
-                for (int i = 0; i < 17; i++) keys.Add((290 + 10 * i) + ":DownArrow");
-                for (int f = 600; f <= 1000; f += 100) keys.Add(f + ":T");
-                play.Keys(1100, keys.ToArray());
-                for (int f = 0; f < 60 && !play.Log.Contains("the sea: begins at the outfall"); f++) play.Frames(30);
+                var keys = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "490:Return" };
+                for (int i = 0; i < 18; i++) keys.Add((290 + 10 * i) + ":DownArrow");
+                play.Keys(600, keys.ToArray());
+                for (int f = 0; f < 20 && !play.Log.Contains("the sea: begins at the outfall"); f++) play.Keys(50, "0:T");
                 Assert.Contains("[SWING] apex tower · from the map's row: THE SEA", play.Log);
                 var apex = UnityEngine.Object.FindFirstObjectByType<SwingStoryApex>();
                 var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
-                // He is put on the outfall rock: on the waterfront where the sewer comes out, the sea
-                // just south of him.
-                var outfall = (Vector3)Field(apex, "_outfall");
-                Assert.True(SwingOcean.IsLand(outfall.x * 6.76f, outfall.z * 6.76f) && !SwingOcean.IsLand(outfall.x * 6.76f, (outfall.z - 20f) * 6.76f), "outfall " + outfall);
-
-                // The megalodon is drawn with its own look, its top on the sea over it; once up, a
-                // blow on its body fills its bar, and the hold shown falls.
                 var sea = (SwingApexGiant.SeaMega)Field(apex, "_sea");
+                // The 8 lies on the water round the dam's island and down its coast, and the harbour he
+                // is kept to holds the outfall he begins at.
+                Assert.Contains("the sea: the 8: a loop round the dam island", play.Log);
+                Assert.DoesNotContain("STILL ON LAND", play.Log);
+                Assert.DoesNotContain("(under the land)", play.Log);
                 Assert.NotNull(Field(sea, "_body"));
-                Assert.NotNull(Field(sea, "_jawMesh"));
-                Assert.Equal(new Vector2(sea.Middle.x, sea.Middle.z), new Vector2(sea.TopPoint.x, sea.TopPoint.z));
-                Assert.Equal(SwingOpenSea.SeaLevel, sea.TopPoint.y);
-                for (int f = 0; f < 600 && !sea.Up; f++) play.Frames(1);
-                Assert.True(sea.Up);
+
+                // M and the POLICE FERRY row take him to its landing by the 8; Tab and the mouse put
+                // SPEED in hand; W and Space take him off the landing onto the water, running, and the
+                // megalodon comes up at him and breaches at him, its jaws open.
+                var map = new System.Collections.Generic.List<string> { "120:M", "320:Return", "360:Return" };
+                for (int i = 0; i < 15; i++) map.Add((150 + 10 * i) + ":DownArrow");
+                play.Keys(420, map.ToArray());
+                Assert.Contains("[SWING] fast travel · to (-437.6", play.Log);
+                UnityEngine.StandIn.Keys.MouseMove(Vector2.zero);
+                UnityEngine.StandIn.Keys.Down(KeyCode.Tab);
+                play.Frames(3);
+                UnityEngine.StandIn.Keys.MouseMove(new Vector2(-100f, -100f));
+                play.Frames(5);
+                UnityEngine.StandIn.Keys.Up(KeyCode.Tab);
+                play.Frames(20);
+                Assert.Equal("SPEED", SwingAbilityWheel.SelectedName);
+                play.Keys(120, "0:W:100", "20:Space");
+                for (int f = 0; f < 40 && !play.Log.Contains("it comes up at him"); f++) play.Frames(30);
+                Assert.Contains("the man's megalodon: he runs across the water", play.Log);
+                for (int f = 0; f < 60 && !play.Log.Contains("breach at him"); f++) play.Frames(30);
+                Assert.Contains("[SWING] giant · breach at him", play.Log);
+
+                // Up at the surface after it, a blow of his (the way every punch, round or SPEED's
+                // sweep lands on a body) fills its bar and the hold shown falls.
+                for (int f = 0; f < 600 && !(sea.Up && sea.mode == SwingApexGiant.SeaMega.Mode.Glide); f++) play.Frames(1);
+                Assert.True(sea.Up, "mode " + sea.mode);
                 var gore = (SwingGoreBody)Field(sea, "_gore");
-                Assert.True(gore.StruckBy(1f, 0f, 300f, 0f, false, sea.Middle, "a punch", true));
+                Assert.True(gore.Struck(1f, 0f, 300f, 0f, false, sea.Middle, "a punch", true));
                 play.Frames(60);
                 Assert.InRange(sea.Harm01, 0.01f, 0.1f);
 
@@ -140,10 +158,15 @@ namespace SwingUnityPort.Tests
                 Assert.Contains("the sea: the megalodon's beaten (worn down from off it)", play.Log);
                 for (int f = 0; f < 600 && SwingCutscene.Playing; f++) play.Frames(1);
 
-                // Put on the dish's capped opening, he drops through to the core; T at its socket
-                // powers it.
-                Assert.True(SwingFastTravel.ToSpot(motor, Dam("LightTop") + Vector3.up, out string why), why);
-                play.Frames(240);
+                // Put on the dish's face 8 m behind the opening, W walks him in over the feed throat's
+                // lip and he drops through to the core; T at its socket powers it.
+                float yaw = motor.FacingYaw * Mathf.Deg2Rad;
+                Vector3 back = new Vector3(Mathf.Sin(yaw), 0f, Mathf.Cos(yaw));
+                Assert.True(SwingFastTravel.ToSpot(motor, Dam("LightTop") - back * 8f + Vector3.up * 1.6f, out string why), why);
+                play.Frames(30);
+                play.Keys(180, "0:W:150");
+                Assert.Contains("free run · VAULT", play.Log);
+                play.Frames(120);
                 Assert.Equal("Core", Field(apex, "lastBeat").ToString());
                 Assert.True(SwingFastTravel.ToSpot(motor, Dam("ReceiverSocket") - Vector3.up, out why), why);
                 play.Frames(30);

@@ -342,7 +342,12 @@ namespace Swing.UnityPort
         private SwingFormChange seaChange;
         private const string SeaForm = "MEGALODON"; // chosen
         private float _eightStep;
-        private static readonly float[] EightOffs = { -1f, 1f }; // chosen
+        // The metres a point of the 8 is moved in (-) or out along its ring's radius, tried in this
+        // order until it has clear water round it (OffLand): on the ring first, then 20 m steps
+        // either way to 200 m, so the island's loop can run through the channel between the
+        // island and the city's coast.
+        private static readonly float[] EightOffs = { 0f, -20f, 20f, -40f, 40f, -60f, 60f, -80f, 80f, -100f, 100f,
+            -120f, 120f, -140f, 140f, -160f, 160f, -180f, 180f, -200f, 200f };
         private Bounds _eightBox;
         // The sewer's outfall: the flooded hall's bore ends over the sea at its lip; with no hall
         // yet, where the hall the gate builds (169 m back from the line's first platform, turned
@@ -377,8 +382,10 @@ namespace Swing.UnityPort
         private const string SewerScore = "apex_sewer"; // chosen
         private bool enteredHall;
         private readonly List<Jet> _jets = new List<Jet>();
-        private bool FoeOk => _ape != null && _ape.Root != null;
-        private Vector3 FoeChest => FoeOk ? _ape.Root.position + Vector3.up * 4f : Vector3.zero; // chosen: 4 m up its root
+        // The army's foe: at sea the megalodon till it is down (its top on the water), else the ape.
+        private bool FoeOk => _part == Part.Sea ? _sea != null && !_seaDown : _ape != null && _ape.Root != null;
+        private Vector3 FoeChest => !FoeOk ? Vector3.zero : _part == Part.Sea ? _sea.TopPoint
+            : _ape.Root.position + Vector3.up * 4f; // chosen: 4 m up its root
         private const float JetSpeed = 170f; // chosen: metres per second of a pass
         private int damMove;
         private Vector3 comboPrev;

@@ -116,11 +116,11 @@ namespace SwingUnityPort.Tests
             Vector3 Dam(string name) => (Vector3)typeof(SwingDam).GetProperty(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(null);
             using (var play = new Play())
             {
-                // SANDBOX; M, the MISSIONS list, its 18th row (THE SEA, the eighth of THE APEX's legs after
-                // the ten jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
+                // SANDBOX; M, the MISSIONS list, its 19th row (THE SEA, the eighth of THE APEX's legs after
+                // the jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
                 play.ToCards();
                 var keys = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "490:Return" };
-                for (int i = 0; i < 18; i++) keys.Add((290 + 10 * i) + ":DownArrow");
+                for (int i = 0; i < 19; i++) keys.Add((290 + 10 * i) + ":DownArrow");
                 play.Keys(600, keys.ToArray());
                 for (int f = 0; f < 20 && !play.Log.Contains("the sea: begins at the outfall"); f++) play.Keys(50, "0:T");
                 Assert.Contains("[SWING] apex tower · from the map's row: THE SEA", play.Log);

@@ -371,6 +371,7 @@ namespace Swing.UnityPort
             GuardPosts.Add(new Spot(W(crest), YawL(-CoastIn(0f)), "dam crest"));
             VanBay = W(cx - 26.5f, G, 47.6f);
             VanBayYaw = YawL(1f, 0f);
+            TruckBay = VanBay; TruckBayYaw = VanBayYaw;                          // the yard's truck bay is the van bay, where its first truck stands (YardMake)
             AddLoop(new Vector2(cx - SndPassNear, 38.5f), new Vector2(cx - SndPassNear, YMastV),
                     new Vector2(cx - 12f, YRankV), new Vector2(cx - 12f, 41f),
                     new Vector2(cx + 12f, 41f), new Vector2(cx + 12f, YRankV),

@@ -410,6 +410,9 @@ namespace Swing.UnityPort
             Slab(p, "Portal cap", _concDark, new Vector3(38.5f, -0.48165685f, face - 3.4f), new Vector3(51.5f, 0.13834319f, face + 0.9f));
             Door(p, 9, "Pier portal door", new Vector3(PierU, y + 1.6f, face + 0.45f), new Vector3(3.2f, 3.2f, ShaftT), new Vector3(3.3f, 0f, 0f), _doorDark, true, true, false,
                 new Vector3(PierU, y, face + 0.45f), 0.9f, 0f, "MARINE HOLDING", "PIER 1", true, true);
+            // The pier gate: the portal's door from the pier, under its lamps (face + 1.05); in is south.
+            PierGate = W(PierU, y, face + 1.05f);
+            PierGateYaw = YawL(0f, -1f);
             Reader(p, 9, new Vector3(47.1f, y + 1.2f, face + 0.92f), Vector3.forward);
             Reader(p, 9, new Vector3(43.025f, y + 1.2f, face - 0.6f), Vector3.right);
             Sign(p, new Vector3(PierU, y + 4.1f, face + 0.93f), Vector3.forward, SchBaitLen, Look.Dark, new[] { "PIER 1 · SECURE ACCESS" });

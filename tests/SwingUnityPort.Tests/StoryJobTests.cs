@@ -100,6 +100,10 @@ namespace SwingUnityPort.Tests
                 Assert.DoesNotContain("NOT ON OPEN GROUND", yard);
                 var rank = System.Text.RegularExpressions.Regex.Matches(yard, @"made real · door rank man \d+ at (\([^)]*\))");
                 Assert.Equal(12, rank.Select(m => m.Groups[1].Value).Distinct().Count());
+                // The yard's way in off the world's origin: the truck bay in the dam's line, and the case's
+                // way from the receiving door clear across the yard (from the origin it ran off the island).
+                Assert.Matches(@"\[SWING\] dam · built .* truck bay \((?!0, 0\))", yard);
+                Assert.DoesNotContain("the case's way, stretch 1 (", yard);
             }
             finally
             {

@@ -94,7 +94,7 @@ namespace Swing.UnityPort
             Lift.Snap(0);                                                       // the hoist back to the near bay
             if (_doors.Count > CastBarracuda) _doors[CastBarracuda]?.Snap(true); // and the door back in its slot
             CaseLift.Snap(0);                              // and the case back in its bay, waiting for its PLACE
-            DishIsGround = DishFace != null;               // and the dish, which stands from the build, is ground as a fresh run finds it
+            DishIsGround = false;                          // and the moon is back waiting on its trucks
             SetCountdown(-1f, true);                       // the test's boards at STANDBY
             // Only indices present in both lists are restored, so lists of different lengths
             // cannot throw.

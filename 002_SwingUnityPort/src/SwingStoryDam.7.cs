@@ -154,7 +154,7 @@ namespace Swing.UnityPort
             _padChopper = null;
             _choppersDown = 0;
             _posts.Clear(); _ready = false; _holdFire = false; _byReach = false;
-            SwingDam.DishIsGround = SwingDam.DishFace != null;   // the dish stays ground while it stands
+            SwingDam.DishIsGround = false;
             if (Director() && _men.Count > 0)
             {
                 bool quiet = !SwingArmy.Covered;

@@ -436,7 +436,7 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
     }
     void ApeFixed(float dt) {
         WallLeapFixed(dt);
-        if (_form != null && _form.name == "APE" && _body != null) ApeHandsFixed(dt);
+        if (_form != null && _form.name == "APE" && _body != null) { ApeClimbFixed(dt); ApeHandsFixed(dt); }
     }
     float ApeTopU(float now) => _apeTopAt < 0f ? 1f :
         Mathf.Clamp01((now - _apeTopAt) / Mathf.Max(0.1f, _apeTopFor));

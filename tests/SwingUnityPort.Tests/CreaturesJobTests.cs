@@ -125,8 +125,8 @@ namespace SwingUnityPort.Tests
         /// The giant forms' measures and a held primate's hold, as the Shark Man (earned, picked as the
         /// settings' character row does) with CHANGE FORM in hand: the ape walked into the start roof's
         /// block hauls over it, its body braced on the wall; on the street the cat's RT (E) pounces and
-        /// the crocodile's lunges it forward; the ape dropped by a tower's face reaches for it with RT
-        /// and hangs by that hand, and killed there its hand keeps the hold.
+        /// the crocodile's lunges it forward; the ape jumped (Space) between towers reaches for a face
+        /// with RT and hangs by that hand, and killed there its hand keeps the hold.
         [Fact]
         public void TheGiantApeHangsTheCatPouncesTheCrocodileLunges()
         {
@@ -162,13 +162,14 @@ namespace SwingUnityPort.Tests
             Assert.Contains("crocodile: lunge", play.Log);
             Assert.True((motor.transform.position - from).magnitude > 2f, $"the lunge went {(motor.transform.position - from).magnitude:0.00} m");
 
-            // In the air 7 m off Tower_-8_0_0's west face, the right hand takes it: he hangs by it.
+            // Back on that street Space jumps the ape and E in the air reaches for a face: the
+            // right hand takes it and he hangs by it while E is held.
             const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+            Assert.True(SwingFastTravel.To(motor, -477.7f * 6.76f, -27f * 6.76f, out why), why);
             Become("APE");
             var ape = typeof(SwingApexGiant).GetProperty("Ape", Own).GetValue(giant);
             var primate = (SwingPrimate)ape.GetType().GetProperty("Primate").GetValue(ape);
-            Assert.True(SwingFastTravel.ToSpot(motor, new Vector3(-470.7f, 50f, -27f), out why), why);
-            play.Keys(60, "20:E:40");
+            play.Keys(40, "0:Space", "15:E:60");
             Assert.True((bool)typeof(SwingApexGiant).GetField("_apeHanging", Own).GetValue(giant), "the ape hangs from nothing");
             Assert.True(primate.LegsHung && primate.grip[1].HasValue, "its body holds nothing: " + primate.act);
             SwingPlayerDamage.Hurt(null, 1000f, "a test's blow");

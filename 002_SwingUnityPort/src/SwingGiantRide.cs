@@ -2536,7 +2536,9 @@ namespace Swing.UnityPort
                 if (!((reach >= GiantReach && trunk >= GiantTrunk) || reach >= GiantLong)) continue;
                 // An apex giant's own body is never offered.
                 if (b.root.GetComponentInParent<SwingApexGiant>() != null) continue;
-                Giant g = new Giant { gore = b, root = b.root, form = FormOf(b), radiusK = RadiusKOf(b) };
+                // The sea's megalodon is the sea's boss: under the water a web reaches it, SPACE pulls
+                // him in on the line and ALT grabs on.
+                Giant g = new Giant { gore = b, root = b.root, form = FormOf(b), radiusK = RadiusKOf(b), seaBoss = b.root == SwingStoryApex.SeaGiant };
                 _giants.Add(g);
                 _byBody[b] = g;
                 Say("a giant " + g.form.ToLowerInvariant() + " (" + b.what + "), reach " + reach.ToString("0.0") + " m");

@@ -155,13 +155,46 @@ namespace SwingUnityPort.Tests
                 for (int f = 0; f < 60 && !play.Log.Contains("breach at him"); f++) play.Frames(30);
                 Assert.Contains("[SWING] giant · breach at him", play.Log);
 
-                // Up at the surface after it, a blow of his (the way every punch, round or SPEED's
-                // sweep lands on a body) fills its bar and the hold shown falls.
-                for (int f = 0; f < 600 && !(sea.Up && sea.mode == SwingApexGiant.SeaMega.Mode.Glide); f++) play.Frames(1);
-                Assert.True(sea.Up, "mode " + sea.mode);
-                var gore = (SwingGoreBody)Field(sea, "_gore");
-                Assert.True(gore.Struck(1f, 0f, 300f, 0f, false, sea.Middle, "a punch", true));
-                play.Frames(60);
+                // After the breach, back at the surface: Tab and the mouse right put SWING in hand, C
+                // takes him under, the mouse looks at it and a held click webs it; Space pulls him in
+                // on the line, Alt held grabs on and X punches: its bar fills, the hold shown falls.
+                for (int f = 0; f < 900 && sea.mode != SwingApexGiant.SeaMega.Mode.Plunge; f++) play.Frames(1);
+                Vector2 mouse = Vector2.zero;
+                void Aim(int n) { for (int i = 0; i < n; i++) {
+                    var cam = Camera.main.transform; Vector3 to = sea.Middle - cam.position, fw = cam.forward;
+                    mouse += 0.5f * new Vector2(Mathf.DeltaAngle(Mathf.Atan2(fw.x, fw.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg) / 0.1432f,
+                        (Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) - Mathf.Asin(fw.y)) * Mathf.Rad2Deg / 0.1146f);
+                    UnityEngine.StandIn.Keys.MouseMove(mouse); play.Frames(1); } }
+                UnityEngine.StandIn.Keys.MouseMove(mouse);
+                play.Tap(KeyCode.Mouse0);
+                UnityEngine.StandIn.Keys.Down(KeyCode.Tab);
+                play.Frames(3);
+                UnityEngine.StandIn.Keys.MouseMove(mouse = new Vector2(100f, 0f));
+                play.Frames(5);
+                UnityEngine.StandIn.Keys.Up(KeyCode.Tab);
+                play.Frames(20);
+                Assert.Equal("SWING", SwingAbilityWheel.SelectedName);
+                for (int i = 0; i < 6 && !SwingGiantRide.Holding; i++)
+                {
+                    UnityEngine.StandIn.Keys.Down(KeyCode.C);
+                    for (int f = 0; f < 120 && !SwingSwim.HeadUnder; f++) Aim(1);
+                    UnityEngine.StandIn.Keys.Up(KeyCode.C);
+                    Aim(30);
+                    int from = play.Log.Length;
+                    UnityEngine.StandIn.Keys.Down(KeyCode.Mouse0);
+                    for (int f = 0; f < 90 && play.Log.IndexOf("a line at the megalodon", from) < 0; f++) Aim(1);
+                    if (play.Log.IndexOf("a line at the megalodon", from) < 0) { UnityEngine.StandIn.Keys.Up(KeyCode.Mouse0); play.Frames(10); continue; }
+                    Aim(30);
+                    play.Tap(KeyCode.Space, 2);
+                    UnityEngine.StandIn.Keys.Down(KeyCode.LeftAlt);
+                    for (int f = 0; f < 400 && !SwingGiantRide.Holding; f++) Aim(1);
+                    UnityEngine.StandIn.Keys.Up(KeyCode.Mouse0);
+                    UnityEngine.StandIn.Keys.Up(KeyCode.LeftAlt);
+                    play.Frames(5);
+                }
+                Assert.Contains("giant ride · pulled in on the line to its", play.Log);
+                for (int i = 0; i < 3; i++) { play.Tap(KeyCode.X, 2); play.Frames(28); }
+                Assert.Contains("giant ride · his fist into its", play.Log);
                 Assert.InRange(sea.Harm01, 0.01f, 0.1f);
 
                 // Its bar full (the editor's row), it sinks, THE ROCKS plays and the dam's end begins.

@@ -228,9 +228,9 @@ namespace Swing.UnityPort
                 && TryDishContact(out var dishHit))
             {
                 ClimbContactPoint = dishHit.point;
-                // The dish is entered through the same climb, with dish: false and free: true.
-                // TickClimb sends any normal steeper than 0.6 in y to the dish crawl.
-                EnterClimb(dishHit.normal, underDish: false, seedFromInput: true);
+                // The dish is entered through the same climb, its normal kept unflattened (underDish),
+                // so TickClimb sends it, steeper than 0.6 in y, to the dish crawl.
+                EnterClimb(dishHit.normal, seedFromInput: false, underDish: true);
                 return;
             }
 

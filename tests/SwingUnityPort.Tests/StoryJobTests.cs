@@ -240,6 +240,64 @@ namespace SwingUnityPort.Tests
             }
         }
 
+        [Fact]
+        public void TheLastStrikeFromTheMapClimbsTheDamAndCrawlsOntoTheDish()
+        {
+            if (Apart.Ran(this)) return;
+            using (var play = new Play())
+            {
+                // SANDBOX; M, the MISSIONS list's 20th row (THE LAST STRIKE) and T put him on the spillway
+                // shore under the dam; a click takes the mouse.
+                play.ToCards();
+                var keys = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "500:Return" };
+                for (int i = 0; i < 20; i++) keys.Add((290 + 10 * i) + ":DownArrow");
+                play.Keys(600, keys.ToArray());
+                for (int f = 0; f < 20 && !play.Log.Contains("THE LAST STRIKE (a retry"); f++) play.Keys(50, "0:T");
+                for (int f = 0; f < 600 && SwingCutscene.Playing; f++) play.Frames(1);
+                play.Frames(60);
+                var apex = UnityEngine.Object.FindFirstObjectByType<SwingStoryApex>();
+                var motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
+                Vector3 top = (Vector3)typeof(SwingDam).GetProperty("LightTop", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(null);
+                play.Tap(KeyCode.Mouse0);
+                // The mouse is kept on a point (it moves as he does): at = the point looked at.
+                Vector2 mouse = Vector2.zero;
+                Func<Vector3> at = () => top;
+                void Aim(int n) { for (int i = 0; i < n; i++) {
+                    var cam = Camera.main.transform; Vector3 to = at() - cam.position, fw = cam.forward;
+                    mouse += 0.5f * new Vector2(Mathf.DeltaAngle(Mathf.Atan2(fw.x, fw.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg) / 0.1432f,
+                        (Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) - Mathf.Asin(fw.y)) * Mathf.Rad2Deg / 0.1146f);
+                    UnityEngine.StandIn.Keys.MouseMove(mouse); play.Frames(1); } }
+                void Hold(KeyCode k, int most, Func<bool> till) {
+                    UnityEngine.StandIn.Keys.Down(k); for (int f = 0; f < most && !till(); f++) Aim(1); UnityEngine.StandIn.Keys.Up(k); }
+
+                // W, the mouse on the dish, climbs the dam's face to its crest.
+                Aim(40);
+                Hold(KeyCode.W, 1200, () => motor.Grounded && motor.transform.position.y > 40f);
+                // From the crest, looked 13 m out past the dish and over it, a held click webs and Space
+                // swings him under it, where he holds on to its underside.
+                Vector3 outw = Vector3.ProjectOnPlane(motor.transform.position - top, Vector3.up).normalized;
+                at = () => top + outw * 13f + Vector3.up * 3.5f;
+                Aim(40);
+                UnityEngine.StandIn.Keys.Down(KeyCode.Mouse0);
+                play.Frames(20);
+                Hold(KeyCode.Space, 300, () => motor.Climbing && motor.ClimbNormal.y < -0.6f);
+                UnityEngine.StandIn.Keys.Up(KeyCode.Mouse0);
+                Assert.True(motor.Climbing && motor.ClimbNormal.y < -0.6f, "him at " + motor.transform.position);
+                // W, looked out, crawls him to the rim and over onto its face; W, looked at the opening,
+                // walks him in over the feed throat's lip and he drops through to the core.
+                at = () => top + outw * 40f;
+                Hold(KeyCode.W, 360, () => motor.Grounded);
+                Assert.True(motor.transform.position.y > top.y + 2f, "him at " + motor.transform.position);
+                play.Frames(20);
+                at = () => top;
+                Aim(30);
+                Hold(KeyCode.W, 180, () => false);
+                Assert.Contains("free run · VAULT kong x1 'Feed throat'", play.Log);
+                play.Frames(120);
+                Assert.Equal("Core", apex.GetType().GetField("lastBeat", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(apex).ToString());
+            }
+        }
+
         static void Slot(string data, int n, string prefs)
         {
             Directory.CreateDirectory(Path.Combine(data, "Saves"));

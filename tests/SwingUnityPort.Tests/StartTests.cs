@@ -4,9 +4,6 @@ using Swing.UnityPort;
 using UnityEngine;
 using Xunit;
 
-// The engine's player loop is one per process: the tests take it in turn.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace SwingUnityPort.Tests
 {
     public class StartTests

@@ -7,6 +7,9 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
+// The engine's player loop is one per process: a test project's tests take it in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SwingUnityPort.Tests
 {
     /// The game loaded on the engine as the host loads it, on a data folder and a log of its own.

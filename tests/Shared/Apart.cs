@@ -42,16 +42,10 @@ namespace SwingUnityPort.Tests
 
             public PlayContext(string dir) : base(isCollectible: true) { _dir = dir; }
 
-            protected override Assembly Load(AssemblyName name)
-            {
-                switch (name.Name)
-                {
-                    case "SwingUnityPort": case "UnityEngine": case "UnityPlayer": case "SwingUnityPort.Tests":
-                        return LoadFromAssemblyPath(Path.Combine(_dir, name.Name + ".dll"));
-                    default:
-                        return null;
-                }
-            }
+            // The game, the engine, the host and the test project that plays (each share of the tests is one).
+            protected override Assembly Load(AssemblyName name) =>
+                name.Name is "SwingUnityPort" or "UnityEngine" or "UnityPlayer" || name.Name == typeof(Apart).Assembly.GetName().Name
+                    ? LoadFromAssemblyPath(Path.Combine(_dir, name.Name + ".dll")) : null;
         }
     }
 }

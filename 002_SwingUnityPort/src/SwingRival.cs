@@ -623,7 +623,7 @@ namespace Swing.UnityPort
                 _giantRoot = holder.transform;
                 SwingReplay.Keep(_giantRoot);
             }
-            SwingBigCat.Kind ck = SwingApexGiant.CatKind == 1 ? SwingBigCat.Kind.Gorilla : SwingBigCat.Kind.Cat;
+            SwingBigCat.Kind ck = SwingApexGiant.CatKind == 1 ? SwingBigCat.Kind.Panther : SwingBigCat.Kind.Tiger;
             float scale = Mathf.Clamp(SwingApexGiant.CatScale, 1.5f, 12f);
             SwingBigCat cat;
             try { cat = SwingBigCat.Make(ck, _giantRoot, at, yaw, 9310, scale); }

@@ -75,6 +75,7 @@ namespace Swing.UnityPort
         const int TowerMost = 8;            // tower birds alive at once (chosen)
         const float Spread = 1.6f;          // metres between animals of one pour
         const float LeaveFor = 6f;          // seconds a sent-off animal runs before it is removed
+        const float Silverback = 3.066f;    // a gorilla's size at scale 1, the zoo's and the dam's silverback
 
         sealed class Made
         {
@@ -84,6 +85,7 @@ namespace Swing.UnityPort
             public SwingGoreBody gore;
             public object keeper;
             public SwingBigCat cat;
+            public SwingPrimate ape;
             public SwingBeast beast;
             public SwingSnake snake;
             public SwingElephant elephant;
@@ -161,9 +163,9 @@ namespace Swing.UnityPort
                         m.root = m.cat.transform; m.gore = m.cat.Gore; m.keeper = m.cat;
                         break;
                     case Maker.Primate:
-                        m.cat = SwingBigCat.Make(SwingBigCat.Kind.Gorilla, p, at, yaw, seed, scale);
-                        if (m.cat == null) return null;
-                        m.root = m.cat.transform; m.gore = m.cat.Gore; m.keeper = m.cat;
+                        m.ape = SwingPrimate.Make(p, SwingPrimateBody.Kind.Gorilla, 0, Silverback * scale, 1f, seed, what, null, at, yaw);
+                        if (m.ape == null) return null;
+                        m.root = m.ape.root; m.gore = m.ape.Body; m.keeper = m.ape;
                         break;
                     case Maker.Beast:
                         m.beast = SwingBeast.Make(a.kind == 0 ? SwingBeast.Kind.Wolf : SwingBeast.Kind.Bear, p, at, yaw, seed, scale);
@@ -227,6 +229,7 @@ namespace Swing.UnityPort
             else if (m.beast != null) m.beast.Walk(to, run ? 9f : 3f);
             else if (m.snake != null) m.snake.GoTo(to, run);
             else if (m.elephant != null) m.elephant.GoTo(to, run ? SwingElephant.Pace.Hurry : SwingElephant.Pace.Walk);
+            else if (m.ape != null) m.ape.GoTo(m.ape.surf, to, run ? 2.4f : 1f, false);
         }
 
         // ---- sprays --------------------------------------------------------------------------------
@@ -331,6 +334,7 @@ namespace Swing.UnityPort
         {
             if (m.raptor != null) m.raptor.Destroy();
             else if (m.croc != null) m.croc.Destroy();
+            else if (m.ape != null) m.ape.Free();
             else if (m.go != null) UnityEngine.Object.Destroy(m.go);
         }
 
@@ -520,6 +524,7 @@ namespace Swing.UnityPort
                 if (m.root == null) { _made.RemoveAt(i); continue; }
                 if (m.leaving >= 0f && now - m.leaving > LeaveFor) { Remove(m); _made.RemoveAt(i); continue; }
                 if (m.croc != null) m.croc.Step(dt, true);
+                if (m.ape != null) m.ape.Step(dt, false);
             }
             // The tower's lines: each lead circles the centre (or flies at its goal), the rest follow in file.
             for (int f = 0; f < _formations; f++)

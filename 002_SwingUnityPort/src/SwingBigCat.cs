@@ -15,9 +15,8 @@ namespace Swing.UnityPort
     {
         private const float U = 6.76f;
 
-        // The four kinds with a body kit of their own come first: SwingBigCatBody keeps four kits
-        // by kind, and the house cat's coats are read off its kit.
-        public enum Kind { Lion, Lioness, Tiger, House, Panther, Cat, Gorilla }
+        // SwingBigCatBody keeps a body kit for each kind, by its number.
+        public enum Kind { Lion, Lioness, Tiger, House, Panther }
 
         /// <summary>Resting poses, in the rig's order (DoStand .. DoEat).</summary>
         public enum Doing { Stand, Sit, Lie, Sleep, Crouch, Eat }

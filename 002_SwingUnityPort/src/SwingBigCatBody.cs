@@ -1668,8 +1668,8 @@ namespace Swing.UnityPort
 
         // ------------------------------------------------------------ Shared data
 
-        private static readonly Kit[] _kits = new Kit[4];
-        private static readonly IEnumerator<int>[] _making = new IEnumerator<int>[4];
+        private static readonly Kit[] _kits = new Kit[System.Enum.GetValues(typeof(SwingBigCat.Kind)).Length];
+        private static readonly IEnumerator<int>[] _making = new IEnumerator<int>[_kits.Length];
 
         private static readonly Color Tawny = new Color(0.74f, 0.56f, 0.34f);
         private static readonly Color TawnyBack = new Color(0.6f, 0.43f, 0.25f);

@@ -120,12 +120,26 @@ namespace SwingUnityPort.Tests
             Vector3 Dam(string name) => (Vector3)typeof(SwingDam).GetProperty(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(null);
             using (var play = new Play())
             {
-                // SANDBOX; M, the MISSIONS list, its 19th row (THE SEA, the eighth of THE APEX's legs after
-                // the jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
+                // SANDBOX, the giant cat a pard (CatKind 1, the editor's "giant cat is a" row); M, the
+                // MISSIONS list, its 15th row (THE STREET) and T: the man is taken in the street as his
+                // cat, a panther; the editor's row beats the form. Escape, Quit mission and Yes end the job.
                 play.ToCards();
-                var keys = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "490:Return" };
-                for (int i = 0; i < 19; i++) keys.Add((290 + 10 * i) + ":DownArrow");
-                play.Keys(600, keys.ToArray());
+                SwingApexGiant.CatKind = 1;
+                var street = new System.Collections.Generic.List<string> { "0:Return", "200:M", "230:DownArrow", "260:Return", "450:Return" };
+                for (int i = 0; i < 15; i++) street.Add((290 + 10 * i) + ":DownArrow");
+                play.Keys(600, street.ToArray());
+                for (int f = 0; f < 20 && !play.Log.Contains("the street: begins at"); f++) play.Keys(50, "0:T");
+                Assert.Contains("[SWING] rival · the street: taken in the street as his cat", play.Log);
+                Assert.Contains(UnityEngine.Object.FindObjectsByType<SwingBigCat>(FindObjectsSortMode.None), c => c.kind == SwingBigCat.Kind.Panther);
+                for (int f = 0; f < 40 && !play.Log.Contains("the cat's beaten"); f++) { SwingStoryApex.DevStreetBeat(); play.Frames(30); }
+                Assert.Contains("apex tower · the street: the cat's beaten: the man's round with the cats at", play.Log);
+                play.Keys(150, "0:Escape", "30:DownArrow", "40:DownArrow", "60:Return", "80:UpArrow", "100:Return");
+
+                // M, the MISSIONS list, its 19th row (THE SEA, the eighth of THE APEX's legs after the
+                // jobs), Return travels to the apex's ring by the dam's bridge and T takes it.
+                var keys = new System.Collections.Generic.List<string> { "0:M", "30:DownArrow", "60:Return", "290:Return" };
+                for (int i = 0; i < 19; i++) keys.Add((90 + 10 * i) + ":DownArrow");
+                play.Keys(400, keys.ToArray());
                 for (int f = 0; f < 20 && !play.Log.Contains("the sea: begins at the outfall"); f++) play.Keys(50, "0:T");
                 Assert.Contains("[SWING] apex tower · from the map's row: THE SEA", play.Log);
                 var apex = UnityEngine.Object.FindFirstObjectByType<SwingStoryApex>();

@@ -315,8 +315,9 @@ namespace Swing.UnityPort
             {
                 if (!m.Live || !m.foe || m.tower || (m.dam && !dam)) continue;
                 m.leaving = now;
-                Vector3 away = m.root.position - him; away.y = 0f;
-                Go(m, m.root.position + (away.sqrMagnitude > 1e-6f ? away.normalized : Vector3.forward) * 40f, true);
+                Vector3 at = m.ape != null ? m.ape.Pos : m.root.position;   // a primate's root stays where it was made
+                Vector3 away = at - him; away.y = 0f;
+                Go(m, at + (away.sqrMagnitude > 1e-6f ? away.normalized : Vector3.forward) * 40f, true);
                 n++;
             }
             return n;

@@ -242,7 +242,7 @@ namespace Swing.UnityPort
         }
         public void Torus(Vector3 c, Vector3 axis, float R, float r, int segR = 24, int segr = 10)
         {
-            segR = Seg(segR); segr = Mathf.Max(4, Seg(segr));
+            segr = Mathf.Max(4, Seg(segr));
             var prof = new Vector2[segr + 1];
             // The circle repeats its first point at i = segr, so the profile closes on itself.
             for (int i = 0; i <= segr; i++) { float t = i / (float)segr * Mathf.PI * 2f; prof[i] = new Vector2(R + Mathf.Cos(t) * r, Mathf.Sin(t) * r); }

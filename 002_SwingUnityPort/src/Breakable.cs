@@ -141,8 +141,8 @@ namespace Swing.UnityPort
                 _rb.collisionDetectionMode = _ownMode;
                 return;
             }
-            if (_rb.collisionDetectionMode != CollisionDetectionMode.Discrete)
-                _rb.collisionDetectionMode = CollisionDetectionMode.Discrete;
+            if (_rb.collisionDetectionMode == CollisionDetectionMode.Discrete)
+                _rb.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
             // Quadratic drag, applied only while fast: the acceleration is -v·|v|·air. With air
             // 0.001 at 50 m/s, that is 2.5 m/s² against the motion.
             if (air > 0f)

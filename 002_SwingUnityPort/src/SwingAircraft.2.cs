@@ -344,6 +344,7 @@ namespace Swing.UnityPort
             }
             var ms = Mouse.current;
             if (ms != null) { guns |= ms.leftButton.isPressed; missile |= ms.rightButton.isPressed; }
+            _look = Vector2.zero;
             var pad = Gamepad.current;
             if (pad != null)
             {

@@ -244,7 +244,7 @@ namespace Swing.UnityPort
             // by ds and the distances are divided back into world units. For example, at scale 2 a
             // 3 m ray becomes limit 1.5 local and a local t of 0.75 is reported as 1.5 m.
             Vector3 f = root.InverseTransformPoint(from);
-            Vector3 d = root.InverseTransformDirection(dir.normalized);
+            Vector3 d = root.InverseTransformVector(dir.normalized);
             float ds = d.magnitude;
             if (ds < 1e-6f) return 0;
             d /= ds;
@@ -462,7 +462,7 @@ namespace Swing.UnityPort
             if (plan == null || dir.sqrMagnitude < 1e-8f) return 0;
 
             Vector3 f = car.root.InverseTransformPoint(from);
-            Vector3 d = car.root.InverseTransformDirection(dir.normalized);
+            Vector3 d = car.root.InverseTransformVector(dir.normalized);
             float ds = d.magnitude;
             if (ds < 1e-6f) return 0;
             d /= ds;

@@ -288,9 +288,9 @@ namespace Swing.UnityPort {
       foreach (var (bv, off) in banks) {
         Vector3 bs = Vector3.Cross(bv, al).normalized;
         float sign = Vector3.Dot(bs, ac) > 0 ? 1f : -1f;
-        // The V flips the side used by the in-line case, so exhaust ports open on the face away
-        // from the valley and intake.
-        Vector3 outward = bs * (e.vee ? sign : -sign);
+        // Exhaust ports open on the face opposite the intake; on a V that is the face away
+        // from the valley.
+        Vector3 outward = bs * sign;
         // With a single bank the name carries no suffix. d counts banks only to choose A or B.
         string name = banks.Count > 1 ? (d == 0 ? "manifoldA" : "manifoldB") : "manifold";
         Vector3 collector0 = e.front + bv * (e.deckH - 0.2f) + outward * (e.width * 0.5f + 0.75f) + al * (off + 0.3f) - up * 0.55f;

@@ -150,7 +150,7 @@ namespace Swing.UnityPort
             if (now) {
                 // A build in progress, possibly this flat's own, is finished first. Only one
                 // enumerator runs at a time.
-                if (fl.state == FlatState.Building) FinishFlatBuild();
+                FinishFlatBuild();
                 if (fl.state == FlatState.Open || fl.state == FlatState.Failed) return;
                 // Taken off the queue so the tick doesn't start it a second time.
                 _flatQueue.Remove(fl);

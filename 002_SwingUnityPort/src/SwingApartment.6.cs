@@ -280,8 +280,8 @@ namespace Swing.UnityPort
                 float homeWorldY = (rootSrc.y + homeBase) / U;
                 // The sweep and the assembly both cover exactly one storey above the home floor,
                 // in world units.
-                SwingFlatSolids.Sweep(geo, homeWorldY, homeWorldY + story * Ft / U, true);
-                SwingFlatSolids.Assemble(geo, homeWorldY, homeWorldY + story * Ft / U);
+                SwingFlatSolids.Sweep(geo, homeWorldY, homeWorldY + story / U, true);
+                SwingFlatSolids.Assemble(geo, homeWorldY, homeWorldY + story / U);
             }
 
             var lifts = new Dictionary<string, SwingApartmentLift>();

@@ -67,9 +67,9 @@ namespace Swing.UnityPort
                 if (_carDoor || _lift.IsAtRest(_floorY))
                 {
                     _t = Mathf.MoveTowards(_t, bowed, Time.deltaTime * 3f);
-                    // The door is left stopped with a false target, so it closes through the
+                    // The door is left sliding toward a false target, so it closes through the
                     // normal path once the lift is repaired.
-                    _moving = false; _target = false;
+                    _moving = true; _target = false;
                     Apply();
                 }
                 return;

@@ -93,7 +93,8 @@ namespace Swing.UnityPort
 
             // Movement is shaped only on steps with a fresh pre-step velocity, so a second physics
             // step in one frame does not apply acceleration twice.
-            if (owned || !fresh) { _feAir = false; _feFromGround = false; return; }
+            if (owned) { _feAir = false; _feFromGround = false; return; }
+            if (!fresh) return;
 
             float cruise = CruiseOf(_form, pace);
             // A charge within the last 0.9 s counts as asking to run.

@@ -138,7 +138,8 @@ namespace Swing.UnityPort
             bool open = InHand && !SwingAbilityWheel.Open && !_input.MenuOpen && !_input.SettingsOpen
                         && !SwingDriver.Active && !SwingPlayerDamage.Dead
                         && !SwingBoats.AtHelm && !SwingAircraft.Piloting;
-            bool raw = open && SwingWheelArbiter.Gate(_input.PoseModifierHeld && !SwingInput.PadBumperWaits(false), ref _answerSwallow);
+            bool held = _input.PoseModifierHeld && !SwingInput.PadBumperWaits(false);
+            bool raw = open && SwingWheelArbiter.Gate(held, ref _answerSwallow);
             bool was = _wheelOpen;
             // The ring is open only while the gate conditions still hold this frame, so losing
             // them closes it even if the arbiter still reports held.
@@ -190,7 +191,7 @@ namespace Swing.UnityPort
                 SwingSpiderSense.WeaponWheelTimeScale = 0f;
                 // Choice is made on release: only when the ring closes with the button up, so a
                 // ring shut by other conditions while still held picks nothing.
-                if (!raw && _highlight >= 0 && _highlight < n) Pick(_forms[_highlight]);
+                if (!held && _highlight >= 0 && _highlight < n) Pick(_forms[_highlight]);
                 _highlight = -1;
             }
         }
@@ -366,7 +367,7 @@ namespace Swing.UnityPort
                 {
                     _body.Gone(true); _body = null;
                     HideMan(false);
-                    if (SwingFinalVillain.On) _rig.transform.localScale = _rigScale0 * ApeFarMost;
+                    _rig.transform.localScale = SwingFinalVillain.On ? _rigScale0 * ApeFarMost : _rigScale0;
                     Say("his own man"); _form = null;
                 }
                 if (_body == null)

@@ -120,7 +120,7 @@ namespace Swing.UnityPort
                     // A physics-driven prop has no stored previous point, so one is rebuilt from
                     // the body's velocity. That gives HitHim a swept segment covering this frame
                     // instead of a single point.
-                    if (HitHim(_p - _prop.body.linearVelocity * dt, _p))
+                    if (HitHim(((UnityEngine.Object)_prop.body != (UnityEngine.Object)null) ? (_p - _prop.body.linearVelocity * dt) : _p, _p))
                     {
                         return false;
                     }

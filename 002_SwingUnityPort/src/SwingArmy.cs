@@ -465,8 +465,9 @@ namespace Swing.UnityPort
             }
             if (owed > 0)
             {
-                // Owed counts add up over calls for the same unit.
-                _owed[unit] = (_owed.TryGetValue(unit, out var had) ? had : 0) + owed;
+                // A unit keeps the larger of its old and new owed counts, so posts still owed from
+                // an earlier call are not owed twice.
+                _owed[unit] = Mathf.Max(_owed.TryGetValue(unit, out var had) ? had : 0, owed);
                 Log($"unit {u.name}: {owed} posts in his view, owed till he looks away");
             }
             int r = 0, wt = 0;
@@ -1326,9 +1327,9 @@ namespace Swing.UnityPort
                 // their own place) has not yet reached realPast are left waiting; once halted,
                 // every post is open to the turn.
                 if (u2.marching && !u2.halted && u2.head + s.along < u2.realPast) continue;
-                // Subtracting 1e9 from a squared distance pushes prone figures last; a standing
+                // Adding 1e9 to a squared distance pushes prone figures last; a standing
                 // figure beyond about 31.6 km would sort behind them.
-                float d = (s.at - me).sqrMagnitude - (s.prone ? 1e9f : 0f);
+                float d = (s.at - me).sqrMagnitude + (s.prone ? 1e9f : 0f);
                 if (d < best) { best = d; pick = s; }
             }
             return pick;

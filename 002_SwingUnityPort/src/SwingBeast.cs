@@ -255,6 +255,7 @@ public sealed class SwingBeast : MonoBehaviour {
         _yaw = yawDeg;
         _speed = 0;
         _path.Clear(); _at = 0; _facing = false;
+        _leapT = _leapAt = -1f; _leapLanded = null; _leapPitch = 0f;
         _rig?.Reset(_feet, _yaw);
     }
 

@@ -427,7 +427,10 @@ namespace Swing.UnityPort
                 // whole face; the strips before it get a random width around an even share.
                 float share = strip == strips - 1 ? 1f - used : 1f / strips * Random.Range(0.45f, 1.9f);
                 share = Mathf.Min(share, 1f - used);
-                if (share <= 0.02f) break;
+                // A remainder of 2% of the face or less is folded into this strip rather than
+                // left as a strip too thin to see.
+                if (1f - used - share <= 0.02f) share = 1f - used;
+                if (share <= 0f) break;
                 float s0 = used;
                 float s1 = used + share;
                 used = s1;

@@ -136,6 +136,7 @@ namespace Swing.UnityPort
                 float dirL = Mathf.Sqrt(dirX * dirX + dirZ * dirZ);
                 if (dirL < 1e-4f) dirL = 1f;
                 dirX /= dirL; dirZ /= dirL;
+                c.pullDirX = dirX; c.pullDirZ = dirZ;
                 // Acceleration ramps from 48 up to 92, reaching the cap after one second of
                 // pulling. For example, at pullAge 0.5 it is 48 + 22 = 70.
                 float pullAccel = 48f + Mathf.Min(44f, c.pullAge * 44f);

@@ -172,6 +172,8 @@ namespace Swing.UnityPort
         {
             foreach (var c in _posts)
             {
+                SwingCombatWeb.ClearTarget(c);
+                if (c.mesh != null && c.mesh.root != null) SwingFleshDummy.Clear(c.mesh.root);
                 if (c.root) Destroy(c.root.gameObject);
                 // The figure is also dropped from the live list, so the update loop stops touching
                 // a destroyed root.

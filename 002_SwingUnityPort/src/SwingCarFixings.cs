@@ -57,7 +57,7 @@ namespace Swing.UnityPort
             public float shove;
             public bool torn;
             public Vector3 lastPos, lastVel;
-            public bool haveVel;
+            public bool haveVel, haveAcc;
             public float quietFor;
         }
 
@@ -236,12 +236,12 @@ namespace Swing.UnityPort
                 var p = car.root.position;
                 // Resetting haveVel here keeps a later swing from deriving speed from a position
                 // recorded long ago.
-                if (!any) { rig.haveVel = false; continue; }
+                if (!any) { rig.haveVel = false; rig.haveAcc = false; continue; }
                 // The first frame after a rig starts tracking has no previous position, so
                 // velocity and acceleration are zero instead of a jump from a stale position.
                 Vector3 v = rig.haveVel ? (p - rig.lastPos) / dt : Vector3.zero;
-                Vector3 a = rig.haveVel ? (v - rig.lastVel) / dt : Vector3.zero;
-                rig.lastPos = p; rig.lastVel = v; rig.haveVel = true;
+                Vector3 a = rig.haveAcc ? (v - rig.lastVel) / dt : Vector3.zero;
+                rig.lastPos = p; rig.lastVel = v; rig.haveAcc = rig.haveVel; rig.haveVel = true;
                 // The cabin feels the car's acceleration minus gravity, in car space, so a car at
                 // rest still feels gravity and a tilted car's doors fall open.
                 var felt = car.root.InverseTransformDirection(a - Physics.gravity);

@@ -103,8 +103,8 @@ namespace Swing.UnityPort
             if (rank)
             {
                 bare = JsonUtility.FromJson<SwingCharacterSkinData>(key);
-                bare.headgear = 0;
-                bare.facialHair = 0;
+                if (bare.headgear == 12) bare.headgear = 0;
+                if (bare.facialHair == 1) bare.facialHair = 0;
                 bare.medals = 0;
             }
             var e2 = new Look { of = this, key = key, look = strip, bare = bare, rank = rank };

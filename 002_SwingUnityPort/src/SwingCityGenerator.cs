@@ -2148,12 +2148,14 @@ namespace Swing.UnityPort
         }
 
         /// <summary>
-        /// Destroy is deferred to the end of the frame, so the object still exists until then.
+        /// In play mode Destroy is deferred to the end of the frame, so the object still exists
+        /// until then. Outside play mode the object is destroyed immediately.
         /// </summary>
         private static void DestroyOwned(UnityEngine.Object o)
         {
             if (!o) return;
-            UnityEngine.Object.Destroy(o);
+            if (Application.isPlaying) UnityEngine.Object.Destroy(o);
+            else UnityEngine.Object.DestroyImmediate(o);
         }
 
         /// <summary>
@@ -2178,11 +2180,11 @@ namespace Swing.UnityPort
         {
             Collider collider = go.GetComponent<Collider>();
             if (!collider) return;
-            UnityEngine.Object.Destroy(collider);
+            DestroyOwned(collider);
         }
 
         /// <summary>
-        /// The old hierarchy is deactivated before its deferred destruction so it stops rendering
+        /// The old hierarchy is deactivated before its destruction (deferred in play mode) so it stops rendering
         /// and colliding in the same frame the new one is built.
         /// </summary>
         private void ClearGenerated()
@@ -2191,13 +2193,13 @@ namespace Swing.UnityPort
             for (int i = 0; i < _ownedMeshes.Count; i++)
             {
                 Mesh m = _ownedMeshes[i];
-                if (m) UnityEngine.Object.Destroy(m);
+                DestroyOwned(m);
             }
             _ownedMeshes.Clear();
             Transform existing = transform.Find("Generated");
             if (!existing) return;
             existing.gameObject.SetActive(false);
-            UnityEngine.Object.Destroy(existing.gameObject);
+            DestroyOwned(existing.gameObject);
         }
 
         private static float Next01(SourceRandom rng)

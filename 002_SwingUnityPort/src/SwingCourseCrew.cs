@@ -416,6 +416,7 @@ namespace Swing.UnityPort
                     // Begins on arrival, or within 0.3 m flat of the start when the walk never
                     // reports arrival.
                     if (r.walking && (r.a.Arrived || Flat(r.a.Feet - r.startAt) < 0.3f)) Begin(r);
+                    r.was = r.a.Feet;
                     continue;
                 }
                 // Speed is the foot change over the frame; a zero dt gives zero speed, with no

@@ -476,7 +476,7 @@ namespace Swing.UnityPort
                     for (int k = 0; k < _cues.Count; k++)
                     {
                         Cue cue = _cues[k];
-                        if (cue.done || cue.at > next) continue;
+                        if (cue.done || cue.at >= next) continue;
                         cue.done = true;
                         if (cue.sound) continue;
                         try

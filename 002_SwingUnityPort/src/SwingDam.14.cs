@@ -273,7 +273,7 @@ namespace Swing.UnityPort
             Box(r, "Reader slot", _galv, new Vector3(0, 0.04f, -0.007f), new Vector3(0.09f, LightFloorLift, LightFloorLift));
             var led = Box(r, "Reader led~nomerge", _redOn, new Vector3(0, -0.055f, -0.008f), new Vector3(0.05f, 0.025f, 0.01f));
             r.gameObject.AddComponent<SwingDamReader>().door = door;
-            var d = _doors[door];
+            var d = door < _doors.Count ? _doors[door] : null;
             // If the door is not built yet, bank the led. Door picks up pending leds with a
             // matching index when it is created.
             if (d != null) { d.leds.Add(led.GetComponent<Renderer>()); d.Leds(); }

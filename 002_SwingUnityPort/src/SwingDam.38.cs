@@ -416,8 +416,8 @@ namespace Swing.UnityPort
                 var slate = new Color(0.08f, 0.26f, 0.30f);
                 var belly = new Color(0.80f, 0.84f, 0.88f);
                 var chin = new Color(0.95f, 0.96f, 0.97f);
-                var c = u > 0.68f ? Color.Lerp(belly, slate, Mathf.SmoothStep(0.68f, 0.76f, u))
-                                  : Color.Lerp(chin, belly, Mathf.SmoothStep(0.30f, 0.45f, u));
+                var c = u > 0.68f ? Color.Lerp(belly, slate, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.68f, 0.76f, u)))
+                                  : Color.Lerp(chin, belly, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.30f, 0.45f, u)));
                 // Wavy dark bars across the back.
                 if (u > RiverScale && Mathf.Sin(v * 60f + Mathf.Sin(u * 30f) * 2f) > 0.55f)
                     c *= 0.55f;
@@ -445,7 +445,7 @@ namespace Swing.UnityPort
                 var c = Color.Lerp(new Color(0.24f, 0.21f, 0.14f), new Color(0.42f, 0.38f, 0.27f), n);
                 if (SmoothNoise(u * 22f + 4f, v * 30f) > 0.72f) c = Color.Lerp(c, new Color(0.62f, 0.58f, 0.45f), 0.6f);
                 // Paler toward u = 0.
-                c = Color.Lerp(c, new Color(0.52f, 0.47f, 0.36f), Mathf.SmoothStep(0.30f, 0.08f, u) * 0.7f);
+                c = Color.Lerp(c, new Color(0.52f, 0.47f, 0.36f), Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.30f, 0.08f, u)) * 0.7f);
                 // The eye: a black pupil in an amber ring.
                 float D = Vector2.Distance(new Vector2(u, v), new Vector2(0.64f, 0.10f));
                 if (D < 0.03f) c = D < 0.016f ? new Color(0.02f, 0.02f, 0.02f) : new Color(FinSink, 0.55f, 0.20f);

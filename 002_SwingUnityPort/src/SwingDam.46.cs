@@ -132,8 +132,8 @@ namespace Swing.UnityPort
                     t.Add(an[s, k]); t.Add(an[s, kk]); t.Add(an[s + 1, kk]);
                     t.Add(an[s, k]); t.Add(an[s + 1, kk]); t.Add(an[s + 1, k]);
                 }
-            int nose = v.Count; v.Add(new Vector3(0f, -0.05f, 3.58f)); c.Add(slate);
-            int tail = v.Count; v.Add(new Vector3(0f, 0f, -2.72f)); c.Add(slate);
+            int nose = v.Count; v.Add(new Vector3(0f, -0.05f, 3.58f - GiantMidZ)); c.Add(slate);
+            int tail = v.Count; v.Add(new Vector3(0f, 0f, -2.72f - GiantMidZ)); c.Add(slate);
             for (int k = 0; k < RN; k++)
             {
                 // The nose and tail fans use opposite winding so both caps face outward.

@@ -225,7 +225,7 @@ namespace Swing.UnityPort
             // they are driven separately.
             if (_apexAll.Count == 0)
                 foreach (var l in _apex.GetComponentsInChildren<Light>(true))
-                    if (l != _apexBeamLight && l != _apexArcLight && l != _apexStandby && !ApexOnBattery(l))
+                    if (l != _apexBeamLight && l != _apexPadLight && l != _apexArcLight && l != _apexStandby && !ApexOnBattery(l))
                     { _apexAll.Add(l); _apexAllI.Add(l.intensity); }
             // The standby light brightens and jitters as the charge builds.
             if (_apexStandby != null)

@@ -378,7 +378,8 @@ namespace Swing.UnityPort
             {
                 // The pose is set again here because anything running after LateUpdate may have
                 // moved the main camera.
-                c.transform.SetPositionAndRotation(_camPos, _camRot);
+                var shake = Shake(_t, out var slide);
+                c.transform.SetPositionAndRotation(_camPos + _camRot * slide, _camRot * shake);
                 c.fieldOfView = _camFov;
             }
             if (_job != null && _job.subs > 1)

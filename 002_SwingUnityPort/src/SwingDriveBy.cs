@@ -121,7 +121,7 @@ namespace Swing.UnityPort
             _kick *= Mathf.Exp(-dt * 16f);
 
             // hand each bone back to rest first
-            if (_van) Restore(false); else RestoreTorso();
+            if (_van) Restore(false); else { RestoreTorso(); RestoreLegs(); }
 
             // Fully holstered: the hold is cleared so the next draw chooses afresh.
             if (_draw <= 0f) { ShowGun(false); _pose = Pose.None; _blend = 1f; _stuckSince = -1f; _forced = false; return; }
@@ -875,6 +875,18 @@ namespace Swing.UnityPort
             }
         }
 
+        // every leg bone back to its own rest
+        private static void RestoreLegs()
+        {
+            if (_man == null || _b == null) return;
+            foreach (var name in LegParts)
+            {
+                Transform t = _man.Find(name);
+                if (t == null || !_b.rest.TryGetValue(name, out Rest r)) continue;
+                t.localPosition = r.p; t.localRotation = r.r; t.localScale = r.s;
+            }
+        }
+
         private static void Restore(bool all)
         {
             if (_man == null || _b == null) return;
@@ -1028,6 +1040,7 @@ namespace Swing.UnityPort
         private static readonly Vector3 ShR0 = P(-2.18f, 3.76f, 0.72f);
         private static readonly string[] Parts = { "driverChest", "driverWaist", "driverPelvis", "driverNeck", "driverHead", "shL", "elL", "upperL", "foreL", "handL", "shR", "elR", "upperR", "foreR", "handR", "thighL", "shinL", "footL", "hipL", "knL", "thighR", "shinR", "footR", "hipR", "knR" };
         private static readonly string[] Torso = { "driverChest", "driverWaist", "driverPelvis", "driverNeck", "driverHead" };
+        private static readonly string[] LegParts = { "thighL", "shinL", "footL", "hipL", "knL", "thighR", "shinR", "footR", "hipR", "knR" };
         private static float _stuckSince = -1f, _clearAt = -9f;
         // candidate holds, sized once so Choose never allocates
         private static readonly Pose[] _cands = new Pose[5];

@@ -658,6 +658,7 @@ namespace Swing.UnityPort
             // Active goes false before the shell is released, so the shell is no longer driven by
             // Step.
             Active = false;
+            Horn(false);
             SwingFidelityCar.SetCockpitVisible(shell, false);
             SwingTrafficOccupants.ForgetCabin(shell);
             SwingDriverCamera.OnExit(shell);
@@ -754,6 +755,7 @@ namespace Swing.UnityPort
             if (!Active) return;
             Active = false;
             _stopToExit = false;
+            Horn(false);
             if (Car != null)
             {
                 SwingFidelityCar.SetCockpitVisible(Car, false);

@@ -370,8 +370,13 @@ namespace Swing.UnityPort
                     rp.material = b.mat;
                     rp.camera = cam;
                     rp.worldBounds = _box[j];
-                    // Cars in the far list are beyond shadow reach and are drawn with shadows off.
-                    if (j == 1) rp.shadowCastingMode = ShadowCastingMode.Off;
+                    // Cars in the far list are beyond shadow reach and are drawn with shadows off;
+                    // their shadow-only pieces are not drawn at all.
+                    if (j == 1)
+                    {
+                        if (rp.shadowCastingMode == ShadowCastingMode.ShadowsOnly) continue;
+                        rp.shadowCastingMode = ShadowCastingMode.Off;
+                    }
                     Graphics.RenderMeshInstanced(rp, b.mesh, 0, l);
                     _statDraws++;
                     _statInst += l.Count;

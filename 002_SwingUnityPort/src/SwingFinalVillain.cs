@@ -390,7 +390,7 @@ namespace Swing.UnityPort
                     _burstLeft = 0f; _restUntil = now + Mathf.Max(0f, BurstRest); // timed out or left: he rests either way
                 }
             }
-            else if (held && now >= _restUntil && v.magnitude > 0.5f)
+            else if (held && now >= _restUntil && v.magnitude >= 1.2f)
             {
                 // A burst always lasts at least FadeOut (0.3 s), so the speed ramp has time to
                 // rise.

@@ -872,7 +872,11 @@ namespace Swing.UnityPort
             if (clip == null)
             {
                 Prepare(line, _form);
-                return Said.Wait;
+                if (_jobs.ContainsKey(KeyOf(line, t))) return Said.Wait;
+                // Nothing could be queued (samples unreadable or not loaded yet), so the line
+                // plays untreated this time.
+                clip = raw;
+                t = null;
             }
             var it = It;
             if (it == null) return Said.Busy;

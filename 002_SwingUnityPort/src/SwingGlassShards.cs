@@ -443,7 +443,7 @@ namespace Swing.UnityPort
                     o0 = Vector2.Lerp(a0, a1, t);
                     o1 = Vector2.Lerp(b0, b1, Mathf.Clamp01(t + Random.Range(-0.2f, 0.2f) / strips));
                 }
-                Strip(i0, i1, o1, o0, maxL, into);
+                Strip(i0, o0, o1, i1, maxL, into);
                 i0 = o0; i1 = o1;
             }
         }

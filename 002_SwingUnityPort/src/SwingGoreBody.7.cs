@@ -110,7 +110,10 @@ namespace Swing.UnityPort
 					if (_piece[s.a] != _piece[s.b] || _goneK[s.b])
 					{
 						s.b = -1;
-						Hold(s);
+						if (s.t != null)
+						{
+							Hold(s);
+						}
 					}
 				}
 			}

@@ -591,7 +591,8 @@ namespace Swing.UnityPort
             _root.position = (_pos + _shake + _tugOff) / U;
             _root.rotation = _att.Step(_pos / U, _yaw * Mathf.Rad2Deg, dt);
 
-            TickGunner(dt, _pos);
+            if (hunting) TickGunner(dt, _pos);
+            else { _burstLeft = 0f; if (_flash) _flash.gameObject.SetActive(false); }
         }
 
         /// <summary>Push the ship by dv (Unity units); the push decays again.

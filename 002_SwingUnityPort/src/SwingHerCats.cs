@@ -166,8 +166,8 @@ namespace Swing.UnityPort
                 {
                     // A wanderer starts on the node named by its down field if there is one, else
                     // at its at position, and sits for 1 to 5 seconds first.
-                    int hd = _named.TryGetValue(h.down, out int at0) ? at0 : 0;
-                    c.c = _named.TryGetValue(h.down, out _) ? _nodes[hd].w : h.at;
+                    int hd = !string.IsNullOrEmpty(h.down) && _named.TryGetValue(h.down, out int at0) ? at0 : 0;
+                    c.c = !string.IsNullOrEmpty(h.down) && _named.TryGetValue(h.down, out _) ? _nodes[hd].w : h.at;
                     c.heading = c.front = c.rear = h.yaw;
                     SwingCat.Rest(c, SwingCat.Act.Sit, R(1f, 5f));
                 }

@@ -1752,9 +1752,9 @@ namespace Swing.UnityPort
 
             _yaw += dYaw;
             // Pitch is kept within 8–82° so the camera never goes below or over the player, and
-            // distance within 12–420.
+            // distance within 12–420, or up to the overview distance while the overview is up.
             _pitch = Mathf.Clamp(_pitch + dPitch, MinPitch, MaxPitch);
-            _dist = Mathf.Clamp(_dist + dDist, MinDist, MaxDist);
+            _dist = Mathf.Clamp(_dist + dDist, MinDist, _overview ? Mathf.Max(MaxDist, overviewDist) : MaxDist);
 
             bool recall = (!TypingNow && Input.GetKeyDown(KeyCode.R)) || Input.GetMouseButtonDown(2);
             if (pad != null && pad.rightStickButton.wasPressedThisFrame) recall = true;

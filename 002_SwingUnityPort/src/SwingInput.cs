@@ -1081,6 +1081,7 @@ namespace Swing.UnityPort
 			JumpPressed = false;
 			KickPressed = false;
 			_jumpEdgePending = false;
+			_kickEdgePending = false;
 		}
 
 		/// <summary>

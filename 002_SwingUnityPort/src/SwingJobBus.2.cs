@@ -46,6 +46,11 @@ namespace Swing.UnityPort
                 _ready[0] = _man;
                 _man = null;
             }
+            else if (_man != null)
+            {
+                Destroy(_man.gameObject);
+                _man = null;
+            }
             for (var k = 0; k < _rest.Count; k++)
             {
                 var self = _rest[k];

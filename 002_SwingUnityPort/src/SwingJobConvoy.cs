@@ -1003,6 +1003,7 @@ namespace Swing.UnityPort {
             // Skip handler. It only acts if the transport's cues have not moved the job past
             // Booked, and it catches up with whichever steps the film didn't reach.
             if (_phase != Phase.Van && _phase != Phase.Boat && _phase != Phase.Booked) return;
+            Hush(false);
             if (_phase == Phase.Van) {
                 Aboard();
                 VanToThePier();

@@ -368,7 +368,7 @@ namespace Swing.UnityPort
                 // closes about 8% of the gap, so a body that leaves the frame does not pull the
                 // eye back.
                 if (want > step) step = Mathf.Lerp(step, want, 1f - Mathf.Exp(-Time.deltaTime * 5f));
-                return eye + f * step;
+                return eye + f * Mathf.Min(step, maxPull);
             };
         }
     }

@@ -342,9 +342,9 @@ namespace Swing.UnityPort
             // usable metres.
             float availableX = (SwingCityBoxes.SidewalkX - 20f) / U;
             float availableZ = (SwingCityBoxes.SidewalkZ - 20f) / U;
-            // This needs at least 29 m across for the 28 m building and 90 m along for the 89 m
-            // from yard wall to north wall.
-            if (availableX < 29f || availableZ < 90f)
+            // This needs at least 29 m across for the 28 m building, and along z twice the
+            // farther reach from the lot centre, since the 89 m footprint is not centred on it.
+            if (availableX < 29f || availableZ < 2f * Mathf.Max(N, -YardS))
             {
                 Debug.LogWarning($"[SWING] news 6 · the lot is {availableX:0} x {availableZ:0} m, too small for the station");
                 // Clearing the pick makes Takes answer false for this lot.

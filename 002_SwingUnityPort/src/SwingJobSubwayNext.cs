@@ -38,7 +38,7 @@ namespace Swing.UnityPort
         int _horn;
         bool _rumbled, _braked;
         int _sign = 1;                                        // which way she comes in along the bore
-        bool _hit, _held;
+        bool _hit, _held, _away;
         float _doorOpen, _doorKeep;                           // the leaf's slide (0 shut .. 1 open), and how long the
                                                                // approach holds it open once it has been touched
         float _tail, _gap0, _gap1, _exit;                     // their tail along the bore, the gap's two ends, and the exit halfway
@@ -113,7 +113,7 @@ namespace Swing.UnityPort
             // hit.
             _left = Mathf.Max(1, seconds);
             _horn = 0;
-            _rumbled = _braked = _hit = _held = false;
+            _rumbled = _braked = _hit = _held = _away = false;
             _doorOpen = 0f;
             _doorKeep = 0f;
             if (_leaf != null) PoseDoor();
@@ -141,6 +141,7 @@ namespace Swing.UnityPort
         public void Away()
         {
             _held = true;
+            _away = true;
             if (_train != null && _train.gameObject.activeSelf)
             {
                 SwingReplay.Touch(_train);
@@ -211,7 +212,7 @@ namespace Swing.UnityPort
             // The copy shows once the nose is within 60 units of the dark's edge on the outside,
             // so the cars are already drawn when she crosses into the light; before that only the
             // glow stands for her.
-            bool show = (_nose - dark) * _sign > -60f;            // till she is 60 m in, she is just the red behind
+            bool show = (_nose - dark) * _sign > -60f && !_away;  // till she is 60 m in, she is just the red behind
             if (_train != null)
             {
                 if (_train.gameObject.activeSelf != show)

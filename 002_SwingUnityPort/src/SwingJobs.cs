@@ -539,7 +539,7 @@ namespace Swing.UnityPort
 
             // The 1e6 radius lets StoodNear take a standing spot near the ring from almost any
             // distance; the raw ring point is used only when it finds none.
-            if (SwingPlayerDamage.StoodNear(_runRing, 1e6f, out Vector3 from))
+            if (_runRing != Vector3.zero && SwingPlayerDamage.StoodNear(_runRing, 1e6f, out Vector3 from))
                 return from;
             if (_runRing != Vector3.zero) return _runRing;
             return null;
@@ -660,7 +660,7 @@ namespace Swing.UnityPort
         }
         /// <summary>The order belongs to the running hero's job.</summary>
         private static bool HerosOrder(int order) =>
-            order != 0 && order == _orders && _side == SwingSides.Side.Military && !SwingNet.InRoom;
+            order != 0 && order == _orders && _on != null && _side == SwingSides.Side.Military && !SwingNet.InRoom;
         /// <summary>An opponent of the running hero's job, not a cop and not an army ally.</summary>
         public static bool Excused(SwingOpponent o) =>
             o != null && o.faction != "cop" && !o.armyAlly && HerosOrder(o.ordered);

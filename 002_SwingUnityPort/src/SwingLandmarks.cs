@@ -507,8 +507,8 @@ namespace Swing.UnityPort {
             Box("United Nations Secretariat", _stone, 210f, 76f, 410f, cx, 0f, cz);
             Box("United Nations Secretariat", _glass, 72f, 650f, 330f, cx, 78f, cz);
             // Stone end walls on both sides of the glass, then dark window ledges up both faces.
-            Box(string.Empty, _stone, 8f, 650f, 336f, cx - 44f, 78f, cz);
-            Box(string.Empty, _stone, 8f, 650f, 336f, cx + 44f, 78f, cz);
+            Box(string.Empty, _stone, 84f, 650f, 8f, cx, 78f, cz - 185.9f);
+            Box(string.Empty, _stone, 84f, 650f, 8f, cx, 78f, cz + 185.9f);
             // The ledge heights are source heights and are height-scaled inside Box like
             // everything else.
             foreach (float wy in new[] { 170f, 270f, 370f, 470f, 570f, 670f }) {

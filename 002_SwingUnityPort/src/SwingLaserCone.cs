@@ -24,6 +24,7 @@ namespace Swing.UnityPort {
             public Vector3 p;
             public Vector3 n;
             public Vector2 uv;
+            public int sub;
         }
 
         // destroys the mesh it was given along with itself
@@ -241,7 +242,7 @@ namespace Swing.UnityPort {
         // clip of a triangle soup against a half-space, one plane at a time
         static V Lerp(V a, V b, float t) => new V
         { p = Vector3.Lerp(a.p, b.p, t), n = Vector3.Lerp(a.n, b.n, t).normalized,
-          uv = Vector2.Lerp(a.uv, b.uv, t) };
+          uv = Vector2.Lerp(a.uv, b.uv, t), sub = a.sub };
         static void ClipBy(List<V> tris, Vector4 pl, List<V> inside, List<V> outside, List<Vector3> seg, List<Vector3> segN) {
             for (int i = 0; i + 2 < tris.Count; i += 3) {
                 V a = tris[i], b = tris[i + 1], c = tris[i + 2];
@@ -334,6 +335,7 @@ namespace Swing.UnityPort {
                 if (hull == null) {
                     hull = new GameObject(root.name + " (plug)");
                     hull.transform.SetPositionAndRotation(root.position, root.rotation);
+                    hull.transform.localScale = root.lossyScale;
                     // Layer 6 is not carried over to the plug, which falls back to the default
                     // layer instead.
                     hull.layer = root.gameObject.layer == 6 ? 0 : root.gameObject.layer;
@@ -344,6 +346,7 @@ namespace Swing.UnityPort {
                 // the renderer keeps what is outside the hole, back in its own space
                 var own = r.transform.worldToLocalMatrix * root.localToWorldMatrix;
                 var fresh = Build(rest, own, ((UnityEngine.Object)mesh).name + " (holed)");
+                if (fresh.subMeshCount < mesh.subMeshCount) fresh.subMeshCount = mesh.subMeshCount;
                 mf.sharedMesh = fresh;
                 // The holed mesh is created at runtime, so it is destroyed along with the
                 // renderer's object to avoid leaking it.
@@ -352,6 +355,7 @@ namespace Swing.UnityPort {
                 part.layer = hull.layer;
                 part.transform.SetParent(hull.transform, false);
                 var pm = Build(tris, Matrix4x4.identity, ((UnityEngine.Object)mesh).name + " (plug)");
+                if (pm.subMeshCount < mesh.subMeshCount) pm.subMeshCount = mesh.subMeshCount;
                 part.AddComponent<MeshFilter>().sharedMesh = pm;
                 part.AddComponent<OwnHole>().mesh = pm;
                 var mr = part.AddComponent<MeshRenderer>();
@@ -445,7 +449,7 @@ namespace Swing.UnityPort {
                     o.Add(new V {
                         p = m.MultiplyPoint3x4(verts[i]),
                         n = hasN ? n.MultiplyVector(nrm[i]).normalized : Vector3.up,
-                        uv = hasU ? uv[i] : Vector2.zero });
+                        uv = hasU ? uv[i] : Vector2.zero, sub = s });
             }
             return o;
         }
@@ -462,7 +466,11 @@ namespace Swing.UnityPort {
                 n[i] = nm.MultiplyVector(tris[i].n).normalized;
                 uv[i] = tris[i].uv; ix[i] = i;
             }
-            mesh.vertices = v; mesh.normals = n; mesh.uv = uv; mesh.triangles = ix;
+            mesh.vertices = v; mesh.normals = n; mesh.uv = uv;
+            int subs = 1; for (int i = 0; i < tris.Count; i++) subs = Mathf.Max(subs, tris[i].sub + 1);
+            mesh.subMeshCount = subs;
+            var each = new List<int>(tris.Count);
+            for (int s = 0; s < subs; s++) { each.Clear(); for (int i = 0; i < tris.Count; i++) if (tris[i].sub == s) each.Add(ix[i]); mesh.SetTriangles(each, s); }
             mesh.RecalculateBounds();
             return mesh;
         }

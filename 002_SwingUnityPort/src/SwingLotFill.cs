@@ -485,8 +485,10 @@ namespace Swing.UnityPort
                 Tree(ref r, ax, az, top + 2.6f, r.Range(0.7f, 1f));
                 Shrub(ref r, ax + 8f, az + 8f, top + 2.6f, 6f);
             }
-            // A light pole in the middle of the lot.
-            LotPole(g, cx, cz, top);
+            // A light pole near the middle of the lot; with a single row and an odd number of
+            // bays it moves half a bay along to stand on a bay line, between the parked cars.
+            var poleAt = rows == 1 && (slots & 1) == 1 ? pitch * 0.5f : 0f;
+            LotPole(g, alongZ ? cx + poleAt : cx, alongZ ? cz : cz + poleAt, top);
             // A lot sign near the lot's near end.
             var sx = cx + (alongZ ? -bw * 0.5f + 10f : 0f);
             var sz = cz + (alongZ ? 0f : -bd * 0.5f + 10f);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Swing.UnityPort;
 
@@ -309,6 +310,9 @@ namespace Swing.UnityPort
             {
                 o.tgtCd = 0.35f + UnityEngine.Random.value * 0.3f;
                 o.tgtPos = HostileTo(o, opps, index, playerPos);
+                AimInfo aim = Aims.GetOrCreateValue(o);
+                aim.player = o.tgtPos.HasValue && o.tgtPos.Value == playerPos;
+                aim.body = o.tgtPos.HasValue && !aim.player ? OwnerOfChestPos(opps, o.tgtPos.Value) : null;
             }
             return o.tgtPos;
         }
@@ -318,6 +322,10 @@ namespace Swing.UnityPort
         public const int MeleeTokens = 2;
 
         public static float VillainSkill = 0.5f;
+
+        // What each body aimed at on its last re-aim: the player, or the foe's body.
+        private sealed class AimInfo { public bool player; public SwingOpponent body; }
+        private static readonly ConditionalWeakTable<SwingOpponent, AimInfo> Aims = new ConditionalWeakTable<SwingOpponent, AimInfo>();
 
         public struct CoverAnchor { public bool ready; public Vector3 pos; public float yaw, halfW, halfL; }
 
@@ -340,9 +348,10 @@ namespace Swing.UnityPort
             // Only cops and allied soldiers can be left without a target. For the others, a
             // missing target means the player.
             bool noTarget = (o.faction == "cop" || (o.armyMan && o.armyAlly)) && !rawTarget.HasValue;
-            // A cached target equal to the player's position counts as aiming at the player. No
+            // A cached target that was the player at the last re-aim, or equals the player's
+            // position, counts as aiming at the player. No
             // target at all also counts, since target then falls back to playerPos.
-            bool atPlayer = !rawTarget.HasValue || rawTarget.Value == playerPos;
+            bool atPlayer = !rawTarget.HasValue || rawTarget.Value == playerPos || Aims.GetOrCreateValue(o).player;
             // Face the target.
             float dx = target.x - o.anchor.x, dz = target.z - o.anchor.z;
             float dist = Mathf.Sqrt(dx * dx + dz * dz);
@@ -501,10 +510,10 @@ namespace Swing.UnityPort
                         }
                         else
                         {
-                            // The victim is found again from its chest position, because the
-                            // target is kept only as a point. If the foe moved after the last
-                            // re-aim, no body matches and the blow lands on nothing.
-                            SwingOpponent victim = OwnerOfChestPos(opps, rawTarget.Value);
+                            // The victim is the body recorded at the last re-aim, else it is
+                            // found again from its chest position, because the target is kept
+                            // only as a point.
+                            SwingOpponent victim = Aims.GetOrCreateValue(o).body ?? OwnerOfChestPos(opps, rawTarget.Value);
                             if (victim != null)
                                 SwingOpponentDamage.Hit(victim, wx, wz, o.attackPower, heavy ? atk.up : 6f, o,
                                     null, false, -1, false, false);

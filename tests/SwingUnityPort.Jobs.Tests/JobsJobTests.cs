@@ -413,6 +413,9 @@ namespace SwingUnityPort.Tests
                     // At the pier the takers lead her to the crates; his web strike downs her and the job fails.
                     SwingActor her = HeldOnThePier(play, motor);
                     Assert.True((her.Feet - SwingJobNews6Field.Held).magnitude < 0.5f);
+                    // The guards keep him in their sights as he moves, so a round may have put him down: he gets up first.
+                    var him = motor.GetComponent<SwingPlayerCombatState>();
+                    for (int f = 0; f < 600 && him.IsDown; f++) Frames(1);
                     Vector3 ahead = Camera.main.transform.forward;
                     ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
                     float back = 4f;

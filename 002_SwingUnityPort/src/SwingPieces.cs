@@ -174,8 +174,8 @@ namespace Swing.UnityPort
             for (int i = 0; i < _down.Count; i++)
             {
                 Piece p = _down[i];
-                if (p.state != SLaid || p.go == null) continue;
-                for (int k = 0; k < p.rends.Count; k++) if (p.rends[k] != null) p.rends[k].forceRenderingOff = false;
+                if ((p.state != SLaid && p.state != SKept) || p.go == null) continue;
+                Restore(p, wake: false);
             }
             for (int i = 0; i < _buckets.Count; i++) if (_buckets[i].parts.Count > 0) n++;
             Forget();

@@ -440,8 +440,8 @@ namespace Swing.UnityPort {
 			c.mesh.colors = cols;
 			c.mesh.triangles = tris;
 			c.centre = Centre(c.perch);
-			// The bounds are fixed at 600 m around the first centre, because vertices move without
-			// bounds being recalculated. Flocks that go farther may be culled.
+			// The bounds start as 600 m around the first centre. Vertices move without bounds being
+			// recalculated, so PlaceAt moves the bounds with the flock.
 			c.mesh.bounds = new Bounds(c.centre, Vector3.one * 600f);
 
 			c.go = new GameObject("PigeonCards", typeof(MeshFilter), typeof(MeshRenderer));
@@ -570,6 +570,7 @@ namespace Swing.UnityPort {
 				c.verts[j] = c.verts[j + 1] = c.verts[j + 2] = c.verts[j + 3] = pos;
 			}
 			c.mesh.vertices = c.verts;
+			c.mesh.bounds = new Bounds(Vector3.Lerp(Centre(ledge), flock, blend), Vector3.one * 600f);
 		}
 
 		// ---- interface

@@ -73,9 +73,10 @@ public static class SwingPointer {
         const float deadzoneSq = 0.04f;
         const float restSq = 0.001f;
         // This is a frame-rate-independent smoothing factor. At 60 fps, k = 1 - e^-0.3 ≈ 0.26, so
-        // the smoothed value covers about a quarter of the gap to the raw stick each frame.
+        // the smoothed value covers about a quarter of the gap to the raw stick (zero inside the
+        // deadzone) each frame.
         float k = 1f - Mathf.Exp(-18f * Time.unscaledDeltaTime);
-        _smoothedStick = Vector2.Lerp(_smoothedStick, stick, k);
+        _smoothedStick = Vector2.Lerp(_smoothedStick, stick.sqrMagnitude > deadzoneSq ? stick : Vector2.zero, k);
         // The deadzone is a magnitude of 0.2 and the rest threshold about 0.03. Without this cut
         // the lerp only approaches zero and never reaches it, so the stick would keep ownership
         // forever.

@@ -126,7 +126,7 @@ namespace Swing.UnityPort
             HangGrip(F, _reachTo);
             Vector3 young = F.at;
             (F.at, F.dir, F.n, F.curl) = saved;
-            Vector3 aloft = _S[f] - Up * (BoundStance * size) - fwd * (0.25f * size);
+            Vector3 aloft = _S[f] + Up * (BoundStance * size) - fwd * (0.25f * size);
             F.wAt = Vector3.Lerp(Vector3.Lerp(aloft, young, 0.5f) + Up * 0.15f * size, young, pile);
             F.wDir = (Up + fwd * 0.4f).normalized; F.wN = fwd;
             F.wCurl = Mathf.Lerp(0.2f, ChainTrunkZ, pile);

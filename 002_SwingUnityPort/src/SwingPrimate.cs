@@ -407,6 +407,8 @@ namespace Swing.UnityPort
             _route.Clear();
             _routeAt = -1;
             _travel = false;
+            _walking = false;
+            _walkThen = null;
         }
 
         //==========================================================

@@ -590,9 +590,9 @@ namespace Swing.UnityPort
                 err2 += e; if (e > err2max) err2max = e;
                 int role = (int)_aRole[k];
                 float gm = _aGain != null && k < _aGain.Length ? _aGain[k] : 1f;
-                // Role indices 5 to 7 are Prox, Mid and Dist, the limbs softened just after
+                // Role indices 4 to 6 are Prox, Mid and Dist, the limbs softened just after
                 // impact.
-                float sk = sp.s[role] * gm * env * (role == 5 || role == 6 || role == 7 ? limbK : 1f);
+                float sk = sp.s[role] * gm * env * (role == (int)Role.Prox || role == (int)Role.Mid || role == (int)Role.Dist ? limbK : 1f);
                 float skAll = sp.s[role] * gm * Mathf.Max(env, sp.airK);
                 if (sk <= 0f && skAll <= 0f) continue;
                 float kd = _aKd != null && k < _aKd.Length ? _aKd[k] : 1f;

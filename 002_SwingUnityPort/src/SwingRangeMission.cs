@@ -438,7 +438,14 @@ namespace Swing.UnityPort
             LowerAll();
             // In the lesson a restart only starts the current stage again, with no move back to
             // the ring.
-            if (_state == State.Lesson) { StartStage(_stage); return; }
+            if (_state == State.Lesson)
+            {
+                _hits -= _stageHits;
+                _points -= _stagePoints[_stage];
+                if (Stage.grenade) _grenadeHits -= _stageHits;
+                StartStage(_stage);
+                return;
+            }
             // During the drill, the restart skips it.
             if (_drill != Drill.Off) { DrillDone(); return; }
             // Seated, he is not moved, so the house restart is not done.

@@ -545,12 +545,16 @@ namespace Swing.UnityPort
         }
 
         /// <summary>
-        /// True when some key up to to is shown and lacks flag 2, which the track needs its parent
-        /// for.
+        /// True when some saved key, from the one in force at from up to to, is shown and lacks
+        /// flag 2, which the track needs its parent for.
         /// </summary>
         static bool NeedsParent(Track tr, float from, float to)
         {
-            for (int k = 0; k < tr.n; k++)
+            int last = tr.n - 1;
+            while (last > 0 && tr.K(last).t > to) last--;
+            int start = last;
+            while (start > 0 && tr.K(start).t > from) start--;
+            for (int k = start; k < tr.n; k++)
             {
                 Key key = tr.K(k);
                 if (key.t > to) break;

@@ -657,8 +657,8 @@ namespace Swing.UnityPort
                 // He backs off along his own facing turned sideways, not straight away from the
                 // player.
                 float fx = Mathf.Cos(facing), fz = -Mathf.Sin(facing);
-                vel.x += fz * 8f * dt;
-                vel.z += fx * 8f * dt;
+                vel.x += fx * 8f * dt;
+                vel.z += fz * 8f * dt;
                 if (aiCool <= 0f) mode = "approach";
             }
             else if (mode == "approach")

@@ -370,7 +370,7 @@ namespace Swing.UnityPort
             {
                 float runPump = Mathf.Min(1f, speed / 50f);
                 float stillMix = 1f - runPump;
-                float walkSwing = (isLeft ? 1f : -1f) * Mathf.Sin(st.WalkPhase) * Mathf.Min(1f, speed / 12f) * runPump;
+                float walkSwing = (isLeft ? 1f : -1f) * Mathf.Sin(st.WalkPhase * Mathf.PI * 2f) * Mathf.Min(1f, speed / 12f) * runPump;
                 float swingMul = 1.4f + sprintMode * (rig.armSwingSprint / rig.armSwingRun - 1f) * 1.4f;
                 // The pump lifts the fists on a sprint, by the same rule as the run it grew from.
                 float pumpUp = sprintMode * rig.armPumpUp * 0.18f;

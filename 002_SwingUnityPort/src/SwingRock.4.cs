@@ -444,6 +444,8 @@ namespace Swing.UnityPort
                 Vector4 p = _beamTape[0];
                 // The beam is only fitted when the tape shows the lamp lit.
                 if (p.y > 0.01f) Fit(s);
+                if (s.beamHold != null && s.beamHold.activeSelf != (p.y > 0.01f))
+                    s.beamHold.SetActive(p.y > 0.01f);
                 if (s.shaft != null)
                     SwingHeliRig.Shape(s.shaft, p.x, SearchLampR, hc, p.y, p.z, p.w);
                 Glare(s.glare, s.head.TransformPoint(0f, 0f,

@@ -852,7 +852,7 @@ namespace Swing.UnityPort
             if (loaded == null) Debug.LogWarning("[SWING] TV · NEWS 6's '" + programme + "' has no sound of its own (" + name + ")");
             // The clip is replaced only when the set already plays a separate clip. A set using
             // the video's own track keeps doing so.
-            if (_sound != null && _clip != null)
+            if (_sound != null && _video.audioOutputMode == VideoAudioOutputMode.None)
             {
                 _sound.Stop();
                 _clip = loaded;

@@ -613,7 +613,7 @@ namespace Swing.UnityPort
             if (v <= 0f) return "not run yet";
             if (!clock) return "best " + v.ToString("0");
             int e = Mathf.FloorToInt(v * 10f);
-            return "best " + (e / 600) + ":" + (e % 600 / PlateSpots).ToString("00") + "." + (e % PlateSpots);
+            return "best " + (e / 600) + ":" + (e % 600 / 10).ToString("00") + "." + (e % 10);
         }
 
         private void Pin(int index)

@@ -15,11 +15,11 @@ namespace Swing.UnityPort
             TextAsset tab = Resources.Load<TextAsset>("UI/Controls/manifest");
             if (tab == null) { Debug.LogWarning("[SWING] settings · no controls page in this build"); return; }
             // The manifest is tab-separated, one record per line. Splitting only on '\n' leaves
-            // any '\r' on the last field of each line.
+            // any '\r' at the end of each line, so it is trimmed before the fields are split.
             string[] lines = tab.text.Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
-                string[] f = lines[i].Split('\t');
+                string[] f = lines[i].TrimEnd('\r').Split('\t');
                 // Lines with fewer than two fields, blank ones included, are skipped. The longer
                 // records still index past f[1] unchecked, so a short "size", "prev", "next" or
                 // "page" line throws.
@@ -187,8 +187,8 @@ namespace Swing.UnityPort
             int n = _pNames.Count;
 
             bool moved = Nav(kb, gp, out int dx, out int dy, out _);
-            // Left and right wrap through the panels; adding n keeps the modulo positive when
-            // moving left from 0.
+            // Up and down wrap through the panels (Nav gives the vertical step first, here dx);
+            // adding n keeps the modulo positive when moving up from 0.
             if (moved && dx != 0 && n > 0) { _pCtx = (_pCtx + dx + n) % n; _pPage = 0; }
             if (moved && dy != 0) _pPage += dy;
             if (gp != null)

@@ -235,6 +235,7 @@ namespace Swing.UnityPort
             // already hold a later frame.
             Array.Copy(_stageMs, _stageSlow, _stageMs.Length);
             _armMs = ms; _armSteps = steps; _armAlloc = alloc;
+            if (Application.isEditor || _scripts.Count > 0) { _arm = true; _armFrames = 0; return; }
             Say(ms, steps, alloc, false, "a built game: its scripts have no timers to read");
         }
 

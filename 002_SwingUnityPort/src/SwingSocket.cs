@@ -23,6 +23,8 @@ namespace Swing.UnityPort
         readonly ConcurrentQueue<string> _inbox = new ConcurrentQueue<string>();
         readonly ClientWebSocket _ws = new ClientWebSocket();
         readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        readonly object _sendLock = new object();
+        Task _lastSend = Task.CompletedTask;
 
         /// <summary>
         /// In polling mode the state comes from the poller; its phase numbers must match this enum.
@@ -97,9 +99,15 @@ namespace Swing.UnityPort
             if (_poll != null) { _poll.Send(msg); return true; }
             if (_ws.State != WebSocketState.Open) return false;
             byte[] data = Encoding.UTF8.GetBytes(msg);
-            // Not awaited: true means the send was started, not that it was delivered.
-            _ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, _cts.Token);
+            // Not awaited: true means the send was queued behind earlier ones, not that it was delivered.
+            lock (_sendLock) _lastSend = SendAfter(_lastSend, data);
             return true;
+        }
+
+        async Task SendAfter(Task prev, byte[] data)
+        {
+            try { await prev; } catch (Exception) { }
+            await _ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, _cts.Token);
         }
 
         public void Dispose()

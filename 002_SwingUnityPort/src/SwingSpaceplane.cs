@@ -692,7 +692,10 @@ public sealed class SwingSpaceplane : MonoBehaviour {
             if (finished) return;
             finished = true;
             // On a skip the clock never reaches stepOut, so he is set out here instead.
-            if (!outOf) StepOut(s);
+            if (!outOf) {
+                if (!cleared && craft != null) { cleared = true; s.ClearFor(this); }
+                StepOut(s);
+            }
             if (craft != null) { craft.driver = null; craft.passenger = false; }
             if (s._bay != null) s._bay.Hold(false);
             s._ride = null;

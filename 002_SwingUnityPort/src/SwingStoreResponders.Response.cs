@@ -403,13 +403,19 @@ namespace Swing.UnityPort
             private void Tend(Hand h)
             {
                 Rescued r = h.with;
-                // The person gone or down ends the tending: the officer goes back to step 1 and
-                // drops only a blanket he carries, not other props.
+                // The person gone or down ends the tending: the officer goes back to step 1 (the
+                // taping officer to his step-back spot) and drops only a blanket he carries, not
+                // other props.
                 if (r == null || r.a == null || r.a.Down)
                 {
                     h.with = null;
                     h.crouch = 0f;
                     h.step = 1;
+                    if (h.role == Role.Tape)
+                    {
+                        GoTo(h, Pg(_xTapeW - 0.75f, Mathf.Max(_zEdge * 0.5f, -3.2f)), YawOf(-_ax));
+                        h.step = 7;
+                    }
                     if (h.carry != null && h.carry.name.StartsWith("Blanket"))
                     {
                         UnityEngine.Object.Destroy(h.carry.gameObject);
@@ -810,6 +816,11 @@ namespace Swing.UnityPort
                 if (_arrest < 0 || _arrest >= 9) { _fourA = null; return; }   // not begun, or already driving off
                 Debug.Log("[SWING] responders · the arrest's off: " + why);
                 if (_cop != null) { _cop.arresting = false; _cop.step = 1; _cop.marks.Clear(); }
+                if (_cop != null && _cop.role == Role.Tape)
+                {
+                    GoTo(_cop, Pg(_xTapeW - 0.75f, Mathf.Max(_zEdge * 0.5f, -3.2f)), YawOf(-_ax));
+                    _cop.step = 7;
+                }
                 if (_cuffs != null) { UnityEngine.Object.Destroy(_cuffs.gameObject); _cuffs = null; }
                 _fourBody = null;
                 _fourA = null;

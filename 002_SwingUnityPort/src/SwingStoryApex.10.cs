@@ -288,7 +288,7 @@ namespace Swing.UnityPort
             if (fling)
             {
                 // The fling goes away from the tower centre, flat.
-                var away = FlatDir(_tower.center - ((Component)_motor).transform.position);
+                var away = FlatDir(((Component)_motor).transform.position - _tower.center);
                 ((Component)_motor).GetComponent<SwingPlayerCombatState>()
                     ?.Dive(away.x, away.z, HoleBank);
             }

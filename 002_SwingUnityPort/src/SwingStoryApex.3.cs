@@ -354,13 +354,13 @@ namespace Swing.UnityPort
 				if (ok) { off3 = probe; break; }
 			}
 			float fov3 = FovFor(1.9f, off3.magnitude, 0.42f, LeapUp, 50f);
-			Func<Vector3> eye3 = () => ArcMid(Time.time, out _) + off3;
+			Func<Vector3> eye3 = () => ArcMid(FilmNow, out _) + off3;
 			var from3 = ArcMid(tT, out _) + off3;
 			var shot3 = Shot(tT, tBack - tT, from3, from3, from3 - off3, fov3, "THE CHANGE", 0.02f);
 			shot3.eyeOn = eye3;
-			shot3.lookOn = () => ArcMid(Time.time, out _);
+			shot3.lookOn = () => ArcMid(FilmNow, out _);
 			shot3.follow = 0f;
-			shot3.focusOn = () => ArcMid(Time.time, out _);
+			shot3.focusOn = () => ArcMid(FilmNow, out _);
 			shot3.room = 0.5f * wg;
 			shots.Add(shot3);
 
@@ -385,12 +385,12 @@ namespace Swing.UnityPort
 			Func<Vector3> eye4 = () =>
 				{
 					// Time is floored at 0 before being fed in as arc time.
-					var e = ArcMid(Mathf.Max(0f, Time.time), out _) + off4;
+					var e = ArcMid(Mathf.Max(0f, FilmNow), out _) + off4;
 					e.y = lvl4;
 					return e;
 				};
-			Func<Vector3> lApex = () => ArcMid(Mathf.Max(0f, Time.time), out _);
-			Func<Vector3> focusApex = () => ArcMid(Mathf.Max(0f, Time.time), out _);
+			Func<Vector3> lApex = () => ArcMid(Mathf.Max(0f, FilmNow), out _);
+			Func<Vector3> focusApex = () => ArcMid(Mathf.Max(0f, FilmNow), out _);
 			var from4 = eye4();
 			var shot4 = Shot(tBack, tEle - tBack, from4, from4, ArcMid(tBack, out _), fov4, "THE ELEPHANT", 0.02f);
 			shot4.eyeOn = eye4;

@@ -145,7 +145,7 @@ namespace Swing.UnityPort
             Vector3 midOff = _ape != null ? g0 - _ape.Chest : Vector3.zero;
             // ApeSpan is called for its side effect of refreshing the ape before reading its
             // chest.
-            Func<Vector3> ape = () => { ApeSpan(out Vector3 _, false); return g0 + midOff; };
+            Func<Vector3> ape = () => { ApeSpan(out Vector3 _, false); return _ape != null ? _ape.Chest + midOff : g0; };
 
             float ht = 1.72f;
             {
@@ -208,7 +208,8 @@ namespace Swing.UnityPort
             shots.Add(s3);
             cues.Add(new SwingCutscene.Cue { at = 7.7f, note = "its roar", act = () =>
             {
-                _ape.Roar();
+                if (_ape != null)
+                    _ape.Roar();
                 SwingAudio.HostRoar((g0 + Vector3.up * 10f - _motor.transform.position) / SwingAudio.RoarTall);
             } });
 
@@ -300,7 +301,7 @@ namespace Swing.UnityPort
             s5.lookOn = lk;
             s5.focusOn = onRoof ? () => perch + up * HoleBank : ape;
             shots.Add(s5);
-            if (onRoof) cues.Add(new SwingCutscene.Cue { at = 12f, note = "two eagles on the roof's edge", act = () => _ape.HostToRoof(perch, perchAlong) });
+            if (onRoof) cues.Add(new SwingCutscene.Cue { at = 12f, note = "two eagles on the roof's edge", act = () => { if (_ape != null) _ape.HostToRoof(perch, perchAlong); } });
             Vector3 him = head - up * 0.75f;
             TwoShot(head, g0, span, keepRight, out Vector3 e6, out float f6, out float w6, out float seeMost);
             Func<Vector3> look6 = () => him;

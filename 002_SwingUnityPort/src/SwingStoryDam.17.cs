@@ -91,7 +91,7 @@ namespace Swing.UnityPort
             // Records the hoist leg's index so LineWay can tell when the hoist prompt applies.
             _hoistLeg = _legs.Count;
             _legs.Add(new Leg { at = () => SwingDam.CaseLift.Deck + Vector3.up * 1.4f, label = "THE HOIST",
-                past = c => Vector3.Dot(c.Feet - unload, SwingDam.CaseLiftLoad - unload) > 4f || !OnDeck(SwingDam.CaseLift.Platform, c.Feet, 1.4f) });
+                past = c => _hoistOver });
             // The last leg is never passed. StepWay stops advancing at Count - 1, so this one
             // stays the target.
             _legs.Add(new Leg { at = () => SwingDam.CoreDoor + Vector3.up * 1.6f, label = "THE CORE", past = c => false });

@@ -57,6 +57,7 @@ namespace Swing.UnityPort
                 _pilot.Show(_pilotAboard);
                 if (_pilotAboard) _pilotSeat.Hold(_in == In.Helm ? RidePose : DrivePose);
             }
+            HideStandInHead(false);
             _standInHead = null;
         }
         public static void PilotAboard(bool aboard)

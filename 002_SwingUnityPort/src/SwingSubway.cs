@@ -204,6 +204,7 @@ namespace Swing.UnityPort
 
             foreach (var e in Spec.entrances)
             {
+                if (e == null || e.mouth == null || e.flight1 == null) continue;
                 var dir = new Vector3(e.flight1.direction.x, 0f, e.flight1.direction.z);
                 var pt = new Vector3(o.x + e.mouth.x, 0f, o.z + e.mouth.z);   // pt: the mouth at pavement height
                 _mouths.Add(pt);

@@ -174,9 +174,9 @@ namespace Swing.UnityPort
                 // Stubs that already meet or overlap leave no gap to fill.
                 if (span <= 1f) continue;
                 float cz = (from + to) * 0.5f;
-                // Only x comes from the origin; the bore's y and z are absolute, so its centre cz
+                // Only x and y come from the origin; the bore's z is absolute, so its centre cz
                 // is used directly as z.
-                Vector3 o = new Vector3(a.x, 0, 0);
+                Vector3 o = new Vector3(a.x, a.y, 0);
                 var host = new GameObject($"Bore_{i}_{i + 1}").transform;
                 host.SetParent(_root, false);
                 // Bed and ballast go through BoreFloor so the run past the first station gets its
@@ -309,9 +309,9 @@ namespace Swing.UnityPort
             // Each face sits 0.12 units proud of the blade's surface so it does not z-fight with
             // the slab.
             Plate(host, "EntranceBladeFace", SwingStationSurfaces.SignFace.mat,
-                  bladeCenter + along * (SlabZ * 0.5f + 0.12f), along, 12.2f, 3.8f);
+                  bladeCenter + along * ((Mathf.Abs(along.x) * SlabX + Mathf.Abs(along.z) * SlabZ) * 0.5f + 0.12f), along, 12.2f, 3.8f);
             Plate(host, "EntranceBladeFace", SwingStationSurfaces.SignFace.mat,
-                  bladeCenter - along * (SlabZ * 0.5f + 0.12f), -along, 12.2f, 3.8f);
+                  bladeCenter - along * ((Mathf.Abs(along.x) * SlabX + Mathf.Abs(along.z) * SlabZ) * 0.5f + 0.12f), -along, 12.2f, 3.8f);
             var globe = SwingPrimitives.Create(host, "EntranceGlobe",
                 PrimitiveType.Sphere, SwingStationSurfaces.Globe.mat);
             // The globe's scale is given directly in world units, unlike Slab sizes, which are
@@ -1340,8 +1340,9 @@ namespace Swing.UnityPort
 
         static bool Collides(string name)
         {
-            // Names not listed collide by default.
-            return !NoCollide.Contains(name);
+            // Names not listed collide by default. Trailing step digits are ignored, so Tread0,
+            // Tread1 … match "Tread".
+            return !NoCollide.Contains(name.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9'));
         }
 
         static readonly HashSet<string> NoCollide = new HashSet<string> {

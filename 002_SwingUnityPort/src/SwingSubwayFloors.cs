@@ -86,13 +86,12 @@ namespace Swing.UnityPort
         public static void Keep(ref Vector3 pos, ref Vector3 prev, float r)
         {
             // Only feet well below the street level are kept. At street level this does nothing.
-            if (pos.y > -8f) return;
             float lineX, floor, street;
             bool hall;
             // The previous position decides which walls apply, so one step across a boundary
             // cannot move the foot between hall and line rules.
             if (!Dug(prev.x, prev.z, 0f, out lineX, out floor, out street, out hall)) return;
-            if (pos.y < floor - 40f) return;
+            if (pos.y > street - 8f || pos.y < floor - 40f) return;
             SwingStationSpec spec = SwingSubway.Spec;
             // Hall walls sit 4 units in from the hull's half width, and line walls sit 10 past the
             // track half width. Both are shrunk by the foot radius r.

@@ -287,8 +287,8 @@ namespace Swing.UnityPort
                 w = 0.5f + (w - 0.5f) * 1.6f;   // restore the contrast bilinear crushed
                 // a handful of cleaner patches from an offset sample of the
                 // large lattice
-                w -= Mathf.SmoothStep(0.72f, 0.95f,
-                    Lattice(big, 16, fx * 16f + 7.3f, fy * 16f + 2.1f)) * 0.3f;
+                w -= Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.72f, 0.95f,
+                    Lattice(big, 16, fx * 16f + 7.3f, fy * 16f + 2.1f))) * 0.3f;
                 w += ((float)rng.NextDouble() - 0.5f) * 0.04f;
                 byte c = (byte)(Mathf.Clamp01(w) * 255f);
                 px[y * n + x] = new Color32(c, c, c, 255);

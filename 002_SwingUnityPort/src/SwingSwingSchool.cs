@@ -276,7 +276,7 @@ namespace Swing.UnityPort
         void Begin()
         {
             _state = State.Running;
-            _stage = 0; _falls = 0;
+            _stage = 0; _falls = 0; _holdY = 0;
             _t0 = Time.time;
             StartStage();
             SwingSfx.Ui("checkpoint");

@@ -238,7 +238,7 @@ namespace Swing.UnityPort
                 residential = m.HasProperty("_Residential") ? m.GetFloat("_Residential") : 0f
             };
             // recess half-extent: the full pane rectangle, not the clipped pieces
-            Shape.half = new Vector2((U1 - U0) * pitch * .5f, (V1 - V0) * floorPitch * .5f);
+            Shape.half = new Vector2((u1 - u0) * pitch * .5f, (v1 - v0) * floorPitch * .5f);
             // Shape.half uses the full pane in tile units, which can exceed hw and hh measured
             // from clipped pieces.
             return true;

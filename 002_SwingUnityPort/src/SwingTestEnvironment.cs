@@ -980,12 +980,13 @@ namespace Swing.UnityPort
 
         static void ParkBench(Vector3 at, float yaw)
         {
-            // The yaw applies to each part about its own centre, not about the bench origin, so
-            // the legs and back are offset in world axes before rotation.
-            Cube(_wood, at + new Vector3(0, 0.45f, 0), new Vector3(1.8f, 0.06f, 0.5f), yaw);   // seat
-            Cube(_wood, at + new Vector3(0, 0.78f, -0.24f), new Vector3(1.8f, 0.45f, 0.05f), yaw); // back
+            // The yaw turns each part about its own centre, and the part offsets are turned by the
+            // same yaw about the bench origin, so the legs and back stay on the seat.
+            Quaternion q = Quaternion.Euler(0f, yaw, 0f);
+            Cube(_wood, at + q * new Vector3(0, 0.45f, 0), new Vector3(1.8f, 0.06f, 0.5f), yaw);   // seat
+            Cube(_wood, at + q * new Vector3(0, 0.78f, -0.24f), new Vector3(1.8f, 0.45f, 0.05f), yaw); // back
             for (int s = -1; s <= 1; s += 2)
-                Cube(_iron, at + new Vector3(s * 0.8f, 0.22f, 0f), new Vector3(0.06f, 0.44f, 0.5f), yaw);
+                Cube(_iron, at + q * new Vector3(s * 0.8f, 0.22f, 0f), new Vector3(0.06f, 0.44f, 0.5f), yaw);
         }
 
         static void BuildParkObstacles(Transform root)

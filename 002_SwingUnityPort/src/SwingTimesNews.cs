@@ -289,6 +289,10 @@ namespace Swing.UnityPort
 
         private void OnDisable()
         {
+            if (_it == this)
+            {
+                _it = null;
+            }
             Release();
             DropPose();
             if (_holder != null)

@@ -125,9 +125,11 @@ public sealed partial class SwingSettingsMenu : MonoBehaviour
                     // Dash cycle is 21px: phase 0-13 draws, 13-21 is clear. Phase carries over
                     // between segments, so the dashes run on through the route's corners instead
                     // of restarting at each point.
-                    float draw = phase<13 ? 13-phase : 0, gap = phase>=13 ? 21-phase : 0;
+                    float draw = phase<13 ? 13-phase : 0, gap = phase>=13 ? 21-phase : 0, was=done2;
                     if (draw>0){ L=Mathf.Min(span,done2+draw); MapLine(prev+u*done2,prev+u*L,5,NBlue); phase+=L-done2; done2=L; }
                     else      { L=Mathf.Min(span,done2+gap);  phase+=L-done2; done2=L; }
+                    // A step too small to move done2 snaps the phase to the next dash boundary.
+                    if (done2<=was) phase = phase<13 ? 13 : 0;
                     if (phase>=21) phase-=21;
                 }
             }

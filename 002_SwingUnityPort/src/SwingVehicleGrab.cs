@@ -290,6 +290,8 @@ namespace Swing.UnityPort
             // A small random yaw spread for each thrown body.
             float dmgJ = (UnityEngine.Random.value - 0.5f) * (both ? 3.4f : 2.6f);
             if (r.IsVan) r.van.GoLoose(nx * V * k, nz * V * k, dmgJ, 2f, 0f, true);
+            else if (r.IsLamp) r.lamp.Launch(nx * V, nz * V, cS);
+            else if (r.IsCruiser) SwingCopCars.GrabImpulse(r.cruiser, nx * V * k, nz * V * k, dmgJ);
             else if (r.IsJet) r.jet.Tug(nx * V, nz * V);
             else if (r.IsHeli) r.heli.Tug(new Vector3(nx * V, 0f, nz * V));
             else if (r.IsBoat) SwingBoats.Tug(r.boat, nx * V, nz * V, r.boat.position);

@@ -602,11 +602,12 @@ namespace Swing.UnityPort
 
             Deco(district, "SignPanel", Sign, frontSpan + 20f, 34f, 6f, 0f, wallHeight - 8f - 22f, halfD + 4f);
 
-            // Three rows of three lamps under every floor and the roof, driven together by
+            // Three rows of three lamps under the roof, and the rows that lie under the slab
+            // beneath every floor, driven together by
             // <see cref="SwingWarehouseLamps"/>.
             var rowX = new[] { -halfW * 0.55f, 0f, halfW * 0.55f };
             var wallZ = new[] { -halfD + 90f, 0f, halfD - 90f };
-            // Four levels of nine lamps make 36. The bay lamp added later makes 37.
+            // Three levels of six lamps and the roof's nine make 27. The bay lamp added later makes 28.
             var glowing = new List<Transform>(36);
             for (var floor = 0; floor <= UpperFloors; floor++)
             {
@@ -617,6 +618,8 @@ namespace Swing.UnityPort
                 {
                     foreach (var z in wallZ)
                     {
+                        // Below the roof, a row out over the open shaft has no slab to hang from.
+                        if (floor < UpperFloors && z > floorCenterZ + (floorD * 0.5f)) continue;
                         glowing.Add(HangingLight(district, x, y, z));
                     }
                 }

@@ -1077,6 +1077,7 @@ namespace Swing.UnityPort
         bool Looks()
         {
             // The materials are static and built once. The ring material is optional.
+            if (_ringMpb == null) _ringMpb = new MaterialPropertyBlock();
             if (_bubMat != null) return true;
             _bubMat = Solid("WaterRoundBubble", new Color(.78f, .88f, .95f), new Color(.44f, .58f, .68f), .95f, 0f);
             _siltMat = Solid("WaterRoundSilt", new Color(.42f, .40f, .33f), new Color(.030f, .030f, .025f), .10f, 0f);

@@ -203,9 +203,9 @@ namespace Swing.UnityPort
                 && ReferenceEquals(hands[0].carAttach.car,hands[1].carAttach.car) && hands[0].carAttach.car != null;
             Vector3 e=view.transform.forward; float el=Mathf.Sqrt(e.x*e.x+e.z*e.z); if(el<1e-6f) el=1; float ex=e.x/el,ez=e.z/el;
             // With no stick input the aim is flat camera forward. Stick x turns it sideways: for
-            // example (1,0) gives (-ez, ex), which is perpendicular to forward.
+            // example (1,0) gives (ez, -ex), which is perpendicular to forward.
             var stick=input.RightStickRaw; float fx=ex, fz=ez;       // aim: camera forward, turned by the right stick
-            if(stick.sqrMagnitude>0f){ fx=-ez*stick.x+ex*stick.y; fz=ex*stick.x+ez*stick.y; }
+            if(stick.sqrMagnitude>0f){ fx=ez*stick.x+ex*stick.y; fz=-ex*stick.x+ez*stick.y; }
             float fl=Mathf.Sqrt(fx*fx+fz*fz);
             // If the flattened aim is degenerate, the player's facing yaw is used instead.
             if(fl<1e-6f){ float r=motor? motor.FacingYaw*Mathf.Deg2Rad:0f; fx=Mathf.Sin(r); fz=Mathf.Cos(r); fl=1f; }

@@ -118,7 +118,7 @@ namespace Swing.UnityPort
             EnsureLight();
             // The motor is looked up again each frame until one exists, and the light is kept dark
             // until then.
-            if (!_motor) _motor = Object.FindAnyObjectByType<SwingPlayerMotor>();
+            if (!_motor) { _motor = Object.FindAnyObjectByType<SwingPlayerMotor>(); _rigLayered = false; }
             if (!_motor)
             {
                 _light.intensity = 0f;

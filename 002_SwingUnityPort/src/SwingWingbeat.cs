@@ -71,7 +71,7 @@ namespace Swing.UnityPort
         /// <summary>cos of the wing elevation at the phase this wingbeat was at `behind` seconds ago</summary>
         public float Elev(float behind)
         {
-            float t = phase - behind;
+            float t = phase - behind * Mathf.Max(0f, rate);
             t -= Mathf.Floor(t);
             return Mathf.Cos(t < Down ? Mathf.PI * t / Down : Mathf.PI + Mathf.PI * (t - Down) / 0.45f);
         }

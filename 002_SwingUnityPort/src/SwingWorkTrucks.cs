@@ -266,6 +266,7 @@ namespace Swing.UnityPort
                     // last 4 frames; a longer gap re-anchors him.
                     bool sameTruck = w._rideOn == v
                         && Time.frameCount - w._rideFrame <= 4;
+                    if (w._input == null) w._input = motor.GetComponent<SwingInput>();
                     bool idle = w._input == null
                         || w._input.Move.sqrMagnitude < 0.01f;
                     // Standing still on a van that is on its rail carries him along: his stored

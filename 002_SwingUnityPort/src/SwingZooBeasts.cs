@@ -1030,8 +1030,8 @@ namespace Swing.UnityPort
                 Go(l, Act.Flee, l.h.denFront, 7, 15);
                 return;
             }
-            if (hit && HimIn(l.h) && him < 6) { l.act = Act.Charge; l.until = _clock + 3; b.Walk(_him, 8); }
             Alarm(_him);
+            if (hit && HimIn(l.h) && him < 6) { l.act = Act.Charge; l.until = _clock + 3; b.Walk(_him, 8); }
         }
 
         // ============================================================= wolves
@@ -1531,6 +1531,13 @@ namespace Swing.UnityPort
             if (l.farFor > 40) { SwingLooseAnimals.Caught(l.b.transform); l.b.PutAway(); l.dead = true; Log("a loose animal put away (he's far off)"); return; }
             if (Prowl(l)) return;
             if (l.act == Act.Bolt && _clock > l.until) l.act = Act.Loose;
+            // One still on its way out goes back to the way out once nothing holds it.
+            if (!l.outOfZoo && l.act != Act.Leave)
+            {
+                l.act = Act.Leave;
+                b.Walk(l.h.outWay[l.way - 1], l.bear ? l.R(1.4f, 2.4f) : l.R(2.4f, 3.2f));
+                return;
+            }
             if (!b.Arrived || !l.outOfZoo) return;
             // The desire along the street graph: a bolting animal heads away (-1), one more than
             // 90 m off drifts toward him (0.7), and otherwise it wanders (0).

@@ -60,10 +60,10 @@ namespace Swing.UnityPort
                     Rod(_m.timber, L3(tp.x, 0f, tp.y), L3(tp.x, 6.2f, tp.y), 0.16f, 6);
                     Solid(L3(tp.x, 3.1f, tp.y), new Vector3(0.32f, 6.2f, 0.32f), 0f);
                 }
-                // The cross-timber's yaw is the span's heading plus 90°, so it lies across the
+                // The cross-timber's yaw is the span's heading, so it lies across the
                 // deck between the two timbers.
                 Box(_m.timber, L3(end.x, 5.9f, end.y), new Vector3(3f, 0.25f, 0.3f),
-                    Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg + 90f);
+                    Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg);
             }
 
             // The stepped platforms at each end.
@@ -144,7 +144,7 @@ namespace Swing.UnityPort
                 for (int i = 0; i < n; i++)
                 {
                     Vector2 f = at + (Vector2)(Quaternion.Euler(0f, 0f, -yaw) *
-                        new Vector3((i % 2) * 1.15f, (i / 2) * 1.15f, 0f));
+                        new Vector3(((i % 3) % 2) * 1.15f, ((i % 3) / 2) * 1.15f, 0f));
                     float y = i >= 3 ? 1.1f : 0f;
                     Span(_m.timber, f.x - 0.55f, f.x + 0.55f, y, y + 1.1f, f.y - 0.55f, f.y + 0.55f, true);
                 }

@@ -63,7 +63,7 @@ namespace Swing.UnityPort
             Vector3 top = foot + Vector3.up * 1.08f + ahead * .05f;
             // The iron backing sits 0.03 m behind the parchment along the tilted plane, so the two
             // faces don't fight.
-            BoxQ(_m.iron, top - tq * Vector3.up * 0 + tq * Vector3.forward * -.03f, new Vector3(1.34f, .78f, .04f), tq);
+            BoxQ(_m.iron, top - tq * Vector3.up * 0 + tq * Vector3.forward * .03f, new Vector3(1.34f, .78f, .04f), tq);
             BoxQ(_m.panel, top + tq * Vector3.forward * 0, new Vector3(1.28f, .72f, .03f), tq);    // parchment
             Vector3 back = tq * Vector3.back, up = tq * Vector3.up;
             BoxQ(_m.panelInk, top + up * .27f + back * .017f, new Vector3(1.28f, .16f, .004f), tq);

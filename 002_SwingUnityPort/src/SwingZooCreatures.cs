@@ -366,6 +366,7 @@ namespace Swing.UnityPort {
             _seeThrough.Clear();
             _motor = null;
             _gunner = null;
+            _lookFor = 0f;
             _shots = -1;
             _shotAtHim = -99f;
             _nightSet = false;

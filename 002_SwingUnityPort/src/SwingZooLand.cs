@@ -472,9 +472,9 @@ namespace Swing.UnityPort
                 var s0 = _shore[i]; var d = _shore[i + 1] - s0;
                 float t = Mathf.Clamp01(Vector2.Dot(a - s0, d) / Mathf.Max(1e-6f, d.sqrMagnitude));
                 var p = s0 + d * t; float dd = (p - a).sqrMagnitude;
-                // The normal is the segment direction turned left, the water side for a shore that
-                // runs south, east and then north.
-                if (dd < distance) { distance = dd; foot = p; dir = d.sqrMagnitude > 1e-6f ? new Vector2(-d.y, d.x).normalized : Vector2.zero; }
+                // The normal is the segment direction turned right, the water side for a shore that
+                // runs east, north and then west.
+                if (dd < distance) { distance = dd; foot = p; dir = d.sqrMagnitude > 1e-6f ? new Vector2(d.y, -d.x).normalized : Vector2.zero; }
             }
             distance = Mathf.Sqrt(distance);
             var pt = foot + dir * 3f;

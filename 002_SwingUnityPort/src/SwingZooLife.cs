@@ -103,13 +103,11 @@ namespace Swing.UnityPort
                 return;
             _glowShown = night;
             // The day colours are read once and kept; re-reading them after tinting would capture
-            // an already scaled colour. They are re-read only when a material appears that was not
-            // recorded.
+            // an already scaled colour. Only a material that appears and was not recorded is read.
             if (_glowDay.Count == 0 || !SwingZooBuild.GlowMaterials.TrueForAll(m => m == null || _glowDay.ContainsKey(m)))
             {
-                _glowDay.Clear();
                 foreach (var m in SwingZooBuild.GlowMaterials)
-                    if (m != null && m.HasProperty(EmissiveColour))
+                    if (m != null && !_glowDay.ContainsKey(m) && m.HasProperty(EmissiveColour))
                         _glowDay[m] = m.GetColor(EmissiveColour);
             }
             // A quarter of the day colour by day, full by night.

@@ -803,7 +803,7 @@ namespace Swing.UnityPort
             var at = t.W(t.rockA, t.rockD, FloorY);
             at.y = t.Ground(at);
             z.rig = new SwingReptileRig(spec, _animals, at, yaw, z.seed);
-            z.rig.groundAt = t.Ground;
+            z.rig.groundAt = p => LizardGround(t, p);
             z.rig.keep = p => KeepIn(z, p);
             z.rig.liftTo = 0f;
             z.rig.flicks = kind == SwingReptileRig.Kind.Monitor;
@@ -828,7 +828,7 @@ namespace Swing.UnityPort
                     var rt = g.RootNow;
                     float kf = g.FacingNow;
                     rt += Quaternion.Euler(0, kf, 0) * Vector3.forward * (spec.trunk * 0.5f);
-                    rt.y = t.Ground(rt);
+                    rt.y = LizardGround(t, rt);
                     z.rig.Place(KeepIn(z, rt), kf);
                     Scuttle(z, SwingZooCreatures.Him);
                 }
@@ -836,6 +836,13 @@ namespace Swing.UnityPort
             body.OnGone = g => { z.rig.Destroy(); z.goneAt = Time.time; z.dead = true; };
             _lizards.Add(z);
             Log(spec.name + " in its box (" + t.name + ")");
+        }
+
+        static float LizardGround(Tank t, Vector3 p)
+        {
+            t.Local(p, out float a, out float d);
+            if (Mathf.Abs(a) <= t.halfW && d >= 0f && d <= Depth) return t.Ground(p);
+            return CrocGround(p);
         }
 
         Vector3 KeepIn(Lizard z, Vector3 p)

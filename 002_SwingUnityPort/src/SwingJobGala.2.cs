@@ -112,6 +112,7 @@ namespace Swing.UnityPort
         private void StopMusic()
         {
             SwingMusic.CueOff("swing.job.gala");
+            SwingMusic.CueHush(false, "swing.job.gala");
         }
 
         // ===== The military =====

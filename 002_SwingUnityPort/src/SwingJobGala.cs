@@ -347,6 +347,7 @@ namespace Swing.UnityPort
         private void FilmEnd()
         {
             _film = null;
+            SwingMusic.CueHush(false, "swing.job.gala");
             // FilmEnd is reached both from the cutscene's own end callback and from Update when no
             // cutscene is playing, so only the first call while still in Film moves the phase on.
             if (_phase != Phase.Film) return;

@@ -874,6 +874,7 @@ namespace Swing.UnityPort
         void StopMusic()
         {
             SwingMusic.CueOff("swing.job.sniper");
+            SwingMusic.CueHush(false, "swing.job.sniper");
         }
 
         static Vector3 Ground(Vector2 p)

@@ -1045,6 +1045,7 @@ namespace Swing.UnityPort
         private void FilmEnd()
         {
             _film = null;
+            SwingMusic.CueHush(false, "swing.job.sniper");
             // Only a film that is still the current phase moves the player to the nest; FilmEnd
             // may run both from the callback and from Update.
             if (_phase == Phase.Film)

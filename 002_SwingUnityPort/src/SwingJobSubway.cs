@@ -613,6 +613,7 @@ namespace Swing.UnityPort
         void FilmEnd()
         {
             _film = null;
+            SwingMusic.CueHush(false, "swing.job.subway");
             if (_phase != Phase.Film) return;
             SwingJobCut.Put(_motor, SpotOf(0), LookOf(0));
             _phase = Phase.Run;
@@ -1367,6 +1368,7 @@ namespace Swing.UnityPort
         void StopMusic()
         {
             SwingMusic.CueOff("swing.job.subway");
+            SwingMusic.CueHush(false, "swing.job.subway");
         }
 
         // --- the stranded cars --------------------------------------------------------------

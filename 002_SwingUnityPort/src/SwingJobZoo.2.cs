@@ -365,7 +365,7 @@ namespace Swing.UnityPort
 
         private void StartMusic(string clip) { SwingMusic.Cue(clip, "swing.job.zoo"); }
 
-        private void StopMusic() { SwingMusic.CueOff("swing.job.zoo"); }
+        private void StopMusic() { SwingMusic.CueOff("swing.job.zoo"); SwingMusic.CueHush(false, "swing.job.zoo"); }
 
         // --- the men -----------------------------------------------------------------------------
 

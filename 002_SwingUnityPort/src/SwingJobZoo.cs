@@ -274,6 +274,7 @@ namespace Swing.UnityPort
         void FilmEnd()
         {
             _film = null;
+            SwingMusic.CueHush(false, "swing.job.zoo");
             // The film can end after the job was dropped; then nothing here may restart it.
             if (_phase != Phase.Film) return;
             _t = 0f;

@@ -84,7 +84,7 @@ namespace Swing.UnityPort {
                     for (int g = 0; g <= 8; g++) rings.Add(new Vector2(g % 2 == 0 ? 0.2f : 0.28f, g * 0.12f));
                     // The axis is Vector3.right * sd, so each gaiter grows outward from its own
                     // end of the bar at x = ±3.
-                    m.Lathe(V(sd * 3f, -2f, zb), Vector3.right * sd, rings, m.Seg(12), false);
+                    m.Lathe(V(sd * 3f, -2f, zb), Vector3.right * sd, rings, 12, false);
                     m.Col(Tone.Steel).Cyl(V(sd * 3.9f, -2f, zb), V(sd * 5.7f, -2.25f, zb + 0.1f), 0.08f);
                     // The track rod call above switched the colour to steel, so rubber is set
                     // again for the next gaiter.
@@ -132,8 +132,8 @@ namespace Swing.UnityPort {
                 // The differential, integral with the casing.
                 Part("diff", Kind.Diff, Sys.Running, Stuff.Iron, Section.Block, kg: 30, pivot: V(0f, WheelY, -10.85f), size: V(2.2f, 2f, RailX), rigid: true, build: m => {
                     var o = V(0f, WheelY, AxleR);
-                    m.Col(Tone.Iron).Lathe(o - V(0, 0, 0.7f), Vector3.forward, new[] { new Vector2(0, 0), new Vector2(0.85f, 0), new Vector2(1f, 0.4f), new Vector2(0.95f, 0.9f), new Vector2(0.55f, 1.3f), new Vector2(0.38f, 1.9f), new Vector2(0.32f, 2f), new Vector2(0, 2f) }, m.Seg(18), true);
-                    m.Col(Tone.DarkSteel).Cyl(o - V(0, 0, 0.7f), o - V(0, 0, 0.82f), 0.9f, m.Seg(18), true);     // the rear cover
+                    m.Col(Tone.Iron).Lathe(o - V(0, 0, 0.7f), Vector3.forward, new[] { new Vector2(0, 0), new Vector2(0.85f, 0), new Vector2(1f, 0.4f), new Vector2(0.95f, 0.9f), new Vector2(0.55f, 1.3f), new Vector2(0.38f, 1.9f), new Vector2(0.32f, 2f), new Vector2(0, 2f) }, 18, true);
+                    m.Col(Tone.DarkSteel).Cyl(o - V(0, 0, 0.7f), o - V(0, 0, 0.82f), 0.9f, 18, true);     // the rear cover
                     // Ten bolts are spaced 36 degrees apart on radius 0.75, inside the 0.9 rear
                     // cover. They run from z -0.82 to -0.9 relative to the axle line, standing
                     // proud of the cover face.
@@ -167,7 +167,7 @@ namespace Swing.UnityPort {
         static void Knuckle(AnatomyMesh m, float s, float z, bool steer) {
             Vector3 p = V(s * RailHi, WheelY, z);
             m.Col(Tone.Iron).RBox(p + V(-s * 0.1f, 0.1f, 0), V(0.45f, 1.7f, 0.65f), 0.12f, 2);     // the kingpin block
-            m.Col(Tone.Steel).Lathe(p + V(s * 0.05f, 0, 0), Vector3.right * s, new[] { new Vector2(0, 0), new Vector2(0.62f, 0), new Vector2(0.62f, 0.12f), new Vector2(0.32f, 0.16f), new Vector2(0.30f, 0.45f), new Vector2(0, 0.45f) }, m.Seg(16), false);
+            m.Col(Tone.Steel).Lathe(p + V(s * 0.05f, 0, 0), Vector3.right * s, new[] { new Vector2(0, 0), new Vector2(0.62f, 0), new Vector2(0.62f, 0.12f), new Vector2(0.32f, 0.16f), new Vector2(0.30f, 0.45f), new Vector2(0, 0.45f) }, 16, false);
             m.Col(Tone.Chrome);
             for (int i = 0; i < 5; i++) { float a = i / 5f * Mathf.PI * 2f; m.Cyl(p + V(s * 0.17f, Mathf.Cos(a) * 0.42f, Mathf.Sin(a) * 0.42f), p + V(s * 0.45f, Mathf.Cos(a) * 0.42f, Mathf.Sin(a) * 0.42f), 0.05f, 5); }   // the lug studs
             // Only the steered front knuckles get this arm, which points forward, toward negative
@@ -222,7 +222,7 @@ namespace Swing.UnityPort {
                 // is 0.42, and ring 6 is 0.34 × 0.52 ≈ 0.18, so the boot narrows from the joint
                 // toward the shaft over 0.72.
                 for (int i = 0; i <= 6; i++) rings.Add(new Vector2((i % 2 == 0 ? 0.42f : 0.34f) * (1f - i * 0.08f), i * 0.12f));
-                m.Lathe(p, dir, rings, m.Seg(12), false);
+                m.Lathe(p, dir, rings, 12, false);
             }
         }
     }

@@ -506,6 +506,8 @@ namespace Swing.UnityPort
             if (dirLen < 1e-4f) dirLen = 1f;
             dirX /= dirLen;
             dirZ /= dirLen;
+            o.pullDirX = dirX;
+            o.pullDirZ = dirZ;
             o.pullVX += dirX * pullPow * dt;
             o.pullVZ += dirZ * pullPow * dt;
             // Drag halves the velocity every second regardless of frame rate.

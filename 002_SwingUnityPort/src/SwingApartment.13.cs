@@ -65,12 +65,12 @@ namespace Swing.UnityPort
                     yield return step;
 
                 float floorY = (rootSrc.y + homeBase) / U;
-                foreach (int step in SwingFlatSolids.SweepSteps(flatRoot, floorY, floorY + story * Ft / U, true))
+                foreach (int step in SwingFlatSolids.SweepSteps(flatRoot, floorY, floorY + story / U, true))
                     yield return step;
                 // The assemble pass may query colliders that the sweep created, so transforms are
                 // synced first.
                 Physics.SyncTransforms();
-                foreach (int step in SwingFlatSolids.AssembleSteps(flatRoot, floorY, floorY + story * Ft / U))
+                foreach (int step in SwingFlatSolids.AssembleSteps(flatRoot, floorY, floorY + story / U))
                     yield return step;
 
                 Material doorMat = _doorLook == null

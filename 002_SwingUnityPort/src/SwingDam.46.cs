@@ -177,8 +177,8 @@ namespace Swing.UnityPort
                 // The top corner of each skin is a flat colour patch, kept apart from the painted
                 // pattern.
                 if (u > 0.95f && v > 0.95f) return new Color(LightBeamEnd, 0.68f, 0.72f);                                 // the port's cue-ball spot
-                Color c = u > 0.68f ? Color.Lerp(ligs, masks, Mathf.SmoothStep(0.68f, 0.76f, u))
-                                            : Color.Lerp(soft, ligs, Mathf.SmoothStep(0.3f, 0.45f, u));
+                Color c = u > 0.68f ? Color.Lerp(ligs, masks, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.68f, 0.76f, u)))
+                                            : Color.Lerp(soft, ligs, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.45f, u)));
                 if (u > RiverScale && Mathf.Sin(v * 60f + Mathf.Sin(u * 30f) * 2f) > 0.55f) c *= 0.55f;                     // the light's fine lamp rings
                 if (Mathf.Abs(u - 0.66f) < 0.012f && v > 0.12f && v < 0.85f) c = Color.Lerp(c, new Color(0.3f, 0.6f, 0.62f), 0.6f);
                 float d = Vector2.Distance(new Vector2(u, v), new Vector2(LightBeamEnd, 0.07f));
@@ -195,7 +195,7 @@ namespace Swing.UnityPort
                 Color c = Color.Lerp(new Color(0.24f, 0.21f, 0.14f), new Color(0.42f, 0.38f, 0.27f), ns);
                 float sp = SmoothNoiseOld(u * 22f + 4f, v * 30f);
                 if (sp > 0.72f) c = Color.Lerp(c, new Color(0.62f, 0.58f, 0.45f), 0.6f);
-                c = Color.Lerp(c, new Color(0.52f, 0.47f, 0.36f), Mathf.SmoothStep(0.30f, 0.08f, u) * 0.7f);
+                c = Color.Lerp(c, new Color(0.52f, 0.47f, 0.36f), Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.30f, 0.08f, u)) * 0.7f);
                 float d = Vector2.Distance(new Vector2(u, v), new Vector2(0.64f, 0.10f));
                 if (d < 0.03f) c = d < 0.016f ? new Color(0.02f, 0.02f, 0.02f) : new Color(0.70f, 0.55f, 0.20f);
                 return c;

@@ -293,8 +293,8 @@ namespace Swing.UnityPort
                 }
             }
 
-            int nose = mesh.Vert(new Vector3(0f, -0.05f, 3.58f), Vector3.forward, GiantSlate);
-            int tail = mesh.Vert(new Vector3(0f, 0f, -2.72f), Vector3.back, GiantSlate);
+            int nose = mesh.Vert(new Vector3(0f, -0.05f, 3.58f - GiantMidZ), Vector3.forward, GiantSlate);
+            int tail = mesh.Vert(new Vector3(0f, 0f, -2.72f - GiantMidZ), Vector3.back, GiantSlate);
             for (int q = 0; q < 40; q++)
             {
                 int next = (q + 1) % 40;

@@ -89,6 +89,16 @@ namespace SwingUnityPort.Tests
                 Tap(KeyCode.T);
                 Frames(5);
                 Assert.True(SwingRangeMission.Running);
+                // A hit in the first stage, then the pause menu's retry: the stage starts again
+                // and its hit no longer counts.
+                var lesson = UnityEngine.Object.FindFirstObjectByType<SwingRangeMission>();
+                typeof(SwingRangeMission).GetMethod("Scored", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(lesson, new object[] { SwingGunRange.Stages[0].targets[0], 1f });
+                Assert.Equal(1, (int)Field(lesson, "_hits"));
+                SwingRangeMission.MenuRetry();
+                Frames(5);
+                Assert.Equal(0, (int)Field(lesson, "_hits"));
+                Assert.Equal(0f, (float)Field(lesson, "_points"));
                 SwingRangeMission.MenuQuit();
                 Frames(5);
                 Assert.False(SwingRangeMission.Running);
@@ -174,6 +184,10 @@ namespace SwingUnityPort.Tests
                         // short of him in the look from the nest, V's web strike downs him.
                         for (int f = 0; f < 600 && SwingCutscene.Playing; f++) Frames(1);
                         Frames(5);
+                        // The film's hush is lifted with it: his music plays.
+                        var hushers = (System.Collections.Generic.HashSet<string>)typeof(SwingMusic)
+                            .GetField("_hushers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                        Assert.DoesNotContain("swing.job.sniper", hushers);
                         var target = (SwingActor)Field(UnityEngine.Object.FindFirstObjectByType<SwingJobSniper>(), "_target");
                         Vector3 ahead = Camera.main.transform.forward;
                         ahead = new Vector3(ahead.x, 0f, ahead.z).normalized;
@@ -194,6 +208,10 @@ namespace SwingUnityPort.Tests
                         // The gala ends when he walks away: once its film is over, 10 s past its
                         // range abandons it with the pause menu's quit.
                         for (int f = 0; f < 600 && SwingCutscene.Playing; f++) Frames(1);
+                        // The film's hush is lifted with it: the gala's music plays.
+                        var hushers = (System.Collections.Generic.HashSet<string>)typeof(SwingMusic)
+                            .GetField("_hushers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                        Assert.DoesNotContain("swing.job.gala", hushers);
                         Assert.True(SwingFastTravel.ToSpot(motor, j.ringAt + new Vector3(400f, 0.5f, 0f), out whyJob), whyJob);
                         for (int f = 0; f < 800 && SwingJobs.Running; f++) Frames(1);
                         Assert.False(SwingJobs.Running);

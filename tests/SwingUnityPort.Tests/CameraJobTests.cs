@@ -33,6 +33,16 @@ namespace SwingUnityPort.Tests
                 Assert.True(Directory.GetFiles(SwingPathRecorder.Folder, "*.json").Length >= 2);
                 Assert.True(SwingPathRecorder.LastSeconds > 2f, "seconds " + SwingPathRecorder.LastSeconds);
                 Assert.True(SwingDirector.On);
+                // SHAKE on its strongest setting: the orbit camera is drawn from the shaken pose,
+                // not the steady one.
+                var bf = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                var shaken = UnityEngine.Object.FindFirstObjectByType<SwingDirector>();
+                typeof(SwingDirector).GetField("_shake", bf).SetValue(shaken, 2);
+                play.Frames(2);
+                var drawn = (Camera)typeof(SwingDirector).GetField("_camC", bf).GetValue(shaken);
+                var steady = (Quaternion)typeof(SwingDirector).GetField("_camRot", bf).GetValue(shaken);
+                Assert.True(Quaternion.Angle(drawn.transform.rotation, steady) > 0.01f, "drawn " + drawn.transform.rotation.eulerAngles + ", steady " + steady.eulerAngles);
+                typeof(SwingDirector).GetField("_shake", bf).SetValue(shaken, 0);
 
                 // Escape shuts the director and puts him back in the city.
                 Press(KeyCode.Escape);

@@ -193,6 +193,52 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] rival · " + SwingRival.VillainName + " comes for him", _run.Output);
         }
 
+        sealed class Victim : ISwingMeleeVictim
+        {
+            public int Blows;
+            public bool PunchThreat => false;
+            public bool IsDown => false;
+            public void TakeMeleeBlow(float fx, float fz, float power, float up, bool heavy) { Blows++; }
+        }
+
+        [Fact]
+        public void AMansJabLandsOnHimThoughHeMovedSinceHisAim()
+        {
+            // A crook re-aims at him 3 units off; before the next re-aim he has stepped half a
+            // metre aside, and the man's jab reaches its impact: it lands on him.
+            var opps = SwingOpponentDirector.Live.Opponents;
+            var o = opps.First(m => !SwingOpponentDirector.Off(m) && m.state == "stand" && !m.armyMan && !m.leaving && !m.drawHold
+                && !m.populationDisabled && !m.gun && !m.armyHold && !SwingSides.FightsFor(m) && SwingCombatWeb.HeldCountFor(m) == 0);
+            int index = opps.ToList().IndexOf(o);
+            string faction = o.faction; bool alarm = SwingOpponentAI.CrookAlarm;
+            o.faction = "crook"; o.hunts = null; o.cityCrook = false; SwingOpponentAI.CrookAlarm = false;
+            Vector3 aimed = new Vector3(o.anchor.x + 3f, o.N[1].pos.y - 5.2f, o.anchor.z);
+            o.tgtCd = 0f;
+            SwingOpponentAI.Target(o, 0f, opps, index, aimed);
+            SwingOpponentAI.BeginAttack(o, "jab");
+            o.attackT = o.attackDur * o.attackImpact;
+            var him = new Victim();
+            SwingOpponentAI.StepStanding(o, index, 1f / 60f, opps, aimed + new Vector3(0f, 0f, 3.38f), Vector3.zero, false, him);
+            o.faction = faction; SwingOpponentAI.CrookAlarm = alarm; o.aiMode = "circle";
+            Assert.Equal(1, him.Blows);
+        }
+
+        [Fact]
+        public void TheRivalBacksOffSideways()
+        {
+            // Backing off after a combo, facing him straight down +z, the rival steps sideways
+            // (along x), not on toward him.
+            var rival = UnityEngine.Object.FindFirstObjectByType<SwingRival>();
+            string mode = rival.mode;
+            rival.punchT = 0f; rival.hitT = 0f; rival.mode = "backoff"; rival.aiCool = 1f;
+            rival.facing = 0f; rival.vel = Vector3.zero;
+            typeof(SwingRival).GetMethod("StepAI", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(rival, new object[] { 0.1f, 0f, 10f, 10f });
+            Vector3 v = rival.vel;
+            rival.mode = mode;
+            Assert.True(Mathf.Abs(v.z) < 1e-4f && Mathf.Abs(v.x) > 0.5f, v.ToString());
+        }
+
         [Fact]
         public void TheArmyComesAtHimAndShootsHim()
         {

@@ -36,11 +36,32 @@ namespace SwingUnityPort.Tests
         public void TheHomeScreenIsUpAtTheStartWithItsCards()
         {
             if (Apart.Ran(this)) return;
-            Run(NewData(), 0);
+            using var play = new Play(NewData());
+            play.ToCards();
             Assert.True(SwingHomeScreen.Active);
             Assert.True(SwingHomeScreen.HudSuppressed);
             Assert.Equal(SwingHomeScreen.Mode.None, SwingHomeScreen.Chosen);
             Assert.Equal("Cards", Play.Page);
+            // K puts the city overview up: the menu camera stands at the overview's distance, past
+            // the 420 its orbit is held to.
+            var home = UnityEngine.Object.FindFirstObjectByType<SwingHomeScreen>();
+            play.Tap(KeyCode.K);
+            Assert.Equal(home.overviewDist, (float)typeof(SwingHomeScreen).GetField("_dist", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(home));
+            // The map's dashed route over a long zig-zag is drawn to its end: no dash or gap step
+            // that rounds away keeps the loop from moving on.
+            var route = (System.Collections.Generic.List<Vector2>)typeof(SwingRoute).GetField("_pts", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var has = typeof(SwingRoute).GetField("_has", BindingFlags.Static | BindingFlags.NonPublic);
+            route.Clear();
+            Assert.True(SwingMap.Ensure());
+            for (int i = 0; i < 40; i++)
+                route.Add(new Vector2(Mathf.Lerp(SwingMap.MinX, SwingMap.MaxX, i * 0.37f % 1f), Mathf.Lerp(SwingMap.MinZ, SwingMap.MaxZ, i * 0.61f % 1f)));
+            has.SetValue(null, true);
+            var menu = UnityEngine.Object.FindFirstObjectByType<SwingSettingsMenu>();
+            var draw = System.Threading.Tasks.Task.Run(() => typeof(SwingSettingsMenu).GetMethod("NoirRoute", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(menu, new object[] { new Rect(0f, 0f, 1920f, 1080f) }));
+            Assert.True(draw.Wait(10000), "the map's route never finished drawing");
+            has.SetValue(null, false);
+            route.Clear();
         }
 
         [Fact]

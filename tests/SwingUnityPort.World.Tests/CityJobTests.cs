@@ -64,6 +64,11 @@ namespace SwingUnityPort.Tests
             Transform train = UnityEngine.Object.FindFirstObjectByType<SwingSubwayEntrance>().transform.Find("SubwayStation0/Train");
             Assert.NotNull(train);
             Vector3 docked = train.position;
+            // Each flight is walked on its one sloped StairRamp: its treads and nosings carry no collider of their own.
+            Transform station = train.parent;
+            Assert.Contains(station.GetComponentsInChildren<Transform>(true), t => t.name == "Tread0");
+            Assert.DoesNotContain(station.GetComponentsInChildren<BoxCollider>(true),
+                c => System.Text.RegularExpressions.Regex.IsMatch(c.name, @"^(Tread|Nose)\d+$"));
 
             // The apartment's lift, called to its upper stop, rides there while the train waits out its dwell.
             SwingApartmentLift lift = Array.Find(UnityEngine.Object.FindObjectsByType<SwingApartmentLift>(FindObjectsSortMode.None),

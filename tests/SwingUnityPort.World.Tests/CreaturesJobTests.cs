@@ -97,6 +97,20 @@ namespace SwingUnityPort.Tests
             Vector3 at = wolf.Feet;
             play.Frames(60);
             Assert.True((wolf.Feet - at).sqrMagnitude > 0.25f, $"the loose wolf stood: {at} {wolf.Feet}");
+            // Hurt on its way out by a hand not his, it bolts; the bolt over, it takes the way out again
+            // rather than standing where it was.
+            var zoo = typeof(SwingZooBeasts).GetField("_it", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            object life = null;
+            foreach (var l in (System.Collections.IEnumerable)typeof(SwingZooBeasts).GetField("_lives", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(zoo))
+                if (ReferenceEquals(l.GetType().GetField("b").GetValue(l), wolf)) life = l;
+            Func<bool> outOfZoo = () => (bool)life.GetType().GetField("outOfZoo").GetValue(life);
+            Func<string> act = () => life.GetType().GetField("act").GetValue(life).ToString();
+            Assert.False(outOfZoo(), "the loose wolf is already out of the zoo");
+            wolf.Hurt(wolf);
+            Assert.Equal("Bolt", act());
+            bool onItsWay = false;
+            for (int i = 0; i < 480 && !onItsWay; i++) { play.Frames(1); onItsWay = outOfZoo() || act() == "Leave"; }
+            Assert.True(onItsWay, "the hurt wolf stays " + act() + " in the zoo, off its way out");
 
             // Without the suit (GUNNER), dropped 3 m into the sea off the east shore, he treads water and a fin stalks him.
             SwingAbilityWheel.Reselect("GUNNER");
@@ -139,6 +153,18 @@ namespace SwingUnityPort.Tests
             SwingFinalVillain.Award(SwingFinalVillain.Who.SharkMan);
             SwingFinalVillain.Wanted = 1;
             for (int i = 0; i < 600 && !SwingFinalVillain.On; i++) play.Frames(1);
+            // From a standstill, W with E (his animal sprint) held: the burst starts as he gets going
+            // and runs him faster (it is not cut off as he passes 0.5 m/s, with a 2 s rest after).
+            Vector3 stood = motor.transform.position;
+            float most = SwingFinalVillain.BurstK;
+            UnityEngine.StandIn.Keys.Down(KeyCode.W);
+            UnityEngine.StandIn.Keys.Down(KeyCode.E);
+            for (int i = 0; i < 60; i++) { play.Frames(1); most = Mathf.Max(most, SwingFinalVillain.BurstK); }
+            UnityEngine.StandIn.Keys.Up(KeyCode.W);
+            UnityEngine.StandIn.Keys.Up(KeyCode.E);
+            Assert.True(most > 1.15f, $"no burst from a standstill: BurstK at most {most:0.000}");
+            Assert.True(SwingFastTravel.ToSpot(motor, stood, out string back), back);
+            play.Frames(30);
             void Become(string form)
             {
                 SwingAbilityWheel.Reselect(SwingApexGiant.SetName);

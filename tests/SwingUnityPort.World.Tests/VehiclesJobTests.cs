@@ -75,6 +75,24 @@ namespace SwingUnityPort.Tests
                 Assert.True(Mathf.Abs(mako.position.y - SwingOpenSea.SeaLevel) < 1.5f, "the Mako at " + mako.position);
                 Assert.NotEqual(makoAt, mako.position);
 
+                // Throw: a parked car on his right web, the right stick full right; the throw hurls
+                // it to the camera's right.
+                var thrower = UnityEngine.Object.FindFirstObjectByType<SwingWebThrow>();
+                var webs = thrower.motor.GetComponent<SwingWebSystem>();
+                SwingTraffic.Car held = null;
+                foreach (var c in traffic.Cars)
+                    if (c.parked && c.root && c.root.gameObject.activeInHierarchy) { held = c; break; }
+                Assert.NotNull(held);
+                webs.rightHand.carAttach = new SwingVehicleGrab.Ref { car = held };
+                webs.rightHand.attached = true;
+                typeof(SwingInput).GetProperty("RightStickRaw").GetSetMethod(true).Invoke(thrower.input, new object[] { new Vector2(1f, 0f) });
+                Vector3 camRight = (thrower.view ? thrower.view : Camera.main).transform.right;
+                camRight.y = 0f; camRight.Normalize();
+                Vector3 heldFrom = held.root.position;
+                Assert.True(thrower.TryThrowHeldVehicles(), "the held car was not thrown");
+                Frames(20);
+                Assert.True(Vector3.Dot(held.root.position - heldFrom, camRight) > 1f, "thrown from " + heldFrom + " to " + held.root.position + ", camera right " + camRight);
+
                 // Driving: beside a standing car, F boards it; W drives it forward.
                 for (int i = 0; i < 900 && SwingHomeScreen.HudSuppressed; i++)
                     Frames(1);
@@ -147,9 +165,33 @@ namespace SwingUnityPort.Tests
 
                 // The sub: she lies alongside the old pier; T at her hatch takes her, and Q floods her tanks and takes her down.
                 Assert.True(SwingSub.Built, "the sub is not built");
+                // H sounds his horn; stepping out with H still held silences it.
+                Keys.Down(KeyCode.H); Frames(2);
+                Assert.True(SwingDriver.HornHeld, "no horn on H");
                 SwingDriver.Instance.Eject();
+                Keys.Up(KeyCode.H);
                 Frames(60);
                 Assert.False(SwingDriver.Active);
+                Assert.False(SwingDriver.HornHeld, "the horn still sounds on the car he left");
+
+                // A lap ship holds her fire on a man nobody wants: he hangs off her gun side, in her gunner's range, for three seconds.
+                Assert.True(SwingWanted.Stars < 4, "stars " + SwingWanted.Stars);
+                var ship = SwingHeli.Ships[0];
+                Vector3 was = ship.ShipSource;
+                int flashes = 0;
+                for (int i = 0; i < 180; i++)
+                {
+                    Frames(1);
+                    if (GameObject.Find("MuzzleFlash") != null) flashes++;
+                    Vector3 now = ship.ShipSource, fwd = now - was;
+                    was = now; fwd.y = 0f;
+                    if (fwd.sqrMagnitude < 1e-6f) continue;
+                    fwd.Normalize();
+                    Vector3 hang = (now + new Vector3(-fwd.z, 0f, fwd.x) * 600f + Vector3.down * 700f) / 6.76f;
+                    motor.transform.position = hang;
+                    if (rb) { rb.position = hang; rb.linearVelocity = Vector3.zero; }
+                }
+                Assert.Equal(0, flashes);
 
                 // Aircraft: F at the seat of the carrier's jet on her first catapult takes it; Shift runs the throttle up, Space fires the catapult, and S (back stick) climbs her away.
                 var jet = SwingAircraft.All.Find(j => j.cat == 0);

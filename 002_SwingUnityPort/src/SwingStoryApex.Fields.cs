@@ -451,13 +451,13 @@ namespace Swing.UnityPort
             });
         }
 
-        private sealed partial class bki
+        private sealed partial class TowerScene
         {
             internal List<SwingCutscene.Cue> cues;
             internal Func<Vector3> ape, look6;
             internal Vector3 g0, up, perch, perchAlong, e3, e4, e5, e6, him, head, keepSide;
             internal float w6, span;
-            internal SwingStoryApex nhe;
+            internal SwingStoryApex owner;
             internal SwingCutscene.Shot s6;
         }
 

@@ -4,7 +4,7 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingStoryApex : MonoBehaviour, SwingLockOn.IThing
     {
-        private sealed partial class bki
+        private sealed partial class TowerScene
         {
             internal void LevelWith(SwingCutscene.Shot s)
             {
@@ -32,7 +32,7 @@ namespace Swing.UnityPort
 
             internal Vector3 AboveWheel()
             {
-                return nhe.WheelCentre + up * 12f;
+                return owner.WheelCentre + up * 12f;
             }
 
             internal Vector3 AboveHole()
@@ -46,8 +46,8 @@ namespace Swing.UnityPort
                 for (int i = 0; i < 2; i++)
                 {
                     var left = i == 0;
-                    if (SwingApexBeasts.TowerBird(perch + perchAlong * (left ? -3.5f : 3.5f), nhe.WheelCentre, true, yaw + (left ? -8f : 8f)))
-                        nhe._perched++;
+                    if (SwingApexBeasts.TowerBird(perch + perchAlong * (left ? -3.5f : 3.5f), owner.WheelCentre, true, yaw + (left ? -8f : 8f)))
+                        owner._perched++;
                 }
             }
 
@@ -58,14 +58,14 @@ namespace Swing.UnityPort
 
             internal void FrameTwoShot()
             {
-                var hisHead = nhe.HisHeadNow(head);
+                var hisHead = owner.HisHeadNow(head);
                 var apeAt = g0;
                 var apeSpan = span;
-                if (nhe._ape != null)
-                    apeSpan = nhe.ApeSpan(out apeAt, false);
+                if (owner._ape != null)
+                    apeSpan = owner.ApeSpan(out apeAt, false);
                 Vector3 eye;
                 float fov, weight, behind;
-                if (!nhe.TwoShot(hisHead, apeAt, apeSpan, keepSide, out eye, out fov, out weight, out behind))
+                if (!owner.TwoShot(hisHead, apeAt, apeSpan, keepSide, out eye, out fov, out weight, out behind))
                     return;
                 e6 = eye;
                 w6 = weight;
@@ -82,7 +82,7 @@ namespace Swing.UnityPort
 
             internal Vector3 FilmLook()
             {
-                var t = nhe.FilmNow;
+                var t = owner.FilmNow;
                 if (t >= 6f && t < 9.4f) return e3;
                 if (t >= 9.4f && t < 12f) return e4;
                 if (t >= 12f && t < 14.4f) return e5;

@@ -7,23 +7,23 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingDam : MonoBehaviour
     {
-        static void BinCrest(Vector3 v, ref CrestBins R)
+        static void BinCrest(Vector3 v, ref CrestBins bins)
         {
             // Splits the body's z extent into 12 equal slices and files the point by where its z
             // falls; points outside the bounds are clamped into the end slices 0 and 11.
-            int j = Mathf.Clamp(Mathf.FloorToInt(12f * Mathf.InverseLerp(R.body.bounds.min.z, R.body.bounds.max.z, v.z)), 0, 11);
+            int j = Mathf.Clamp(Mathf.FloorToInt(12f * Mathf.InverseLerp(bins.body.bounds.min.z, bins.body.bounds.max.z, v.z)), 0, 11);
             // The first point in a slice seeds a zero-size box, since Encapsulate on a default
             // Bounds would also take in the origin.
-            if (R.filled[j]) { R.slices[j].Encapsulate(v); return; }
-            R.filled[j] = true;
-            R.slices[j] = new Bounds(v, Vector3.zero);
+            if (bins.filled[j]) { bins.slices[j].Encapsulate(v); return; }
+            bins.filled[j] = true;
+            bins.slices[j] = new Bounds(v, Vector3.zero);
         }
 
         /// <summary>
         /// Returns null when the lane is clear, or else a description naming the first blocking
         /// collider found and where it was hit.
         /// </summary>
-        static string HitLine(Vector3 p, Vector3 q, ref CastScratch A)
+        static string HitLine(Vector3 p, Vector3 q, ref CastScratch scratch)
         {
             Vector3 d = q - p;
             float reach = d.magnitude;
@@ -34,10 +34,10 @@ namespace Swing.UnityPort
             Vector3 s0 = p + Vector3.up * 0.6f, s1 = p + Vector3.up * 1.96f;
             // Hits beyond the length of the hits buffer are dropped, and the results come back
             // unsorted, so the first hit accepted here may not be the nearest one.
-            int n = Physics.CapsuleCastNonAlloc(s0, s1, 0.44f, dir, A.hits, reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            int n = Physics.CapsuleCastNonAlloc(s0, s1, 0.44f, dir, scratch.hits, reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
-                RaycastHit h = A.hits[i];
+                RaycastHit h = scratch.hits[i];
                 if (h.collider == null) continue;
                 // Hits with an upward-facing normal (y > 0.5) are floor the capsule brushes while
                 // sweeping, not obstacles in the lane.
@@ -50,16 +50,16 @@ namespace Swing.UnityPort
             }
             return null;
         }
-        static void LaneSeg(Vector3 c, Vector3 s, ref LaneHold P)
+        static void LaneSeg(Vector3 c, Vector3 s, ref LaneHold lane)
         {
-            BoxCollider b = P.hold.gameObject.AddComponent<BoxCollider>();
+            BoxCollider b = lane.hold.gameObject.AddComponent<BoxCollider>();
             // Centre and size are divided by U so the world-scale lane values match the hold's
             // local units.
             b.center = c / U; b.size = s / U;
         }
 
-        static Vector3 NacelleC(float phi, float v, [Optional, DefaultParameterValue(0f)] float inset, ref HubFrame A) =>
-            new Vector3(A.u + (3.5f - inset) * Mathf.Cos(phi), A.y + 0.6f + (4.8f - inset) * Mathf.Sin(phi), v);
+        static Vector3 NacelleC(float phi, float v, [Optional, DefaultParameterValue(0f)] float inset, ref HubFrame hub) =>
+            new Vector3(hub.u + (3.5f - inset) * Mathf.Cos(phi), hub.y + 0.6f + (4.8f - inset) * Mathf.Sin(phi), v);
 
         internal static Vector3 LabelC(Vector3 c, Vector3 right, float phi, float inset = 0f) =>
             c + right * ((1.3f - inset) * Mathf.Cos(phi)) + Vector3.up * (0.25f + (2.65f - inset) * Mathf.Sin(phi));
@@ -75,13 +75,13 @@ namespace Swing.UnityPort
         /// Wraps x and y into 0..cells-1 so the noise grid tiles; the double modulo keeps negative
         /// inputs positive, e.g. with cells 8, x = -3 gives ((-3 % 8) + 8) % 8 = 5.
         /// </summary>
-        static float Bank(int x, int y, ref NoiseGrid N) => N.l[((((y % N.cells) + N.cells) % N.cells) * N.cells) + ((((x % N.cells) + N.cells) % N.cells))];
+        static float Bank(int x, int y, ref NoiseGrid grid) => grid.l[((((y % grid.cells) + grid.cells) % grid.cells) * grid.cells) + ((((x % grid.cells) + grid.cells) % grid.cells))];
 
         static Material FigMat(string name, Texture2D tex, float length, float wave, float waves, float speed, float sheen,
             [Optional, DefaultParameterValue(0f)] float flap, [Optional, DefaultParameterValue(1f)] float halfSpan,
-            [Optional, DefaultParameterValue(1.55f)] float lit, [Optional, DefaultParameterValue(0.3f)] float rim, ref FishShaders A)
+            [Optional, DefaultParameterValue(1.55f)] float lit, [Optional, DefaultParameterValue(0.3f)] float rim, ref FishShaders shaders)
         {
-            Material m = new Material(A.fishSh) { name = name, mainTexture = tex, enableInstancing = true };
+            Material m = new Material(shaders.fishSh) { name = name, mainTexture = tex, enableInstancing = true };
             m.SetFloat("_Length", length); m.SetFloat("_Wave", wave); m.SetFloat("_Waves", waves); m.SetFloat("_Speed", speed); m.SetFloat("_Sheen", sheen);
             m.SetFloat("_Flap", flap); m.SetFloat("_HalfSpan", halfSpan);
             m.SetColor("_Color", new Color(lit, lit, lit, 1f));
@@ -113,29 +113,29 @@ namespace Swing.UnityPort
             return OwnOld(m);
         }
 
-        static void RockAt(Vector3 foot, Vector3 size, float yaw, int shape, ref RockBatch A)
+        static void RockAt(Vector3 foot, Vector3 size, float yaw, int shape, ref RockBatch batch)
         {
             // Only the low two bits of shape are used, so any int selects one of four source
             // meshes.
-            Mesh src = A.shapes[shape & 3];
+            Mesh src = batch.shapes[shape & 3];
             Vector3[] vs = src.vertices, nn = src.normals; int[] ts = src.triangles;
             Quaternion Q = Quaternion.Euler(0f, yaw, 0f);
             // Triangle indices of this rock are offset by the vertex count before it was appended,
             // so they point into the shared batch lists.
-            int bias = A.rocks.v.Count;
+            int bias = batch.rocks.v.Count;
             for (int k = 0; k < vs.Length; k++)
             {
                 // Lifting by 0.5 before scaling puts the model's base at y = 0, so the rock's foot
                 // lands on the given foot point whatever its height.
                 Vector3 p = Vector3.Scale(vs[k] + Vector3.up * 0.5f, size);      // model sits on y=-0.5
-                A.rocks.v.Add(foot + Q * p);
+                batch.rocks.v.Add(foot + Q * p);
                 // Normals go through the inverse of the scale before rotating so they stay
                 // perpendicular when the rock is stretched unevenly; renormalising then restores
                 // unit length.
-                A.rocks.n.Add((Q * Vector3.Scale(nn[k], new Vector3(1f / size.x, 1f / size.y, 1f / size.z))).normalized);
-                A.rocks.uv.Add(Vector2.zero);
+                batch.rocks.n.Add((Q * Vector3.Scale(nn[k], new Vector3(1f / size.x, 1f / size.y, 1f / size.z))).normalized);
+                batch.rocks.uv.Add(Vector2.zero);
             }
-            for (int i = 0; i < ts.Length; i++) A.rocks.t.Add(bias + ts[i]);
+            for (int i = 0; i < ts.Length; i++) batch.rocks.t.Add(bias + ts[i]);
         }
 
         internal sealed class CrocGate

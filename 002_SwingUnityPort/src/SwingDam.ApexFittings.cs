@@ -213,7 +213,7 @@ namespace Swing.UnityPort
         }
 
         // The desk the case files lie on, with its lamp, chair, mug and darts
-        private static void ApexDesk_(Transform g, float y)
+        private static void ApexDeskBuild(Transform g, float y)
         {
             Transform o = Group("APEX desk", g);
             float x = 84.2f, z = 27.3f;

@@ -18,11 +18,11 @@ namespace Swing.UnityPort
             // Textures must exist before the materials below bind them; the rock, sand, kelp,
             // noise, streak, drop and silhouette textures are read right after this call.
             SeaTexturesOld();
-            _seaRockOld = cnf("DamSeaRock", _rockTexOld, new Color(0.9f, 0.92f, 0.95f), 3.2f, 1f, 0f);
-            _seaSandOld = cnf("DamSeaSand", _sandTexOld, new Color(1f, 0.98f, 0.92f), 2.6f, 1.25f, 0f);
-            _seaConcreteOld = cnf("DamSeaConcrete", _concTex, new Color(LightBeamEnd, 0.66f, 0.68f), 2.4f, 0.9f, 0f);
-            _seaSteelOld = cnf("DamSeaSteel", _concTex, new Color(0.18f, 0.2f, SchBaitLen), 2.4f, 0.5f, 0f);
-            _seaDarkOld = cnf("DamSeaHull", Texture2D.whiteTexture, new Color(0.02f, 0.025f, 0.03f), 8f, 0f, 0f);
+            _seaRockOld = TerMatOld("DamSeaRock", _rockTexOld, new Color(0.9f, 0.92f, 0.95f), 3.2f, 1f, 0f);
+            _seaSandOld = TerMatOld("DamSeaSand", _sandTexOld, new Color(1f, 0.98f, 0.92f), 2.6f, 1.25f, 0f);
+            _seaConcreteOld = TerMatOld("DamSeaConcrete", _concTex, new Color(LightBeamEnd, 0.66f, 0.68f), 2.4f, 0.9f, 0f);
+            _seaSteelOld = TerMatOld("DamSeaSteel", _concTex, new Color(0.18f, 0.2f, SchBaitLen), 2.4f, 0.5f, 0f);
+            _seaDarkOld = TerMatOld("DamSeaHull", Texture2D.whiteTexture, new Color(0.02f, 0.025f, 0.03f), 8f, 0f, 0f);
             _seaKelpMatOld = OwnOld(new Material(Shader.Find("Swing/SeaOldKelp")) { name = "DamSeaKelp (original)", mainTexture = _kelpTexOld });
             _seaKelpMatOld.SetFloat("_Cutoff", 0.42f);
             _seaSurfaceMatOld = OwnOld(new Material(Shader.Find("Swing/SeaOldSurface")) { name = "DamSeaSurface (original)" });
@@ -191,7 +191,7 @@ namespace Swing.UnityPort
             MeshB rocks = new MeshB();
             Mesh[] shapes = new Mesh[4];
             for (int i = 0; i < 4; i++) shapes[i] = OwnOld(Boulder(11015 + i * 811, false, "DamSeaRockShape" + i));
-            void cng(Vector3 cngFoot, Vector3 cngSize, float cngYaw, int cngShape) { var cngBatch = new RockBatch { shapes = shapes, rocks = rocks }; RockAt(cngFoot, cngSize, cngYaw, cngShape, ref cngBatch); }
+            void AddRock(Vector3 rockFoot, Vector3 rockSize, float rockYaw, int rockShape) { var batch = new RockBatch { shapes = shapes, rocks = rocks }; RockAt(rockFoot, rockSize, rockYaw, rockShape, ref batch); }
             Vector2[] heads = new Vector2[]
             {
                 V2(4f, FirstLightTo), V2(12f, SndReefEnd0), V2(SndPassNear, 72f), V2(SndReefEnd0, 73f), V2(GapLip, TowerTop), V2(65f, 26f), V2(54f, 13f), V2(12f, MegY1), V2(7f, RampB0),
@@ -206,8 +206,8 @@ namespace Swing.UnityPort
                 float height = hi < 9 ? 7f + (float)rng.NextDouble() * 7f : 3.5f + (float)rng.NextDouble() * 2.5f;
                 float width = hi < 9 ? 5f + (float)rng.NextDouble() * 4f : 3.5f + (float)rng.NextDouble() * 1.5f;
                 // Each base is sunk below the sand so a ripple never shows a gap under the rock.
-                cng(new Vector3(hp.x, SandYOld(hp.x, hp.y) - 0.6f, hp.y), new Vector3(width, height, width * 0.8f), (float)rng.NextDouble() * 360f, hi);
-                cng(new Vector3(hp.x + width * ShaftT, SandYOld(hp.x, hp.y) - ShaftT, hp.y - width * 0.3f), new Vector3(width * 0.6f, height * 0.55f, width * 0.5f), (float)rng.NextDouble() * 360f, hi + 1);
+                AddRock(new Vector3(hp.x, SandYOld(hp.x, hp.y) - 0.6f, hp.y), new Vector3(width, height, width * 0.8f), (float)rng.NextDouble() * 360f, hi);
+                AddRock(new Vector3(hp.x + width * ShaftT, SandYOld(hp.x, hp.y) - ShaftT, hp.y - width * 0.3f), new Vector3(width * 0.6f, height * 0.55f, width * 0.5f), (float)rng.NextDouble() * 360f, hi + 1);
                 // The stored spot sits at 45% of the stack height above the sand at its head.
                 _rockSpotsOld.Add(new Vector3(hp.x, SandYOld(hp.x, hp.y) + height * 0.45f, hp.y));
             }
@@ -218,7 +218,7 @@ namespace Swing.UnityPort
                 // dropped, not moved, so fewer than 46 may appear.
                 if (!InCavernOld(u, v, 3f) || NearRouteOld(u, v, 3.5f)) continue;
                 float wr = 0.6f + (float)rng.NextDouble() * YT4R;
-                cng(new Vector3(u, SandYOld(u, v) - 0.2f, v), new Vector3(wr, wr * FinSink, wr * 0.85f), (float)rng.NextDouble() * 360f, k);
+                AddRock(new Vector3(u, SandYOld(u, v) - 0.2f, v), new Vector3(wr, wr * FinSink, wr * 0.85f), (float)rng.NextDouble() * 360f, k);
             }
             MeshPiece(sg, "Sea rocks", _seaRockOld, rocks.Build("DamSeaRocks"), false);
 

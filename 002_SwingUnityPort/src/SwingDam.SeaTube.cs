@@ -43,10 +43,10 @@ namespace Swing.UnityPort
                         p0 + l0 * side * 1.3f + Vector3.down * 0.45f, l0 * side);
                 for (int i = 0; i < S; i++)
                 {
-                    Vector3 py0 = cmj(p0, l0, 3.1415927f * i / ROut, 0f);
-                    Vector3 py1 = cmj(p0, l0, 3.1415927f * (i + 1) / ROut, 0f);
-                    Vector3 pt0 = cmj(p1, l1, 3.1415927f * i / ROut, 0f);
-                    Vector3 pt1 = cmj(p1, l1, 3.1415927f * (i + 1) / ROut, 0f);
+                    Vector3 py0 = TubeArchAt(p0, l0, 3.1415927f * i / ROut, 0f);
+                    Vector3 py1 = TubeArchAt(p0, l0, 3.1415927f * (i + 1) / ROut, 0f);
+                    Vector3 pt0 = TubeArchAt(p1, l1, 3.1415927f * i / ROut, 0f);
+                    Vector3 pt1 = TubeArchAt(p1, l1, 3.1415927f * (i + 1) / ROut, 0f);
                     Vector3 n0, n1, m0, m1;
                     // Normals follow an ellipse with half-axes 1.3 sideways and 2.9 up, so each
                     // component is divided by its own axis before normalising.
@@ -80,7 +80,7 @@ namespace Swing.UnityPort
             {
                 Vector3 p = TubeAt(s, out Vector3 __3, out Vector3 l3);
                 for (int i = 0; i < S; i++)
-                    Prism(rings, cmj(p, l3, 3.1415927f * i / ROut, 0.1f), cmj(p, l3, 3.1415927f * (i + 1) / ROut, 0.1f), 0.08f);
+                    Prism(rings, TubeArchAt(p, l3, 3.1415927f * i / ROut, 0.1f), TubeArchAt(p, l3, 3.1415927f * (i + 1) / ROut, 0.1f), 0.08f);
                 Prism(rings, p - l3 * 1.3f + Vector3.down * 0.45f, p + l3 * 1.3f + Vector3.down * 0.45f, 0.1f);
             }
             int fit = 0;
@@ -340,13 +340,13 @@ namespace Swing.UnityPort
                 return;
             }
             SeaTextures();
-            _seaRock = cmm("DamSeaRock", Texture2D.whiteTexture, new Color(0.9f, 0.92f, 0.95f), 3.2f, 0f, 0f);
-            _seaSand = cmm("DamSeaSand", _sandTex, new Color(1f, 0.98f, 0.92f), 2.6f, 1.25f, 0f);
+            _seaRock = SeaTerMat("DamSeaRock", Texture2D.whiteTexture, new Color(0.9f, 0.92f, 0.95f), 3.2f, 0f, 0f);
+            _seaSand = SeaTerMat("DamSeaSand", _sandTex, new Color(1f, 0.98f, 0.92f), 2.6f, 1.25f, 0f);
             _seaSand.SetFloat("_Drain", 0.5f);
-            _seaConcrete = cmm("DamSeaConcrete", _concTex, new Color(0.62f, 0.66f, 0.68f), 2.4f, 0.9f, 0f);
-            _seaSteel = cmm("DamSeaSteel", _concTex, new Color(0.18f, 0.2f, 0.22f), 2.4f, 0.5f, 0f);
-            _seaFrame = cmm("DamSeaFrame", _concTex, new Color(0.18f, 0.2f, 0.22f), 2.4f, 0.5f, 0f);
-            _seaDark = cmm("DamSeaHull", Texture2D.whiteTexture, new Color(0.02f, 0.025f, 0.03f), 8f, 0f, 0f);
+            _seaConcrete = SeaTerMat("DamSeaConcrete", _concTex, new Color(0.62f, 0.66f, 0.68f), 2.4f, 0.9f, 0f);
+            _seaSteel = SeaTerMat("DamSeaSteel", _concTex, new Color(0.18f, 0.2f, 0.22f), 2.4f, 0.5f, 0f);
+            _seaFrame = SeaTerMat("DamSeaFrame", _concTex, new Color(0.18f, 0.2f, 0.22f), 2.4f, 0.5f, 0f);
+            _seaDark = SeaTerMat("DamSeaHull", Texture2D.whiteTexture, new Color(0.02f, 0.025f, 0.03f), 8f, 0f, 0f);
             // Shader.Find is called again here; this relies on SeaShaders having already confirmed
             // this shader exists.
             _seaSurfaceMat = new Material(Shader.Find("Swing/SeaSurface")) { name = "DamSeaSurface" };

@@ -193,19 +193,19 @@ namespace Swing.UnityPort
         private static SwingAbilityWheel.Slot[] Table()
         {
             SwingAbilityWheel.Slot S(string name) => new SwingAbilityWheel.Slot { name = name, ready = true, speed = 1, tint = SwingAbilityWheel.ColourOf(name) };
-            var tree = S("ON FOOT"); tree.freeRun = true; tree.freeRunAlways = true; tree.jumpHeight = JumpHeight;
+            var onFoot = S("ON FOOT"); onFoot.freeRun = true; onFoot.freeRunAlways = true; onFoot.jumpHeight = JumpHeight;
             var fly = S("FLIGHT"); fly.fly = true;
             var swing = Array.Find(SwingAbilityWheel.DefaultSlots(), x => x.name == "SWING");
             swing.name = "SWING"; swing.tint = SwingAbilityWheel.ColourOf("SWING"); swing.ready = true; swing.freeRun = true; swing.freeRunAlways = true; swing.jumpHeight = JumpHeight;
-            var fours = S(CatsSet); fours.fire = true; fours.animals = (int)SwingApexBeasts.HisCats;
+            var bigCats = S(CatsSet); bigCats.fire = true; bigCats.animals = (int)SwingApexBeasts.HisCats;
             // Animal kind numbers here select the beast type each set releases.
-            var bears = S("SNAKES"); bears.fire = true; bears.animals = 3;
-            var house = S("BEARS"); house.fire = true; house.animals = 5;
-            var carriers = S("WOLVES"); carriers.fire = true; carriers.animals = 6;
-            var cats = S("ANIMALS"); cats.fire = true; cats.animals = 4;
-            var megas = S("CHANGE FORM");
-            var mpuu = S("MEGAS");
-            var open = new System.Collections.Generic.List<SwingAbilityWheel.Slot> { tree, fly, megas, swing, fours, bears, house, carriers, cats, mpuu };
+            var snakes = S("SNAKES"); snakes.fire = true; snakes.animals = 3;
+            var bears = S("BEARS"); bears.fire = true; bears.animals = 5;
+            var wolves = S("WOLVES"); wolves.fire = true; wolves.animals = 6;
+            var animals = S("ANIMALS"); animals.fire = true; animals.animals = 4;
+            var changeForm = S("CHANGE FORM");
+            var megas = S("MEGAS");
+            var open = new System.Collections.Generic.List<SwingAbilityWheel.Slot> { onFoot, fly, changeForm, swing, bigCats, snakes, bears, wolves, animals, megas };
             // Sets in Soon show on the wheel but can't be picked.
             foreach (var name in Soon) { var s = S(name); s.ready = false; open.Add(s); } // nothing else speaks yet
             return open.ToArray();

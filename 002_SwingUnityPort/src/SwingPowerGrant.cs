@@ -443,9 +443,9 @@ namespace Swing.UnityPort
             r.lift = holding ? 1f : Back((t - swingAt - 0.18f) / 0.26f);
             // The outputs come back as (held place, new place). So a is the held angle and b is
             // the new one, and the tip swings from the held wedge to the new one.
-            Places(n.from, n.slot, out int at, out int from, out int shown);
+            Places(n.from, n.slot, out int heldAt, out int newAt, out int shown);
             float step = 360f / shown;
-            float a = at * step, b = from * step;
+            float a = heldAt * step, b = newAt * step;
             r.tipDeg = Mathf.Lerp(a, a + Mathf.DeltaAngle(a, b), swing);
             float world = r.tipDeg * Mathf.Deg2Rad;
             r.aim = new Vector2(Mathf.Sin(world), Mathf.Cos(world)) * (holding ? 0f : Smooth((t - swingAt + 0.12f) / 0.12f));

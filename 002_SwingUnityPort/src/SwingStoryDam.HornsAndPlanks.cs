@@ -389,10 +389,10 @@ namespace Swing.UnityPort
         {
             LoadingMaterials();
             Plank p = new Plank { crest = crest, side = side };
-            SwingBoats.StoryMakoSize(out float half, out _, out _);
-            // A size that is zero or below falls back to a default half-height.
-            if (half <= 0f) half = YardShutAbort;
-            p.footLocal = new Vector3(side * 0.73f, half - 0.10f, PlankZ);
+            SwingBoats.StoryMakoSize(out float deckHeight, out _, out _);
+            // A size that is zero or below falls back to a default deck height.
+            if (deckHeight <= 0f) deckHeight = YardShutAbort;
+            p.footLocal = new Vector3(side * 0.73f, deckHeight - 0.10f, PlankZ);
             Vector3 foot = mako.TransformPoint(p.footLocal) + Vector3.up * PlankT;
             p.len = Vector3.Distance(foot, crest) + 0.2f;
             // The "~nomerge" suffix goes on name-checked objects kept out of merging; the plank

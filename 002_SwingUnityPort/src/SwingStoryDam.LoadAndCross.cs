@@ -70,19 +70,19 @@ namespace Swing.UnityPort {
         // The deck's top at (x, z) in MAKO's frame: the nearest surface of her own below a ray from
         // above, ignoring the case; solid tells whether anything was hit.
         private static Vector3 DeckAt(Transform mako, float x, float z, out bool solid) {
-            SwingBoats.StoryMakoSize(out float lengthM, out _, out _);
+            SwingBoats.StoryMakoSize(out float deckHeight, out _, out _);
             // A size of zero or less falls back to YardShutAbort, so the ray still starts above a
             // deck of some height.
-            if (lengthM <= 0f) {
-                lengthM = YardShutAbort;
+            if (deckHeight <= 0f) {
+                deckHeight = YardShutAbort;
             }
-            // The ray starts lengthM + 2.2 m above her origin and runs 3.6 m down her own up axis,
-            // so it ends 1.4 m below lengthM; a surface lower than that is not found.
-            Vector3 from = mako.TransformPoint(new Vector3(x, lengthM + 2.2f, z));
+            // The ray starts deckHeight + 2.2 m above her origin and runs 3.6 m down her own up axis,
+            // so it ends 1.4 m below deckHeight; a surface lower than that is not found.
+            Vector3 from = mako.TransformPoint(new Vector3(x, deckHeight + 2.2f, z));
             solid = false;
             float bestD = float.MaxValue;
-            // Fallback result when nothing is hit: just under lengthM, with solid left false.
-            Vector3 best = mako.TransformPoint(new Vector3(x, lengthM - 0.08f, z));
+            // Fallback result when nothing is hit: just under deckHeight, with solid left false.
+            Vector3 best = mako.TransformPoint(new Vector3(x, deckHeight - 0.08f, z));
             RaycastHit[] hits = Physics.RaycastAll(from, -mako.up, 3.6f, -5,
                 QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hits.Length; i++) {

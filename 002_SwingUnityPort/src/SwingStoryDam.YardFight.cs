@@ -620,8 +620,8 @@ namespace Swing.UnityPort
                 {
                     _oyShutDone = true;
                     int left = YardShutMen();
-                    SwingDam.InsideOff(true, out int quen, out int qlit, out int fins);
-                    ArmyLog("the door is shut behind him: " + quen + " interior renderers and " + qlit + " interior lights off for the fight" + " (" + fins + " of the lights were lit; the beacons, the readers and the hall's fins are not stepped; the klaxon is kept)" + (left > 0 ? " · " + left + " of the corridors' men still in there put away" : ""));
+                    SwingDam.InsideOff(true, out int renderers, out int lights, out int lit);
+                    ArmyLog("the door is shut behind him: " + renderers + " interior renderers and " + lights + " interior lights off for the fight" + " (" + lit + " of the lights were lit; the beacons, the readers and the hall's fins are not stepped; the klaxon is kept)" + (left > 0 ? " · " + left + " of the corridors' men still in there put away" : ""));
                 }
                 return;
             }

@@ -199,9 +199,9 @@ namespace Swing.UnityPort
             {
                 _knocked = true;
                 BigDoors(false);
-                Vector3 kat = DoorAt - DoorInward * 1.4f + Vector3.up * 0.2f;
-                SwingSfx.Scene("boot_step", kat, 1.3f, 10f, 22000f);
-                SwingSfx.Scene("gear_rattle", kat, 1.1f, 8f, 22000f);
+                Vector3 knockAt = DoorAt - DoorInward * 1.4f + Vector3.up * 0.2f;
+                SwingSfx.Scene("boot_step", knockAt, 1.3f, 10f, 22000f);
+                SwingSfx.Scene("gear_rattle", knockAt, 1.1f, 8f, 22000f);
             }
 
             float delay = _military ? 1.5f : 1.1f;

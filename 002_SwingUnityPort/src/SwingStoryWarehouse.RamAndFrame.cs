@@ -257,13 +257,13 @@ namespace Swing.UnityPort
             Material cover = Mat("Cable cover", new Color(DefyHeat, 0.62f, 0.08f), 0.1f, 0.4f);
             _lockOn = Emit("Mag lock (live)", new Color(FireAfter, 0.62f, 1f) * 2.2f);
             _lockOff = Mat("Mag lock (dead)", new Color(0.08f, 0.09f, 0.11f), 0.3f, 0.6f);
-            float top = Yf, bottom = Yf + 7f;
+            float bottom = Yf, top = Yf + 7f;
             float backWall = -8.68f, windowZ = 32.68f;
             foreach (float z in new[] { 24.7f, 27.95f, 31.199999f })
             {
                 foreach (bool atTop in new[] { false, true })
                 {
-                    float y = atTop ? bottom - 0.42f : top + 0.42f;
+                    float y = atTop ? top - 0.42f : bottom + 0.42f;
                     foreach (float side in new[] { 1f, -1f })
                     {
                         // Each lock sits 0.17 m outward from its wall edge, GX1 on the plus side
@@ -278,11 +278,11 @@ namespace Swing.UnityPort
                         // Only the plus-side locks run a cable back to the wall.
                         if (side > 0f)
                             SwingLairKit.Rod(parent, new Vector3(p.x + 0.08f, atTop ? y + 0.2f : y - 0.2f, z),
-                                new Vector3(backWall, atTop ? bottom - FuelHeat : top + GInset, z), GInset, cable, "Lock cable");
+                                new Vector3(backWall, atTop ? top - FuelHeat : bottom + GInset, z), GInset, cable, "Lock cable");
                     }
                 }
             }
-            foreach (float y in new[] { top + 0.5f, bottom - 0.5f })
+            foreach (float y in new[] { bottom + 0.5f, top - 0.5f })
             {
                 var lg = new GameObject("The locks' light"); lg.transform.SetParent(parent, false);
                 lg.transform.localPosition = new Vector3(-8.6f, y, 27.95f);
@@ -290,16 +290,16 @@ namespace Swing.UnityPort
                 l.intensity = 0.9f; l.range = 4f; l.shadows = LightShadows.None;
                 _lockLights.Add(l);
             }
-            SwingLairKit.Rod(parent, new Vector3(backWall, bottom - FuelHeat, 24.7f),
-                new Vector3(backWall, bottom - FuelHeat, windowZ), 0.07f, cable, "Lock cable");
-            SwingLairKit.Rod(parent, new Vector3(backWall, bottom - FuelHeat, windowZ),
-                new Vector3(backWall, top + GInset, windowZ), 0.07f, cable, "Lock cable");
-            SwingLairKit.Rod(parent, new Vector3(backWall, top + GInset, 24.7f),
-                new Vector3(backWall, top + GInset, windowZ), 0.07f, cable, "Lock cable");
+            SwingLairKit.Rod(parent, new Vector3(backWall, top - FuelHeat, 24.7f),
+                new Vector3(backWall, top - FuelHeat, windowZ), 0.07f, cable, "Lock cable");
+            SwingLairKit.Rod(parent, new Vector3(backWall, top - FuelHeat, windowZ),
+                new Vector3(backWall, bottom + GInset, windowZ), 0.07f, cable, "Lock cable");
+            SwingLairKit.Rod(parent, new Vector3(backWall, bottom + GInset, 24.7f),
+                new Vector3(backWall, bottom + GInset, windowZ), 0.07f, cable, "Lock cable");
             BoxMM(parent, "Cable tray", cover, backWall - FuelHeat, -4.48f,
-                bottom - 0.34f, bottom - 0.04f, 32.5f, IZ1);
+                top - 0.34f, top - 0.04f, 32.5f, IZ1);
             BoxMM(parent, "Cable conduit", cover, -4.7f, -4.5f,
-                Yf + 2.27f, bottom - 0.3f, 32.54f, 32.76f);
+                Yf + 2.27f, top - 0.3f, 32.54f, 32.76f);
             for (int i = 0; i < 6; i++)
             {
                 float y = Yf + 2.6f + i * 0.7f;

@@ -321,10 +321,10 @@ namespace Swing.UnityPort {
                         if (rd >= -.1f && rd < bd) { bd = rd; best = k; bl = false; }
                     }
                     if (best >= 0) {
-                        var pebl = Room(best).pen;
-                        var b = pebl;
-                        b.SetMinMax(new Vector3(bl ? pebl.max.x : _wing.min.x, pebl.min.y, pebl.min.z),
-                            new Vector3(bl ? _wing.max.x : pebl.min.x, pebl.max.y, pebl.max.z + .3f));
+                        var pen = Room(best).pen;
+                        var b = pen;
+                        b.SetMinMax(new Vector3(bl ? pen.max.x : _wing.min.x, pen.min.y, pen.min.z),
+                            new Vector3(bl ? _wing.max.x : pen.min.x, pen.max.y, pen.max.z + .3f));
                         if (b.size.x > CrocBiteShut) rs.over = b;
                     }
                 }

@@ -519,7 +519,7 @@ namespace Swing.UnityPort
         }
 
         /// <summary>Has the dam been built?</summary>
-        public static bool Built => (UnityEngine.Object)_it != (UnityEngine.Object)null && (UnityEngine.Object)_root != (UnityEngine.Object)null;
+        public static bool Built => _it != null && _root != null;
 
         /// <summary>Per-build public dam queries.</summary>
         public static Vector3 BridgeCityEnd
@@ -933,14 +933,14 @@ namespace Swing.UnityPort
             _parent = parent;
             // Any earlier dam, rock object and rock meshes are destroyed before a rebuild, so
             // repeated calls do not stack copies or leak meshes.
-            if ((UnityEngine.Object)_it != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)_it.gameObject);
+            if (_it != null)
+                UnityEngine.Object.Destroy(_it.gameObject);
             // the old rock, if a rebuild follows
-            if ((UnityEngine.Object)_isle != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)((Component)_isle).gameObject);
+            if (_isle != null)
+                UnityEngine.Object.Destroy(_isle.gameObject);
             for (var _k = 0; _k < _isleMeshes.Count; _k++)
-                if ((UnityEngine.Object)_isleMeshes[_k] != (UnityEngine.Object)null)
-                    UnityEngine.Object.Destroy((UnityEngine.Object)_isleMeshes[_k]);
+                if (_isleMeshes[_k] != null)
+                    UnityEngine.Object.Destroy(_isleMeshes[_k]);
             _isleMeshes.Clear();
             _isle = null;
             Clear();

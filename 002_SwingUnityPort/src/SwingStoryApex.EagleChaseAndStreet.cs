@@ -217,11 +217,11 @@ namespace Swing.UnityPort
         {
             // A snatch needs a live, non-kinematic body and an enabled motor, and fails if the
             // player is already gripping a giant. Returning false lets the pass go on.
-            var body = ((Component)_motor).GetComponent<UE.Rigidbody>();
+            var body = _motor.GetComponent<UE.Rigidbody>();
             if (!body || body.isKinematic || !_motor.enabled || SwingGiantRide.Holding)
                 return false;
             _motor.webs?.ReleaseAll();
-            ((Component)_motor).GetComponent<SwingLockOn>()?.EndHover("caught by the eagle");
+            _motor.GetComponent<SwingLockOn>()?.EndHover("caught by the eagle");
             _motor.ResetTraversalState();
             captive = body;
             captive.linearVelocity = Vector3.zero;
@@ -262,7 +262,7 @@ namespace Swing.UnityPort
             // frame, so a respawn never returns the player to mid-air.
             var carry = Talons - Vector3.up * FillSeconds;
             captive.position = carry;
-            ((Component)_motor).transform.position = carry;
+            _motor.transform.position = carry;
             _motor.ForgetSafePosition();
             SwingJobs.Objective("CAUGHT IN HIS TALONS");
             // A stage ends within 1 m of its goal. A dive also counts as done once it is flat
@@ -288,8 +288,8 @@ namespace Swing.UnityPort
             if (fling)
             {
                 // The fling goes away from the tower centre, flat.
-                var away = FlatDir(((Component)_motor).transform.position - _tower.center);
-                ((Component)_motor).GetComponent<SwingPlayerCombatState>()
+                var away = FlatDir(_motor.transform.position - _tower.center);
+                _motor.GetComponent<SwingPlayerCombatState>()
                     ?.Dive(away.x, away.z, HoleBank);
             }
             // After any release the next pass waits 6 s.

@@ -161,7 +161,7 @@ public sealed partial class SwingStoryDam : MonoBehaviour {
         if (c.Stowed) {
             // A stowed case counts only while it rides on the case lift's platform; anywhere else
             // nothing is shown.
-            if ((Object)c.transform.parent != (Object)SwingDam.CaseLift.Platform) return false;
+            if (c.transform.parent != SwingDam.CaseLift.Platform) return false;
             // Distances are compared on the flat, so height does not decide which rope end the
             // player is nearer.
             bool c1 = Flat(me - SwingDam.RopeEnd) < Flat(me - SwingDam.RopeStart);

@@ -647,7 +647,7 @@ namespace Swing.UnityPort {
             // the jitter shrinking to 40% near the strike.
             Vector3 top = hit + new Vector3(UnityEngine.Random.Range(-40f, 40f), 260f, UnityEngine.Random.Range(-40f, 40f));
             for (int i = 0; i < _bolt.positionCount; i++) {
-                float t = (float)i / (float)(_bolt.positionCount - 1);
+                float t = (float)i / (_bolt.positionCount - 1);
                 Vector3 p = Vector3.Lerp(top, hit, t);
                 if (i > 0 && i < _bolt.positionCount - 1) {
                     p += new Vector3(UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-0.4f, DuckBark),

@@ -671,7 +671,7 @@ namespace Swing.UnityPort
             var seat = SwingHeliShape.DoorSeat;
             _dgMan = new GameObject("DoorGunner (starboard)").transform;
             _dgMan.SetParent(frame, false);
-            _dgMan.localPosition = new Vector3((float)seat.x - 0.06f, (float)seat.y + 0.12f, (float)seat.z);
+            _dgMan.localPosition = new Vector3(seat.x - 0.06f, seat.y + 0.12f, seat.z);
             _dgMan.localRotation = Quaternion.Euler(0, 90, 0);
 
             _dgPivot = new GameObject("GunArm").transform;

@@ -383,7 +383,7 @@ namespace Swing.UnityPort
             var beacons = new List<Renderer>(14);
             for (int i = 0; i < 14; i++)
             {
-                float a = (float)i / 14f * Mathf.PI * 2f;
+                float a = i / 14f * Mathf.PI * 2f;
                 // The beacons sit on an ellipse 30 m across x and 44 m across z, matching the
                 // tank's longer z extent.
                 var p = new Vector3(Middle.x + Mathf.Cos(a) * 30f, SandY,

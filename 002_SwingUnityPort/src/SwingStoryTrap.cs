@@ -436,7 +436,7 @@ namespace Swing.UnityPort
             // WatchBlocked has already made sure a motor exists for the lookup below.
             if (WatchBlocked().Length > 0) return;
             Ensure();
-            Component mc = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>() as Component;
+            Component mc = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
             _watchFrom = mc.transform.position;
             _watchYaw = mc.transform.eulerAngles.y;
             _watchStood = _watchFrame = false;

@@ -36,7 +36,7 @@ namespace Swing.UnityPort
             cues.Add(new SwingCutscene.Cue { at = lookAt, note = "he looks up at the man", act = () => LookUp() });
             Vector3 manHead = (_man != null ? _man.Feet : SwingDam.ApexHold) + up * 1.65f;
             float deskHead = _rig != null && _rig.BoneHead != null && _motor != null
-                ? Mathf.Clamp(_rig.BoneHead.position.y - ((Component)_motor).transform.position.y, 1.4f, 2.4f) : 1.62f;
+                ? Mathf.Clamp(_rig.BoneHead.position.y - _motor.transform.position.y, 1.4f, 2.4f) : 1.62f;
             Vector3 hisHead = SwingDam.ApexDeskStand + up * deskHead;
             Vector3 toHim = FlatDir(hisHead - manHead), toMan = -toHim;
             Vector3 rH = RightOf(toHim), rM = RightOf(toMan);

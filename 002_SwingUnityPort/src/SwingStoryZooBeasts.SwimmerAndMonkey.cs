@@ -12,7 +12,7 @@ namespace Swing.UnityPort
             SwingZooBackHouse.Room room = Room(2);
             // Without the rig, its root or the pen's room, the pass is marked done and passed, so
             // nothing waiting on the swimmer ever stalls.
-            if (r == null || (Object)r.root == (Object)null || room == null)
+            if (r == null || r.root == null || room == null)
             {
                 _swimPassed = true;
                 _swimSt = SwimSt.Done;
@@ -72,7 +72,7 @@ namespace Swing.UnityPort
         void StepSwimmer(float dt, Vector3 me)
         {
             SwingReptileRig r = _swim;
-            if (r == null || (Object)r.root == (Object)null || _swimSt == SwimSt.Idle
+            if (r == null || r.root == null || _swimSt == SwimSt.Idle
                 || _swimSt == SwimSt.Done) return;
             if (_swimSt == SwimSt.Ready)
             {
@@ -203,7 +203,7 @@ namespace Swing.UnityPort
                     else LionToFood();
                     break;
                 case 1:
-                    if (_ape == null || (Object)_ape.root == (Object)null) return;
+                    if (_ape == null || _ape.root == null) return;
                     _apeSlab = slab;
                     if (_apeSt == ApeSt.Den || _apeSt == ApeSt.Eat || _apeSt == ApeSt.ToFood)
                         ApeToFood();                // between meals: goes
@@ -219,7 +219,7 @@ namespace Swing.UnityPort
                     else _apeFedAt = true;          // mid-meal: at the next one
                     break;
                 case 2:
-                    if (_croc == null || (Object)_croc.root == (Object)null) return;
+                    if (_croc == null || _croc.root == null) return;
                     _crocSlab = slab;
                     if (_crocSt == CrocSt.Rest || _crocSt == CrocSt.Feed
                         || _crocSt == CrocSt.ToFood) CrocToFood();
@@ -258,7 +258,7 @@ namespace Swing.UnityPort
             Vector3[] way = _house != null ? _house.MonkeyWay : null;
             // The caller gets false when there is no way, or fewer than 2 wall points, or the
             // monkey is out. In that case `zapped` is not kept.
-            if (!Ready("MonkeyOnWire") || _monkey == null || (Object)_monkey.root == (Object)null
+            if (!Ready("MonkeyOnWire") || _monkey == null || _monkey.root == null
                 || _monkey.Out || way == null || way.Length < 2) return false;
             _monkeyZapped = zapped;
             // The box index is clamped, so a bad MonkeyAtBox cannot index past the wall points.
@@ -304,7 +304,7 @@ namespace Swing.UnityPort
             _monkeySt = MonkeySt.Jolt;
             _monkeyT = 0.0f;
             Zap();
-            if (m == null || (Object)m.root == (Object)null) { _monkeySt = MonkeySt.Gone; return; }
+            if (m == null || m.root == null) { _monkeySt = MonkeySt.Gone; return; }
             m.Fright(1.0f);
             m.Call("monkey_alarm", 1.2f, 0.0f, 26.0f);
             _monkeySparkAt = 0.0f;
@@ -314,7 +314,7 @@ namespace Swing.UnityPort
         {
             if (_monkeySmokeT < 0.0f) return;
             SwingPrimate m = _monkey;
-            if (m == null || (Object)m.root == (Object)null || m.Body == null)
+            if (m == null || m.root == null || m.Body == null)
             {
                 _monkeySmokeT = -1.0f;
                 return;
@@ -341,7 +341,7 @@ namespace Swing.UnityPort
             _monkeyWired = false;
             bool live = Ready("Monkey");
             Vector3[] way = _house != null ? _house.MonkeyWay : null;
-            if (!live || _monkey == null || (Object)_monkey.root == (Object)null
+            if (!live || _monkey == null || _monkey.root == null
                 || _monkey.Out || way == null || way.Length < 2)
             {
                 _monkeySt = MonkeySt.NoWay;
@@ -437,7 +437,7 @@ namespace Swing.UnityPort
                 return;
             }
             SwingPrimate m = _monkey;
-            if (m == null || (Object)m.root == (Object)null || _monkeySt == MonkeySt.Idle
+            if (m == null || m.root == null || _monkeySt == MonkeySt.Idle
                 || _monkeySt == MonkeySt.Ready || _monkeySt == MonkeySt.Gone) return;
             if (m.Out)
             {

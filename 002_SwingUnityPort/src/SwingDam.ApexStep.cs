@@ -388,12 +388,11 @@ namespace Swing.UnityPort
                 if (_apexEmitK > 0.01f) SwingSfx.LoopAt("turn_emitter_hum", _apexEmitK, ApexHold + Vector3.up * 1.4f, 7f, 1f, 3f);
                 else SwingSfx.LoopAt("turn_emitter_hum", 0f, null, 14f, 1f, 3f);
                 // tank lamps are only lit within 30 units of the eye
-                Vector3 eO = eye;
                 foreach (var t in ApexTanks)
                     if (t.lamp)
                     {
                         // The test compares squared distances, so no square root is needed.
-                        var d = (t.floor - eO).sqrMagnitude < 30f * 30f;
+                        var d = (t.floor - eye).sqrMagnitude < 30f * 30f;
                         if (t.lamp.enabled != d) t.lamp.enabled = d;
                     }
                 ApexLifeStep(eye, me, dt);

@@ -140,8 +140,7 @@ namespace Swing.UnityPort
                                  * Mathf.Lerp(0.25f, 1f, Mathf.Clamp01((6f - _castVisitU) / 1.3f));
                     Vector3 pt = CastCurve(_castIn, _castVisitU, out Vector3 d);
                     _castVisitU += rate * dt / Mathf.Max(0.25f, d.magnitude);
-                    Vector3 dd = d;
-                    CastPose(_castWrasseKind, r0, b, pt, dd, dt, 4f, 6f, ShaftT + 0.5f * rate, 1f);
+                    CastPose(_castWrasseKind, r0, b, pt, d, dt, 4f, 6f, ShaftT + 0.5f * rate, 1f);
                     if (_castVisitU >= 5.999f)
                     {
                         // If he had already left, the wrasse skips the close-up and goes straight

@@ -79,7 +79,7 @@ internal sealed class SwingLairPodFall : MonoBehaviour
         if(SwingShoreline.IsCityLand(at.x*us,at.z*us)||SwingOcean.IsLand(at.x*us,at.z*us)) return false;
         var ships=new List<SwingBoats.MapBoat>(16); SwingBoats.MapBoats(ships);
         // The ship's length is added to the 60-unit margin, so longer boats block a wider circle.
-        foreach(var s in ships){var b=s;if(new Vector2(b.at.x-at.x,b.at.z-at.z).magnitude<60f+b.length)return false;}
+        foreach(var s in ships){if(new Vector2(s.at.x-at.x,s.at.z-at.z).magnitude<60f+s.length)return false;}
         return true;
     }
 

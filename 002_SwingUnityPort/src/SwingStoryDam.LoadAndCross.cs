@@ -158,8 +158,7 @@ namespace Swing.UnityPort {
             // He is put 2.3 m across the deck from the dock side, on the far side from the
             // gangway, at the plank's z.
             float reach = -DockSide(mako) * 2.3f;
-            float z = PlankZ;
-            Vector3 deckPt = DeckAt(mako, reach, z, out _);
+            Vector3 deckPt = DeckAt(mako, reach, PlankZ, out _);
             SwingFastTravel.ToSpot(_motor, deckPt, out _);
             float yaw = mako.eulerAngles.y;
             _motor.FaceYaw(yaw);

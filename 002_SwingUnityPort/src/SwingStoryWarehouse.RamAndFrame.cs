@@ -87,10 +87,9 @@ namespace Swing.UnityPort
                 _zapLight.intensity = 9f;
                 SwingFire.Sparks(at, 26, 4.5f);
             }
-            Vector3 hit = at;
             Vector3 outward = _glass.TransformDirection(new Vector3(-side, 0f, 0f));
             // Only fist and ram breaks get the impact-point shard pattern; other ways break plain.
-            Shatter(hit, outward, way, way == Way.Fists || way == Way.Rammed ? SwingGlassShards.Style.Punch : SwingGlassShards.Style.Plain);
+            Shatter(at, outward, way, way == Way.Fists || way == Way.Rammed ? SwingGlassShards.Style.Punch : SwingGlassShards.Style.Plain);
         }
         private float HisSide()
         {

@@ -62,8 +62,8 @@ namespace Swing.UnityPort
             // so the motor's units are converted before asking.
             if (_motor.CrossingBridgeGap && SwingDam.PastRunGap(me)) next = Fly;
             else if (Flat(me - SwingDam.BridgeCityEnd) < 42f) next = Fly;
-            else if (SwingOcean.IsLand(me.x * 6.76f, me.z * 6.76f)
-                  && !SwingDam.IsIsland(me.x * 6.76f, me.z * 6.76f)
+            else if (SwingOcean.IsLand(me.x * U, me.z * U)
+                  && !SwingDam.IsIsland(me.x * U, me.z * U)
                   && SwingDam.PastRunGap(me)
                   && Flat(me - SwingDam.BridgeCityEnd) < 140f) next = Fly;
             if (SwingArmy.Active)
@@ -278,18 +278,18 @@ namespace Swing.UnityPort
                 // A man already staged is moved again only if he is alive and more than 250 units
                 // from the player, so staged men who fell far behind rejoin the fight instead of
                 // being skipped.
-                bool recover = alreadyHere && !m.Dead && Flat(m.anchor / 6.76f - me) > 250f;
+                bool recover = alreadyHere && !m.Dead && Flat(m.anchor / U - me) > 250f;
                 // Fresh men are taken only while standing idle; removed corpses are always
                 // reusable, since their body is gone and can be placed anew.
                 if (!m.corpseRemoved && !recover && (alreadyHere || (m.state != "stand" || m.aiMode != "idle"))) continue;
                 // The search works in the director's scaled space: the player position times 6.76,
                 // and radii of 236.6 and 743.6, which are 35 and 110 motor units times 6.76.
-                Vector3? spot = SwingOpponentDirector.CrimeSpot(me * 6.76f, 236.6f, 743.60004f);
+                Vector3? spot = SwingOpponentDirector.CrimeSpot(me * U, 236.6f, 743.60004f);
                 if (!spot.HasValue) continue;
                 // The first home seen is kept, so StrikeEscape can return each man to where he
                 // stood before any staging, even after several restagings.
                 if (!_menHome.ContainsKey(m)) _menHome[m] = new Vector2(m.sx, m.sz);
-                Place(m, spot.Value / 6.76f, me);
+                Place(m, spot.Value / U, me);
                 if (!alreadyHere)
                     _men.Add(m);
                 staged++;
@@ -307,11 +307,11 @@ namespace Swing.UnityPort
             if (!Villain && Time.time > _waveAt && _offer == 0)
             {
                 _waveAt = Time.time + Random.Range(16f, 22f);
-                int near = 0; foreach (var m in _men) if (m != null && !m.Dead && !m.corpseRemoved && Flat(m.anchor / 6.76f - me) < 250f) near++;
+                int near = 0; foreach (var m in _men) if (m != null && !m.Dead && !m.corpseRemoved && Flat(m.anchor / U - me) < 250f) near++;
                 if (near < 6) StageCityMen(4, me);
             }
             if (!Villain && _offer == 0)
-                SwingOpponentAI.CrookAlarmSite = me * 6.76f;
+                SwingOpponentAI.CrookAlarmSite = me * U;
 
             if (_choiceSettling) SettleChoice();
 

@@ -650,14 +650,14 @@ namespace Swing.UnityPort
             // The rig's node positions and anchor are kept 6.76 times larger than world units;
             // dividing brings them back to metres, and the same factor scales the out-of-frame
             // test below.
-            if (o.N == null) return o.anchor / 6.76f;
-            return o.N[0].pos / 6.76f;
+            if (o.N == null) return o.anchor / U;
+            return o.N[0].pos / U;
         }
 
         private static Vector3 TurbChest(SwingOpponent o)
         {
-            if (o.N == null) return o.anchor / 6.76f + Vector3.up * PlankW;
-            return o.N[1].pos / 6.76f;
+            if (o.N == null) return o.anchor / U + Vector3.up * PlankW;
+            return o.N[1].pos / U;
         }
 
         private static string TurbPost(int i)
@@ -757,7 +757,7 @@ namespace Swing.UnityPort
                 // The test point is the empty post lifted 1.2 m and scaled up by 6.76, the rig's
                 // scale. A man is only placed where the camera cannot see him appear, and at most
                 // one try runs every 0.5 s.
-                if (SwingBystanders.HiddenFromView((free.at + Vector3.up * 1.2f) * 6.76f) && SwingArmy.ManNext(_otUnit, true, !_otFire) != null)
+                if (SwingBystanders.HiddenFromView((free.at + Vector3.up * 1.2f) * U) && SwingArmy.ManNext(_otUnit, true, !_otFire) != null)
                     OutLog(string.Format("the hall · a man placed out of frame at post {0} ({1}) · {2} up", freeIndex, TurbPost(freeIndex), up + 1));
             }
         }

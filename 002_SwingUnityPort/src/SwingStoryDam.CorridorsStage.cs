@@ -183,12 +183,12 @@ namespace Swing.UnityPort
         {
             // Positions are divided by 6.76 to bring body coordinates into this script's scale;
             // without a body, the chest is the anchor raised by PlankW.
-            return o.N == null ? o.anchor / 6.76f + Vector3.up * PlankW : o.N[1].pos / 6.76f;
+            return o.N == null ? o.anchor / U + Vector3.up * PlankW : o.N[1].pos / U;
         }
 
         private static Vector3 CorrPelvis(SwingOpponent o)
         {
-            return o.N == null ? o.anchor / 6.76f : o.N[0].pos / 6.76f;
+            return o.N == null ? o.anchor / U : o.N[0].pos / U;
         }
 
         private bool CorrIs(int unit)
@@ -318,7 +318,7 @@ namespace Swing.UnityPort
                 }
                 // Behind an open door a man is brought on only where his post, 1.2 m up and scaled
                 // to world units, is hidden from view, so nobody pops in on screen.
-                if (!door || SwingBystanders.HiddenFromView((post + Vector3.up * 1.2f) * 6.76f))
+                if (!door || SwingBystanders.HiddenFromView((post + Vector3.up * 1.2f) * U))
                 {
                     bool free = pass == 1 ? _ocFileFree : (pass == 2 && _ocKnotFree);
                     // B holds fire until door 2 is open wide enough; the file and the knot hold
@@ -731,7 +731,7 @@ namespace Swing.UnityPort
             {
                 SwingArmy.Slot s = slots[i];
                 if (s.unit != _ocB || s.state != SwingArmy.State.Real || !CorrUp(s.man)) continue;
-                if (SwingBystanders.HiddenFromView(CorrChest(s.man) * 6.76f))
+                if (SwingBystanders.HiddenFromView(CorrChest(s.man) * U))
                 {
                     SwingOpponent x = s.man;
                     SwingArmyBodies.Vanish(x);

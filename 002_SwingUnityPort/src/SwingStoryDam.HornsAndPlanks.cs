@@ -254,7 +254,7 @@ namespace Swing.UnityPort
                     Vector3 p = mid + fwd * (i * YachtL * CrestH) + side * (j * 5.9f);
                     // Positions are scaled by 6.76 into the units the ocean and bridge tests
                     // expect.
-                    if (SwingOcean.IsLand(p.x * 6.76f, p.z * 6.76f) || SwingDam.OnBridge(p.x * 6.76f, p.z * 6.76f)) return false;
+                    if (SwingOcean.IsLand(p.x * U, p.z * U) || SwingDam.OnBridge(p.x * U, p.z * U)) return false;
                 }
             }
             return true;
@@ -298,11 +298,11 @@ namespace Swing.UnityPort
 
         private bool SidePostNear(float along)
         {
-            float len = _dkLen * 6.76f;
+            float len = _dkLen * U;
             // Side posts are spaced 44 m apart in scaled units; a post within 1.1 dock units of
             // along counts as near.
             for (float x = -0.05f * len + 22f; x < CueTop * len - 18f; x += 44f)
-                if (Mathf.Abs((x - 0.42f * len) / 6.76f - along) < 1.1f) return true;
+                if (Mathf.Abs((x - 0.42f * len) / U - along) < 1.1f) return true;
             return false;
         }
 

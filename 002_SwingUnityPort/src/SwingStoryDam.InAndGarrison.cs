@@ -85,7 +85,7 @@ namespace Swing.UnityPort
                         // He counts as ashore when MAKO is not aboard and he is either on the
                         // island or close to the berth gangway and no more than 0.6 below it. Both
                         // arms need !MakoAboard because && binds tighter than ||.
-                        bool ashore = !SwingDam.MakoAboard && SwingDam.IsIsland(me.x * 6.76f, me.z * 6.76f)
+                        bool ashore = !SwingDam.MakoAboard && SwingDam.IsIsland(me.x * U, me.z * U)
                             || !SwingDam.MakoAboard && Flat(me - SwingDam.BerthGangway) < YardBridgeNear
                                && me.y > SwingDam.BerthGangway.y - 0.6f;
                         // Resets to 0 the moment he is not ashore, so only 2.5 s in a row on land
@@ -145,12 +145,12 @@ namespace Swing.UnityPort
             // Only the first 4 s after the shark lets go can move him. _sharkLetGoAt is -99 when
             // nothing is pending, so this returns early at once.
             if (Time.time - _sharkLetGoAt > 4f) return;
-            if (SwingBoats.Aboard || SwingDam.IsIsland(me.x * 6.76f, me.z * 6.76f)
+            if (SwingBoats.Aboard || SwingDam.IsIsland(me.x * U, me.z * U)
                 || Flat(me - SwingDam.BoatBerth.position) < YardOutUp) return;
             // Acts only when he stands on land that is neither the island nor the bridge. The
             // island, ocean and bridge queries take positions scaled by 6.76, as everywhere else
             // in this file.
-            if (!SwingOcean.IsLand(me.x * 6.76f, me.z * 6.76f) || SwingDam.OnBridge(me.x * 6.76f, me.z * 6.76f)) return;
+            if (!SwingOcean.IsLand(me.x * U, me.z * U) || SwingDam.OnBridge(me.x * U, me.z * U)) return;
             // Clears the window so he is moved at most once for each release.
             _sharkLetGoAt = -99f;
             List<Vector3> path = SwingDam.PierCasePath;
@@ -498,7 +498,7 @@ namespace Swing.UnityPort
             {
                 if (o == null || o.Dead || o.corpseRemoved) continue;
                 // A within above 1e6 counts every live man, whatever the distance.
-                if (within > 1e6f || Flat(o.anchor / 6.76f - me) < within) count++;
+                if (within > 1e6f || Flat(o.anchor / U - me) < within) count++;
             }
             return count;
         }
@@ -541,7 +541,7 @@ namespace Swing.UnityPort
                     if (post.kind != 2) continue;
                     float reach = Flat(post.at - me);
                     if (reach > 140f
-                        || reach < 55f && !SwingBystanders.HiddenFromView((post.at + Vector3.up * 1.2f) * 6.76f)) continue;
+                        || reach < 55f && !SwingBystanders.HiddenFromView((post.at + Vector3.up * 1.2f) * U)) continue;
                     score = reach;
                 }
                 else
@@ -601,7 +601,7 @@ namespace Swing.UnityPort
         {
             if (_motor == null) return;
             SwingOpponentAI.CrookAlarm = true;
-            SwingOpponentAI.CrookAlarmSite = _motor.transform.position * 6.76f;
+            SwingOpponentAI.CrookAlarmSite = _motor.transform.position * U;
         }
 
         SwingOpponent FreeMan()
@@ -632,7 +632,7 @@ namespace Swing.UnityPort
         {
             // Posts are stored in the scaled-down space and sent out scaled by 6.76, while anchor
             // is scaled back by the same factor in MenUp.
-            Vector3 world = at * 6.76f;
+            Vector3 world = at * U;
             o.sx = world.x;
             o.sz = world.z;
             o.anchor = world;

@@ -398,8 +398,8 @@ namespace Swing.UnityPort {
             // Overboard needs him off both boats, over open water off the bridge, and below the
             // threshold height; x and z are scaled by 6.76 before the land and bridge checks.
             bool overboard = !SwingDam.MakoAboard && !SwingBoats.Aboard
-                && !SwingOcean.IsLand(me.x * 6.76f, me.z * 6.76f)
-                && !SwingDam.OnBridge(me.x * 6.76f, me.z * 6.76f)
+                && !SwingOcean.IsLand(me.x * U, me.z * U)
+                && !SwingDam.OnBridge(me.x * U, me.z * U)
                 && me.y < -0.8710058f;
             bool adrift = !SwingDam.MakoAboard && mako != null && Flat(me - mako.position) > 45f;
             // A yacht left within 160 m of her berth is brought in without him instead of failing

@@ -691,7 +691,7 @@ namespace Swing.UnityPort
         {
             if (!SwingApartment.Ready) return false;
             // The spawn point is divided by 6.76 to reach the same units as his position.
-            Vector3 sp = SwingApartment.SpawnSource / 6.76f;
+            Vector3 sp = SwingApartment.SpawnSource / U;
             return Mathf.Abs(me.y - sp.y) < 2.2f && Flat(me - sp) < 9f;
         }
 

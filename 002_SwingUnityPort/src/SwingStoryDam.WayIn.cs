@@ -426,7 +426,7 @@ namespace Swing.UnityPort
         {
             if (g.actor != null) return g.actor.Head;
             // Without an actor, a hand's position is scaled down by 6.76 to give world metres.
-            return g.hand != null && g.hand.c != null ? g.hand.c.pos / 6.76f + Vector3.up * 1.6f
+            return g.hand != null && g.hand.c != null ? g.hand.c.pos / U + Vector3.up * 1.6f
                 : g.home + Vector3.up * 1.6f;
         }
 

@@ -497,7 +497,7 @@ namespace Swing.UnityPort
         /// his anchor in HallNoLockWhy.
         /// </summary>
         private static Vector3? HallChest(SwingOpponent o)
-            => o != null && o.N != null && !o.populationDisabled ? o.N[1].pos / 6.76f : (Vector3?)null;
+            => o != null && o.N != null && !o.populationDisabled ? o.N[1].pos / U : (Vector3?)null;
 
         private void OnHallFell(SwingArmy.Slot s, string cause)
         {
@@ -707,12 +707,12 @@ namespace Swing.UnityPort
                     return "the lock has no input";
                 if (_owLock.director != null && !_owLock.director.enemiesEnabled)
                     return "enemies are OFF (the director is skipping every man)";
-                float dist = Flat(o.anchor / 6.76f - me);
+                float dist = Flat(o.anchor / U - me);
                 // The reach test scales the flat distance back up by 6.76 before comparing. The
                 // message shows 372 / 6.76, printed as 55 m.
-                if (dist * 6.76f >= 372f)
+                if (dist * U >= 372f)
                     return "past the lock's reach (" + dist.ToString("0") + " m, it lets go at " +
-                        (372f / 6.76f).ToString("0") + " m)";
+                        (372f / U).ToString("0") + " m)";
                 return "his chest cannot be found (hidden, or shot away) at " + dist.ToString("0") + " m";
             }
             catch (Exception e)

@@ -41,7 +41,7 @@ namespace Swing.UnityPort
                 // between the two position scales. This lets the car's nose count toward reaching
                 // the wall.
                 float nose = SwingDriver.Active && D != null && D.Car != null
-                    ? D.Car.kind.l * 0.5f / 6.76f : 0f;
+                    ? D.Car.kind.l * 0.5f / U : 0f;
                 // At the wall means within the band along the deck, up to 13 ahead, and less than
                 // 19 to either side of the deck's line (compared squared).
                 _oyAtWall = along + nose > HvOfferFor && along < 13f
@@ -413,7 +413,7 @@ namespace Swing.UnityPort
         private static bool OnTheGround(Vector3 p)
         {
             float sh = SwingCityBoxes.StreetSurfaceHeightAt(
-                p.x * 6.76f, p.z * 6.76f) / 6.76f;
+                p.x * U, p.z * U) / U;
             // Counts as on the ground when within 0.35 of the street surface, with the street
             // height converted down by 6.76.
             return Mathf.Abs(p.y - sh) < 0.35f;
@@ -431,9 +431,9 @@ namespace Swing.UnityPort
             Vector3 spot = g.loop != null ? g.loop[g.at] : g.home;
             // A walker faces along its loop, toward the next corner.
             float face = g.loop != null ? YawTo(spot, g.loop[(g.at + 1) % g.loop.Count]) : g.yaw;
-            civ.postPos = spot * 6.76f;
+            civ.postPos = spot * U;
             civ.postFacing = face * Mathf.Deg2Rad;
-            civ.pos = spot * 6.76f;
+            civ.pos = spot * U;
             civ.facing = face * Mathf.Deg2Rad;
             // Zero brings the civilian up at once. float.MaxValue keeps it down.
             civ.postBackAt = 0f;        // up now
@@ -529,7 +529,7 @@ namespace Swing.UnityPort
                 // Once a hand has had a body, a later loss of that body takes it out of the pool
                 // in Hire.
                 if (h.root != null) g.hand.seen = true;     // out of the pool, and his own to keep
-                Vector3 mine = h.pos / 6.76f;
+                Vector3 mine = h.pos / U;
                 if (want && Flat(mine - at) < 3.3f && Mathf.Abs(mine.y - at.y) < 2f
                     && Time.time - g.shyAt > 1.5f && h.state == "stand")
                 {
@@ -545,7 +545,7 @@ namespace Swing.UnityPort
                     if (!Physics.Raycast(mine + Vector3.up * 1.2f, side_, PlankIn,
                                           ~4, QueryTriggerInteraction.Ignore))
                     {
-                        h.postPos = spot * 6.76f;
+                        h.postPos = spot * U;
                         g.away = true;
                         g.shyAt = Time.time;
                     }
@@ -553,7 +553,7 @@ namespace Swing.UnityPort
                 else if (g.away && (!want || Flat(at - g.home) > 6.5f) && Time.time - g.shyAt > 4f)
                 {
                     g.away = false;
-                    h.postPos = (g.loop != null ? g.loop[g.at] : g.home) * 6.76f;
+                    h.postPos = (g.loop != null ? g.loop[g.at] : g.home) * U;
                 }
                 // A walker reaching a corner of his circuit turns along the next one and stops to look round.
                 if (g.loop != null && !g.away && h.state == "stand"
@@ -566,7 +566,7 @@ namespace Swing.UnityPort
                     {
                         g.waitUntil = 0f;
                         g.at = (g.at + 1) % g.loop.Count;
-                        h.postPos = g.loop[g.at] * 6.76f;
+                        h.postPos = g.loop[g.at] * U;
                         h.postFacing = YawTo(mine, g.loop[g.at]) * Mathf.Deg2Rad;
                     }
                 }

@@ -207,7 +207,7 @@ namespace Swing.UnityPort
         {
             // The island end is the bridge end he could watch; it is counted as seen only from
             // within 34 and with a clear view 1.2 up from it.
-            return Flat(me - SwingDam.BridgeIslandEnd) < 34f && !SwingBystanders.HiddenFromView((SwingDam.BridgeIslandEnd + Vector3.up * 1.2f) * 6.76f);
+            return Flat(me - SwingDam.BridgeIslandEnd) < 34f && !SwingBystanders.HiddenFromView((SwingDam.BridgeIslandEnd + Vector3.up * 1.2f) * U);
         }
 
         private bool YardColumnOn()
@@ -363,7 +363,7 @@ namespace Swing.UnityPort
                 // anchor is in world units and the plateau math runs in a space 6.76 times
                 // smaller; the same factor turns positions back to world units for HiddenFromView,
                 // OnBridge and IsIsland.
-                Vector3 p = o.anchor / 6.76f;
+                Vector3 p = o.anchor / U;
                 float d = Flat(p - me);
                 SwingStoryDam.OyClock oc = YardClock(s, now, d);
                 bool locked = s.pinned || o.armyPin;
@@ -476,9 +476,9 @@ namespace Swing.UnityPort
                 if (me.y > SwingDam.ChamberFloorY + YardOutUp) { why = "too high"; by = me.y - SwingDam.ChamberFloorY; }
                 else
                 {
-                    float x = me.x * 6.76f, z = me.z * 6.76f;
+                    float x = me.x * U, z = me.z * U;
                     bool onBridge = SwingDam.OnBridge(x, z);
-                    bool aboveDeck = onBridge && SwingDam.SurfaceAt(x, z, out float dkY) && me.y > dkY / 6.76f - 2.5f;
+                    bool aboveDeck = onBridge && SwingDam.SurfaceAt(x, z, out float dkY) && me.y > dkY / U - 2.5f;
                     float along = onBridge ? Vector3.Dot(Flatten(me - SwingDam.BridgeIslandEnd), _oyDeckDir) : 0f;
                     if (onBridge && along > YardOutDeck) { why = "along the bridge"; by = along; }
                     else if (!aboveDeck && !SwingDam.IsIsland(x, z) && SwingDam.ZoneOf(me) == null)
@@ -572,7 +572,7 @@ namespace Swing.UnityPort
             for (int i = 0; i < _choppers.Count; i++)
             {
                 SwingStoryDamChopper ch = _choppers[i];
-                if (ch != null && ch.Wrecked && ch != _padChopper && SwingBystanders.HiddenFromView(ch.Position * 6.76f))
+                if (ch != null && ch.Wrecked && ch != _padChopper && SwingBystanders.HiddenFromView(ch.Position * U))
                 {
                     // Removed before Release so the list never keeps a released chopper.
                     _choppers.RemoveAt(i);

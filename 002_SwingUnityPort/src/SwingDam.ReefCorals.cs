@@ -16,7 +16,7 @@ namespace Swing.UnityPort
             float[] cream = new float[SchSlots];
             for (int q = 0; q < SchSlots; q++)
             {
-                float a = yaw + q * 2f * 3.1415927f / ROut;
+                float a = yaw + q * 2f * Mathf.PI / ROut;
                 lobe[q] = 0.9f + 0.09f * Mathf.Sin(2f * a + pp) + 0.06f * Mathf.Sin(3f * a + qq) + 0.05f * (ReefRnd(k) - 0.5f);
                 cream[q] = 0.95f + 0.1f * ReefRnd(k);
             }
@@ -32,7 +32,7 @@ namespace Swing.UnityPort
             // one.
             for (int i = 0; i <= SchSlots; i++)
             {
-                float a = yaw + i * 2f * 3.1415927f / ROut;
+                float a = yaw + i * 2f * Mathf.PI / ROut;
                 Vector3 radial = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 Vector3 at = c + radial * (FinSink * R * lobe[i % SchSlots]) + Vector3.up * (0.02f * R);
                 ReefV(m, at, Vector3.up, RcOchre * cream[i % SchSlots], alpha, at.x, at.z, 0f, 0f);
@@ -40,7 +40,7 @@ namespace Swing.UnityPort
             int rim = m.v.Count;
             for (int i = 0; i <= SchSlots; i++)
             {
-                float a = yaw + i * 2f * 3.1415927f / ROut;
+                float a = yaw + i * 2f * Mathf.PI / ROut;
                 Vector3 radial = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 Vector3 at = c + radial * (R * lobe[i % SchSlots]) - Vector3.up * yRim;
                 ReefV(m, at, (radial * 0.55f + Vector3.up * 0.83f).normalized, Color.Lerp(RcOchre, RcRim, 0.8f) * 1.05f, alpha, at.x, at.z, 0f, 0f);
@@ -48,7 +48,7 @@ namespace Swing.UnityPort
             int bottom = m.v.Count;
             for (int i = 0; i <= SchSlots; i++)
             {
-                float a = yaw + i * 2f * 3.1415927f / ROut;
+                float a = yaw + i * 2f * Mathf.PI / ROut;
                 Vector3 radial = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 Vector3 at = c + radial * (R * lobe[i % SchSlots] - 0.02f) - Vector3.up * (yRim + thick);
                 ReefV(m, at, (radial * 0.55f - Vector3.up * 0.83f).normalized, RcRim * FinSink, alpha, i * (6.2831855f * R / ROut), 0f, 0f, 0f);
@@ -198,7 +198,7 @@ namespace Swing.UnityPort
                 for (int i = 0; i <= n; i++)
                 {
                     int ii2 = i % n;
-                    float ang = yaw + ii2 * 2f * 3.1415927f / n;
+                    float ang = yaw + ii2 * 2f * Mathf.PI / n;
                     // The last vertex reuses the first vertex's jitter and shade, so the
                     // duplicated seam vertex matches in position and colour.
                     float dr = i == n ? dr0 : (ReefRnd(k) - 0.5f) * 0.05f;
@@ -473,14 +473,14 @@ namespace Swing.UnityPort
                 int start = hard.v.Count;
                 for (int i = 0; i <= 8; i++)
                 {
-                    float a = yaw + i * 2f * 3.1415927f / 8f;
+                    float a = yaw + i * 2f * Mathf.PI / 8f;
                     Vector3 radial = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                     // Only the two outer wall rings are fluted, alternating ±. i % 8 gives the
                     // seam vertex the same flute as vertex 0.
                     float flute = r == 1 || r == 2 ? 1f + ((i % 8) % 2 == 0 ? 0.06f : -0.05f) : 1f;
                     Vector3 at = foot + radial * (rs[r] * flute) + Vector3.up * ys[r];
                     Vector3 nrm = ((under ? -radial : radial) * (1f - Mathf.Abs(sl[r])) + Vector3.up * sl[r]).normalized;
-                    ReefV(hard, at, nrm, RcMaroon * brightness[r], alpha, i * (3.1415927f * height / 8f), ys[r] + (under ? rim2 : 0f), 0f, 0f);
+                    ReefV(hard, at, nrm, RcMaroon * brightness[r], alpha, i * (Mathf.PI * height / 8f), ys[r] + (under ? rim2 : 0f), 0f, 0f);
                 }
                 if (r > 0) ReefBandSeam(hard, prev, start, 8);
                 prev = start;

@@ -43,17 +43,17 @@ namespace Swing.UnityPort
                         p0 + l0 * side * 1.3f + Vector3.down * 0.45f, l0 * side);
                 for (int i = 0; i < S; i++)
                 {
-                    Vector3 py0 = TubeArchAt(p0, l0, 3.1415927f * i / ROut, 0f);
-                    Vector3 py1 = TubeArchAt(p0, l0, 3.1415927f * (i + 1) / ROut, 0f);
-                    Vector3 pt0 = TubeArchAt(p1, l1, 3.1415927f * i / ROut, 0f);
-                    Vector3 pt1 = TubeArchAt(p1, l1, 3.1415927f * (i + 1) / ROut, 0f);
+                    Vector3 py0 = TubeArchAt(p0, l0, Mathf.PI * i / ROut, 0f);
+                    Vector3 py1 = TubeArchAt(p0, l0, Mathf.PI * (i + 1) / ROut, 0f);
+                    Vector3 pt0 = TubeArchAt(p1, l1, Mathf.PI * i / ROut, 0f);
+                    Vector3 pt1 = TubeArchAt(p1, l1, Mathf.PI * (i + 1) / ROut, 0f);
                     Vector3 n0, n1, m0, m1;
                     // Normals follow an ellipse with half-axes 1.3 sideways and 2.9 up, so each
                     // component is divided by its own axis before normalising.
-                    n0 = (l0 * Mathf.Cos(3.1415927f * i / ROut) / 1.3f + Vector3.up * Mathf.Sin(3.1415927f * i / ROut) / 2.9f).normalized;
-                    n1 = (l0 * Mathf.Cos(3.1415927f * (i + 1) / ROut) / 1.3f + Vector3.up * Mathf.Sin(3.1415927f * (i + 1) / ROut) / 2.9f).normalized;
-                    m0 = (l1 * Mathf.Cos(3.1415927f * i / ROut) / 1.3f + Vector3.up * Mathf.Sin(3.1415927f * i / ROut) / 2.9f).normalized;
-                    m1 = (l1 * Mathf.Cos(3.1415927f * (i + 1) / ROut) / 1.3f + Vector3.up * Mathf.Sin(3.1415927f * (i + 1) / ROut) / 2.9f).normalized;
+                    n0 = (l0 * Mathf.Cos(Mathf.PI * i / ROut) / 1.3f + Vector3.up * Mathf.Sin(Mathf.PI * i / ROut) / 2.9f).normalized;
+                    n1 = (l0 * Mathf.Cos(Mathf.PI * (i + 1) / ROut) / 1.3f + Vector3.up * Mathf.Sin(Mathf.PI * (i + 1) / ROut) / 2.9f).normalized;
+                    m0 = (l1 * Mathf.Cos(Mathf.PI * i / ROut) / 1.3f + Vector3.up * Mathf.Sin(Mathf.PI * i / ROut) / 2.9f).normalized;
+                    m1 = (l1 * Mathf.Cos(Mathf.PI * (i + 1) / ROut) / 1.3f + Vector3.up * Mathf.Sin(Mathf.PI * (i + 1) / ROut) / 2.9f).normalized;
                     // The U coordinate is distance along the tube and V is height above the
                     // walkway, so glass textures stay continuous from segment to segment.
                     int a0 = glass.Vert(py0, n0, new Vector2(s0, py0.y - p0.y));
@@ -80,7 +80,7 @@ namespace Swing.UnityPort
             {
                 Vector3 p = TubeAt(s, out Vector3 __3, out Vector3 l3);
                 for (int i = 0; i < S; i++)
-                    Prism(rings, TubeArchAt(p, l3, 3.1415927f * i / ROut, 0.1f), TubeArchAt(p, l3, 3.1415927f * (i + 1) / ROut, 0.1f), 0.08f);
+                    Prism(rings, TubeArchAt(p, l3, Mathf.PI * i / ROut, 0.1f), TubeArchAt(p, l3, Mathf.PI * (i + 1) / ROut, 0.1f), 0.08f);
                 Prism(rings, p - l3 * 1.3f + Vector3.down * 0.45f, p + l3 * 1.3f + Vector3.down * 0.45f, 0.1f);
             }
             int fit = 0;
@@ -276,7 +276,7 @@ namespace Swing.UnityPort
                 if (ang > 0.05f) ang = 0f;
                 // Height rises linearly with the angle swept: at -π/2 the floor is SHFloor + 1.35,
                 // and at -π it is SHFloor + 2.7.
-                Try(SHFloor + 2.7f * Mathf.Clamp01(-ang / 3.1415927f));
+                Try(SHFloor + 2.7f * Mathf.Clamp01(-ang / Mathf.PI));
             }
             // the vestibule's deck
             if (Mathf.Abs(l.x - LiftBU) <= 1.3f && l.z >= 31f && l.z <= 32.7f)

@@ -461,7 +461,7 @@ namespace Swing.UnityPort
                 {
                     tries++;
                     float s = 56f + (float)r.NextDouble() * 10f;
-                    float th = 3.1415927f * (0.42f + (float)r.NextDouble() * 0.55f);
+                    float th = Mathf.PI * (0.42f + (float)r.NextDouble() * 0.55f);
                     float height = 1.5f + (float)r.NextDouble() * 3.5f;
                     Vector3 p = GlassAt(s, th, height, out Vector3 _, out Vector3 inw);
                     if (CastJellyClear(p, size))

@@ -5,7 +5,7 @@ namespace Swing.UnityPort
 {
     public sealed partial class SwingStoryDam
     {
-        // ================================================================ the way in (T4.43) =========
+        // ================================================================ the way in =========
 
         // ---------------------------------------------------------- route geometry (from SwingDam) ---
         void BuildWay()

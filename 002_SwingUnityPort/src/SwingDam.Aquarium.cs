@@ -1,5 +1,4 @@
 using UnityEngine;
-using V3 = UnityEngine.Vector3;
 
 namespace Swing.UnityPort
 {
@@ -130,37 +129,37 @@ namespace Swing.UnityPort
             const float hallH = 4.0f;
 
             // --- landing: big enough to read from the door on the east wall.
-            Slab(g, "APEX landing floor", _floor, new V3(47.15f, y - 0.5f, wallBack), new V3(AxLandU1, y, 78f));
+            Slab(g, "APEX landing floor", _floor, new Vector3(47.15f, y - 0.5f, wallBack), new Vector3(AxLandU1, y, 78f));
             // Walls rise 0.3 above hallH so that they meet the top face of the 0.3-thick ceiling
             // slab.
-            Wall(g, "APEX landing wall", _concDark, new V3(46.85f, y, wallBack), new V3(47.15f, y + hallH + 0.3f, 78f));
-            Wall(g, "APEX landing wall", _concDark, new V3(46.85f, y, 78f), new V3(AxLandU1, y + hallH + 0.3f, 78.3f));
+            Wall(g, "APEX landing wall", _concDark, new Vector3(46.85f, y, wallBack), new Vector3(47.15f, y + hallH + 0.3f, 78f));
+            Wall(g, "APEX landing wall", _concDark, new Vector3(46.85f, y, 78f), new Vector3(AxLandU1, y + hallH + 0.3f, 78.3f));
             // east wall beside and above the door
-            Wall(g, "APEX landing wall", _concDark, new V3(AxDoorU1, y, wallBack), new V3(AxLandU1 + .3f, y + hallH + 0.3f, AxCorV0));
+            Wall(g, "APEX landing wall", _concDark, new Vector3(AxDoorU1, y, wallBack), new Vector3(AxLandU1 + .3f, y + hallH + 0.3f, AxCorV0));
             // The east wall is split at AxCorV0–AxCorV1 to leave the corridor opening between the
             // two pieces.
-            Wall(g, "APEX landing wall", _concDark, new V3(AxLandU1, y, AxCorV1), new V3(AxLandU1 + .3f, y + hallH + 0.3f, 78.3f));
-            Deco(g, "APEX landing ceiling", _concDark, new V3(46.85f, y + hallH, wallBack), new V3(AxLandU1 + .3f, y + hallH + 0.3f, 78.3f));
+            Wall(g, "APEX landing wall", _concDark, new Vector3(AxLandU1, y, AxCorV1), new Vector3(AxLandU1 + .3f, y + hallH + 0.3f, 78.3f));
+            Deco(g, "APEX landing ceiling", _concDark, new Vector3(46.85f, y + hallH, wallBack), new Vector3(AxLandU1 + .3f, y + hallH + 0.3f, 78.3f));
             // plaque over the door, and the red state strip
-            Box(g, "APEX plaque", _steelDark, new V3(47.44f, y + 1.65f, (wallBack + 78f) * .5f), new V3(.04f, .62f, .95f));
-            Sign(g, new V3(47.47f, y + 1.82f, (wallBack + 78f) * .5f), Vector3.right, .11f, Look.Stencil, "OPERATION APEX");
-            Sign(g, new V3(47.47f, y + 1.56f, (wallBack + 78f) * .5f), Vector3.right, .045f, Look.Stencil,
+            Box(g, "APEX plaque", _steelDark, new Vector3(47.44f, y + 1.65f, (wallBack + 78f) * .5f), new Vector3(.04f, .62f, .95f));
+            Sign(g, new Vector3(47.47f, y + 1.82f, (wallBack + 78f) * .5f), Vector3.right, .11f, Look.Stencil, "OPERATION APEX");
+            Sign(g, new Vector3(47.47f, y + 1.56f, (wallBack + 78f) * .5f), Vector3.right, .045f, Look.Stencil,
                 "COMMISSIONED 14 MARCH 2020", "MARINE HOLDING · LEVEL B6");
             // The plaque's world point is kept for use outside this builder. It sits between the
             // stencil's two text rows.
             ApexPlaque = W(47.47f, y + 1.7f, (wallBack + 78f) * .5f);
             // "NO ADMITTANCE BEYOND THIS POINT" above the door, red strip over it
-            Sign(g, new V3(50f, y + 2.6f, 77.97f), Vector3.back, .12f, Look.Restricted, "APEX", "NO ADMITTANCE BEYOND THIS POINT");
-            ApexRedLamp(g, new V3(49.025f, y + hallH - .12f, (wallBack + 78f) * .5f));
-            Cctv(g, new V3(AxLandU1 - .2f, y + hallH - .3f, 77.8f), new V3(-1, -.5f, -1));
+            Sign(g, new Vector3(50f, y + 2.6f, 77.97f), Vector3.back, .12f, Look.Restricted, "APEX", "NO ADMITTANCE BEYOND THIS POINT");
+            ApexRedLamp(g, new Vector3(49.025f, y + hallH - .12f, (wallBack + 78f) * .5f));
+            Cctv(g, new Vector3(AxLandU1 - .2f, y + hallH - .3f, 77.8f), new Vector3(-1, -.5f, -1));
 
             // --- corridor from the landing to the gallery.
             // Close quarters: pipes run the length of the ceiling.
             float x0 = AxLandU1, z0 = AxCorV0, x1 = GalU0, z1 = AxCorV1;
-            Slab(g, "APEX corridor floor", _floor, new V3(x0, y - .5f, z0), new V3(x1, y, z1));
-            Wall(g, "APEX corridor wall", _concDark, new V3(x0, y, AxCorV0 - .3f), new V3(x1, y + hallH + 0.3f, AxCorV0));
-            Wall(g, "APEX corridor wall", _concDark, new V3(x0, y, z1), new V3(x1, y + hallH + 0.3f, z1 + .3f));
-            Deco(g, "APEX corridor ceiling", _concDark, new V3(x0, y + hallH, AxCorV0 - .3f), new V3(x1, y + hallH + .3f, z1 + .3f));
+            Slab(g, "APEX corridor floor", _floor, new Vector3(x0, y - .5f, z0), new Vector3(x1, y, z1));
+            Wall(g, "APEX corridor wall", _concDark, new Vector3(x0, y, AxCorV0 - .3f), new Vector3(x1, y + hallH + 0.3f, AxCorV0));
+            Wall(g, "APEX corridor wall", _concDark, new Vector3(x0, y, z1), new Vector3(x1, y + hallH + 0.3f, z1 + .3f));
+            Deco(g, "APEX corridor ceiling", _concDark, new Vector3(x0, y + hallH, AxCorV0 - .3f), new Vector3(x1, y + hallH + .3f, z1 + .3f));
             // The sea against the tunnel past the landing door.
             if (_seaConcrete != null)
             {
@@ -169,19 +168,19 @@ namespace Swing.UnityPort
                 const float near = 78.3f, far = 58f;
                 // These slabs sit just outside the corridor's own 0.3 walls (offset .3–.36), so
                 // the sea-side concrete never overlaps them.
-                Deco(g, "APEX corridor (in the sea)", _seaConcrete, new V3(AxDoorU1, y - .6f, AxCorV0 - .36f), new V3(far, y + hallH + .36f, AxCorV0 - .3f));
-                Deco(g, "APEX corridor (in the sea)", _seaConcrete, new V3(AxDoorU1, y + hallH + .3f, AxCorV0 - .36f), new V3(far, y + hallH + .36f, near + .06f));
-                Deco(g, "APEX corridor (in the sea)", _seaConcrete, new V3(AxDoorU1, y - .6f, near), new V3(far, y + hallH + .36f, near + .06f));
+                Deco(g, "APEX corridor (in the sea)", _seaConcrete, new Vector3(AxDoorU1, y - .6f, AxCorV0 - .36f), new Vector3(far, y + hallH + .36f, AxCorV0 - .3f));
+                Deco(g, "APEX corridor (in the sea)", _seaConcrete, new Vector3(AxDoorU1, y + hallH + .3f, AxCorV0 - .36f), new Vector3(far, y + hallH + .36f, near + .06f));
+                Deco(g, "APEX corridor (in the sea)", _seaConcrete, new Vector3(AxDoorU1, y - .6f, near), new Vector3(far, y + hallH + .36f, near + .06f));
             }
             foreach (float pz in new float[] { 74.85f, 75.15f, 77.1f })
-                Bar(g, "APEX pipe", _galv, new V3(x0, y + hallH - .25f, pz), new V3(x1, y + hallH - .25f, pz),
+                Bar(g, "APEX pipe", _galv, new Vector3(x0, y + hallH - .25f, pz), new Vector3(x1, y + hallH - .25f, pz),
                     pz > 77f ? .22f : .12f, false);
             foreach (float sz in new float[] { 74.65f, 77.35f })
-                Deco(g, "APEX corridor strip", _axStrip, new V3(x0, y + .02f, sz - .03f), new V3(x1, y + .05f, sz + .03f));
+                Deco(g, "APEX corridor strip", _axStrip, new Vector3(x0, y + .02f, sz - .03f), new Vector3(x1, y + .05f, sz + .03f));
             // Lamps start 3.5 in and repeat every 9. None is placed within 1 of the gallery end.
             for (float rx = x0 + 3.5f; rx < x1 - 1f; rx += 9f)
-                ApexRedLamp(g, new V3(rx, y + hallH - .12f, AxCorV1 - .2f));
-            Sign(g, new V3(x1 - 1.2f, y + 2.4f, AxCorV0 + .03f), Vector3.forward, .08f, Look.Warning,
+                ApexRedLamp(g, new Vector3(rx, y + hallH - .12f, AxCorV1 - .2f));
+            Sign(g, new Vector3(x1 - 1.2f, y + 2.4f, AxCorV0 + .03f), Vector3.forward, .08f, Look.Warning,
                 "LIVE SPECIMENS", "DO NOT TAP THE GLASS");
 
             ApexGallery(g, y);
@@ -201,48 +200,48 @@ namespace Swing.UnityPort
             const float gh = 8.0f;
 
             // floor-to-ceiling concrete shell, open only at the corridor mouth
-            Slab(gl, "APEX gallery floor", _floor, new V3(gw - .3f, y - .5f, gnM), new V3(gal0 + .4f, y, gsM));
-            Wall(gl, "APEX gallery wall", _concDark, new V3(gw, y, gnM - .3f), new V3(gal0, y + gh + .3f, gnM));
-            Wall(gl, "APEX gallery wall", _concDark, new V3(gw, y, gsM), new V3(gal0, y + gh + .3f, gsM + .3f));
-            Deco(gl, "APEX gallery ceiling", _concDark, new V3(gw - .3f, y + gh, gnM - .3f), new V3(gal0, y + gh + .3f, gsM + .3f));
-            Wall(gl, "APEX gallery end", _concDark, new V3(gw - .3f, y, gnM - .3f), new V3(gw, y + gh + .3f, AxCorV0 - .3f));
-            Wall(gl, "APEX gallery end", _concDark, new V3(gw - .3f, y, AxCorV1 + .3f), new V3(gw, y + gh + .3f, gsM + .3f));
+            Slab(gl, "APEX gallery floor", _floor, new Vector3(gw - .3f, y - .5f, gnM), new Vector3(gal0 + .4f, y, gsM));
+            Wall(gl, "APEX gallery wall", _concDark, new Vector3(gw, y, gnM - .3f), new Vector3(gal0, y + gh + .3f, gnM));
+            Wall(gl, "APEX gallery wall", _concDark, new Vector3(gw, y, gsM), new Vector3(gal0, y + gh + .3f, gsM + .3f));
+            Deco(gl, "APEX gallery ceiling", _concDark, new Vector3(gw - .3f, y + gh, gnM - .3f), new Vector3(gal0, y + gh + .3f, gsM + .3f));
+            Wall(gl, "APEX gallery end", _concDark, new Vector3(gw - .3f, y, gnM - .3f), new Vector3(gw, y + gh + .3f, AxCorV0 - .3f));
+            Wall(gl, "APEX gallery end", _concDark, new Vector3(gw - .3f, y, AxCorV1 + .3f), new Vector3(gw, y + gh + .3f, gsM + .3f));
             // The west end is filled only above 4.3, leaving a 4-high mouth that matches the
             // corridor's ceiling.
-            Deco(gl, "APEX gallery end", _concDark, new V3(gw - .3f, y + 4f + .3f, AxCorV0 - .3f), new V3(gw, y + gh, AxCorV1 + .3f));
+            Deco(gl, "APEX gallery end", _concDark, new Vector3(gw - .3f, y + 4f + .3f, AxCorV0 - .3f), new Vector3(gw, y + gh, AxCorV1 + .3f));
 
             // work strips down both side walls
             foreach (float sz in new[] { gnM + .08f, gsM - .08f, gnM + 1.5f, gsM - 1.5f })
-                Deco(gl, "APEX gallery strip", _axStrip, new V3(gw, y + .02f, sz - .03f), new V3(gal0 + .4f, y + .05f, sz + .03f));
+                Deco(gl, "APEX gallery strip", _axStrip, new Vector3(gw, y + .02f, sz - .03f), new Vector3(gal0 + .4f, y + .05f, sz + .03f));
 
             // cable trays and pipes along both walls
             foreach (float bz in new[] { gnM + .45f, gsM - .45f })
-                Deco(gl, "APEX cable tray", _galv, new V3(gw, y, bz - .25f), new V3(gal0, y + .06f, bz + .25f));
+                Deco(gl, "APEX cable tray", _galv, new Vector3(gw, y, bz - .25f), new Vector3(gal0, y + .06f, bz + .25f));
             // Even entries are thick galvanised pipes and odd entries thinner steel ones set 0.3
             // lower. The outer pair line up with the portal edges.
             float[] px = { PortV0, gnM + 1.3f, gsM - 1.3f, PortV1 };
             for (int i = 0; i < px.Length; i++)
                 Bar(gl, "APEX pipe", i % 2 == 0 ? _galv : _steel,
-                    new V3(gw, y + gh - .5f - (i % 2) * .3f, px[i]), new V3(gal0, y + gh - .5f - (i % 2) * .3f, px[i]),
+                    new Vector3(gw, y + gh - .5f - (i % 2) * .3f, px[i]), new Vector3(gal0, y + gh - .5f - (i % 2) * .3f, px[i]),
                     i % 2 == 0 ? .32f : .2f, false);
             // one tray low across the ceiling, out of reach
-            Deco(gl, "APEX gallery tray", _galv, new V3(gw, y + gh - 1.3f, gcz - .4f),
-                new V3(gal0 - 1.5f, y + gh - 1.24f, gcz + .4f));
+            Deco(gl, "APEX gallery tray", _galv, new Vector3(gw, y + gh - 1.3f, gcz - .4f),
+                new Vector3(gal0 - 1.5f, y + gh - 1.24f, gcz + .4f));
             // ceiling ribs across the gallery
             for (float bx = gw + 2f; bx < gal0 - 1.2f; bx += 3f)
-                Deco(gl, "APEX gallery rib", _steelDark, new V3(bx - .15f, y + gh - .4f, gnM), new V3(bx + .15f, y + gh, gsM));
+                Deco(gl, "APEX gallery rib", _steelDark, new Vector3(bx - .15f, y + gh - .4f, gnM), new Vector3(bx + .15f, y + gh, gsM));
 
             // posters on both side walls
-            ApexPanel(gl, new V3(gw + 5f, y, gnM), Vector3.forward, 1.8f, false);
-            ApexPanel(gl, new V3(gw + 9.5f, y, gsM), Vector3.back, 1.8f, false);
-            Sign(gl, new V3(gw + 2.2f, y + 3f, gsM - .03f), Vector3.back, .1f, Look.Warning,
+            ApexPanel(gl, new Vector3(gw + 5f, y, gnM), Vector3.forward, 1.8f, false);
+            ApexPanel(gl, new Vector3(gw + 9.5f, y, gsM), Vector3.back, 1.8f, false);
+            Sign(gl, new Vector3(gw + 2.2f, y + 3f, gsM - .03f), Vector3.back, .1f, Look.Warning,
                 "BIOHAZARD", "AUTHORISED PERSONNEL ONLY");
 
             // red lamps along both side walls
             for (float rx = gw + 3.5f; rx < gal0 - 1f; rx += 5f)
             {
-                ApexRedLamp(gl, new V3(rx, y + gh - .15f, gnM + .3f), false);
-                ApexRedLamp(gl, new V3(rx, y + gh - .15f, gsM - .3f), false);
+                ApexRedLamp(gl, new Vector3(rx, y + gh - .15f, gnM + .3f), false);
+                ApexRedLamp(gl, new Vector3(rx, y + gh - .15f, gsM - .3f), false);
             }
 
             // two ceiling lamps down the middle of the gallery
@@ -252,14 +251,14 @@ namespace Swing.UnityPort
                 float lx = gal0 - 2.2f - r * 6f;
                 var l = new GameObject("APEX gallery light").AddComponent<Light>();
                 l.transform.SetParent(gl, false);
-                l.transform.localPosition = new V3(lx, y + gh - .6f, gcz);
+                l.transform.localPosition = new Vector3(lx, y + gh - .6f, gcz);
                 // The up hint is needed because looking straight down makes the default up vector
                 // parallel to the view.
                 l.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.right);
                 l.type = LightType.Spot; l.spotAngle = 80f; l.innerSpotAngle = 30f;
                 l.range = 15f; l.intensity = r == 0 ? 1.4f : .8f;
                 l.color = new Color(.72f, .84f, .96f); l.shadows = LightShadows.None;
-                Box(gl, "APEX gallery lamp", _axLamp, new V3(lx, y + gh - .42f, gcz), new V3(1.2f, .04f, .4f));
+                Box(gl, "APEX gallery lamp", _axLamp, new Vector3(lx, y + gh - .42f, gcz), new Vector3(1.2f, .04f, .4f));
             }
 
             // ---- the portal: two floor-standing jambs, an aperture between them
@@ -267,44 +266,44 @@ namespace Swing.UnityPort
             var portal = Group("APEX portal", gl);
             // The trailing true marks these boxes as solid, unlike the decorative trim around
             // them.
-            Box(portal, "APEX portal jamb", _steelYellow, new V3(jx, y + PortH * .5f, PortV0 + jw * .5f), new V3(jd, PortH, jw), default, true);
-            Box(portal, "APEX portal jamb", _steelYellow, new V3(jx, y + PortH * .5f, PortV1 - jw * .5f), new V3(jd, PortH, jw), default, true);
-            Box(portal, "APEX portal head", _steelYellow, new V3(jx, y + PortH - .35f, cz), new V3(jd, .7f, PortV1 - PortV0), default, true);
+            Box(portal, "APEX portal jamb", _steelYellow, new Vector3(jx, y + PortH * .5f, PortV0 + jw * .5f), new Vector3(jd, PortH, jw), default, true);
+            Box(portal, "APEX portal jamb", _steelYellow, new Vector3(jx, y + PortH * .5f, PortV1 - jw * .5f), new Vector3(jd, PortH, jw), default, true);
+            Box(portal, "APEX portal head", _steelYellow, new Vector3(jx, y + PortH - .35f, cz), new Vector3(jd, .7f, PortV1 - PortV0), default, true);
             // Op-Apex hazard chevrons: a band along each jamb face, either side of the aperture
             foreach (float fx in new[] { jx - jd * .5f - .012f, jx + jd * .5f + .012f })
             {
-                Box(portal, "APEX portal chevrons", _hazard, new V3(fx, y + PortH - .35f, cz), new V3(.02f, .4f, PortV1 - PortV0 - .2f));
+                Box(portal, "APEX portal chevrons", _hazard, new Vector3(fx, y + PortH - .35f, cz), new Vector3(.02f, .4f, PortV1 - PortV0 - .2f));
                 // The lower chevron bands sit centred on each jamb, 1 m tall from 0.1 up.
                 foreach (float by in new[] { PortV0 + jw * .5f, PortV1 - jw * .5f })
-                    Box(portal, "APEX portal chevrons", _hazard, new V3(fx, y + .6f, by), new V3(.02f, 1f, jw - .1f));
+                    Box(portal, "APEX portal chevrons", _hazard, new Vector3(fx, y + .6f, by), new Vector3(.02f, 1f, jw - .1f));
             }
             // industrial bolts down the outer faces of both jambs
             for (int i = 0; i < 9; i++)
                 foreach (float bz in new[] { PortV0 + .08f, PortV1 - .08f })
                     foreach (float bx in new[] { jx - jd * .5f - .02f, jx + jd * .5f + .02f })
-                        Cyl(portal, "APEX portal bolt", _steel, new V3(bx, y + 1.2f + i * .55f, bz), .06f, .04f, new V3(0, 0, 90));
+                        Cyl(portal, "APEX portal bolt", _steel, new Vector3(bx, y + 1.2f + i * .55f, bz), .06f, .04f, new Vector3(0, 0, 90));
             // heavy tracks the roller door runs in, sunk just outside the faces
             foreach (float tz in new[] { PortV0 + jw + .04f, PortV1 - jw - .04f })
-                Box(portal, "APEX portal track", _steelDark, new V3(jx, y + (PortH - .7f) * .5f, tz), new V3(.2f, PortH - .7f, .08f));
+                Box(portal, "APEX portal track", _steelDark, new Vector3(jx, y + (PortH - .7f) * .5f, tz), new Vector3(.2f, PortH - .7f, .08f));
             // The threshold spans only the clear aperture between the jambs, from PortV0 + jw to
             // PortV1 - jw.
             Deco(portal, "APEX portal threshold", _hazard,
-                new V3(jx - jd * .5f, y + .004f, PortV0 + jw), new V3(jx + jd * .5f, y + .02f, PortV1 - jw));
+                new Vector3(jx - jd * .5f, y + .004f, PortV0 + jw), new Vector3(jx + jd * .5f, y + .02f, PortV1 - jw));
             // the dark sign over the aperture, and a red beacon at either wall
-            Sign(portal, new V3(jx - jd * .5f - .03f, y + PortH + .45f, cz), Vector3.left, .26f, Look.Dark,
+            Sign(portal, new Vector3(jx - jd * .5f - .03f, y + PortH + .45f, cz), Vector3.left, .26f, Look.Dark,
                 "OPERATION APEX", "SPECIMEN HOLDING · B6-E");
             foreach (float bz in new[] { gnM + .15f, gsM - .15f })
             {
-                ApexRedLamp(portal, new V3(jx - jd * .5f - .1f, y + PortH - .2f, bz));
-                Box(portal, "APEX portal beacon", _axRed, new V3(jx - jd * .5f - .12f, y + PortH + .1f, bz), new V3(.16f, .24f, .16f));
+                ApexRedLamp(portal, new Vector3(jx - jd * .5f - .1f, y + PortH - .2f, bz));
+                Box(portal, "APEX portal beacon", _axRed, new Vector3(jx - jd * .5f - .12f, y + PortH + .1f, bz), new Vector3(.16f, .24f, .16f));
             }
         }
 
         // One APEX red lamp; with `real` it also gets a point light.
-        private static void ApexRedLamp(Transform g, V3 at, bool real = true)
+        private static void ApexRedLamp(Transform g, Vector3 at, bool real = true)
         {
-            Box(g, "APEX red lamp", _steelDark, at + Vector3.up * .05f, new V3(.26f, .08f, .16f));
-            Box(g, "APEX red lamp glass", _axRed, at - Vector3.up * .02f, new V3(.2f, .06f, .11f));
+            Box(g, "APEX red lamp", _steelDark, at + Vector3.up * .05f, new Vector3(.26f, .08f, .16f));
+            Box(g, "APEX red lamp glass", _axRed, at - Vector3.up * .02f, new Vector3(.2f, .06f, .11f));
             // Lamps without a light keep the rows of glass visible while limiting the number of
             // real lights.
             if (!real) return;
@@ -329,38 +328,38 @@ namespace Swing.UnityPort
             const float back = 24.2f;
 
             // --- the core
-            Slab(A, "APEX hall floor", _floor, new V3(73.1f, y - .5f, w0), new V3(95.9f, y, w1));
+            Slab(A, "APEX hall floor", _floor, new Vector3(73.1f, y - .5f, w0), new Vector3(95.9f, y, w1));
             // core sides
-            Wall(A, "APEX core side", _concDark, new V3(u0 - .4f, y, w0), new V3(u0, y + axH, back));
-            Wall(A, "APEX core side", _concDark, new V3(u1, y, w0), new V3(u1 + .4f, y + axH, back));
-            Deco(A, "APEX core ceiling", _steelDark, new V3(u0 - .4f, y + axH, w0), new V3(u1 + .4f, y + axH + .3f, back));
+            Wall(A, "APEX core side", _concDark, new Vector3(u0 - .4f, y, w0), new Vector3(u0, y + axH, back));
+            Wall(A, "APEX core side", _concDark, new Vector3(u1, y, w0), new Vector3(u1 + .4f, y + axH, back));
+            Deco(A, "APEX core ceiling", _steelDark, new Vector3(u0 - .4f, y + axH, w0), new Vector3(u1 + .4f, y + axH + .3f, back));
             // the hall's own walls (beyond the core sides)
-            Wall(A, "APEX hall wall", _concDark, new V3(73.1f, y, 23.8f), new V3(u0 - .4f, y + 11f, back));
-            Wall(A, "APEX hall wall", _concDark, new V3(u1 + .4f, y, 23.8f), new V3(95.9f, y + 11f, back));
-            Deco(A, "APEX hall wall", _concDark, new V3(u0 - .4f, y + axH, 23.8f), new V3(u1 + .4f, y + 11f, back));
+            Wall(A, "APEX hall wall", _concDark, new Vector3(73.1f, y, 23.8f), new Vector3(u0 - .4f, y + 11f, back));
+            Wall(A, "APEX hall wall", _concDark, new Vector3(u1 + .4f, y, 23.8f), new Vector3(95.9f, y + 11f, back));
+            Deco(A, "APEX hall wall", _concDark, new Vector3(u0 - .4f, y + axH, 23.8f), new Vector3(u1 + .4f, y + 11f, back));
             // west wall: the portal at 70.6–77.8
-            Wall(A, "APEX hall wall", _concDark, new V3(73.1f, y, 24f), new V3(73.5f, y + 11f, PortV0));
+            Wall(A, "APEX hall wall", _concDark, new Vector3(73.1f, y, 24f), new Vector3(73.5f, y + 11f, PortV0));
             // Above PortH, the wall closes over the portal opening between PortV0 and PortV1.
-            Wall(A, "APEX hall wall", _concDark, new V3(73.1f, y + PortH, PortV0), new V3(73.5f, y + 11f, PortV1));
-            Wall(A, "APEX hall wall", _concDark, new V3(73.1f, y, PortV1), new V3(73.5f, y + 11f, 78f));
+            Wall(A, "APEX hall wall", _concDark, new Vector3(73.1f, y + PortH, PortV0), new Vector3(73.5f, y + 11f, PortV1));
+            Wall(A, "APEX hall wall", _concDark, new Vector3(73.1f, y, PortV1), new Vector3(73.5f, y + 11f, 78f));
             // east wall, and the window onto the megalodon tank behind it
-            Wall(A, "APEX hall wall", _concDark, new V3(HxU1, y, 24f), new V3(95.9f, y + 11f, 78f));
+            Wall(A, "APEX hall wall", _concDark, new Vector3(HxU1, y, 24f), new Vector3(95.9f, y + 11f, 78f));
             ApexMegWindow(A, y);
             // ceiling, and the beams across it
-            Deco(A, "APEX hall ceiling", _steelDark, new V3(73.1f, y + 11f, 23.8f), new V3(95.9f, y + 11f + .3f, 78.4f));
+            Deco(A, "APEX hall ceiling", _steelDark, new Vector3(73.1f, y + 11f, 23.8f), new Vector3(95.9f, y + 11f + .3f, 78.4f));
             // Beams are placed every 6 from z 28, stopping short of w1.
             for (float bz = 28f; bz < w1; bz += 6f)
-                Deco(A, "APEX ceiling beam", _steelDark, new V3(73.5f, y + 11f - .7f, bz - .2f), new V3(HxU1, y + 11f, bz + .2f));
+                Deco(A, "APEX ceiling beam", _steelDark, new Vector3(73.5f, y + 11f - .7f, bz - .2f), new Vector3(HxU1, y + 11f, bz + .2f));
 
             // --- the work aisle: a strip, a cable tray and its cables on each side.
             foreach (float ax in new[] { AxAisle0, AxAisle1 })
             {
-                Deco(A, "APEX aisle strip", _axStrip, new V3(ax - .04f, y + .01f, 25f), new V3(ax + .04f, y + .035f, 77f));
+                Deco(A, "APEX aisle strip", _axStrip, new Vector3(ax - .04f, y + .01f, 25f), new Vector3(ax + .04f, y + .035f, 77f));
                 // a cable tray and its cables beside each strip
                 float tx = ax < 86f ? ax - .55f : ax + .55f;
-                Deco(A, "APEX cable tray", _galv, new V3(tx - .25f, y, 26f), new V3(tx + .25f, y + .06f, 77f));
+                Deco(A, "APEX cable tray", _galv, new Vector3(tx - .25f, y, 26f), new Vector3(tx + .25f, y + .06f, 77f));
                 for (int i = 0; i < 3; i++)
-                    Deco(A, "APEX cable", _axHose, new V3(tx - .18f + i * .13f, y + .06f, 26f), new V3(tx - .12f + i * .13f, y + .11f, 77f));
+                    Deco(A, "APEX cable", _axHose, new Vector3(tx - .18f + i * .13f, y + .06f, 26f), new Vector3(tx - .12f + i * .13f, y + .11f, 77f));
             }
             // Pipes up high, running the length of the hall.
             float[] wx = { AxU0 - .9f, AxU0, AxU0 + 6f, 88f, 92f, 92.9f };
@@ -370,31 +369,31 @@ namespace Swing.UnityPort
                 // Alternate pipes drop by 0.32 so neighbouring runs do not sit at one height.
                 float z = y + 11f - .9f - (i % 2) * .32f;
                 // Every third pipe from index 1 (1 and 4) is steel; the rest are galvanised.
-                Bar(A, "APEX pipe", i % 3 == 1 ? _steel : _galv, new V3(wx[i], z, 24f), new V3(wx[i], z, w1), wd[i], false);
+                Bar(A, "APEX pipe", i % 3 == 1 ? _steel : _galv, new Vector3(wx[i], z, 24f), new Vector3(wx[i], z, w1), wd[i], false);
                 // a flange per length stops each pipe reading as one unbroken roll
                 for (float fz = 27f; fz < 77f; fz += 12f)
-                    Cyl(A, "APEX pipe flange", _steel, new V3(wx[i], z, fz - .05f), wd[i] + .08f, .1f, new V3(90, 0, 0));
+                    Cyl(A, "APEX pipe flange", _steel, new Vector3(wx[i], z, fz - .05f), wd[i] + .08f, .1f, new Vector3(90, 0, 0));
             }
 
             // --- steel catwalk along the east wall, walkable.
             const float cwVX = 94.1f, cwNZ = 25f, cwSZ = 72.8f;
-            Slab(A, "APEX catwalk", _grating, new V3(cwVX, y + AxWalkY - .06f, cwNZ), new V3(HxU1, y + AxWalkY, cwSZ));
+            Slab(A, "APEX catwalk", _grating, new Vector3(cwVX, y + AxWalkY - .06f, cwNZ), new Vector3(HxU1, y + AxWalkY, cwSZ));
             // Posts fall every 2.5 from 25, with the last at 72.5, and the hangers run 4.4 up from
             // deck level.
             for (float cz = cwNZ; cz <= cwSZ; cz += 2.5f)
             {
-                Cyl(A, "APEX catwalk post", _steelYellow, new V3(cwVX + .04f, y + AxWalkY, cz), .05f, 1.05f);
-                Cyl(A, "APEX catwalk hanger", _steel, new V3(cwVX + .2f, y + AxWalkY, cz), .03f, 4.4f);
+                Cyl(A, "APEX catwalk post", _steelYellow, new Vector3(cwVX + .04f, y + AxWalkY, cz), .05f, 1.05f);
+                Cyl(A, "APEX catwalk hanger", _steel, new Vector3(cwVX + .2f, y + AxWalkY, cz), .03f, 4.4f);
             }
-            Deco(A, "APEX catwalk rail", _steelYellow, new V3(cwVX, y + AxWalkY + 1.02f, cwNZ), new V3(cwVX + .06f, y + AxWalkY + 1.08f, cwSZ));
-            Deco(A, "APEX catwalk rail", _steelYellow, new V3(cwVX, y + AxWalkY + .52f, cwNZ), new V3(cwVX + .06f, y + AxWalkY + .56f, cwSZ));
+            Deco(A, "APEX catwalk rail", _steelYellow, new Vector3(cwVX, y + AxWalkY + 1.02f, cwNZ), new Vector3(cwVX + .06f, y + AxWalkY + 1.08f, cwSZ));
+            Deco(A, "APEX catwalk rail", _steelYellow, new Vector3(cwVX, y + AxWalkY + .52f, cwNZ), new Vector3(cwVX + .06f, y + AxWalkY + .56f, cwSZ));
             // steel steps up the aisle, level by level, to the catwalk's north end
             for (int i = 0; i < 24; i++)
             {
                 // Dividing by 23 makes step 0 sit at the floor and step 23 at the catwalk height
                 // exactly. The steps climb from z 77.5 to cwSZ.
                 float f = i / 23f;
-                Box(A, "APEX catwalk stair", _grating, new V3(cwVX + .7f, y + AxWalkY * f, 77.5f - (77.5f - cwSZ) * f), new V3(1.3f, .06f, .3f), default, true);
+                Box(A, "APEX catwalk stair", _grating, new Vector3(cwVX + .7f, y + AxWalkY * f, 77.5f - (77.5f - cwSZ) * f), new Vector3(1.3f, .06f, .3f), default, true);
             }
 
             float i0 = 73.8f;   // just inside the hall's west wall
@@ -449,12 +448,12 @@ namespace Swing.UnityPort
                 float lz = ring + x * 11.5f;
                 var l = new GameObject("APEX aisle light").AddComponent<Light>();
                 l.transform.SetParent(A, false);
-                l.transform.localPosition = new V3(lampX, y + 11f - .8f, lz);
+                l.transform.localPosition = new Vector3(lampX, y + 11f - .8f, lz);
                 l.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
                 l.type = LightType.Spot; l.spotAngle = 80f; l.innerSpotAngle = 34f;
                 l.range = 21f; l.intensity = 1.05f;
                 l.color = new Color(.74f, .84f, .95f); l.shadows = LightShadows.None;
-                Box(A, "APEX aisle lamp", _axLamp, new V3(lampX, y + 11f - .62f, lz), new V3(.6f, .04f, 1.8f));
+                Box(A, "APEX aisle lamp", _axLamp, new Vector3(lampX, y + 11f - .62f, lz), new Vector3(.6f, .04f, 1.8f));
             }
 
             // This is the hall-side point just inside the portal, kept for use outside this

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Rng = System.Random;
 
 namespace Swing.UnityPort
 {
@@ -11,7 +10,7 @@ namespace Swing.UnityPort
         /// Builds crossed-quad light shafts hanging from a fixed top height, skipping any spot
         /// whose shaft would pass over the play route.
         /// </summary>
-        static void RaysOld(Transform g, Rng rng)
+        static void RaysOld(Transform g, System.Random rng)
         {
             var m = new MeshB();
             var uv = new List<Vector2>(160);

@@ -3,7 +3,6 @@ using Swing;
 using Swing.City;
 using Swing.UnityPort.Gymnasium;
 using UnityEngine;
-using UE = UnityEngine;
 namespace Swing.UnityPort
 {
     public sealed partial class SwingStoryApex : MonoBehaviour, SwingLockOn.IThing
@@ -36,7 +35,7 @@ namespace Swing.UnityPort
             SwingSfx.Scene("eagle_takeoff", eagleAt);
         }
 
-        private void PoseChaseBird(UE.Vector3 velocity, float dt)
+        private void PoseChaseBird(Vector3 velocity, float dt)
         {
             float moveYaw = YawOf(FlatDir(velocity));
             float pitch = -Mathf.Atan2(velocity.y, Mathf.Max(1f, Flat(velocity))) * Mathf.Rad2Deg;
@@ -52,12 +51,12 @@ namespace Swing.UnityPort
                 curl = swooping ? 0f : 1f,
                 bend = 0.12f + 0.52f * beat,
                 push = 1f - beat,
-                tailSpread = 0.5f, headAt = new UE.Vector3(0f, 0.035f, 0.1f),
+                tailSpread = 0.5f, headAt = new Vector3(0f, 0.035f, 0.1f),
                 dt = dt
             });
         }
 
-        private void StepEagleChase(UE.Vector3 me, float dt)
+        private void StepEagleChase(Vector3 me, float dt)
         {
             if (SwingPlayerDamage.Dead || SwingJobs.Retrying)
             {
@@ -210,14 +209,14 @@ namespace Swing.UnityPort
                     + "%", 1 - Mathf.Clamp01(eagleBurn / 3f), SwingUI.Ink);
         }
 
-        private UE.Vector3 Talons
+        private Vector3 Talons
             => (chaseBird.footL.position + chaseBird.footR.position) * 0.5f;
 
         private bool TrySnatch()
         {
             // A snatch needs a live, non-kinematic body and an enabled motor, and fails if the
             // player is already gripping a giant. Returning false lets the pass go on.
-            var body = _motor.GetComponent<UE.Rigidbody>();
+            var body = _motor.GetComponent<Rigidbody>();
             if (!body || body.isKinematic || !_motor.enabled || SwingGiantRide.Holding)
                 return false;
             _motor.webs?.ReleaseAll();
@@ -299,28 +298,28 @@ namespace Swing.UnityPort
         private void PlayMapCatFall()
         {
             catLanding = StreetStartAt();
-            eagleAt = catLanding + UE.Vector3.up * 86f + UE.Vector3.right * 9f;
+            eagleAt = catLanding + Vector3.up * 86f + Vector3.right * 9f;
             chaseBird = SwingRaptorRig.Make(_set, SwingRaptorRig.Kind.BaldEagle,
                 Mathf.Max(5f, SwingApexGiant.EagleScale), "The falling eagle");
             eagleDown = true;
             Go(Part.Fall);
-            PoseChaseBird(UE.Vector3.left, 0);
-            SwingJobCut.Put(_motor, catLanding + UE.Vector3.right * 8f, catLanding);
+            PoseChaseBird(Vector3.left, 0);
+            SwingJobCut.Put(_motor, catLanding + Vector3.right * 8f, catLanding);
             PlayCatFall();
         }
 
         private void PlayCatFall()
         {
-            var eye = catLanding + UE.Vector3.up * 4f + UE.Vector3.right * 12f;
+            var eye = catLanding + Vector3.up * 4f + Vector3.right * 12f;
             // The shot lasts for the form change or for the fall at 32 m/s, whichever is longer,
             // plus 0.65 s. A drop of 86 m gives 2.69 s.
             float hold = Mathf.Max(SwingFormChange.Total("EAGLE", "CAT"),
                 (eagleAt.y - catLanding.y) / 32f) + 0.65f;
             var shot = Shot(0f, hold, eye, eye, eagleAt, 52f, "DOWN TO THE AVENUE", 0.05f);
-            shot.lookOn = () => eagleAt + UE.Vector3.up;
+            shot.lookOn = () => eagleAt + Vector3.up;
             shot.focusOn = shot.lookOn;
             // The camera rises with the bird at 92% of its height above the landing.
-            shot.eyeOn = () => Clear(eye + UE.Vector3.up
+            shot.eyeOn = () => Clear(eye + Vector3.up
                 * (0.92f * (eagleAt.y - catLanding.y)), eagleAt);
             _film = SwingCutscene.Play(CatFallFilm, new List<SwingCutscene.Shot> { shot },
                 new List<SwingCutscene.Cue>(), null, shot.lookOn, () => _film = null);
@@ -328,7 +327,7 @@ namespace Swing.UnityPort
 
         private void FallAsCat(float dt)
         {
-            var downward = new UE.Vector3(catLanding.x, eagleAt.y, catLanding.z);
+            var downward = new Vector3(catLanding.x, eagleAt.y, catLanding.z);
             // The bird first glides flat over the landing spot at 44 m/s, kept 12 m above the
             // deck, before it starts to drop.
             if (Vector3.Distance(downward, eagleAt) > 1f)
@@ -351,10 +350,10 @@ namespace Swing.UnityPort
                 fallingCat = SwingBigCat.Make(fallKind, null, eagleAt, YawOf(_faceN), 9310,
                     Mathf.Clamp(SwingApexGiant.CatScale, 1.5f, 12f));
                 fallingCat.Show(false);
-                eagleChange.To = fallingCat.GetComponentInChildren<UE.SkinnedMeshRenderer>(true);
+                eagleChange.To = fallingCat.GetComponentInChildren<SkinnedMeshRenderer>(true);
             }
             float origin = Mathf.MoveTowards(eagleAt.y, catLanding.y, dt * 32f);
-            var push = UE.Vector3.up * ((origin - eagleAt.y) / dt);
+            var push = Vector3.up * ((origin - eagleAt.y) / dt);
             eagleAt.y = origin;
             if (eagleChange != null)
             {
@@ -400,7 +399,7 @@ namespace Swing.UnityPort
             fallingCat = null;
         }
 
-        private UE.Vector3 StreetStartAt()
+        private Vector3 StreetStartAt()
         {
             var start = SnapToStreet(_faceFoot + _faceN * 34f);
             start.y = SwingCityBoxes.StreetSurfaceHeightAt(start.x * U, start.z * U)
@@ -413,7 +412,7 @@ namespace Swing.UnityPort
             return start;
         }
 
-        private UE.Vector3 StreetCatSpot(bool black, out float yaw)
+        private Vector3 StreetCatSpot(bool black, out float yaw)
         {
             var route = _streetSet.route;
             var roundEye = _motor != null ? _motor.transform.position : _streetL;
@@ -427,9 +426,9 @@ namespace Swing.UnityPort
                 {
                     // The first route point where a cat-sized box would be out of view is chosen.
                     // If every point is seen, the cat opens at _streetL.
-                    if (SwingJobUnseen.Seen(new UE.Bounds(route[i]
-                        + UE.Vector3.up * (0.30f * catLength),
-                        UE.Vector3.one * catLength), null)) continue;
+                    if (SwingJobUnseen.Seen(new Bounds(route[i]
+                        + Vector3.up * (0.30f * catLength),
+                        Vector3.one * catLength), null)) continue;
                     opener = route[i];
                     break;
                 }
@@ -439,7 +438,7 @@ namespace Swing.UnityPort
             return opener;
         }
 
-        private UE.Vector3 StreetRetrySpot
+        private Vector3 StreetRetrySpot
         {
             get
             {
@@ -460,7 +459,7 @@ namespace Swing.UnityPort
             }
         }
 
-        private SwingRival.TowerSet MakeStreetSet(UE.Vector3 start)
+        private SwingRival.TowerSet MakeStreetSet(Vector3 start)
         {
             var set = new SwingRival.TowerSet
             {
@@ -492,30 +491,30 @@ namespace Swing.UnityPort
         /// m cell, x=130 gives round(0.8)=1, so x=150.
         /// </summary>
         private static float AvenueX(float x)
-            => (UE.Mathf.Round(x / CellXm - 0.5f) + 0.5f) * CellXm;
+            => (Mathf.Round(x / CellXm - 0.5f) + 0.5f) * CellXm;
         private static float CrossZ(float z)
-            => (UE.Mathf.Round(z / CellZm - 0.5f) + 0.5f) * CellZm;
+            => (Mathf.Round(z / CellZm - 0.5f) + 0.5f) * CellZm;
         /// <summary>
         /// Uses the crossing at or south of z. The 0.02 bias keeps a point exactly on a centre line
         /// at that line.
         /// </summary>
         private static float CrossZSouth(float z)
-            => (UE.Mathf.Floor(z / CellZm - 0.5f + 0.02f) + 0.5f) * CellZm;
-        private static bool InAvenue(UE.Vector3 p)
-            => UE.Mathf.Abs(p.x - UE.Mathf.Round(p.x / CellXm) * CellXm)
+            => (Mathf.Floor(z / CellZm - 0.5f + 0.02f) + 0.5f) * CellZm;
+        private static bool InAvenue(Vector3 p)
+            => Mathf.Abs(p.x - Mathf.Round(p.x / CellXm) * CellXm)
                > 0.5f * SwingCityBoxes.SidewalkX / U;
-        private static bool InCross(UE.Vector3 p)
-            => UE.Mathf.Abs(p.z - UE.Mathf.Round(p.z / CellZm) * CellZm)
+        private static bool InCross(Vector3 p)
+            => Mathf.Abs(p.z - Mathf.Round(p.z / CellZm) * CellZm)
                > 0.5f * SwingCityBoxes.SidewalkZ / U;
-        private static UE.Vector3 SnapToStreet(UE.Vector3 p)
+        private static Vector3 SnapToStreet(Vector3 p)
         {
             bool avenue = InAvenue(p), cross = InCross(p);
             if (cross && !avenue) p.z = CrossZ(p.z);
             else if (avenue && !cross) p.x = AvenueX(p.x);
             else if (!avenue) // nearer seam wins
             {
-                float dz = UE.Mathf.Abs(CrossZ(p.z) - p.z);
-                float dx = UE.Mathf.Abs(AvenueX(p.x) - p.x);
+                float dz = Mathf.Abs(CrossZ(p.z) - p.z);
+                float dx = Mathf.Abs(AvenueX(p.x) - p.x);
                 if (dz <= dx) p.z = CrossZ(p.z); else p.x = AvenueX(p.x);
             }
             return p;
@@ -525,7 +524,7 @@ namespace Swing.UnityPort
             SwingSubway.Stations != null && SwingSubway.Stations.Count > 0
                 ? SwingSubway.Stations[0].x / U : 84.31953f;
 
-        private void Route(UE.Vector3 start, System.Collections.Generic.List<UE.Vector3> into)
+        private void Route(Vector3 start, System.Collections.Generic.List<Vector3> into)
         {
             into.Clear();
             var a = SnapToStreet(start);
@@ -533,21 +532,21 @@ namespace Swing.UnityPort
             float ax = LineX;
             // When the start is within 3 m of the line's avenue, the cat runs south from the
             // crossing at or below it; otherwise it joins at the nearest crossing.
-            float cz = UE.Mathf.Abs(a.x - ax) < 3f ? CrossZSouth(a.z) : CrossZ(a.z);
-            if (UE.Mathf.Abs(a.x - ax) >= 3f)
+            float cz = Mathf.Abs(a.x - ax) < 3f ? CrossZSouth(a.z) : CrossZ(a.z);
+            if (Mathf.Abs(a.x - ax) >= 3f)
             {
                 if (InAvenue(a) && !InCross(a))
                 {
                     cz = CrossZSouth(a.z);
-                    into.Add(new UE.Vector3(a.x, 0, cz));
+                    into.Add(new Vector3(a.x, 0, cz));
                 }
-                into.Add(new UE.Vector3(ax, 0, cz));
+                into.Add(new Vector3(ax, 0, cz));
             }
-            else if (UE.Mathf.Abs(a.z - cz) > 3f)
-                into.Add(new UE.Vector3(ax, 0, cz));
+            else if (Mathf.Abs(a.z - cz) > 3f)
+                into.Add(new Vector3(ax, 0, cz));
             // The last two points always lie one and two cells south along the line's avenue.
-            into.Add(new UE.Vector3(ax, 0, cz - CellZm));
-            into.Add(new UE.Vector3(ax, 0, cz - 2f * CellZm));
+            into.Add(new Vector3(ax, 0, cz - CellZm));
+            into.Add(new Vector3(ax, 0, cz - 2f * CellZm));
             for (int i = 0; i < into.Count; i++)
             {
                 var point = into[i];
@@ -563,7 +562,7 @@ namespace Swing.UnityPort
             }
         }
 
-        private static string RouteNote(System.Collections.Generic.List<UE.Vector3> r)
+        private static string RouteNote(System.Collections.Generic.List<Vector3> r)
         {
             var sb = new System.Text.StringBuilder();
             for (int i = 0; i < r.Count; i++)
@@ -575,7 +574,7 @@ namespace Swing.UnityPort
         }
 
         // Player-ring placement and face search, after the street sliver is set.
-        private void StreetPlace(SwingRival.TowerSet set, UE.Vector3 at)
+        private void StreetPlace(SwingRival.TowerSet set, Vector3 at)
         {
             at.y = SwingCityBoxes.GroundHeightAt(at.x * U, at.z * U,
                 (at.y + 2f) * U) / U;
@@ -584,12 +583,12 @@ namespace Swing.UnityPort
             bool avenue = InAvenue(at), cross = InCross(at);
             float halfAvenue = 0.5f * (SwingCityBoxes.CellX - SwingCityBoxes.SidewalkX) / U;
             float halfCross = 0.5f * (SwingCityBoxes.CellZ - SwingCityBoxes.SidewalkZ) / U;
-            if (avenue && !cross) { set.axis = UE.Vector3.forward; set.halfW = halfAvenue; }
-            else if (cross && !avenue) { set.axis = UE.Vector3.right; set.halfW = halfCross; }
+            if (avenue && !cross) { set.axis = Vector3.forward; set.halfW = halfAvenue; }
+            else if (cross && !avenue) { set.axis = Vector3.right; set.halfW = halfCross; }
             else
             {
                 var routePoints = set.route;
-                var axis = UE.Vector3.forward;
+                var axis = Vector3.forward;
                 if (routePoints.Count >= 2)
                 {
                     float best = float.MaxValue;
@@ -597,9 +596,9 @@ namespace Swing.UnityPort
                     {
                         var a = routePoints[i];
                         var b = routePoints[i + 1];
-                        var center = UE.Vector3.Lerp(a, b,
-                            UE.Mathf.Clamp01(UE.Vector3.Dot(at - a, b - a)
-                            / UE.Mathf.Max(1f, (b - a).sqrMagnitude)));
+                        var center = Vector3.Lerp(a, b,
+                            Mathf.Clamp01(Vector3.Dot(at - a, b - a)
+                            / Mathf.Max(1f, (b - a).sqrMagnitude)));
                         var d = Flat(center - at);
                         if (d < best) { best = d; axis = FlatDir(b - a); }
                     }

@@ -133,9 +133,9 @@ namespace Swing.UnityPort
                 // creases.
                 fx = fx * fx * (3 - 2 * fx); fy = fy * fy * (3 - 2 * fy);
                 // Wraps lattice indices both ways so the noise tiles at any cell count.
-                float cmp(int a, int b) => l[((b % cells) + cells) % cells * cells + ((a % cells) + cells) % cells];
-                return Mathf.Lerp(Mathf.Lerp(cmp(ix, iy), cmp(ix + 1, iy), fx),
-                                  Mathf.Lerp(cmp(ix, iy + 1), cmp(ix + 1, iy + 1), fx), fy);
+                float LatticeAt(int a, int b) => l[((b % cells) + cells) % cells * cells + ((a % cells) + cells) % cells];
+                return Mathf.Lerp(Mathf.Lerp(LatticeAt(ix, iy), LatticeAt(ix + 1, iy), fx),
+                                  Mathf.Lerp(LatticeAt(ix, iy + 1), LatticeAt(ix + 1, iy + 1), fx), fy);
             }
         }
 

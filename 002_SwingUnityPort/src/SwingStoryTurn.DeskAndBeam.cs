@@ -53,10 +53,10 @@ namespace Swing.UnityPort
             Add(lookAt, t2 - lookAt, speaker, toHim * 2.1f + rH * 0.5f, 33f, "THE MAN");
             float t3 = t2 + 2f;
             Add(t2, t3 - t2, () => hisHead, toMan * 1.9f - rM * 0.52f, 34f, "HIM");
-            cues.Add(new SwingCutscene.Cue { at = t2, note = "his face lit", act = () => KeyLight(f(hisHead + toMan * 0.9f + rH * 0.5f), f(hisHead + toMan * 0.4f + rH * 0.14f), 2.8f) });
-            cues.Add(new SwingCutscene.Cue { at = t3, note = "the man's face lit", act = () => KeyLight(f(manHead + toHim * 0.9f + rM * 0.5f), f(manHead + toHim * 0.4f + rM * 0.14f), 2.8f) });
+            cues.Add(new SwingCutscene.Cue { at = t2, note = "his face lit", act = () => KeyLight(MovedWithMan(hisHead + toMan * 0.9f + rH * 0.5f), MovedWithMan(hisHead + toMan * 0.4f + rH * 0.14f), 2.8f) });
+            cues.Add(new SwingCutscene.Cue { at = t3, note = "the man's face lit", act = () => KeyLight(MovedWithMan(manHead + toHim * 0.9f + rM * 0.5f), MovedWithMan(manHead + toHim * 0.4f + rM * 0.14f), 2.8f) });
             cues.Add(new SwingCutscene.Cue { at = t2 + 0.4f, note = "he looks down", act = () => LookDown() });
-            cues.Add(new SwingCutscene.Cue { at = t2 + 1.4f, note = "and back at him", act = () => WatchUp(f(hisHead)) });
+            cues.Add(new SwingCutscene.Cue { at = t2 + 1.4f, note = "and back at him", act = () => WatchUp(MovedWithMan(hisHead)) });
 
             float t4 = t3 + 0.45f;
             SwingJobs.FilmSay(cues, lines, t4, TurnClip, Who, TurnText, Ink, out dur);
@@ -66,14 +66,14 @@ namespace Swing.UnityPort
             cues.Add(new SwingCutscene.Cue
             {
                 at = t5, note = "the dart pistol drawn",
-                act = () => { SwingDL.Stow(); _rig.HandAccessory("pistol"); _rig.SetHandRaise(1f, 0.25f); KeyLight(f(manHead + toMan * 0.28f + rM * 0.74f + Vector3.up * 0.14f), f(manHead + toHim * 0.65f + rM * 0.08f + Vector3.up * 0.26f), 5.5f); }
+                act = () => { SwingDL.Stow(); _rig.HandAccessory("pistol"); _rig.SetHandRaise(1f, 0.25f); KeyLight(MovedWithMan(manHead + toMan * 0.28f + rM * 0.74f + Vector3.up * 0.14f), MovedWithMan(manHead + toHim * 0.65f + rM * 0.08f + Vector3.up * 0.26f), 5.5f); }
             });
             // THE HOLD: the frame held on the gun
             float t8 = t5 + 2.4f;
             Add(t5, t8 - t5, speaker, toHim * 1.65f + rH * 1.1f + Vector3.up * 0.08f, 39f, "THE GUN");
             // The shot goes off 0.08s before the cut to the dart.
             cues.Add(new SwingCutscene.Cue { at = t8 - 0.08f, note = "the shot", act = () => Fire() });
-            cues.Add(new SwingCutscene.Cue { at = t8, note = "his face lit", act = () => KeyLight(f(hisHead + Vector3.up * 0.14f + toMan * 0.95f - rH * 0.46f), f(hisHead + Vector3.up * 0.02f + toMan * 0.5f - rH * 0.16f), 3.6f) });
+            cues.Add(new SwingCutscene.Cue { at = t8, note = "his face lit", act = () => KeyLight(MovedWithMan(hisHead + Vector3.up * 0.14f + toMan * 0.95f - rH * 0.46f), MovedWithMan(hisHead + Vector3.up * 0.02f + toMan * 0.5f - rH * 0.16f), 3.6f) });
             // THE FALLING THROUGH: still and then falling, the dart seen
             float t9 = t8 + 0.04f + 0.35f + 0.35f;
             Vector3 hit = hisHead - Vector3.up * 0.12f + toMan * 0.13f;

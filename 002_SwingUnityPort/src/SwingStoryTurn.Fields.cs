@@ -144,7 +144,7 @@ namespace Swing.UnityPort
 
         // A point laid out against the man's head when the desk film was built, moved with him
         // to where his head is now.
-        Vector3 f(Vector3 p) => p + (ManHeadNow() - manHead0);
+        Vector3 MovedWithMan(Vector3 p) => p + (ManHeadNow() - manHead0);
 
         void StepWalk(Vector3 me)
         {

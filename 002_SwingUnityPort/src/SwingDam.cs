@@ -938,9 +938,9 @@ namespace Swing.UnityPort
             // the old rock, if a rebuild follows
             if (_isle != null)
                 UnityEngine.Object.Destroy(_isle.gameObject);
-            for (var _k = 0; _k < _isleMeshes.Count; _k++)
-                if (_isleMeshes[_k] != null)
-                    UnityEngine.Object.Destroy(_isleMeshes[_k]);
+            for (var i = 0; i < _isleMeshes.Count; i++)
+                if (_isleMeshes[i] != null)
+                    UnityEngine.Object.Destroy(_isleMeshes[i]);
             _isleMeshes.Clear();
             _isle = null;
             Clear();

@@ -1,4 +1,4 @@
-// SwingApexGiant.cs -- the giant bodies' air throws, car hits, megalodon ragdoll
+// SwingApexGiant.AirThrows.cs -- the giant bodies' air throws, car hits, megalodon ragdoll
 // and the giant ape's per-frame moves.
 using System;
 using System.Collections.Generic;

@@ -11,8 +11,8 @@ namespace Swing.UnityPort
         /// across a gap, the fan of rays ahead, box corners and perch poles, lamps, signs and trees.</summary>
         bool ApeFindHold(int side, Vector3 from, Vector3 ahead, float reach, bool fromGround, out ApeHoldAt best)
         {
-            ku line = default;
-            kt search = new kt();
+            FaceLine line = default;
+            HoldSearch search = new HoldSearch();
             search.owner = this;
             search.from = from;
             search.reach = reach;

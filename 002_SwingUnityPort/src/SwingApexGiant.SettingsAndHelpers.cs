@@ -560,7 +560,7 @@ namespace Swing.UnityPort
             public SkinnedMeshRenderer _smr;
         }
 
-        private sealed partial class kt
+        private sealed partial class HoldSearch
         {
             public Vector3 ahead;
             public Ray aim;
@@ -569,7 +569,7 @@ namespace Swing.UnityPort
             public ApeHoldAt b0;
             public ApeHoldAt bFar;
             public Vector3 bodyAt;
-            public SwingApexGiant evj;
+            public SwingApexGiant giant;
             public Vector3 from;
             public bool fromGround;
             public float gSw;
@@ -920,7 +920,7 @@ namespace Swing.UnityPort
             public Vector3 Hand(int i) => _p != null ? _p.HandPos(i) : Vector3.zero;
         }
 
-        private sealed partial class kt
+        private sealed partial class HoldSearch
         {
             public int side;    // which hand searches: 0 left, 1 right
         }
@@ -1621,8 +1621,8 @@ namespace Swing.UnityPort
         /// radius r, read live from where the shark is; the jaws widen as they gape.
         private SwingContact.Part MegaPart(string name, SwingContact.Edge edge, SharkBody shark, Vector3 a, Vector3 b, float r, bool jaw = false)
         {
-            var q = new mq { jaw = jaw, ewf = this, a = a, b = b, r = r, sb = shark };
-            return SwingContact.Custom(name, edge, q.ewg);
+            var q = new MegaCapsule { jaw = jaw, giant = this, a = a, b = b, r = r, sb = shark };
+            return SwingContact.Custom(name, edge, q.Capsule);
         }
 
         /// Every blow he has in the air stops counting: the contact windows of his body close.
@@ -1655,14 +1655,14 @@ namespace Swing.UnityPort
         private readonly List<Vector4> _apeRects = new List<Vector4>();
         private readonly List<float> _apeTops = new List<float>();
 
-        private sealed partial class kt
+        private sealed partial class HoldSearch
         {
-            public SwingApexGiant owner { get => evj; set => evj = value; }
+            public SwingApexGiant owner { get => giant; set => giant = value; }
             public long t0;
-            public void Consider(Vector3 at, Vector3 n, ApeHoldKind kind, int id) => evl(at, n, kind, id);
-            public bool FaceAt(float t, out RaycastHit hit, ref ku line) => evm(t, out hit, ref line);
+            public void Consider(Vector3 at, Vector3 n, ApeHoldKind kind, int id) => Weigh(at, n, kind, id);
+            public bool FaceAt(float t, out RaycastHit hit, ref FaceLine line) => ProbeFace(t, out hit, ref line);
             /// <summary>The search has spent its 4 ms.</summary>
-            public bool Over() => evj.ApeSearchOver(t0);
+            public bool Over() => giant.ApeSearchOver(t0);
         }
 
         /// <summary>The gore body built for body b (null when none is made for it).</summary>

@@ -7,9 +7,9 @@ namespace Swing.UnityPort
     {
         private enum CatMv { None, Swipe, Pin, Bite, Pounce, Jump, Land, Pivot, Roar }
 
-        private sealed partial class kt
+        private sealed partial class HoldSearch
         {
-            internal void evl(Vector3 at, Vector3 n, ApeHoldKind kind, int id)
+            internal void Weigh(Vector3 at, Vector3 n, ApeHoldKind kind, int id)
 
             {
             Vector3 a = at - from;
@@ -17,12 +17,12 @@ namespace Swing.UnityPort
             // Laid mode rejects holds farther than ApeLineMost hangs from a point a quarter of
             // ApeS above the body, or less than 0.08 hang above it; otherwise holds past reach
             // (unless across), under 5 cm away, or below minY are skipped.
-            if (evj._apeLaidK ? Vector3.Distance(at, bodyAt + Vector3.up * (0.25f * evj.ApeS)) > ApeLineMost * hang || at.y < bodyAt.y + 0.08f * hang
-                : (!evj._apeAcrossK && len > reach || len < 0.05f || at.y < minY))
+            if (giant._apeLaidK ? Vector3.Distance(at, bodyAt + Vector3.up * (0.25f * giant.ApeS)) > ApeLineMost * hang || at.y < bodyAt.y + 0.08f * hang
+                : (!giant._apeAcrossK && len > reach || len < 0.05f || at.y < minY))
                 return;
             // A hold must bear at least 1.6 times the body mass, so weak props never win on score
             // alone.
-            if (ApeHoldTakes(kind) < 1.6f * evj.ApeKg)
+            if (ApeHoldTakes(kind) < 1.6f * giant.ApeKg)
                 return;
             Vector3 down = FlatV(a);
             float dh = down.magnitude;
@@ -48,11 +48,11 @@ namespace Swing.UnityPort
             {
                 // Rope length is measured to the stand-off point off the surface, not to the
                 // contact itself.
-                Vector3 ahd = at + n * evj.ApeStandOff - bodyAt;
+                Vector3 ahd = at + n * giant.ApeStandOff - bodyAt;
                 float ahl = ahd.magnitude;
-                if (ApeHoldTalk && evj._apeAcrossK)
-                    evj._apeTalkFace += $" [across {Vector3.Dot(at - bodyAt, ahead):0.0} m ahead {at.y - bodyAt.y:0.0} up: line {ahl / hang:0.00}]";
-                if (ahl > (evj._apeAcrossK ? 1.6f : ApeLineMost) * hang)
+                if (ApeHoldTalk && giant._apeAcrossK)
+                    giant._apeTalkFace += $" [across {Vector3.Dot(at - bodyAt, ahead):0.0} m ahead {at.y - bodyAt.y:0.0} up: line {ahl / hang:0.00}]";
+                if (ahl > (giant._apeAcrossK ? 1.6f : ApeLineMost) * hang)
                     return;
                 // Holds past ApeFarMost are kept only as a separate far candidate, never as the
                 // main pick.
@@ -66,17 +66,17 @@ namespace Swing.UnityPort
                 float tc = SwingCityBoxes.StreetSurfaceHeightAt(at.x * 6.76f, at.z * 6.76f) / 6.76f;
                 // Usable drop is clamped to 0.3 to 1 hang, keeping the energy terms finite for
                 // holds at street level.
-                float below = Mathf.Clamp(at.y - tc - evj.ApeClear, 0.3f * hang, hang);
-                float lower = Mathf.Clamp((0.95f * hang - (at.y - tc - evj.ApeClear)) / (0.6f * hang), 0f, PlungePullG);
+                float below = Mathf.Clamp(at.y - tc - giant.ApeClear, 0.3f * hang, hang);
+                float lower = Mathf.Clamp((0.95f * hang - (at.y - tc - giant.ApeClear)) / (0.6f * hang), 0f, PlungePullG);
                 // The clearance ray ends below the stand-off point by part of the rope drop, so an
                 // obstacle in the swing arc counts, not just one on the straight line.
-                bool occ = Physics.Linecast(bodyAt + Vector3.up * (0.1f * evj.ApeS), at + n * evj.ApeStandOff - Vector3.up * (SpinCatch * Mathf.Min(ahl, below)), mask, QueryTriggerInteraction.Ignore);
+                bool occ = Physics.Linecast(bodyAt + Vector3.up * (0.1f * giant.ApeS), at + n * giant.ApeStandOff - Vector3.up * (SpinCatch * Mathf.Min(ahl, below)), mask, QueryTriggerInteraction.Ignore);
                 // A blocked far hold is dropped; a blocked near one is only penalised below.
                 if (occ && beyond)
                     return;
                 // KE is the energy cap from ApeSwingCap, then clamped to what a pendulum of the
                 // usable drop gains over ApeArcMost degrees.
-                float KE = 0.5f * evj.ApeSwingCap * evj.ApeSwingCap;
+                float KE = 0.5f * giant.ApeSwingCap * giant.ApeSwingCap;
                 // LE is the energy kept after the rope takes up the radial speed, plus the height
                 // lost falling to the rope's low point.
                 float LE = 0.5f * vm * vm * (1f - spd * spd) + gSw * (bodyAt.y - (at.y - Mathf.Min(ahl, below)));
@@ -93,20 +93,20 @@ namespace Swing.UnityPort
                 float vp = vm > 2f ? Mathf.Asin(Mathf.Clamp(vel.y / vm, -1f, 1f)) * Mathf.Rad2Deg : 0f;
                 // Preferred launch angle is 50 degrees, lowered while falling and floored at -15.
                 float flare = Mathf.Clamp(50f + Mathf.Min(0f, vp), -15f, 50f);
-                float aim = evj._apeLaidK ? 1f : 1f - Mathf.Clamp01(Mathf.Abs(pull - flare) / 50f);
+                float aim = giant._apeLaidK ? 1f : 1f - Mathf.Clamp01(Mathf.Abs(pull - flare) / 50f);
                 float room = kind == ApeHoldKind.Face || kind == ApeHoldKind.Ledge ? Mathf.Max(0f, -Vector3.Dot(n, ahead) - 0.35f) : 0f;
                 float line = ahl > 1e-3f ? Mathf.Acos(Mathf.Clamp(ahd.y / ahl, -1f, 1f)) * Mathf.Rad2Deg : 0f;
                 // Ideal rope angle from vertical is 80 degrees when laid, 72 when fast (over 6),
                 // else 45; MegaLine sets the falloff width.
-                float mega = 1f - Mathf.Clamp01(Mathf.Abs(line - (evj._apeLaidK ? 80f : vm > 6f ? 72f : 45f)) / MegaLine);
-                if (evj._apeLaidK && vm <= 6f)
+                float mega = 1f - Mathf.Clamp01(Mathf.Abs(line - (giant._apeLaidK ? 80f : vm > 6f ? 72f : 45f)) / MegaLine);
+                if (giant._apeLaidK && vm <= 6f)
                     bonus += 0.25f;
                 float strideAt = 0f;
                 // Stride scoring runs only on a stride gap wider than 9 and not while crossing.
-                if (evj._apeStrideOn && evj._apeStrideGap > 9f && !evj._apeAcrossK)
+                if (giant._apeStrideOn && giant._apeStrideGap > 9f && !giant._apeAcrossK)
                 {
-                    float hAlong = Vector3.Dot(at - bodyAt, evj._apeStrideAlong);
-                    float gap = evj._apeStrideEnd - Vector3.Dot(bodyAt - evj._apeStrideFrom, evj._apeStrideAlong);
+                    float hAlong = Vector3.Dot(at - bodyAt, giant._apeStrideAlong);
+                    float gap = giant._apeStrideEnd - Vector3.Dot(bodyAt - giant._apeStrideFrom, giant._apeStrideAlong);
                     float KE2 = Mathf.Min(LE + 0.2f * KE, KE);
                     // cn is the cosine of the swing angle the capped energy reaches on the usable
                     // drop; along2 adds the resulting horizontal reach to the hold's position
@@ -116,7 +116,7 @@ namespace Swing.UnityPort
                     float have = gap - along2;
                     // Holds well past the gap end, too close to it, or reaching beyond the far
                     // side get no stride term.
-                    if (!(hAlong > gap + 1f) && !(gap - hAlong < 0.12f * hang) && !(along2 >= gap + evj._apeStrideGap - Oswald * hang))
+                    if (!(hAlong > gap + 1f) && !(gap - hAlong < 0.12f * hang) && !(along2 >= gap + giant._apeStrideGap - Oswald * hang))
                     {
                         // Landing short of 0.6 hang before the gap costs up to 0.9; landing in the
                         // Oswald to ApeFlipFor band earns 0.3.
@@ -127,21 +127,21 @@ namespace Swing.UnityPort
                     }
                 }
                 sc = ct + SpinCatch * fwd * (dh / reach) + 0.35f * aim + 0.25f * side + bonus + 0.2f * mega + 0.6f * stretch
-                   - lower + strideAt - 0.6f * depth - short_ - RoomHeadroom * room + (evj._apeAcrossK ? 1f : 0f) - (occ ? RoomHeadroom : 0f);
+                   - lower + strideAt - 0.6f * depth - short_ - RoomHeadroom * room + (giant._apeAcrossK ? 1f : 0f) - (occ ? RoomHeadroom : 0f);
                 if (ApeHoldTalk)
-                    capped = $"{kind}{(evj._apeAcrossK ? " across" : evj._apeLaidK ? " laid" : "")} {Vector3.Dot(at - bodyAt, ahead):0.0} m ahead {at.y - bodyAt.y:0.0} up, line {ahl / hang:0.00} hang {line:0} deg, lineUse {below:0.0}, eHold {LE:0} of {KE:0} | aim {ct:0.00} ahead {SpinCatch * fwd * (dh / reach):0.00} elev {0.35f * aim:0.00} side {0.25f * side:0.00} bonus {bonus:0.00} phi {0.2f * mega:0.00} arc {0.6f * stretch:0.00} short {-lower:0.00} stride {strideAt:0.00} (end {(evj._apeStrideOn ? evj._apeStrideEnd - Vector3.Dot(bodyAt - evj._apeStrideFrom, evj._apeStrideAlong) : -1f):0} gap {(evj._apeStrideOn ? evj._apeStrideGap : -1f):0}) radial {-0.6f * depth:0.00} len {-short_:0.00} back {-1.5f * room:0.00} = {sc:0.00}";
+                    capped = $"{kind}{(giant._apeAcrossK ? " across" : giant._apeLaidK ? " laid" : "")} {Vector3.Dot(at - bodyAt, ahead):0.0} m ahead {at.y - bodyAt.y:0.0} up, line {ahl / hang:0.00} hang {line:0} deg, lineUse {below:0.0}, eHold {LE:0} of {KE:0} | aim {ct:0.00} ahead {SpinCatch * fwd * (dh / reach):0.00} elev {0.35f * aim:0.00} side {0.25f * side:0.00} bonus {bonus:0.00} phi {0.2f * mega:0.00} arc {0.6f * stretch:0.00} short {-lower:0.00} stride {strideAt:0.00} (end {(giant._apeStrideOn ? giant._apeStrideEnd - Vector3.Dot(bodyAt - giant._apeStrideFrom, giant._apeStrideAlong) : -1f):0} gap {(giant._apeStrideOn ? giant._apeStrideGap : -1f):0}) radial {-0.6f * depth:0.00} len {-short_:0.00} back {-1.5f * room:0.00} = {sc:0.00}";
             }
             if (beyond)
             {
                 // Far candidates compete only among themselves and always return before the near
                 // comparison.
-                if (sc > bFar.score) { bFar.at = at; bFar.n = n; bFar.kind = kind; bFar.id = id; bFar.score = sc; bFar.across = true; anyFar = true; if (ApeHoldTalk) evj._apeTalkFar = capped; }
+                if (sc > bFar.score) { bFar.at = at; bFar.n = n; bFar.kind = kind; bFar.id = id; bFar.score = sc; bFar.across = true; anyFar = true; if (ApeHoldTalk) giant._apeTalkFar = capped; }
                 return;
             }
-            if (sc > b0.score) { b0.at = at; b0.n = n; b0.kind = kind; b0.id = id; b0.score = sc; b0.across = evj._apeAcrossK; any = true; if (ApeHoldTalk) evj._apeTalk = capped; }
+            if (sc > b0.score) { b0.at = at; b0.n = n; b0.kind = kind; b0.id = id; b0.score = sc; b0.across = giant._apeAcrossK; any = true; if (ApeHoldTalk) giant._apeTalk = capped; }
             }
 
-            internal bool evm(float t, out RaycastHit ft, ref SwingApexGiant.ku a)
+            internal bool ProbeFace(float t, out RaycastHit ft, ref SwingApexGiant.FaceLine a)
             {
                  // Probes the face from 4 m out along its normal and accepts only steep hits; when
                  // lowY is under -2 a second probe is taken that far down.
@@ -150,21 +150,21 @@ namespace Swing.UnityPort
             }
         }
 
-        private sealed class mi
+        private sealed class HeadJawsPart
         {
-            public SwingApexGiant evy;
+            public SwingApexGiant giant;
             public Body b;
             public SwingGoreBody g;
             public int head;
             public float k;
 
-            internal bool evz(out Vector3 a, out Vector3 m, out float r)
+            internal bool Capsule(out Vector3 a, out Vector3 m, out float r)
             {
                 a = m = Vector3.zero;
                 r = 0f;
                 // Fails once the body has been swapped, the gore body is gone, or no head node is
                 // set.
-                if (!object.ReferenceEquals(evy._body, b) || g.Gone || head < 0)
+                if (!object.ReferenceEquals(giant._body, b) || g.Gone || head < 0)
                     return false;
                 a = g.Nodes[head];
                 m = b.Jaws;
@@ -177,26 +177,26 @@ namespace Swing.UnityPort
             }
         }
 
-        private sealed class mq
+        private sealed class MegaCapsule
         {
             public bool jaw;
-            public SwingApexGiant ewf;
+            public SwingApexGiant giant;
             public Vector3 a, b;
             public float r;
             public SharkBody sb;
 
-            internal bool ewg(out Vector3 pa, out Vector3 pb, out float pr)
+            internal bool Capsule(out Vector3 pa, out Vector3 pb, out float pr)
             {
                 // Jaw gape reaches full at 60 degrees; it drops the far end 0.35 and widens the
                 // radius 0.22, thrust pushes it 0.3 forward.
-                float gape = jaw ? Mathf.Clamp01(ewf._mgJaw / 60f) : 0f;
-                float thrust = jaw ? Mathf.Clamp01(ewf._mgOut) : 0f;
-                pa = ewf.MegaAt(a);
-                pb = ewf.MegaAt(b + new Vector3(0f, -0.35f * gape, 0.3f * thrust));
+                float gape = jaw ? Mathf.Clamp01(giant._mgJaw / 60f) : 0f;
+                float thrust = jaw ? Mathf.Clamp01(giant._mgOut) : 0f;
+                pa = giant.MegaAt(a);
+                pb = giant.MegaAt(b + new Vector3(0f, -0.35f * gape, 0.3f * thrust));
                 pr = (r + 0.22f * gape) * MegaScale;
                 // Returns false when the live body is not this shark body, yet still fills the
                 // outputs.
-                return object.ReferenceEquals(ewf._body, sb);
+                return object.ReferenceEquals(giant._body, sb);
             }
         }
 
@@ -213,7 +213,7 @@ namespace Swing.UnityPort
             public float kW, cW;
         }
 
-        private struct ku { public Vector3 lineP, along, fn; public float lowY; }
+        private struct FaceLine { public Vector3 lineP, along, fn; public float lowY; }
 
         private enum ApeHoldKind { Face, Ledge, Corner, Lamp, Sign, Tree, Mast, Smooth, Clew, Forearm, Pole }
 

@@ -1022,12 +1022,12 @@ namespace Swing.UnityPort
             w = 0f;
             step = 0f;
 
-            if (!fore) cil(_wSit, A.B(0.15f * side, 0f, 0.10f), new Vector3(0f, 0.06f, -1f), 0f, 0.6f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+            if (!fore) AddPose(_wSit, A.B(0.15f * side, 0f, 0.10f), new Vector3(0f, 0.06f, -1f), 0f, 0.6f, ref paw, ref mDir, ref pitch, ref outward, ref w);
             float floor = _wLie + _wEat;
-            if (fore) cil(floor, A.B(0.12f * side, 0f, 0.8f), new Vector3(0f, 0.12f, -1f), 0f, 0.35f, ref paw, ref mDir, ref pitch, ref outward, ref w);
-            else cil(floor, A.B(0.20f * side + 0.07f * _lieSide * _lieFlop, 0f, -0.30f), new Vector3(0f, 0.08f, -1f), 0f, 0.7f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+            if (fore) AddPose(floor, A.B(0.12f * side, 0f, 0.8f), new Vector3(0f, 0.12f, -1f), 0f, 0.35f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+            else AddPose(floor, A.B(0.20f * side + 0.07f * _lieSide * _lieFlop, 0f, -0.30f), new Vector3(0f, 0.08f, -1f), 0f, 0.7f, ref paw, ref mDir, ref pitch, ref outward, ref w);
             // Coil pose fades as the gait clock runs.
-            if (!fore && _wCoil > 1e-4f) cil(_wCoil * (1f - _gw), A.B(0.13f * side, 0f, -0.34f), new Vector3(0f, 0.45f, 1f), 28f, 0.25f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+            if (!fore && _wCoil > 1e-4f) AddPose(_wCoil * (1f - _gw), A.B(0.13f * side, 0f, -0.34f), new Vector3(0f, 0.45f, 1f), 28f, 0.25f, ref paw, ref mDir, ref pitch, ref outward, ref w);
             step = w;
 
             Leg l = _legs[leg];
@@ -1060,7 +1060,7 @@ namespace Swing.UnityPort
                     float k = (_deadT - 1.30f) / 1.6f;
                     p.z += Mathf.Sin(k * Mathf.PI * 4f) * 0.07f * _s * (1f - k) * Smooth(k / 0.1f);
                 }
-                cil(_wSide, p, new Vector3(0f, 1f, -0.35f), 20f, 0f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+                AddPose(_wSide, p, new Vector3(0f, 1f, -0.35f), 20f, 0f, ref paw, ref mDir, ref pitch, ref outward, ref w);
             }
             else l.sideSet = false;
 
@@ -1092,7 +1092,7 @@ namespace Swing.UnityPort
                 }
                 // Air paws follow the chest's vertical offset so they ride with the body arc.
                 p.y += (_S.y - A.S0.y * _s) / _s;
-                cil(_wAir, p, m, q, 0f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+                AddPose(_wAir, p, m, q, 0f, ref paw, ref mDir, ref pitch, ref outward, ref w);
             }
 
             if (_wCling > 1e-4f)
@@ -1122,7 +1122,7 @@ namespace Swing.UnityPort
                 Vector3 m = fore ? new Vector3(0.15f * side, 1f, -0.25f) : new Vector3(0.10f * side, 0.80f, 0.70f);
                 float fold = s >= 0.6f ? Mathf.Sin(Mathf.PI * (s - 0.6f) / 0.4f) * Mathf.Max(go, 0.35f) : 0f;
                 _clFold[leg] = dt > 0f ? Mathf.SmoothDamp(_clFold[leg], fold, ref _clFoldV[leg], 0.05f * Mathf.Sqrt(Mathf.Max(1f, _s)), float.PositiveInfinity, dt) : fold; fold = _clFold[leg];
-                cil(_wCling, lim, m, (fore ? 8f : 25f) + (fore ? 46f : 24f) * fold, 0.35f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+                AddPose(_wCling, lim, m, (fore ? 8f : 25f) + (fore ? 46f : 24f) * fold, 0.35f, ref paw, ref mDir, ref pitch, ref outward, ref w);
             }
 
             if (fore && pinT >= 0f && !dead && bound == 0 && PinBeats(out float a, out float up, out float pk, out float fb))
@@ -1134,7 +1134,7 @@ namespace Swing.UnityPort
                     fromP.y += (_S.y - A.S0.y * _s) / _s;
                     Vector3 p = Vector3.Lerp(fromP, A.B(0.09f * side, 0f, 1.06f), up);
                     Vector3 m = Vector3.Lerp(new Vector3(0f, 0.25f, -1f), new Vector3(0f, 1f, 0.15f), up);
-                    cil(k, p, m, Mathf.Lerp(-30f, Mathf.Lerp(-12f, 0f, pk), up), 0.2f, ref paw, ref mDir, ref pitch, ref outward, ref w);
+                    AddPose(k, p, m, Mathf.Lerp(-30f, Mathf.Lerp(-12f, 0f, pk), up), 0.2f, ref paw, ref mDir, ref pitch, ref outward, ref w);
                 }
             }
 
@@ -1162,7 +1162,7 @@ namespace Swing.UnityPort
                     Vector3 d1 = new Vector3(0f, 0.35f, -1f);
                     Vector3 d2 = new Vector3(0f, 1f, -0.25f);
                     Vector3 q = Vector3.Lerp(Vector3.Lerp(d0, d1, hk), d2, fk);
-                    cil(k, p, q, Mathf.Lerp(Mathf.Lerp(70f, -25f, hk), 0f, fk), 0.10f,
+                    AddPose(k, p, q, Mathf.Lerp(Mathf.Lerp(70f, -25f, hk), 0f, fk), 0.10f,
                         ref paw, ref mDir, ref pitch, ref outward, ref w);
                 }
             }
@@ -1186,7 +1186,7 @@ namespace Swing.UnityPort
         /// Accumulates a weighted pose; PoseLeg divides by the total weight at the end, so
         /// contributions average rather than add.
         /// </summary>
-        internal static void cil(float wt, Vector3 p, Vector3 m, float pt, float o, ref Vector3 pa, ref Vector3 ma, ref float pi, ref float ou, ref float ww)
+        internal static void AddPose(float wt, Vector3 p, Vector3 m, float pt, float o, ref Vector3 pa, ref Vector3 ma, ref float pi, ref float ou, ref float ww)
         {
             if (wt <= 1e-4f) return;
             pa += p * wt;

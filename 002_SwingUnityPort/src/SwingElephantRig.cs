@@ -2461,36 +2461,36 @@ namespace Swing.UnityPort
                 a.lieC1 = .8f - (1 - a.kz) * .67f; a.lieP1 = .74f - (1 - a.kz) * .35f;
                 // The calf's longer legs raise the body by the extra length.
                 a.dy = calf ? (a.legK - 1f) * 1.1f * s : 0f;
-                a.P = kt(0f, 1.86f, -.95f);
-                a.Sp = kt(0f, 1.92f, -.05f);
-                a.C = kt(0f, 1.95f, .72f);
-                a.N = kt(0f, 2.00f, 1.10f);
-                a.Hd = kt(0f, calf ? 1.98f : 2.06f, calf ? 1.30f : 1.38f);
-                a.J = kx(0f, 1.78f, 1.46f);
-                a.ScT = kt(.36f, 2.40f, .62f);
-                a.G = kt(.42f, 1.76f, .86f);
-                a.El = kw(.42f, 1.08f, .72f);
-                a.Wr = kw(.42f, .44f, .80f);
+                a.P = OnTorso(0f, 1.86f, -.95f);
+                a.Sp = OnTorso(0f, 1.92f, -.05f);
+                a.C = OnTorso(0f, 1.95f, .72f);
+                a.N = OnTorso(0f, 2.00f, 1.10f);
+                a.Hd = OnTorso(0f, calf ? 1.98f : 2.06f, calf ? 1.30f : 1.38f);
+                a.J = OnHead(0f, 1.78f, 1.46f);
+                a.ScT = OnTorso(.36f, 2.40f, .62f);
+                a.G = OnTorso(.42f, 1.76f, .86f);
+                a.El = OnLeg(.42f, 1.08f, .72f);
+                a.Wr = OnLeg(.42f, .44f, .80f);
                 a.SoleF = new Vector3(.42f * s, 0f, .82f * s);
-                a.Hp = kt(.40f, 1.72f, -.95f);
-                a.Kn = kw(.42f, .98f, -.80f);
-                a.Ak = kw(.42f, .36f, -.92f);
+                a.Hp = OnTorso(.40f, 1.72f, -.95f);
+                a.Kn = OnLeg(.42f, .98f, -.80f);
+                a.Ak = OnLeg(.42f, .36f, -.92f);
                 a.SoleH = new Vector3(.42f * s, 0f, -.86f * s);
                 a.footRF = .258f * s;
                 a.footRHx = .222f * s;
                 a.footRHz = .285f * s;
-                a.Ear = kx(.43f, 2.08f, 1.42f);
+                a.Ear = OnHead(.43f, 2.08f, 1.42f);
                 a.earBack = 1.0f * a.hk * a.earK;
                 a.earUp = 0.36f * a.hk * a.earK;
                 a.earDown = .86f * a.hk * a.earK;
-                a.Eye = kx(.395f, 1.985f, 1.8f);
-                a.TrunkR = kx(0f, 1.74f, 1.97f);
+                a.Eye = OnHead(.395f, 1.985f, 1.8f);
+                a.TrunkR = OnHead(0f, 1.74f, 1.97f);
                 a.trunkLen = (calf ? .66f * a.hk / s : 1f) * 1.95f * s;
                 a.trunkRad = .20f * a.hk;
                 a.TrunkDir0 = new Vector3(0f, -.62f, .785f).normalized;
-                a.Tusk = kx(.15f, 1.53f, 1.86f);
+                a.Tusk = OnHead(.15f, 1.53f, 1.86f);
                 a.tuskLen = calf ? 0f : .62f * a.tuskK;
-                a.TailR = kt(0f, 2.00f, -1.40f);
+                a.TailR = OnTorso(0f, 2.00f, -1.40f);
                 a.tailLen = 1.05f * s * (calf ? .95f : 1f);
                 a.Hum = Vector3.Distance(a.G, a.El);
                 a.Rad = Vector3.Distance(a.El, a.Wr);
@@ -2510,9 +2510,9 @@ namespace Swing.UnityPort
                 a.NeckAt = new[] { 0f, .5f, 1f };
                 return a;
 
-                Vector3 kt(float x, float y, float z) { return a.Torso(x, y, z); }
-                Vector3 kw(float x, float y, float z) { return new Vector3(x * s, y * s * a.legK, z * s); }
-                Vector3 kx(float x, float y, float z) { return a.Hd + new Vector3(x, y - 2.06f, z - 1.38f) * a.hk; }
+                Vector3 OnTorso(float x, float y, float z) { return a.Torso(x, y, z); }
+                Vector3 OnLeg(float x, float y, float z) { return new Vector3(x * s, y * s * a.legK, z * s); }
+                Vector3 OnHead(float x, float y, float z) { return a.Hd + new Vector3(x, y - 2.06f, z - 1.38f) * a.hk; }
             }
 
             public void TrunkRest(Vector3[] dirs, out float seg)

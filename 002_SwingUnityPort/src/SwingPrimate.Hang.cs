@@ -157,10 +157,10 @@ namespace Swing.UnityPort
         for (int i = 2; i < 4; i++)
         {
             Limb G = _L[i];
-            Vector3 ablt = _Hp[G.side];
+            Vector3 hip = _Hp[G.side];
             // Legs are drawn back by up to an extra 0.12 when ω opposes the push direction.
             float back = 0.18f + 0.12f * Mathf.Clamp01(-_om * sgn);
-            G.wAt = ablt - ax * ((a.thigh + a.shin) * 0.78f * size)
+            G.wAt = hip - ax * ((a.thigh + a.shin) * 0.78f * size)
                          + outw * (back * size) - bd * (_om * 0.035f * size);
             G.wDir = (outw * 0.6f - ax * 0.8f).normalized;
             G.wN = (outw * BoundStance + ax * BoundStance

@@ -45,10 +45,10 @@ namespace Swing.UnityPort {
             Vector3 footR = new Vector3(0.024f * k - s.hip.x, -0.1f * k - s.hip.y, 0.012f * k - s.hip.z);
             // The left foot mirrors only x, matching the mirrored left hip.
             Vector3 footL = new Vector3(-footR.x, footR.y, footR.z);
-            SwingGoreBody god = new SwingGoreBody(PlanOf(b.sp), ground, "a gull", -1f) { coat = Plumage(s) };
+            SwingGoreBody gore = new SwingGoreBody(PlanOf(b.sp), ground, "a gull", -1f) { coat = Plumage(s) };
             // The node order here must match the plan from PlanOf and the index pairs given to
             // Drive below; index 4 is the tail and FarTarget is the right foot.
-            god.ReadNodes = delegate (Vector3[] n) {
+            gore.ReadNodes = delegate (Vector3[] n) {
                 n[0] = body.TransformPoint(jBody);
                 n[1] = body.TransformPoint(jBreast);
                 n[4] = body.TransformPoint(jTail);
@@ -65,29 +65,29 @@ namespace Swing.UnityPort {
             };
             // Each Drive pairs a piece with a root node and an aim node; only the body is flagged
             // true, and both legs hang from node 0, the body.
-            god.Drive(body, 0, 1, true);
-            god.Drive(head, 2, 3, false);
-            god.Drive(armL, 5, 6, false);
-            god.Drive(handL, 6, 7, false);
-            god.Drive(armR, 8, 9, false);
-            god.Drive(handR, 9, 10, false);
-            god.Drive(legL, 0, 11, false);
-            god.Drive(legR, 0, FarTarget, false);
-            god.WaterAt = SwingPigeons.Fallen.WaterFor(ground.position);
+            gore.Drive(body, 0, 1, true);
+            gore.Drive(head, 2, 3, false);
+            gore.Drive(armL, 5, 6, false);
+            gore.Drive(handL, 6, 7, false);
+            gore.Drive(armR, 8, 9, false);
+            gore.Drive(handR, 9, 10, false);
+            gore.Drive(legL, 0, 11, false);
+            gore.Drive(legR, 0, FarTarget, false);
+            gore.WaterAt = SwingPigeons.Fallen.WaterFor(ground.position);
             SwingPigeons.Fallen.Body back = new SwingPigeons.Fallen.Body {
                 go = host,
-                body = god,
+                body = gore,
                 made = Time.time,
                 kind = b.sp
             };
             // When the body is gone it removes itself from the fallen list through the same record
             // returned to the caller.
-            god.OnGone = delegate {
+            gore.OnGone = delegate {
                 _fallen.Gone(back);
             };
             // Going from limp to not limp means the gull recovered, so it flies off to rejoin a
             // flock.
-            god.OnLimp = delegate (SwingGoreBody x, bool limp) {
+            gore.OnLimp = delegate (SwingGoreBody x, bool limp) {
                 if (!limp) {
                     Rejoin(back);
                 }
@@ -121,12 +121,12 @@ namespace Swing.UnityPort {
         /// no flock can take it.
         /// </summary>
         private void Rejoin(SwingPigeons.Fallen.Body c) {
-            SwingGoreBody god = c.body;
+            SwingGoreBody gore = c.body;
             // A body that has died or been removed must not come back.
-            if (god == null || god.Dead || god.Gone) {
+            if (gore == null || gore.Dead || gore.Gone) {
                 return;
             }
-            Vector3 at = god.RootNow;
+            Vector3 at = gore.RootNow;
             Flock to = null;
             // Only flocks within 150 units are considered; distances are compared squared, so the
             // limit is 22500.
@@ -146,7 +146,7 @@ namespace Swing.UnityPort {
             // With no flock in range, or the motor or species not ready, the recovery is undone
             // and the body drops as a carcass again.
             if (to == null || _motor == null || _sp == null) {
-                god.Carcass(Vector3.zero, god.LastHitByHim);
+                gore.Carcass(Vector3.zero, gore.LastHitByHim);
                 return;
             }
             Bird b = MakeBird(c.kind, to.shadows);
@@ -158,7 +158,7 @@ namespace Swing.UnityPort {
             // meaningless, so it falls back to world forward.
             away = away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward;
             b.pos = at;
-            b.yaw = god.FacingNow;
+            b.yaw = gore.FacingNow;
             b.airborne = true;
             b.landed = false;
             b.fold = 0f;

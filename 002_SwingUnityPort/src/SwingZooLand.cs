@@ -525,7 +525,7 @@ namespace Swing.UnityPort
 
         // -- The zoo in the scene --
 
-        struct bus { public Vector2[] poly; public int n; public List<Vector2> raw; }
+        struct Polygon { public Vector2[] poly; public int n; public List<Vector2> raw; }
 
         public static Transform Root => _root;
         static Transform _root;

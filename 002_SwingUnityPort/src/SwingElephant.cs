@@ -829,7 +829,7 @@ namespace Swing.UnityPort
         static bool _callsSaid;
 
         // The plan's joint indices.
-        static class Jq
+        static class Joints
         {
             public const int Pelvis=0, Loin=1, Chest=2, Neck=3, Head=4;
             public const int ShL=5, ShR=9, HipL=13, HipR=17;
@@ -916,9 +916,9 @@ namespace Swing.UnityPort
         void ReadJoints(Vector3[] n)
         {
             var bb = _body.bones;
-            n[Jq.Pelvis] = bb[1].position; n[Jq.Loin] = bb[2].position; n[Jq.Chest] = bb[3].position;
-            n[Jq.Neck]   = bb[4].position;
-            n[Jq.Head]   = bb[5].TransformPoint(new Vector3(0f, 0.02f, 0.22f) * _a.hk);
+            n[Joints.Pelvis] = bb[1].position; n[Joints.Loin] = bb[2].position; n[Joints.Chest] = bb[3].position;
+            n[Joints.Neck]   = bb[4].position;
+            n[Joints.Head]   = bb[5].TransformPoint(new Vector3(0f, 0.02f, 0.22f) * _a.hk);
             for (int j = 0; j < 2; j++)
             {
                 int hip = j == 0 ? 5 : 9, heel = j == 0 ? 22 : 26;
@@ -930,11 +930,11 @@ namespace Swing.UnityPort
                 for (int i = 0; i < 3; i++) n[lid + i] = bb[geb + i].position;
                 n[lid + 3] = bb[geb + 2].position + bb[geb + 2].forward * (_a.FootH * _s);
             }
-            n[Jq.Tail0] = bb[35].position; n[Jq.Tail1] = bb[37].position;
-            Transform tail = bb[38]; n[Jq.Tail2] = tail.position + tail.forward * (_a.tailLen * _s * 0.25f);
-            n[Jq.K0] = bb[13].position; n[Jq.K1] = bb[15].position; n[Jq.K2] = bb[17].position;
+            n[Joints.Tail0] = bb[35].position; n[Joints.Tail1] = bb[37].position;
+            Transform tail = bb[38]; n[Joints.Tail2] = tail.position + tail.forward * (_a.tailLen * _s * 0.25f);
+            n[Joints.K0] = bb[13].position; n[Joints.K1] = bb[15].position; n[Joints.K2] = bb[17].position;
             // The trunk tip comes from the rig while there is one, and from bone 18 otherwise.
-            n[Jq.K3] = _rig != null ? _rig.TrunkTip : bb[18].position;
+            n[Joints.K3] = _rig != null ? _rig.TrunkTip : bb[18].position;
         }
 
         /// <summary>

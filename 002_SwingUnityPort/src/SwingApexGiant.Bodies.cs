@@ -583,7 +583,7 @@ namespace Swing.UnityPort
                 // normal, and the cast reaches farther, 3 instead of 1.4.
                 var holding = Time.time - lastClimbAt < SpinCatch && lastN.sqrMagnitude > 0.5f;
                 var toward = holding
-                    ? (Vector3)(-lastN)
+                    ? -lastN
                     : Quaternion.Euler(0, yaw, 0) * Vector3.forward;
                 if (!Physics.Raycast(chest + Vector3.up * 0.2f, toward,
                                      out var h, holding ? 3f : 1.4f, mask,

@@ -346,8 +346,8 @@ namespace Swing.UnityPort {
             // Spine bones 1 to 5 are copied from the solved spine chain. Index 0 is the hip, which
             // was already written.
             for (int si = 1; si < 6; si++) {
-                this.pos[(int)SwingBeastRig.SpineBones[si]] = this._spine.pos[si];
-                this.rot[(int)SwingBeastRig.SpineBones[si]] = this._spine.rot[si];
+                this.pos[SwingBeastRig.SpineBones[si]] = this._spine.pos[si];
+                this.rot[SwingBeastRig.SpineBones[si]] = this._spine.rot[si];
             }
             this.pos[(int)SwingBeastRig.B.PelvisTop] = this.pos[(int)SwingBeastRig.B.HipC];
             this.rot[(int)SwingBeastRig.B.PelvisTop] = this.rot[(int)SwingBeastRig.B.HipC];

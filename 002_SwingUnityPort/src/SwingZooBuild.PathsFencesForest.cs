@@ -58,7 +58,7 @@ namespace Swing.UnityPort
                 // Each block is lengthened by 0.06 so neighbouring voussoirs overlap and no gap
                 // shows at the bends. The up hint is Vector3.right, so the block's 0.9 side lies
                 // along x, the thickness of the arch.
-                BoxQ(cols, (a0 + a1) * 0.5f, new Vector3(0.9f, 1.6f, (a1 - a0).magnitude + 0.06f), Quaternion.LookRotation(((Vector3)(a1 - a0)).normalized, Vector3.right));
+                BoxQ(cols, (a0 + a1) * 0.5f, new Vector3(0.9f, 1.6f, (a1 - a0).magnitude + 0.06f), Quaternion.LookRotation((a1 - a0).normalized, Vector3.right));
             }
             // One box collider stands in for the whole curved arch. It reaches from bz to about bz
             // + 3.1, covering the crown at bz + 2.4, and spans the full 18 between the piers.

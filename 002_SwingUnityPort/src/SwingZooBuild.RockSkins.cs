@@ -68,7 +68,7 @@ public static partial class SwingZooBuild
                 // Sort keys put kind 2 prims first at -1, then kind 0 by squared distance, then
                 // kind 1 offset by 1e7 so every notch comes after all slabs and is carved from the
                 // finished mass.
-                near.Add(new KeyValuePair<float, int>(P.kind == 2 ? -1f : P.kind == 1 ? (1e7f + off.sqrMagnitude) : (float)off.sqrMagnitude, k));
+                near.Add(new KeyValuePair<float, int>(P.kind == 2 ? -1f : P.kind == 1 ? (1e7f + off.sqrMagnitude) : off.sqrMagnitude, k));
             }
             near.Sort((x, y) => x.Key.CompareTo(y.Key));
             foreach (var e in near)

@@ -258,7 +258,7 @@ namespace Swing.UnityPort
             SwingSfx.Scene("impact_sheetmetal", hand, BwFat, 22f);
 
             float wp = HeaveUp * t, tr3 = 0.34f * t * Mathf.Clamp(ApeRecoverK, 0.3f, 3f);
-            Vector3 fs = up; Vector3 right = Vector3.Cross(fs, fwd).normalized;
+            Vector3 right = Vector3.Cross(up, fwd).normalized;
             Vector3 s1 = mon.ShoulderPos(1);
 
             // The arm lifts the car out and up, then returns home.

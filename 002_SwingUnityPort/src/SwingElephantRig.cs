@@ -2357,7 +2357,6 @@ namespace Swing.UnityPort
             // A swish is one full sine in 0.7 s, dying away.
             float swish = u >= 0f && u < 1f ? Mathf.Sin(u * Mathf.PI * 2f) * (1f - u) : 0f;
             Vector3 at = pelvisP + qPelvis * ((A.TailR - A.P) * _s);
-            Quaternion q = qPelvis;
             float seg = A.tailLen * _s / 4f;
             for (int i = 0; i < 4; i++)
             {
@@ -2368,7 +2367,7 @@ namespace Swing.UnityPort
                 Spring(ref _tlP[i], ref _tlPV[i], (_charge * 25f + _alarm * 18f) * (1f - t), w, .45f, dt);
                 Vector3 rest = A.TailRest(i);
                 Quaternion bend = Quaternion.AngleAxis(_tlY[i], Vector3.up) * Quaternion.AngleAxis(_tlP[i], Vector3.right);
-                Vector3 dir = q * (bend * rest);
+                Vector3 dir = qPelvis * (bend * rest);
                 // The tail tip droops a little toward straight down.
                 dir = Vector3.Slerp(dir, Vector3.down, .25f * t);
                 pos[Tail0 + i] = at;

@@ -566,7 +566,6 @@ namespace Swing.UnityPort {
 
         private static SwingFeathers.Plan FeatherPlan(Species s) {
             float d = s.span;
-            Species sp = s;
             SwingFeathers.Plan p = new SwingFeathers.Plan();
             p.arm = 0.42f * s.arm;
             p.fore = 0.58f * s.arm;
@@ -605,7 +604,7 @@ namespace Swing.UnityPort {
             p.rows = 5;
             p.thick = 0.0009f * d;
             p.paint = delegate (SwingFeathers.Layer layer, int rank, int rows, float r, float side, Vector3 at, bool under) {
-                return FeatherPaint(sp, layer, rank, rows, r, side, under);
+                return FeatherPaint(s, layer, rank, rows, r, side, under);
             };
             return p;
         }

@@ -186,7 +186,7 @@ namespace Swing.UnityPort
             // kg it stays at 1; at 2880 kg it is 3 * sqrt(1/36) = 0.5. Dividing by 6.76 turns the
             // incoming values into the body's own units before the scale applies.
             float give = Mathf.Clamp(Mathf.Sqrt(80f / Mathf.Max(80f, kg)) * 3f, 0.08f, 1f);
-            var dv = new Vector3(dx * shove, Mathf.Max(0f, up), dz * shove) / 6.76f * give;
+            var dv = new Vector3(dx * shove, Mathf.Max(0f, up), dz * shove) / U * give;
             // Only a non-kinematic rigidbody takes the velocity change; the knock itself goes
             // through either way.
             if (g._rb != null && !g._rb.isKinematic) g._rb.linearVelocity += dv;
@@ -227,7 +227,7 @@ namespace Swing.UnityPort
             // rigidbody still counts as in the air. For example, a stand of 1 puts the limit at
             // 2.1.
             return ph == SwingRagdollBrain.ActivePhase.Air || ph == SwingRagdollBrain.ActivePhase.Knock
-                || b.AComHeight / 6.76f > 1.6f * std + 0.5f;
+                || b.AComHeight / U > 1.6f * std + 0.5f;
         }
 
         bool AirRagHolds
@@ -254,7 +254,7 @@ namespace Swing.UnityPort
                 if (rg == null || rg.root == null) return null;
                 // The eagle's gore is built lazily on first use. Its ground probe scales by 6.76
                 // into world units and back, and starts its search one unit above the query point.
-                if (rg.gore == null) { var gg = rg.MakeGore("his giant eagle"); gg.Takes = () => gg.Dead; gg.GroundAt = q => SwingCityBoxes.GroundHeightAt(q.x * 6.76f, q.z * 6.76f, (q.y + 1f) * 6.76f) / 6.76f; }
+                if (rg.gore == null) { var gg = rg.MakeGore("his giant eagle"); gg.Takes = () => gg.Dead; gg.GroundAt = q => SwingCityBoxes.GroundHeightAt(q.x * U, q.z * U, (q.y + 1f) * U) / U; }
                 return rg.gore;
             }
             var crb = _body as CrocBody;
@@ -299,7 +299,7 @@ namespace Swing.UnityPort
                 {
                     _arGlide = true;
                     var bn = _ar.ActiveBrain;
-                    if ((bn != null ? bn.AComHeight / 6.76f : 9f) > 0.6f * Mathf.Max(1f, _body.Height))
+                    if ((bn != null ? bn.AComHeight / U : 9f) > 0.6f * Mathf.Max(1f, _body.Height))
                     { Launch(_rb.position, false); Say("eagle catches the air"); }
                 }
                 // This ends before the form checks below, so a ragdoll that finished on its own is
@@ -347,7 +347,7 @@ namespace Swing.UnityPort
                 && !_motor.Vaulting && !_motor.Flying && !SwingSwim.Holding && !Wet
                 && !_leaping && !_cling && !_wallLunge && !_apeHanging
                 && dMachine != "EAGLE"
-                && !(dMachine == "MEGALODON" && MegaAirborne && !SwingOcean.IsLand(pos.x * 6.76f, pos.z * 6.76f))
+                && !(dMachine == "MEGALODON" && MegaAirborne && !SwingOcean.IsLand(pos.x * U, pos.z * U))
                 && !(dMachine == "APE" && (_apeH[0].state == 1 || _apeH[1].state == 1))
                 && !(_body is SnakeBody && Time.time - ((SnakeBody)_body).lastClimbAt < 0.8f));
             bool was = _arOwnedWas;
@@ -372,7 +372,7 @@ namespace Swing.UnityPort
             _arAirFor += dt;
             _arTopY = Mathf.Max(_arTopY, pos.y);
             float h = Mathf.Max(BwFat, _body.Height);
-            float above = pos.y - SwingCityBoxes.GroundHeightAt(pos.x * 6.76f, pos.z * 6.76f, (pos.y + 0.5f) * 6.76f) / 6.76f;
+            float above = pos.y - SwingCityBoxes.GroundHeightAt(pos.x * U, pos.z * U, (pos.y + 0.5f) * U) / U;
             var armed = Phase.Growing;
             // A body that finishes growing while more than half its height above ground drops
             // straight into the ragdoll. The ape is excluded.
@@ -477,7 +477,7 @@ namespace Swing.UnityPort
             if (_ar != null && _ar.Active)
             {
                 var rb = _ar.ActiveBrain;
-                Vector3 apex = rb != null ? rb.ACom / 6.76f : _body.Middle;
+                Vector3 apex = rb != null ? rb.ACom / U : _body.Middle;
                 // A dv of zero normalises to zero, so the blow then lands at the centre itself.
                 _ar.ActiveBlow(dv, apex - dv.normalized * (0.3f * h), louder);
                 Say("thrown again: " + by + " (" + dv.magnitude.ToString("0.0") + " m/s)");

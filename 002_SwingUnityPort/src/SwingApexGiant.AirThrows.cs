@@ -81,7 +81,7 @@ namespace Swing.UnityPort
                 // The ragdoll works in units 6.76 times larger than his. Dividing brings the
                 // centre back to his scale, and every ragdoll-to-world conversion here uses the
                 // same factor.
-                if (weight > 0f) centre = sum / weight / 6.76f;
+                if (weight > 0f) centre = sum / weight / U;
             }
             Vector3 offset = centre - _rb.position;
             Vector3 flatOffset = new Vector3(offset.x, 0f, offset.z);
@@ -147,7 +147,7 @@ namespace Swing.UnityPort
                 AirLanded(brain.ALanding);
             }
 
-            Vector3 drawing = brain.ACom / 6.76f;
+            Vector3 drawing = brain.ACom / U;
             float height = Mathf.Max(0.5f, _body != null ? _body.Height : 1f);
             float length = Mathf.Max(1f, _body != null ? _body.Length : 4f);
             float stand = _arStand > 0f ? _arStand : 0.55f * height;
@@ -159,7 +159,7 @@ namespace Swing.UnityPort
             Vector3 stageAt = Vector3.Lerp(_arLead0, new Vector3(0f, stand, 0f), ramp);
             // The probe starts half a unit above the centre in his scale, so ground at the body's
             // own level is still found.
-            float ground = SwingCityBoxes.GroundHeightAt(drawing.x * 6.76f, drawing.z * 6.76f, (drawing.y + 0.5f) * 6.76f) / 6.76f;
+            float ground = SwingCityBoxes.GroundHeightAt(drawing.x * U, drawing.z * U, (drawing.y + 0.5f) * U) / U;
             // A NaN ground value means no surface was found. The frame is skipped, and he keeps
             // last frame's position rather than taking a NaN.
             if (float.IsNaN(ground) || float.IsNaN(drawing.x) || float.IsNaN(drawing.y) || float.IsNaN(drawing.z)) return;
@@ -230,8 +230,8 @@ namespace Swing.UnityPort
         {
             if (_body == null || hard < SwallowFor) return;
             SwingRagdollBrain brain = _ar != null ? _ar.ActiveBrain : null;
-            Vector3 at = brain != null ? brain.ACom / 6.76f : _body.Middle;
-            at.y = SwingCityBoxes.GroundHeightAt(at.x * 6.76f, at.z * 6.76f, (at.y + 0.5f) * 6.76f) / 6.76f;
+            Vector3 at = brain != null ? brain.ACom / U : _body.Middle;
+            at.y = SwingCityBoxes.GroundHeightAt(at.x * U, at.z * U, (at.y + 0.5f) * U) / U;
             // Hardness above SwallowFor maps onto 0 to 1 over a span of 2.2, in √(gL) units. For
             // example, SwallowFor + 1.1 gives k = 0.5.
             float k = Mathf.Clamp01((hard - SwallowFor) / 2.2f);
@@ -334,14 +334,14 @@ namespace Swing.UnityPort
             };
             gore.Takes = () => false;
             gore.ReadNodes = MegaNodes;
-            gore.GroundAt = q => SwingCityBoxes.GroundHeightAt(q.x * 6.76f, q.z * 6.76f, (q.y + 1f) * 6.76f) / 6.76f;
+            gore.GroundAt = q => SwingCityBoxes.GroundHeightAt(q.x * U, q.z * U, (q.y + 1f) * U) / U;
             gore.WaterAt = q =>
             {
                 float surface;
                 bool deep;
                 // Water counts only where there is a surface and the spot is not ocean land. A NaN
                 // in x means no water.
-                return SwingSwim.SurfaceAt(q, out surface, out deep) && !SwingOcean.IsLand(q.x * 6.76f, q.z * 6.76f)
+                return SwingSwim.SurfaceAt(q, out surface, out deep) && !SwingOcean.IsLand(q.x * U, q.z * U)
                     ? new Vector2(surface, float.NaN)
                     : new Vector2(float.NaN, float.NaN);
             };

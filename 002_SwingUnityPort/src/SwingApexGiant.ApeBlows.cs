@@ -201,7 +201,7 @@ namespace Swing.UnityPort
         /// </summary>
         Vector3 ApeFloor(Vector3 wrist, Vector3 along)
         {
-            float ground = SwingCityBoxes.GroundHeightAt(wrist.x * 6.76f, wrist.z * 6.76f, (wrist.y + 2f) * 6.76f) / 6.76f;
+            float ground = SwingCityBoxes.GroundHeightAt(wrist.x * U, wrist.z * U, (wrist.y + 2f) * U) / U;
             // A near-zero direction cannot be normalized, so it falls back to straight down.
             along = along.sqrMagnitude > 1e-06f ? along.normalized : Vector3.down;
             // The more the palm points down, the more of half its length must fit above the
@@ -222,8 +222,8 @@ namespace Swing.UnityPort
                 return fallback;
             Transform root = car.root;
             Quaternion rot = root.rotation;
-            float halfW = 0.5f * car.kind.w / 6.76f;
-            float halfL = 0.5f * car.kind.l / 6.76f;
+            float halfW = 0.5f * car.kind.w / U;
+            float halfL = 0.5f * car.kind.l / U;
             Vector3 local = Quaternion.Inverse(rot) * (from - root.position);
             local.y = 0f;
             // From inside the footprint, clamping would leave the point where it is, so it is
@@ -242,7 +242,7 @@ namespace Swing.UnityPort
             }
             Vector3 flank = root.position + rot * local;
             // Aims at half the car's height plus 0.2 above its root, not the ground.
-            flank.y = root.position.y + 0.5f * car.kind.h / 6.76f + 0.2f;
+            flank.y = root.position.y + 0.5f * car.kind.h / U + 0.2f;
             return flank;
         }
 

@@ -89,8 +89,8 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
         Vector3 want = mid + way * (0.145f * s) - r * (_apePloughSx * quake);
         // City queries work in units 6.76 times the local ones, so positions are scaled up before
         // the call and the height scaled back down.
-        float across = SwingCityBoxes.GroundHeightAt(want.x * 6.76f, want.z * 6.76f,
-                                                     (mid.y + 1f) * 6.76f) / 6.76f + 0.05f * s;
+        float across = SwingCityBoxes.GroundHeightAt(want.x * U, want.z * U,
+                                                     (mid.y + 1f) * U) / U + 0.05f * s;
         want.y = across;
         // The target is kept within 97% of the reach from the shoulder so the arm never fully
         // straightens.
@@ -107,7 +107,7 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
         bool perch = ApePerched(fe, _body.Forward);
         // From a perch the alert radius uses a fixed 2.2 factor: 8 × 2.2 gives 17.6 in city units.
         float g = perch ? 2.2f : ApeSpinFor;
-        SwingBystanders.TriggerAlert(at.x * 6.76f, at.z * 6.76f, 8f * g, 4f);
+        SwingBystanders.TriggerAlert(at.x * U, at.z * U, 8f * g, 4f);
         Roar(at, g);
         if (perch) {
             _apePerchRoar = now;
@@ -137,7 +137,7 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
         _apeBeatRow = !perched && _apeTopAt < 0f;
     }
     bool ApePerched(Vector3 feet, Vector3 fwd) {
-        float gy = SwingCityBoxes.StreetSurfaceHeightAt(feet.x * 6.76f, feet.z * 6.76f) / 6.76f;
+        float gy = SwingCityBoxes.StreetSurfaceHeightAt(feet.x * U, feet.z * U) / U;
         // Perched needs at least 14 units above the street surface under the feet.
         if (feet.y < gy + 14f) return false;
         int env = EnvMask;
@@ -200,8 +200,8 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
                     pm.heldPre = true;
 
                     Vector3 fInit = _motor.Velocity;
-                    float gy = SwingCityBoxes.StreetSurfaceHeightAt(feet.x * 6.76f,
-                                    feet.z * 6.76f) / 6.76f;
+                    float gy = SwingCityBoxes.StreetSurfaceHeightAt(feet.x * U,
+                                    feet.z * U) / U;
                     float thighL1 = 0.31f * ape;
                     // 0 when the feet are at least 0.6 thigh length above the street, rising to 1
                     // as they reach it.
@@ -228,7 +228,7 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
             _apeBrace = face && (spB < 2f || (_apeBrace && spB < 3.5f)) &&
                         Mathf.Abs(v.y) < 3f;
             Vector3? brace = _apeBrace ? (Vector3?)driven.n : null;
-            float gy = SwingCityBoxes.StreetSurfaceHeightAt(feet.x * 6.76f, feet.z * 6.76f) / 6.76f;
+            float gy = SwingCityBoxes.StreetSurfaceHeightAt(feet.x * U, feet.z * U) / U;
             float thighL = 0.31f * ape;
             float gAlt = Mathf.Clamp01((0.6f * thighL - (feet.y - gy)) / (0.6f * thighL));
             Vector3? fA = _apeH[0].state == 2 ? (Vector3?)_apeH[0].at : null;
@@ -388,8 +388,8 @@ public sealed partial class SwingApexGiant : MonoBehaviour {
             float[] r = _bwGore.plan.R;
             // Leg capsule radii come from the body plan only when it holds more than BN entries,
             // so the indices read below stay in range.
-            pm.legCapR[0] = Mathf.Max(r[BSway], 0.85f * r[9]) / 6.76f * BwFat;
-            pm.legCapR[1] = Mathf.Max(r[BN], 0.85f * r[BSway]) / 6.76f * BwFat;
+            pm.legCapR[0] = Mathf.Max(r[BSway], 0.85f * r[9]) / U * BwFat;
+            pm.legCapR[1] = Mathf.Max(r[BN], 0.85f * r[BSway]) / U * BwFat;
         }
         float thighL = 0.31f * ApeS;
         int env = EnvMask;

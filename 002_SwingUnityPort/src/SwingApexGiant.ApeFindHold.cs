@@ -45,7 +45,7 @@ namespace Swing.UnityPort
             // where the body will be rather than where it is.
             search.bodyAt = _rb ? _rb.position + search.vel * ApeReachFor : search.from;
             search.vm = search.vel.magnitude;
-            search.gSw = Mathf.Max(5f, _motor ? _motor.gravity : 9.81f);
+            search.gSw = Mathf.Max(5f, _motor ? _motor.gravity : G);
             _apeStrideOn = false;
 
             if (!search.fromGround)
@@ -82,7 +82,7 @@ namespace Swing.UnityPort
                     line.lineP = search.from - line.fn * standOff;
                     float faceFrom = -1f, faceTo = -1f, nextFrom = -1f;
                     RaycastHit nextHit = default, faceHit = default;
-                    line.lowY = SwingCityBoxes.StreetSurfaceHeightAt(search.from.x * 6.76f, search.from.z * 6.76f) / 6.76f + ApeClear + 0.6f * search.hang - line.lineP.y;
+                    line.lowY = SwingCityBoxes.StreetSurfaceHeightAt(search.from.x * U, search.from.z * U) / U + ApeClear + 0.6f * search.hang - line.lineP.y;
 
                     // The march runs in 2 m steps through three phases: find where the face
                     // starts, find where it ends, then find the next face across a gap. Each phase
@@ -383,7 +383,7 @@ namespace Swing.UnityPort
 
             IReadOnlyList<SwingCityBoxes.Box> boxes = SwingCityBoxes.Boxes;
             float reachSq = search.reach * search.reach;
-            SwingCityBoxes.NearBoxes(search.from.x * 6.76f, search.from.z * 6.76f, search.reach * 6.76f, _apeNearBoxes);
+            SwingCityBoxes.NearBoxes(search.from.x * U, search.from.z * U, search.reach * U, _apeNearBoxes);
             for (int n = 0; n < _apeNearBoxes.Count; n++)
             {
                 // The clock is read only on every 16th box, so the time check costs little. The
@@ -401,12 +401,12 @@ namespace Swing.UnityPort
                     continue;
                 // Box data is stored with coordinates multiplied by 6.76, so each value is divided
                 // back before it is compared with world positions.
-                float minX = box.MinX / 6.76f;
-                float maxX = box.MaxX / 6.76f;
-                float minZ = box.MinZ / 6.76f;
-                float maxZ = box.MaxZ / 6.76f;
-                float top = box.top / 6.76f;
-                float baseY = box.baseY / 6.76f;
+                float minX = box.MinX / U;
+                float maxX = box.MaxX / U;
+                float minZ = box.MinZ / U;
+                float maxZ = box.MaxZ / U;
+                float top = box.top / U;
+                float baseY = box.baseY / U;
                 float offX = Mathf.Max(0f, Mathf.Max(minX - search.from.x, search.from.x - maxX));
                 float offZ = Mathf.Max(0f, Mathf.Max(minZ - search.from.z, search.from.z - maxZ));
                 // This is the squared distance from the hand to the box footprint. It is 0 inside
@@ -418,10 +418,10 @@ namespace Swing.UnityPort
                 float holdY = Mathf.Clamp(wantY, baseY + 1f, top);
                 if (SwingCityBoxes.IsPerchPole(box))
                 {
-                    Vector3 pole = new Vector3(box.x / 6.76f, Mathf.Min(holdY, top - 0.2f), box.z / 6.76f);
+                    Vector3 pole = new Vector3(box.x / U, Mathf.Min(holdY, top - 0.2f), box.z / U);
                     Vector3 toward = FlatV(search.from - pole);
                     toward = toward.sqrMagnitude > 0.0001f ? toward.normalized : -search.ahead;
-                    search.Consider(pole + toward * (Mathf.Max(box.w, box.d) / 6.76f * 0.5f), toward, ApeHoldKind.Mast, boxIndex);
+                    search.Consider(pole + toward * (Mathf.Max(box.w, box.d) / U * 0.5f), toward, ApeHoldKind.Mast, boxIndex);
                 }
                 else
                 {
@@ -431,7 +431,7 @@ namespace Swing.UnityPort
                         float cz = (c & 2) == 0 ? minZ : maxZ;
                         if ((cx - search.from.x) * (cx - search.from.x) + (cz - search.from.z) * (cz - search.from.z) > reachSq)
                             continue;
-                        Vector3 outN = new Vector3(cx - box.x / 6.76f, 0f, cz - box.z / 6.76f).normalized;
+                        Vector3 outN = new Vector3(cx - box.x / U, 0f, cz - box.z / U).normalized;
                         Vector3 corner = new Vector3(cx, holdY, cz) + outN * 0.05f;
                         // A corner counts only if solid geometry is actually found just inside it.
                         if (!Physics.CheckSphere(corner - outN * 0.6f, 0.35f, search.mask, QueryTriggerInteraction.Ignore))
@@ -472,7 +472,7 @@ namespace Swing.UnityPort
             float lampReachSq = (search.reach + 0.3f) * (search.reach + 0.3f);
             for (int li = 0; li < lamps.Count; li++)
             {
-                Vector3 foot = lamps[li].baseSource / 6.76f;
+                Vector3 foot = lamps[li].baseSource / U;
                 float lx = foot.x - search.from.x;
                 float lz = foot.z - search.from.z;
                 // Lamps listed in _apeLampsDown are skipped.
@@ -504,12 +504,12 @@ namespace Swing.UnityPort
             for (int si = 0; si < signs.Count; si++)
             {
                 SwingSignage.Solid sign = signs[si];
-                float sx = sign.x / 6.76f;
-                float sy = sign.y / 6.76f;
-                float sz = sign.z / 6.76f;
-                float hx = sign.hx / 6.76f;
-                float hy = sign.hy / 6.76f;
-                float hz = sign.hz / 6.76f;
+                float sx = sign.x / U;
+                float sy = sign.y / U;
+                float sz = sign.z / U;
+                float hx = sign.hx / U;
+                float hy = sign.hy / U;
+                float hz = sign.hz / U;
                 float ox = Mathf.Max(0f, Mathf.Abs(search.from.x - sx) - hx);
                 float oz = Mathf.Max(0f, Mathf.Abs(search.from.z - sz) - hz);
                 // The reach test uses the sign's footprint from its half-extents, and the sign's
@@ -536,21 +536,21 @@ namespace Swing.UnityPort
                 return search.any;
             }
 
-            float street = SwingCityBoxes.StreetSurfaceHeightAt(search.from.x * 6.76f, search.from.z * 6.76f) / 6.76f;
+            float street = SwingCityBoxes.StreetSurfaceHeightAt(search.from.x * U, search.from.z * U) / U;
             for (int pass = 0; pass < 2; pass++)
             {
                 // Two blocker passes run, with category 4 first and then 1. Each pass refills the
                 // shared lists, so the rectangles and tops are read before the next pass starts.
-                SwingWalkBlockers.Near(pass == 0 ? 4 : 1, search.from.x * 6.76f, search.from.z * 6.76f, street * 6.76f, search.reach * 6.76f, _apeRects, _apeTops);
+                SwingWalkBlockers.Near(pass == 0 ? 4 : 1, search.from.x * U, search.from.z * U, street * U, search.reach * U, _apeRects, _apeTops);
                 for (int ri = 0; ri < _apeRects.Count; ri++)
                 {
                     Vector4 rect = _apeRects[ri];
-                    float treeTop = _apeTops[ri] / 6.76f;
+                    float treeTop = _apeTops[ri] / U;
                     // Anything under 3 above the street is ignored.
                     if (treeTop - street < 3f)
                         continue;
-                    Vector3 trunk = new Vector3((rect.x + rect.z) * 0.5f / 6.76f, 0f, (rect.y + rect.w) * 0.5f / 6.76f);
-                    float radius = Mathf.Max(0.1f, (rect.z - rect.x) * 0.5f / 6.76f);
+                    Vector3 trunk = new Vector3((rect.x + rect.z) * 0.5f / U, 0f, (rect.y + rect.w) * 0.5f / U);
+                    float radius = Mathf.Max(0.1f, (rect.z - rect.x) * 0.5f / U);
                     trunk.y = Mathf.Clamp(wantY, street + 2f, treeTop);
                     Vector3 toward = FlatV(search.from - trunk);
                     toward = toward.sqrMagnitude > 0.0001f ? toward.normalized : -search.ahead;

@@ -241,7 +241,7 @@ namespace Swing.UnityPort
             _apeLastHit = Time.time;
             bool both = kind == 2;
             float reach = both ? 0.9f * s : 0.36f * s;
-            SwingHeliDamage.StrikeAt(at * 6.76f, (reach + 0.5f * s + 3f) * 6.76f, _body.Middle * 6.76f,
+            SwingHeliDamage.StrikeAt(at * U, (reach + 0.5f * s + 3f) * U, _body.Middle * U,
                                      900f, both ? 120f : 90f, true, true);
             float yaw = YawOf(fwd);
             Vector3 mid = _body.Middle;
@@ -466,13 +466,13 @@ namespace Swing.UnityPort
                         420f * k, 90f * k, 260f * k, true, "his fists' smash", null, true);
             _apeSmashW = null;
             Roar(at, 0.5f * Mathf.Sqrt(k));
-            SwingHeliDamage.StrikeAt(at * 6.76f, radius * 6.76f, at * 6.76f, 700f * k, 60f * k, true, true);
+            SwingHeliDamage.StrikeAt(at * U, radius * U, at * U, 700f * k, 60f * k, true, true);
             for (int i = 0; i < 10; i++)
                 SwingElephantFx.Dust(at + Quaternion.Euler(0f, i * 36f, 0f) * Vector3.forward * (0.25f * radius),
                                      Vector3.up, 420f * k, 0.1f, false);
             for (int i = 0; i < 8; i++)
                 SwingBreakable.BreakInFront(at + Vector3.up, i * 45f, radius, 3f);
-            SwingBystanders.TriggerAlert(at.x * 6.76f, at.z * 6.76f, 8f, 4f);
+            SwingBystanders.TriggerAlert(at.x * U, at.z * U, 8f, 4f);
             SwingBodyImpacts.Landing(at, ApeKg * 0.5f, 14f * k, false);
             SwingSfx.Scene("land_heavy", at, 1.8f, 44f, 22000f);
             SwingSfx.Scene("impact_concrete", at, 1.6f, 36f, 22000f);

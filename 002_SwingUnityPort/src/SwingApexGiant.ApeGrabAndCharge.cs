@@ -316,7 +316,7 @@ namespace Swing.UnityPort
                     Vector3 rt = Vector3.Cross(Vector3.up, c).normalized;
                     // The side term pushes against _heldSide so a body held off one side leaves on
                     // the line; the same impulse goes to every node so the body flies whole.
-                    Vector3 f = (c * (ApeThrowSpeed - 9f) - rt * (11f * side) + Vector3.up * (ApeThrowLift - 7f)) * 6.76f;
+                    Vector3 f = (c * (ApeThrowSpeed - 9f) - rt * (11f * side) + Vector3.up * (ApeThrowLift - 7f)) * U;
                     for (int i = 0; i < live.NodeTotal; i++) { live.NodeImpulse(i, f); }
                 }
                 Shake(0.4f);

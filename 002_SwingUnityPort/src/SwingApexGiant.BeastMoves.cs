@@ -539,7 +539,7 @@ namespace Swing.UnityPort
                     if (t >= _ltReady)
                     {
                         _ltReady = t + 3.5f;
-                        SwingBystanders.TriggerAlert(mouth.x * 6.76f, mouth.z * 6.76f, 6f, 3f);
+                        SwingBystanders.TriggerAlert(mouth.x * U, mouth.z * U, 6f, 3f);
                         Roar(mouth, 1f);
                     }
                     break;
@@ -603,7 +603,7 @@ namespace Swing.UnityPort
                 case SwingBeastRig.Move.Howl:
                     bb.Say("howl", 1.4f);
                     _ltReady = t + 4f;
-                    SwingBystanders.TriggerAlert(mouth.x * 6.76f, mouth.z * 6.76f, 7.5f, 3f);
+                    SwingBystanders.TriggerAlert(mouth.x * U, mouth.z * U, 7.5f, 3f);
                     Roar(mouth, ApeCarTop);
                     break;
             }

@@ -178,7 +178,7 @@ namespace Swing.UnityPort
                 var g = _r.gore ?? _r.MakeGore("his giant eagle");
                 // The city ground query works in units 6.76 times larger, so the point is scaled
                 // up and the height is scaled back down.
-                g.GroundAt = p => SwingCityBoxes.GroundHeightAt(p.x * 6.76f, p.z * 6.76f, (p.y + 1f) * 6.76f) / 6.76f;
+                g.GroundAt = p => SwingCityBoxes.GroundHeightAt(p.x * U, p.z * U, (p.y + 1f) * U) / U;
                 var d = _pos - from; d.y = 0f;
                 // With a hit from directly above or at the same point, the fall direction falls
                 // back to world forward instead of normalizing a zero vector.
@@ -225,10 +225,10 @@ namespace Swing.UnityPort
             {
                 // Water only counts off land or in a pond, and only where a surface is found; the
                 // floor is then 3 units under that surface, matching the drive height in Drive.
-                if ((!SwingOcean.IsLand(p.x * 6.76f, p.z * 6.76f) || SwingCentralPark.IsInPond(p.x * 6.76f, p.z * 6.76f))
+                if ((!SwingOcean.IsLand(p.x * U, p.z * U) || SwingCentralPark.IsInPond(p.x * U, p.z * U))
                     && SwingSwim.SurfaceAt(p, out var surface, out _))
                     return surface - 3f;
-                return SwingCityBoxes.GroundHeightAt(p.x * 6.76f, p.z * 6.76f, (p.y + 2f) * 6.76f) / 6.76f;
+                return SwingCityBoxes.GroundHeightAt(p.x * U, p.z * U, (p.y + 2f) * U) / U;
             }
 
             public float RollDeg { get { return !float.IsNaN(rollDeg) ? rollDeg : 0f; } }

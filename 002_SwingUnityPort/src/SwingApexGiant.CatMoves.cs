@@ -295,7 +295,7 @@ namespace Swing.UnityPort
                     if (SwingOpponentDirector.Off(o) || o.Dead || o.carried) { continue; }
                     // Opponent positions are in a scale 6.76 times larger than this body's world
                     // units.
-                    Vector3 op = o.N[0].pos / 6.76f;
+                    Vector3 op = o.N[0].pos / U;
                     float d = Vector3.Distance(op, here);
                     if (d < been) { been = d; fr = op; }
                 }
@@ -562,7 +562,7 @@ namespace Swing.UnityPort
         {
             SwingRival rv = SwingRival.Live;
             if (rv == null || !rv.Takes) { return 0; }
-            Vector3 p = rv.Down ? rv.ChestPos / 6.76f : rv.pos / 6.76f;
+            Vector3 p = rv.Down ? rv.ChestPos / U : rv.pos / U;
             if (!InReach(at, floor, fl, cone, cosHalf, r, p, out Vector3 n)) { return 0; }
             float now = Time.time;
             // The same rival is hit at most once per 0.2 s, so overlapping contact windows do not
@@ -583,7 +583,7 @@ namespace Swing.UnityPort
             }
             if (hard && damage >= BlowWeightFrom && SwingBreakable.GoreOn)
             {
-                Vector3 chest = rv.ChestPos / 6.76f;
+                Vector3 chest = rv.ChestPos / U;
                 Vector3 flat = new Vector3(n.x, 0f, n.z);
                 SwingBreakable.BloodSpray(chest, (flat + Vector3.up * 0.6f).normalized, 30f);
                 rv.Wound(chest, flat, RoomHeadroom, false);

@@ -127,7 +127,7 @@ namespace Swing.UnityPort {
                 if (civ == null || civ.root == null || !civ.root.gameObject.activeInHierarchy || civ.isDead || civ.carried) continue;
                 // Bystander and opponent positions are stored in a scale 6.76 times larger than
                 // this body's space, so both are divided to match.
-                var p = civ.pos / 6.76f;
+                var p = civ.pos / U;
                 var t = p - from;
                 if (t.y > maxUp) continue;
                 var flat = new Vector3(t.x, 0f, t.z);
@@ -143,7 +143,7 @@ namespace Swing.UnityPort {
             if (opps != null) for (var i = 0; i < opps.Count; i++) {
                 var o = opps[i];
                 if (SwingOpponentDirector.Off(o) || o.Dead || o.carried) continue;
-                var p = o.N[0].pos / 6.76f;
+                var p = o.N[0].pos / U;
                 var t = p - from;
                 if (t.y > maxUp) continue;
                 var flat = new Vector3(t.x, 0f, t.z);

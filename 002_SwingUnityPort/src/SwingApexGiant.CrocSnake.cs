@@ -609,7 +609,7 @@ namespace Swing.UnityPort
                 bed = hit.point.y;
             // The pond test takes world units multiplied by 6.76, so the two scales must stay in
             // step.
-            bool waterBody = SwingCentralPark.IsInPond(p.x * 6.76f, p.z * 6.76f);
+            bool waterBody = SwingCentralPark.IsInPond(p.x * U, p.z * U);
             if (!waterBody && SwingOpenSea.Ready)
                 bed = Mathf.Max(bed, SwingOpenSea.BedY(p.x, p.z));
             if (!waterBody) bed = Mathf.Max(bed, -20.571007f);   // the world floor

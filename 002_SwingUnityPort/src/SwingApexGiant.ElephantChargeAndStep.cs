@@ -178,7 +178,7 @@ namespace Swing.UnityPort
             {
                 SwingApexGiant.ElephantBody e = Elephant; if (e == null) return;
                 Vector3 p = e.Jaws;
-                SwingBystanders.TriggerAlert(p.x * 6.76f, p.z * 6.76f, 6.9f, 3f);
+                SwingBystanders.TriggerAlert(p.x * U, p.z * U, 6.9f, 3f);
                 Roar(p, ApeLineMost);
             });
         }
@@ -240,7 +240,7 @@ namespace Swing.UnityPort
             {
                 SwingOpponent o = opps[i];
                 if (SwingOpponentDirector.Off(o) || o.Dead) continue;
-                Vector3 op = o.N[0].pos / 6.76f;      // sim to world
+                Vector3 op = o.N[0].pos / U;      // sim to world
                 float d = (op - from).sqrMagnitude;
                 if (d < near) { near = d; who = op; any = true; }
             }
@@ -301,7 +301,7 @@ namespace Swing.UnityPort
             float t = Time.time - _elT0;
             Vector3 fwd = ElFlat(eb.Forward);
             float cruise = CruiseOf(_form, pace);
-            float g = pace.brake * 9.81f;
+            float g = pace.brake * G;
             float was = new Vector3(pre.x, 0f, pre.z).magnitude;
             bool aimed = wish.sqrMagnitude > 0.0001f;
             float goal = aimed ? ElYaw(wish) : float.NaN;
@@ -376,7 +376,7 @@ namespace Swing.UnityPort
             SwingApexGiant.ElephantBody eb, SwingElephantRig rig, Vector3 fwd, out Vector3 v)
         {
             float now = UnityEngine.Time.time;
-            float g = 9.81f;
+            float g = G;
             Vector3 h = new Vector3(pre.x, 0f, pre.z);
             float was = h.magnitude;
             v = h;

@@ -475,7 +475,7 @@ namespace Swing.UnityPort
                     || c.carried || c.seated || c.isDead) continue;
                 // Bystander positions are kept in a scale 6.76 times the world's, so they are
                 // divided down before any distance is measured; 67.6 becomes 10 in world units.
-                Vector3 p = c.pos / 6.76f;
+                Vector3 p = c.pos / U;
                 if (!InReach(at, up, Vector3.zero, false, -1f, r, p, out _)) continue;
                 Vector3 d = p - at;
                 d.y = 0;
@@ -491,7 +491,7 @@ namespace Swing.UnityPort
                 var o = fighters[i];
                 if (SwingOpponentDirector.Off(o) || o.carried || o.Dead) continue;
                 // Opponents use the same 6.76 scale as bystanders, read from their first node.
-                Vector3 oa = o.N[0].pos / 6.76f;
+                Vector3 oa = o.N[0].pos / U;
                 if (!InReach(at, up, Vector3.zero, false, -1f, r, oa, out _)) continue;
                 Vector3 d = oa - at;
                 d.y = 0;
@@ -507,8 +507,8 @@ namespace Swing.UnityPort
         // Where the person reached for is now.
         Vector3 ElWho()
         {
-            if (_elCiv != null && _elCiv.root != null) return _elCiv.pos / 6.76f;
-            if (_elOpp != null && !SwingOpponentDirector.Off(_elOpp)) return _elOpp.N[0].pos / 6.76f;
+            if (_elCiv != null && _elCiv.root != null) return _elCiv.pos / U;
+            if (_elOpp != null && !SwingOpponentDirector.Off(_elOpp)) return _elOpp.N[0].pos / U;
             return _elAim;
         }
 
@@ -517,7 +517,7 @@ namespace Swing.UnityPort
         {
             // A loose car is read from its transform; a parked one from its stored position, which
             // is in the 6.76 scale.
-            return c.loose ? c.root.position : c.WorldPos / 6.76f;
+            return c.loose ? c.root.position : c.WorldPos / U;
         }
 
         // The nearest active car within reach.
@@ -622,7 +622,7 @@ namespace Swing.UnityPort
             {
                 // The kick is built in world units and multiplied back up by 6.76 into the rag
                 // body's scale, giving (94.64 forward, 54.08 up) per node.
-                var kick = (fwd * 14f + Vector3.up * 8f) * 6.76f;
+                var kick = (fwd * 14f + Vector3.up * 8f) * U;
                 for (int i = 0; i < rb.NodeTotal; i++) rb.NodeImpulse(i, kick);
             }
             Shake(0.5f);

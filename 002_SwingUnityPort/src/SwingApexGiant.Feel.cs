@@ -170,7 +170,7 @@ namespace Swing.UnityPort
                 float aimErr = Vector3.SignedAngle(face, wish, Vector3.up);
                 // Turn rate is the lesser of the spin limit and what grip allows at this speed
                 // (grip·g/v in degrees per second), so fast beasts turn wider.
-                float maxTurn = Mathf.Min(pace.spin, pace.grip * 9.81f / Mathf.Max(1f, s0) * Mathf.Rad2Deg);
+                float maxTurn = Mathf.Min(pace.spin, pace.grip * G / Mathf.Max(1f, s0) * Mathf.Rad2Deg);
                 // A turn radius in body lengths caps the rate further at v/r; speed is floored at
                 // 0.5 so a standing beast can still turn slowly.
                 if (pace.turnR > 0f) maxTurn = Mathf.Min(maxTurn, Mathf.Max(s0, 0.5f) / Mathf.Max(0.5f, pace.turnR * _body.Length) * Mathf.Rad2Deg);
@@ -182,8 +182,8 @@ namespace Swing.UnityPort
                 if (pace.pivot > 0f) want *= 1f - pace.pivot * Mathf.InverseLerp(30f, 120f, Mathf.Abs(aimErr));
             }
 
-            float up = pace.accel * 9.81f;
-            float down = pace.brake * 9.81f * brakeScale;
+            float up = pace.accel * G;
+            float down = pace.brake * G * brakeScale;
             if (_form.name == "APE" && t - _apeLandedAt < 0.9f * ApeT && _apeKind < 0 && _apeSmashT < 0f)
             {
                 // In the 0.9·ApeT span after a plain ape landing, braking is capped at 3.4335

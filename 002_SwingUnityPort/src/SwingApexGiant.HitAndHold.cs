@@ -40,7 +40,7 @@ namespace Swing.UnityPort
                     Vector3 away;
                     // Bystander positions are stored 6.76 times larger than world units, so they
                     // are divided back before the reach test.
-                    if (!InReach(at, floor, flat, cone, cosHalf, r, civ.pos / 6.76f, out away))
+                    if (!InReach(at, floor, flat, cone, cosHalf, r, civ.pos / U, out away))
                         continue;
 
                     // Inside a cone the push is bent toward the blow's direction; a ring keeps the
@@ -73,7 +73,7 @@ namespace Swing.UnityPort
                         continue;
 
                     Vector3 away;
-                    if (!InReach(at, floor, flat, cone, cosHalf, r, opp.N[0].pos / 6.76f, out away))
+                    if (!InReach(at, floor, flat, cone, cosHalf, r, opp.N[0].pos / U, out away))
                         continue;
 
                     // Life is read before the hit lands, so SlamKilled can tell a kill made by
@@ -156,7 +156,7 @@ namespace Swing.UnityPort
 
                 // A car set loose moves with its transform; a car still in traffic has its
                 // position in the 6.76-scaled space.
-                Vector3 pos = car.loose ? car.root.position : car.WorldPos / 6.76f;
+                Vector3 pos = car.loose ? car.root.position : car.WorldPos / U;
                 Vector3 away;
                 if (!InReach(at, floor, fl, cone, cosHalf, r, pos, out away))
                     continue;
@@ -180,7 +180,7 @@ namespace Swing.UnityPort
 
             // Impact here works in the 6.76-scaled space, so centre and radius are multiplied up;
             // its count joins the car count.
-            struck += SwingVehicleImpact.ApplyAt(at * 6.76f, r * 6.76f, at * 6.76f, force * 3.2f * 0.4f, force * 0.4f, 5f, dmg * 2f, true, his, false, false, 0f);
+            struck += SwingVehicleImpact.ApplyAt(at * U, r * U, at * U, force * 3.2f * 0.4f, force * 0.4f, 5f, dmg * 2f, true, his, false, false, 0f);
             return struck;
         }
 
@@ -193,7 +193,7 @@ namespace Swing.UnityPort
             {
                 // Bystanders are alerted at most once per 0.8 seconds while the giant is present.
                 _panicAt = now + 0.8f;
-                SwingBystanders.TriggerAlert(mid.x * 6.76f, mid.z * 6.76f, 3f, 2f);
+                SwingBystanders.TriggerAlert(mid.x * U, mid.z * U, 3f, 2f);
             }
 
             Vector3 vel = _motor.Velocity;
@@ -347,16 +347,16 @@ namespace Swing.UnityPort
             if (_heldCiv != null)
             {
                 SwingBystanders.Civ civ = _heldCiv;
-                civ.rag.Brain.HoldFrame(grip * 6.76f, side, Vector3.up, fwd, back * 6.76f, behind * 6.76f, girth * 6.76f, front * 6.76f, girth * 0.5f * 6.76f);
+                civ.rag.Brain.HoldFrame(grip * U, side, Vector3.up, fwd, back * U, behind * U, girth * U, front * U, girth * 0.5f * U);
                 civ.rag.Advance(dt);
                 Vector3 pelvis = civ.rag.N[0].pos;
                 // The bystander is kept at the giant's ground height, not at the ragdoll's pelvis
                 // height, while carried.
-                civ.pos = new Vector3(pelvis.x, _rig.transform.position.y * 6.76f, pelvis.z);
+                civ.pos = new Vector3(pelvis.x, _rig.transform.position.y * U, pelvis.z);
                 civ.chest = civ.rag.N[1].pos;
                 if (civ.root != null)
                 {
-                    civ.root.position = civ.pos / 6.76f;
+                    civ.root.position = civ.pos / U;
                     civ.root.rotation = Quaternion.identity;
                 }
                 if (civ.mesh != null && civ.mesh.Rig != null && !civ.mesh.LimpHeld)
@@ -365,7 +365,7 @@ namespace Swing.UnityPort
             else
             {
                 SwingOpponent opp = _heldOpp;
-                opp.Brain.HoldFrame(grip * 6.76f, side, Vector3.up, fwd, back * 6.76f, behind * 6.76f, girth * 6.76f, front * 6.76f, girth * 0.5f * 6.76f);
+                opp.Brain.HoldFrame(grip * U, side, Vector3.up, fwd, back * U, behind * U, girth * U, front * U, girth * 0.5f * U);
                 opp.corpseSleeping = false;
                 opp.settleT = 0f;
                 // The rival's ragdoll never steps more than 0.033 seconds at once, so a long frame
@@ -430,7 +430,7 @@ namespace Swing.UnityPort
             if (held != null)
             {
                 // Out of the world, below the ground.
-                Move(held, Vector3.down * (40f * 6.76f));
+                Move(held, Vector3.down * (40f * U));
                 // Setting prev equal to pos removes the motion the move would otherwise give the
                 // ragdoll on its next step.
                 Still(held);
@@ -459,7 +459,7 @@ namespace Swing.UnityPort
             Vector3 side = Vector3.Cross(Vector3.up, flat).normalized;
             // The throw goes forward 9, sideways 11 toward the side it was seized from and upward
             // 7, scaled by 6.76 into ragdoll space.
-            Vector3 impulse = (flat * 9f + side * (11f * _heldSide) + Vector3.up * 7f) * 6.76f;
+            Vector3 impulse = (flat * 9f + side * (11f * _heldSide) + Vector3.up * 7f) * U;
             // The holds are released before the impulse, so the brain no longer pins the nodes.
             Unhold();
             if (held != null)

@@ -175,25 +175,25 @@ namespace Swing.UnityPort
                 // Every point handed to the ragdoll brain is multiplied by 6.76 because its nodes
                 // live in that scale, not in world metres; the same factor is undone when reading
                 // positions back.
-                c.rag.Brain.HoldFrame(chestW * 6.76f, right, up, fwd,
-                    knee * 6.76f, ankle * 6.76f, radius * 6.76f, snout * 6.76f,
-                    radius * 0.5f * 6.76f);
+                c.rag.Brain.HoldFrame(chestW * U, right, up, fwd,
+                    knee * U, ankle * U, radius * U, snout * U,
+                    radius * 0.5f * U);
                 c.rag.Advance(dt);
                 // The ragdoll works in the 6.76 scale; the civilian's pos is the pelvis node
                 // lowered by 6.084 (0.9 × 6.76), and the root is set back in world units by
                 // dividing by 6.76.
                 Vector3 cp = c.rag.N[0].pos; c.pos = new Vector3(cp.x, cp.y - 6.084f, cp.z);
                 c.chest = c.rag.N[1].pos;
-                if (c.root != null) { c.root.position = c.pos / 6.76f; c.root.rotation = Quaternion.identity; }
+                if (c.root != null) { c.root.position = c.pos / U; c.root.rotation = Quaternion.identity; }
                 if (c.mesh != null && c.mesh.Rig != null && !c.mesh.LimpHeld)
                     c.mesh.Rig.PoseFromRagdoll(c.rag);
             }
             else
             {
                 SwingOpponent o = _wOpp;
-                o.Brain.HoldFrame(chestW * 6.76f, right, up, fwd,
-                    knee * 6.76f, ankle * 6.76f, radius * 6.76f, snout * 6.76f,
-                    radius * 0.5f * 6.76f);
+                o.Brain.HoldFrame(chestW * U, right, up, fwd,
+                    knee * U, ankle * U, radius * U, snout * U,
+                    radius * 0.5f * U);
                 // Sleep and settle are cleared before the step and again after it, so the corpse
                 // logic never puts a carried body to rest mid-carry.
                 o.corpseSleeping = false; o.settleT = 0f;
@@ -254,7 +254,7 @@ namespace Swing.UnityPort
                     {
                         SwingRigRagdoll rag = c.rag;
                         rag.Brain.mode = SwingRagdollBrain.Mode.Off;
-                        rag.Launch(v * 6.76f, dir.x, dir.z, 18f, 0f);
+                        rag.Launch(v * U, dir.x, dir.z, 18f, 0f);
                         rag.Think(dir, 150f, -1, !c.isDead, true, rag.N[1].pos);
                         c.state = "ragdoll";
                         c.moveSpeed = 0f;
@@ -282,7 +282,7 @@ namespace Swing.UnityPort
                         // Verlet-style nodes take their velocity from pos minus prev; setting prev
                         // one 60 Hz step back along v gives every node the carrier's velocity. At
                         // v = 20 m/s that is 20 × 6.76 / 60 ≈ 2.25 scaled units per step.
-                        node.prev = node.pos - v * 6.76f * (1f / 60f);
+                        node.prev = node.pos - v * U * (1f / 60f);
                     }
                     o.Brain.Begin(o, SwingOpponent.JMap, dir, 150f, -1, !o.Dead, true, o.N[1].pos);
                     _falls.Add(new Dropped { opp = o, at = Time.time });
@@ -312,7 +312,7 @@ namespace Swing.UnityPort
                     _falls.RemoveAt(i);
                     continue;
                 }
-                Vector3 p = (f.civ != null ? f.civ.rag.N[0].pos : f.opp.N[0].pos) / 6.76f;
+                Vector3 p = (f.civ != null ? f.civ.rag.N[0].pos : f.opp.N[0].pos) / U;
                 // The first frame only records a position and the second only a velocity, so an
                 // impact needs at least three frames of watching.
                 if (!f.have) { f.have = true; f.lastP = p; continue; }
@@ -403,7 +403,7 @@ namespace Swing.UnityPort
                     Vector3 drift = new Vector3(Mathf.Sin(f.t * 2.6f + f.seed), 0f, Mathf.Cos(f.t * RefSpan + f.seed * ApeFlipFor)) * 0.9f;
                     f.p += (f.v + drift) * dt;
                     f.r = Quaternion.Normalize(f.r * Quaternion.Euler(f.w * dt));
-                    float ground = SwingCityBoxes.GroundHeightAt(f.p.x * 6.76f, f.p.z * 6.76f, (f.p.y + 0.5f) * 6.76f) / 6.76f;
+                    float ground = SwingCityBoxes.GroundHeightAt(f.p.x * U, f.p.z * U, (f.p.y + 0.5f) * U) / U;
                     if (f.p.y <= ground + CD0)
                     {
                         f.p.y = ground + CD0;
@@ -452,7 +452,7 @@ namespace Swing.UnityPort
             Vector3 at = _rig.transform.position;
             int mask = _motor.environmentMask;
             float yaw = _motor.FacingYaw;
-            if (SwingPlayerMotor.IndoorsAt(at) || SwingCityBoxes.RoomAt(at * 6.76f, 0f) != null)
+            if (SwingPlayerMotor.IndoorsAt(at) || SwingCityBoxes.RoomAt(at * U, 0f) != null)
             {
                 NoRoom("INDOORS");
                 ok = false;

@@ -292,7 +292,7 @@ namespace Swing.UnityPort
             bool airIn = !Wet && f.water && MegaCanChangeInAir(f);
             // A change in open air skips the room test, but only when no city box holds the point.
             bool airOut = _motor != null && !_motor.Grounded && !Wet && !SwingSwim.Holding && !_motor.Climbing
-                          && SwingCityBoxes.RoomAt(at * 6.76f, 0f) == null;
+                          && SwingCityBoxes.RoomAt(at * U, 0f) == null;
             if (!airIn && !airOut)
             {
                 string why;
@@ -545,7 +545,7 @@ namespace Swing.UnityPort
 
         void Roar(Vector3 at, float k)
         {
-            SwingBystanders.TriggerAlert(at.x * 6.76f, at.z * 6.76f, 6f, 3f);
+            SwingBystanders.TriggerAlert(at.x * U, at.z * U, 6f, 3f);
             float force = (10f + SpinCatch * _body.Length) * k;
             Hit(at, Vector3.zero, force, -1f, 55f * k, 10f, 6f, false, null, true);
             Shake(GrabHunt * k);

@@ -104,7 +104,7 @@ namespace Swing.UnityPort
                 // Both the body and a point ahead of the nose are tested, so the dive starts
                 // before the bridge is reached. The coordinates are scaled by 6.76 before the
                 // lookup.
-                if (SwingDam.OnBridge(_p.x * 6.76f, _p.z * 6.76f) || SwingDam.OnBridge(nose.x * 6.76f, nose.z * 6.76f))
+                if (SwingDam.OnBridge(_p.x * U, _p.z * U) || SwingDam.OnBridge(nose.x * U, nose.z * U))
                 {
                     want2 = Mathf.Min(want2, surf - 4f - 0.6f * _H);
                 }
@@ -151,8 +151,8 @@ namespace Swing.UnityPort
                 float rise = Mathf.Max(1f, surf + apexH - _p.y);
                 // The upward speed needed to climb the rise under 9.81 m/s² gravity is
                 // sqrt(2·g·rise). A 5 m rise gives about 9.9 m/s up and about 1.01 s to the top.
-                float vy = Mathf.Sqrt(2f * 9.81f * rise);
-                float upTime = vy / 9.81f;
+                float vy = Mathf.Sqrt(2f * G * rise);
+                float upTime = vy / G;
                 Vector3 dir = aim - _p; dir.y = 0f;
                 float d = dir.magnitude;
                 Vector3 fwd = d > 0.5f ? dir / d : FwdOf(_yaw);
@@ -176,7 +176,7 @@ namespace Swing.UnityPort
             // falling out of the water: straight, no turn, then it drops back into the water and goes down
             private void StepAir(float dt)
             {
-                _v.y -= 9.81f * dt;
+                _v.y -= G * dt;
                 _p += _v * dt;
                 float surf = Top(_p);
                 // The leaving splash and rumble happen only once per flight; the flag is cleared

@@ -1140,7 +1140,7 @@ namespace Swing.UnityPort
                         if (_ridden) { Go(Mode.Ridden); break; }
                         // It keeps on at him while he is over the sea.
                         Vector3? on = him != null ? him() : null;
-                        if (!on.HasValue || SwingOcean.IsLand(on.Value.x * 6.76f, on.Value.z * 6.76f)) { Go(Mode.Dive); break; }
+                        if (!on.HasValue || SwingOcean.IsLand(on.Value.x * U, on.Value.z * U)) { Go(Mode.Dive); break; }
                         Vector3 at = on.Value;
                         SwimTo(at, Rush, UpDepth, 1f, 4f, dt);
                         // Within its own length of him it leaps at him, its jaws open.
@@ -1868,7 +1868,7 @@ namespace Swing.UnityPort
                 if (rb == null || rb == _rb || rb.isKinematic) continue;
                 Vector3 to = FlatV(rb.position - _rb.position);
                 if (to.sqrMagnitude < 1e-4f) continue;
-                push += to.normalized * (rb.mass * 9.81f * 0.8f);   // chosen: a shoved car's tyres grip at 0.8
+                push += to.normalized * (rb.mass * G * 0.8f);   // chosen: a shoved car's tyres grip at 0.8
             }
             return push;
         }

@@ -221,7 +221,7 @@ namespace Swing.UnityPort
                 float off = Vector3.SignedAngle(dir, wish, Vector3.up);
                 // Pivot yaw rate is the lower of a rate cap and the grip limit (g·grip / speed, in
                 // deg/s); at 10 m/s with grip 1 and PivotGrip 1 that is about 56 deg/s.
-                float most = Mathf.Min(ApeFlipFor * TurnRateOf(p), Mathf.Max(0.5f, PivotGrip) * p.grip * 9.81f / Mathf.Max(1f, sp) * Mathf.Rad2Deg);
+                float most = Mathf.Min(ApeFlipFor * TurnRateOf(p), Mathf.Max(0.5f, PivotGrip) * p.grip * G / Mathf.Max(1f, sp) * Mathf.Rad2Deg);
                 dir = Quaternion.Euler(0f, Mathf.Clamp(off, -most * dt, most * dt), 0f) * dir;
                 // The wider the stick is off the heading, the more drive is cut during the pivot.
                 want *= 1f - Oswald * Mathf.InverseLerp(30f, BlowWeightFrom, Mathf.Abs(off));

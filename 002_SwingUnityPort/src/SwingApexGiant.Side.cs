@@ -122,16 +122,16 @@ namespace Swing.UnityPort
         /// <summary>
         /// Stall speed at a lift coefficient of 1.8 for the bird's weight.
         /// </summary>
-        public static float StallAt => Mathf.Sqrt(2f * EagleKg * 9.81f / (Rho * WingArea * 1.8f));
+        public static float StallAt => Mathf.Sqrt(2f * EagleKg * G / (Rho * WingArea * 1.8f));
         // Where lift demand equals straight-level drag.
-        public static float TrimAt => Mathf.Sqrt(2f * EagleKg * 9.81f / (Rho * WingArea * Mathf.Sqrt(CD0 / InducedK)));
+        public static float TrimAt => Mathf.Sqrt(2f * EagleKg * G / (Rho * WingArea * Mathf.Sqrt(CD0 / InducedK)));
         /// <summary>
         /// Best glide ratio, reached where parasite drag equals induced drag.
         /// </summary>
         public static float GlideRatio => 0.5f * Mathf.Sqrt(1f / (CD0 * InducedK));
         // Parasite, induced and flare drag as accelerations.
         private static float DragP => Rho * WingArea * CD0 / (2f * EagleKg);
-        private static float DragI => 2f * InducedK * EagleKg * 9.81f * 9.81f / (Rho * WingArea);
+        private static float DragI => 2f * InducedK * EagleKg * G * G / (Rho * WingArea);
         private static float DragFlare => Rho * WingArea * 2f / (2f * EagleKg);
         // A carried weight of 80 against the eagle's own.
         private static float CarryK => 80f / EagleKg;

@@ -54,11 +54,11 @@ namespace Swing.UnityPort
             float half = 0.5f * (end - edge), wid = wide;
             // The lamp pass is fed figures scaled by 6.76 throughout, both the box and the swept
             // tip.
-            Vector3 o = new Vector3(mid.x, low, mid.z) * 6.76f;
+            Vector3 o = new Vector3(mid.x, low, mid.z) * U;
             // The push fed to the lamp pass uses at least 21.301775 m/s, so a slow walk still hits
             // posts as hard as that floor.
-            Vector3 tip = o + dir * (spd * dt * 6.76f), del = dir * ((spd > 21.301775f ? spd : 21.301775f) * 6.76f);
-            if (SwingLampImpacts.ResolveBody(o, ref tip, ref del, dir.x, dir.z, wid * 6.76f, half * 6.76f, (high - low > 1f ? high - low : 1f) * 6.76f))
+            Vector3 tip = o + dir * (spd * dt * U), del = dir * ((spd > 21.301775f ? spd : 21.301775f) * U);
+            if (SwingLampImpacts.ResolveBody(o, ref tip, ref del, dir.x, dir.z, wid * U, half * U, (high - low > 1f ? high - low : 1f) * U))
             {
                 _smPosts += 1;
                 // Each post struck adds 380 to the mass that slows the form below.

@@ -98,7 +98,7 @@ namespace Swing.UnityPort
             void BeginDrop()
             {
                 float s = TwrS;
-                float g = 9.81f;
+                float g = G;
                 int to = _dropTo;
                 // The pending drop is cleared first, so ArenaWant cannot start it a second time
                 // once he is in the air.
@@ -132,7 +132,7 @@ namespace Swing.UnityPort
             /// <summary>Down off a step: pulled by gravity, landing on the level below.</summary>
             void StepDrop(float dt)
             {
-                const float g = 9.81f;
+                const float g = G;
                 _dropT += dt;
                 // t is capped at _dropFor, so a long frame never carries him below the landing
                 // point.

@@ -45,12 +45,12 @@ namespace Swing.UnityPort
                 Vector3 aim = _lip + _out * (14f + 0.2f * tws);
                 // Street heights are read in a space 6.76 times this one, so positions are scaled
                 // up for the query and the height is scaled back down.
-                _landY = SwingCityBoxes.StreetSurfaceHeightAt(aim.x * 6.76f, aim.z * 6.76f) / 6.76f;
+                _landY = SwingCityBoxes.StreetSurfaceHeightAt(aim.x * U, aim.z * U) / U;
                 // The landing height is read twice. A first guess at 14 + 0.2·TwrS out gives the
                 // drop for FallOut, and the height is read again at the distance FallOut returns.
                 float fwd = FallOut(_lip, _out, _fallTop, _landY);
                 aim = _lip + _out * fwd;
-                _landY = SwingCityBoxes.StreetSurfaceHeightAt(aim.x * 6.76f, aim.z * 6.76f) / 6.76f;
+                _landY = SwingCityBoxes.StreetSurfaceHeightAt(aim.x * U, aim.z * U) / U;
                 Vector3 landFen = aim;
                 float aimPlant = ApeAimPlant;
                 SwingTraffic tz = SwingTraffic.Instance;
@@ -62,7 +62,7 @@ namespace Swing.UnityPort
                     if (c == null || c.root == null || !c.root.gameObject.activeSelf) continue;
                     // Loose cars are read from their transform; the rest use WorldPos, which is in
                     // the scaled space and so is divided by 6.76.
-                    Vector3 p = c.loose ? c.root.position : c.WorldPos / 6.76f;
+                    Vector3 p = c.loose ? c.root.position : c.WorldPos / U;
                     Vector3 d = p - _lip; float along = Vector3.Dot(d, _out), side = Vector3.Dot(d, across);
                     // Only cars in a box ahead of the first aim are taken: from 2 m short of it to
                     // 20 m past it along the fall, and within 22 m to either side. The nearest
@@ -74,7 +74,7 @@ namespace Swing.UnityPort
                 landFen.y = _landY; _land = landFen;
                 // Fall time from rest under g = 9.81 and a drop of h metres: t = sqrt(2h/9.81),
                 // with h held to at least 5 m. A 45 m drop gives about 3.03 s.
-                float hdrop = Mathf.Max(5f, _fallTop - _landY); _fallFor = Mathf.Sqrt(2f * hdrop / 9.81f);
+                float hdrop = Mathf.Max(5f, _fallTop - _landY); _fallFor = Mathf.Sqrt(2f * hdrop / G);
                 // The reel to the lip takes time in proportion to its flat length, clamped between
                 // 0.55 and BwFat.
                 _reel = Mathf.Clamp(Flat(_lip - at) / (6f * TwrT), 0.55f, BwFat);
@@ -113,10 +113,10 @@ namespace Swing.UnityPort
                     if (Mathf.Abs(dir.x) > 0.5f) c.x = b.center.x + dir.x * b.extents.x;
                     else c.z = b.center.z + dir.z * b.extents.z;
                     float landY = SwingCityBoxes.StreetSurfaceHeightAt(
-                                      (c.x + dir.x * 30f) * 6.76f,
-                                      (c.z + dir.z * 30f) * 6.76f) / 6.76f;
+                                      (c.x + dir.x * 30f) * U,
+                                      (c.z + dir.z * 30f) * U) / U;
                     float len = FallOut(c, dir, _roofY, landY);
-                    float fall = Mathf.Sqrt(2f * Mathf.Max(5f, _roofY - landY) / 9.81f);
+                    float fall = Mathf.Sqrt(2f * Mathf.Max(5f, _roofY - landY) / G);
                     bool clear = true;
                     // Samples 2 to 9 of 10 along the arc are tested; the first and last tenths are
                     // skipped, since those sit at the roof and in the street.
@@ -138,7 +138,7 @@ namespace Swing.UnityPort
                 float s = TwrS;
                 float carry = BkHeave * s;
                 float far = 14f + 0.2f * s;
-                float fall = Mathf.Sqrt(2f * Mathf.Max(5f, top - landY) / 9.81f);
+                float fall = Mathf.Sqrt(2f * Mathf.Max(5f, top - landY) / G);
                 for (int i = 0; i < _shape.tiers.Length; i++)
                 {
                     Bounds tb = _shape.tiers[i];
@@ -148,7 +148,7 @@ namespace Swing.UnityPort
                     if (lt >= top - 0.5f) continue;
                     float or = Vector3.Dot(tb.center + Vector3.Scale(outN, tb.extents) - lip, outN) + _shape.lipOut[i];
                     if (or + carry <= 0f) continue;
-                    float tl = Mathf.Sqrt(2f * (top - lt) / 9.81f);
+                    float tl = Mathf.Sqrt(2f * (top - lt) / G);
                     far = Mathf.Max(far, (or + carry) * fall / Mathf.Max(0.05f, tl));
                 }
                 return Mathf.Min(far, 60f);
@@ -167,7 +167,7 @@ namespace Swing.UnityPort
                 // The divisor is held to at least 0.5 s, so a very short fall cannot blow up the
                 // horizontal speed.
                 Vector3 horiz = across / Mathf.Max(0.5f, _fallFor);
-                vel = horiz + Vector3.down * (9.81f * f);
+                vel = horiz + Vector3.down * (G * f);
                 Vector3 r = _lip + horiz * f;
                 r.y = _fallTop - 4.905f * f * f;
                 return r;
@@ -241,7 +241,7 @@ namespace Swing.UnityPort
                     float sp = Mathf.Min(19f, (fi - 0.9f) * 14f);
                     _cat.Face(float.NaN);
                     _feet += run * sp * dt;
-                    _feet.y = SwingCityBoxes.StreetSurfaceHeightAt(_feet.x * 6.76f, _feet.z * 6.76f) / 6.76f;
+                    _feet.y = SwingCityBoxes.StreetSurfaceHeightAt(_feet.x * U, _feet.z * U) / U;
                     _cat.Drive(_feet, run * sp, false);
                 }
             }
@@ -252,7 +252,7 @@ namespace Swing.UnityPort
                 _away += dt;
                 Vector3 run = RunWay();
                 _feet += run * 19f * dt;
-                _feet.y = SwingCityBoxes.StreetSurfaceHeightAt(_feet.x * 6.76f, _feet.z * 6.76f) / 6.76f;
+                _feet.y = SwingCityBoxes.StreetSurfaceHeightAt(_feet.x * U, _feet.z * U) / U;
                 _cat.Face(float.NaN);
                 _cat.Drive(_feet, run * 19f, false);
                 float len = SwingBigCat.LengthOf(_cat.kind) * Mathf.Max(1f, _cat.Scale);

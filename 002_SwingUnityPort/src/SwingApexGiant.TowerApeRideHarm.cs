@@ -875,7 +875,7 @@ namespace Swing.UnityPort
                 // Pendulum step: gravity pulls the angle back toward hanging straight down, the
                 // hand's sideways acceleration along the swing tangent pushes it the other way,
                 // and 1.6 per second of damping bleeds off the swing speed.
-                float acc = -(9.81f / _swL) * Mathf.Sin(_sw)
+                float acc = -(G / _swL) * Mathf.Sin(_sw)
                           - Vector3.Dot(ace, tangent) / _swL - 1.6f * _swV;
                 _swV += acc * dt;
                 // The angle is held within ±1.4 rad, short of horizontal, so the slab never flips

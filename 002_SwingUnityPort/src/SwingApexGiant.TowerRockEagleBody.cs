@@ -149,7 +149,7 @@ namespace Swing.UnityPort
                 }
                 // The city height query works in units 6.76 times larger than these positions. The
                 // point is scaled up for the query and the height is scaled back down.
-                float ground = SwingCityBoxes.StreetSurfaceHeightAt(_p.x * 6.76f, _p.z * 6.76f) / 6.76f;
+                float ground = SwingCityBoxes.StreetSurfaceHeightAt(_p.x * U, _p.z * U) / U;
                 if (_p.y < ground)
                 {
                     // The rock is snapped onto the street surface so the burst effects spawn at
@@ -482,7 +482,7 @@ namespace Swing.UnityPort
 
             private static float GroundAt(Vector3 p)
             {
-                return SwingCityBoxes.GroundHeightAt(p.x * 6.76f, p.z * 6.76f, (p.y + 1f) * 6.76f) / 6.76f;
+                return SwingCityBoxes.GroundHeightAt(p.x * U, p.z * U, (p.y + 1f) * U) / U;
             }
 
             public EagleBody(Vector3 feet, float yaw)

@@ -63,7 +63,7 @@ namespace Swing.UnityPort
                 float depth = spd < 0f ? -spd : 0.3f * spd;
                 // Street height is sampled in city units and scaled back by 6.76, so at.x 10
                 // queries 67.6.
-                float tc = SwingCityBoxes.StreetSurfaceHeightAt(at.x * 6.76f, at.z * 6.76f) / 6.76f;
+                float tc = SwingCityBoxes.StreetSurfaceHeightAt(at.x * U, at.z * U) / U;
                 // Usable drop is clamped to 0.3 to 1 hang, keeping the energy terms finite for
                 // holds at street level.
                 float below = Mathf.Clamp(at.y - tc - giant.ApeClear, 0.3f * hang, hang);
@@ -168,7 +168,7 @@ namespace Swing.UnityPort
                     return false;
                 a = g.Nodes[head];
                 m = b.Jaws;
-                r = Oswald * g.plan.R[head] / 6.76f * k;
+                r = Oswald * g.plan.R[head] / U * k;
                 // If jaws and head coincide, the segment is stretched forward two radii so it
                 // never collapses to a point.
                 if ((m - a).sqrMagnitude < 0.0001f)

@@ -395,7 +395,7 @@ public sealed partial class SwingApexGiant : MonoBehaviour
             {
                 if (p.y <= top) return top - Floor(p, top, own) >= DeepNeed;
             }
-            else if (p.y < SwingCityBoxes.GroundHeightAt(p.x * 6.76f, p.z * 6.76f, (p.y + 2f) * 6.76f) / 6.76f + .2f) return false;
+            else if (p.y < SwingCityBoxes.GroundHeightAt(p.x * U, p.z * U, (p.y + 2f) * U) / U + .2f) return false;
         }
         return false;
     }
@@ -620,7 +620,7 @@ public sealed partial class SwingApexGiant : MonoBehaviour
     {
         Vector3 from = at - (dir.sqrMagnitude > 1e-4f ? dir.normalized : Vector3.forward) * r;
         // Boats live at the city's scale, so every position and size is multiplied by 6.76.
-        SwingBoats.StrikeAt(at * 6.76f, r * 6.76f, from * 6.76f, shove * 6.76f, lift * 6.76f, true);
+        SwingBoats.StrikeAt(at * U, r * U, from * U, shove * U, lift * U, true);
     }
 
     private void MegaFixed(float dt)

@@ -93,7 +93,7 @@ namespace Swing.UnityPort
             // Load factor needed to round out a dive above the remaining clearance, minus a
             // margin; zero when not descending.
             float pending = go < 0f
-                ? pxx + vEff * vEff * (1f - pxx) / (9.81f * Mathf.Max(0.5f, _clear - eHeave))
+                ? pxx + vEff * vEff * (1f - pxx) / (G * Mathf.Max(0.5f, _clear - eHeave))
                 : 0f;
             if (!_pullOut)
             {
@@ -215,13 +215,13 @@ namespace Swing.UnityPort
             float rate = (dim - _ePitch) / tau;
             // Load to fly: gravity's normal share plus the pitch rate's centripetal term, divided
             // by cos(bank) to hold the turn.
-            float glide = Mathf.Clamp((pxx + vEff * rate * Mathf.Deg2Rad / 9.81f) / Mathf.Max(0.3f, cr), -0.3f - 0.9f * _tuck,
+            float glide = Mathf.Clamp((pxx + vEff * rate * Mathf.Deg2Rad / G) / Mathf.Max(0.3f, cr), -0.3f - 0.9f * _tuck,
                 clipping && vEff > ApeFlipFor * VsA ? Mathf.Max(pull, 2f) : pull);
             if (_pullOut) glide = Mathf.Clamp(pending * 1.02f / Mathf.Max(0.3f, cr), 0f, Mathf.Max(1f, pull));
             _eN = glide;
             // Path curvature from excess load: dθ/dt = (n cos φ - cos γ) g / v, speed floored at
             // 4.
-            float dpitch = (glide * cr - pxx) * 9.81f / Mathf.Max(4f, vEff) * Mathf.Rad2Deg;
+            float dpitch = (glide * cr - pxx) * G / Mathf.Max(4f, vEff) * Mathf.Rad2Deg;
             _ePitchV = Mathf.Lerp(_ePitchV, dpitch, 1f - Mathf.Exp(-dt / (0.08f * rk)));
             // The flare raises the dive limit from -80 to -25 degrees.
             _ePitch = Mathf.Clamp(_ePitch + _ePitchV * dt, Mathf.Lerp(-80f, -25f, _eFlare), 60f);
@@ -234,7 +234,7 @@ namespace Swing.UnityPort
                         + DragFlare * _eFlare * vEff * vEff
                         + 0.43f * vEff * vEff / EagleKg * _eLoad;
             // Gravity along the path speeds up a dive and slows a climb.
-            _eSpeed += (-9.81f * Mathf.Sin(go) - dragA) * dt;
+            _eSpeed += (-G * Mathf.Sin(go) - dragA) * dt;
             if (_spinOn)
             {
                 SpinCurve((t - _spinAt) / Mathf.Max(0.1f, _spinDur), out float ssK, out _);
@@ -453,7 +453,7 @@ namespace Swing.UnityPort
             float water = 99f;
             // Noise queries run at 6.76 times world units; a water surface counts only off land or
             // in the pond.
-            if (!SwingOcean.IsLand(p.x * 6.76f, p.z * 6.76f) || SwingCentralPark.IsInPond(p.x * 6.76f, p.z * 6.76f))
+            if (!SwingOcean.IsLand(p.x * U, p.z * U) || SwingCentralPark.IsInPond(p.x * U, p.z * U))
             {
                 if (SwingSwim.SurfaceAt(p, out float surface, out _))
                     water = Mathf.Max(0f, p.y - surface);
@@ -472,7 +472,7 @@ namespace Swing.UnityPort
                 _overWater = true;
                 return water;
             }
-            float groundY = SwingCityBoxes.GroundHeightAt(p.x * 6.76f, p.z * 6.76f, (p.y + 1f) * 6.76f) / 6.76f;
+            float groundY = SwingCityBoxes.GroundHeightAt(p.x * U, p.z * U, (p.y + 1f) * U) / U;
             // Without a ray hit, the city ground height is used; 60 or more up reads as 99, like
             // an unknown height.
             return p.y - groundY < 60f ? Mathf.Max(0f, p.y - groundY) : 99f;

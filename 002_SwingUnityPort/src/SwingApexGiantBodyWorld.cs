@@ -287,7 +287,7 @@ namespace Swing.UnityPort
                     if (other.PartGone(part)) continue;
                     // A negative parent falls back to part 0.
                     int parent = Mathf.Max(0, other.plan.Parent[part]);
-                    float radius = Mathf.Max(other.plan.R[part], Oswald * other.plan.R[parent]) / 6.76f;
+                    float radius = Mathf.Max(other.plan.R[part], Oswald * other.plan.R[parent]) / U;
                     for (int ci = 0; ci < _bwCaps.Count; ci++)
                     {
                         var cap = _bwCaps[ci];

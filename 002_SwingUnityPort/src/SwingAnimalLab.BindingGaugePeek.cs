@@ -294,7 +294,7 @@ namespace Swing.UnityPort
                 SwingRagdollBrain b = rag != null ? rag.ActiveBrain : null;
                 if (b == null) return null;
                 return "RAG DOLL " + b.APhase.ToString().ToUpperInvariant() + "  ·  COM "
-                    + (b.AComHeight / 6.76f).ToString("0.00", CultureInfo.InvariantCulture) + " M UP";
+                    + (b.AComHeight / U).ToString("0.00", CultureInfo.InvariantCulture) + " M UP";
             }
         }
 }

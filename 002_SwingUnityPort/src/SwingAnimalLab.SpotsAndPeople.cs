@@ -412,7 +412,7 @@ namespace Swing.UnityPort
                 // A place is refused if its floor is more than 1.5 m off the spot's height, or if
                 // a walker is blocked there.
                 if (Mathf.Abs(p.y - s.feet.y) > 1.5f
-                    || SwingCityBoxes.BlocksWalker(p.x * 6.76f, p.z * 6.76f, p.y * 6.76f, 2f))
+                    || SwingCityBoxes.BlocksWalker(p.x * U, p.z * U, p.y * U, 2f))
                 { reach += 1.5f; continue; }    // no floor there: a metre and a half further
                 float at = s.yaw + 180f; // facing the animal
                 // The outfit seed comes from the figure's position in the row. The same spot gives
@@ -453,7 +453,7 @@ namespace Swing.UnityPort
                 if (Time.time - _peopleDown[i] < 4f) continue; // rising its own way first
                 // The figure's pos is in file units and is brought to metres here. A null figure
                 // is judged by its place alone.
-                if (SwingJobUnseen.Seen(c != null ? c.pos / 6.76f : _peopleAt[i])
+                if (SwingJobUnseen.Seen(c != null ? c.pos / U : _peopleAt[i])
                     || SwingJobUnseen.Seen(_peopleAt[i])) continue;
                 Repost(i);
             }

@@ -38,9 +38,9 @@ namespace Swing.UnityPort
             float damp = sgn == 0f ? 0.55f : 0.04f;        // let go: the body settles
             // This is a semi-implicit Euler step: _th advances with the _om that was just updated.
             // Swapping these two lines gives explicit Euler, which gains energy on every swing.
-            _om += (-(9.81f / _len) * Mathf.Sin(_th) - damp * _om + push) * h;
+            _om += (-(Gy / _len) * Mathf.Sin(_th) - damp * _om + push) * h;
             _th += _om * h;
-            _phV += (-(9.81f / _len) * Mathf.Sin(_ph) - 0.9f * _phV) * h;
+            _phV += (-(Gy / _len) * Mathf.Sin(_ph) - 0.9f * _phV) * h;
             _ph += _phV * h;
             // past the peak on the side being pushed toward: hands change.
             if (sgn != 0f && _reaching && Mathf.Sign(_om) != sgn && Mathf.Sign(_th) == sgn
@@ -104,7 +104,7 @@ namespace Swing.UnityPort
         _twist = Mathf.SmoothDamp(_twist, 0f, ref _twistV, 0.2f, float.PositiveInfinity, dt);
         _yaw = Mathf.Atan2(outw.x, outw.z) * Mathf.Rad2Deg;
         // The hips lag the swing: the pendulum's pull over the hip's frequency squared.
-        float gl = 9.81f / _len;
+        float gl = Gy / _len;
         float wHip = HipLagW;
         float g1 = -gl * Mathf.Sin(_th), g2 = -gl * Mathf.Sin(_ph);
         // The lag is the tangential acceleration divided by ω², giving a static displacement. It

@@ -1637,7 +1637,7 @@ namespace Swing.UnityPort
         /// The plant with no glide to carry (as the callers that pass Vector3.zero).
         private void ApeBlowPlant(float dt, int pins) => ApeBlowPlant(dt, pins, Vector3.zero);
     
-        // ---- Round 2: the members the pieces call that no piece declared ----
+        // ---- Members the pieces call ----
 
         /// <summary>The first-person eye of a form, as a share of the body's length ahead of and above the head.</summary>
         public struct EyeAt { public float fwd, up; public EyeAt(float fwd, float up) { this.fwd = fwd; this.up = up; } }

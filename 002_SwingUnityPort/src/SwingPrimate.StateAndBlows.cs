@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Swing.UnityPort
 {
-    // Members of SwingPrimate that the other pieces and callers use but no piece declared.
+    // Members of SwingPrimate that the other pieces and callers use.
     public sealed partial class SwingPrimate
     {
         // Gravity used by the leap arcs (m/s²).

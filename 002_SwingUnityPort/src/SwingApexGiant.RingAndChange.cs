@@ -546,8 +546,8 @@ namespace Swing.UnityPort
         void Roar(Vector3 at, float k)
         {
             SwingBystanders.TriggerAlert(at.x * U, at.z * U, 6f, 3f);
-            float force = (10f + SpinCatch * _body.Length) * k;
-            Hit(at, Vector3.zero, force, -1f, 55f * k, 10f, 6f, false, null, true);
+            float radius = (10f + SpinCatch * _body.Length) * k;
+            Hit(at, Vector3.zero, radius, -1f, 55f * k, 10f, 6f, false, null, true);
             Shake(GrabHunt * k);
         }
     }

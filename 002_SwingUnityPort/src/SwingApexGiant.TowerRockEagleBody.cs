@@ -719,10 +719,10 @@ namespace Swing.UnityPort
                 }
                 else
                 {
-                    float smoothTime = 14f * Mathf.Sqrt(_rk);
-                    // The fourth SmoothDamp argument caps foot speed at 14·√_rk per second.
-                    _fSmL = Vector3.SmoothDamp(_fSmL, footL, ref _fSmLV, 0.035f, smoothTime, dt);
-                    _fSmR = Vector3.SmoothDamp(_fSmR, footR, ref _fSmRV, 0.035f, smoothTime, dt);
+                    float maxSpeed = 14f * Mathf.Sqrt(_rk);
+                    // The fifth SmoothDamp argument caps foot speed at 14·√_rk per second.
+                    _fSmL = Vector3.SmoothDamp(_fSmL, footL, ref _fSmLV, 0.035f, maxSpeed, dt);
+                    _fSmR = Vector3.SmoothDamp(_fSmR, footR, ref _fSmRV, 0.035f, maxSpeed, dt);
                     footL = _fSmL;
                     footR = _fSmR;
                 }

@@ -459,15 +459,15 @@ namespace Swing.UnityPort
 
         private static SwingCharacterSkinData Dressed(int outfit, string skin, string colour)
         {
-            SwingCharacterSkinData swingCharacterSkinData = SwingCharacterSkin.Default();
-            swingCharacterSkinData.outfitPreset = outfit;
-            swingCharacterSkinData.skinColor = skin;
-            swingCharacterSkinData.clothingColor = colour;
-            swingCharacterSkinData.headgear = 0;
-            swingCharacterSkinData.facialHair = 0;
-            swingCharacterSkinData.medals = 0;
-            swingCharacterSkinData.parts.Clear();
-            return swingCharacterSkinData;
+            SwingCharacterSkinData look = SwingCharacterSkin.Default();
+            look.outfitPreset = outfit;
+            look.skinColor = skin;
+            look.clothingColor = colour;
+            look.headgear = 0;
+            look.facialHair = 0;
+            look.medals = 0;
+            look.parts.Clear();
+            return look;
         }
 
         private static SwingCharacterSkinData TargetLook(SwingSides.Side side)
@@ -496,12 +496,12 @@ namespace Swing.UnityPort
         private void WantCast(SwingSides.Side side)
         {
             _dressTarget = _dress.Want(TargetLook(side));
-            SwingCharacterSkinData[] array = MeetLooks(side);
+            SwingCharacterSkinData[] looks = MeetLooks(side);
             for (int i = 0;
                  i < _dressMeet.Length;
                  i++)
             {
-                _dressMeet[i] = (i < array.Length ? _dress.Want(array[i]) : null);
+                _dressMeet[i] = (i < looks.Length ? _dress.Want(looks[i]) : null);
             }
         }
 
@@ -532,11 +532,11 @@ namespace Swing.UnityPort
 
         private SwingActor MakeTarget(SwingCharacterSkinData look)
         {
-            SwingActor swingActor = _dress.Make(look, "The sniper's target", _stand, 0f);
-            swingActor.transform.SetParent(base.transform, true);
-            swingActor.Show(false);
-            swingActor.ghost = true;
-            return swingActor;
+            SwingActor actor = _dress.Make(look, "The sniper's target", _stand, 0f);
+            actor.transform.SetParent(base.transform, true);
+            actor.Show(false);
+            actor.ghost = true;
+            return actor;
         }
 
         private void PrepareCast()
@@ -554,10 +554,10 @@ namespace Swing.UnityPort
                     DropSpares();
                     _spareFor = sideNow;
                     SwingCharacterSkin.Warm(TargetLook(sideNow));
-                    SwingCharacterSkinData[] array = MeetLooks(sideNow);
-                    foreach (SwingCharacterSkinData swingCharacterSkinData in array)
+                    SwingCharacterSkinData[] looks = MeetLooks(sideNow);
+                    foreach (SwingCharacterSkinData look in looks)
                     {
-                        SwingCharacterSkin.Warm(swingCharacterSkinData);
+                        SwingCharacterSkin.Warm(look);
                     }
 
                     WantCast(sideNow);
@@ -701,18 +701,18 @@ namespace Swing.UnityPort
                 PutHisRide();
                 // Physics is synced first so the meet planning casts against freshly placed set
                 // pieces.
-                bool flag = SitAndPost();
+                bool meet = SitAndPost();
                 _phase = Phase.Film;
                 Mark(0);
-                PlayFilm(flag);
+                PlayFilm(meet);
             }
         }
 
         private bool SitAndPost()
         {
             Physics.SyncTransforms();
-            bool flag = PlanMeet();
-            if (flag)
+            bool meet = PlanMeet();
+            if (meet)
             {
                 StageMeet();
             }
@@ -722,7 +722,7 @@ namespace Swing.UnityPort
             }
 
             PostGuards();
-            return flag;
+            return meet;
         }
 
         private string StepName(int stage)
@@ -879,28 +879,28 @@ namespace Swing.UnityPort
                 return false;
             }
 
-            bool flag = Near(_nest);
+            bool atNest = Near(_nest);
             // The way up from the street is only offered during play and before the alarm; the way
             // down is offered whenever the player is at the nest.
-            bool flag2 = !flag && InPlay && !_alarm && Near(_foot);
-            if (flag || flag2)
+            bool atFoot = !atNest && InPlay && !_alarm && Near(_foot);
+            if (atNest || atFoot)
             {
                 // This flag is reset each frame and read through OwnsY, so other systems can leave
                 // this interact press alone.
                 _atY = true;
-                SwingHud.Prompt(SwingAsk.Interact(flag ? "DOWN TO THE STREET" : "UP TO THE NEST"), SwingHud.Pri.Interact);
+                SwingHud.Prompt(SwingAsk.Interact(atNest ? "DOWN TO THE STREET" : "UP TO THE NEST"), SwingHud.Pri.Interact);
                 if (!(_input == null) && _input.InteractPressed)
                 {
                     _input.ConsumeInteract();
-                    Vector3 to = flag ? _foot : Lip;
-                    Vector3 look = (flag ? (_stop + Vector3.up) : W(0f, 1.2f, 6f));
-                    if (flag && _gun != null)
+                    Vector3 to = atNest ? _foot : Lip;
+                    Vector3 look = (atNest ? (_stop + Vector3.up) : W(0f, 1.2f, 6f));
+                    if (atNest && _gun != null)
                     {
                         _gun.LeaveScope();
                     }
 
-                    Log(flag ? "he took the way down" : "he took the way up");
-                    SwingTitleCard.Cut(null, flag ? "DOWN TO THE STREET" : "UP TO THE NEST", null, delegate
+                    Log(atNest ? "he took the way down" : "he took the way up");
+                    SwingTitleCard.Cut(null, atNest ? "DOWN TO THE STREET" : "UP TO THE NEST", null, delegate
                     {
                         SwingJobCut.Put(_motor, to, look);
                     }, 0.9f);
@@ -916,10 +916,10 @@ namespace Swing.UnityPort
             }
 
             Vector3 position = ((Component)_motor).transform.position;
-            string text = ((_placed && Flat(position - _nest) < 14f && Mathf.Abs(position.y - _nest.y) < 3f) ? ", in the nest" : ((!SwingDriver.Active) ? "" : ", driving"));
-            string text2 = ((_car != null && _car.root != null) ? $", his car {Flat(_car.root.position - position):0} m off" : "");
+            string place = ((_placed && Flat(position - _nest) < 14f && Mathf.Abs(position.y - _nest.y) < 3f) ? ", in the nest" : ((!SwingDriver.Active) ? "" : ", driving"));
+            string carOff = ((_car != null && _car.root != null) ? $", his car {Flat(_car.root.position - position):0} m off" : "");
             float meet = _placed ? Flat(position - _o) : 0f;
-            return $"him at {position:F1}, {meet:0} m from the meet{text}{text2}, {GuardsUp} guards up, with " +
+            return $"him at {position:F1}, {meet:0} m from the meet{place}{carOff}, {GuardsUp} guards up, with " +
                 ((SwingAbilityWheel.GunnerEnabled) ? ((_gun != null && _gun.IsSniper) ? "GUNNER and the sniper" : "GUNNER") : (SwingAbilityWheel.NoAbility ? "NONE" : "a power"));
         }
 
@@ -935,57 +935,57 @@ namespace Swing.UnityPort
                 _gun.LeaveScope();
             }
 
-            List<SwingCutscene.Shot> list = new List<SwingCutscene.Shot>();
-            List<SwingCutscene.Cue> list2 = new List<SwingCutscene.Cue>();
-            List<SwingCutscene.Line> list3 = new List<SwingCutscene.Line>();
-            string text = (Hero ? "THE COLONEL" : "THE SHARK MAN");
-            string text2 = (Hero ? "job_sniper_colonel_" : "job_sniper_shark_");
-            Color color = (Hero ? new Color(0.8f, 0.86f, 0.66f) : new Color(0.62f, 0.78f, 1f));
-            SwingJobs.FilmSay(list2, list3, 0.5f, text2 + "who", text, Hero ? "One of the Shark Man's lieutenants is meeting here. He runs every gun on that waterfront." : "A general is coming here. He signs the orders for everything they do in my water.", color, out var num);
+            List<SwingCutscene.Shot> shots = new List<SwingCutscene.Shot>();
+            List<SwingCutscene.Cue> cues = new List<SwingCutscene.Cue>();
+            List<SwingCutscene.Line> lines = new List<SwingCutscene.Line>();
+            string who = (Hero ? "THE COLONEL" : "THE SHARK MAN");
+            string clip = (Hero ? "job_sniper_colonel_" : "job_sniper_shark_");
+            Color ink = (Hero ? new Color(0.8f, 0.86f, 0.66f) : new Color(0.62f, 0.78f, 1f));
+            SwingJobs.FilmSay(cues, lines, 0.5f, clip + "who", who, Hero ? "One of the Shark Man's lieutenants is meeting here. He runs every gun on that waterfront." : "A general is coming here. He signs the orders for everything they do in my water.", ink, out var whoLen);
             // Shot timing is laid out in seconds: the first line starts at 0.5, then 0.5 s of
             // pause follows its length.
-            float num2 = 0.5f + num + 0.5f;
+            float t = 0.5f + whoLen + 0.5f;
             if (Hero)
             {
-                SwingJobs.FilmSay(list2, list3, num2 - 0.2f, text2 + "why", text, "Tonight he sells the Shark Man missiles. For a submarine. He's been in court twice. Both times the witness changed his story.", color, out var dur);
+                SwingJobs.FilmSay(cues, lines, t - 0.2f, clip + "why", who, "Tonight he sells the Shark Man missiles. For a submarine. He's been in court twice. Both times the witness changed his story.", ink, out var dur);
                 // The second line starts 0.2 s early, overlapping the pause; the cursor moves by
                 // the same amount.
-                num2 += -0.2f + dur + 0.5f;
+                t += -0.2f + dur + 0.5f;
             }
 
             Vector3 lookA = W(0f, 1.5f, 8f);
-            SwingCutscene.Shot swingCutscene = SwingJobs.FilmShot(0f, num2, Eye(W(-1.6f, 1.6f, -11f), lookA, W(1.6f, DoorOut, -2f)), lookA, 38f, "THE GLASSHOUSE", () => lookA);
+            SwingCutscene.Shot glassShot = SwingJobs.FilmShot(0f, t, Eye(W(-1.6f, 1.6f, -11f), lookA, W(1.6f, DoorOut, -2f)), lookA, 38f, "THE GLASSHOUSE", () => lookA);
             // The eye drifts 12% toward the look point over the shot.
-            swingCutscene.eyeTo = Vector3.Lerp(swingCutscene.eye, lookA, 0.12f);
-            list.Add(swingCutscene);
+            glassShot.eyeTo = Vector3.Lerp(glassShot.eye, lookA, 0.12f);
+            shots.Add(glassShot);
             if (meet)
             {
-                num2 = MeetShots(list, list2, list3, num2, text, color);
+                t = MeetShots(shots, cues, lines, t, who, ink);
             }
 
-            SwingJobs.FilmSay(list2, list3, num2 + 0.3f, text2 + "how", text, Hero ? "Guards first. Never take one that another can see. A miss, or a body found, and they'll know." : "His guards first. Never one that another can see. Miss, or let them find a body, and he'll run.", color, out var dur2);
-            float num3 = num2 + 0.3f + dur2 + 0.4f;
+            SwingJobs.FilmSay(cues, lines, t + 0.3f, clip + "how", who, Hero ? "Guards first. Never take one that another can see. A miss, or a body found, and they'll know." : "His guards first. Never one that another can see. Miss, or let them find a body, and he'll run.", ink, out var dur2);
+            float guardsEnd = t + 0.3f + dur2 + 0.4f;
             GuardSingle(out var eye, out var look);
-            SwingCutscene.Shot swingCutscene2 = SwingJobs.FilmShot(num2, num3 - num2, eye, look, 30f, "THE GUARDS", () => look);
-            swingCutscene2.eyeTo = Vector3.Lerp(swingCutscene2.eye, look, 0.12f);
-            list.Add(swingCutscene2);
+            SwingCutscene.Shot guardsShot = SwingJobs.FilmShot(t, guardsEnd - t, eye, look, 30f, "THE GUARDS", () => look);
+            guardsShot.eyeTo = Vector3.Lerp(guardsShot.eye, look, 0.12f);
+            shots.Add(guardsShot);
             if (meet)
             {
-                TerraceShot(list, list2, list3, num3, text, color);
+                TerraceShot(shots, cues, lines, guardsEnd, who, ink);
             }
             else
             {
-                SwingJobs.FilmSay(list2, list3, num3 + 0.3f, text2 + "then", text, Hero ? "Then wait for the car. He does not leave that park." : "Then the general. He does not leave that park.", color, out var dur3);
-                float num4 = num3 + 0.3f + dur3 + 0.7f;
+                SwingJobs.FilmSay(cues, lines, guardsEnd + 0.3f, clip + "then", who, Hero ? "Then wait for the car. He does not leave that park." : "Then the general. He does not leave that park.", ink, out var dur3);
+                float nestEnd = guardsEnd + 0.3f + dur3 + 0.7f;
                 Vector3 lookC = W(0f, 1f, 6f);
                 Vector3 eye2 = Lip + _facing * 3f + Vector3.up * 2.85f;
-                SwingCutscene.Shot swingCutscene3 = SwingJobs.FilmShot(num3, num4 - num3, eye2, lookC, 20f, "THE NEST", () => lookC);
-                swingCutscene3.aperture = 11f;
-                list.Add(swingCutscene3);
+                SwingCutscene.Shot nestShot = SwingJobs.FilmShot(guardsEnd, nestEnd - guardsEnd, eye2, lookC, 20f, "THE NEST", () => lookC);
+                nestShot.aperture = 11f;
+                shots.Add(nestShot);
             }
 
             SwingMusic.CueHush(on: true, "swing.job.sniper");
-            _film = SwingCutscene.Play("THE SNIPER", list, list2, list3, () => (lookA + Vector3.back), FilmEnd).Fades(0.3f, 0.3f)
+            _film = SwingCutscene.Play("THE SNIPER", shots, cues, lines, () => (lookA + Vector3.back), FilmEnd).Fades(0.3f, 0.3f)
                 .Exposed();
         }
 
@@ -994,22 +994,22 @@ namespace Swing.UnityPort
             // A guard posted on the ground is preferred for the guards shot, then any posted
             // guard; with none, a fixed view from the set origin is used.
             SwingJobSniper.Guard guard = null;
-            foreach (SwingJobSniper.Guard guard2 in _guards)
+            foreach (SwingJobSniper.Guard g in _guards)
             {
-                if (guard2.posted && !guard2.onRoof)
+                if (g.posted && !g.onRoof)
                 {
-                    guard = guard2;
+                    guard = g;
                     break;
                 }
             }
 
             if (guard == null)
             {
-                foreach (SwingJobSniper.Guard guard3 in _guards)
+                foreach (SwingJobSniper.Guard g in _guards)
                 {
-                    if (guard3.posted)
+                    if (g.posted)
                     {
-                        guard = guard3;
+                        guard = g;
                         break;
                     }
                 }
@@ -1025,8 +1025,8 @@ namespace Swing.UnityPort
                 look = guard.home + Vector3.up * 1.55f;
                 // The camera sits 4.6 m from the guard at 35 degrees off his facing, falling back
                 // to 3 m if that spot is blocked.
-                Vector3 vector = Quaternion.Euler(0f, guard.yaw + 35f, 0f) * Vector3.forward;
-                eye = Eye(guard.home + vector * 4.6f + Vector3.up * 1.6f, look, guard.home + vector * 3f + Vector3.up * 1.6f);
+                Vector3 dir = Quaternion.Euler(0f, guard.yaw + 35f, 0f) * Vector3.forward;
+                eye = Eye(guard.home + dir * 4.6f + Vector3.up * 1.6f, look, guard.home + dir * 3f + Vector3.up * 1.6f);
             }
         }
 
@@ -1125,19 +1125,19 @@ namespace Swing.UnityPort
                     if (_placed && _phase == Phase.Off)
                     {
                         // The set is kept active only within 600 flat metres of the meet.
-                        bool flag = Flat(((Component)_motor).transform.position - _o) < 600f;
+                        bool nearMeet = Flat(((Component)_motor).transform.position - _o) < 600f;
                         // The set is not switched on or off while the player could see it, or
                         // while within 18 m of the spot 11 units in front of the origin, so it
                         // never pops in or out in view.
-                        bool flag2 = SetSeen() || Flat(((Component)_motor).transform.position - (W(0f, 0f, 11f))) <= 18f;
-                        if (!flag2)
+                        bool seen = SetSeen() || Flat(((Component)_motor).transform.position - (W(0f, 0f, 11f))) <= 18f;
+                        if (!seen)
                         {
-                            if (_set.gameObject.activeSelf != flag)
+                            if (_set.gameObject.activeSelf != nearMeet)
                             {
-                                _set.gameObject.SetActive(flag);
+                                _set.gameObject.SetActive(nearMeet);
                             }
 
-                            if (_todo && flag)
+                            if (_todo && nearMeet)
                             {
                                 DressSet(SwingJobs.SideNow);
                             }

@@ -1659,9 +1659,9 @@ namespace Swing.UnityPort
                 {
                     Vector3 kerb;
                     float yaw;
-                    bool flag;
-                    float extra;
-                    if (SwingDepot.KerbSpot(at, out kerb, out yaw, out flag, out extra)
+                    bool kerbAlongZ;
+                    float kerbDir;
+                    if (SwingDepot.KerbSpot(at, out kerb, out yaw, out kerbAlongZ, out kerbDir)
                         && Flat(kerb - at) <= 12f
                         && SwingBystanders.HiddenFromView((kerb + Vector3.up) * U))
                         return spot;
@@ -1836,10 +1836,10 @@ namespace Swing.UnityPort
             var traffic = SwingTraffic.Instance;
             Vector3 kerb;
             float yaw;
-            bool flag;
-            float extra;
+            bool kerbAlongZ;
+            float kerbDir;
             // The kerb must be within 12 m of the spot, the same test SpotFor used.
-            if (traffic == null || !SwingDepot.KerbSpot(at, out kerb, out yaw, out flag, out extra) || Flat(kerb - at) > 12f)
+            if (traffic == null || !SwingDepot.KerbSpot(at, out kerb, out yaw, out kerbAlongZ, out kerbDir) || Flat(kerb - at) > 12f)
                 return false;
 
             Quaternion turn = Quaternion.Euler(0f, yaw, 0f);

@@ -190,7 +190,7 @@ namespace Swing.UnityPort
         private static readonly int RoomAxes = Shader.PropertyToID("_RoomAxes");
         private static readonly int RoomBox = Shader.PropertyToID("_RoomBox");
 
-        internal static Vector3 dby(float x, float y, float z)
+        internal static Vector3 InStore(float x, float y, float z)
         {
             // Store-relative coordinates mapped into the world through the jewelry store.
             return SwingJewelryStore.InStore(new Vector3(x, y, z));

@@ -713,19 +713,19 @@ namespace Swing.UnityPort
             Vector3 gun = _fourGun != null && _fourGun.root != null ? _fourGun.root.position : him;
 
             var shots = new List<SwingCutscene.Shot>();
-            Vector3 doorEye = Seen(dby(0.8f, 1.65f, 7.4f), dby(0.8f, 1.2f, 10.4f));
-            shots.Add(CallShot(0f, 1.4f, doorEye, dby(0.8f, 1.15f, 10.4f), 50f, "THE DOOR", () => dby(0.8f, 1.2f, 10.4f)));
+            Vector3 doorEye = Seen(InStore(0.8f, 1.65f, 7.4f), InStore(0.8f, 1.2f, 10.4f));
+            shots.Add(CallShot(0f, 1.4f, doorEye, InStore(0.8f, 1.15f, 10.4f), 50f, "THE DOOR", () => InStore(0.8f, 1.2f, 10.4f)));
 
-            Vector3 roomAt = dby(-1.9f, 0.7f, 15f);
-            Vector3 roomEye = Seen(dby(1.3f, 2.75f, 11.05f), roomAt);
+            Vector3 roomAt = InStore(-1.9f, 0.7f, 15f);
+            Vector3 roomEye = Seen(InStore(1.3f, 2.75f, 11.05f), roomAt);
             SwingCutscene.Shot room = CallShot(1.4f, 3.2f, roomEye, roomAt, 60f, "THE ROOM", () => roomAt);
             // The eye drifts 8% of the way toward the room through the shot, giving a slow
             // push-in.
             room.eyeTo = Vector3.Lerp(roomEye, roomAt, 0.08f);
             shots.Add(room);
 
-            Vector3 himAt = dby(3.05f, 0.3f, 14.25f);
-            Vector3 himEye = Seen(dby(3.9f, 1.35f, 16.35f), himAt);
+            Vector3 himAt = InStore(3.05f, 0.3f, 14.25f);
+            Vector3 himEye = Seen(InStore(3.9f, 1.35f, 16.35f), himAt);
             SwingCutscene.Shot himShot = CallShot(3.2f, 5.6f, himEye, himAt, 46f, "HIM", () => gun);
             himShot.eyeTo = Vector3.Lerp(himEye, himAt, 0.1f);
             shots.Add(himShot);

@@ -354,7 +354,7 @@ public sealed partial class SwingFire : MonoBehaviour {
         if (_nearTrucks.Count > 0 && TruckAlong(d.p, q, out var band, out float ttf, out var hitAt)) {
           if (!csHit || ttf * len < ch.distance) { StickTruck(band, d.p + seg * ttf, hitAt, d); gone = true; }
         } else if (csHit) { Stick(ch, d); gone = true; }
-        else if (q.y < SwingOpenSea.SeaLevel && !SwingOcean.IsLand(q.x * 6.76f, q.z * 6.76f) && q.y < SeaAt(q)) {
+        else if (q.y < SwingOpenSea.SeaLevel && !SwingOcean.IsLand(q.x * U, q.z * U) && q.y < SeaAt(q)) {
           AddFuel(new Vector3(q.x, SeaAt(q), q.z), Vector3.up, null, d.fuel * 0.8f, d.lit, d.player, water: true);
           gone = true;
         }

@@ -187,7 +187,7 @@ namespace Swing.UnityPort
             Vector3 slide = Vector3.ProjectOnPlane(v, n) * 0.35f;
             for (int i = 0; i < count; i++)
             {
-                float angle = Random.value * 3.1415927f * 2f;
+                float angle = Random.value * Mathf.PI * 2f;
                 Vector3 vel = (side * Mathf.Cos(angle) + across * Mathf.Sin(angle)) * Random.Range(1.5f, 4f) + slide + n * Random.Range(0.3f, 1.2f) + Vector3.up * 0.8f;
                 this.Flame(at + n * 0.1f, vel, Random.Range(0.35f, 0.8f), Random.Range(0.3f, 0.6f));
             }
@@ -324,7 +324,7 @@ namespace Swing.UnityPort
                     // Civilian, opponent and rival positions are divided by 6.76 before being
                     // compared with the player position. Actor bodies and van roots are compared
                     // unscaled.
-                    if (civ != null && civ.root != null && civ.root.gameObject.activeSelf && (civ.chest / 6.76f - position).sqrMagnitude < 3600f)
+                    if (civ != null && civ.root != null && civ.root.gameObject.activeSelf && (civ.chest / U - position).sqrMagnitude < 3600f)
                     {
                         this._nearCivs.Add(civ);
                     }
@@ -334,7 +334,7 @@ namespace Swing.UnityPort
             {
                 foreach (SwingOpponent opponent in this._dir.Opponents)
                 {
-                    if (opponent != null && !SwingOpponentDirector.Off(opponent) && !opponent.corpseRemoved && !opponent.vanPassenger && (opponent.N[1].pos / 6.76f - position).sqrMagnitude < 3600f)
+                    if (opponent != null && !SwingOpponentDirector.Off(opponent) && !opponent.corpseRemoved && !opponent.vanPassenger && (opponent.N[1].pos / U - position).sqrMagnitude < 3600f)
                     {
                         this._nearOpps.Add(opponent);
                     }
@@ -350,7 +350,7 @@ namespace Swing.UnityPort
                 }
             }
             SwingRival live = SwingRival.Live;
-            this._nearRival = (live != null && live.Takes && (live.ChestPos / 6.76f - position).sqrMagnitude < 3600f) ? live : null;
+            this._nearRival = (live != null && live.Takes && (live.ChestPos / U - position).sqrMagnitude < 3600f) ? live : null;
             this._nearAnimals.Clear();
             SwingAnimals.Burnable(position, 60f, this._nearAnimals);
             // Seated civilians are appended after the Clear at the top, so they share the list
@@ -375,7 +375,7 @@ namespace Swing.UnityPort
         {
             foreach (SwingBystanders.Civ nearCiv in this._nearCivs)
             {
-                Vector3 chest = nearCiv.chest / 6.76f;
+                Vector3 chest = nearCiv.chest / U;
                 if (SwingFire.SegDist2(chest, a, b) < 0.17639999f || SwingFire.SegDist2(chest + Vector3.down * 0.7f, a, b) < 0.17639999f)
                 {
                     this.BurnCiv(nearCiv, player);
@@ -384,7 +384,7 @@ namespace Swing.UnityPort
             }
             foreach (SwingOpponent nearOpp in this._nearOpps)
             {
-                Vector3 chest = nearOpp.N[1].pos / 6.76f;
+                Vector3 chest = nearOpp.N[1].pos / U;
                 if (SwingFire.SegDist2(chest, a, b) < 0.17639999f || SwingFire.SegDist2(chest + Vector3.down * 0.7f, a, b) < 0.17639999f)
                 {
                     this.BurnOpp(nearOpp, player);
@@ -428,7 +428,7 @@ namespace Swing.UnityPort
             }
             if (this._nearRival != null)
             {
-                Vector3 chest = this._nearRival.ChestPos / 6.76f;
+                Vector3 chest = this._nearRival.ChestPos / U;
                 if (SwingFire.SegDist2(chest, a, b) < 0.17639999f || SwingFire.SegDist2(chest + Vector3.down * 0.7f, a, b) < 0.17639999f)
                 {
                     this.BurnRival(this._nearRival, player);
@@ -670,7 +670,7 @@ namespace Swing.UnityPort
                     patch.pos = new Vector3(patch.local.x, SwingFire.SeaAt(patch.local) + 0.03f, patch.local.z);
                     patch.n = Vector3.up;
                 }
-                else if (patch.pos.y < 0.42899418f && !SwingOcean.IsLand(patch.pos.x * 6.76f, patch.pos.z * 6.76f) && patch.pos.y < SwingFire.SeaAt(patch.pos) - 0.1f)
+                else if (patch.pos.y < 0.42899418f && !SwingOcean.IsLand(patch.pos.x * U, patch.pos.z * U) && patch.pos.y < SwingFire.SeaAt(patch.pos) - 0.1f)
                 {
                     if (patch.lit)
                     {

@@ -396,7 +396,7 @@ namespace Swing.UnityPort
                         float u = SwingStoreFire.Smooth(elapsed / 0.5f);
                         // A 0.5 s smooth step up onto the perch, with a sine arc reaching 0.22 m
                         // high halfway.
-                        p.a.Place(Vector3.Lerp(p.from, SwingJewelryStore.WindowPerch, u) + Vector3.up * (Mathf.Sin(u * 3.1415927f) * 0.22f), outYaw);
+                        p.a.Place(Vector3.Lerp(p.from, SwingJewelryStore.WindowPerch, u) + Vector3.up * (Mathf.Sin(u * Mathf.PI) * 0.22f), outYaw);
                         // Waits until 0.85 s, so the person holds still on the perch for about
                         // 0.35 s.
                         if (elapsed >= 0.85f)

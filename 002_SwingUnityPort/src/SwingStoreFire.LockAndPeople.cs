@@ -470,11 +470,10 @@ namespace Swing.UnityPort
                 case 4:
                     {
                         float u = Mathf.Clamp01(elapsed / 0.38f);
-                        float fall = u;
                         Vector3 pos2 = Vector3.Lerp(p.from, p.dropTo, u);
                         // Moves across at a steady rate while the height follows u squared, so the
                         // 0.38 s drop speeds up like a fall.
-                        pos2.y = Mathf.Lerp(p.from.y, p.dropTo.y, fall * fall);
+                        pos2.y = Mathf.Lerp(p.from.y, p.dropTo.y, u * u);
                         p.a.Place(pos2, lineYaw);
                         if (elapsed >= 0.38f)
                         {

@@ -655,8 +655,7 @@ namespace Swing.UnityPort
                         break;
                     case 2:
                         if (_t - _arrestAt < 1.1f) break;
-                        var fk = _fourA;
-                        _fourBody.Hands(At(fk, new Vector3(-0.07f, 0.98f, -0.24f)), At(fk, new Vector3(0.07f, 0.98f, -0.24f)));
+                        _fourBody.Hands(At(_fourA, new Vector3(-0.07f, 0.98f, -0.24f)), At(_fourA, new Vector3(0.07f, 0.98f, -0.24f)));
                         _fourBody.poleL = new Vector3(-1f, -0.2f, -0.6f); _fourBody.poleR = new Vector3(1f, -0.2f, -0.6f);
                         _arrest = 3; _arrestAt = _t;
                         break;

@@ -1181,7 +1181,6 @@ namespace Swing.UnityPort
             x = 0f;
             // Same climb as the physics: slope times speed, capped at Climb.
             float climb = Mathf.Min(v * 2f * KickRise / KickLen, Climb);
-            float vz = v;
             var back = Quaternion.LookRotation(c.dir);
             // the car's half extents
             var half = new Vector3(1.05f, 0.5f, RunHalf);
@@ -1189,7 +1188,7 @@ namespace Swing.UnityPort
             // Steps of 0.04 s up to 8 s; a flight that has not come down by then fails.
             for (float t = 0.04f; t < 8f; t += 0.04f)
             {
-                x = vz * t;
+                x = v * t;
                 float hz = hy + climb * t - 0.5f * SwingCarJumps.Gravity * t * t;
                 var car = c.lip + c.dir * x;
                 float g = GroundAt(car, hz);
@@ -1625,8 +1624,7 @@ namespace Swing.UnityPort
             float outer = Mathf.Ceil(Mathf.Max(inner, Mathf.Min(want, inner + 120f * k)));
             float rule = Mathf.Max(1f, Mathf.Round(2f * k));
             float twoH = Mathf.Round(66f * k);
-            float hLines = twoH;
-            float hBox = Mathf.Ceil(g1 + 30f * k + 9f * k + rule + 10f * k + hLines + gA);
+            float hBox = Mathf.Ceil(g1 + 30f * k + 9f * k + rule + 10f * k + twoH + gA);
             var rect = new Rect(Mathf.Round(cx - outer * 0.5f), Mathf.Round(y), outer, hBox);
             SwingBox.Draw(rect, a);
 

@@ -271,7 +271,6 @@ namespace Swing.UnityPort
                 return;
             }
 
-            float inset = InsetSource;
             float x2, z2;
             Vector2 dir = new Vector2(xs, zs);
             float radius1 = dir.magnitude;
@@ -289,7 +288,7 @@ namespace Swing.UnityPort
                 coast = CoastRadius(dir);
                 // Clamped so a coast closer than the inset puts the spot at the centre rather than
                 // past it on the far side.
-                float inland = Mathf.Max(0f, coast - inset);
+                float inland = Mathf.Max(0f, coast - InsetSource);
                 x2 = dir.x * inland;
                 z2 = dir.y * inland;
             }

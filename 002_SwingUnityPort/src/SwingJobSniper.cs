@@ -915,7 +915,7 @@ namespace Swing.UnityPort
                 return "him unknown";
             }
 
-            Vector3 position = ((Component)_motor).transform.position;
+            Vector3 position = _motor.transform.position;
             string place = ((_placed && Flat(position - _nest) < 14f && Mathf.Abs(position.y - _nest.y) < 3f) ? ", in the nest" : ((!SwingDriver.Active) ? "" : ", driving"));
             string carOff = ((_car != null && _car.root != null) ? $", his car {Flat(_car.root.position - position):0} m off" : "");
             float meet = _placed ? Flat(position - _o) : 0f;
@@ -1090,8 +1090,8 @@ namespace Swing.UnityPort
                 _motor = UnityEngine.Object.FindFirstObjectByType<SwingPlayerMotor>();
                 if (_motor != null)
                 {
-                    _gun = ((Component)_motor).GetComponent<SwingGunner>();
-                    _input = ((Component)_motor).GetComponent<SwingInput>();
+                    _gun = _motor.GetComponent<SwingGunner>();
+                    _input = _motor.GetComponent<SwingInput>();
                 }
             }
 
@@ -1125,11 +1125,11 @@ namespace Swing.UnityPort
                     if (_placed && _phase == Phase.Off)
                     {
                         // The set is kept active only within 600 flat metres of the meet.
-                        bool nearMeet = Flat(((Component)_motor).transform.position - _o) < 600f;
+                        bool nearMeet = Flat(_motor.transform.position - _o) < 600f;
                         // The set is not switched on or off while the player could see it, or
                         // while within 18 m of the spot 11 units in front of the origin, so it
                         // never pops in or out in view.
-                        bool seen = SetSeen() || Flat(((Component)_motor).transform.position - (W(0f, 0f, 11f))) <= 18f;
+                        bool seen = SetSeen() || Flat(_motor.transform.position - (W(0f, 0f, 11f))) <= 18f;
                         if (!seen)
                         {
                             if (_set.gameObject.activeSelf != nearMeet)
@@ -1146,7 +1146,7 @@ namespace Swing.UnityPort
                 }
 
                 _atY = false;
-                Vector3 position = ((Component)_motor).transform.position;
+                Vector3 position = _motor.transform.position;
                 if (!_placed)
                 {
                     // Placement only starts once the city is built, and only if the job is on

@@ -14,13 +14,13 @@ namespace Swing.UnityPort
         {
             // Clears any earlier chase at once before a new one starts.
             EndNight(true);
-            if ((Object)_nightRoot == null) { _nightRoot = new GameObject("The zoo's cats, loose").transform; _nightRoot.SetParent(transform, false); }
+            if (_nightRoot == null) { _nightRoot = new GameObject("The zoo's cats, loose").transform; _nightRoot.SetParent(transform, false); }
             List<SwingBigCat> cats = new List<SwingBigCat>(3);
             if (Hero)
             {
                 // The zoo's own cats get out too; they are spawned afresh, the residents put away.
                 for (int i = 2; i >= 0; i -= 2)
-                    if (i < _residents.Count && (Object)_residents[i] != null && !_residents[i].Down)
+                    if (i < _residents.Count && _residents[i] != null && !_residents[i].Down)
                     {
                         SwingBigCat resident = _residents[i];
                         _night.Add(new Prowler { kind = resident.kind });
@@ -37,7 +37,7 @@ namespace Swing.UnityPort
             }
             else
                 for (int i = 0; i < _rigs.Length; i++)
-                    if (_rigs[i] != null && (Object)_rigs[i].cage != null && _rigs[i].cage.Opened)
+                    if (_rigs[i] != null && _rigs[i].cage != null && _rigs[i].cage.Opened)
                     { _night.Add(new Prowler { kind = Cargo[i] }); cats.Add(_rigs[i].cat); _rigs[i].cat = null; }
             // No chase is started when nothing got out.
             if (_night.Count == 0) { Note("the chase: nothing got out"); return false; }
@@ -49,7 +49,7 @@ namespace Swing.UnityPort
             // cats[i] lines up with _night[i] because each add above pushed to both lists
             // together.
             for (int i = 0; i < _night.Count; i++)
-                if ((Object)cats[i] != null && !cats[i].Down) Adopt(_night[i], cats[i]);
+                if (cats[i] != null && !cats[i].Down) Adopt(_night[i], cats[i]);
             // Put the job's set away once, then stage the chase.
             if (!_putAway) { _putAway = true; PutAway(); }
             SwingJobs.Stage(ChaseStage, Vector3.zero, null, AgainChase);
@@ -113,25 +113,25 @@ namespace Swing.UnityPort
             if (atOnce)
             {
                 _says.Clear();
-                foreach (SwingBigCat c in _letOut) if ((Object)c != null) Gone(c.gameObject);
+                foreach (SwingBigCat c in _letOut) if (c != null) Gone(c.gameObject);
                 _letOut.Clear();
                 foreach (Lifted l in _lifts)
                 {
                     Gone(l.cat);
-                    if ((Object)l.grab != null) l.grab.Strike();
-                    if ((Object)l.ship != null && !l.ship.Gone) l.ship.Release();
+                    if (l.grab != null) l.grab.Strike();
+                    if (l.ship != null && !l.ship.Gone) l.ship.Release();
                 }
                 _lifts.Clear();
                 StrikeRest();
             }
             foreach (Prowler p in _night)
             {
-                if ((Object)p.cat != null) SwingLooseAnimals.Caught(p.cat.transform);
+                if (p.cat != null) SwingLooseAnimals.Caught(p.cat.transform);
                 // A prowler with no cat is struck at once, whatever the mode.
-                if (atOnce || (Object)p.cat == null)
+                if (atOnce || p.cat == null)
                 {
                     Gone(p.wrap);
-                    if ((Object)p.grab != null) p.grab.Strike();
+                    if (p.grab != null) p.grab.Strike();
                     Gone(p.cat);
                 }
                 else
@@ -149,31 +149,31 @@ namespace Swing.UnityPort
         // Removes the cat and its net once both are out of sight.
         private void LeaveUnseen(SwingBigCat cat, SwingAnimalCatch grab)
         {
-            if ((Object)cat == null) { if ((Object)grab != null) grab.Strike(); return; }
+            if (cat == null) { if (grab != null) grab.Strike(); return; }
             SwingUnseen.When(delegate
             {
-                if ((Object)cat == null) return new Bounds();
+                if (cat == null) return new Bounds();
                 Bounds b = SwingUnseen.Of(cat.transform);
-                if ((Object)grab != null && (Object)grab.Cage != null) b.Encapsulate(SwingUnseen.Of(grab.Cage));
+                if (grab != null && grab.Cage != null) b.Encapsulate(SwingUnseen.Of(grab.Cage));
                 return b;
             }, delegate
             {
                 Gone(cat);
-                if ((Object)grab != null) grab.Strike();
+                if (grab != null) grab.Strike();
             }, cat.transform);
         }
 
         private void ForgetLetOut()
         {
-            foreach (SwingBigCat c in _letOut) if ((Object)c != null) Gone(c.gameObject);
+            foreach (SwingBigCat c in _letOut) if (c != null) Gone(c.gameObject);
             _letOut.Clear();
         }
 
-        private static void Gone(Component c) { if ((Object)c != null) Gone(c.gameObject); }
+        private static void Gone(Component c) { if (c != null) Gone(c.gameObject); }
 
         private static void Gone(GameObject go)
         {
-            if ((Object)go == null) return;
+            if (go == null) return;
             SwingReplay.Ghost(go);
             Object.Destroy(go);
         }
@@ -184,7 +184,7 @@ namespace Swing.UnityPort
         {
             StepSays();
             // Counting down so removals do not skip the next entry.
-            for (int i = _lifts.Count - 1; i >= 0; i--) if ((Object)_lifts[i].grab == null) _lifts.RemoveAt(i);
+            for (int i = _lifts.Count - 1; i >= 0; i--) if (_lifts[i].grab == null) _lifts.RemoveAt(i);
             StepRest();
             // Runs nothing further during a replay.
             if (!_nightOn || SwingReplay.Replaying) return;
@@ -214,7 +214,7 @@ namespace Swing.UnityPort
         {
             float d = float.MaxValue;
             foreach (Prowler p in _night)
-                if ((Object)p.cat != null && p.mode != Mode.None && p.mode != Mode.Dead && p.mode != Mode.Gone)
+                if (p.cat != null && p.mode != Mode.None && p.mode != Mode.Dead && p.mode != Mode.Gone)
                     d = Mathf.Min(d, Flat(me - p.cat.Feet));
             // Returns 0 with no cat out, so the leash is not tripped.
             return d == float.MaxValue ? 0f : d;
@@ -224,9 +224,9 @@ namespace Swing.UnityPort
         // the current weapon and wheel set are remembered.
         private void HandDarts()
         {
-            if ((Object)_gun == null) _gun = _motor.GetComponent<SwingGunner>();
+            if (_gun == null) _gun = _motor.GetComponent<SwingGunner>();
             // Tried only once per chase, even if GUNNER is not on the wheel.
-            if (_handTried || (Object)_gun == null) return;
+            if (_handTried || _gun == null) return;
             // Waits until the player is on the ground or driving, and not in a cutscene or ride.
             if (SwingCutscene.Playing || SwingRide.On || SwingDriver.Transitioning || (!_motor.Grounded && !SwingDriver.Active)) return;
             _handTried = true;

@@ -55,10 +55,10 @@ namespace Swing.UnityPort
         /// </summary>
         private bool Stands(Rig r)
         {
-            return r != null && r.truck != null && (Object)r.truck.root != null && r.truck.initialized
+            return r != null && r.truck != null && r.truck.root != null && r.truck.initialized
                 && !r.truck.wrecked && !r.truck.loose && !r.truck.driven && !r.leaving
-                && (Object)r.cage != null && !r.cage.Opened && r.loaded && (Object)r.cat != null && !r.cat.Down
-                && (Object)r.cage.Cat == (Object)r.cat;
+                && r.cage != null && !r.cage.Opened && r.loaded && r.cat != null && !r.cat.Down
+                && r.cage.Cat == r.cat;
         }
 
         private Vector3 TailOf(Rig r)
@@ -72,7 +72,7 @@ namespace Swing.UnityPort
         {
             // Only the middle rig, index 1, carries the dressing and the look.
             Rig r = _rigs[1];
-            if (r == null || r.truck == null || (Object)r.truck.root == null) return;
+            if (r == null || r.truck == null || r.truck.root == null) return;
             DressApex(r.truck.root);
             // Both the current and the target door values are set to 1, so StepDoors stays idle
             // and does not swing them back.
@@ -89,7 +89,7 @@ namespace Swing.UnityPort
             if (!now) return;
             _lookDoor = 0f;
             Rig r = _rigs[1];
-            if (r != null && r.truck != null && (Object)r.truck.root != null) r.truck.SetDoors(0f, 0f);
+            if (r != null && r.truck != null && r.truck.root != null) r.truck.SetDoors(0f, 0f);
             Lamp(false);
         }
 
@@ -99,7 +99,7 @@ namespace Swing.UnityPort
             if (Mathf.Approximately(_lookDoor, _lookDoorTo)) return;
             Rig r = _rigs[1];
             // With no truck left, the value jumps to its target so this method stops running.
-            if (r == null || r.truck == null || (Object)r.truck.root == null) { _lookDoor = _lookDoorTo; return; }
+            if (r == null || r.truck == null || r.truck.root == null) { _lookDoor = _lookDoorTo; return; }
             // DoorSwing is the time in seconds for a full swing: the value moves by dt / DoorSwing
             // each frame.
             _lookDoor = Mathf.MoveTowards(_lookDoor, _lookDoorTo, dt / DoorSwing);
@@ -113,7 +113,7 @@ namespace Swing.UnityPort
         {
             // Skips the replay note when the lamp is already in the wanted state, so only real
             // changes are recorded.
-            if ((Object)_apexLamp == null || _apexLamp.enabled == on) return;
+            if (_apexLamp == null || _apexLamp.enabled == on) return;
             _apexLamp.enabled = on;
             SwingReplay.NoteLight(_apexLamp);
         }
@@ -128,7 +128,7 @@ namespace Swing.UnityPort
             Transform old = root.Find(ApexName);
             if (old != null) { _apexLamp = old.GetComponentInChildren<Light>(true); return; }
             // The materials are made once and shared by every later dressing.
-            if ((Object)_apexWood == null)
+            if (_apexWood == null)
             {
                 _apexWood = SwingLairKit.Std("APEX crate", new Color(0.22f, 0.25f, 0.17f), 0.15f, 0f);
                 _apexDark = SwingLairKit.Std("APEX batten", new Color(0.10f, 0.11f, 0.08f), 0.2f, AmongPeople);
@@ -231,7 +231,7 @@ namespace Swing.UnityPort
         {
             // No prompt while the look is already playing, during any cutscene or driving
             // transition, or while the player is seated.
-            if ((Object)_lookFilm != null || SwingCutscene.Playing || SwingDriver.Active || SwingDriver.Transitioning || _motor.Seated) return false;
+            if (_lookFilm != null || SwingCutscene.Playing || SwingDriver.Active || SwingDriver.Transitioning || _motor.Seated) return false;
             Vector3 back = TailOf(r);
             Vector3 from = me - back;
             // Within LookReach on the flat, and from 1 metre below to 2.6 metres above the tail
@@ -304,8 +304,8 @@ namespace Swing.UnityPort
             face.aperture = 2.4f;
             shots.Add(face);
             // The cat stands and looks into the camera just before the cut to it at 4.4 seconds.
-            says.Add(new SwingCutscene.Cue { at = 4.35f, act = () => { if ((Object)cat != null) { cat.Do(SwingBigCat.Doing.Stand); cat.LookAt(() => eye2); } } });
-            says.Add(new SwingCutscene.Cue { at = HouseTop, sound = true, act = () => { if ((Object)cat != null) cat.Growl(); } });
+            says.Add(new SwingCutscene.Cue { at = 4.35f, act = () => { if (cat != null) { cat.Do(SwingBigCat.Doing.Stand); cat.LookAt(() => eye2); } } });
+            says.Add(new SwingCutscene.Cue { at = HouseTop, sound = true, act = () => { if (cat != null) cat.Growl(); } });
             // The choice opens only once the line has been said.
             says.Add(new SwingCutscene.Cue { at = hold, act = () => _choice.Begin() });
             Note("the middle truck: the look");
@@ -327,7 +327,7 @@ namespace Swing.UnityPort
             _choice.Close();
             Rig r = _rigs[1];
             // The cat goes back to pacing only if it is still in its own cage.
-            if (r != null && (Object)r.cat != null && (Object)r.cage != null && (Object)r.cage.Cat == (Object)r.cat)
+            if (r != null && r.cat != null && r.cage != null && r.cage.Cat == r.cat)
             {
                 float fl = r.cage.Floor + 0.012f;
                 r.cat.LookAt(null);

@@ -578,8 +578,8 @@ namespace Swing.UnityPort
             // Fades in over 0.12 s and out over 0.3 s from 0.1 s after the clip ends; nothing is
             // drawn past 0.4 s after the end.
             float fade = Mathf.Clamp01(age / 0.12f) * (1f - Mathf.Clamp01((age - _lineLen - 0.1f) / 0.3f));
-            float w = Screen.height, k = SwingUI.K;
-            float by = w - 150f * k;
+            float h = Screen.height, k = SwingUI.K;
+            float by = h - 150f * k;
             GUI.depth = -40;
             SwingSubtitle.OldLine("RUNNER", SwingUI.SwingC, _lineText, fade, by, LineTag);
         }

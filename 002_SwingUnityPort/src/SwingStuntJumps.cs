@@ -1550,28 +1550,28 @@ namespace Swing.UnityPort
             float a = enter * leave;
             if (a <= 0.003f) return;
             float k = SwingUI.K;
-            float cx = Screen.width;
+            float width = Screen.width;
             float y = Mathf.Max(SwingHud.TopCentreBottom + 22f * k, Screen.height * 0.17f);
             float slide = Mathf.Round((1f - enter) * 10f * k);
             var isz = _say == Say.Jump ? SwingBox.CaptionSize("STUNT JUMP", 60f)
                 : _say == Say.Again ? SwingBox.CaptionSize("TRY AGAIN", 27f)
                 : CompleteSize(k);
-            var slot = new Rect(Mathf.Round(cx * 0.5f - isz.x * 0.5f), Mathf.Round(y), isz.x, isz.y);
+            var slot = new Rect(Mathf.Round(width * 0.5f - isz.x * 0.5f), Mathf.Round(y), isz.x, isz.y);
             // The HUD may push the block down; y follows by the same amount.
             y += SwingHud.Block(slot, ShowTag).y - slot.y;
             switch (_say)
             {
                 case Say.Jump:
-                    SwingBox.Caption(new Vector2(cx * 0.5f, y - slide),
+                    SwingBox.Caption(new Vector2(width * 0.5f, y - slide),
                         TextAnchor.UpperCenter, "STUNT JUMP", 60f, SwingUI.White, a);
                     break;
                 case Say.Again:
-                    SwingBox.Caption(new Vector2(cx * 0.5f, y - slide),
+                    SwingBox.Caption(new Vector2(width * 0.5f, y - slide),
                         TextAnchor.UpperCenter, "TRY AGAIN", 27f,
                         SwingUI.Paper, a * 0.85f);
                     break;
                 case Say.Complete:
-                    PaintComplete(cx * 0.5f, y - slide, a, k);
+                    PaintComplete(width * 0.5f, y - slide, a, k);
                     break;
             }
             SwingHud.EndBlock();

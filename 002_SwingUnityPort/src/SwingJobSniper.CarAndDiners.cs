@@ -15,8 +15,8 @@ namespace Swing.UnityPort
                 return false;
             }
 
-            bool sable = _side0 == SwingSides.Side.Military;
-            SwingTraffic.Car c = t.SpawnShell(sable ? "luxury" : "suv", sable ? new Color(0.025f, 0.025f, 0.03f) : new Color(0.2f, 0.24f, 0.15f));
+            bool military = _side0 == SwingSides.Side.Military;
+            SwingTraffic.Car c = t.SpawnShell(military ? "luxury" : "suv", military ? new Color(0.025f, 0.025f, 0.03f) : new Color(0.2f, 0.24f, 0.15f));
             if (c == null || c.root == null)
             {
                 return false;
@@ -558,8 +558,8 @@ namespace Swing.UnityPort
             }
 
             SwingBystanders.Outfit o = SwingBystanders.BystanderOutfit(0);
-            bool sable = _side0 == SwingSides.Side.Military;
-            o.chest = o.arms = o.pelvis = o.legs = sable ? 0x2B2D31 : 0x4C5A3B;
+            bool military = _side0 == SwingSides.Side.Military;
+            o.chest = o.arms = o.pelvis = o.legs = military ? 0x2B2D31 : 0x4C5A3B;
             o.feet = 0x141416;
             SwingTrafficOccupants.DressAvatar(head, o);
 

@@ -8,7 +8,7 @@ namespace Swing.UnityPort
         /// <summary>The cutscene shot of the terrace while he talks with his company.</summary>
         private void TerraceShot(List<SwingCutscene.Shot> shots, List<SwingCutscene.Cue> cues, List<SwingCutscene.Line> lines, float t, string who, Color ink)
         {
-            string def = Hero ? "job_sniper_colonel_meet_" : "job_sniper_shark_meet_";
+            string clip = Hero ? "job_sniper_colonel_meet_" : "job_sniper_shark_meet_";
             Vector3 lookC = W(0f, 1f, 7f);
             Vector3 eye = Lip + Vector3.up * EyeUp;
 
@@ -48,7 +48,7 @@ namespace Swing.UnityPort
                 }
             }
 
-            SwingJobs.FilmSay(cues, lines, t + 0.3f, def + "with", who, Hero ? WithHero : WithVillain, ink, out float dur);
+            SwingJobs.FilmSay(cues, lines, t + 0.3f, clip + "with", who, Hero ? WithHero : WithVillain, ink, out float dur);
             // The shot lasts from t until 0.8 s after the line ends, and the line starts 0.3 s in.
             float until = t + 0.3f + dur + 0.8f;
             SwingCutscene.Shot s = SwingJobs.FilmShot(t, until - t, eye, lookC, _planHis >= 0 ? 40f : SeesBodyFrom, "THE TERRACE", () => lookC);

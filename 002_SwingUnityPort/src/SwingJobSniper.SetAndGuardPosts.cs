@@ -414,7 +414,7 @@ namespace Swing.UnityPort
                 }
             }
 
-            var porch = new List<SwingJobSniper.Guard>(1);
+            var unposted = new List<SwingJobSniper.Guard>(1);
             var gaps = new StringBuilder();
             // 99 means the nest cannot see the guard there. Each later stage runs only while eyes
             // are still on him, and Pick keeps a spot only when it beats the score he already has.
@@ -442,7 +442,7 @@ namespace Swing.UnityPort
                 // after the loop, since _guards cannot change while it is being enumerated.
                 if (best >= 99)
                 {
-                    porch.Add(g);
+                    unposted.Add(g);
                     continue;
                 }
 
@@ -466,10 +466,10 @@ namespace Swing.UnityPort
                 }
             }
 
-            foreach (SwingJobSniper.Guard dismounted in porch)
+            foreach (SwingJobSniper.Guard g in unposted)
             {
-                gaps.Append((gaps.Length > 0) ? "; " : string.Empty).Append(dismounted.post).Append(" nowhere the nest can see: not posted");
-                this._guards.Remove(dismounted);
+                gaps.Append((gaps.Length > 0) ? "; " : string.Empty).Append(g.post).Append(" nowhere the nest can see: not posted");
+                this._guards.Remove(g);
             }
 
             Log("the guards round the meet: " + gaps);
@@ -686,46 +686,46 @@ namespace Swing.UnityPort
             // Each diner can add up to four eyes: one for a seated view of the chest, one for a
             // glance, one for the family's lane, and one for him looking round.
             int fails = 0;
-            Vector3 zd1 = feet - this.Lip;
-            zd1.y = 0f;
+            Vector3 away = feet - this.Lip;
+            away.y = 0f;
             // A spot directly under the lip falls back to _n, so there is always a direction to
             // offset the second target point along.
-            zd1 = (zd1.sqrMagnitude > 0.0001f) ? zd1.normalized : this._n;
-            Vector3 stage = feet + (Vector3.up * 1.3f);
-            Vector3 rooman = feet + (Vector3.up * 0.4f);
-            Vector3 who = rooman + (zd1 * LookTurn);
-            foreach (SwingJobSniper.Diner seq in this._diners)
+            away = (away.sqrMagnitude > 0.0001f) ? away.normalized : this._n;
+            Vector3 chest = feet + (Vector3.up * 1.3f);
+            Vector3 low = feet + (Vector3.up * 0.4f);
+            Vector3 lowOut = low + (away * LookTurn);
+            foreach (SwingJobSniper.Diner diner in this._diners)
             {
                 // Missing diners and those who are Down watch nothing.
-                if (seq.a == null || seq.a.Down)
+                if (diner.a == null || diner.a.Down)
                 {
                     continue;
                 }
 
-                Vector3 eye = EyesOf(seq);
-                float bias = seq.a.Yaw;
-                if (seq.seated && Sight(eye, bias, stage, 15f))
+                Vector3 eye = EyesOf(diner);
+                float yaw = diner.a.Yaw;
+                if (diner.seated && Sight(eye, yaw, chest, 15f))
                 {
                     fails++;
                 }
 
-                if (Sight(eye, bias, rooman, QuickSees) || Sight(eye, bias, who, QuickSees))
+                if (Sight(eye, yaw, low, QuickSees) || Sight(eye, yaw, lowOut, QuickSees))
                 {
                     fails++;
                 }
 
-                if (seq.family)
+                if (diner.family)
                 {
                     // Family diners also look along the lane, to whichever side of _planFamLane
                     // they sit.
-                    float lane = this.SetYaw + ((this._planFamLane >= LocalOf(seq.floorFeet).x) ? 90f : -90f);
-                    if (Sight(eye, lane, rooman, QuickSees) || Sight(eye, lane, who, QuickSees))
+                    float lane = this.SetYaw + ((this._planFamLane >= LocalOf(diner.floorFeet).x) ? 90f : -90f);
+                    if (Sight(eye, lane, low, QuickSees) || Sight(eye, lane, lowOut, QuickSees))
                     {
                         fails++;
                     }
                 }
 
-                if (seq.him && (LooksRoundAt(eye, rooman) || LooksRoundAt(eye, who)))
+                if (diner.him && (LooksRoundAt(eye, low) || LooksRoundAt(eye, lowOut)))
                 {
                     fails++;
                 }

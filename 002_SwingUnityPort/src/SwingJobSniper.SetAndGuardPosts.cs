@@ -352,9 +352,9 @@ namespace Swing.UnityPort
                 return;
             }
 
-            bool shark = side != SwingSides.Side.Shark;
-            this._cloth.color = shark ? new Color(0.13f, 0.25f, 0.34f) : new Color(0.25f, 0.29f, 0.18f);
-            this._clothTrim.color = shark ? new Color(0.7f, 0.76f, 0.8f) : new Color(0.8f, 0.68f, 0.3f);
+            bool notShark = side != SwingSides.Side.Shark;
+            this._cloth.color = notShark ? new Color(0.13f, 0.25f, 0.34f) : new Color(0.25f, 0.29f, 0.18f);
+            this._clothTrim.color = notShark ? new Color(0.7f, 0.76f, 0.8f) : new Color(0.8f, 0.68f, 0.3f);
         }
 
         /// <summary>
@@ -375,13 +375,13 @@ namespace Swing.UnityPort
             Physics.SyncTransforms();
             this._posted.Clear();
             this.GroundTries();
-            var set = new List<Vector3>(this._postTries.Count);
+            var lawn = new List<Vector3>(this._postTries.Count);
             foreach (Vector3 t in this._postTries)
             {
                 Vector3 feet = W(t);
                 if (this.Lawn(ref feet, false))
                 {
-                    set.Add(feet);
+                    lawn.Add(feet);
                 }
             }
 
@@ -389,23 +389,23 @@ namespace Swing.UnityPort
             if (this._meetStaged && this._car != null && this._car.root != null)
             {
                 Vector3 c = this._car.root.position;
-                Vector3 split = this._stand - c;
+                Vector3 toStand = this._stand - c;
                 Vector3 outward = this._car.root.forward;
-                split.y = 0f;
+                toStand.y = 0f;
                 outward.y = 0f;
                 // If the stand point sits on the car, the split falls back to -_n, and a
                 // flat-facing car falls back to _r. This keeps the car posts from collapsing onto
                 // the car itself.
-                split = (split.sqrMagnitude > 1e-4f) ? split.normalized : -this._n;
+                toStand = (toStand.sqrMagnitude > 1e-4f) ? toStand.normalized : -this._n;
                 outward = (outward.sqrMagnitude > 1e-4f) ? outward.normalized : this._r;
-                foreach (Vector3 roll in new[] {
-                        c - (split * 2.3f),
+                foreach (Vector3 spot in new[] {
+                        c - (toStand * 2.3f),
                         c - (outward * RunPace),
-                        c - (split * 2.1f) - (outward * 2.5f),
-                        c - (split * StepsOut)
+                        c - (toStand * 2.1f) - (outward * 2.5f),
+                        c - (toStand * StepsOut)
                     })
                 {
-                    Vector3 feet = roll;
+                    Vector3 feet = spot;
                     // Spots by the car may lie on the drive, so the drive test is waived for them.
                     if (this.Lawn(ref feet, true))
                     {
@@ -415,7 +415,7 @@ namespace Swing.UnityPort
             }
 
             var unposted = new List<SwingJobSniper.Guard>(1);
-            var gaps = new StringBuilder();
+            var report = new StringBuilder();
             // 99 means the nest cannot see the guard there. Each later stage runs only while eyes
             // are still on him, and Pick keeps a spot only when it beats the score he already has.
             // So a roof post can be overridden by a better lawn spot.
@@ -435,7 +435,7 @@ namespace Swing.UnityPort
 
                 if (best > 0)
                 {
-                    best = this.Pick(g, set, best, atCar: false);
+                    best = this.Pick(g, lawn, best, atCar: false);
                 }
 
                 // A guard still at 99 has no spot the nest can see and is dropped. He is removed
@@ -457,22 +457,22 @@ namespace Swing.UnityPort
                 g.posted = true;
                 g.atEnd = false;
                 g.waitT = LaneClear;
-                gaps.Append((gaps.Length > 0) ? "; " : string.Empty).Append(g.post).Append(' ').Append(g.where);
+                report.Append((report.Length > 0) ? "; " : string.Empty).Append(g.post).Append(' ').Append(g.where);
                 // A score above zero means the best spot still has that many eyes on the guard.
                 // This is logged so the setup can be read off the log.
                 if (best > 0)
                 {
-                    gaps.Append(" (none out of the meet's eyes: ").Append(best).Append(" of them on him)");
+                    report.Append(" (none out of the meet's eyes: ").Append(best).Append(" of them on him)");
                 }
             }
 
             foreach (SwingJobSniper.Guard g in unposted)
             {
-                gaps.Append((gaps.Length > 0) ? "; " : string.Empty).Append(g.post).Append(" nowhere the nest can see: not posted");
+                report.Append((report.Length > 0) ? "; " : string.Empty).Append(g.post).Append(" nowhere the nest can see: not posted");
                 this._guards.Remove(g);
             }
 
-            Log("the guards round the meet: " + gaps);
+            Log("the guards round the meet: " + report);
             HireGuards();
         }
 
@@ -510,7 +510,7 @@ namespace Swing.UnityPort
             }
 
             Vector3 f = tries[pick];
-            Vector3 blocks = LocalOf(f);
+            Vector3 local = LocalOf(f);
             g.home = f;
             g.beatTo = f;
             g.walks = false;
@@ -520,7 +520,7 @@ namespace Swing.UnityPort
             g.yaw = Yaw(f - W(0f, 0f, 9f));
             // In the set's own space, z < 1.7 lies before the terrace's front edge, so the spot
             // counts as front; otherwise the side follows the sign of x.
-            g.where = (atCar ? "at his car" : "on the lawn off the " + ((blocks.z < 1.7f) ? "front" : (blocks.x < 0f) ? "west side" : "east side"));
+            g.where = (atCar ? "at his car" : "on the lawn off the " + ((local.z < 1.7f) ? "front" : (local.x < 0f) ? "west side" : "east side"));
             return low;
         }
 
@@ -536,20 +536,20 @@ namespace Swing.UnityPort
                 // ends and its midpoint, and the score is the sum of the eyes at all three.
                 for (int side = 0; side < 2; side++)
                 {
-                    Vector3 c = W((side == 0) ? RoofWalkA : RoofBackWalkA);
-                    Vector3 rig = W((side == 0) ? RoofWalkB : RoofBackWalkB);
-                    int wrist = this.PostFails(c);
-                    int body = this.PostFails(rig);
-                    int driver = this.PostFails((c + rig) * 0.5f);
-                    if (wrist < 99 && body < 99 && driver < 99)
+                    Vector3 endA = W((side == 0) ? RoofWalkA : RoofBackWalkA);
+                    Vector3 endB = W((side == 0) ? RoofWalkB : RoofBackWalkB);
+                    int eyesA = this.PostFails(endA);
+                    int eyesB = this.PostFails(endB);
+                    int eyesMid = this.PostFails((endA + endB) * 0.5f);
+                    if (eyesA < 99 && eyesB < 99 && eyesMid < 99)
                     {
-                        g.home = c;
-                        g.beatTo = rig;
+                        g.home = endA;
+                        g.beatTo = endB;
                         g.walks = true;
                         g.onRoof = true;
-                        g.yaw = Yaw(rig - c);
+                        g.yaw = Yaw(endB - endA);
                         g.where = (side == 0) ? "walking the front of the roof" : "walking the back of the roof";
-                        return wrist + body + driver;
+                        return eyesA + eyesB + eyesMid;
                     }
                 }
 
@@ -558,30 +558,30 @@ namespace Swing.UnityPort
                 return 99;
             }
 
-            bool eaveSide = LocalOf(this.Lip).x >= 0f;
-            int near = 99;
+            bool lipEast = LocalOf(this.Lip).x >= 0f;
+            int best = 99;
             // The two corners are ordered by which side of the set the nest's lip is on. A later
             // corner replaces an earlier one only when it scores strictly lower, and the loop
             // stops at zero.
-            for (int c = 0; c < 2 && near > 0; c++)
+            for (int c = 0; c < 2 && best > 0; c++)
             {
-                Vector3 q = W(RoofBack[c == 0 == eaveSide ? 1 : 0]);
-                int score = this.PostFails(q);
-                if (score >= near)
+                Vector3 corner = W(RoofBack[c == 0 == lipEast ? 1 : 0]);
+                int score = this.PostFails(corner);
+                if (score >= best)
                 {
                     continue;
                 }
 
-                near = score;
-                g.home = q;
-                g.beatTo = q;
+                best = score;
+                g.home = corner;
+                g.beatTo = corner;
                 g.walks = false;
                 g.onRoof = true;
                 g.yaw = this.SetYaw + 180f;
                 g.where = "at the roof's back corner";
             }
 
-            return near;
+            return best;
         }
 
         /// <summary>The lawn spots a guard may be tried at: rows out from either side, and out in front.</summary>

@@ -425,9 +425,9 @@ namespace Swing.UnityPort
             // Only one instance is created; it outlives scene loads.
             if (!(_it != null))
             {
-                GameObject gameObject = new GameObject("~SwingJobSniper");
-                Object.DontDestroyOnLoad(gameObject);
-                _it = gameObject.AddComponent<SwingJobSniper>();
+                GameObject go = new GameObject("~SwingJobSniper");
+                Object.DontDestroyOnLoad(go);
+                _it = go.AddComponent<SwingJobSniper>();
             }
         }
 

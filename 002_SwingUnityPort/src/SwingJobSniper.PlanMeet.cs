@@ -466,18 +466,18 @@ namespace Swing.UnityPort
             _spotAt = _meetT + 0.25f;
             _heSees = false;
             // Zero stands in for his eyes when he is gone or down; it is only read when he is up.
-            Vector3 hisYes = _hisSeat != null && _hisSeat.a != null && !_hisSeat.a.Down ? EyesOf(_hisSeat) : Vector3.zero;
+            Vector3 hisEyes = _hisSeat != null && _hisSeat.a != null && !_hisSeat.a.Down ? EyesOf(_hisSeat) : Vector3.zero;
             bool some = false;
             foreach (Guard g in _guards)
             {
                 if (!Fallen(g)) continue;
                 Vector3 body = Body(g);
                 if (!_heSees && _hisSeat != null && _hisSeat.a != null && !_hisSeat.a.Down
-                    && LooksRoundAt(hisYes, body + Vector3.up * 0.25f)) _heSees = true;
-                bool first = false;
+                    && LooksRoundAt(hisEyes, body + Vector3.up * 0.25f)) _heSees = true;
+                bool known = false;
                 // A body already in _finds is skipped, so each body is spotted once.
-                foreach (Finds f in _finds) if (ReferenceEquals(f.g, g)) { first = true; break; }
-                if (first) continue;
+                foreach (Finds f in _finds) if (ReferenceEquals(f.g, g)) { known = true; break; }
+                if (known) continue;
                 foreach (Diner d in _diners)
                 {
                     if (d.a == null || d.a.Down || d.gone || d.leaving) continue;

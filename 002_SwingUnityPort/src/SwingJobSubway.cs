@@ -1785,12 +1785,12 @@ namespace Swing.UnityPort
                 }
             }
             if (SwingPlayerDamage.Dead || SwingJobs.Retrying) return;
-            int buttoned = CarAt(me);
+            int carNow = CarAt(me);
             if (!Hero && AtControls(Local(me)))
             {
                 if (Press(me, me, 99f, "DRIVE THE CAR ON")) DriveOn();
             }
-            else if (buttoned >= 0 && ToTell(buttoned) > 0 && Press(me, me, 99f, "GET THEM OUT")) Tell(buttoned);
+            else if (carNow >= 0 && ToTell(carNow) > 0 && Press(me, me, 99f, "GET THEM OUT")) Tell(carNow);
         }
 
         // Which car the man is at, in it or on the track beside it.

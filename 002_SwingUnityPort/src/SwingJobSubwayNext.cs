@@ -297,12 +297,12 @@ namespace Swing.UnityPort
         public void Door(float dt, Vector3 him, List<Vector3> near)
         {
             if (_leaf == null || SwingReplay.Replaying) return;
-            bool near18 = ByDoor(him);
+            bool atDoor = ByDoor(him);
             // Stops at the first body found by the door; a null list counts as nobody else.
-            for (int i = 0; !near18 && near != null && i < near.Count; i++) near18 = ByDoor(near[i]);
+            for (int i = 0; !atDoor && near != null && i < near.Count; i++) atDoor = ByDoor(near[i]);
 
             // Hold it open for 1.4 s past the last time anyone was by it.
-            if (near18) _doorKeep = Time.time + 1.4f;
+            if (atDoor) _doorKeep = Time.time + 1.4f;
             float target = Time.time < _doorKeep ? 1f : 0f;
 
             float was = _doorOpen;
@@ -370,9 +370,9 @@ namespace Swing.UnityPort
             rake.SetParent(_way, false);
             // The ramp's head is 10 m short of the gap's far end on her side, its landing 40 m
             // before that.
-            float doorphase = skirt - 5, rise = 10f / U, alongHead = _gap1 - _sign * 10f, alongLanding = alongHead - _sign * 40f;
-            SwingJobSubway.Plate(rake, S(doorphase, bottom + 0.15f, alongLanding), S(doorphase, top, alongHead), rise, _steel, _edge);
-            SwingJobSubway.Plate(rake, S(doorphase, top, alongHead), S(doorphase, top, alongHead + _sign * 7), rise, _steel, _edge);   // the nose step at the top
+            float rampX = skirt - 5, rise = 10f / U, alongHead = _gap1 - _sign * 10f, alongLanding = alongHead - _sign * 40f;
+            SwingJobSubway.Plate(rake, S(rampX, bottom + 0.15f, alongLanding), S(rampX, top, alongHead), rise, _steel, _edge);
+            SwingJobSubway.Plate(rake, S(rampX, top, alongHead), S(rampX, top, alongHead + _sign * 7), rise, _steel, _edge);   // the nose step at the top
         }
 
         /// <summary>

@@ -100,11 +100,11 @@ namespace Swing.UnityPort
                 int b = System.Array.IndexOf(BeamAt, i);
                 if (b >= 0)
                 {
-                    Transform yardB = new GameObject("Beam").transform; yardB.SetParent(g, false);
+                    Transform beam = new GameObject("Beam").transform; beam.SetParent(g, false);
                     int kind = BeamKind[b];
-                    Draw(yardB, "Beam", kind == 1 ? _gantryTrim : kind == 0 ? _beamTrim : _ductTrim, mat);
-                    Draw(yardB, "Lamps", kind == 1 ? _gantryLamps : kind == 0 ? _beamLamps : _ductLamps, lampMat);
-                    _beams.Add(new Beam { kind = kind, t = yardB, half = BeamHalf[b] });
+                    Draw(beam, "Beam", kind == 1 ? _gantryTrim : kind == 0 ? _beamTrim : _ductTrim, mat);
+                    Draw(beam, "Lamps", kind == 1 ? _gantryLamps : kind == 0 ? _beamLamps : _ductLamps, lampMat);
+                    _beams.Add(new Beam { kind = kind, t = beam, half = BeamHalf[b] });
                 }
                 _lengths.Add(g);
                 // Lengths are laid 90 apart starting half a length behind _rear. Length 0 starts
@@ -140,18 +140,18 @@ namespace Swing.UnityPort
         {
             _putBy.Clear();
             Transform train = SwingSubwayTrain.TrainRoot(_station);
-            Transform logistics = train != null ? train.parent : null;
-            Transform hall = logistics != null ? logistics.Find("Hall") : null;
+            Transform stationRoot = train != null ? train.parent : null;
+            Transform hall = stationRoot != null ? stationRoot.Find("Hall") : null;
             if (hall == null) { Debug.LogWarning("[SWING] job · the subway hijack: no hall to raise the bore's ceiling in"); return; }
             float fz = Along(S(0f, 0f, 0f));
             foreach (Transform t in hall)
             {
                 // The hall's bore trim and lamps are switched off wherever they are.
-                bool span = t.name == "BoreTrim" || t.name == "BoreLamps";
-                bool watts = t.name == "TunnelCeil";
-                if (!span && !watts) continue;
+                bool bore = t.name == "BoreTrim" || t.name == "BoreLamps";
+                bool ceiling = t.name == "TunnelCeil";
+                if (!bore && !ceiling) continue;
                 Renderer r = t.GetComponent<Renderer>();
-                if (watts)
+                if (ceiling)
                 {
                     if (r == null) continue;
                     // Ceiling pieces whose centres lie inside the hall depth stay on. Only those
@@ -333,30 +333,30 @@ namespace Swing.UnityPort
             _beamTrim = lin.Build("HijackGirder", false); _beamLamps = fun.Build("HijackGirderLamp", false);
 
             // The gantry: a beam under the ceiling and two towers down to the beam line, each with its lamps.
-            SwingSubwayTrain.Kit3 gnt = new SwingSubwayTrain.Kit3(Vector3.zero), gnl = new SwingSubwayTrain.Kit3(Vector3.zero);
-            gnt.Box(new Vector3(0, ceil0 - 1.6f, 0), new Vector3(2f * wi, 3.2f, 3.2f), 2);
+            SwingSubwayTrain.Kit3 gantry = new SwingSubwayTrain.Kit3(Vector3.zero), gantryLamps = new SwingSubwayTrain.Kit3(Vector3.zero);
+            gantry.Box(new Vector3(0, ceil0 - 1.6f, 0), new Vector3(2f * wi, 3.2f, 3.2f), 2);
             for (int aw = 0; aw < 2; aw++)
             {
                 float xa = aw == 0 ? -6f : 6f;
-                gnt.Box(new Vector3(xa, (y0 + ceil0 - 3.2f) * 0.5f, 0), new Vector3(2.4f, ceil0 - 3.2f - y0, 2.4f), concrete);
-                gnl.Box(new Vector3(xa, y0 + 1.6f, fz - _sign * 0.1f), new Vector3(1.2f, 1.2f, 0.3f), 41);
-                gnt.Box(new Vector3(xa, y0 + 3.6f, fz - _sign * 0.1f), new Vector3(1.2f, 1.2f, 0.3f), 37);
+                gantry.Box(new Vector3(xa, (y0 + ceil0 - 3.2f) * 0.5f, 0), new Vector3(2.4f, ceil0 - 3.2f - y0, 2.4f), concrete);
+                gantryLamps.Box(new Vector3(xa, y0 + 1.6f, fz - _sign * 0.1f), new Vector3(1.2f, 1.2f, 0.3f), 41);
+                gantry.Box(new Vector3(xa, y0 + 3.6f, fz - _sign * 0.1f), new Vector3(1.2f, 1.2f, 0.3f), 37);
             }
-            Stripes(gnt, ceil0 - 3.2f, fz, wi);
-            _gantryTrim = gnt.Build("HijackGantry", false); _gantryLamps = gnl.Build("HijackGantryLamps", false);
+            Stripes(gantry, ceil0 - 3.2f, fz, wi);
+            _gantryTrim = gantry.Build("HijackGantry", false); _gantryLamps = gantryLamps.Build("HijackGantryLamps", false);
 
             // The duct: a pipe across the bore, its underside on the beam line, ringed every nine metres and hung from the ceiling.
-            SwingSubwayTrain.Kit3 due = new SwingSubwayTrain.Kit3(Vector3.zero), duu = new SwingSubwayTrain.Kit3(Vector3.zero);
+            SwingSubwayTrain.Kit3 duct = new SwingSubwayTrain.Kit3(Vector3.zero), ductLamps = new SwingSubwayTrain.Kit3(Vector3.zero);
             float half = BeamHalf[2];
             // The duct's axis is raised by its radius, so its underside rests on the beam line
             // like the other kinds. This is why its BeamHalf is 4.9 and not 1.6.
             float axw = y0 + half;
-            due.Prism(new Vector3(-wi, axw, 0), new Vector3(wi, axw, 0), half, 10, 1, true);
+            duct.Prism(new Vector3(-wi, axw, 0), new Vector3(wi, axw, 0), half, 10, 1, true);
             for (float w2 = -wi + 4f; w2 < wi; w2 += 9f)
-                due.Prism(new Vector3(w2 - 0.4f, axw, 0), new Vector3(w2 + 0.4f, axw, 0), half + 0.35f, 10, concrete, true);
-            due.Box(new Vector3(0, (axw + ceil0) * 0.5f, 0), new Vector3(1.2f, ceil0 - axw, 1.2f), concrete);
-            duu.Box(new Vector3(0, y0 + 1.2f, -_sign * (half + 0.2f)), new Vector3(1.2f, 1.2f, 0.3f), 34);
-            _ductTrim = due.Build("HijackDuct", false); _ductLamps = duu.Build("HijackDuctLamp", false);
+                duct.Prism(new Vector3(w2 - 0.4f, axw, 0), new Vector3(w2 + 0.4f, axw, 0), half + 0.35f, 10, concrete, true);
+            duct.Box(new Vector3(0, (axw + ceil0) * 0.5f, 0), new Vector3(1.2f, ceil0 - axw, 1.2f), concrete);
+            ductLamps.Box(new Vector3(0, y0 + 1.2f, -_sign * (half + 0.2f)), new Vector3(1.2f, 1.2f, 0.3f), 34);
+            _ductTrim = duct.Build("HijackDuct", false); _ductLamps = ductLamps.Build("HijackDuctLamp", false);
         }
 
         // Diagonal stripes across a beam's face, alternating two colours, three metres apart.

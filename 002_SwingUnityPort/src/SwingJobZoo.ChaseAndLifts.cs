@@ -50,13 +50,13 @@ namespace Swing.UnityPort
                 if (grabbed) bound++; else alive++;
                 if (p.cat == null || p.mode == Mode.Gone || p.mode == Mode.Dead) continue;
                 // A bound cat shows how far along its hold is
-                bool bel = p.mode == Mode.Bound;
+                bool isBound = p.mode == Mode.Bound;
                 // Hold progress runs 0 to 1 against WebHold when webbed, else against 16. For
                 // example, a hold of 8 unwebbed shows 0.5.
-                if (bel) { p.noted = true; SwingLooseAnimals.Note(p.cat.transform, "DOWN", Mathf.Clamp01(p.hold / (p.webbed ? WebHold : 16f))); }
+                if (isBound) { p.noted = true; SwingLooseAnimals.Note(p.cat.transform, "DOWN", Mathf.Clamp01(p.hold / (p.webbed ? WebHold : 16f))); }
                 else if (p.noted) { p.noted = false; SwingLooseAnimals.Note(p.cat.transform, null); }
                 // Cats already held, bound or limp are never marked as a target.
-                if (grabbed || bel || p.limp) continue;
+                if (grabbed || isBound || p.limp) continue;
                 float d = Flat(me - p.cat.Feet);
                 if (d < markAt && SwingMarker.Screen(p.cat.Middle, out _)) { markAt = d; mark = p; }
             }
@@ -157,9 +157,9 @@ namespace Swing.UnityPort
             Vector3 lead = gr.Cage.InverseTransformPoint(c.Feet);
             // The half-widths are kept to 0 or more so the clamps stay valid in a small cage. For
             // example, Size.x 3 gives 1.5 - 0.85 = 0.65.
-            float wax = Mathf.Max(0, gr.Size.x * 0.5f - 0.85f); // a cat is long: it lies nose-to-tail along the cage
-            float wazMax = Mathf.Max(0, gr.Size.z * 0.5f - 1.75f);
-            lead.x = Mathf.Clamp(lead.x, -wax, wax); lead.z = Mathf.Clamp(lead.z, -wazMax, wazMax); lead.y = gr.Floor + 0.012f;
+            float halfX = Mathf.Max(0, gr.Size.x * 0.5f - 0.85f); // a cat is long: it lies nose-to-tail along the cage
+            float halfZ = Mathf.Max(0, gr.Size.z * 0.5f - 1.75f);
+            lead.x = Mathf.Clamp(lead.x, -halfX, halfX); lead.z = Mathf.Clamp(lead.z, -halfZ, halfZ); lead.y = gr.Floor + 0.012f;
             // The cat keeps its heading when it is within LeftAt of the cage's yaw, else it lies
             // the other way along the cage.
             c.Ride(gr.Cage, lead, Mathf.Abs(Mathf.DeltaAngle(gr.Yaw, c.Yaw)) <= LeftAt ? 0f : 180f);
@@ -182,10 +182,10 @@ namespace Swing.UnityPort
             }
             if (p.resolved || p.mode == Mode.Dead) return;
             // A cat that was asleep or bound couldn't fight back: killing it is harm
-            bool sleep = p.mode == Mode.Bound || (c != null && c.Gore != null && SwingSedation.Asleep(c.Gore));
+            bool helpless = p.mode == Mode.Bound || (c != null && c.Gore != null && SwingSedation.Asleep(c.Gore));
             Wrap(p);
             bool byMe = c != null && c.KilledByHim;
-            if (byMe && sleep) SwingMorality.Harm(SwingMorality.Who.Animal, 0.5f, "killed a big cat that couldn't fight back", at, true, false, false);
+            if (byMe && helpless) SwingMorality.Harm(SwingMorality.Who.Animal, 0.5f, "killed a big cat that couldn't fight back", at, true, false, false);
             else if (byMe)
             {
                 // A cat put down near people or stalking them counts as help
@@ -264,10 +264,10 @@ namespace Swing.UnityPort
             // The yard bounds are wide enough for both offsets whichever way _r and _n point. Each
             // axis is twice the sum of their absolute parts.
             Vector3 a = _r * 11.5f, b = _n * 13f;
-            Bounds assess = new Bounds(W(0, 2f, 5f), new Vector3((Mathf.Abs(a.x) + Mathf.Abs(b.x)) * 2f, 6f, (Mathf.Abs(a.z) + Mathf.Abs(b.z)) * 2f));
+            Bounds yard = new Bounds(W(0, 2f, 5f), new Vector3((Mathf.Abs(a.x) + Mathf.Abs(b.x)) * 2f, 6f, (Mathf.Abs(a.z) + Mathf.Abs(b.z)) * 2f));
             // Only the first unseen moment starts the steps; _restAt below 0 means not yet
             // started.
-            SwingUnseen.When(() => assess, () => { if (_restAsked && _restAt < 0) _restAt = 0; });
+            SwingUnseen.When(() => yard, () => { if (_restAsked && _restAt < 0) _restAt = 0; });
             Note("the rest of APEX's animals: caged in the yard the first moment he can't see it");
         }
 

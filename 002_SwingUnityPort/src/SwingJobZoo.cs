@@ -212,13 +212,13 @@ namespace Swing.UnityPort
             string who = hero ? "THE COLONEL" : "THE SHARK MAN";
             string p = hero ? "job_zoo_colonel_" : "job_zoo_shark_";
             Color col = hero ? new Color(0.8f, 0.86f, 0.66f) : new Color(0.62f, 0.78f, 1f);
-            float hold;
+            float whoLen;
             SwingJobs.FilmSay(cues, lines, 0.5f, p + "who", who,
                 hero ? "The zoo's big cats move out tonight. We're relocating them for their safety."
                      : "They're taking the big cats tonight. For their safety, they say.",
-                col, out hold);
+                col, out whoLen);
             // The first shot lasts as long as the first line plus half a second either side.
-            float up = 0.5f + hold + 0.5f;
+            float up = 0.5f + whoLen + 0.5f;
 
             var first = _rigs[hero ? LookRig : 0];
             // With a loaded cage the opening frames the cat inside it; otherwise it frames the
@@ -232,28 +232,28 @@ namespace Swing.UnityPort
             var opening = SwingJobs.FilmShot(0f, up, from, scene, PanicAt, "THE BIG CATS", () => scene);
             opening.eyeTo = Vector3.Lerp(opening.eye, scene, 0.14f);
             shots.Add(opening);
-            float put;
+            float howLen;
             SwingJobs.FilmSay(cues, lines, up + AmongPeople, p + "how", who,
                 hero ? "The Shark Man wants them loose. His men will go for the locks."
                      : "From here they go onto a ship. After that, nobody sees them again.",
-                col, out put);
+                col, out howLen);
             // Each later shot begins after the fade time, the line's length and a short gap, so
             // the lines and shots stay in step.
-            float at = up + AmongPeople + put + 0.4f;
-            Vector3 lorry = W(0f, TrailerZ, 4f);
-            var closing = SwingJobs.FilmShot(up, at - up, W(-9.4f, 1.8f, 14.6f), lorry, 44f, "THE TRUCKS", () => lorry);
-            closing.eyeTo = Vector3.Lerp(closing.eye, lorry, 0.1f);
-            shots.Add(closing);
-            float do2;
+            float at = up + AmongPeople + howLen + 0.4f;
+            Vector3 trucks = W(0f, TrailerZ, 4f);
+            var trucksShot = SwingJobs.FilmShot(up, at - up, W(-9.4f, 1.8f, 14.6f), trucks, 44f, "THE TRUCKS", () => trucks);
+            trucksShot.eyeTo = Vector3.Lerp(trucksShot.eye, trucks, 0.1f);
+            shots.Add(trucksShot);
+            float thenLen;
             SwingJobs.FilmSay(cues, lines, at + AmongPeople, p + "then", who,
                 hero ? "Guard those trucks until they're out of the gate. Not one cage opens."
                      : "Stop the trucks. Open every cage. Let them go.",
-                col, out do2);
-            float end = at + AmongPeople + do2 + 0.7f;
-            Vector3 out_ = W(0f, LockPace, FirstLeaves);
-            var naming = SwingJobs.FilmShot(at, end - at, W(2.7f, 1.7f, 4.5f), out_, 46f, "THE GATE", () => out_);
-            naming.aperture = 8f;
-            shots.Add(naming);
+                col, out thenLen);
+            float end = at + AmongPeople + thenLen + 0.7f;
+            Vector3 gate = W(0f, LockPace, FirstLeaves);
+            var gateShot = SwingJobs.FilmShot(at, end - at, W(2.7f, 1.7f, 4.5f), gate, 46f, "THE GATE", () => gate);
+            gateShot.aperture = 8f;
+            shots.Add(gateShot);
 
             cues.Add(new SwingCutscene.Cue
             {

@@ -274,7 +274,7 @@ namespace Swing.UnityPort
             Transform root = r.truck.root;
             float back = -3.4023666f;
             float sill = 1.1242603f;
-            Color vaccine = Hero ? new Color(SlamBind, 0.86f, 0.66f) : new Color(0.62f, 0.78f, 1f);
+            Color ink = Hero ? new Color(SlamBind, 0.86f, 0.66f) : new Color(0.62f, 0.78f, 1f);
             // The top crate: the syringe case.
             Vector3 needles = root.TransformPoint(AmongPeople, sill + 0.44f + 0.15f, -1.58f);
             // 1. In through the doors: the case.
@@ -291,13 +291,13 @@ namespace Swing.UnityPort
             Vector3 mid = cage.transform.TransformPoint(0f, cage.Floor + 0.70f, 0.15f);
             Vector3 eye2 = cage.transform.TransformPoint(1.85f, 0f, 1.05f);
             eye2.y = Ground(eye2).y + 1.55f;
-            float cueStart = 0f;
+            float lineLen = 0f;
             if (Hero) SwingJobs.FilmSay(says, lines, 4.9f, "job_zoo_colonel_look", "THE COLONEL",
-                    "That's for the vets, son. Load it.", vaccine, out cueStart);
+                    "That's for the vets, son. Load it.", ink, out lineLen);
             else SwingJobs.FilmSay(says, lines, 4.9f, "job_zoo_shark_look", "THE SHARK MAN",
-                    "APEX. They've started on them already.", vaccine, out cueStart);
+                    "APEX. They've started on them already.", ink, out lineLen);
             // The cat shot is held until the line is over, plus 0.35 seconds.
-            float hold = 4.9f + cueStart + 0.35f;
+            float hold = 4.9f + lineLen + 0.35f;
             // 2. On the cat, held for the rest of the scene while the line is spoken.
             SwingCutscene.Shot face = Held(4.4f, hold + TrailerZ - 4.4f, eye2, mid, 34f, "THE CAT", () => cat != null ? cat.Middle : mid);
             PushIn(face, AmongPeople);

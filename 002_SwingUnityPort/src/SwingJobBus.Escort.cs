@@ -410,7 +410,7 @@ namespace Swing.UnityPort
             // With the bus upright, with up.y above 0.85, prisoners leave one by one through the
             // door, queued 0.42 s apart. With the bus tipped over they are placed in a 3-wide grid
             // behind it and run at once.
-            bool rooft = _bus != null && _bus.root != null && _bus.root.up.y > 0.85f;
+            bool upright = _bus != null && _bus.root != null && _bus.root.up.y > 0.85f;
             _runners.Clear();
             _runnersHeld = true;
             _runnersFree = false;
@@ -426,7 +426,7 @@ namespace Swing.UnityPort
                 float pace = UnityEngine.Random.Range(RaidAccel, 4.6f);
                 r.HandsUp(false, 0.3f);
                 r.LookAway(0.1f);
-                if (rooft)
+                if (upright)
                 {
                     _leaving.Add(new Leaver
                     {

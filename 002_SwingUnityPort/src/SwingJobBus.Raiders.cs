@@ -263,12 +263,12 @@ public sealed partial class SwingJobBus : MonoBehaviour
         }
         if (what == Raid.Behind)
         {
-            Raider post = NewRaider(what, Hero ? "a crew van behind" : "the SWAT's truck", true, RaidPolice, Hero);
-            post.want = 3;
-            post.unit = Hero ? _uCrew : _uSwat;
+            Raider raider = NewRaider(what, Hero ? "a crew van behind" : "the SWAT's truck", true, RaidPolice, Hero);
+            raider.want = 3;
+            raider.unit = Hero ? _uCrew : _uSwat;
             // Trucks start 40 m behind the rear rig, or behind the bus if there is no rear rig.
-            float belind = (_rear != null ? _rear.s : _busRig.s) - 40f;
-            return FromBehind(post, belind, 0f);
+            float behind = (_rear != null ? _rear.s : _busRig.s) - 40f;
+            return FromBehind(raider, behind, 0f);
         }
         if (what == Raid.NearHim)
         {
@@ -354,11 +354,11 @@ public sealed partial class SwingJobBus : MonoBehaviour
                     cop.at = spot;
                     cop.yaw = YawOf(-Right * hand);
                     cop.speed = 9f;
-                    Vector3 ram = Lane(ms + Cruise, hand > 0f ? RoofFor : -0.6f);
+                    Vector3 onward = Lane(ms + Cruise, hand > 0f ? RoofFor : -0.6f);
                     // First waypoint: across to the far side of the lane, ManHitGap short of the
                     // kerb line.
                     cop.path.Add(Lane(ms + cross * hand, wantLat - hand * ManHitGap));
-                    cop.path.Add(ram);
+                    cop.path.Add(onward);
                     cop.then = Ride.Out;
                     cop.ride = Ride.In;
                     Put(cop, 0f);
@@ -690,10 +690,10 @@ public sealed partial class SwingJobBus : MonoBehaviour
         // Closes a gap at 0.7/s, limited to -6 to +9 units/s above the mark's speed, never faster
         // than RaidTop.
         float pace = Mathf.Clamp(MarkSpeed(r) + Mathf.Clamp((exact - r.s) * 0.7f, -6f, 9f), 0f, RaidTop);
-        bool discover = _phase != Phase.Escort && _phase != Phase.Bus;
+        bool convoyHalted = _phase != Phase.Escort && _phase != Phase.Bus;
         if (r.raid == Raid.Behind)
         {
-            if (discover && Mathf.Abs(exact - r.s) < 6f)
+            if (convoyHalted && Mathf.Abs(exact - r.s) < 6f)
             { r.ride = Ride.Stop; return; }
         }
         else if (r.stopThere && Mathf.Abs(exact - r.s) < 5f) { r.ride = Ride.Stop; return; }

@@ -79,8 +79,8 @@ namespace Swing.UnityPort
             // Cell boundaries sit at half-cell offsets, hence the -0.5 before rounding and the
             // +0.5 after. Ceil forward and floor backward keep the result ahead of s. For example,
             // with cell 100 and now 230 going forward, ceil(1.8) = 2 gives 250.
-            float multi = _dirAlong > 0f ? Mathf.CeilToInt(now / cell - 0.5f) : Mathf.FloorToInt(now / cell - 0.5f);
-            float at = ((multi + 0.5f) * cell - bus) * _dirAlong / U;
+            float cellIndex = _dirAlong > 0f ? Mathf.CeilToInt(now / cell - 0.5f) : Mathf.FloorToInt(now / cell - 0.5f);
+            float at = ((cellIndex + 0.5f) * cell - bus) * _dirAlong / U;
             Vector3 far = Lane(at + LeftFor, _centreLat - SwingRoads.HalfWidth(_alongZ) / U - 40f);
             return !SwingRoads.RoadAllowed(far.x * U, far.z * U, 4f) ? float.NaN : at;
         }

@@ -301,13 +301,13 @@ namespace Swing.UnityPort
             // The lift runs while it is holding, while the player is in the shaft, or while a man
             // walking her on foot is within 3 units of its mouth.
             StepLift(dt, _t < _liftUntil || InTheShaft(me) || holder != null && !holder.viaShip && (holder.a.Feet - W(LiftOut)).magnitude < 3);
-            var courted = !_carried && _senator != null && !_senator.Down && (_phase == Phase.Guard || _phase == Phase.Walk);
+            var herExposed = !_carried && _senator != null && !_senator.Down && (_phase == Phase.Guard || _phase == Phase.Walk);
             for (var i = 0; i < _men.Count; i++)
             {
                 var g = _men[i];
                 if (g.a == null || g.a.Down || !g.hot || g.stepping || g.a.Carried || g.a.Heaved)
                     continue;
-                if (g.grabs && courted)
+                if (g.grabs && herExposed)
                 {
                     GoForHer(g, dt);
                     // GoForHer may fail the mission; once it stops being live, no other man is

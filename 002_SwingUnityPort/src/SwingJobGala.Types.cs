@@ -461,11 +461,11 @@ namespace Swing.UnityPort {
             /// </summary>
             internal int FrameCost(float sd)
             {
-                Vector3 toSixes = SwingJobFrame.BestSingle(herAt, himAt, 32f, TalkLens, sd, 28f, inRoom, TakeReach);
-                Vector3 toFoxHers = SwingJobFrame.BestSingle(himAt, herAt, 32f, TalkLens, -sd, 28f, inRoom, TakeReach);
-                return (inRoom(toSixes) ? 0 : 50) + (inRoom(toFoxHers) ? 0 : 50)
-                    + SwingJobFrame.Blocked(toSixes, eyesOfHer, 0.9f, 28f)
-                    + SwingJobFrame.Blocked(toFoxHers, eyesOfHim, 0.9f, 28f);
+                Vector3 herCam = SwingJobFrame.BestSingle(herAt, himAt, 32f, TalkLens, sd, 28f, inRoom, TakeReach);
+                Vector3 hisCam = SwingJobFrame.BestSingle(himAt, herAt, 32f, TalkLens, -sd, 28f, inRoom, TakeReach);
+                return (inRoom(herCam) ? 0 : 50) + (inRoom(hisCam) ? 0 : 50)
+                    + SwingJobFrame.Blocked(herCam, eyesOfHer, 0.9f, 28f)
+                    + SwingJobFrame.Blocked(hisCam, eyesOfHim, 0.9f, 28f);
             }
             internal Vector3 SenatorHead() => gala._senator != null ? gala._senator.Head : herAt + Vector3.up * 1.6f;
             internal Vector3 HisHead() => hisHead;

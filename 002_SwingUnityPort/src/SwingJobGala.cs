@@ -310,9 +310,9 @@ namespace Swing.UnityPort
             // The first held shot runs from zero to half a second past the end of the first line;
             // each later line starts 0.3 s after the last shot ends.
             float t = 0.5f + dS + 0.5f;
-            Vector3 laA = W(-1.5f, 1.35f, -3.6f);
-            Vector3 p1 = SwingJobFrame.Clear(W(CarefulGapMin, TakeReach, SoldierPace), laA, 0.9f, 38f);
-            var shotA = Held(0f, t, p1, laA, 38f, "THE ROOM", () => laA);
+            Vector3 lookA = W(-1.5f, 1.35f, -3.6f);
+            Vector3 p1 = SwingJobFrame.Clear(W(CarefulGapMin, TakeReach, SoldierPace), lookA, 0.9f, 38f);
+            var shotA = Held(0f, t, p1, lookA, 38f, "THE ROOM", () => lookA);
             PushIn(shotA, 0.5f);
             shots.Add(shotA);
             float dK;
@@ -323,9 +323,9 @@ namespace Swing.UnityPort
             // The second shot starts where the first ended and lasts until 0.4 s after its line,
             // so shots and lines stay back to back with no gap.
             float t1 = t + 0.3f + dK + 0.4f;
-            Vector3 earA = Uniformed[0];
-            Vector3 earB = W(earA + Vector3.up * 1.5f);
-            var shotB = Held(t, t1 - t, W(earA + new Vector3(2.2f, 1.6f, 2.7f)), earB, 30f, "THE POLICE", () => earB);
+            Vector3 policeAt = Uniformed[0];
+            Vector3 policeLook = W(policeAt + Vector3.up * 1.5f);
+            var shotB = Held(t, t1 - t, W(policeAt + new Vector3(2.2f, 1.6f, 2.7f)), policeLook, 30f, "THE POLICE", () => policeLook);
             PushIn(shotB, 0.4f);
             shots.Add(shotB);
             float dF;
@@ -334,14 +334,14 @@ namespace Swing.UnityPort
                 : "Senator Hale is here tonight. That's all I have. Nobody I trust has met her.",
                 col, out dF);
             float t2 = t1 + 0.3f + dF + 0.7f;
-            Vector3 laC = W(0f, CarefulGapMin, CoreZ);
-            Vector3 p3 = SwingJobFrame.Clear(W(0.4f, TakeReach, -1.5999999f), laC, 1.5f, 40f);
-            var shotC = Held(t1, t2 - t1, p3, laC, 40f, "THE LIFT", () => laC);
+            Vector3 lookC = W(0f, CarefulGapMin, CoreZ);
+            Vector3 p3 = SwingJobFrame.Clear(W(0.4f, TakeReach, -1.5999999f), lookC, 1.5f, 40f);
+            var shotC = Held(t1, t2 - t1, p3, lookC, 40f, "THE LIFT", () => lookC);
             PushIn(shotC, 0.5f);
             shots.Add(shotC);
             SwingMusic.CueHush(true, "swing.job.gala");
             _film = SwingCutscene.Play("THE ROOFTOP GALA", shots, cues, lines,
-                    () => laA + Vector3.back, FilmEnd, null).Fades(0.3f, 0.3f).Exposed();
+                    () => lookA + Vector3.back, FilmEnd, null).Fades(0.3f, 0.3f).Exposed();
         }
 
         private void FilmEnd()

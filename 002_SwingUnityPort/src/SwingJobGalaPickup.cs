@@ -24,15 +24,15 @@ namespace Swing.UnityPort
                 if (p.t == null || !p.t.gameObject.activeInHierarchy) continue;
                 // A pane whose normal points mostly along local x is tested against an x-plane;
                 // any other is tested against a z-plane.
-                bool billN = Mathf.Abs(p.n.x) > 0.5f;
-                float along = billN ? lDir.x : lDir.z;
+                bool facesX = Mathf.Abs(p.n.x) > 0.5f;
+                float along = facesX ? lDir.x : lDir.z;
                 // A ray running almost parallel to the pane's plane would divide by near zero, so
                 // the pane is skipped.
                 if (Mathf.Abs(along) < 0.001f) continue;
                 var lp = p.t.localPosition;
                 var half = p.t.localScale * 0.5f;
-                float pIn = billN ? lp.x : lp.z;
-                float fIn = billN ? f.x : f.z;
+                float pIn = facesX ? lp.x : lp.z;
+                float fIn = facesX ? f.x : f.z;
                 float tt = (pIn - fIn) / along;
                 // Only hits ahead of the shooter and nearer than the best so far count; tt is a
                 // distance because lDir keeps d's length.
@@ -41,7 +41,7 @@ namespace Swing.UnityPort
                 // A 3 cm margin around each edge lets a shot that grazes the frame still break the
                 // glass.
                 if (Mathf.Abs(on.y) > half.y + 0.03f) continue;
-                if (Mathf.Abs(billN ? on.z : on.x) > (billN ? half.z : half.x) + 0.03f) continue;
+                if (Mathf.Abs(facesX ? on.z : on.x) > (facesX ? half.z : half.x) + 0.03f) continue;
                 hitT = tt; hitP = p;
             }
             if (hitP == null) return;

@@ -287,18 +287,18 @@ namespace Swing.UnityPort
             var rig = _ship.Rig;
             if (rig != null && rig.PortOpen < 0.35f) return; // a closed hatch has no step
             _stepNext = _t + 0.9f;
-            // Boot runs 0, 1, 2 as _shipDue counts down 3, 2, 1. It spreads the landing spots
+            // nth runs 0, 1, 2 as _shipDue counts down 3, 2, 1. It spreads the landing spots
             // across the rail and picks the terrace posts.
-            int boot = 3 - _shipDue;
+            int nth = 3 - _shipDue;
             Vector3 sillWorld = _ship.transform.TransformPoint(DoorIn);
             Man man = NewMan(L(sillWorld), SetYaw + 180f, Kind.Raider);
             man.hot = true;
             man.viaShip = true;
             man.stepping = true; man.stepT = 0f;
             man.stepFrom = sillWorld;
-            man.stepTo = W(RailOut + new Vector3((boot - 1) * DoorHalf, 0f, -0.4f));
+            man.stepTo = W(RailOut + new Vector3((nth - 1) * DoorHalf, 0f, -0.4f));
             man.grabs = _shipGrabber && _shipDue == 1;   // exactly one of them is sent for the senator
-            man.post = TerracePosts[boot % TerracePosts.Length];
+            man.post = TerracePosts[nth % TerracePosts.Length];
             _shipMen.Add(man);
             _shipDue--;
             SwingSfx.Scene("boot_step", sillWorld, 1f, 8f, 22000f);
@@ -416,8 +416,8 @@ namespace Swing.UnityPort
         // A clear, free spot on land near p, stepping back from it; else the street under p.
         private Vector3 ClearGround(Vector3 p)
         {
-            Vector3 lol = p;
-            lol.y = SwingCityBoxes.StreetSurfaceHeightAt(p.x * U, p.z * U) / U;
+            Vector3 spot = p;
+            spot.y = SwingCityBoxes.StreetSurfaceHeightAt(p.x * U, p.z * U) / U;
             // Tries points up to 240 m back from p in 10 m steps, at each of the side offsets. The
             // first free, unroofed spot on land wins.
             for (float back = 0f; back <= 240f; back += 10f)
@@ -433,8 +433,8 @@ namespace Swing.UnityPort
                             Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) continue;
                     return q;
                 }
-            Debug.LogWarning($"[SWING] job · the gala · no clear pavement at the shore: he's set down at {lol:F1}");
-            return lol;
+            Debug.LogWarning($"[SWING] job · the gala · no clear pavement at the shore: he's set down at {spot:F1}");
+            return spot;
         }
 
         private void GetawayEnd()

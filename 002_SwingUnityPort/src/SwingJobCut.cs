@@ -18,8 +18,8 @@ namespace Swing.UnityPort
             SwingAircraft.LetGo();
             SwingParachute.LetGo();
             SwingShark.Cancel();
-            var grapples = motor.GetComponent<SwingWebSystem>();
-            if (grapples) grapples.ReleaseAll();
+            var webs = motor.GetComponent<SwingWebSystem>();
+            if (webs) webs.ReleaseAll();
             var tricks = motor.GetComponent<SwingAirTricks>();
             if (tricks) tricks.Clear();
             motor.ResetTraversalState();

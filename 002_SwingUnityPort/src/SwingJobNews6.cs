@@ -101,9 +101,9 @@ public static Bounds Around {
         // While a route for this build came back null, retry only after the five-second wait set
         // below, so a failed search is not rerun every frame.
         if (_escape == null && _escapeFor == SwingWaterfront.Builds && Time.unscaledTime < _escapeAt) return null;
-        Vector2 bow = Flat2(BerthA); Vector2 lan = new Vector2(_along.x, _along.z);
+        Vector2 berth = Flat2(BerthA); Vector2 along = new Vector2(_along.x, _along.z);
         Vector2 a = Flat2(Sea(P(Half + 2.3f, 0f, _len + 30f)));
-        _escape = SwingBoats.NewsRoute(bow, lan, a, Flat2(P(0f, 0f, _len * 0.5f)), 1000f);
+        _escape = SwingBoats.NewsRoute(berth, along, a, Flat2(P(0f, 0f, _len * 0.5f)), 1000f);
         _escapeFor = SwingWaterfront.Builds;
          _escapeAt = Time.unscaledTime + 5f;
          return _escape;
@@ -160,28 +160,28 @@ public static Bounds Around {
     }
 
     static bool FindComplete() {
-        bool haveWork; Vector3 work; float square;
-        haveWork = SwingSub.OldPier(out work, out square);
+        bool hasOldPier; Vector3 oldPier; float oldPierYaw;
+        hasOldPier = SwingSub.OldPier(out oldPier, out oldPierYaw);
         // The district location is in generation units, while pier centres are compared in metres,
         // hence the division by U.
-        Vector3 bed = SwingWarehouseDistrict.Location / U;
-        Vector3 we = SwingJobNews6Station.Origin;
-        float bestD = float.MaxValue; int beat = -1;
+        Vector3 district = SwingWarehouseDistrict.Location / U;
+        Vector3 station = SwingJobNews6Station.Origin;
+        float bestD = float.MaxValue; int best = -1;
         for (int i = 0; i < SwingWaterfront.Piers.Count; i++) {
             SwingWaterfront.PierDeck q = SwingWaterfront.Piers[i];
             if (q.width < 10f || q.length < 34f) continue;           // a crate pair does not fit
             // Skip piers too close to the old pier: for a 40 m pier that is anything within 40 *
             // 0.6 + 8 = 32 flat units of it.
-            if (haveWork && Flat(q.centre - work) < q.length * 0.6f + 8f) continue;
-            if (Flat(q.centre - bed) < 120f) continue;
+            if (hasOldPier && Flat(q.centre - oldPier) < q.length * 0.6f + 8f) continue;
+            if (Flat(q.centre - district) < 120f) continue;
             // Piers whose centre is not south of the station (larger z) get a 4000 penalty, so any
             // pier on the near side wins over every pier beyond it; the far ones are a fallback
             // only.
-            float dist = Flat(q.centre - we) + (q.centre.z < we.z ? 0f : 4000f);
-            if (dist < bestD) { bestD = dist; beat = i; }
+            float dist = Flat(q.centre - station) + (q.centre.z < station.z ? 0f : 4000f);
+            if (dist < bestD) { bestD = dist; best = i; }
         }
-        if (beat < 0) { Debug.LogWarning("[SWING] news 6 · no pier in this city for the field"); return false; }
-        SwingWaterfront.PierDeck p = SwingWaterfront.Piers[beat];
+        if (best < 0) { Debug.LogWarning("[SWING] news 6 · no pier in this city for the field"); return false; }
+        SwingWaterfront.PierDeck p = SwingWaterfront.Piers[best];
         _along = new Vector3(p.along.x, 0f, p.along.z).normalized;
         // Up crossed with along gives the horizontal right-hand side, so positive x in P() is the
         // A side.
@@ -195,9 +195,9 @@ public static Bounds Around {
         // Must run after the frame fields are set and Found is true, because ClearStart places its
         // probes through P().
         _start = ClearStart();
-        Debug.Log("[SWING] news 6 · the field is pier " + beat + ": " + _len.ToString("0") + " x " + _wide.ToString("0")
+        Debug.Log("[SWING] news 6 · the field is pier " + best + ": " + _len.ToString("0") + " x " + _wide.ToString("0")
             + " m, her mark (" + Reporter.x.ToString("0") + ", " + Reporter.z.ToString("0") + "), "
-            + Flat(Reporter - we).ToString("0") + " m from the station");
+            + Flat(Reporter - station).ToString("0") + " m from the station");
         return true;
     }
 

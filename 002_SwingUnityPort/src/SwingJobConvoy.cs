@@ -534,10 +534,10 @@ namespace Swing.UnityPort {
 
             switch (_phase) {
                 case Phase.Locked: {
-                    bool theHelp = SwingAbilityWheel.ElectricEnabled;
-                    SwingJobs.Objective(theHelp ? "SHORT THE BLOCK'S POWER  ·  ACROSS THE HALL FROM YOUR CELL" :
+                    bool electric = SwingAbilityWheel.ElectricEnabled;
+                    SwingJobs.Objective(electric ? "SHORT THE BLOCK'S POWER  ·  ACROSS THE HALL FROM YOUR CELL" :
                                                    "PICK ELECTRIC  ·  YOUR CELL DOOR RUNS ON THE BLOCK'S POWER");
-                    if (theHelp) SwingHud.Prompt(SwingAsk.Hold(SwingBtn.RT, "LEFT CLICK", "SHORT IT",
+                    if (electric) SwingHud.Prompt(SwingAsk.Hold(SwingBtn.RT, "LEFT CLICK", "SHORT IT",
                         _fed > 0f ? Mathf.Clamp01(_fed / ShortAfter) : -1f), SwingHud.Pri.Mission);
                     else SwingHud.Prompt(SwingAsk.Hold(SwingBtn.LB, "TAB", "PICK ELECTRIC", -1f), SwingHud.Pri.Mission);
                     SwingMarker.Post(_panel + _panelF * 0.4f, "THE BLOCK'S POWER", SwingMarker.Kind.Target, null, true);

@@ -983,7 +983,7 @@ namespace Swing.UnityPort
 
             bool anyUp = false, didit = false;
             float nearest = float.MaxValue;
-            Vector3 whereToff = me * U;
+            Vector3 meSource = me * U;
             for (int i = 0; i < _crew.Count; i++)
             {
                 var o = _crew[i];
@@ -993,7 +993,7 @@ namespace Swing.UnityPort
                 if (hu) anyUp = true;
                 if (hu) MarkCrew(o);
                 Vector3 oAt = o.N[1].pos;
-                float away = new Vector2(oAt.x - whereToff.x, oAt.z - whereToff.z).magnitude / U;
+                float away = new Vector2(oAt.x - meSource.x, oAt.z - meSource.z).magnitude / U;
                 nearest = Mathf.Min(nearest, away);
                 if (o.state != "stand") didit = true;
                 bool far = away > (i == 0 ? 9f : PlayerDrawsAt);

@@ -1410,9 +1410,9 @@ namespace Swing.UnityPort
             // from its expected flight and the speed it actually carries.
             float real = Mathf.Clamp(a.flight, 20f, 160f);
             float sp = j.fly > 0f ? Mathf.Min(a.speed, j.fly) : a.speed;
-            float klimb = Mathf.Min(sp * 2f * j.rise / j.len, Climb);
-            float air = klimb / SwingCarJumps.Gravity, vz = sp;
-            float top = j.foot.y + j.rise + klimb * air * 0.5f;
+            float climb = Mathf.Min(sp * 2f * j.rise / j.len, Climb);
+            float air = climb / SwingCarJumps.Gravity, vz = sp;
+            float top = j.foot.y + j.rise + climb * air * 0.5f;
             var lip = j.foot + j.dir * j.len + Vector3.up * j.rise;
             var apex = j.foot + j.dir * (j.len + vz * air);
             apex.y = top + 0.6f;
@@ -1998,14 +1998,14 @@ namespace Swing.UnityPort
         static float Flight(Jump j, float speed)
         {
             float sp = j.fly > 0f ? Mathf.Min(speed, j.fly) : speed;
-            float klimb = Mathf.Min(sp * 2f * j.rise / j.len, Climb);
+            float climb = Mathf.Min(sp * 2f * j.rise / j.len, Climb);
             var lip = j.foot + j.dir * j.len + Vector3.up * j.rise;
             float t = 0f, vz = 0f;
             for (int i = 0; i < 2000; i++)
             {
                 t += 0.01f;
                 vz = sp * t;
-                float y = lip.y + klimb * t - 0.5f * SwingCarJumps.Gravity * t * t;
+                float y = lip.y + climb * t - 0.5f * SwingCarJumps.Gravity * t * t;
                 // 0.01 s steps up to 20 s; vz is the distance on along dir, not a speed.
                 if (y <= GroundAt(lip + j.dir * vz, y)) break;
             }

@@ -915,12 +915,12 @@ namespace Swing.UnityPort
                 _goAt = Time.time + 0.2f;
                 // Standing on the door, rel is near zero, so the direction falls back to his led
                 // yaw.
-                var in32 = rel.sqrMagnitude > 0.0001f ? rel.normalized : new Vector3(Mathf.Sin(_ledYaw * Mathf.Deg2Rad), 0f, Mathf.Cos(_ledYaw * Mathf.Deg2Rad));
+                var dir = rel.sqrMagnitude > 0.0001f ? rel.normalized : new Vector3(Mathf.Sin(_ledYaw * Mathf.Deg2Rad), 0f, Mathf.Cos(_ledYaw * Mathf.Deg2Rad));
                 // The cuffer is steered to a point 0.95 m behind him along the walking direction.
                 // That target is in anchor units, scaled by U.
-                var behind = (me - in32 * 0.95f) * U;
+                var behind = (me - dir * 0.95f) * U;
                 behind.y = _cuffer.anchor.y;
-                float d = Flat(_cuffer.anchor / U - (me - in32 * 0.95f));
+                float d = Flat(_cuffer.anchor / U - (me - dir * 0.95f));
 
                 // the officer stops where he is at the door, or once he's behind him;
                 // further off, he walks round behind

@@ -574,8 +574,8 @@ namespace Swing.UnityPort
             var b = a + d * he;
             // A round heading up is stopped 0.02 below the surface, at the fraction of the segment
             // where it reaches that height.
-            bool topper = b.y > r.surf - .02f && d.y > 0f;
-            if (topper) { float f = Mathf.Clamp01((r.surf - .02f - a.y) / Mathf.Max(1e-4f, b.y - a.y)); b = Vector3.Lerp(a, b, f); }
+            bool atSurface = b.y > r.surf - .02f && d.y > 0f;
+            if (atSurface) { float f = Mathf.Clamp01((r.surf - .02f - a.y) / Mathf.Max(1e-4f, b.y - a.y)); b = Vector3.Lerp(a, b, f); }
 
             // the share of its entry speed it still has
             float air = v / Mathf.Max(1f, r.v0);
@@ -630,7 +630,7 @@ namespace Swing.UnityPort
             r.pos = b; r.vel = d * vEnd;
 
             // A round that has topped out is given over to drifting, so it never tumbles.
-            if (topper) { Surfacing(r); return; }
+            if (atSurface) { Surfacing(r); return; }
 
             // out of reach, or slowed to the tumble speed: it tumbles for the rest of the step
             if (span < dt - 1e-6f || vEnd <= tt * 1.001f) StartTumble(r, dt - span);
@@ -1338,11 +1338,11 @@ namespace Swing.UnityPort
                 var rmesh = RingMesh();
                 for (int n = 0; n < _bornR.Count; n++)
                 {
-                    var (tR, src) = _bornR[n]; float ragy = at - tR;
+                    var (tR, src) = _bornR[n]; float ringAge = at - tR;
                     // Ring births are in time order too.
-                    if (ragy < 0f) break;
-                    if (ragy >= src.life) continue;
-                    DrawRing(rmesh, src.p, ragy / src.life, src.r1, day);
+                    if (ringAge < 0f) break;
+                    if (ringAge >= src.life) continue;
+                    DrawRing(rmesh, src.p, ringAge / src.life, src.r1, day);
                 }
             }
         }

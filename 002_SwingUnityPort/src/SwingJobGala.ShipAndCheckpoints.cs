@@ -225,9 +225,9 @@ namespace Swing.UnityPort
             // press for some other prompt to pick up.
             _input.ConsumeInteract();
             Vector3 dest = atBottom ? top + Vector3.up * 0.05f : _foot + _n * 1.6f + Vector3.up * 0.05f;
-            string drive;
-            if (!SwingFastTravel.ToSpot(_motor, dest, out drive))
-                { Note("the cradle wouldn't go: " + drive); return; }
+            string why;
+            if (!SwingFastTravel.ToSpot(_motor, dest, out why))
+                { Note("the cradle wouldn't go: " + why); return; }
             // Going up he turns to face back across the roof, at SetYaw + 180°. Coming down he
             // faces along SetYaw.
             _motor.FaceYaw(atBottom ? SetYaw + 180f : SetYaw);

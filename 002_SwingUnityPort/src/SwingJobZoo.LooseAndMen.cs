@@ -153,13 +153,13 @@ namespace Swing.UnityPort
                     break;
                 case Phase.Free:
                     {
-                        float runner = float.MaxValue;
+                        float shortest = float.MaxValue;
                         foreach (Rig r in _rigs)
                             if (r.leaving && !r.his && !r.cut && !r.kept && r.cage != null && !r.cage.Opened && r.truck != null && r.truck.root != null)
-                                runner = Mathf.Min(runner, Flat(r.truck.root.position - r.end));
+                                shortest = Mathf.Min(shortest, Flat(r.truck.root.position - r.end));
                         bool kept = AnyKept;
-                        SwingJobs.Objective(runner < LeavesAnyway
-                            ? "A TRUCK IS GETTING AWAY WITH A CAT  ·  " + (Mathf.CeilToInt(runner / 5f) * 5) + " M LEFT"
+                        SwingJobs.Objective(shortest < LeavesAnyway
+                            ? "A TRUCK IS GETTING AWAY WITH A CAT  ·  " + (Mathf.CeilToInt(shortest / 5f) * 5) + " M LEFT"
                             : kept ? "STOP THE TRUCKS  ·  OPEN THE OTHER CAGES" : "STOP THE TRUCKS  ·  OPEN EVERY CAGE");
                         // When one cage is kept, it is taken out of the total. With 3 rigs the
                         // count reads "of 2".
@@ -517,7 +517,7 @@ namespace Swing.UnityPort
         private bool Arrive(int n, int cutters)
         {
             HandsOn();
-            int to = -1;
+            int corner = -1;
             float score = -1f;
             Vector3 here = _motor.transform.position;
             for (int i = 0; i < Corners.Length; i++)
@@ -530,25 +530,25 @@ namespace Swing.UnityPort
                     // The corner next in turn gets a 25 m bonus, so attacks rotate unless another
                     // corner is much farther away.
                     float s = (c - here).magnitude + (i == (_wave + _sent) % Corners.Length ? 25f : 0f);
-                    if (s > score) { score = s; to = i; }
+                    if (s > score) { score = s; corner = i; }
                 }
             }
             // When no corner qualifies, the crew falls back to the cat house. That path waits 6 s
             // first.
-            if (to < 0) return ArriveFromTheHouse(n, cutters);        // every corner's in his eyes
-            Vector3 open = Corners[to];
+            if (corner < 0) return ArriveFromTheHouse(n, cutters);        // every corner's in his eyes
+            Vector3 cornerAt = Corners[corner];
             int sent = 0;
             for (int i = 0; i < n; i++)
             {
                 // For example, man 4 stands at x offset 0 and one row of 1.1 m deeper, away from
                 // the lot.
-                Vector3 at = open + new Vector3((i % 3 - 1) * 0.9f, 0f, Mathf.Sign(open.z) * (i / 3) * 1.1f);   // three abreast, the second line behind
+                Vector3 at = cornerAt + new Vector3((i % 3 - 1) * 0.9f, 0f, Mathf.Sign(cornerAt.z) * (i / 3) * 1.1f);   // three abreast, the second line behind
                 SwingOpponent o = _hands.NextAt(_uCrew, Ground(W(at)), false);
-                if (o != null) { Man g = Crewman(o, sent < cutters, sent); _hands.Send(o, new[] { open.z < 0f ? Ground(W(open.x > 0f ? 11.4f : -11.4f, 0f, -18.5f)) : Ground(W(0f, 0f, 20.5f)), open.z < 0f ? Ground(W(open.x > 0f ? 11.3f : -11.3f, 0f, -6.8f)) : Ground(W(open.x > 0f ? 2.4f : -2.4f, 0f, 16f)), g.post }, 25.688f); sent++; }
+                if (o != null) { Man g = Crewman(o, sent < cutters, sent); _hands.Send(o, new[] { cornerAt.z < 0f ? Ground(W(cornerAt.x > 0f ? 11.4f : -11.4f, 0f, -18.5f)) : Ground(W(0f, 0f, 20.5f)), cornerAt.z < 0f ? Ground(W(cornerAt.x > 0f ? 11.3f : -11.3f, 0f, -6.8f)) : Ground(W(cornerAt.x > 0f ? 2.4f : -2.4f, 0f, 16f)), g.post }, 25.688f); sent++; }
             }
             // If the roster sends nobody, the wave isn't consumed and ZooEyes retries next frame.
             if (sent == 0) return false;
-            Note($"attack {_wave + 1}: {sent} of {n} men from {open}, the street's men in the crew's black");
+            Note($"attack {_wave + 1}: {sent} of {n} men from {cornerAt}, the street's men in the crew's black");
             return true;
         }
 

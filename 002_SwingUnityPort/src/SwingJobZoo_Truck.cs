@@ -360,9 +360,9 @@ namespace Swing.UnityPort
                 else
                 {
                     // The line is spoken only if the alarm was already up when the cage opened.
-                    bool keys = _alarm;
+                    bool alarmWas = _alarm;
                     r.cage.Open(false);
-                    if (keys) SwingJobs.Speak("job_zoo_shark_letgo", "THE SHARK MAN", "Good. Now the others.");
+                    if (alarmWas) SwingJobs.Speak("job_zoo_shark_letgo", "THE SHARK MAN", "Good. Now the others.");
                 }
             }
         }

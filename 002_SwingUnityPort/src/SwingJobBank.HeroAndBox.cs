@@ -254,8 +254,8 @@ namespace Swing.UnityPort
                 var hp = PersonFor(_threatened);
                 // This is the hostage's health for the marker: 2 hits give 0.6, and 5 or more give
                 // 0. It is -1 when the hostage has no person record.
-                float my = hp != null ? 1f - Mathf.Clamp01(hp.hits / 5f) : -1f;
-                SwingMarker.Post(_threatened.Head + Vector3.up * 0.6f, "HOSTAGE IN DANGER", SwingMarker.Kind.Danger, null, true, my);
+                float health = hp != null ? 1f - Mathf.Clamp01(hp.hits / 5f) : -1f;
+                SwingMarker.Post(_threatened.Head + Vector3.up * 0.6f, "HOSTAGE IN DANGER", SwingMarker.Kind.Danger, null, true, health);
                 SwingMarker.Post(_threat.N[1].pos / U + Vector3.up * 1.1f, "CREW", SwingMarker.Kind.Danger);
                 return;
             }

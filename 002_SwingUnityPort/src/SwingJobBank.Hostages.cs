@@ -190,11 +190,11 @@ namespace Swing.UnityPort
             Log($"hostage lost ({_lost}): {a.name}, {(_crewBlow ? "the crew's" : byHim ? "his" : "nobody's")}");
             // These lines are written for the hero side: a warning at two deaths, and the rule the
             // rest of the time.
-            string errand = !_hero ? "A HOSTAGE IS DEAD" : _lost == 2 ? "A HOSTAGE IS DEAD  ·  ONE MORE AND THE MISSION FAILS" : "A HOSTAGE IS DEAD  ·  THE MISSION FAILS AT THREE";
+            string warning = !_hero ? "A HOSTAGE IS DEAD" : _lost == 2 ? "A HOSTAGE IS DEAD  ·  ONE MORE AND THE MISSION FAILS" : "A HOSTAGE IS DEAD  ·  THE MISSION FAILS AT THREE";
             // The third death fails the mission. If Fail takes over the ending, End is skipped.
             if (_hero && _lost > 2) { Log($"failed: {_lost} hostages dead"); ThreatOff(); WordOff(); if (SwingJobs.Fail("TOO MANY HOSTAGES DIED", true, null, 0f)) return; End(); return; }
-            if (byHim) Word("YOU HIT A HOSTAGE", errand);
-            else if (_hero) Word(errand);
+            if (byHim) Word("YOU HIT A HOSTAGE", warning);
+            else if (_hero) Word(warning);
         }
 
         /// <summary>Every hostage gets down on a spot of his own. One at a time when <paramref name="now"/> is
@@ -568,18 +568,18 @@ namespace Swing.UnityPort
         {
             Said[] says = _hero ? HeroSays : VillainSays;
             string speaker = _hero ? "THE COLONEL" : "THE SHARK MAN";
-            Color who = _hero ? SwingUI.HeroC : SwingUI.VillainC;
+            Color ink = _hero ? SwingUI.HeroC : SwingUI.VillainC;
             var all = new List<SwingCutscene.Shot>(5);
             var cues = new List<SwingCutscene.Cue>();
             var sayings = new List<SwingCutscene.Line>();
 
             float first;
-            SwingJobs.FilmSay(cues, sayings, 0.6f, says[0].clip, speaker, says[0].text, who, out first);
+            SwingJobs.FilmSay(cues, sayings, 0.6f, says[0].clip, speaker, says[0].text, ink, out first);
             float firstEnd = 0.6f + first + 0.4f;
             all.Add(Push(0f, firstEnd, V(8.5f, 2f, -19.5f), V(6f, 1.9f, -15.5f), V(0f, 4.4f, 0f), 46f, Name));
 
             float second;
-            SwingJobs.FilmSay(cues, sayings, firstEnd + 0.3f, says[1].clip, speaker, says[1].text, who, out second);
+            SwingJobs.FilmSay(cues, sayings, firstEnd + 0.3f, says[1].clip, speaker, says[1].text, ink, out second);
             float secondEnd = firstEnd + 0.3f + second + 0.5f;
 
             // the queue: the eye that has the fewest things between it and the line
@@ -603,7 +603,7 @@ namespace Swing.UnityPort
             all.Add(Push(firstEnd, secondEnd - firstEnd, queueEye, Vector3.Lerp(queueEye, queueLook, 0.12f), queueLook, 36f, "THE QUEUE"));
 
             float third;
-            SwingJobs.FilmSay(cues, sayings, secondEnd + 0.3f, says[2].clip, speaker, says[2].text, who, out third);
+            SwingJobs.FilmSay(cues, sayings, secondEnd + 0.3f, says[2].clip, speaker, says[2].text, ink, out third);
             // The vault shot covers the first 48% of the third line, and the box shot covers the
             // rest.
             float vaultEnd = secondEnd + 0.3f + third * 0.48f;
@@ -614,7 +614,7 @@ namespace Swing.UnityPort
                 V(6.2f, 1.35f, 28.3f), 34f, "BOX 1138"));
 
             float fourth;
-            SwingJobs.FilmSay(cues, sayings, thirdEnd + 0.3f, says[3].clip, speaker, says[3].text, who, out fourth);
+            SwingJobs.FilmSay(cues, sayings, thirdEnd + 0.3f, says[3].clip, speaker, says[3].text, ink, out fourth);
             float fourthEnd = thirdEnd + 0.3f + fourth + 0.8f;
             Vector3 windowLook = V(-3.35f, 1.8f, 11.95f);
             Vector3 windowEye = V(-2f, 1.8f, 16f);

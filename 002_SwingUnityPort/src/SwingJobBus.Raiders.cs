@@ -33,8 +33,8 @@ public sealed partial class SwingJobBus : MonoBehaviour
             if (Flat(_motor.transform.position - _ringAt) > 260f) return;
             SwingSides.Side ns = SwingJobs.SideNow;
             // Every side except Shark is dressed as the hero crew; Shark gets the other man look.
-            bool hk = ns != SwingSides.Side.Shark;
-            Dress(0, hk);
+            bool asHero = ns != SwingSides.Side.Shark;
+            Dress(0, asHero);
             if (Time.unscaledTime >= _aheadAt)
             {
                 // The crowd looks are asked for at most four times a second, however short
@@ -66,9 +66,9 @@ public sealed partial class SwingJobBus : MonoBehaviour
                 if (_ready[i] != null) continue;
                 // A pack is only made once its look has finished loading; until then the loop
                 // moves on to the next empty slot.
-                if (!Dress(i, hk).Ready) continue;
+                if (!Dress(i, asHero).Ready) continue;
                 // Packs are built 40 m under the ring point, below the street and out of sight.
-                _ready[i] = MakeCaged(i, hk, _ringAt + Vector3.down * 40f);
+                _ready[i] = MakeCaged(i, asHero, _ringAt + Vector3.down * 40f);
                 // One new pack is boxed in per slice.
                 _settle = i;
                 return;
@@ -615,29 +615,29 @@ public sealed partial class SwingJobBus : MonoBehaviour
     void RaiderOff(Raider r)
     {
         if (r.ride == Ride.Off) return;
-        string oust = null;
+        string outWhy = null;
         if (r.truck)
         {
             var tv = r.van;
-            if (tv == null || tv.root == null || !tv.initialized) oust = "gone";
-            else if (tv.loose) oust = "knocked loose";
-            else if (tv.wrecked) oust = "wrecked";
-            else if (tv.noDriver) oust = "its driver shot dead";
-            else if (tv.driven || tv.taken) oust = "his";
+            if (tv == null || tv.root == null || !tv.initialized) outWhy = "gone";
+            else if (tv.loose) outWhy = "knocked loose";
+            else if (tv.wrecked) outWhy = "wrecked";
+            else if (tv.noDriver) outWhy = "its driver shot dead";
+            else if (tv.driven || tv.taken) outWhy = "his";
         }
         else
         {
-            if (r.car == null || r.car.root == null || !r.car.root.gameObject.activeInHierarchy) oust = "gone";
-            else if (r.car.loose) oust = "knocked loose";
-            else if (HisCar(r.car)) oust = "his";
+            if (r.car == null || r.car.root == null || !r.car.root.gameObject.activeInHierarchy) outWhy = "gone";
+            else if (r.car.loose) outWhy = "knocked loose";
+            else if (HisCar(r.car)) outWhy = "his";
         }
-        if (oust != null)
+        if (outWhy != null)
         {
             r.ride = Ride.Off;
             r.speed = 0f;
             r.gun = false;
             if (!r.truck) SwingCarJumps.Clear(r.block);
-            SwingJobs.Note(r.name + ": " + oust);
+            SwingJobs.Note(r.name + ": " + outWhy);
             return;
         }
         // Shot enough to be done: it pulls up and lets them out there.
@@ -660,11 +660,11 @@ public sealed partial class SwingJobBus : MonoBehaviour
                 - 7f - HalfLOf(r);
         if (!Hero && _motor != null)
         {
-            Vector3 who = _motor.transform.position;
+            Vector3 him = _motor.transform.position;
             // On the police side the player is the mark, but only while within 30 units of the
             // route line.
-            if (Mathf.Abs(LatOf(who)) < 30f)
-                return Mathf.Clamp(AlongOf(who), -40f, _len + 20f);
+            if (Mathf.Abs(LatOf(him)) < 30f)
+                return Mathf.Clamp(AlongOf(him), -40f, _len + 20f);
         }
         return _busRig != null ? _busRig.s : 0f;
     }

@@ -751,8 +751,8 @@ namespace Swing.UnityPort
             off.y = 0f;
             // "On the carrier" means within 260 m across of her middle and more than 6 above the
             // sea.
-            bool to = off.sqrMagnitude < 260f * 260f && now.y > SwingJobCarrierSea.Sea + 6f;
-            if (to) _away = false;
+            bool aboard = off.sqrMagnitude < 260f * 260f && now.y > SwingJobCarrierSea.Sea + 6f;
+            if (aboard) _away = false;
             else if (!_flying && !_down && off.sqrMagnitude > 900f * 900f) _away = true;
             if (_flying)
             {
@@ -770,7 +770,7 @@ namespace Swing.UnityPort
             _down = false;
             // Coming down onto the carrier after losing the jet costs nothing. He just takes
             // another plane.
-            if (to) return false;
+            if (aboard) return false;
             Again("THE JET IS LOST");
             return true;
         }
@@ -1767,8 +1767,8 @@ namespace Swing.UnityPort
             // The sub's colliders and the sea both live at 1/U of the caller's scale, so every
             // measure here is taken at that scale.
             float bx = x / U, bz = z / U;
-            Vector3 dk = q.Position;
-            float dx = bx - dk.x, dz = bz - dk.z;
+            Vector3 shipAt = q.Position;
+            float dx = bx - shipAt.x, dz = bz - shipAt.z;
             // Only columns within FloorRoom (30) of her position get a floor. Anything further
             // returns false so the caller can use its own ground.
             if (dx * dx + dz * dz > FloorRoom * FloorRoom) return false;

@@ -277,8 +277,8 @@ namespace Swing.UnityPort {
             // FrontYaw's direction may point either way; it is flipped to point from the door
             // outward, so standing 3 m along it puts him outside.
             if (Vector3.Dot(u, Flat(SwingJewelryStore.Door - SwingJewelryStore.Entrance)) < 0f) u = -u;
-            Vector3 set = SwingJewelryStore.Door + u * 3f;
-            if (!SwingFastTravel.ToSpot(motor, set, out string why)) { Debug.Log("[SWING] store fire · THE CALL, to watch: not now — " + why); return; }
+            Vector3 spot = SwingJewelryStore.Door + u * 3f;
+            if (!SwingFastTravel.ToSpot(motor, spot, out string why)) { Debug.Log("[SWING] store fire · THE CALL, to watch: not now — " + why); return; }
             // Yaw facing back along -u, toward the door.
             float yaw = Mathf.Atan2(-u.x, -u.z) * Mathf.Rad2Deg;
             motor.FaceYaw(yaw);

@@ -300,13 +300,13 @@ namespace Swing.UnityPort
             Vector3 sill = SwingJewelryStore.Sill;
             // This is _out turned 90 degrees in the horizontal plane, a direction along the facade
             // for spreading wisps sideways.
-            Vector3 ribY = new Vector3(-_out.z, 0f, _out.x);           // along the facade
+            Vector3 along = new Vector3(-_out.z, 0f, _out.x);           // along the facade
             while (_winSmokeOwed >= 1f)
             {
                 _winSmokeOwed -= 1f;
                 SwingFire.Wisp(sill + Vector3.up * UnityEngine.Random.Range(1.2f, 1.38f)
                                     - _out * UnityEngine.Random.Range(0.25f, 0.6f)
-                                    + ribY * UnityEngine.Random.Range(-0.7f, 0.7f),
+                                    + along * UnityEngine.Random.Range(-0.7f, 0.7f),
                     _out * UnityEngine.Random.Range(0.7f, 1.1f) + Vector3.up * 0.25f,
                     UnityEngine.Random.Range(0.45f, 0.75f), UnityEngine.Random.Range(1.8f, 2.6f),
                     0.06f);

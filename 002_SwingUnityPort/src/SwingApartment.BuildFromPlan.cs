@@ -159,10 +159,10 @@ namespace Swing.UnityPort
             Transform boxParent = geo;
             RoomFlat boxFlat = null;
             var furnNow = furn;
-            var jmg = new ads { root = root, geo = geo, boxParent = boxParent, rootSrc = rootSrc, plan = plan, home = home, boxes = boxes, apronTop = apronTop, story = story, homeBase = homeBase, homeFloor = homeFloor, roofBaseY = roofBaseY, shellHalfX = shellHalfX, shellHalfZ = shellHalfZ, lobbyAxisX = lobbyAxisX, roomTower = roomTower, lights = lights, fixtureCol = fixtureCol, homeObstacles = homeObstacles, homeWalls = homeWalls, homeFurn = homeFurn, furnNow = furnNow, fixtureRecs = fixtureRecs, windowRecs = windowRecs, walkedFloors = walkedFloors, doorHeads = doorHeads, stairSurfaces = stairSurfaces, shellPanes = shellPanes, allPanes = allPanes };
+            var build = new TowerBuild { root = root, geo = geo, boxParent = boxParent, rootSrc = rootSrc, plan = plan, home = home, boxes = boxes, apronTop = apronTop, story = story, homeBase = homeBase, homeFloor = homeFloor, roofBaseY = roofBaseY, shellHalfX = shellHalfX, shellHalfZ = shellHalfZ, lobbyAxisX = lobbyAxisX, roomTower = roomTower, lights = lights, fixtureCol = fixtureCol, homeObstacles = homeObstacles, homeWalls = homeWalls, homeFurn = homeFurn, furnNow = furnNow, fixtureRecs = fixtureRecs, windowRecs = windowRecs, walkedFloors = walkedFloors, doorHeads = doorHeads, stairSurfaces = stairSurfaces, shellPanes = shellPanes, allPanes = allPanes };
             foreach (object box in boxes)
             {
-                jmg.EmitBox(box);
+                build.EmitBox(box);
             }
             // The shell panes are merged into one mesh, and only when at least one was gathered.
             if (shellPanes.Count > 0)
@@ -170,11 +170,11 @@ namespace Swing.UnityPort
                 BuildShellPaneMesh(geo, shellPanes, story);
             }
             BuildTowerDressing(geo, plan, apronTop, story, floors, roofBaseY, allPanes);
-            jmg.FindSeats(furn);
+            build.FindSeats(furn);
 
             Action<float, RoomFlat> wireStorey = null;
             float hisBaseY = apronTop + homeFloor * story;
-            var hisFlatRooms = jmg.hisFlatRooms;
+            var hisFlatRooms = build.hisFlatRooms;
             List<object> storeyWalls = null;
             {
                 Dictionary<string, object> planBounds = D(plan, "bounds");
@@ -212,7 +212,7 @@ namespace Swing.UnityPort
                 F(plan, "doorWFt", 3.5f);
                 List<object> planDoors = planDoorList;
                 float homeBaseY = apronTop + homeFloor * story;
-                var assay = new Assay { jmg = jmg, gw = gw, gh = gh, bx0 = bx0, bz0 = bz0, bx1 = bx1, bz1 = bz1, cellS = cellS, wallT = wallT, homeBaseY = homeBaseY, planDoors = planDoors, switchMat = switchMat, rockerMat = rockerMat, switchEdge = switchEdge };
+                var assay = new Assay { build = build, gw = gw, gh = gh, bx0 = bx0, bz0 = bz0, bx1 = bx1, bz1 = bz1, cellS = cellS, wallT = wallT, homeBaseY = homeBaseY, planDoors = planDoors, switchMat = switchMat, rockerMat = rockerMat, switchEdge = switchEdge };
                 // Each distinct fixture storey is wired once with no flat. The delegate is kept so
                 // later room flats can be wired the same way.
                 foreach (float fy in fixtureYs)
@@ -222,14 +222,14 @@ namespace Swing.UnityPort
                 wireStorey = assay.palaceLit;
             }
             Debug.Log(string.Format("[SWING] apartment furniture: {0} seats, {1} screens, {2} prop candidates, {3} light switches on the walked storeys; {4} pieces in his own flat that break; {5} plan pieces kept out of the lobby walkway; {6} interior boxes skipped on shell storeys.",
-                jmg.seats, jmg.screens, jmg.props, jmg.switches, jmg.breakables, jmg.lobbyCleared, jmg.shelled));
+                build.seats, build.screens, build.props, build.switches, build.breakables, build.lobbyCleared, build.shelled));
 
             if (home != null)
             {
                 float hx = F(home, "x", 0f) * Ft;
                 float hz = F(home, "z", 0f) * Ft;
                 var clear = new adv { clear = 3.8736f };
-                bool found = jmg.IsClearOfObstacles(hx, hz, ref clear);
+                bool found = build.IsClearOfObstacles(hx, hz, ref clear);
                 float sx = hx;
                 float sz = hz;
                 // The spawn search walks outward in rings from the home point. Rings are WallT
@@ -244,7 +244,7 @@ namespace Swing.UnityPort
                         float angle = step * Mathf.PI * 2f / steps;
                         float px = hx + Mathf.Cos(angle) * radius;
                         float pz = hz + Mathf.Sin(angle) * radius;
-                        if (jmg.IsClearOfObstacles(px, pz, ref clear))
+                        if (build.IsClearOfObstacles(px, pz, ref clear))
                         {
                             found = true;
                             sx = px;
@@ -361,7 +361,7 @@ namespace Swing.UnityPort
                     // Non-lift doors below the roof are skipped unless they are on a walked
                     // storey. Lift doors are always kept, because they are grouped per floor and
                     // shaft.
-                    if (!jmg.InWalkedBand(y) && y < roofBaseY && kind != "lift")
+                    if (!build.InWalkedBand(y) && y < roofBaseY && kind != "lift")
                     {
                         continue;
                     }
@@ -406,7 +406,7 @@ namespace Swing.UnityPort
                                 paired = true;
                             }
                         }
-                        HingedDoor(root, kind == "stair" ? "StairDoor" : "FlatDoor", x, y, z, alongX, w, hgt, t, mat, jmg.InWalkedBand(y), paired);
+                        HingedDoor(root, kind == "stair" ? "StairDoor" : "FlatDoor", x, y, z, alongX, w, hgt, t, mat, build.InWalkedBand(y), paired);
                         hinged++;
                     }
                     else
@@ -572,16 +572,16 @@ namespace Swing.UnityPort
 
             BuildLobbyFinishes(root, plan, apronTop, planLifts, lobbyLiftSpans, lobbyLiftLine, lobbyAlongX, lobbyFacing);
             BuildLobbyInterior(root, rootSrc, plan, apronTop, lights, lobbyLiftLine, lobbyFacing);
-            Debug.Log(string.Format("[SWING] apartment lighting: {0} ceiling fixtures + {1} windows registered as bake emitters + pool candidates; {2} real panes open/break.", jmg.fixtures, jmg.windows, jmg.glassPanes));
-            Debug.Log(string.Format("[SWING] apartment tower built from plan: {0} solid + {1} deco boxes, ", jmg.solidN, jmg.decoN)
+            Debug.Log(string.Format("[SWING] apartment lighting: {0} ceiling fixtures + {1} windows registered as bake emitters + pool candidates; {2} real panes open/break.", build.fixtures, build.windows, build.glassPanes));
+            Debug.Log(string.Format("[SWING] apartment tower built from plan: {0} solid + {1} deco boxes, ", build.solidN, build.decoN)
                 + string.Format("{0} hinged doors, {1} shut doors, {2} live + {3} shut lift doors, ", hinged, shut, liveLiftDoors, shutLiftDoors)
                 + string.Format("{0} lift{1} stopping at storeys {2}; ", lifts.Count, lifts.Count == 1 ? "" : "s", string.Join("/", stops))
-                + string.Format("{0} under-stair masses cut to a {1:0.0} ft soffit so the flight above no longer blocks the one below.", jmg.soffitTrimmed, 1f));
+                + string.Format("{0} under-stair masses cut to a {1:0.0} ft soffit so the flight above no longer blocks the one below.", build.soffitTrimmed, 1f));
             AuditStairs(geo, plan, apronTop, story, floors);
 
             if (roomTower)
             {
-                storeyWalls = jmg.storeyWalls = new List<object>(1100);
+                storeyWalls = build.storeyWalls = new List<object>(1100);
                 foreach (object entry in boxes)
                 {
                     var box = entry as Dictionary<string, object>;
@@ -606,7 +606,7 @@ namespace Swing.UnityPort
                 _flatRunner.Add(hisFlatRooms,
                     geo.TransformPoint(new Vector3(F(home, "x", 0f) * Ft, homeBase + 12.105f, F(home, "z", 0f) * Ft) / U),
                     HisFlatsRenderers(geo, homeBase));
-                _flatSteps = new HomeBuild { jmg = jmg, geo = geo, furn = furn, apronTop = apronTop, story = story, homeBase = homeBase, hisBaseY = hisBaseY, homeFloor = homeFloor, rootSrc = rootSrc, home = home, lights = lights, homeObstacles = homeObstacles, homeWalls = homeWalls, storeyWalls = storeyWalls, planDoorList = planDoorList, shutLeaves = shutLeaves, wireStorey = wireStorey }.BuildFlat;
+                _flatSteps = new HomeBuild { build = build, geo = geo, furn = furn, apronTop = apronTop, story = story, homeBase = homeBase, hisBaseY = hisBaseY, homeFloor = homeFloor, rootSrc = rootSrc, home = home, lights = lights, homeObstacles = homeObstacles, homeWalls = homeWalls, storeyWalls = storeyWalls, planDoorList = planDoorList, shutLeaves = shutLeaves, wireStorey = wireStorey }.BuildFlat;
             }
             return true;
         }

@@ -146,10 +146,10 @@ namespace Swing.UnityPort
             a.dMat2 = PlanMat(0x8A7A66, 0.7f, 0f, 1f);  // chosen: darker wood trim
         }
 
-        /// <summary>State of the flat-building pass, sharing the plan's box state in jmg.</summary>
+        /// <summary>State of the flat-building pass, sharing the plan's box state in build.</summary>
         private sealed partial class HomeBuild
         {
-            internal ads jmg = new ads();
+            internal TowerBuild build = new TowerBuild();
             internal Transform geo;
             internal Transform boxParent;
             internal RoomFlat boxFlat;
@@ -171,15 +171,15 @@ namespace Swing.UnityPort
             /// <summary>Emits one plan box into the current target (the home, or the flat being built).</summary>
             internal void AddBox(object box)
             {
-                jmg.boxParent = boxParent;
-                jmg.boxFlat = boxFlat;
-                if (furnNow != null) jmg.furnNow = furnNow;
-                jmg.EmitBox(box);
+                build.boxParent = boxParent;
+                build.boxFlat = boxFlat;
+                if (furnNow != null) build.furnNow = furnNow;
+                build.EmitBox(box);
             }
 
             /// <summary>Turns the furniture queued for this flat into seats where they fit.</summary>
             internal void FlushFurniture(List<(Transform tr, float x, float z, float w, float d, float y0, float yTop)> queued)
-                => jmg.FindSeats(queued);
+                => build.FindSeats(queued);
 
             /// <summary>Copies the home's boxes lying within padFt of the flat being built into the list.</summary>
             internal void MergeBoxes(List<Vector4> from, List<Vector4> into, float padFt)
@@ -206,9 +206,9 @@ namespace Swing.UnityPort
             {
                 var a = new adw();
                 ady(ref a);
-                jmg.root = geo;
-                jmg.apronTop = apronTop;
-                jmg.AddFlatDoor(look, xFt, zFt, horiz, ref a);
+                build.root = geo;
+                build.apronTop = apronTop;
+                build.AddFlatDoor(look, xFt, zFt, horiz, ref a);
             }
         }
 
@@ -375,7 +375,7 @@ namespace Swing.UnityPort
         }
 
         /// <summary>Build state of one apartment plan: where boxes go and what they gathered.</summary>
-        private sealed partial class ads
+        private sealed partial class TowerBuild
         {
             internal Transform root;
             internal Transform geo;
@@ -425,7 +425,7 @@ namespace Swing.UnityPort
 
         private sealed partial class Assay
         {
-            internal ads jmg = new ads();
+            internal TowerBuild build = new TowerBuild();
             internal int gw, gh;
             internal float bx0, bz0, bx1, bz1;
             internal float cellS = Ft;   // one plan foot per cell, as the plan build uses

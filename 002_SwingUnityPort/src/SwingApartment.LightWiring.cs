@@ -12,12 +12,12 @@ namespace Swing.UnityPort
             internal void palaceLit(float baseY, RoomFlat only)
             {
                 var grid = default(StoreyGrid);
-                bool home = jmg.homeFloor >= 0 && jmg.home != null && Mathf.Abs(baseY - homeBaseY) < 1f;
+                bool home = build.homeFloor >= 0 && build.home != null && Mathf.Abs(baseY - homeBaseY) < 1f;
                 grid.wallAt = new bool[gw, gh];
-                foreach (var o in only != null ? jmg.storeyWalls : jmg.boxes)
+                foreach (var o in only != null ? build.storeyWalls : build.boxes)
                 {
                     if (!(o is Dictionary<string, object> b)) continue;
-                    float hh = F(b, "h", 0) * Ft, by = F(b, "y", 0) * Ft + jmg.apronTop - hh * .5f;
+                    float hh = F(b, "h", 0) * Ft, by = F(b, "y", 0) * Ft + build.apronTop - hh * .5f;
                     // A box counts as wall only if it spans the band from 3.6315 to 12.105 above
                     // the storey base, so low furniture and high soffits leave cells open.
                     if (by > baseY + 3.6315f || by + hh < baseY + 12.105f) continue;   // the standing height
@@ -42,10 +42,10 @@ namespace Swing.UnityPort
                 palaceBlock(bx0, bx1, bz1 - rim, bz1, ref grid);
                 var cuts = new List<(float, float, bool, float, string)>();
                 if (planDoors != null) foreach (var o in planDoors)
-                { if (!(o is Dictionary<string, object> d) || Mathf.Abs(jmg.apronTop + F(d, "fi", 0) * jmg.story - baseY) > 1f) continue;
+                { if (!(o is Dictionary<string, object> d) || Mathf.Abs(build.apronTop + F(d, "fi", 0) * build.story - baseY) > 1f) continue;
                     // A lift door spans one whole plan cell, 4 ft unless the plan sets cellFt;
                     // other doors default to 3.5 ft.
-                    string k = S(d, "k") ?? "static"; float cw = k == "lift" ? F(jmg.plan, "cellFt", 4) * Ft : F(d, "w", 3.5f) * Ft;
+                    string k = S(d, "k") ?? "static"; float cw = k == "lift" ? F(build.plan, "cellFt", 4) * Ft : F(d, "w", 3.5f) * Ft;
                     cuts.Add((F(d, "x", 0) * Ft, F(d, "z", 0) * Ft, F(d, "h", 0) > .5f, cw, k)); }
                 if (home)
                     cuts.Add((-130.734f, 53.262f, true, 8.4735f, "opening"));                     // on his storey his door is open
@@ -81,11 +81,11 @@ namespace Swing.UnityPort
                     }
                 }
                 var recs = new List<(int, Renderer, float, float)>();
-                foreach (var (i, r, px, pz, by) in jmg.fixtureRecs)
+                foreach (var (i, r, px, pz, by) in build.fixtureRecs)
                     if (Mathf.Abs(by - baseY) < 1f && (only == null || only.Holds(px / Ft, pz / Ft))) recs.Add((i, r, px, pz));
                 // His room is the class holding his home point; 0 means that point fell on a
                 // blocked cell or off the grid.
-                int hi = home ? palaceLocate(F(jmg.home, "x", 0) * Ft, F(jmg.home, "z", 0) * Ft, ref grid) : 0;
+                int hi = home ? palaceLocate(F(build.home, "x", 0) * Ft, F(build.home, "z", 0) * Ft, ref grid) : 0;
                 // Without a resolvable home room, every fixture on this storey goes under one
                 // hidden switch, so no doorway plates are made.
                 if (!home || hi == 0)
@@ -93,10 +93,10 @@ namespace Swing.UnityPort
                     if (home) Debug.LogWarning("[SWING] apartment lights · his flat's room not found on the plan: his storey keeps the light pool");
                     if (recs.Count == 0) return;
                     var root = new GameObject("StoreyLights").transform;
-                    root.SetParent(jmg.geo, false);
+                    root.SetParent(build.geo, false);
                     root.localPosition = new Vector3(0, baseY + 12.105f, 0) / U;
                     var sw = root.gameObject.AddComponent<SwingLightSwitch>();
-                    sw.Configure(jmg.lights, Vector3.up, null, Vector3.right);
+                    sw.Configure(build.lights, Vector3.up, null, Vector3.right);
                     sw.Hidden = true;
                     foreach (var (i, r, _, _) in recs) sw.AddFixture(i, r);
                     return;
@@ -119,10 +119,10 @@ namespace Swing.UnityPort
                 // switches.
                 var home4 = palaceReach(hi, true, ref grid);
                 var farm = palaceReach(hi, false, ref grid);
-                if (jmg.roomTower)
+                if (build.roomTower)
                 {
-                    jmg.hisFlatRooms.Clear();
-                    jmg.hisFlatRooms.UnionWith(farm);
+                    build.hisFlatRooms.Clear();
+                    build.hisFlatRooms.UnionWith(farm);
                     foreach (var fl in _roomFlats)
                         if (fl.state == FlatState.Open || fl == only)
                         { fl.rooms.Clear();
@@ -143,16 +143,16 @@ namespace Swing.UnityPort
                         { int near = palaceLocate(px + d.x * 1.4f * Ft, pz + d.y * 1.4f * Ft, ref grid); if (near != 0 && home4.Contains(near)) { rm = near; break; } }
                     if (rm != 0 && home4.Contains(rm))
                     {
-                        jmg.lights.MakeReal(i, SwingApartmentLights.RealKind.Ceiling, default);
+                        build.lights.MakeReal(i, SwingApartmentLights.RealKind.Ceiling, default);
                         if (!own.TryGetValue(rm, out var fs)) own[rm] = fs = new();
                         fs.Add((i, r)); mine++;
                     }
-                    else { jmg.lights.Ignore(i); others++; }
+                    else { build.lights.Ignore(i); others++; }
                 }
                 // A window lights only when the room just inside it is his
-                foreach (var (i, cx, cz, by, horiz) in jmg.windowRecs)
+                foreach (var (i, cx, cz, by, horiz) in build.windowRecs)
                 {
-                    if (by < baseY - Ft || by > baseY + jmg.story) continue;
+                    if (by < baseY - Ft || by > baseY + build.story) continue;
                     if (only != null && !only.Holds(cx / Ft, cz / Ft)) continue;
                     // The window's inward normal points toward the origin, so the building is
                     // taken as centred on x = z = 0; the room is probed 2.5 ft inside.
@@ -160,22 +160,22 @@ namespace Swing.UnityPort
                     int wr = palaceLocate(cx + facing.x * 2.5f * Ft, cz + facing.y * 2.5f * Ft, ref grid);
                     if (wr != 0 && home4.Contains(wr))
                     {
-                        jmg.lights.MakeReal(i, SwingApartmentLights.RealKind.Window, jmg.geo.TransformDirection(new Vector3(facing.x, 0, facing.y)));
+                        build.lights.MakeReal(i, SwingApartmentLights.RealKind.Window, build.geo.TransformDirection(new Vector3(facing.x, 0, facing.y)));
                         windows++;
                     }
-                    else jmg.lights.Ignore(i);
+                    else build.lights.Ignore(i);
                 }
                 // Relighting one flat rebuilds all portals, so the old set is dropped first.
-                if (only != null) jmg.lights.ClearPortals();
+                if (only != null) build.lights.ClearPortals();
                 foreach (var (na, nb, px, pz, _, _, ck) in grid.edges)
                     if (home4.Contains(na) && home4.Contains(nb))
-                        jmg.lights.AddPortal(na, nb, jmg.geo.TransformPoint(new Vector3(px, baseY + 8.4735f, pz) / U), ck == "opening");
-                float storeyLo = jmg.geo.TransformPoint(new Vector3(0, baseY, 0) / U).y;
-                float storeyHi = jmg.geo.TransformPoint(new Vector3(0, baseY + jmg.story, 0) / U).y;
-                jmg.lights.SetHomeStorey(jmg.geo, grid.room, bx0, bz0, cellS, home4, storeyLo, storeyHi);
+                        build.lights.AddPortal(na, nb, build.geo.TransformPoint(new Vector3(px, baseY + 8.4735f, pz) / U), ck == "opening");
+                float storeyLo = build.geo.TransformPoint(new Vector3(0, baseY, 0) / U).y;
+                float storeyHi = build.geo.TransformPoint(new Vector3(0, baseY + build.story, 0) / U).y;
+                build.lights.SetHomeStorey(build.geo, grid.room, bx0, bz0, cellS, home4, storeyLo, storeyHi);
                 // Only a full-storey pass may switch off fixtures it did not claim, since a
                 // single-flat pass sees only part of the storey.
-                if (only == null) jmg.lights.IgnoreRestOfStorey(storeyLo, storeyHi);
+                if (only == null) build.lights.IgnoreRestOfStorey(storeyLo, storeyHi);
                 int pl = 0; var desc = new StringBuilder();
                 foreach (var (na, nb, cx, cz, horiz, cw, ck) in grid.edges)
                 {
@@ -201,9 +201,9 @@ namespace Swing.UnityPort
                             if (palaceSolid(far.x, far.y, ref grid) && palaceLocate(far.x + across.x * side * 1.6f * Ft, far.y + across.y * side * 1.6f * Ft, ref grid) == rm) wall = far;
                         }
                         float jamb = wallT * .5f;   // flush with the wall's surface
-                        foreach (var d in only != null ? jmg.storeyWalls : jmg.boxes)
+                        foreach (var d in only != null ? build.storeyWalls : build.boxes)
                         { if (!(d is Dictionary<string, object> dd)) continue;
-                            float dh2 = F(dd, "h", 0) * Ft, dy2 = F(dd, "y", 0) * Ft + jmg.apronTop - dh2 * .5f;
+                            float dh2 = F(dd, "h", 0) * Ft, dy2 = F(dd, "y", 0) * Ft + build.apronTop - dh2 * .5f;
                             if (dy2 > baseY + WinSill || dy2 + dh2 < baseY + 12.105f) continue;
                             float dw = F(dd, "w", 0) * Ft, dd2 = F(dd, "d", 0) * Ft, dx = F(dd, "x", 0) * Ft, dz = F(dd, "z", 0) * Ft;
                             if (Mathf.Abs(wall.x - dx) > dw * .5f || Mathf.Abs(wall.y - dz) > dd2 * .5f) continue;
@@ -214,7 +214,7 @@ namespace Swing.UnityPort
                         var center = wall + across * (side * (jamb + .04842f));   // outside the wall, proud of its face
                         float plateY = baseY + 9.4419f;
                         var panel = new GameObject("LightSwitch~nomerge").transform;   // its own "wall" — no merge pass may fuse it into another box
-                        panel.SetParent(jmg.boxParent, false);
+                        panel.SetParent(build.boxParent, false);
                         panel.localPosition = new Vector3(center.x, plateY, center.y) / U;
                         bool ALONG = horiz;
                         float PL = .91998f, PH = 1.35576f, PD = .09684f;
@@ -225,10 +225,10 @@ namespace Swing.UnityPort
                         var rocker = Deco(panel, "Rocker", rockerMat, ALONG ? PL * .4f : PD * 1.6f, PH * .5f, ALONG ? PD * 1.6f : PL * .4f, ALONG ? 0 : side * PD * .8f, 0, ALONG ? side * PD * .8f : 0);
                         var press = ALONG ? new Vector3(0, 0, side) : new Vector3(side, 0, 0);
                         var sw = panel.gameObject.AddComponent<SwingLightSwitch>();
-                        sw.Configure(jmg.lights, jmg.geo.TransformDirection(press), rocker, ALONG ? Vector3.right : Vector3.forward);
+                        sw.Configure(build.lights, build.geo.TransformDirection(press), rocker, ALONG ? Vector3.right : Vector3.forward);
                         // the circuit is the room: it ignites the room's own fixtures
                         foreach (var (i, r) in fix) sw.AddFixture(i, r);
-                        jmg.switches++;
+                        build.switches++;
                         pl++;
                         desc.Append($" [{ck} {cx / Ft:0},{cz / Ft:0} → room {rm}, {fix.Count} light{(fix.Count == 1 ? "" : "s")}, plate at {center.x / Ft:0.0},{center.y / Ft:0.0}]");
                     }

@@ -6,7 +6,7 @@ namespace Swing.UnityPort
 {
     public static partial class SwingApartment
     {
-        private sealed partial class ads
+        private sealed partial class TowerBuild
         {
             internal bool InWalkedBand(float yLocal)
             {

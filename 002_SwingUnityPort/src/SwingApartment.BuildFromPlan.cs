@@ -228,7 +228,7 @@ namespace Swing.UnityPort
             {
                 float hx = F(home, "x", 0f) * Ft;
                 float hz = F(home, "z", 0f) * Ft;
-                var clear = new adv { clear = 3.8736f };
+                var clear = new Clearance { clear = 3.8736f };
                 bool found = build.IsClearOfObstacles(hx, hz, ref clear);
                 float sx = hx;
                 float sz = hz;

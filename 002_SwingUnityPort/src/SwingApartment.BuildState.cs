@@ -128,18 +128,18 @@ namespace Swing.UnityPort
         }
 
         /// <summary>Clearance, in plan units, kept around a spot tested against obstacles.</summary>
-        private struct adv
+        private struct Clearance
         {
             public float clear;
         }
 
         /// <summary>Materials for a flat's generated boxes and its doors.</summary>
-        private struct adw
+        private struct FlatMats
         {
             public Material dMat, dMat2, doorMat;
         }
 
-        private static void ady(ref adw a)
+        private static void PickFlatMats(ref FlatMats a)
         {
             a.doorMat = _doorLook == null ? Wood : PlanMat((int)F(_doorLook, "c", 0f), 0.66f, 0f, 1f);
             a.dMat = PlanMat(0xD8D2C6, 0.8f, 0f, 1f);   // chosen: pale wall plaster
@@ -204,8 +204,8 @@ namespace Swing.UnityPort
             /// <summary>Hangs an openable door from a plan door entry at (xFt, zFt).</summary>
             internal void HangDoor(Dictionary<string, object> look, float xFt, float zFt, bool horiz)
             {
-                var a = new adw();
-                ady(ref a);
+                var a = new FlatMats();
+                PickFlatMats(ref a);
                 build.root = geo;
                 build.apronTop = apronTop;
                 build.AddFlatDoor(look, xFt, zFt, horiz, ref a);

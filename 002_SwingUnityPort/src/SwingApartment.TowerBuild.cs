@@ -406,7 +406,7 @@ namespace Swing.UnityPort
                     this.seats++;
                 }
             }
-            internal bool IsClearOfObstacles(float px, float pz, ref adv a)
+            internal bool IsClearOfObstacles(float px, float pz, ref Clearance a)
             {
                 foreach (var b in this.homeObstacles)
                     if (Mathf.Abs(px - b.x) < b.z + a.clear && Mathf.Abs(pz - b.y) < b.w + a.clear) return false;
@@ -420,7 +420,7 @@ namespace Swing.UnityPort
                 var bound = m != null && m.Count > 0 && m.Count < 100 ? m.Count
                     : Mathf.Clamp(3 * fl.data.items.Count, 12, 160);
                 fl.generatedBoxCount = bound;
-                var a = new adw(); SwingApartment.ady(ref a);
+                var a = new FlatMats(); SwingApartment.PickFlatMats(ref a);
                 // These lists belong to fl. EmitBox writes into them for the flat that was built
                 // most recently.
                 this.homeObstacles = fl.obstacles;
@@ -449,7 +449,7 @@ namespace Swing.UnityPort
                     if ((i % 8) == 0) yield return 0;
                 }
             }
-            internal void AddFlatDoor(Dictionary<string, object> dd, float xFt, float zFt, bool horiz, ref adw a)
+            internal void AddFlatDoor(Dictionary<string, object> dd, float xFt, float zFt, bool horiz, ref FlatMats a)
             {
                 SwingApartment.HingedDoor(this.root, "FlatDoor",
                     xFt * Ft, SwingApartment.F(dd, "y", 0f) * Ft + this.apronTop,

@@ -212,14 +212,14 @@ namespace Swing.UnityPort
                 F(plan, "doorWFt", 3.5f);
                 List<object> planDoors = planDoorList;
                 float homeBaseY = apronTop + homeFloor * story;
-                var assay = new Assay { build = build, gw = gw, gh = gh, bx0 = bx0, bz0 = bz0, bx1 = bx1, bz1 = bz1, cellS = cellS, wallT = wallT, homeBaseY = homeBaseY, planDoors = planDoors, switchMat = switchMat, rockerMat = rockerMat, switchEdge = switchEdge };
+                var wiring = new LightWiring { build = build, gw = gw, gh = gh, bx0 = bx0, bz0 = bz0, bx1 = bx1, bz1 = bz1, cellS = cellS, wallT = wallT, homeBaseY = homeBaseY, planDoors = planDoors, switchMat = switchMat, rockerMat = rockerMat, switchEdge = switchEdge };
                 // Each distinct fixture storey is wired once with no flat. The delegate is kept so
                 // later room flats can be wired the same way.
                 foreach (float fy in fixtureYs)
                 {
-                    assay.palaceLit(fy, null);
+                    wiring.WireStorey(fy, null);
                 }
-                wireStorey = assay.palaceLit;
+                wireStorey = wiring.WireStorey;
             }
             Debug.Log(string.Format("[SWING] apartment furniture: {0} seats, {1} screens, {2} prop candidates, {3} light switches on the walked storeys; {4} pieces in his own flat that break; {5} plan pieces kept out of the lobby walkway; {6} interior boxes skipped on shell storeys.",
                 build.seats, build.screens, build.props, build.switches, build.breakables, build.lobbyCleared, build.shelled));

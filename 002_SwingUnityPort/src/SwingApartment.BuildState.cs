@@ -423,7 +423,7 @@ namespace Swing.UnityPort
             public HashSet<int> liftSide;
         }
 
-        private sealed partial class Assay
+        private sealed partial class LightWiring
         {
             internal TowerBuild build = new TowerBuild();
             internal int gw, gh;
@@ -439,7 +439,7 @@ namespace Swing.UnityPort
             /// <paramref name="walk"/> every doorway but a fixed shut ("static") one is crossed;
             /// without it only open "opening" edges are, which keeps to one flat.
             /// </summary>
-            internal HashSet<int> palaceReach(int start, bool walk, ref StoreyGrid grid)
+            internal HashSet<int> RoomsReached(int start, bool walk, ref StoreyGrid grid)
             {
                 var seen = new HashSet<int> { start };
                 var todo = new Stack<int>();

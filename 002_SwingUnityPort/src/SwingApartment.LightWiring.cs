@@ -6,10 +6,10 @@ namespace Swing.UnityPort
 {
     public static partial class SwingApartment
     {
-        private sealed partial class Assay
+        private sealed partial class LightWiring
         {
             // Which rooms — flooded with walls shut, then lit, linked and switched.
-            internal void palaceLit(float baseY, RoomFlat only)
+            internal void WireStorey(float baseY, RoomFlat only)
             {
                 var grid = default(StoreyGrid);
                 bool home = build.homeFloor >= 0 && build.home != null && Mathf.Abs(baseY - homeBaseY) < 1f;
@@ -36,10 +36,10 @@ namespace Swing.UnityPort
                 grid.blocked = (bool[,])grid.wallAt.Clone();
                 float rim = 3.1473f;
                 // The four rim strips close the outer band so the exterior never joins any room.
-                palaceBlock(bx0, bx0 + rim, bz0, bz1, ref grid);
-                palaceBlock(bx1 - rim, bx1, bz0, bz1, ref grid);
-                palaceBlock(bx0, bx1, bz0, bz0 + rim, ref grid);
-                palaceBlock(bx0, bx1, bz1 - rim, bz1, ref grid);
+                Block(bx0, bx0 + rim, bz0, bz1, ref grid);
+                Block(bx1 - rim, bx1, bz0, bz1, ref grid);
+                Block(bx0, bx1, bz0, bz0 + rim, ref grid);
+                Block(bx0, bx1, bz1 - rim, bz1, ref grid);
                 var cuts = new List<(float, float, bool, float, string)>();
                 if (planDoors != null) foreach (var o in planDoors)
                 { if (!(o is Dictionary<string, object> d) || Mathf.Abs(build.apronTop + F(d, "fi", 0) * build.story - baseY) > 1f) continue;
@@ -57,8 +57,8 @@ namespace Swing.UnityPort
                 foreach (var (cx, cz, horiz, cw, ck) in cuts)
                 {
                     float span = cw * .5f, half = wallT * .5f + .2421f;
-                    if (horiz) palaceBlock(cx - span, cx + span, cz - half, cz + half, ref grid);
-                    else palaceBlock(cx - half, cx + half, cz - span, cz + span, ref grid);
+                    if (horiz) Block(cx - span, cx + span, cz - half, cz + half, ref grid);
+                    else Block(cx - half, cx + half, cz - span, cz + span, ref grid);
                 }
                 // THEN: the rooms — classes of the open cells.
                 grid.room = new int[gw, gh];
@@ -85,7 +85,7 @@ namespace Swing.UnityPort
                     if (Mathf.Abs(by - baseY) < 1f && (only == null || only.Holds(px / Ft, pz / Ft))) recs.Add((i, r, px, pz));
                 // His room is the class holding his home point; 0 means that point fell on a
                 // blocked cell or off the grid.
-                int hi = home ? palaceLocate(F(build.home, "x", 0) * Ft, F(build.home, "z", 0) * Ft, ref grid) : 0;
+                int hi = home ? RoomAt(F(build.home, "x", 0) * Ft, F(build.home, "z", 0) * Ft, ref grid) : 0;
                 // Without a resolvable home room, every fixture on this storey goes under one
                 // hidden switch, so no doorway plates are made.
                 if (!home || hi == 0)
@@ -108,40 +108,40 @@ namespace Swing.UnityPort
                     var along = horiz ? Vector2.up : Vector2.right;
                     // Probing 1.8 ft either side across the door's slab finds the two rooms it
                     // separates.
-                    int na = palaceLocate(cx - along.x * 1.8f * Ft, cz - along.y * 1.8f * Ft, ref grid), nb = palaceLocate(cx + along.x * 1.8f * Ft, cz + along.y * 1.8f * Ft, ref grid);
+                    int na = RoomAt(cx - along.x * 1.8f * Ft, cz - along.y * 1.8f * Ft, ref grid), nb = RoomAt(cx + along.x * 1.8f * Ft, cz + along.y * 1.8f * Ft, ref grid);
                     // Lift doors join no rooms; the rooms beside them are only recorded as
                     // lift-side.
                     if (ck == "lift") { if (na != 0) grid.liftSide.Add(na); if (nb != 0) grid.liftSide.Add(nb); }
                     else if (na != 0 && nb != 0 && na != nb) grid.edges.Add((na, nb, cx, cz, horiz, cw, ck));
                 }
-                // home4 and farm are two reach sets from his room, taken with the bool flag true
-                // and false; home4 decides which lights become real, farm which rooms get
+                // walkedRooms and flatRooms are two reach sets from his room, taken with the bool flag true
+                // and false; walkedRooms decides which lights become real, flatRooms which rooms get
                 // switches.
-                var home4 = palaceReach(hi, true, ref grid);
-                var farm = palaceReach(hi, false, ref grid);
+                var walkedRooms = RoomsReached(hi, true, ref grid);
+                var flatRooms = RoomsReached(hi, false, ref grid);
                 if (build.roomTower)
                 {
                     build.hisFlatRooms.Clear();
-                    build.hisFlatRooms.UnionWith(farm);
+                    build.hisFlatRooms.UnionWith(flatRooms);
                     foreach (var fl in _roomFlats)
                         if (fl.state == FlatState.Open || fl == only)
                         { fl.rooms.Clear();
-                            int r = palaceLocate(fl.cx * Ft, fl.cz * Ft, ref grid);
-                            if (r != 0) fl.rooms.UnionWith(palaceReach(r, false, ref grid)); }
+                            int r = RoomAt(fl.cx * Ft, fl.cz * Ft, ref grid);
+                            if (r != 0) fl.rooms.UnionWith(RoomsReached(r, false, ref grid)); }
                     // When one flat is being relit, its own room set replaces his for placing
                     // switches.
-                    if (only != null) farm = only.rooms;
+                    if (only != null) flatRooms = only.rooms;
                 }
                 var own = new Dictionary<int, List<(int, Renderer)>>();
                 int mine = 0, others = 0, windows = 0;
                 foreach (var (i, r, px, pz) in recs)
                 {
-                    int rm = palaceLocate(px, pz, ref grid);
+                    int rm = RoomAt(px, pz, ref grid);
                     // A fixture sitting on a doorway cut rather than a wall borrows the first
                     // neighbouring room within 1.4 ft that he can reach.
-                    if (rm == 0 && !palaceSolid(px, pz, ref grid)) foreach (var d in new Vector2[] { new (1, 0), new (-1, 0), new (0, 1), new (0, -1) })
-                        { int near = palaceLocate(px + d.x * 1.4f * Ft, pz + d.y * 1.4f * Ft, ref grid); if (near != 0 && home4.Contains(near)) { rm = near; break; } }
-                    if (rm != 0 && home4.Contains(rm))
+                    if (rm == 0 && !WallAt(px, pz, ref grid)) foreach (var d in new Vector2[] { new (1, 0), new (-1, 0), new (0, 1), new (0, -1) })
+                        { int near = RoomAt(px + d.x * 1.4f * Ft, pz + d.y * 1.4f * Ft, ref grid); if (near != 0 && walkedRooms.Contains(near)) { rm = near; break; } }
+                    if (rm != 0 && walkedRooms.Contains(rm))
                     {
                         build.lights.MakeReal(i, SwingApartmentLights.RealKind.Ceiling, default);
                         if (!own.TryGetValue(rm, out var fs)) own[rm] = fs = new();
@@ -157,8 +157,8 @@ namespace Swing.UnityPort
                     // The window's inward normal points toward the origin, so the building is
                     // taken as centred on x = z = 0; the room is probed 2.5 ft inside.
                     var facing = horiz ? new Vector2(0, -Mathf.Sign(cz)) : new Vector2(-Mathf.Sign(cx), 0);
-                    int wr = palaceLocate(cx + facing.x * 2.5f * Ft, cz + facing.y * 2.5f * Ft, ref grid);
-                    if (wr != 0 && home4.Contains(wr))
+                    int wr = RoomAt(cx + facing.x * 2.5f * Ft, cz + facing.y * 2.5f * Ft, ref grid);
+                    if (wr != 0 && walkedRooms.Contains(wr))
                     {
                         build.lights.MakeReal(i, SwingApartmentLights.RealKind.Window, build.geo.TransformDirection(new Vector3(facing.x, 0, facing.y)));
                         windows++;
@@ -168,11 +168,11 @@ namespace Swing.UnityPort
                 // Relighting one flat rebuilds all portals, so the old set is dropped first.
                 if (only != null) build.lights.ClearPortals();
                 foreach (var (na, nb, px, pz, _, _, ck) in grid.edges)
-                    if (home4.Contains(na) && home4.Contains(nb))
+                    if (walkedRooms.Contains(na) && walkedRooms.Contains(nb))
                         build.lights.AddPortal(na, nb, build.geo.TransformPoint(new Vector3(px, baseY + 8.4735f, pz) / U), ck == "opening");
                 float storeyLo = build.geo.TransformPoint(new Vector3(0, baseY, 0) / U).y;
                 float storeyHi = build.geo.TransformPoint(new Vector3(0, baseY + build.story, 0) / U).y;
-                build.lights.SetHomeStorey(build.geo, grid.room, bx0, bz0, cellS, home4, storeyLo, storeyHi);
+                build.lights.SetHomeStorey(build.geo, grid.room, bx0, bz0, cellS, walkedRooms, storeyLo, storeyHi);
                 // Only a full-storey pass may switch off fixtures it did not claim, since a
                 // single-flat pass sees only part of the storey.
                 if (only == null) build.lights.IgnoreRestOfStorey(storeyLo, storeyHi);
@@ -183,22 +183,22 @@ namespace Swing.UnityPort
                     foreach (float side in new float[] { -1, 1 })
                     {
                         // Each side of the doorway gets its own plate if that side's room is in
-                        // farm and owns at least one ceiling fixture.
-                        int rm = palaceLocate(cx + across.x * side * 1.8f * Ft, cz + across.y * side * 1.8f * Ft, ref grid);
-                        if (rm == 0 || !farm.Contains(rm) || !own.TryGetValue(rm, out var fix) || fix.Count == 0) continue;
+                        // flatRooms and owns at least one ceiling fixture.
+                        int rm = RoomAt(cx + across.x * side * 1.8f * Ft, cz + across.y * side * 1.8f * Ft, ref grid);
+                        if (rm == 0 || !flatRooms.Contains(rm) || !own.TryGetValue(rm, out var fix) || fix.Count == 0) continue;
                         float sgn = horiz ? 1 : -1;
                         // The plate goes 2.1789 past the door edge, on the +along side for
                         // horizontal doors and the -along side otherwise, then flips if no wall is
                         // there.
                         Vector2 wall = new Vector2(cx, cz) + along * (sgn * (cw * .5f + 2.1789f));
-                        if (!palaceSolid(wall.x, wall.y, ref grid)) { sgn = -sgn; wall = new Vector2(cx, cz) + along * (sgn * (cw * .5f + 2.1789f)); }
-                        if (!palaceSolid(wall.x, wall.y, ref grid)) { desc.Append($" (no wall beside the doorway at {cx / Ft:0},{cz / Ft:0})"); continue; }
+                        if (!WallAt(wall.x, wall.y, ref grid)) { sgn = -sgn; wall = new Vector2(cx, cz) + along * (sgn * (cw * .5f + 2.1789f)); }
+                        if (!WallAt(wall.x, wall.y, ref grid)) { desc.Append($" (no wall beside the doorway at {cx / Ft:0},{cz / Ft:0})"); continue; }
                         // In a one-flat pass the chosen jamb may front a different room; the
                         // opposite jamb is used when it is solid and faces this room.
-                        if (only != null && palaceLocate(wall.x + across.x * side * 1.6f * Ft, wall.y + across.y * side * 1.6f * Ft, ref grid) != rm)
+                        if (only != null && RoomAt(wall.x + across.x * side * 1.6f * Ft, wall.y + across.y * side * 1.6f * Ft, ref grid) != rm)
                         {
                             var far = new Vector2(cx, cz) + along * (-sgn * (cw * .5f + 2.1789f));
-                            if (palaceSolid(far.x, far.y, ref grid) && palaceLocate(far.x + across.x * side * 1.6f * Ft, far.y + across.y * side * 1.6f * Ft, ref grid) == rm) wall = far;
+                            if (WallAt(far.x, far.y, ref grid) && RoomAt(far.x + across.x * side * 1.6f * Ft, far.y + across.y * side * 1.6f * Ft, ref grid) == rm) wall = far;
                         }
                         float jamb = wallT * .5f;   // flush with the wall's surface
                         foreach (var d in only != null ? build.storeyWalls : build.boxes)
@@ -234,7 +234,7 @@ namespace Swing.UnityPort
                     }
                 }
                 Debug.Log(
-                    $"[SWING] apartment lights · {(only != null ? "flat " + only.name + " on " : "")}his storey: {nr} rooms, he walks {home4.Count} ({farm.Count} {(only != null ? "its" : "his")} flat); " +
+                    $"[SWING] apartment lights · {(only != null ? "flat " + only.name + " on " : "")}his storey: {nr} rooms, he walks {walkedRooms.Count} ({flatRooms.Count} {(only != null ? "its" : "his")} flat); " +
                     $"{mine} ceiling lights of their own, {windows} windows, {others} fittings with no light (other flats, shafts, walls); " +
                     $"{grid.edges.Count} doorways; {pl} switches:{desc}");
             }
@@ -243,7 +243,7 @@ namespace Swing.UnityPort
             /// Marks every cell overlapping the rectangle as blocked, clamped to the grid; a
             /// rectangle fully off the grid may still mark an edge row.
             /// </summary>
-            internal void palaceBlock(float x0, float x1, float z0, float z1, ref StoreyGrid grid)
+            internal void Block(float x0, float x1, float z0, float z1, ref StoreyGrid grid)
             {
                 int i0 = Mathf.Max(0, Mathf.FloorToInt((x0 - bx0) / cellS)), i1 = Mathf.Min(gw - 1, Mathf.FloorToInt((x1 - bx0) / cellS));
                 int j0 = Mathf.Max(0, Mathf.FloorToInt((z0 - bz0) / cellS)), j1 = Mathf.Min(gh - 1, Mathf.FloorToInt((z1 - bz0) / cellS));
@@ -253,7 +253,7 @@ namespace Swing.UnityPort
             /// <summary>
             /// Returns the room id at a point, or 0 off the grid or on a blocked cell.
             /// </summary>
-            internal int palaceLocate(float px, float pz, ref StoreyGrid grid)
+            internal int RoomAt(float px, float pz, ref StoreyGrid grid)
             {
                 int i = Mathf.FloorToInt((px - bx0) / cellS), j = Mathf.FloorToInt((pz - bz0) / cellS);
                 return i >= 0 && j >= 0 && i < gw && j < gh ? grid.room[i, j] : 0;
@@ -262,7 +262,7 @@ namespace Swing.UnityPort
             /// <summary>
             /// Tests walls only, not rim or doorway cuts; off the grid counts as not solid.
             /// </summary>
-            internal bool palaceSolid(float px, float pz, ref StoreyGrid grid)
+            internal bool WallAt(float px, float pz, ref StoreyGrid grid)
             {
                 int i = Mathf.FloorToInt((px - bx0) / cellS), j = Mathf.FloorToInt((pz - bz0) / cellS);
                 return i >= 0 && j >= 0 && i < gw && j < gh && grid.wallAt[i, j];

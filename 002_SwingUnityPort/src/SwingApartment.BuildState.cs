@@ -459,7 +459,7 @@ namespace Swing.UnityPort
         }
 
         /// <summary>Working state of one plan-derived tower shell while its faces are batched.</summary>
-        private struct Aef
+        private struct FacadeBatch
         {
             public GameObject tower;
             public Vector3 size;

@@ -85,7 +85,7 @@ namespace Swing.UnityPort
                 b.alsoTakes = breakb.ToArray();
         }
 
-        private static float Nxt(ref Aef a)
+        private static float Nxt(ref FacadeBatch a)
         {
             // This is a 32-bit xorshift step with shifts 13, 17 and 5. A zero state stays zero
             // forever, so every draw would then return 0.
@@ -95,14 +95,14 @@ namespace Swing.UnityPort
             return (a.rs & 0xffffff) / 16777216f;
         }
 
-        private static int Pick(int[] a, ref Aef b)
+        private static int Pick(int[] a, ref FacadeBatch b)
             => a[(int)(Nxt(ref b) * a.Length) % a.Length];
 
         /// <summary>
         /// Queues one box for its material's batch. Glass boxes are also recorded in the
         /// sheet lists.
         /// </summary>
-        private static void Cb(Material m, Vector3 centre, Vector3 sz, ref Aef a)
+        private static void Cb(Material m, Vector3 centre, Vector3 sz, ref FacadeBatch a)
         {
             // Boxes with no extent are skipped before anything is recorded, so they never reach
             // the glass sheet lists either.
@@ -119,7 +119,7 @@ namespace Swing.UnityPort
         /// the shop faces, balconies on the balcony face, mullions or fins, and blank panels
         /// under every other window group.
         /// </summary>
-        private static void Fac(Vector3 n, Vector3 along, float length, float faceOffset, ref Aef a)
+        private static void Fac(Vector3 n, Vector3 along, float length, float faceOffset, ref FacadeBatch a)
         {
             Vector3 start = -along * (length * 0.5f);
             // The index is incremented before use, so the first face built is numbered 1.
@@ -280,7 +280,7 @@ namespace Swing.UnityPort
         /// The foundation course along one face, past the corners either way. On the
         /// door face it is split in two, leaving a gap for the doorway.
         /// </summary>
-        private static void ZFoundation(Vector3 n, Vector3 along, float length, float faceOffset, bool doorFace, ref Aef a)
+        private static void ZFoundation(Vector3 n, Vector3 along, float length, float faceOffset, bool doorFace, ref FacadeBatch a)
         {
             float np = length + a.proud * 2f; // past the party walls either way
             float y = a.y0 + 0.55f * a.ft;
@@ -301,17 +301,17 @@ namespace Swing.UnityPort
             Cb(a.foundationMat, c + along * ((g + gap) * 0.5f), RunSz(along, g - gap, 1.1f * a.ft, FloorTFt * a.ft, n), ref a);
         }
 
-        private static Vector3 Door(float w, float h, float t, ref Aef a)
+        private static Vector3 Door(float w, float h, float t, ref FacadeBatch a)
             => a.doorsOnZ ? new Vector3(w, h, t) : new Vector3(t, h, w);
 
-        private static void ShutDo(Material m, Vector3 c, Vector3 s, ref Aef a)
+        private static void ShutDo(Material m, Vector3 c, Vector3 s, ref FacadeBatch a)
         {
             Cb(m, c, s, ref a);
             // Every visible door box also gets a matching solid.
             ShutWall(c, s, ref a);
         }
 
-        private static void ShutWall(Vector3 c, Vector3 s, ref Aef a)
+        private static void ShutWall(Vector3 c, Vector3 s, ref FacadeBatch a)
         {
             var w = new GameObject("EntrySolid", typeof(BoxCollider));
             w.transform.SetParent(a.tower.transform, false);
@@ -323,7 +323,7 @@ namespace Swing.UnityPort
         /// A sloped entry collider: its upper edge at <paramref name="edge"/>, raised by
         /// <paramref name="h"/>, descending to ground level <paramref name="run"/> further out.
         /// </summary>
-        private static void Ramp(float edge, float h, float run, float width, ref Aef a)
+        private static void Ramp(float edge, float h, float run, float width, ref FacadeBatch a)
         {
             Vector3 hi = a.dn * edge + Vector3.up * (a.y0 + h);
             Vector3 lo = a.dn * (edge + run) + Vector3.up * a.y0;
@@ -340,7 +340,7 @@ namespace Swing.UnityPort
             r.GetComponent<BoxCollider>().size = new Vector3(width, 0.1f * a.ft, (hi - lo).magnitude);
         }
 
-        private static void RoofSolid(Vector3 c, Vector3 s, ref Aef a)
+        private static void RoofSolid(Vector3 c, Vector3 s, ref FacadeBatch a)
         {
             var q = new GameObject("RoofSolid", typeof(BoxCollider));
             q.transform.SetParent(a.tower.transform, false);

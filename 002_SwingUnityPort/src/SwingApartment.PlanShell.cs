@@ -11,7 +11,7 @@ namespace Swing.UnityPort
         {
             BoxCollider col = tower.GetComponent<BoxCollider>();
             if (col == null) return false;
-            SwingApartment.Aef fa = default;
+            SwingApartment.FacadeBatch fa = default;
             fa.tower = tower;
             fa.size = col.size;
             fa.ft = 0.3581361f;
@@ -41,7 +41,7 @@ namespace Swing.UnityPort
             // Glazing height is capped so that sill plus glass leaves 2.2 ft of wall per storey;
             // short storeys shrink the window rather than overlap the band above.
             fa.glazeH = Mathf.Min(magicH, fa.sh - fa.sill - 2.2f * fa.ft);
-            // cgn and cgo draw from fa.rs, so the order of every call after this line fixes the
+            // Nxt and Pick draw from fa.rs, so the order of every call after this line fixes the
             // output; inserting or reordering a draw changes every building that follows it.
             fa.rs = hash ^ 0x9E3779B9u;
             int siding = Towerise(Jitter(preset.siding, (Nxt(ref fa) - 0.5f) * 0.02f, 0.9f + Nxt(ref fa) * 0.2f, 0.94f + Nxt(ref fa) * 0.12f));
@@ -65,15 +65,15 @@ namespace Swing.UnityPort
             fa.windowCells = Pick(new[] { 1, 2, 2, 2, 2, 3 }, ref fa);
             fa.fins = false;
             fa.course = Pick(new[] { 0, 0, 0, 5, 8, 10 }, ref fa);
-            // Because || short-circuits, the second cgn draw happens only when the first clause is
+            // Because || short-circuits, the second Nxt draw happens only when the first clause is
             // false, so the number of draws consumed varies here.
-            bool sih = preset.grand && Nxt(ref fa) < 0.6f || !preset.modern && Nxt(ref fa) < 0.2f;
+            bool cornice = preset.grand && Nxt(ref fa) < 0.6f || !preset.modern && Nxt(ref fa) < 0.2f;
             float cw = (0.6f + Nxt(ref fa) * 0.9f) * fa.ft;
             Material cm = Nxt(ref fa) < 0.3f ? fa.trimMat : fa.siding;
             fa.balconyFace = -1;
             fa.retail = Nxt(ref fa) < 0.45f;
             int[] awn = { 12071468, 2775948, 3107642, 2039583, 14263361, 7028620 };
-            // The modulo guards the case where cgn returns exactly 1, which would otherwise index
+            // The modulo guards the case where Nxt returns exactly 1, which would otherwise index
             // past the end of the array.
             fa.awningMat = ShellMat(awn[Mathf.FloorToInt(Nxt(ref fa) * awn.Length) % awn.Length], "smooth", 0.85f, 0f);
             fa.fasciaMat = ShellMat(Jitter(2829099, 0f, 1f, 0.9f + Nxt(ref fa) * 0.3f), "smooth", 0.5f, 0.1f);
@@ -130,7 +130,7 @@ namespace Swing.UnityPort
             fa.doorsOnZ = fa.size.x >= fa.size.z;
             fa.dn = fa.doorsOnZ ? ((hash & 8u) != 0u ? Vector3.forward : Vector3.back)
                                 : ((hash & 8u) != 0u ? Vector3.right : Vector3.left);
-            // Index order forward, back, right, left matches the order of the cgq and cgt calls
+            // Index order forward, back, right, left matches the order of the Fac and ZFoundation calls
             // below.
             fa.doorFaceIndex = fa.dn == Vector3.forward ? 0 : fa.dn == Vector3.back ? 1 : fa.dn == Vector3.right ? 2 : 3;
             fa.faceIndex = -1;
@@ -216,7 +216,7 @@ namespace Swing.UnityPort
             // The roof slab overhangs the walls by proud on every side so it meets the parapets.
             ShutDo(roof, new Vector3(0f, fa.top - 0.09f * fa.ft, 0f), new Vector3(fa.size.x + fa.proud * 2f, FloorTFt * fa.ft, fa.size.z + fa.proud * 2f), ref fa);
             float pth = 0.8f * fa.ft, phF = 1.8f + Nxt(ref fa) * 2.4f, ph = phF * fa.ft;
-            if (sih) ShutDo(fa.trimMat, new Vector3(0, fa.top - 0.9f * fa.ft, 0), new Vector3(fa.size.x + fa.proud * 2f + 0.5f * fa.ft, 1.6f * fa.ft, fa.size.z + fa.proud * 2f + 0.5f * fa.ft), ref fa);
+            if (cornice) ShutDo(fa.trimMat, new Vector3(0, fa.top - 0.9f * fa.ft, 0), new Vector3(fa.size.x + fa.proud * 2f + 0.5f * fa.ft, 1.6f * fa.ft, fa.size.z + fa.proud * 2f + 0.5f * fa.ft), ref fa);
             // The four parapets sit on the outer edge of the overhang, inset by half their
             // thickness.
             ShutDo(fa.siding, new Vector3(0, fa.top + 0.06f * fa.ft + ph * 0.5f, fa.size.z * 0.5f + fa.proud - pth * 0.5f), new Vector3(fa.size.x + fa.proud * 2f, ph, pth), ref fa);

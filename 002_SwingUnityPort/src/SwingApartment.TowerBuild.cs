@@ -23,20 +23,20 @@ namespace Swing.UnityPort
             internal void AddCityCollider(float x, float y, float z, float w, float h, float d, bool floor)
             {
                 SwingApartment.YawXZ(ref x, ref z);
-                var __w = w;
-                var __d = d;
+                var width = w;
+                var depth = d;
                 // AddCityCollider receives footprints in plan axes. When the yaw is more than 45°
                 // either way, the plan is about a quarter turn off, so width and depth are swapped
                 // to stay in step with the rotated x/z.
-                if (Mathf.Abs(PlanYaw) > 45f) { __w = d; __d = w; }
+                if (Mathf.Abs(PlanYaw) > 45f) { width = d; depth = w; }
                 if (floor)
                 {
-                    SwingCityBoxes.AddFloor(this.rootSrc.x + x, this.rootSrc.z + z, __w, __d,
+                    SwingCityBoxes.AddFloor(this.rootSrc.x + x, this.rootSrc.z + z, width, depth,
                         this.rootSrc.y + y + h * 0.5f, this.rootSrc.y + y - h * 0.5f);
                 }
                 else
                 {
-                    SwingCityBoxes.Add(this.rootSrc.x + x, this.rootSrc.z + z, __w, __d,
+                    SwingCityBoxes.Add(this.rootSrc.x + x, this.rootSrc.z + z, width, depth,
                         this.rootSrc.y + y + h * 0.5f, this.rootSrc.y + y - h * 0.5f);
                 }
             }
@@ -56,31 +56,31 @@ namespace Swing.UnityPort
             internal void EmitBox(object o)
             {
                 if (!(o is Dictionary<string, object> m)) return;
-                var __s = SwingApartment.F(m, "w", 0f) * Ft;
-                var __h = SwingApartment.F(m, "h", 0f) * Ft;
-                var __l = SwingApartment.F(m, "d", 0f) * Ft;
-                var __ox = SwingApartment.F(m, "x", 0f) * Ft;
-                var __oy = SwingApartment.F(m, "y", 0f) * Ft + this.apronTop;
-                var __oz = SwingApartment.F(m, "z", 0f) * Ft;
+                var w = SwingApartment.F(m, "w", 0f) * Ft;
+                var h = SwingApartment.F(m, "h", 0f) * Ft;
+                var d = SwingApartment.F(m, "d", 0f) * Ft;
+                var x = SwingApartment.F(m, "x", 0f) * Ft;
+                var y = SwingApartment.F(m, "y", 0f) * Ft + this.apronTop;
+                var z = SwingApartment.F(m, "z", 0f) * Ft;
                 // Tall, wide boxes of colour 11117724 that sit on top of a stair surface are
                 // trimmed so that at most one Ft of depth hangs below the stair contact height.
                 // Only the first stair that matches is used.
-                if ((int)SwingApartment.F(m, "c", 0) == 11117724 && Mathf.Min(__s, __l) >= 3.6315f && __h > 2.431f)
+                if ((int)SwingApartment.F(m, "c", 0) == 11117724 && Mathf.Min(w, d) >= 3.6315f && h > 2.431f)
                 {
-                    var trueTop = __oy + __h * 0.5f;
-                    var bottom = __oy - __h * 0.5f;
+                    var trueTop = y + h * 0.5f;
+                    var bottom = y - h * 0.5f;
                     for (var si = 0; si < this.stairSurfaces.Count; si++)
                     {
                         var (stairX, stairZ, halfX, halfZ, contactY) = this.stairSurfaces[si];
                         if (Mathf.Abs(contactY - trueTop) > SwingApartment.SlabT) continue;
-                        if (Mathf.Abs(__ox - stairX) > halfX || Mathf.Abs(__oz - stairZ) > halfZ) continue;
+                        if (Mathf.Abs(x - stairX) > halfX || Mathf.Abs(z - stairZ) > halfZ) continue;
                         // If the box is already no deeper than Ft, clippedBottom equals bottom and
                         // the loop stops without changing the box. For example, with trueTop 10
                         // and bottom 9.5 and Ft above 0.5, nothing is trimmed.
                         var clippedBottom = Mathf.Max(bottom, trueTop - Ft);
                         if (clippedBottom <= bottom + 0.01f) break;
-                        __oy = (trueTop + clippedBottom) * 0.5f;
-                        __h = trueTop - clippedBottom;
+                        y = (trueTop + clippedBottom) * 0.5f;
+                        h = trueTop - clippedBottom;
                         this.soffitTrimmed++;
                         break;
                     }
@@ -88,49 +88,49 @@ namespace Swing.UnityPort
                 // A box counts as solid only near the home storey. Its top must be above homeBase
                 // plus a slab, its bottom must be below homeBase + 14.526, and its smaller side
                 // must be under 72.63. Very long slabs are left out of the obstacle lists.
-                var __solid = this.home != null
-                    && __oy + __h * 0.5f > this.homeBase + SwingApartment.SlabT
-                    && __oy - __h * 0.5f < this.homeBase + 14.526f
-                    && Mathf.Min(__s, __l) < 72.63f;
-                if (__solid)
+                var obstacle = this.home != null
+                    && y + h * 0.5f > this.homeBase + SwingApartment.SlabT
+                    && y - h * 0.5f < this.homeBase + 14.526f
+                    && Mathf.Min(w, d) < 72.63f;
+                if (obstacle)
                 {
-                    var __bw = __s; var __bd = __l;
-                    var __sq = SwingApartment.L(m, "q");
+                    var bw = w; var bd = d;
+                    var rot = SwingApartment.L(m, "q");
                     // A quaternion y component of about ±0.7071 means a 90° turn about Y, so the
                     // footprint width and depth are swapped before the box is recorded as an
                     // obstacle.
-                    if (__sq != null && __sq.Count == 4 && Mathf.Abs(Mathf.Abs(SwingApartment.F(__sq[1])) - 0.7071f) < 0.05f) { __bw = __l; __bd = __s; }
+                    if (rot != null && rot.Count == 4 && Mathf.Abs(Mathf.Abs(SwingApartment.F(rot[1])) - 0.7071f) < 0.05f) { bw = d; bd = w; }
                     if (this.boxFlat != null)
                     {
                         // Obstacles are stored as centre and half extents (x, z, halfW, halfD),
                         // while walls below are stored with full extents. IsClearOfObstacles reads
                         // the half-extent form.
-                        this.boxFlat.obstacles.Add(new Vector4(__ox, __oz, __bw * 0.5f, __bd * 0.5f));
-                        if (__h > 12.105f && Mathf.Min(__bw, __bd) < 3.8736f
-                            && Mathf.Min(__bw, __bd) >= SwingApartment.SlabT && Mathf.Max(__bw, __bd) > SwingApartment.WinSill
+                        this.boxFlat.obstacles.Add(new Vector4(x, z, bw * 0.5f, bd * 0.5f));
+                        if (h > 12.105f && Mathf.Min(bw, bd) < 3.8736f
+                            && Mathf.Min(bw, bd) >= SwingApartment.SlabT && Mathf.Max(bw, bd) > SwingApartment.WinSill
                             && SwingApartment.F(m, "f", 0) < 0.5f)
-                            this.boxFlat.walls.Add(new Vector4(__ox, __oz, __bw, __bd));
-                        if (SwingApartment.F(m, "f", 0) > 0.5f) this.boxFlat.furn.Add(new Vector2(__ox, __oz));
+                            this.boxFlat.walls.Add(new Vector4(x, z, bw, bd));
+                        if (SwingApartment.F(m, "f", 0) > 0.5f) this.boxFlat.furn.Add(new Vector2(x, z));
                     }
                     else
                     {
-                        this.homeObstacles.Add(new Vector4(__ox, __oz, __bw * 0.5f, __bd * 0.5f));
-                        if (__h > 12.105f && Mathf.Min(__bw, __bd) < 3.8736f
-                            && Mathf.Min(__bw, __bd) >= SwingApartment.SlabT && Mathf.Max(__bw, __bd) > SwingApartment.WinSill
+                        this.homeObstacles.Add(new Vector4(x, z, bw * 0.5f, bd * 0.5f));
+                        if (h > 12.105f && Mathf.Min(bw, bd) < 3.8736f
+                            && Mathf.Min(bw, bd) >= SwingApartment.SlabT && Mathf.Max(bw, bd) > SwingApartment.WinSill
                             && SwingApartment.F(m, "f", 0) < 0.5f)
-                            this.homeWalls.Add(new Vector4(__ox, __oz, __bw, __bd));
+                            this.homeWalls.Add(new Vector4(x, z, bw, bd));
                         if (SwingApartment.F(m, "f", 0) > 0.5f)
-                            this.homeFurn.Add(new Vector2(__ox, __oz));
+                            this.homeFurn.Add(new Vector2(x, z));
                     }
                 }
                 // An "o" value that is missing counts as fully opaque (1). Any value under 0.999
                 // marks the box as glass.
-                var __opened = SwingApartment.F(m, "o", 1f);
+                var opacity = SwingApartment.F(m, "o", 1f);
                 // Furniture on the ground storey within 14.526 of the lobby axis is dropped
                 // completely, so it is never built or counted as shelled.
                 if (SwingApartment.F(m, "f", 0f) > 0.5f
-                    && __oy < this.apronTop + this.story * 0.9f
-                    && Mathf.Abs(__ox - this.lobbyAxisX) < 14.526f)
+                    && y < this.apronTop + this.story * 0.9f
+                    && Mathf.Abs(x - this.lobbyAxisX) < 14.526f)
                 {
                     this.lobbyCleared++;
                     return;
@@ -139,30 +139,30 @@ namespace Swing.UnityPort
                 // Glass becomes a flat pane, and other boxes are kept only if they reach the shell
                 // edge, are large thin brick, or are one of the listed column colours. Furniture
                 // is always dropped here.
-                if (!this.InWalkedBand(__oy) && __oy < this.roofBaseY)
+                if (!this.InWalkedBand(y) && y < this.roofBaseY)
                 {
-                    var __jk = (int)SwingApartment.F(m, "c", 0);
-                    if (__opened < 0.999f && __h > 4.842f && Mathf.Max(__s, __l) > 3.6315f)
+                    var rgb = (int)SwingApartment.F(m, "c", 0);
+                    if (opacity < 0.999f && h > 4.842f && Mathf.Max(w, d) > 3.6315f)
                     {
-                        var alongX = __s >= __l;
-                        var normal = alongX ? Mathf.Sign(__oz) : Mathf.Sign(__ox);
+                        var alongX = w >= d;
+                        var normal = alongX ? Mathf.Sign(z) : Mathf.Sign(x);
                         // The pane is pushed outward by half the box thickness, less a small
                         // inset, so it lies on the outer face. Sign(0) returns 1 in Unity, so a
                         // box on the axis faces +.
-                        var half = Mathf.Min(__s, __l) * 0.5f - 0.04842f;
-                        var sx = alongX ? __ox : __ox + normal * half;
-                        var sz = alongX ? __oz + normal * half : __oz;
-                        this.shellPanes.Add((sx, __oy, sz, alongX ? __s : __l, __h, alongX, normal));
-                        this.allPanes.Add((sx, __oy, sz, alongX ? __s : __l, __h, alongX, normal));
+                        var half = Mathf.Min(w, d) * 0.5f - 0.04842f;
+                        var sx = alongX ? x : x + normal * half;
+                        var sz = alongX ? z + normal * half : z;
+                        this.shellPanes.Add((sx, y, sz, alongX ? w : d, h, alongX, normal));
+                        this.allPanes.Add((sx, y, sz, alongX ? w : d, h, alongX, normal));
                         this.shelled++;
                         return;
                     }
-                    var large = Mathf.Abs(__ox) + __s * 0.5f > this.shellHalfX - 2.9052f
-                             || Mathf.Abs(__oz) + __l * 0.5f > this.shellHalfZ - 2.9052f;
-                    var softBrick = __jk == 13287341
-                        && __h <= 0.84735f
-                        && __s * __l > 293.06207f;
-                    var mainsColumn = __jk == 9080984 || __jk == 11117724 || __jk == 12169120;
+                    var large = Mathf.Abs(x) + w * 0.5f > this.shellHalfX - 2.9052f
+                             || Mathf.Abs(z) + d * 0.5f > this.shellHalfZ - 2.9052f;
+                    var softBrick = rgb == 13287341
+                        && h <= 0.84735f
+                        && w * d > 293.06207f;
+                    var mainsColumn = rgb == 9080984 || rgb == 11117724 || rgb == 12169120;
                     if (!(large || softBrick || mainsColumn) || SwingApartment.F(m, "f", 0f) > 0.5f)
                     {
                         this.shelled++;
@@ -170,82 +170,82 @@ namespace Swing.UnityPort
                     }
                 }
                 var mat = SwingApartment.PlanMat((int)SwingApartment.F(m, "c", 0), SwingApartment.F(m, "r", 0.85f), SwingApartment.F(m, "m", 0),
-                    __opened,
+                    opacity,
                     SwingApartment.F(m, "e", 0f) > 0.5f);
-                var __sd = SwingApartment.F(m, "s", 0f) > 0.5f;
-                var __fn = SwingApartment.F(m, "f", 0f) > 0.5f && __h >= 2.9052f;
-                var partialGlass = __opened < 0.999f && this.InWalkedBand(__oy) && __h > 4.842f
-                    && Mathf.Max(__s, __l) > 3.6315f;
+                var solid = SwingApartment.F(m, "s", 0f) > 0.5f;
+                var furniture = SwingApartment.F(m, "f", 0f) > 0.5f && h >= 2.9052f;
+                var partialGlass = opacity < 0.999f && this.InWalkedBand(y) && h > 4.842f
+                    && Mathf.Max(w, d) > 3.6315f;
                 if (partialGlass)
                 {
-                    var faceSpan = Mathf.Max(__s, __l);
-                    var outXFace = Mathf.Abs(__ox) + faceSpan * 0.5f;
-                    var outZFace = Mathf.Abs(__oz) + faceSpan * 0.5f;
+                    var faceSpan = Mathf.Max(w, d);
+                    var outXFace = Mathf.Abs(x) + faceSpan * 0.5f;
+                    var outZFace = Mathf.Abs(z) + faceSpan * 0.5f;
                     if (outXFace > this.shellHalfX - 2.9052f || outZFace > this.shellHalfZ - 2.9052f)
                     {
-                        var alongX = __s >= __l;
-                        var normal = alongX ? Mathf.Sign(__oz) : Mathf.Sign(__ox);
-                        var half = Mathf.Min(__s, __l) * 0.5f - 0.04842f;
-                        this.allPanes.Add((alongX ? __ox : __ox + normal * half,
-                                            __oy,
-                                            alongX ? __oz + normal * half : __oz,
-                                            alongX ? __s : __l,
-                                            __h, alongX, normal));
+                        var alongX = w >= d;
+                        var normal = alongX ? Mathf.Sign(z) : Mathf.Sign(x);
+                        var half = Mathf.Min(w, d) * 0.5f - 0.04842f;
+                        this.allPanes.Add((alongX ? x : x + normal * half,
+                                            y,
+                                            alongX ? z + normal * half : z,
+                                            alongX ? w : d,
+                                            h, alongX, normal));
                     }
                 }
                 var go = partialGlass
-                    ? SwingApartment.Solid(this.boxParent, "Glass~nomerge", SwingApartment.RealGlassMat(this.rootSrc) ?? mat, __s, __h, __l, __ox, __oy, __oz)
-                    : (__sd || __fn ? SwingApartment.Solid(this.boxParent, __fn ? "Furn" : "B", mat, __s, __h, __l, __ox, __oy, __oz)
-                                    : SwingApartment.Deco(this.boxParent, "D", mat, __s, __h, __l, __ox, __oy, __oz));
+                    ? SwingApartment.Solid(this.boxParent, "Glass~nomerge", SwingApartment.RealGlassMat(this.rootSrc) ?? mat, w, h, d, x, y, z)
+                    : (solid || furniture ? SwingApartment.Solid(this.boxParent, furniture ? "Furn" : "B", mat, w, h, d, x, y, z)
+                                    : SwingApartment.Deco(this.boxParent, "D", mat, w, h, d, x, y, z));
                 if (SwingApartment.F(m, "f", 0f) > 0.5f && !partialGlass)
                 {
                     // A hash of the position gives a fixed shrink per piece, in the range 0.002 to
                     // 0.006 units scaled by Ft/U. This keeps touching furniture faces from sharing
                     // a plane. The shrink is capped at half the scale, so thin pieces cannot be
                     // inverted.
-                    var jolt = (0.002f + 0.004f * Mathf.Repeat(Mathf.Sin(__ox * 12.9898f + __oy * 78.233f + __oz * 37.719f) * 43758.5469f, 1f)) * SwingApartment.Ft / SwingApartment.U;
-                    var __cs = go.localScale;
-                    go.localScale = new Vector3(Mathf.Max(__cs.x - jolt, __cs.x * 0.5f), Mathf.Max(__cs.y - jolt, __cs.y * 0.5f), Mathf.Max(__cs.z - jolt, __cs.z * 0.5f));
+                    var jolt = (0.002f + 0.004f * Mathf.Repeat(Mathf.Sin(x * 12.9898f + y * 78.233f + z * 37.719f) * 43758.5469f, 1f)) * SwingApartment.Ft / SwingApartment.U;
+                    var scale = go.localScale;
+                    go.localScale = new Vector3(Mathf.Max(scale.x - jolt, scale.x * 0.5f), Mathf.Max(scale.y - jolt, scale.y * 0.5f), Mathf.Max(scale.z - jolt, scale.z * 0.5f));
                 }
-                var __big = Mathf.Min(__s, __l) > 53.262f || __h > 26.631f;
-                var __outer = Mathf.Abs(__ox) + Mathf.Max(__s, __l) * 0.5f > this.shellHalfX - 3.6315f
-                    || Mathf.Abs(__oz) + Mathf.Max(__s, __l) * 0.5f > this.shellHalfZ - 3.6315f;
-                var __cornered = SwingApartment.F(m, "f", 0f) < 0.5f && __h > 12.105f && Mathf.Min(__s, __l) < 3.8736f;
-                var __door = go != null && (go.GetComponent<SwingApartmentDoor>() != null || go.name.IndexOf("Door", System.StringComparison.OrdinalIgnoreCase) >= 0);
+                var big = Mathf.Min(w, d) > 53.262f || h > 26.631f;
+                var outer = Mathf.Abs(x) + Mathf.Max(w, d) * 0.5f > this.shellHalfX - 3.6315f
+                    || Mathf.Abs(z) + Mathf.Max(w, d) * 0.5f > this.shellHalfZ - 3.6315f;
+                var wallLike = SwingApartment.F(m, "f", 0f) < 0.5f && h > 12.105f && Mathf.Min(w, d) < 3.8736f;
+                var door = go != null && (go.GetComponent<SwingApartmentDoor>() != null || go.name.IndexOf("Door", System.StringComparison.OrdinalIgnoreCase) >= 0);
                 // Only small solid inner pieces become breakable. Anything big, on the outer
                 // shell, tall and thin like a wall, a door, or glass is left out.
-                if (__solid && !partialGlass && (__sd || __fn) && go != null && !__big && !__outer && !__cornered && !__door)
+                if (obstacle && !partialGlass && (solid || furniture) && go != null && !big && !outer && !wallLike && !door)
                 {
-                    var __fg = SwingApartment.F(m, "f", 0f) > 0.5f;
-                    go.name = (__fg ? "Furn" : "Fitting") + "~nomerge";
-                    var __cake = __fg && __h < 3.8736f && Mathf.Min(__s, __l) > 6.0525f;
-                    var __ext = new Vector3(__s, __h, __l) / SwingApartment.U;
-                    var __iq = SwingBreakable.What(mat, __ext, __cake);
-                    SwingBreakable.Mark(go, mat, __iq, SwingBreakable.Toughness(__ext, __iq));
+                    var furn = SwingApartment.F(m, "f", 0f) > 0.5f;
+                    go.name = (furn ? "Furn" : "Fitting") + "~nomerge";
+                    var upholstered = furn && h < 3.8736f && Mathf.Min(w, d) > 6.0525f;
+                    var ext = new Vector3(w, h, d) / SwingApartment.U;
+                    var stuff = SwingBreakable.What(mat, ext, upholstered);
+                    SwingBreakable.Mark(go, mat, stuff, SwingBreakable.Toughness(ext, stuff));
                     this.breakables++;
                 }
-                if (SwingApartment.F(m, "f", 0f) > 0.5f && this.InWalkedBand(__oy))
+                if (SwingApartment.F(m, "f", 0f) > 0.5f && this.InWalkedBand(y))
                 {
-                    this.furnNow.Add((go, __ox, __oz, __s, __l, __oy - __h * 0.5f, __oy + __h * 0.5f));
-                    var __kind = (int)SwingApartment.F(m, "c", 0);
+                    this.furnNow.Add((go, x, z, w, d, y - h * 0.5f, y + h * 0.5f));
+                    var rgb = (int)SwingApartment.F(m, "c", 0);
                     // yt is the floor level of the storey holding the box bottom, with FloorTFt
                     // added so that a bottom resting on the slab rounds up to that storey. topH
                     // and the bottom height are measured in Ft above that floor.
-                    var __yt = this.apronTop + Mathf.Floor((__oy - __h * 0.5f - this.apronTop) / this.story + SwingApartment.FloorTFt) * this.story;
-                    var __topH = (__oy + __h * 0.5f - __yt) / SwingApartment.Ft;
-                    var __lakl = (__oy - __h * 0.5f - __yt) / SwingApartment.Ft;
-                    var __biggest = Mathf.Max(__s, Mathf.Max(__h, __l)) / SwingApartment.Ft;
-                    var __smallest = Mathf.Min(__s, __l) / SwingApartment.Ft;
+                    var yt = this.apronTop + Mathf.Floor((y - h * 0.5f - this.apronTop) / this.story + SwingApartment.FloorTFt) * this.story;
+                    var topH = (y + h * 0.5f - yt) / SwingApartment.Ft;
+                    var bottomH = (y - h * 0.5f - yt) / SwingApartment.Ft;
+                    var biggest = Mathf.Max(w, Mathf.Max(h, d)) / SwingApartment.Ft;
+                    var smallest = Mathf.Min(w, d) / SwingApartment.Ft;
                     // Small loose items lifted at least 0.7 Ft above the floor become props. Solid
                     // and fitting boxes are never turned into props.
-                    if (__biggest <= SwingApartment.PlanApron && __smallest >= 0.06f && __lakl >= 0.7f && !__sd && !__fn)
+                    if (biggest <= SwingApartment.PlanApron && smallest >= 0.06f && bottomH >= 0.7f && !solid && !furniture)
                     {
                         go.name = "Prop~nomerge";
                         go.gameObject.AddComponent<SwingProp>();
                         this.props++;
                     }
-                    else if (__h < 2.9052f && __topH >= 0.8f && __topH <= SwingApartment.BelowFlatMaxX
-                        && __s >= 1.9368f && __l >= 1.9368f
+                    else if (h < 2.9052f && topH >= 0.8f && topH <= SwingApartment.BelowFlatMaxX
+                        && w >= 1.9368f && d >= 1.9368f
                         && go.GetComponent<Collider>() == null)
                     {
                         // A unit-size collider is enough because the object's scale sets the box
@@ -253,35 +253,35 @@ namespace Swing.UnityPort
                         // Raycast) but still act as supports.
                         var bc = go.gameObject.AddComponent<BoxCollider>();
                         bc.size = Vector3.one;
-                        if (__solid && !__outer)
+                        if (obstacle && !outer)
                         {
                             go.name = "Furn~nomerge";
-                            var __fe = new Vector3(__s, __h, __l) / SwingApartment.U;
-                            var __fq = SwingBreakable.What(mat, __fe, false);
-                            SwingBreakable.Mark(go, mat, __fq, SwingBreakable.Toughness(__fe, __fq));
+                            var ext = new Vector3(w, h, d) / SwingApartment.U;
+                            var stuff = SwingBreakable.What(mat, ext, false);
+                            SwingBreakable.Mark(go, mat, stuff, SwingBreakable.Toughness(ext, stuff));
                             this.breakables++;
                             SwingPropSupports.Register(bc);
                         }
                         else { go.gameObject.layer = 2; SwingPropSupports.Register(bc); }
                     }
-                    else if (__solid && !__outer && !__big && go.GetComponent<Collider>() == null
-                        && Mathf.Max(__s, Mathf.Max(__h, __l)) > 0.84735f
-                        && __topH >= 1f)
+                    else if (obstacle && !outer && !big && go.GetComponent<Collider>() == null
+                        && Mathf.Max(w, Mathf.Max(h, d)) > 0.84735f
+                        && topH >= 1f)
                     {
                         var bc2 = go.gameObject.AddComponent<BoxCollider>();
                         bc2.size = Vector3.one;
                         go.name = "Furn~nomerge";
-                        var __fe = new Vector3(__s, __h, __l) / SwingApartment.U;
-                        var __fq = SwingBreakable.What(mat, __fe, false);
-                        SwingBreakable.Mark(go, mat, __fq, SwingBreakable.Toughness(__fe, __fq));
+                        var ext = new Vector3(w, h, d) / SwingApartment.U;
+                        var stuff = SwingBreakable.What(mat, ext, false);
+                        SwingBreakable.Mark(go, mat, stuff, SwingBreakable.Toughness(ext, stuff));
                         this.breakables++;
                     }
                     // Thin upright boxes of these two colours are treated as screens. If a
                     // breakable is already present, it is changed to Screen material with a fixed
                     // toughness.
-                    if (__kind == 2108467 || __kind == 2106923)
+                    if (rgb == 2108467 || rgb == 2106923)
                     {
-                        if (Mathf.Min(__s, __l) <= 0.33894f && Mathf.Max(__s, __l) >= 2.9052f && __h >= 1.9368f)
+                        if (Mathf.Min(w, d) <= 0.33894f && Mathf.Max(w, d) >= 2.9052f && h >= 1.9368f)
                         {
                             go.gameObject.AddComponent<SwingScreen>();
                             this.screens++;
@@ -290,75 +290,75 @@ namespace Swing.UnityPort
                         }
                     }
                 }
-                var __upT = (__oy + __h * 0.5f - this.homeBase) / SwingApartment.Ft;
-                if (__solid && !partialGlass && !__big && !__outer
+                var upT = (y + h * 0.5f - this.homeBase) / SwingApartment.Ft;
+                if (obstacle && !partialGlass && !big && !outer
                     && go != null && go.GetComponent<Collider>() == null
-                    && Mathf.Max(__s, Mathf.Max(__h, __l)) > 1.4526f
-                    && __upT >= 1f)
+                    && Mathf.Max(w, Mathf.Max(h, d)) > 1.4526f
+                    && upT >= 1f)
                 {
                     var bc3 = go.gameObject.AddComponent<BoxCollider>();
                     bc3.size = Vector3.one;
                     go.name = "Fitting~nomerge";
                 }
-                var __q = SwingApartment.L(m, "q");
-                if (__q != null && __q.Count == 4)
-                    go.localRotation = new Quaternion(SwingApartment.F(__q[0]), SwingApartment.F(__q[1]), SwingApartment.F(__q[2]), SwingApartment.F(__q[3]));
+                var q = SwingApartment.L(m, "q");
+                if (q != null && q.Count == 4)
+                    go.localRotation = new Quaternion(SwingApartment.F(q[0]), SwingApartment.F(q[1]), SwingApartment.F(q[2]), SwingApartment.F(q[3]));
                 if (partialGlass)
                 {
-                    var alongX = __s >= __l;
-                    var faceSize = new Vector3(alongX ? __s : 0f, 0f, alongX ? 0f : __l) / SwingApartment.U;
+                    var alongX = w >= d;
+                    var faceSize = new Vector3(alongX ? w : 0f, 0f, alongX ? 0f : d) / SwingApartment.U;
                     go.gameObject.AddComponent<SwingApartmentGlass>().Configure(faceSize);
                     this.glassPanes++;
                 }
                 // Wide, thin slabs whose underside is 9 to 10.6 Ft above homeBase are taken as
                 // ceiling panels for the light system. A NaN homeBase skips this step.
-                if (!float.IsNaN(this.homeBase) && go != null && __h <= 1.4526f && __s * __l >= 351.67444f)
+                if (!float.IsNaN(this.homeBase) && go != null && h <= 1.4526f && w * d >= 351.67444f)
                 {
-                    var __ur = (__oy - __h * 0.5f - this.homeBase) / SwingApartment.Ft;
-                    if (__ur > 9f && __ur < 10.6f)
+                    var underside = (y - h * 0.5f - this.homeBase) / SwingApartment.Ft;
+                    if (underside > 9f && underside < 10.6f)
                         this.lights.AddCeiling(go.GetComponent<Renderer>());
                 }
                 if (SwingApartment.F(m, "e", 0f) > 0.5f)
                 {
-                    var __fxx = __ox; var __fzz = __oz;
-                    SwingApartment.YawXZ(ref __fxx, ref __fzz);
-                    var __fpos = new Vector3(this.rootSrc.x + __fxx, this.rootSrc.y + __oy - 0.9684f, this.rootSrc.z + __fzz);
-                    SwingLightBake.AddEmitter(__fpos, this.fixtureCol, 520f, 120f, 1.75f);
-                    var k = this.lights.AddFixture(__fpos / SwingApartment.U,
+                    var fx = x; var fz = z;
+                    SwingApartment.YawXZ(ref fx, ref fz);
+                    var fpos = new Vector3(this.rootSrc.x + fx, this.rootSrc.y + y - 0.9684f, this.rootSrc.z + fz);
+                    SwingLightBake.AddEmitter(fpos, this.fixtureCol, 520f, 120f, 1.75f);
+                    var k = this.lights.AddFixture(fpos / SwingApartment.U,
                         go.GetComponent<Renderer>(), null, 0f, 0f);
                     this.fixtures++;
                     // The storey base for the record is found from the fixture height minus one
                     // Ft, since fixtures hang just below the ceiling of their own storey.
-                    if (this.InWalkedBand(__oy)) this.fixtureRecs.Add((k, go.GetComponent<Renderer>(), __ox, __oz, this.apronTop + Mathf.Floor((__oy - this.apronTop - SwingApartment.Ft) / this.story) * this.story));
+                    if (this.InWalkedBand(y)) this.fixtureRecs.Add((k, go.GetComponent<Renderer>(), x, z, this.apronTop + Mathf.Floor((y - this.apronTop - SwingApartment.Ft) / this.story) * this.story));
                 }
-                else if (__opened < 0.999f && this.InWalkedBand(__oy) && __h > 4.842f && this.boxFlat == null)
+                else if (opacity < 0.999f && this.InWalkedBand(y) && h > 4.842f && this.boxFlat == null)
                 {
-                    var __alongW = Mathf.Max(__s, __l);
+                    var alongW = Mathf.Max(w, d);
                     // The window light sits 2 Ft inward, toward the plan origin. A pane at the
                     // origin uses +Z so that it never normalises a zero vector. Brightness grows
                     // with width and is clamped to between 0.5 and 2 times 420.
-                    var __toward = -new Vector2(__ox, __oz);
-                    if (__toward.sqrMagnitude < 0.001f) __toward = Vector2.up; else __toward.Normalize();
-                    var __gx = __ox + __toward.x * 2f * Ft;
-                    var __gz = __oz + __toward.y * 2f * Ft;
-                    SwingApartment.YawXZ(ref __gx, ref __gz);
-                    var __gpos = new Vector3(this.rootSrc.x + __gx, this.rootSrc.y + __oy, this.rootSrc.z + __gz);
-                    var __lum = 420f * Mathf.Clamp(__alongW / 19.368f, 0.5f, 2f);
-                    SwingLightBake.AddEmitter(__gpos, new Color(0.78f, 0.86f, 1.0f, 1f), __lum, 200f, 1.6f);
-                    var k = this.lights.AddWindow(__gpos / SwingApartment.U);
+                    var toward = -new Vector2(x, z);
+                    if (toward.sqrMagnitude < 0.001f) toward = Vector2.up; else toward.Normalize();
+                    var gx = x + toward.x * 2f * Ft;
+                    var gz = z + toward.y * 2f * Ft;
+                    SwingApartment.YawXZ(ref gx, ref gz);
+                    var gpos = new Vector3(this.rootSrc.x + gx, this.rootSrc.y + y, this.rootSrc.z + gz);
+                    var lum = 420f * Mathf.Clamp(alongW / 19.368f, 0.5f, 2f);
+                    SwingLightBake.AddEmitter(gpos, new Color(0.78f, 0.86f, 1.0f, 1f), lum, 200f, 1.6f);
+                    var k = this.lights.AddWindow(gpos / SwingApartment.U);
                     this.windows++;
-                    var a__hn = __s; var b__hn = __l;
-                    if (__q != null && __q.Count == 4 && Mathf.Abs(Mathf.Abs(SwingApartment.F(__q[1])) - 0.7071f) < 0.05f) { a__hn = __l; b__hn = __s; }
-                    this.windowRecs.Add((k, __ox, __oz, __oy, a__hn >= b__hn));
+                    var bw = w; var bd = d;
+                    if (q != null && q.Count == 4 && Mathf.Abs(Mathf.Abs(SwingApartment.F(q[1])) - 0.7071f) < 0.05f) { bw = d; bd = w; }
+                    this.windowRecs.Add((k, x, z, y, bw >= bd));
                 }
-                if (__sd)
+                if (solid)
                 {
                     this.solidN++;
                     // City colliders are added only for boxes without rotation on walked storeys,
                     // outside flat mode, and not over doorways, so door heads do not block the
                     // passage. Boxes up to 2.9052 high are registered as floors.
-                    if (__q == null && this.InWalkedBand(__oy) && this.boxFlat == null && !this.IsDoorHead(__ox, __oy, __oz, __h))
-                        this.AddCityCollider(__ox, __oy, __oz, __s, __h, __l, __h <= 2.9052f);
+                    if (q == null && this.InWalkedBand(y) && this.boxFlat == null && !this.IsDoorHead(x, y, z, h))
+                        this.AddCityCollider(x, y, z, w, h, d, h <= 2.9052f);
                 }
                 else this.decoN++;
             }

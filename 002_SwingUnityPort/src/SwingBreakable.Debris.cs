@@ -216,12 +216,12 @@ namespace Swing.UnityPort
                     rb.angularVelocity = UnityEngine.Random.insideUnitSphere * 4f;
                     rb.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
                     var loosePiece = t.GetComponent<SwingBreakable>();
-                    bool gelatin = loosePiece != null && !loosePiece._gone &&
+                    bool standingFoliage = loosePiece != null && !loosePiece._gone &&
                         loosePiece.stuff == Stuff.Foliage;
-                    free.AddComponent<SwingDebris>().stuff = gelatin ? Stuff.Foliage : this.stuff;
+                    free.AddComponent<SwingDebris>().stuff = standingFoliage ? Stuff.Foliage : this.stuff;
                     // Still-standing foliage keeps its own kind and gets lighter, more damped
                     // motion, then comes loose inside the new carrier.
-                    if (gelatin)
+                    if (standingFoliage)
                     {
                         rb.mass = Mathf.Max(SplitShort, b.size.x * b.size.y * b.size.z * Density(Stuff.Foliage));
                         rb.linearDamping = 0.4f;

@@ -560,7 +560,7 @@ namespace Swing.UnityPort
         {
             List<Path> ps = new List<Path>();
             // The loop: a closed drive around the park.
-            ps.Add(loop("loop", t =>
+            ps.Add(SampledPath("loop", t =>
             {
                 float a = t * Mathf.PI * 2f;
                 return new Vector2(
@@ -572,7 +572,7 @@ namespace Swing.UnityPort
             mallZ0 = _cz - _d * 0.30f; mallZ1 = _cz - _d * 0.04f;
             mallX = _cx - _w * 0.1f;
             float mx = mallX, mz0 = mallZ0, mz1 = mallZ1;
-            ps.Add(loop("mall", t => new Vector2(mx, Mathf.Lerp(mz0, mz1, t)), 24, 34f));
+            ps.Add(SampledPath("mall", t => new Vector2(mx, Mathf.Lerp(mz0, mz1, t)), 24, 34f));
 
             // Three cross walks spanning the park's width, each bowed by
             // its own offset.
@@ -580,7 +580,7 @@ namespace Swing.UnityPort
             for (int i = 0; i < spurs.Length; i++)
             {
                 float sx = spurs[i][0], sb = spurs[i][1];
-                ps.Add(loop("cross", t =>
+                ps.Add(SampledPath("cross", t =>
                     new Vector2(_x0 + 18f + (_w - 36f) * t,
                         _cz + _d * sx + Mathf.Sin(Mathf.PI * t) * sb), 28, 17f));
             }
@@ -596,7 +596,7 @@ namespace Swing.UnityPort
                 // The far end lies 220 to 740 units away, randomly north or south. It can fall
                 // outside the park.
                 float zB = zA + (220f + s1 * 520f) * (rng.Next01() < 0.5f ? -1f : 1f);
-                ps.Add(loop("foot", t =>
+                ps.Add(SampledPath("foot", t =>
                     new Vector2(_cx + Mathf.Sin(t * Mathf.PI * (1.1f + s1) + s0 * 6f) * amp
                         + (s2 - 0.5f) * _w * 0.16f, zA + (zB - zA) * t), 22, 12f));
             }

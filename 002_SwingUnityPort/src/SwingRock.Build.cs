@@ -301,7 +301,7 @@ namespace Swing.UnityPort
 
         /// <summary>A red warning beacon at a point: a small lens, dark until the alarm; outdoor
         /// ones are the roof and tower beacons.</summary>
-        static void czc(Vector3 at, bool outdoor)
+        static void AddBeacon(Vector3 at, bool outdoor)
         {
             Transform t = Ball(_moving, "Beacon", _redOff, at, 0.3f);
             Dress(_steelDark, at + V(-0.18f, -0.3f, -0.18f), at + V(0.18f, -0.14f, 0.18f));

@@ -696,19 +696,19 @@ namespace Swing.UnityPort
         private static void Beacons()
         {
             float roof = 21.9f;
-            czc(V(-10f, roof + 0.45f, 19f), true);
-            czc(V(12f, roof + 0.45f, 19f), true);
+            AddBeacon(V(-10f, roof + 0.45f, 19f), true);
+            AddBeacon(V(12f, roof + 0.45f, 19f), true);
             for (int i = 0; i < 4; i++)
             {
                 Vector2 d = TowerAt(i);
                 // Each tower beacon is pulled 1.6 units towards the centre on both axes.
-                czc(V(d.x - Mathf.Sign(d.x) * 1.6f, WalkY + 3.05f + 0.45f,
+                AddBeacon(V(d.x - Mathf.Sign(d.x) * 1.6f, WalkY + 3.05f + 0.45f,
                     d.y - Mathf.Sign(d.y) * 1.6f), true);
             }
-            czc(V(-19.35f, 19.2f, 19f), false);
-            czc(V(21.35f, 19.2f, 15f), false);
-            czc(V(36f, 15.9f, 25.4f), false);
-            czc(V(-42f, 16.6f, 29.4f), false);
+            AddBeacon(V(-19.35f, 19.2f, 19f), false);
+            AddBeacon(V(21.35f, 19.2f, 15f), false);
+            AddBeacon(V(36f, 15.9f, 25.4f), false);
+            AddBeacon(V(-42f, 16.6f, 29.4f), false);
             // One red light, moved to the nearest beacon. No shadows, like the others.
             GameObject ao = new GameObject("Alarm light");
             ao.transform.SetParent(_moving, false);

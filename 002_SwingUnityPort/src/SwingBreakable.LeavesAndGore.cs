@@ -1,10 +1,10 @@
 namespace Swing.UnityPort {
     public sealed partial class SwingBreakable : UnityEngine.MonoBehaviour {
         private static bool Leafy(UnityEngine.Transform t, UnityEngine.Material mat) {
-            if ((UnityEngine.Object)t == (UnityEngine.Object)null) {
+            if (t == null) {
                 return false;
             }
-            string a = ((UnityEngine.Object)t).name;
+            string a = t.name;
             // A name with "Plant" counts as leafy unless it also contains "Pot", so a pot by
             // itself sheds no leaves.
             if (a.IndexOf("Plant", System.StringComparison.OrdinalIgnoreCase) >= 0 && a.IndexOf("Pot", System.StringComparison.OrdinalIgnoreCase) < 0) {
@@ -15,17 +15,17 @@ namespace Swing.UnityPort {
             }
             // Only when the name does not match is the material classified. The scale given for
             // that check is Vector3.one.
-            return (UnityEngine.Object)mat != (UnityEngine.Object)null && SwingBreakable.What(mat, UnityEngine.Vector3.one, false) == SwingBreakable.Stuff.Foliage;
+            return mat != null && SwingBreakable.What(mat, UnityEngine.Vector3.one, false) == SwingBreakable.Stuff.Foliage;
         }
         public static void LeafBurst(UnityEngine.RaycastHit hit, UnityEngine.Vector3 dir, float force) {
-            if (!Destruction || (UnityEngine.Object)hit.collider == (UnityEngine.Object)null) {
+            if (!Destruction || hit.collider == null) {
                 return;
             }
-            UnityEngine.Renderer a = ((UnityEngine.Component)hit.collider).GetComponent<UnityEngine.Renderer>();
-            UnityEngine.Material b = (UnityEngine.Object)a != (UnityEngine.Object)null ? a.sharedMaterial : null;
+            UnityEngine.Renderer a = hit.collider.GetComponent<UnityEngine.Renderer>();
+            UnityEngine.Material b = a != null ? a.sharedMaterial : null;
             // With no renderer or material on the hit, it falls back to AnyLeaf so the leaves
             // still have a material.
-            if ((UnityEngine.Object)b == (UnityEngine.Object)null) {
+            if (b == null) {
                 b = AnyLeaf();
             }
             // A direction near zero falls back to straight down so that normalizing it never
@@ -43,7 +43,7 @@ namespace Swing.UnityPort {
             }
             // The blood and pool materials are built together, so checking only _blood is enough
             // to know both exist.
-            if ((UnityEngine.Object)_blood == (UnityEngine.Object)null) {
+            if (_blood == null) {
                 _blood = new UnityEngine.Material(UnityEngine.Shader.Find("Standard") ?? UnityEngine.Shader.Find("Diffuse")){name = "Blood", color = new UnityEngine.Color(0.36f, 0.02f, 0.03f)};
                 _blood.SetFloat("_Glossiness", 0.75f);
                 _blood = SwingBreakable.Instanced(_blood);
@@ -83,7 +83,7 @@ namespace Swing.UnityPort {
                 // The colliders to skip are copied, because _carryNot can change before the queued
                 // drops spawn. Null means none are skipped.
                 _bleeds.Add(new SwingBreakable.Bleeding{at = at, d = a, force = force, n = b - c, carry = d, not = _carrying && _carryNot.Count > 0 ? new System.Collections.Generic.List<UnityEngine.Collider>(_carryNot) : null, from = SwingCoatBlood.From});
-                if ((UnityEngine.Object)_goreDriver == (UnityEngine.Object)null) {
+                if (_goreDriver == null) {
                     _goreDriver = new UnityEngine.GameObject("~SwingGore").AddComponent<SwingGoreDriver>();
                 }
             }
@@ -118,7 +118,7 @@ namespace Swing.UnityPort {
             }
         }
         private static void LiquidDrops(UnityEngine.Vector3 at, UnityEngine.Vector3 d, float force, int n) {
-            if ((UnityEngine.Object)_liquid == (UnityEngine.Object)null) {
+            if (_liquid == null) {
                 UnityEngine.GameObject go = new UnityEngine.GameObject("BloodLiquid");
                 _liquid = go.AddComponent<UnityEngine.ParticleSystem>();
                 // The system is stopped and cleared while it is being set up. It then plays with
@@ -200,7 +200,7 @@ namespace Swing.UnityPort {
             SwingBreakable.Spray(at, dir.sqrMagnitude > 1e-06f ? dir.normalized : UnityEngine.Vector3.down, count);
         }
         private static void Spray(UnityEngine.Vector3 at, UnityEngine.Vector3 d, float count) {
-            if ((UnityEngine.Object)_spray == (UnityEngine.Object)null) {
+            if (_spray == null) {
                 UnityEngine.GameObject go = new UnityEngine.GameObject("BloodSpray");
                 _spray = go.AddComponent<UnityEngine.ParticleSystem>();
                 _spray.Stop(true, UnityEngine.ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -257,7 +257,7 @@ namespace Swing.UnityPort {
                 // A hit is accepted only on static ground that is not a flesh dummy and whose
                 // normal has y of at least 0.7, which is about 45 degrees of slope or less. Of
                 // those, the closest hit wins.
-                if (!(c.collider.attachedRigidbody != (UnityEngine.Object)null) && !((UnityEngine.Object)c.collider.GetComponentInParent<SwingFleshDummy>() != (UnityEngine.Object)null) && !(c.normal.y < 0.7f) && (!b || c.distance < a.distance)) {
+                if (!(c.collider.attachedRigidbody != null) && !(c.collider.GetComponentInParent<SwingFleshDummy>() != null) && !(c.normal.y < 0.7f) && (!b || c.distance < a.distance)) {
                     a = c;
                     b = true;
                 }
@@ -272,7 +272,7 @@ namespace Swing.UnityPort {
             d.transform.position = a.point + a.normal * (0.004f + (float)(SwingBreakable._pools++ % 40) * 0.0002f) + UnityEngine.Vector3.up * SwingZooLand.PavingLift(a.point.x, a.point.z);
             d.transform.rotation = UnityEngine.Quaternion.FromToRotation(UnityEngine.Vector3.up, a.normal) * UnityEngine.Quaternion.Euler(0f, UnityEngine.Random.value * 360f, 0f);
             d.transform.localScale = new UnityEngine.Vector3(radius * UnityEngine.Random.Range(0.8f, 1.2f), 1f, radius * UnityEngine.Random.Range(0.6f, ContainedForce));
-            if ((UnityEngine.Object)SwingBreakable._disc == (UnityEngine.Object)null) {
+            if (SwingBreakable._disc == null) {
                 SwingBreakable._disc = SwingCourseMission.Disc(1f, 14);
             }
             d.GetComponent<UnityEngine.MeshFilter>().sharedMesh = SwingBreakable._disc;
@@ -297,7 +297,7 @@ namespace Swing.UnityPort {
             SwingCarGore.Wet(a.point, radius * 1.3f, 0.8f, 120f);
         }
         public static void Paper(UnityEngine.Vector3 at, UnityEngine.Vector3 dir, int count) {
-            if ((UnityEngine.Object)_paper == (UnityEngine.Object)null) {
+            if (_paper == null) {
                 _paper = SwingBreakable.Instanced(new UnityEngine.Material(UnityEngine.Shader.Find("Standard") ?? UnityEngine.Shader.Find("Diffuse")){name = "Newsprint", color = new UnityEngine.Color(0.86f, 0.85f, 0.8f)});
             }
             for (int i = 0; i < count; i++) {
@@ -326,7 +326,7 @@ namespace Swing.UnityPort {
             UnityEngine.Material material;
             // One material is cached per colour. It is rebuilt if the cached one has been
             // destroyed.
-            if (!_flake.TryGetValue(colour, out material) || !((UnityEngine.Object)material != (UnityEngine.Object)null)) {
+            if (!_flake.TryGetValue(colour, out material) || !(material != null)) {
                 material = SwingBreakable.Instanced(new UnityEngine.Material(UnityEngine.Shader.Find("Standard") ?? UnityEngine.Shader.Find("Diffuse")){name = "Flake", color = colour});
                 _flake[colour] = material;
             }
@@ -353,7 +353,7 @@ namespace Swing.UnityPort {
             }
         }
         public static void Coins(UnityEngine.Vector3 at, UnityEngine.Vector3 dir, int count) {
-            if ((UnityEngine.Object)_coin == (UnityEngine.Object)null) {
+            if (_coin == null) {
                 _coin = new UnityEngine.Material(UnityEngine.Shader.Find("Standard") ?? UnityEngine.Shader.Find("Diffuse")){name = "Coin", color = new UnityEngine.Color(0.78f, 0.68f, 0.42f)};
                 _coin.SetFloat("_Metallic", 0.9f);
                 _coin.SetFloat("_Glossiness", 0.7f);
@@ -401,7 +401,7 @@ namespace Swing.UnityPort {
         }
         private static UnityEngine.Material Wadding {
             get {
-                if (!((UnityEngine.Object)SwingBreakable._wadding != (UnityEngine.Object)null)) {
+                if (!(SwingBreakable._wadding != null)) {
                     UnityEngine.Material wadding = new UnityEngine.Material(UnityEngine.Shader.Find("Standard") ?? UnityEngine.Shader.Find("Diffuse")){name = "Wadding", color = new UnityEngine.Color(0.9f, 0.88f, 0.82f)};
                     SwingBreakable._wadding = wadding;
                     return wadding;
@@ -446,7 +446,7 @@ namespace Swing.UnityPort {
                 UnityEngine.MeshRenderer b = a.GetComponent<UnityEngine.MeshRenderer>();
                 // Every third tuft, starting with the first, takes the object's own cover material
                 // when there is one. The rest use plain wadding.
-                b.sharedMaterial = i % 3 == 0 && (UnityEngine.Object)cover != (UnityEngine.Object)null ? cover : SwingBreakable.Wadding;
+                b.sharedMaterial = i % 3 == 0 && cover != null ? cover : SwingBreakable.Wadding;
                 b.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 UnityEngine.Rigidbody c = a.GetComponent<UnityEngine.Rigidbody>();
                 c.mass = 0.04f;

@@ -174,7 +174,6 @@ namespace Swing.UnityPort
 
             Action<float, RoomFlat> wireStorey = null;
             float hisBaseY = apronTop + homeFloor * story;
-            var hisFlatRooms = build.hisFlatRooms;
             List<object> storeyWalls = null;
             {
                 Dictionary<string, object> planBounds = D(plan, "bounds");
@@ -603,7 +602,7 @@ namespace Swing.UnityPort
                 _flatRunner.Configure(lights);
                 // The flat runner's anchor is 12.105 above the home base at the home point,
                 // converted through geo to world space.
-                _flatRunner.Add(hisFlatRooms,
+                _flatRunner.Add(build.hisFlatRooms,
                     geo.TransformPoint(new Vector3(F(home, "x", 0f) * Ft, homeBase + 12.105f, F(home, "z", 0f) * Ft) / U),
                     HisFlatsRenderers(geo, homeBase));
                 _flatSteps = new HomeBuild { build = build, geo = geo, furn = furn, apronTop = apronTop, story = story, homeBase = homeBase, hisBaseY = hisBaseY, homeFloor = homeFloor, rootSrc = rootSrc, home = home, lights = lights, homeObstacles = homeObstacles, homeWalls = homeWalls, storeyWalls = storeyWalls, planDoorList = planDoorList, shutLeaves = shutLeaves, wireStorey = wireStorey }.BuildFlat;

@@ -333,9 +333,8 @@ namespace Swing.UnityPort
             f0.broken = false;
             f0.cover = cover; f0.glow = glow;
             _fixtures[index] = f0;
-            var f = f0;
             // Mended during a blackout: the glow stays dark.
-            if (glow != null && f.gridDark)
+            if (glow != null && f0.gridDark)
             { var mi = new MaterialPropertyBlock(); glow.GetPropertyBlock(mi); mi.SetColor("_EmissionColor", Color.black); glow.SetPropertyBlock(mi); }
             // Rewire the switches and lamps onto the twins.
             foreach (var row in sp.wiring)

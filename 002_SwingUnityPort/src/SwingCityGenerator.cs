@@ -1567,10 +1567,9 @@ namespace Swing.UnityPort
                     bwayFrags.Add((poly, inner[f].label, Box2(poly)));
                 }
             }
-            bool joinsWon = cutJoins;
             // Records whether junctions were painted into the ground. BuildBroadwayRoad reads this
             // and lays no separate hatched crossing over them.
-            _joinsLaid = joinsWon;
+            _joinsLaid = cutJoins;
             // The union of the fragments' rects: cells outside it skip the per-fragment test.
             Rect bwayEnvelope = bwayFrags.Count > 0
                 ? bwayFrags[0].box

@@ -1040,13 +1040,13 @@ namespace Swing.UnityPort
                 }
                 // Round when the loop's area nearly fills the circle around it.
                 bool round = idx.Count >= 6 && rad > 1e-4f && ring / (Mathf.PI * rad * rad) > 0.75f;
-                var outside = Refine(want, round);
-                float wallDepth = wall >= 0f ? wall : WallOf(outside);
+                var inside = Refine(want, round);
+                float wallDepth = wall >= 0f ? wall : WallOf(inside);
                 // uv1 carries the x and y radii, the kind, and the wall depth. A tube's radius
                 // comes from its area: an area of 0.0314 gives 0.1.
-                var info = outside == Inside.Tube
-                    ? new Vector4(Mathf.Sqrt(ring / Mathf.PI), Mathf.Sqrt(ring / Mathf.PI), (float)(int)outside, wallDepth)
-                    : new Vector4(Mathf.Max(0.005f, r1), Mathf.Max(0.005f, r2), (float)(int)outside, wallDepth);
+                var info = inside == Inside.Tube
+                    ? new Vector4(Mathf.Sqrt(ring / Mathf.PI), Mathf.Sqrt(ring / Mathf.PI), (float)(int)inside, wallDepth)
+                    : new Vector4(Mathf.Max(0.005f, r1), Mathf.Max(0.005f, r2), (float)(int)inside, wallDepth);
                 int c0 = v.Count;
                 v.Add(cen); uv.Add(Vector2.zero); uv1.Add(info);
                 foreach (int i in idx)

@@ -37,10 +37,10 @@ namespace Swing.UnityPort
             fa.storeys = Mathf.Max(3, Mathf.RoundToInt(fa.size.y / ftgt));
             fa.sh = fa.size.y / fa.storeys;
             fa.sill = 3f * fa.ft;
-            float magicH = WinHFt * fa.ft + (f1 - WallHFt) * 0.5f * fa.ft;
+            float windowH = WinHFt * fa.ft + (f1 - WallHFt) * 0.5f * fa.ft;
             // Glazing height is capped so that sill plus glass leaves 2.2 ft of wall per storey;
             // short storeys shrink the window rather than overlap the band above.
-            fa.glazeH = Mathf.Min(magicH, fa.sh - fa.sill - 2.2f * fa.ft);
+            fa.glazeH = Mathf.Min(windowH, fa.sh - fa.sill - 2.2f * fa.ft);
             // Nxt and Pick draw from fa.rs, so the order of every call after this line fixes the
             // output; inserting or reordering a draw changes every building that follows it.
             fa.rs = hash ^ 0x9E3779B9u;

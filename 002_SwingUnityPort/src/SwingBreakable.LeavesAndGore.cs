@@ -251,9 +251,9 @@ namespace Swing.UnityPort {
             bool found = false;
             // The ray starts 5 cm above the point so a point lying right on the floor still hits
             // it. RaycastAll gives no order, so the loop below picks the nearest hit itself.
-            UnityEngine.RaycastHit[] array = UnityEngine.Physics.RaycastAll(above + UnityEngine.Vector3.up * 0.05f, UnityEngine.Vector3.down, 4f, -1, UnityEngine.QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < array.Length; i++) {
-                UnityEngine.RaycastHit hit = array[i];
+            UnityEngine.RaycastHit[] hits = UnityEngine.Physics.RaycastAll(above + UnityEngine.Vector3.up * 0.05f, UnityEngine.Vector3.down, 4f, -1, UnityEngine.QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < hits.Length; i++) {
+                UnityEngine.RaycastHit hit = hits[i];
                 // A hit is accepted only on static ground that is not a flesh dummy and whose
                 // normal has y of at least 0.7, which is about 45 degrees of slope or less. Of
                 // those, the closest hit wins.

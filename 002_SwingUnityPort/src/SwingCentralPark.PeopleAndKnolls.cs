@@ -119,7 +119,7 @@ namespace Swing.UnityPort
                     new Vector3(X, Y + trk, Z) / U, h / U, 1.8f * s / U, 7);
                 // r is a plain 18 * s here, so it is not multiplied by U.
                 float r = 18 * s;
-                // R279: the bush sits on its stem, not half in the grass.
+                // The bush sits on its stem, not half in the grass.
                 AddIco(cv, ci, new Vector3(X, Y + trk + r * 0.35f, Z) / U,
                     r / U, 0.82f, yaw);
                 AddIco(cv, ci,
@@ -137,15 +137,15 @@ namespace Swing.UnityPort
         internal static Vector2 Pitch { get; private set; }                 // where
         internal static float PitchYaw { get; private set; }                // facing
         internal static bool HasQuay { get { return _terOK; } }             // the north land exists
-        internal static Vector2 Quay { get { return new Vector2(_ox, _shore + NorthRun); } } // R284: the midline at the seawall's top
-        // R284: the drive ("loop") and the walkway ("mall"), as the path points they were built from.
+        internal static Vector2 Quay { get { return new Vector2(_ox, _shore + NorthRun); } } // the midline at the seawall's top
+        // The drive ("loop") and the walkway ("mall"), as the path points they were built from.
         internal static List<Vector2> LoopLine { get; private set; }
         internal static List<Vector2> MallLine { get; private set; }
         internal static bool LoopClosed { get; private set; }
-        // R284: the one colour material, exposed for the people's props.
+        // The one colour material, exposed for the people's props.
         internal static Material PeopleMat { get { return _mColour; } }
 
-        // R282: the rowboat mesh on its own, built in a fresh Kit it doesn't keep.
+        // The rowboat mesh on its own, built in a fresh Kit it doesn't keep.
         internal static Mesh RowboatOut(Color hull)
         {
             Kit k = new Kit(true, false);
@@ -156,7 +156,7 @@ namespace Swing.UnityPort
         }
 
         // =========================================================================
-        // R282 — THE PEOPLE'S PLACES IN THE PARK: one pass that says WHERE each party goes and where
+        // THE PEOPLE'S PLACES IN THE PARK: one pass that says WHERE each party goes and where
         // you sit — the bench seats, the stone-bank seats, the picnic spots on the lawns, the
         // terrace's way round and the busker's pitch.
         // =========================================================================
@@ -171,7 +171,7 @@ namespace Swing.UnityPort
             MallLine = null;
             LoopLine = null;
             LoopClosed = false;
-            // R284: the two drive lines — the ACTUAL path points, read off the rasterised ribbons.
+            // The two drive lines — the ACTUAL path points, read off the rasterised ribbons.
             if (_rasterPaths == null) return;
             foreach (Path pa in _rasterPaths)
             {
@@ -187,7 +187,7 @@ namespace Swing.UnityPort
             // spots. Draws are taken in a set order, benches first and then lawns, so adding a
             // bench shifts every picnic spot.
             SwingSeededRng prng = new SwingSeededRng(0x5049434Eu); // 'PICN'
-            List<List<Vector2>> pp = ParkPaths;             // the R282 seat-search paths (the alleys' shape)
+            List<List<Vector2>> pp = ParkPaths;             // the seat-search paths (the alleys' shape)
 
             // ---- BENCHES: two seats each, one each side, on the bench's own yaw.
             for (int i = 0; i < _benchRecs.Count; i++)
@@ -217,7 +217,7 @@ namespace Swing.UnityPort
                     bd = Vector2.Dot(tNext, u) >= 0f ? 1 : -1;
                     // The flip is drawn only for benches that found a path, so benches without one
                     // take no draw from the shared random sequence.
-                    if (prng.Next01() < 0.5f) bd = -bd;     // R284: the walk direction — a seeded flip
+                    if (prng.Next01() < 0.5f) bd = -bd;     // the walk direction — a seeded flip
                 }
                 foreach (float s in Sides)                 // two seats, one each side
                 {
@@ -229,7 +229,7 @@ namespace Swing.UnityPort
                         bench = i, path = bp, pt = bi, dir = bd });
                 }
             }
-            // the plaza stone banks (R276) — the same seat each end.
+            // the plaza stone banks — the same seat each end.
             foreach (Vector4 st in _stoneSeats)
             {
                 float rot = st.w, h = Mathf.Cos(rot), si = Mathf.Sin(rot);
@@ -249,7 +249,7 @@ namespace Swing.UnityPort
                 // nP is the terrace's south edge. The busker search below measures its offsets
                 // from it.
                 float nP = _zS - SouthRun;
-                // R284: the terrace's GROUP WAY — up the west landing, round the north beach, and down the east.
+                // The terrace's GROUP WAY — up the west landing, round the north beach, and down the east.
                 TerraceWay.Add(new Vector2(_ox, _zN + NorthRun + 6f));               // foot of the west ramp (over the seawall)
                 TerraceWay.Add(new Vector2(_ox, _zN + NorthRun));                    // the seawall's landing
                 TerraceWay.Add(new Vector2(_ox, _zN - 3f));                          // north beach, just inside the seawall
@@ -333,7 +333,7 @@ namespace Swing.UnityPort
         }
 
         // ========= B — THE KEEP-OUTS / SITES =========
-        // R274: one square keep-out in the park's north-west; the sites are cleared for a new plan.
+        // One square keep-out in the park's north-west; the sites are cleared for a new plan.
         private static void PlanKeepOuts()
         {
             _sites.Clear();
@@ -364,7 +364,7 @@ namespace Swing.UnityPort
             return Mathf.Sqrt(px * px + pz * pz) < PondRadius(_pondR, a) + m / Mathf.Sqrt(sx * sx + sz * sz);
         }
 
-        // R285: the loop course — the spot itself, and twelve points around it at r.
+        // The loop course — the spot itself, and twelve points around it at r.
         private static bool CourseWithin(float x, float z, float r)
         {
             // CourseWithin tests only the centre and 12 points on the ring, so a course narrower
@@ -409,7 +409,7 @@ namespace Swing.UnityPort
                 List<Vector2> pts = p.pts;
                 for (int i = 0; i + 1 < pts.Count; i++)
                 {
-                    Vector2 a = pts[i], b = pts[i + 1];               // still the BUILD pts (R284)
+                    Vector2 a = pts[i], b = pts[i + 1];               // still the BUILD pts
                     // a quick box cull, then the true segment distance
                     if (x < Mathf.Min(a.x, b.x) - reach || x > Mathf.Max(a.x, b.x) + reach ||
                         z < Mathf.Min(a.y, b.y) - reach || z > Mathf.Max(a.y, b.y) + reach) continue;
@@ -440,7 +440,7 @@ namespace Swing.UnityPort
 
         // is a circle of radius r clear of the walls, the keep-out, the pond, the openings,
         // the course, the lawns (unless lawnOk), the sites and the paths (by pathPad)
-        private static bool ClearFor(float x, float z, float r, bool lawnOk, float pathPad, float wallPad = 16f)     // R274
+        private static bool ClearFor(float x, float z, float r, bool lawnOk, float pathPad, float wallPad = 16f)
         {
             // The walls are tested before the cheaper keep-out box and the searches over lists.
             if (x - r < _x0 + wallPad || x + r > _x1 - wallPad ||
@@ -455,7 +455,7 @@ namespace Swing.UnityPort
             return true;
         }
 
-        // R281: ONE shared siting search. Try full-circle rings, 10 apart, out to `reach`;
+        // ONE shared siting search. Try full-circle rings, 10 apart, out to `reach`;
         // the first clear spot wins and is recorded. Returns false if none fit.
         private static bool FindSite(string what, float px, float pz, float r, float reach,
             bool lawnOk, float pathPad, out Vector2 at)
@@ -488,7 +488,7 @@ namespace Swing.UnityPort
             foreach (Path p in _rasterPaths)
                 for (int i = 0; i + 1 < p.pts.Count; i++)
                 {
-                    Vector2 a = p.pts[i], b = p.pts[i + 1];         // still the BUILD pts (R284)
+                    Vector2 a = p.pts[i], b = p.pts[i + 1];         // still the BUILD pts
                     float dx = b.x - a.x, dz = b.y - a.y, len2 = dx * dx + dz * dz;
                     float t = len2 < 1e-6f ? 0f : Mathf.Clamp01(((x - a.x) * dx + (z - a.y) * dz) / len2);
                     Vector2 c = new Vector2(a.x + dx * t, a.y + dz * t);

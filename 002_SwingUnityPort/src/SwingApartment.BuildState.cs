@@ -114,14 +114,14 @@ namespace Swing.UnityPort
             public Vector3 src;
             public SwingApartmentLights lights;
             /// <summary>How many boxes BuildFlatBoxes makes for the flat: the count it settled on.</summary>
-            public int bxm => generatedBoxCount;
+            public int boxesToMake => generatedBoxCount;
             public int generatedBoxCount;
-            public float dFh;
+            public float storeyH;
             /// <summary>The local height the plan's y = 0 sits at when the flat is built.</summary>
             public float runtimeFloor;
             /// <summary>The flat's own boxes, as queued for its build.</summary>
             public readonly FlatData data = new FlatData();
-            public readonly List<GameObject> bxs = new List<GameObject>();
+            public readonly List<GameObject> madeBoxes = new List<GameObject>();
             public readonly List<(Transform tr, float x, float z, float w, float d, float y0, float yTop)> furnNow = new List<(Transform, float, float, float, float, float, float)>();
             public readonly List<(int i, Renderer r, float x, float z, float baseY)> fixtureRecs = new List<(int, Renderer, float, float, float)>();
             public readonly List<(int i, float x, float z, float y, bool horiz)> windowRecs = new List<(int, float, float, float, bool)>();

@@ -431,7 +431,7 @@ namespace Swing.UnityPort
                 this.windowRecs = fl.windowRecs;
                 this.lights = fl.lights;
                 this.rootSrc = fl.src;
-                for (var i = 0; i < fl.bxm; i++)
+                for (var i = 0; i < fl.boxesToMake; i++)
                 {
                     GameObject go;
                     if (m != null && i < m.Count)
@@ -441,9 +441,9 @@ namespace Swing.UnityPort
                         // When the generated list runs short, items are reused cyclically. This
                         // needs at least one item, or the modulo divides by zero.
                         var item = fl.data.items[i % fl.data.items.Count];
-                        go = SwingApartment.MakeFlatBox(this.boxParent, fl.data, item, a.dMat, a.dMat2, fl.dFh, fl.runtimeFloor);
+                        go = SwingApartment.MakeFlatBox(this.boxParent, fl.data, item, a.dMat, a.dMat2, fl.storeyH, fl.runtimeFloor);
                     }
-                    fl.bxs.Add(go);
+                    fl.madeBoxes.Add(go);
                     // Control returns to the caller every 8 boxes, so the build is spread across
                     // frames.
                     if ((i % 8) == 0) yield return 0;

@@ -136,14 +136,14 @@ namespace Swing.UnityPort
         /// <summary>Materials for a flat's generated boxes and its doors.</summary>
         private struct FlatMats
         {
-            public Material dMat, dMat2, doorMat;
+            public Material wallMat, furnMat, doorMat;
         }
 
         private static void PickFlatMats(ref FlatMats a)
         {
             a.doorMat = _doorLook == null ? Wood : PlanMat((int)F(_doorLook, "c", 0f), 0.66f, 0f, 1f);
-            a.dMat = PlanMat(0xD8D2C6, 0.8f, 0f, 1f);   // chosen: pale wall plaster
-            a.dMat2 = PlanMat(0x8A7A66, 0.7f, 0f, 1f);  // chosen: darker wood trim
+            a.wallMat = PlanMat(0xD8D2C6, 0.8f, 0f, 1f);   // chosen: pale wall plaster
+            a.furnMat = PlanMat(0x8A7A66, 0.7f, 0f, 1f);  // chosen: darker wood trim
         }
 
         /// <summary>State of the flat-building pass, sharing the plan's box state in build.</summary>

@@ -435,13 +435,13 @@ namespace Swing.UnityPort
                 {
                     GameObject go;
                     if (m != null && i < m.Count)
-                        go = SwingApartment.MakeGeneratedFlatBox(this.boxParent, fl.data, i, a.dMat, a.dMat2, fl.runtimeFloor);
+                        go = SwingApartment.MakeGeneratedFlatBox(this.boxParent, fl.data, i, a.wallMat, a.furnMat, fl.runtimeFloor);
                     else
                     {
                         // When the generated list runs short, items are reused cyclically. This
                         // needs at least one item, or the modulo divides by zero.
                         var item = fl.data.items[i % fl.data.items.Count];
-                        go = SwingApartment.MakeFlatBox(this.boxParent, fl.data, item, a.dMat, a.dMat2, fl.storeyH, fl.runtimeFloor);
+                        go = SwingApartment.MakeFlatBox(this.boxParent, fl.data, item, a.wallMat, a.furnMat, fl.storeyH, fl.runtimeFloor);
                     }
                     fl.madeBoxes.Add(go);
                     // Control returns to the caller every 8 boxes, so the build is spread across

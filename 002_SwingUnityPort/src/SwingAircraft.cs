@@ -36,7 +36,7 @@ namespace Swing.UnityPort
               _vRot, _hitR;
         bool _space;
         float _thrustVac, _boost, _rcs;
-        enum Mode { Parked, Cat, Flying, Trapped, Wreck, Ready = Parked }   // SwingAircraft.4.cs calls a parked jet Ready
+        enum Mode { Parked, Cat, Flying, Trapped, Wreck, Ready = Parked }   // SwingAircraft.Damage.cs calls a parked jet Ready
         Mode _mode = Mode.Parked;
         Vector3 _pos, _vel, _w;                // body angular rate, rad/s, world
         Quaternion _rot;

@@ -14,7 +14,7 @@ namespace Swing.UnityPort.Gymnasium { }
 
 namespace Swing.UnityPort
 {
-    // Imported with `using static` by SwingAnatomyCar.15.cs, which takes no member from it.
+    // Imported with `using static` by SwingAnatomyCar.TruckChassis.cs, which takes no member from it.
     public static class SwingSpec
     {
     }

@@ -11,7 +11,7 @@ namespace Swing.UnityPort
 			/// Stacks crates in rows from u 0.33 to 0.86, up to four layers high, as many across as
 			/// the inside width at that height fits, from 1 to 12.
 			/// </summary>
-			internal void jhq(AnatomyMesh m)
+			internal void Crates(AnatomyMesh m)
 			{
 				Tone[] tones = new Tone[]
 				{
@@ -70,7 +70,7 @@ namespace Swing.UnityPort
 			/// Lofts one closed cover over the load: six-point rings with a flat floor, sloping
 			/// sides, and a narrower flat top. A "Barge" covers nearly its whole length.
 			/// </summary>
-			internal void jhr(AnatomyMesh m)
+			internal void CargoCover(AnatomyMesh m)
 			{
 				List<Vector3[]> rings = new List<Vector3[]>();
 				float u0 = (this.h.kind == "Barge") ? 0.08f : 0.32f;
@@ -100,18 +100,18 @@ namespace Swing.UnityPort
 			/// This is the deck height. It is 28% of the depth above Yk, but never less than 0.25.
 			/// For example, a depth of 2 gives Yk + 0.56.
 			/// </summary>
-			internal float jhs(float uu)
+			internal float DeckY(float uu)
 			{
 				return this.h.Yk(uu) + Mathf.Max(0.25f, (this.h.Yd(uu) - this.h.Yk(uu)) * 0.28f);
 			}
 
-			internal void jht(AnatomyMesh m)
+			internal void Deck(AnatomyMesh m)
 			{
 				List<Vector3[]> rings = new List<Vector3[]>();
 				for (int i = 0; i <= 6; i++)
 				{
 					float u = Mathf.Lerp(this.uA, this.uB, (float)i / 6f);
-					float y = this.jhs(u);
+					float y = this.DeckY(u);
 					// On a section shallower than 0.05 the ratio is meaningless, so a fixed 0.3 is
 					// used instead.
 					float t = (this.h.Yd(u) - this.h.Yk(u) > 0.05f) ? Mathf.Clamp01((y - this.h.Yk(u)) / (this.h.Yd(u) - this.h.Yk(u))) : 0.3f;
@@ -132,7 +132,7 @@ namespace Swing.UnityPort
 			/// berths, the benches run from just past uA to 0.72, followed by a bunk and a wooden
 			/// cabinet. Without berths, they run from the middle of uA..uB to just before uB.
 			/// </summary>
-			internal void jhu(AnatomyMesh m)
+			internal void Benches(AnatomyMesh m)
 			{
 				float u0 = this.berths ? (this.uA + 0.03f) : ((this.uA + this.uB) * 0.5f);
 				float u1 = this.berths ? 0.72f : (this.uB - 0.04f);
@@ -146,7 +146,7 @@ namespace Swing.UnityPort
 					for (int i = 0; i <= 4; i++)
 					{
 						float u = Mathf.Lerp(u0, u1, (float)i / 4f);
-						float y = this.jhs(u);
+						float y = this.DeckY(u);
 						// The width is sampled 0.38 above the deck, near seat height, so the bench
 						// fits the hull where it is narrowest.
 						float t = Mathf.Clamp01((y + 0.38f - this.h.Yk(u)) / Mathf.Max(0.1f, this.h.Yd(u) - this.h.Yk(u)));
@@ -208,7 +208,7 @@ namespace Swing.UnityPort
 					for (int j = 0; j <= 4; j++)
 					{
 						float u = Mathf.Lerp(0.74f, 0.86f, (float)j / 4f);
-						float y = this.jhs(u) + 0.15f;
+						float y = this.DeckY(u) + 0.15f;
 						// The bunk is as wide as the hull measured 0.3 above its base, which is
 						// the bunk's own top.
 						float half = Mathf.Max(0.05f, this.h.In(u, Mathf.Clamp01((y + 0.3f - this.h.Yk(u)) / Mathf.Max(0.1f, this.h.Yd(u) - this.h.Yk(u))), 0.05f).x);
@@ -222,7 +222,7 @@ namespace Swing.UnityPort
 					}
 					m.Col(Tone.Blue).Loft(bunk, true, true, false);
 					float at = this.uA + 0.02f;
-					float floorY = this.jhs(at);
+					float floorY = this.DeckY(at);
 					// The cabinet stands against the wall at uA + 0.02 on the -x side. Its
 					// half-width is measured at 60% height and never less than 0.2.
 					float wall = Mathf.Max(0.2f, this.h.In(at, 0.6f, 0.05f).x);

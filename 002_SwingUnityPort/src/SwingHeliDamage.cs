@@ -1045,12 +1045,12 @@ namespace Swing.UnityPort
         {
             if (_partsMade) return;
             _partsMade = true;
-            crd(rig.hullSkin, transform); crd(rig.tailSkin, transform);
-            crd(rig.deckSkin, transform); crd(rig.skidSkin, transform);
-            crd(rig.doorSkinS, rig.DoorStarboard); crd(rig.doorSkinP, rig.DoorPort);
+            AddSkinPart(rig.hullSkin, transform); AddSkinPart(rig.tailSkin, transform);
+            AddSkinPart(rig.deckSkin, transform); AddSkinPart(rig.skidSkin, transform);
+            AddSkinPart(rig.doorSkinS, rig.DoorStarboard); AddSkinPart(rig.doorSkinP, rig.DoorPort);
         }
 
-        private void crd(MeshRenderer r, Transform frame)
+        private void AddSkinPart(MeshRenderer r, Transform frame)
         {
             if (r == null) return;
             var mf = r.GetComponent<MeshFilter>();

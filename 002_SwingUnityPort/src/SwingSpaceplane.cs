@@ -425,11 +425,11 @@ public sealed class SwingSpaceplane : MonoBehaviour {
         }
 
         // The station's mouth and the carrier's deck berth.
-        bool forr = Mouth(out var station, out var mouth, out var outward, out var facing);
+        bool mouthFound = Mouth(out var station, out var mouth, out var outward, out var facing);
         // Mouth is called first so its out values are set even when the carrier check fails. The
         // log then tells apart which of the two is missing.
-        if (!SwingCarrier.SpaceplaneBerth(out var cPar, out var carrierAt, out var carrierFace) || !forr) {
-            Debug.LogWarning($"[SWING] spaceplane · no ride: {(forr ? "the carrier isn't there" : "no bay and no space")}");
+        if (!SwingCarrier.SpaceplaneBerth(out var cPar, out var carrierAt, out var carrierFace) || !mouthFound) {
+            Debug.LogWarning($"[SWING] spaceplane · no ride: {(mouthFound ? "the carrier isn't there" : "no bay and no space")}");
             if (done != null) done();
             return;
         }
@@ -483,9 +483,9 @@ public sealed class SwingSpaceplane : MonoBehaviour {
             Vector3 climb = fwd * 0.86f - up3 * 0.50f; climb = climb.normalized * 300f;
             // The burn leg is set 4400m behind the carrier at a fixed height of 3010. The straight
             // climb then runs 4.2 s at 300 m/s, about 1260m, before the next cut.
-            Vector3 at23 = new Vector3(carrierAt.x, 3010f, carrierAt.z) - fwd * 4400f;
-            r.keys.Add(K(7.0f, at23, climb, yBay, 1.00f, false, boost: true, cut: true));
-            r.keys.Add(K(11.2f, at23 + climb * 4.2f, climb, yBay, 1.00f, false, boost: true));
+            Vector3 burnStart = new Vector3(carrierAt.x, 3010f, carrierAt.z) - fwd * 4400f;
+            r.keys.Add(K(7.0f, burnStart, climb, yBay, 1.00f, false, boost: true, cut: true));
+            r.keys.Add(K(11.2f, burnStart + climb * 4.2f, climb, yBay, 1.00f, false, boost: true));
             r.keys.Add(K(11.6f, carrierAt - fwd * 950f - side * 16f + up3 * 230f, fwd * 110f - up3 * 22f, yBay, 0.60f, false, cut: true));
             r.keys.Add(K(15.0f, carrierAt - fwd * 40f - side * 16f + up3 * 40f, fwd * 16f - up3 * 7f, yBay, 0.40f, true));
             r.keys.Add(K(16.6f, carrierAt - side * 3f + up3 * (drop + 12f), side * 3f - up3 * 2.5f, yBay, 0.30f, true));
@@ -505,7 +505,7 @@ public sealed class SwingSpaceplane : MonoBehaviour {
                 eye = mouth + outward * 35f + outw * 30f + up3 * 10f, lookOn = lookFlown(3.8f), focusOn = flownEye,
                 aperture = 16f, fov = 42f, hand = 0.30f, note = "out of the bay, the dive" });
             Vector3 aimHat = climb.normalized;
-            Vector3 aFrom = at23 + climb * 0.6f, aTo = at23 + climb * 4.2f;
+            Vector3 aFrom = burnStart + climb * 0.6f, aTo = burnStart + climb * 4.2f;
             shots.Add(new SwingCutscene.Shot { at = 7.6f, len = 3.6f,
                 eye = aFrom - aimHat * 26f + up3 * 7f, eyeTo = aTo - aimHat * 26f + up3 * 7f,
                 look = aFrom + aimHat * 10f, lookTo = aTo + aimHat * 10f, ease = 0f,
@@ -523,16 +523,16 @@ public sealed class SwingSpaceplane : MonoBehaviour {
         // --- The inbound: off the carrier's deck, the burn up, in at the
         // bay's mouth, down on her cradle.
         else {
-            Vector3 onit = fwd * 0.4f + up3; onit = onit.normalized;
+            Vector3 climbDir = fwd * 0.4f + up3; climbDir = climbDir.normalized;
             r.keys.Add(K(0.0f, carrierAt + up3 * drop, Vector3.zero, yBay, 0.15f, true));
             r.keys.Add(K(1.6f, carrierAt + up3 * (drop + 16f), up3 * 6f, yBay, 0.50f, false));
             r.keys.Add(K(4.0f, carrierAt + fwd * 180f + up3 * 160f, (fwd + up3).normalized * 120f, yBay, 1.00f, false, boost: true));
 
             // The climb starts GoHomeFrom (600m) ahead of the carrier at a height of 1950, then
-            // coasts along onit at 320 m/s.
-            Vector3 at23 = new Vector3(carrierAt.x, 1950f, carrierAt.z) + fwd * GoHomeFrom;
-            r.keys.Add(K(4.4f, at23, onit * 320f, yBay, 1.00f, false, boost: true, cut: true));
-            r.keys.Add(K(8.6f, at23 + onit * 320f * 4.2f, onit * 320f, yBay, 1.00f, false, boost: true));
+            // coasts along climbDir at 320 m/s.
+            Vector3 burnStart = new Vector3(carrierAt.x, 1950f, carrierAt.z) + fwd * GoHomeFrom;
+            r.keys.Add(K(4.4f, burnStart, climbDir * 320f, yBay, 1.00f, false, boost: true, cut: true));
+            r.keys.Add(K(8.6f, burnStart + climbDir * 320f * 4.2f, climbDir * 320f, yBay, 1.00f, false, boost: true));
 
             r.keys.Add(K(9.0f, mouth + outward * 420f + up3 * (drop + 33f), -outward * 90f - up3 * 7f, yCut, 0.60f, false, cut: true));
             r.keys.Add(K(12.4f, mouth + up3 * (drop + 3.5f) + outward * 15f, -outward * 14f, yCut, 0.35f, true));
@@ -540,11 +540,11 @@ public sealed class SwingSpaceplane : MonoBehaviour {
             r.keys.Add(K(15.8f, station + up3 * (drop + PilotNear), Vector3.zero, yMouth, 0.30f, true));
             r.keys.Add(K(17.0f, station + up3 * drop, Vector3.zero, yMouth, 0.12f, true));
 
-            bool station2 = BerthPose(1, out var sPar, out _, out _);
+            bool berthed = BerthPose(1, out var sPar, out _, out _);
             // With no station berth, the ride up still lands at the warship's hangar deck from
             // Mouth. Its end code of 3 marks that as no berth.
-            r.to = station2 ? 1 : 3;
-            r.endDeck = station; r.endFacing = facing; r.endParent = station2 ? sPar : null;
+            r.to = berthed ? 1 : 3;
+            r.endDeck = station; r.endFacing = facing; r.endParent = berthed ? sPar : null;
 
             r.downAt = 17.0f;
             r.stepOut = 17.5f;
@@ -552,10 +552,10 @@ public sealed class SwingSpaceplane : MonoBehaviour {
             shots.Add(new SwingCutscene.Shot { at = 0f, len = 4.0f,
                 eye = carrierAt + side * -26f + fwd * -20f + up3 * 6f, lookOn = lookFlown(0f), focusOn = flownEye,
                 aperture = 16f, fov = 48f, hand = 0.25f, note = "off her deck" });
-            Vector3 aFrom = at23 + onit * 320f * 0.5f, aTo = at23 + onit * 320f * 4.2f;
+            Vector3 aFrom = burnStart + climbDir * 320f * 0.5f, aTo = burnStart + climbDir * 320f * 4.2f;
             shots.Add(new SwingCutscene.Shot { at = 4.9f, len = 3.7f,
-                eye = aFrom - onit * 30f - up3 * 4f, eyeTo = aTo - onit * 30f - up3 * 4f,
-                look = aFrom + onit * 10f, lookTo = aTo + onit * 10f, ease = 0f,
+                eye = aFrom - climbDir * 30f - up3 * 4f, eyeTo = aTo - climbDir * 30f - up3 * 4f,
+                look = aFrom + climbDir * 10f, lookTo = aTo + climbDir * 10f, ease = 0f,
                 focusOn = flownEye, aperture = 16f, fov = 55f, hand = 0.50f, note = "the burn, going up" });
             shots.Add(new SwingCutscene.Shot { at = 9.4f, len = PilotNear,
                 eye = mouth + outward * 45f + outw * -28f + up3 * 10f, lookOn = lookFlown(9.4f), focusOn = flownEye,

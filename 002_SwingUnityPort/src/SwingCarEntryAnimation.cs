@@ -235,7 +235,7 @@ namespace Swing.UnityPort
             }
             // The speed is in source u/s, so it is divided by U to get world units. It moves along
             // the van's forward axis.
-            _car.root.position += _car.root.forward * (_truckSpeed * dt / 6.76f);
+            _car.root.position += _car.root.forward * (_truckSpeed * dt / U);
             // Slows by 90 source u/s every second. From 74 u/s the van stops after about 0.82 s.
             _truckSpeed = Mathf.MoveTowards(_truckSpeed, 0f, dt * 90f);
         }
@@ -306,7 +306,7 @@ namespace Swing.UnityPort
             }
             // Multiplied by U, so the position and the BoxHalfW margin are compared in source
             // units.
-            Vector3 local = _car.root.InverseTransformPoint(_startPosition) * 6.76f;
+            Vector3 local = _car.root.InverseTransformPoint(_startPosition) * U;
             // A corridor 3.4 source units wider than the van's half width. Standing inside it
             // means the straight line would cross the body.
             float clear = _car.truck.BoxHalfW + 3.4f;
@@ -318,7 +318,7 @@ namespace Swing.UnityPort
             _viaCorner = true;
             // Same height and fore-aft spot as the start, pushed out to the corridor edge on the
             // entry side. It is stored back in the car's local units.
-            _cornerLocal = new Vector3(_side * clear, local.y, local.z) / 6.76f;
+            _cornerLocal = new Vector3(_side * clear, local.y, local.z) / U;
         }
 
         /// <summary>How far the whole walk to the seat is from where he is standing — both legs
@@ -370,15 +370,15 @@ namespace Swing.UnityPort
             SwingVanBody.CabFit cabFit = SwingVanBody.FitOf(cab);
             float seatZ = cabFit.hipsZ + cab.z;
             outside = root.TransformPoint(new Vector3(
-                _side * (Mathf.Max(van.BoxHalfW, cabFit.doorIn + 0.8f) + 2.8f), 0.3f, seatZ) / 6.76f);
-            doorway = root.TransformPoint(new Vector3(_side * (cabFit.doorIn - 0.3f), 7.6f + cab.y, seatZ) / 6.76f);
+                _side * (Mathf.Max(van.BoxHalfW, cabFit.doorIn + 0.8f) + 2.8f), 0.3f, seatZ) / U);
+            doorway = root.TransformPoint(new Vector3(_side * (cabFit.doorIn - 0.3f), 7.6f + cab.y, seatZ) / U);
             // On the hips, or low enough for the head to clear the eye point.
             float eyeY = SwingVanBody.DriverEye.y + cab.y;
             // The lower of two heights: the hips on the cushion, and the head tucked under the eye
             // point. With the stock head height of 11.1, these are hipsY − 4.9 and eyeY − 10.43.
             float seatedY = Mathf.Min(cabFit.hipsY + cab.y - SeatedHipDrop * (SeatedHeadHeight / StockHeadHeight),
                                       eyeY - SeatedHeadHeight * SeatedStoop);
-            seated = root.TransformPoint(new Vector3(SwingVanBody.DriverEye.x + cab.x, seatedY, seatZ) / 6.76f);
+            seated = root.TransformPoint(new Vector3(SwingVanBody.DriverEye.x + cab.x, seatedY, seatZ) / U);
             // Faces inward toward the car from the entry side.
             faceDoor = Quaternion.LookRotation(root.right * -_side, Vector3.up);
             faceForward = Quaternion.LookRotation(root.forward, Vector3.up);

@@ -71,8 +71,7 @@ namespace Swing.UnityPort
             // deltaTime divided by the travel time.
             _gearK = Mathf.MoveTowards(_gearK, _gearDown ? 1f : 0f, t / 3f);
             _hookK = Mathf.MoveTowards(_hookK, _hookDown ? 1f : 0f, t / 1.2f);
-            var gear = rig.gear;
-            foreach (Transform leg in gear)
+            foreach (Transform leg in rig.gear)
             {
                 if (!(leg == null))
                 {
@@ -102,8 +101,7 @@ namespace Swing.UnityPort
             // Two sines at unrelated rates give a flicker between 0.8 and 1.0 that does not
             // visibly repeat.
             float flicker = 0.9f + 0.1f * (Mathf.Sin(Time.time * 53f) * Mathf.Sin(Time.time * 31f));
-            var flames = rig.flames;
-            foreach (Transform flame in flames)
+            foreach (Transform flame in rig.flames)
             {
                 if (!(flame == null))
                 {
@@ -122,8 +120,7 @@ namespace Swing.UnityPort
                 color.a *= Mathf.Clamp01(thrust * 1.5f + _abK) * flicker;
                 rig.flameMat.color = color;
             }
-            var strobes = rig.strobes;
-            foreach (Renderer strobe in strobes)
+            foreach (Renderer strobe in rig.strobes)
             {
                 if (!(strobe == null))
                 {

@@ -472,11 +472,9 @@ namespace Swing.UnityPort
         /// </summary>
         void SetEnterPhases(float walk, float pull)
         {
-            float climb = climbSeconds;
-            float shut = doorShutSeconds;
-            float moving = walk + pull + climb;
+            float moving = walk + pull + climbSeconds;
             // The floor keeps _elapsed / _duration from dividing by zero.
-            _duration = Mathf.Max(0.01f, moving + shut);
+            _duration = Mathf.Max(0.01f, moving + doorShutSeconds);
 
             // The door only starts opening 55% of the way through the walk-up.
             _pDoorOpen0 = walk * 0.55f / _duration;

@@ -530,9 +530,8 @@ namespace Swing.UnityPort
 
         private bool Free(Vector3 at)           // not on a boat, and not at the warehouse dock either
         {
-            foreach (var b in _boatsNear)
+            foreach (var boat in _boatsNear)
             {
-                var boat = b;
                 // A spot is taken when it lies within half a boat's length plus 12 m of that
                 // boat's centre.
                 if (new Vector2(boat.at.x - at.x, boat.at.z - at.z).magnitude < boat.length * .5f + 12f) return false;

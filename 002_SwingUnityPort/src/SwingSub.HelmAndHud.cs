@@ -14,7 +14,7 @@ namespace Swing.UnityPort
             // pedestal + cushion + back + shell + headrest
             float drop = 0.45f;
             Box(_root, "Seat pedestal", steel,
-                new Vector3(x, FloorY + drop * 0.35f, 2.30f), new Vector3(0.16f, drop * 0.7f, 0.16f), Quaternion.identity);
+                new Vector3(x, FloorY + drop * 0.35f, SeatZ), new Vector3(0.16f, drop * 0.7f, 0.16f), Quaternion.identity);
             RBox(_root, "Seat cushion", leather,
                 new Vector3(x, -0.35f, 2.38f), new Vector3(0.50f, 0.12f, 0.50f), 0.04f, Quaternion.Euler(-4f, 0f, 0f));
             RBox(_root, "Seat back", leather,
@@ -311,7 +311,7 @@ namespace Swing.UnityPort
                 // DeltaAngle wraps the accumulated orbit to -180..180 before clamping, so spinning
                 // the stick can't wind the viewport past 115 degrees either side.
                 _orbit = Mathf.Clamp(Mathf.DeltaAngle(0f, _orbit), -115f, 115f);
-                float sx = _in == In.Helm ? -0.42f : SeatX;
+                float sx = _in == In.Helm ? -SeatX : SeatX;
                 Transform head = _him != null && _him.Rig != null ? _him.Rig.BoneHead : null;
                 // If a head bone exists the eye follows the animated head, otherwise it uses a
                 // fixed seat point.

@@ -62,8 +62,8 @@ namespace Swing.UnityPort
         const float FloatDraft = 0.9f;      // chosen: draft with empty tanks
         const float FloodDraft = 1.6f;      // chosen: extra draft with full tanks
         static readonly Vector3 HatchLocal = new Vector3(0f, 2.6f, 0.8f);     // chosen: on the sail top
-        static readonly Vector3 HelmSeat = new Vector3(-0.42f, -0.3f, 2.3f);  // chosen
-        static readonly Vector3 RightSeat = new Vector3(0.42f, -0.3f, 2.3f);  // chosen
+        static readonly Vector3 HelmSeat = new Vector3(-SeatX, -0.3f, SeatZ);  // chosen
+        static readonly Vector3 RightSeat = new Vector3(SeatX, -0.3f, SeatZ);  // chosen
         static readonly Vector3 LampL = new Vector3(-0.7f, 0.25f, 4.1f);      // chosen
         static readonly Vector3 LampR = new Vector3(0.7f, 0.25f, 4.1f);       // chosen
         static readonly Vector3 ChinL = new Vector3(-0.5f, -0.7f, 3.8f);      // chosen

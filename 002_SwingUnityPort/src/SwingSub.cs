@@ -71,8 +71,8 @@ namespace Swing.UnityPort
         {
             var rot = Quaternion.Euler(0f, _yaw, 0f);
             var port = _root.position;
-            float hisX = _in == In.Helm ? -0.42f : 0.42f;
-            float pilotX = _in == In.Helm ? 0.42f : -0.42f;
+            float hisX = _in == In.Helm ? -SeatX : SeatX;
+            float pilotX = _in == In.Helm ? SeatX : -SeatX;
             if (_him != null && _in != In.Out) _him.Place(port + rot * FeetLocal(hisX), _yaw);
             if (_pilot != null && _pilotAboard) _pilot.Place(port + rot * FeetLocal(pilotX), _yaw);
         }

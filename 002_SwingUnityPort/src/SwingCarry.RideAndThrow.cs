@@ -2,8 +2,8 @@ using UnityEngine;
 
 namespace Swing.UnityPort
 {
-    // Members the other pieces call but none declared: the shoulder ride step, ghosting the load
-    // against his own colliders, throwing it, and the throw-arc preview.
+    // The shoulder ride step, ghosting the load against his own colliders, throwing it, and the
+    // throw-arc preview.
     public sealed partial class SwingCarry : MonoBehaviour
     {
         // Gravity's pull as a positive number, in m/s².

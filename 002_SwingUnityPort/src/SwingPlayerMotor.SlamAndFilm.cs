@@ -44,10 +44,10 @@ namespace Swing.UnityPort
                 float d0 = d < 1e-4f ? 1f : d, fall = 1f - d / 19f;
                 // Read before the hit, since the hit itself may kill the opponent; this tells
                 // whether he was alive when the slam landed.
-                bool bodyTaken = !o.Dead;
+                bool wasAlive = !o.Dead;
                 SwingOpponentDamage.Hit(o, dx / d0, dz / d0,
                     72f + fall * 72f, 30f + fall * 34f);
-                SwingCarGore.SlamKilled(o, bodyTaken, dx / d0, dz / d0, _flightSmashDirector);
+                SwingCarGore.SlamKilled(o, wasAlive, dx / d0, dz / d0, _flightSmashDirector);
             }
 
             var traffic = SwingTraffic.Instance;

@@ -138,11 +138,11 @@ namespace Swing.UnityPort
             SwingWebShot pool = SwingWebShot.Instance;
             float spacing = Fan[stage];
             int fired = 0;
-            foreach (bool isRight in hands)
+            foreach (bool left in hands)
             {
-                if (webs && webs.HandBusy(isRight)) continue; // this hand is busy; the other may still fire.
-                if (webs) webs.PlayThwip(isRight);
-                Vector3 wrist = rig ? rig.GetWristWorld(isRight) : body + Vector3.up * (6f / U);
+                if (webs && webs.HandBusy(left)) continue; // this hand is busy; the other may still fire.
+                if (webs) webs.PlayThwip(left);
+                Vector3 wrist = rig ? rig.GetWristWorld(left) : body + Vector3.up * (6f / U);
                 Vector3 wd = target - wrist;
                 // Same fallback per wrist, so a wrist sitting on the target still gets a
                 // direction.
@@ -346,7 +346,7 @@ namespace Swing.UnityPort
                 if (o.corpseRemoved) continue;
                 if (o.vanPassenger) continue;
                 if (Vector3.Distance(headSource, o.N[1].pos) >= 4.5f) continue;
-                float damage = Mathf.Max(102f, WebForce * 0.92f);
+                float force = Mathf.Max(102f, WebForce * 0.92f);
                 float up = Mathf.Max(18f, SwingRagConfig.Up * 0.62f);
                 // A captured, living opponent takes damage capped so it keeps at least one health.
                 if (SwingCombatWeb.HeldCountFor(o) > 0 && !o.Dead)
@@ -355,12 +355,12 @@ namespace Swing.UnityPort
                     // toughness, with toughness floored at 0.05. For example, health 10 and
                     // toughness 0.5 give a cap of 4.5, and health at or below 1 gives 0.
                     float softCap = Mathf.Max(0f, o.health - 1f) * Mathf.Max(0.05f, SwingOpponentDamage.Toughness);
-                    SwingOpponentDamage.Hit(o, dx, dz, damage, up, null,
-                        Mathf.Min(SwingOpponentDamage.HitDamage(damage, up), softCap),
+                    SwingOpponentDamage.Hit(o, dx, dz, force, up, null,
+                        Mathf.Min(SwingOpponentDamage.HitDamage(force, up), softCap),
                         false, -1, false, false);
                 }
                 else
-                    SwingOpponentDamage.Hit(o, dx, dz, damage, up);
+                    SwingOpponentDamage.Hit(o, dx, dz, force, up);
                 // Only the first opponent in reach is struck. Vehicles, bystanders, actors and
                 // animals are tried only when no opponent was hit.
                 return true;

@@ -141,18 +141,17 @@ namespace Swing.UnityPort
                 // The fold hinge moves inward from the tip at x = ±4.5 as fold grows; side gives
                 // the direction.
                 float tipX = side * 9f * 0.5f * (1f - SixE * fold);
-                const float tipZ = -0.6f;
+                const float tipY = -0.6f;
                 // Only vertices beyond the hinge on the folding side rotate, up to 150 degrees at
                 // fold = 1.
                 if (side * p.x > side * tipX)
                 {
-                    // The rotation works in the x-y plane about (tipX, tipZ), even though the
-                    // constant is named for z.
+                    // The rotation works in the x-y plane about (tipX, tipY).
                     float a = fold * 150f * Mathf.Deg2Rad;
                     float ca = Mathf.Cos(a), sa = Mathf.Sin(a);
-                    float dx = p.x - tipX, dz = p.y - tipZ;
-                    p.x = tipX + dx * ca + side * dz * sa;
-                    p.y = tipZ - side * dx * sa + dz * ca;
+                    float dx = p.x - tipX, dy = p.y - tipY;
+                    p.x = tipX + dx * ca + side * dy * sa;
+                    p.y = tipY - side * dx * sa + dy * ca;
                 }
             }
             if (coll > 0.001f)

@@ -38,7 +38,7 @@ namespace Swing.UnityPort
             Quaternion heading = Quaternion.Euler(0f, _yawR, 0f);
             _x6FoldR = Mathf.MoveTowards(_x6FoldR, _x6Fold, ke * 3f);
             _x6CollR = Mathf.MoveTowards(_x6CollR, _x6Coll, ke * 3f);
-            float flat = _x6CollR;
+            float collapse = _x6CollR;
             float sag = 0f;
             bool bridleVisible = false;
             Vector3 pilotTop = packPos;
@@ -62,7 +62,7 @@ namespace Swing.UnityPort
                     _canopy.rotation = Quaternion.LookRotation(along.normalized, away);
                     _canopy.localScale = _x6Pc >= 1f ? new Vector3(0.07f, FpTilt, 0.12f) * panelScale : Vector3.one * 0.001f;
                     pilotTop = pcPos + away * (0.5f + 2.5f * Smooth01(_x6Pc));   // the chute's crown
-                    flat = 1f;
+                    collapse = 1f;
                     attachMode = _x6Ls > 0.02f ? 1 : 0;   // still in the deployment bag: the riser hangs from the pilot chute, not his shoulders
                 }
                 else
@@ -77,7 +77,7 @@ namespace Swing.UnityPort
                     _canopy.position = wrist + dir * (LineLen * Mathf.Lerp(0.85f, 1f, pct) + 1.45f);
                     _canopy.rotation = Quaternion.LookRotation(alongD.normalized, dir);
                     _canopy.localScale = new Vector3(Mathf.Lerp(0.15f, 1f, dragN), Mathf.Lerp(0.5f, 1f, pct), Mathf.Lerp(0.4f, 1f, dragN)) * panelScale;
-                    flat = Mathf.Max(flat, 1f - dragN);
+                    collapse = Mathf.Max(collapse, 1f - dragN);
                     pilotTop = _canopy.position + dir * (SwCFlare * panelScale);
                     bridleVisible = pct < 1f;
                     sag = 0.12f * (1f - pct);
@@ -88,7 +88,7 @@ namespace Swing.UnityPort
                 _canopy.position = _x6CR;
                 _canopy.rotation = heading * Quaternion.Euler(-_x6CpR, 0f, -_x6RollR);
                 _canopy.localScale = Vector3.one * panelScale;
-                sag = 0.15f * flat;
+                sag = 0.15f * collapse;
             }
 
             // One side reads the left toggle as a negative value and the other the right as
@@ -96,7 +96,7 @@ namespace Swing.UnityPort
             float braked  = Mathf.Clamp01(Mathf.Max(_brakes, -_toggle));
             float braked2 = Mathf.Clamp01(Mathf.Max(_brakes,  _toggle));
             bool fab = Fabric6Draw();
-            if (!fab) Deform6(braked, braked2, _x6FoldR, _x6Side, flat, 0f);
+            if (!fab) Deform6(braked, braked2, _x6FoldR, _x6Side, collapse, 0f);
             EnsurePc6(bridleVisible);
             if (_x6PcT != null && bridleVisible)
             {
@@ -127,7 +127,7 @@ namespace Swing.UnityPort
                         // otherwise they land on the bent canopy skin or the cloth point. fi must
                         // advance for every line, whichever branch is taken, so cloth indices stay
                         // in step with the AttachS × AttachX order.
-                        Vector3 lower = attachMode == 1 ? _canopy.position : attachMode == 0 ? topSide : !fab ? _canopy.TransformPoint(Bend6(Lower6(side * s, x), braked, braked2, _x6FoldR, _x6Side, flat, 0f)) : FabricPoint6(fi, false, side);
+                        Vector3 lower = attachMode == 1 ? _canopy.position : attachMode == 0 ? topSide : !fab ? _canopy.TransformPoint(Bend6(Lower6(side * s, x), braked, braked2, _x6FoldR, _x6Side, collapse, 0f)) : FabricPoint6(fi, false, side);
                         fi++;
                         Line6(li++, topSide, lower, sag);
                     }
@@ -135,7 +135,7 @@ namespace Swing.UnityPort
                 Vector3 toggle = hand != null ? hand.position : wristSide + bodyUp * 0.5f;
                 // The brake line ends near the trailing edge of the outer cell (span 0.46, chord
                 // 0.97) and runs to the hand, so toggle input reads as a line pull.
-                Vector3 rLower = attachMode == 1 ? _canopy.position : attachMode == 0 ? toggle : !fab ? _canopy.TransformPoint(Bend6(Lower6(side * 0.46f, 0.97f), braked, braked2, _x6FoldR, _x6Side, flat, 0f)) : FabricPoint6(0, true, side);
+                Vector3 rLower = attachMode == 1 ? _canopy.position : attachMode == 0 ? toggle : !fab ? _canopy.TransformPoint(Bend6(Lower6(side * 0.46f, 0.97f), braked, braked2, _x6FoldR, _x6Side, collapse, 0f)) : FabricPoint6(0, true, side);
                 Line6(li++, rLower, toggle, sag);
             }
         }

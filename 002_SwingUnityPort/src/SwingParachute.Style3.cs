@@ -229,13 +229,13 @@ namespace Swing.UnityPort
             Style3Entries++;
             Vector3 n = hit.normal;
             Vector3 nh = new(n.x, 0f, n.z);
-            float into = sysV.magnitude;
+            float speed = sysV.magnitude;
             float vn = Mathf.Max(0f, -Vector3.Dot(sysV, n));                  // speed into the surface
             // Only motion into the surface is removed; the rest slides along it.
             Vector3 e = to - at; to = at + e - n * Mathf.Min(0f, Vector3.Dot(e, n)); // drop the part that goes into it
             // A collapsed canopy only slides; it does not fold, catch or drape again.
             if (_cr == Crash.Collapse) return;
-            if (_style >= 4) { Clip4(hit, side, at, ref to, sysV, vn, into); return; }
+            if (_style >= 4) { Clip4(hit, side, at, ref to, sysV, vn, speed); return; }
             if (n.y > 0.55f)                                                  // a roof or the ground
             {
                 // A roof drapes the canopy only when he is already more than 1 m below the hit and
@@ -254,7 +254,7 @@ namespace Swing.UnityPort
             Vector3 aw = nh.normalized;
             Vector3 aR = Quaternion.Euler(0f, _yaw, 0f) * Vector3.right;
             int mySide = side != 0 ? side : (Vector3.Dot(-aw, aR) >= 0f ? 1 : -1);
-            float loadK = vn / Mathf.Max(into, 0.5f);
+            float loadK = vn / Mathf.Max(speed, 0.5f);
             // A head-on centre hit taking more than 60% of its speed into the face, or any hit
             // faster than CollapseInto, collapses it; a glancing one folds a side, 0.15 plus 1/12
             // for each m/s.

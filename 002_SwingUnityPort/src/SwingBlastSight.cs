@@ -229,15 +229,15 @@ namespace Swing.UnityPort
                 || name.IndexOf("window", System.StringComparison.OrdinalIgnoreCase) >= 0) return true;
 
             Vector3 centre, right;
-            float hw, hh; Vector3 depth;
+            float hw, hh; Vector3 normal;
             var f = c.GetComponent<SwingFacadeWindows>();
-            if (f != null && f.TryRect(hit.point, hit.normal, out centre, out right, out hw, out hh, out depth)
+            if (f != null && f.TryRect(hit.point, hit.normal, out centre, out right, out hw, out hh, out normal)
                 && Inside(centre, right, hw, hh, hit.point)) return true;
             var tg = c.GetComponent<SwingShellTowerGlass>();
-            if (tg != null && tg.TryRect(hit.point, hit.normal, out centre, out right, out hw, out hh, out depth)
+            if (tg != null && tg.TryRect(hit.point, hit.normal, out centre, out right, out hw, out hh, out normal)
                 && Inside(centre, right, hw, hh, hit.point)) return true;
             var tw = c.GetComponent<SwingTaperWindows>();
-            if (tw != null && tw.TryRect(hit.point, out centre, out right, out hw, out hh, out depth)
+            if (tw != null && tw.TryRect(hit.point, out centre, out right, out hw, out hh, out normal)
                 && Inside(centre, right, hw, hh, hit.point)) return true;
             return false;
         }

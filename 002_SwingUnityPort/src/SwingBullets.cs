@@ -407,10 +407,10 @@ namespace Swing.UnityPort
                     // Animals.
                     if (!t.ghost)
                     {
-                        bool stopped;
+                        bool killed;
                         if (SwingAnimals.RoundAlong(stepFrom / U, t.p / U,
                             blocked ? hit0.point : t.p / U, blocked ? hit0.collider : null,
-                            dir, HoleOf(t), false, out var onAt, out stopped))
+                            dir, HoleOf(t), false, out var onAt, out killed))
                         {
                                 t.p = onAt * U; hit = true; break;
                         }
@@ -768,16 +768,16 @@ namespace Swing.UnityPort
             float hole = HoleOf(t);
 
             // A round that hits no seat is driverless damage: the car loses its driver.
-            if (car != null && SwingTrafficOccupants.Shoot(car, a, b, t.v, hole, out bool notSeat, out bool armoured))
+            if (car != null && SwingTrafficOccupants.Shoot(car, a, b, t.v, hole, out bool notSeat, out bool killed))
             {
                 if (notSeat && SwingTraffic.Instance != null) SwingTraffic.Instance.MakeDriverless(car);
                 return true;
             }
             if (!cruiserNear) return false;
             // Cruisers are tested before store responders; the first one hit takes the round.
-            if (SwingCopCars.ShootAboard(a, b, t.v, hole, out armoured, false, t.owner)) return true;
+            if (SwingCopCars.ShootAboard(a, b, t.v, hole, out killed, false, t.owner)) return true;
 
-            return SwingStoreResponders.ShootAboard(a, b, t.v, hole, out armoured, false);
+            return SwingStoreResponders.ShootAboard(a, b, t.v, hole, out killed, false);
         }
 
         /// <summary>

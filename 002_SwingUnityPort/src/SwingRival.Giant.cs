@@ -129,16 +129,16 @@ namespace Swing.UnityPort
             // No form fits here. In open zones he heads for room near by;
             // anywhere else he waits and does something that fits.
             SwingApexZones.Zone zAt = SwingApexZones.Of(Feet);
-            Vector3 cage;
+            Vector3 room;
             // Only in these zones does he go looking for open ground, and only within 40 m of him.
             if ((zAt == SwingApexZones.Zone.Street || zAt == SwingApexZones.Zone.Park
                 || zAt == SwingApexZones.Zone.Roof || zAt == SwingApexZones.Zone.Narrow)
-                && SwingApexGiant.RoomNear("CAT", Feet, 40f, out cage))
+                && SwingApexGiant.RoomNear("CAT", Feet, 40f, out room))
             {
-                _openAt = cage;
+                _openAt = room;
                 _form = "CAT";
                 Say("no room for a form here (" + (haveWhy ?? "none fits")
-                    + "): to open ground " + Mathf.RoundToInt(Flat(cage - Feet))
+                    + "): to open ground " + Mathf.RoundToInt(Flat(room - Feet))
                     + " m off");
                 Begin(Act.ToOpen);
                 return;

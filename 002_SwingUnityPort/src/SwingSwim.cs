@@ -706,13 +706,13 @@ namespace Swing.UnityPort
         public static bool RoundSpent(Vector3 origin, Vector3 at)
         {
             if (_it == null || at.y > 1.9289942f && at.y > SwingCentralPark.PondWaterY / U + 1f) return false;
-            float top; Vector3 below; float gap; bool dry;
+            float top; Vector3 below; float originTop; bool pond;
             // Only a shot that ends below the surface counts.
-            if (!WaterAt(at, out top, out dry) || at.y >= top) return false;
+            if (!WaterAt(at, out top, out pond) || at.y >= top) return false;
             below = origin;
             // If the shot started in the water, its start point stands. Otherwise the point where
             // its straight path crossed the surface is found by lerping on height.
-            if (!WaterAt(origin, out gap, out dry) || !(origin.y < gap))
+            if (!WaterAt(origin, out originTop, out pond) || !(origin.y < originTop))
             {
                 // A near-level path (fall ≤ 1e-4) takes the end as the entry, avoiding a divide by
                 // zero.

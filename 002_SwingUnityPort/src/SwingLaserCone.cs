@@ -199,14 +199,14 @@ namespace Swing.UnityPort {
             pr.Sort((x, y) => x.p.x != y.p.x ? x.p.x.CompareTo(y.p.x) : x.p.y.CompareTo(y.p.y));
             var h = new List<(Vector2, Vector3)>(pr.Count * 2);
             foreach (var q in pr) {
-                while (h.Count >= 2 && cvp(h[h.Count - 2], h[h.Count - 1], q) <= 0) h.RemoveAt(h.Count - 1);
+                while (h.Count >= 2 && Cross2(h[h.Count - 2], h[h.Count - 1], q) <= 0) h.RemoveAt(h.Count - 1);
                 h.Add(q);
             }
             // The upper chain may never pop below the finished lower chain.
             int baseK = h.Count + 1;
             for (int i = pr.Count - 2; i >= 0; i--) {
                 var q = pr[i];
-                while (h.Count >= baseK && cvp(h[h.Count - 2], h[h.Count - 1], q) <= 0) h.RemoveAt(h.Count - 1);
+                while (h.Count >= baseK && Cross2(h[h.Count - 2], h[h.Count - 1], q) <= 0) h.RemoveAt(h.Count - 1);
                 h.Add(q);
             }
             // The last point repeats the first one and is removed.
@@ -215,7 +215,7 @@ namespace Swing.UnityPort {
             foreach (var q in h) o.Add(q.Item2);
             return o;
         }
-        internal static float cvp((Vector2 p, Vector3 w) o, (Vector2 p, Vector3 w) a, (Vector2 p, Vector3 w) b) =>
+        internal static float Cross2((Vector2 p, Vector3 w) o, (Vector2 p, Vector3 w) a, (Vector2 p, Vector3 w) b) =>
             (a.p.x - o.p.x) * (b.p.y - o.p.y) - (a.p.y - o.p.y) * (b.p.x - o.p.x);
         // whether any corner or the centre of the box stands inside the cone, or the beam's axis hits the box
         static bool InCone(Vector3 e, Vector3 axis, float reach, Transform root, Bounds local) {
@@ -287,9 +287,9 @@ namespace Swing.UnityPort {
         /// </summary>
         static bool Plug(Transform root, Vector3 e, Vector3 c) {
             SwingAnatomy.Expose(root);
-            // Despite its name this is the world-to-root matrix, so the soup built from it sits in
-            // root space, the same space the local planes use.
-            Matrix4x4 L2W = root.worldToLocalMatrix;
+            // The world-to-root matrix, so the soup built from it sits in root space, the same
+            // space the local planes use.
+            Matrix4x4 W2L = root.worldToLocalMatrix;
             // each plane in the root's own space
             var loc = new List<Vector4>(_planes.Count);
             foreach (var pl in _planes) {
@@ -321,7 +321,7 @@ namespace Swing.UnityPort {
                 // actually cut.
                 if (gl != null && gl.Intact && !gl.lamp && !Screen(r)) { shattered.Add(gl); continue; }
                 var mesh = mf.sharedMesh;
-                Matrix4x4 src = L2W * r.transform.localToWorldMatrix;
+                Matrix4x4 src = W2L * r.transform.localToWorldMatrix;
                 var soup = Soup(mesh, src);
                 var tris = soup; var rest = new List<V>(soup.Count);
                 // The kept set shrinks one plane at a time and what each plane throws away goes to

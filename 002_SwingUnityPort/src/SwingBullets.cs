@@ -230,7 +230,6 @@ namespace Swing.UnityPort
                         if (all[i].faction == "cop") all[i].tgtCd = 0f;
                 }
             }
-            const float speed = BulletSpeed;
 
             // N[9] is the fallback muzzle when the gun prop is missing or hidden.
             Vector3 muzzle = o.N[9].pos;
@@ -269,7 +268,7 @@ namespace Swing.UnityPort
             t.alive = true; t.life = BulletLife; t.range = BulletRange;
             // The round starts 2.6 ahead of the muzzle so its first step does not start inside the
             // gunner.
-            t.p = muzzle + dir * 2.6f; t.v = dir * speed; t.travelled = 0f;
+            t.p = muzzle + dir * 2.6f; t.v = dir * BulletSpeed; t.travelled = 0f;
             t.owner = o; t.whizzed = false; t.carved = false; t.ghost = false;
             t.swept = t.p;
             Shown(t);

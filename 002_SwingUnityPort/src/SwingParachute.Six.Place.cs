@@ -230,8 +230,7 @@ namespace Swing.UnityPort
             _x6Shake = Mathf.MoveTowards(_x6Shake, 0f, dt * 1.5f);
             Vector3 constrained = LensClear(hip + Vector3.up * 1.2f, ref anchor, _camPos, dt);
             if (_x6Shake > 0.001f) constrained += Random.insideUnitSphere * _x6Shake * 0.2f;
-            Vector3 lookPoint   = anchor;
-            Vector3 chase       = lookPoint - constrained;
+            Vector3 chase       = anchor - constrained;
             Quaternion pose = (chase.sqrMagnitude > 1e-4f ? Quaternion.LookRotation(chase.normalized, Vector3.up) : cam.transform.rotation) * Quaternion.Euler(0f, 0f, -_x6RollR * 0.15f * span);
             float sp6   = _phase == Phase.Canopy ? Mathf.Sqrt(_x6U * _x6U + _x6W * _x6W) : _vel.magnitude;
             // Field of view widens by 0.6° per m/s above 9 m/s, up to +14°; for example 25 m/s

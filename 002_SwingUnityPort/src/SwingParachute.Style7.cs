@@ -614,9 +614,8 @@ namespace Swing.UnityPort
             if ((gnd >= n * 97 / 100 && l.fill < FabFs) || l.calm >= 1f)
             {
                 l.asleep = true;
-                int onn = anyOn;
                 Debug.Log("[SWING] parachute · style 7: the canopy lies still, " + l.age.ToString("0.0") +
-                          " s after (" + (onn * 100 / n) + "% of it on something); empty, its fastest node " +
+                          " s after (" + (anyOn * 100 / n) + "% of it on something); empty, its fastest node " +
                           l.peak.ToString("0.0") + " m/s at " + l.peakAt.ToString("0.0") + " s");
             }
         }

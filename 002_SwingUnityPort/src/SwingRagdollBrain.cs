@@ -753,13 +753,12 @@ namespace Swing.UnityPort
 
         private void Land(float hard)
         {
-            ActiveSpec sp = _aSpec;
             hard = Mathf.Max(0f, hard);
             ALanding = hard; ALandedAt = Time.time;
             _aImpactAt = _t;
             // Impact softening lasts impactFor*T, scaled between 0.7 and 1.2 by landing hardness.
             // Example: hard 1 gives a factor of 0.9.
-            _aImpactFor = sp.impactFor * _aT * Mathf.Clamp(0.7f + 0.2f * hard, 0.7f, 1.2f);
+            _aImpactFor = _aSpec.impactFor * _aT * Mathf.Clamp(0.7f + 0.2f * hard, 0.7f, 1.2f);
             _aLandUp = _aUp.y;
             _aPhase = ActivePhase.Landed; _aPt = 0f;
         }

@@ -273,7 +273,7 @@ namespace Swing.UnityPort
             if (!_lock) _lock = Object.FindAnyObjectByType<SwingLockOn>();
             if (!_gunner) _gunner = Object.FindAnyObjectByType<SwingGunner>();
             // Held AND aimed at someone: the mark swaps to its locked form, drawn over the target
-            _lockedNDC = (_lock && _lock.Held && _lock.HasTarget) ? (Vector2?)_lock.ScreenNDC() : null;
+            _lockedNDC = (_lock && _lock.Held && _lock.HasTarget) ? _lock.ScreenNDC() : null;
             FormationLesson();
             _live = false;
             if (_webs && _webs.aimCamera)

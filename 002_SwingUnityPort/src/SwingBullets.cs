@@ -288,10 +288,9 @@ namespace Swing.UnityPort
             for (int k = 0; k < _tracers.Count; k++)
                 if (!_tracers[k].alive) { t = _tracers[k]; break; }
             if (t == null) t = NewTracer();
-            // Same lifetime and speed as a gunner round (620 / 430 and BulletSpeed), written out
-            // as numbers.
-            t.alive = true; t.life = 1.4418604f; t.range = BulletRange;
-            t.p = from + dir * 2.6f; t.v = dir * 430f; t.travelled = 0f;
+            // Same lifetime and speed as a gunner round.
+            t.alive = true; t.life = BulletLife; t.range = BulletRange;
+            t.p = from + dir * 2.6f; t.v = dir * BulletSpeed; t.travelled = 0f;
             t.owner = o; t.whizzed = false; t.carved = false; t.ghost = true;
             t.swept = t.p;
             Shown(t);

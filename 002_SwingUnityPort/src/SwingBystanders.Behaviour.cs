@@ -349,7 +349,7 @@ namespace Swing.UnityPort
                 SwingCombatWeb.ClearTarget(c);
                 // Index 240 and above lies past the pooled, net-shared range; extras that are not
                 // posted are destroyed rather than respawned.
-                if (i >= 240 && !c.posted)
+                if (i >= Max && !c.posted)
                 {
                     DiscardSeated(c);
                     kept++;
@@ -487,7 +487,7 @@ namespace Swing.UnityPort
             Vector3 c = cam.transform.position;
             Vector3 p = sourcePos / U;
             float dist = Vector3.Distance(c, p);
-            if (dist > 220f)
+            if (dist > SightM)
             {
                 return true;
             }
@@ -782,7 +782,7 @@ namespace Swing.UnityPort
             }
             // Followers ask the host to hit pooled civs, ids 0 to 239, and hold ownership for 1.6
             // s.
-            if (SwingNet.Following && c.id >= 0 && c.id < 240)
+            if (SwingNet.Following && c.id >= 0 && c.id < Max)
             {
                 SwingNet.CivHitAsk(c.id, nx, nz, force, up, lethal, head, hurtJoint, floored);
                 c.netOwnT = 1.6f;

@@ -34,7 +34,7 @@ namespace Swing.UnityPort
         /// <summary>
         /// Capacity 240 matches the top of the activeCount range.
         /// </summary>
-        readonly System.Collections.Generic.List<Civ> _civs = new System.Collections.Generic.List<Civ>(240);
+        readonly System.Collections.Generic.List<Civ> _civs = new System.Collections.Generic.List<Civ>(Max);
         float _motorRadius = 2.9744f;
 
         static readonly System.Collections.Generic.List<Civ> _posts = new System.Collections.Generic.List<Civ>(4);

@@ -184,7 +184,7 @@ public sealed partial class SwingBystanders : MonoBehaviour {
         _fameSpeed = dt > 0.0001f ? (pl - _famePos).magnitude / U / dt : 0f;
         _famePos = pl;
         float ax = _alertX - pl.x, az = _alertZ - pl.z;
-        float alertReach = 45f * U;
+        float alertReach = TroubleWithin * U;
         // An alert within 45 m of him, or his gun out, counts as trouble and clears all renown
         // reactions.
         _fameTrouble = _alertT > 0f && ax * ax + az * az < alertReach * alertReach;

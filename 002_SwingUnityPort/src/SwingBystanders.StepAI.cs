@@ -596,7 +596,7 @@ namespace Swing.UnityPort
             float adx = c.pos.x - _eye.x, adz = c.pos.z - _eye.z;
             // Within 300 units of the eye a body poses every frame, and beyond that it poses one
             // frame in three, staggered by id.
-            return adx * adx + adz * adz < 300f * 300f;
+            return adx * adx + adz * adz < PoseNearRange * PoseNearRange;
         }
 
         /// <summary>Pose a civilian into the presentation transform.</summary>

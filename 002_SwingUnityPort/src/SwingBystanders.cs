@@ -97,14 +97,14 @@ namespace Swing.UnityPort
         const int LineNoNo = 3;
 
         /// <summary>How many of the 240 walk the streets.</summary>
-        public static int ActiveCount => Instance ? Mathf.Clamp(Instance.activeCount, 0, 240) : 48;
+        public static int ActiveCount => Instance ? Mathf.Clamp(Instance.activeCount, 0, Max) : 48;
 
         /// <summary>Runtime count, no rebuild. Saved to PlayerPrefs when asked.</summary>
         public static void SetCount(int n, bool save = true)
         {
             // The count is held to 0..240, matching Max; the same clamped value is both applied
             // and saved.
-            int c = Mathf.Clamp(n, 0, 240);
+            int c = Mathf.Clamp(n, 0, Max);
             if (Instance) Instance.activeCount = c;
             if (save) { PlayerPrefs.SetInt(CountPref, c); PlayerPrefs.Save(); }
         }

@@ -91,10 +91,10 @@ namespace Swing.UnityPort
             public bool cut;
             public bool sliced;
             public readonly List<Transform> stack = new List<Transform>(12);
-            public readonly List<Vector4> wounds = new List<Vector4>(24);
-            public readonly List<float> born = new List<float>(24);
+            public readonly List<Vector4> wounds = new List<Vector4>(MaxWounds);
+            public readonly List<float> born = new List<float>(MaxWounds);
             public int roundFrame = -1;
-            public readonly List<float> seeds = new List<float>(24);
+            public readonly List<float> seeds = new List<float>(MaxWounds);
             public int chain = -1;
             public int link = -1;
         }

@@ -2620,7 +2620,7 @@ namespace Swing.UnityPort
         /// aim 0.9 at half range gives 2.34 + 0.5; for the rival, 1.2 × (0.08 / 0.12) = 0.8 more,
         /// giving 3.64. Anything nearer than 1.5 units is skipped.
         /// </summary>
-        private static void Consider(Vector3? cc, Vector3 look, Vector3 p, ref float bestScore, Action take, float range = 304f, float minAim = 0.15f, float first = 0f)
+        private static void Consider(Vector3? cc, Vector3 look, Vector3 p, ref float bestScore, Action take, float range = LockRange, float minAim = 0.15f, float first = 0f)
         {
             if (!cc.HasValue) return;
             Vector3 c = cc.Value;

@@ -9,7 +9,7 @@ namespace Swing.UnityPort
         public const float MaxHealth = 100f;
         public const float U = 6.76f;
         public const float RagNodeSpeedMax = 300f;
-        public readonly Node[] N = new Node[16];
+        public readonly Node[] N = new Node[NodeCount];
         public Bone[] C;
         public static readonly int[] JMap = { 0, 1, 3, 4, 6, 8, 5, 7, 9, 10, 12, 14, 11, 13, 15 };
         /// <summary>
@@ -24,7 +24,7 @@ namespace Swing.UnityPort
         public float health = MaxHealth, maxHealth = MaxHealth, corpseFade = 1f, recoverDur = 1.08f;
         public Quaternion bodyQ = Quaternion.identity;
         public Vector3 forward = new Vector3(0, 0, -1);
-        public readonly Vector3[] recoverFrom = new Vector3[16];
+        public readonly Vector3[] recoverFrom = new Vector3[NodeCount];
         public string tac = "";
         public float lastHealth = -1f;
         public int mag = -1, armySlot = -1;

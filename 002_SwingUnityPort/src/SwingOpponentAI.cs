@@ -671,7 +671,7 @@ namespace Swing.UnityPort
                         {
                             bool atP = atPlayer;
                             // At most two opponents swing at the player at once.
-                            if (atP && PlayerMeleeAttackers(opps) >= 2)
+                            if (atP && PlayerMeleeAttackers(opps) >= MeleeTokens)
                                 o.attackCool = 0.16f + UnityEngine.Random.value * 0.26f;
                             else
                             {

@@ -278,7 +278,7 @@ namespace Swing.UnityPort
         private static readonly Collider[] _near = new Collider[24];
         private static readonly Vector3[] _gridN = new Vector3[225];
         private static readonly Vector3[] _tapeGrid = new Vector3[225];
-        private static readonly float[] _tapePress = new float[25];
+        private static readonly float[] _tapePress = new float[ClothNS];
 
         private sealed class Bones7
         {

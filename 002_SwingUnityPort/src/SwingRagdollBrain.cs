@@ -156,7 +156,7 @@ namespace Swing.UnityPort
         public sealed class ActiveSpec
         {
             public string name = "";
-            public readonly float[] s = new float[13], z = new float[13], amax = new float[13], bend = new float[13];
+            public readonly float[] s = new float[RoleN], z = new float[RoleN], amax = new float[RoleN], bend = new float[RoleN];
             public float massRatio = 10f, stiff = 25f;
             public float airK = 0.85f, standK = 1.05f;
             public float rightAir = 5f, rightGround = 2.5f, rightTau = 0.45f, rightMax = 2.6f, yawDamp = 0.35f;
@@ -270,9 +270,9 @@ namespace Swing.UnityPort
         {
             int n = p.Count;
             float[] m = new float[n];
-            if (spec.mass != null && spec.mass.Length >= 7)
+            if (spec.mass != null && spec.mass.Length >= MassN)
             {
-                float[] sum = new float[7];
+                float[] sum = new float[MassN];
                 // Shares are floored at 1e-4 so a zero share still gets some mass, and no group
                 // sum divides by zero.
                 for (int i = 0; i < n; i++) sum[GroupOf(p, i)] += Mathf.Max(1e-4f, p.Share[i]);

@@ -109,7 +109,7 @@ namespace Swing.UnityPort
             var lead = Vector3.zero;
             int alive = 0;
             bool hasLead = SwingStoryApex.Running && SwingApexBeasts.FormationLeadAtTower(out lead, out alive);
-            bool near = hasLead && (lead - transform.position).sqrMagnitude <= 40f * 40f;
+            bool near = hasLead && (lead - transform.position).sqrMagnitude <= LessonReach * LessonReach;
             // A film, a knockdown or the ride's end cuts the lesson short.
             bool stops = SwingCutscene.Playing || SwingHud.Now == SwingHud.Owner.Film ||
                          SwingPlayerDamage.Dead || !SwingStoryApex.Running;
@@ -259,7 +259,7 @@ namespace Swing.UnityPort
         /// Textures are built only once. Repeated enables reuse them, and only OnDestroy frees
         /// them.
         /// </summary>
-        void OnEnable() { if (!_tex) _tex = Build(48f, Red, 1.5f, 0.9f, 3f, 0.55f); if (!_texLocked) _texLocked = Build(CANVAS_LOCKED_PX, Gold, 2f, 0.95f, 4.5f, 0.9f); if (!_texMark) _texMark = BuildMark(); }
+        void OnEnable() { if (!_tex) _tex = Build(CANVAS_PX, Red, 1.5f, 0.9f, 3f, 0.55f); if (!_texLocked) _texLocked = Build(CANVAS_LOCKED_PX, Gold, 2f, 0.95f, 4.5f, 0.9f); if (!_texMark) _texMark = BuildMark(); }
         void OnDestroy()
         {
             if (_tex) Destroy(_tex);
@@ -537,7 +537,7 @@ namespace Swing.UnityPort
             const int n = TEX;
             // Maps units of the 26-unit element onto texture pixels. For example, with canvas 48,
             // k = 192/48 = 4 and u = 4 × 32/26 ≈ 4.92 px per unit.
-            float k = n / canvasPx, u = k * (32f / 26f); // canvas → this asset's element space
+            float k = n / canvasPx, u = k * (ELEM_PX / VIEWBOX); // canvas → this asset's element space
             float cut = 1.1f * u; // the strokes' half-width
             float onR = 11f * u, rOut = 1.4f * u, rIn = 1f * u; // ring r=11, centre dot r=1.4
             float r0 = 6f * u, r1 = 13f * u; // arms from r 7 to 12

@@ -720,7 +720,7 @@ namespace Swing.UnityPort
                 below = fall > 1e-4f ? Vector3.Lerp(origin, at, Mathf.Clamp01((origin.y - top) / fall)) : at;
             }
             // A shot that travelled under 1.8 underwater makes no burst and is not counted.
-            if ((at - below).sqrMagnitude < 1.8f * 1.8f) return false;
+            if ((at - below).sqrMagnitude < RoundWetReach * RoundWetReach) return false;
             _it.Bubbles(at, 14, 0.6f, 2f);
             RoundsSpent++;
             return true;

@@ -204,8 +204,7 @@ namespace Swing.UnityPort
 			// The fixed seed makes each flake index produce the same shape every time.
 			System.Random rnd = new System.Random(seed * 7919 + 3);
 			// R is called in a fixed order, so reordering the calls changes the shapes.
-			// 0.017453292 converts degrees to radians.
-			float bend = R(25f, 70f) * 0.017453292f;
+			float bend = R(25f, 70f) * Mathf.Deg2Rad;
 			float R(float min, float max)
 			{
 				return min + (float)rnd.NextDouble() * (max - min);
@@ -225,7 +224,7 @@ namespace Swing.UnityPort
 			{
 				// Each corner is jittered by up to 0.3 of a step around the circle, and the radii
 				// form a rough ellipse, wider in x.
-				float angle = ((float)i + R(-0.3f, 0.3f)) / (float)sides * 3.1415927f * 2f;
+				float angle = ((float)i + R(-0.3f, 0.3f)) / (float)sides * Mathf.PI * 2f;
 				outline.Add(new Vector2(Mathf.Cos(angle) * R(0.3f, 0.55f), Mathf.Sin(angle) * R(0.2f, 0.45f)));
 			}
 			for (int j = 0; j < 2; j++)

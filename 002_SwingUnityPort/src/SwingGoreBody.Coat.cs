@@ -162,7 +162,7 @@ namespace Swing.UnityPort {
             for (int k = 0; k < K; k++) {
                 int par = plan.Parent[k];
                 float len = par >= 0 ? Vector3.Distance(n[par], n[k]) : r[k] * LightCap;
-                mass += 3.14159265f * r[k] * r[k] * Mathf.Max(len, r[k]);
+                mass += Mathf.PI * r[k] * r[k] * Mathf.Max(len, r[k]);
             }
             // The cylinder volume of all parts may not exceed 1.25 times the body's volume at
             // water density, taken as kg / 1000 m³. For example, 20 kg allows 0.025. Radii scale

@@ -345,20 +345,20 @@ namespace Swing.UnityPort
             {
                 float gmin = float.MaxValue;
                 for (int i = 0; i < 4; i++)
-                    gmin = Mathf.Min(gmin, Ground(new Vector3((site.x + Mathf.Cos(i * 3.1415927f * 0.5f) * 35f), 2000f, site.z + Mathf.Sin(i * 3.1415927f * 0.5f) * 35f)));
+                    gmin = Mathf.Min(gmin, Ground(new Vector3((site.x + Mathf.Cos(i * Mathf.PI * 0.5f) * 35f), 2000f, site.z + Mathf.Sin(i * Mathf.PI * 0.5f) * 35f)));
                 bool gprop = true;
                 if (ghill - gmin > 12f)
                 {
                     for (int i = 0; i < 4 && gprop; i++)
-                        gprop = Mathf.Abs(Ground(new Vector3(site.x + Mathf.Cos(i * 3.1415927f * 0.5f + 0.4f) * 8f, 2000f,
-                                     site.z + Mathf.Sin(i * 3.1415927f * 0.5f + 0.4f) * 8f)) - ghill) < SixAvoidT;
+                        gprop = Mathf.Abs(Ground(new Vector3(site.x + Mathf.Cos(i * Mathf.PI * 0.5f + 0.4f) * 8f, 2000f,
+                                     site.z + Mathf.Sin(i * Mathf.PI * 0.5f + 0.4f) * 8f)) - ghill) < SixAvoidT;
                     if (gprop) t.str = 1f;
                 }
                 else
                 {
                     for (int i = 0; i < 8 && gprop; i++)
-                        gprop = Mathf.Abs(Ground(new Vector3(site.x + Mathf.Cos(i * 3.1415927f * FpTilt) * 28f, 2000f,
-                                     site.z + Mathf.Sin(i * 3.1415927f * FpTilt) * 28f)) - ghill) < 2.5f;
+                        gprop = Mathf.Abs(Ground(new Vector3(site.x + Mathf.Cos(i * Mathf.PI * FpTilt) * 28f, 2000f,
+                                     site.z + Mathf.Sin(i * Mathf.PI * FpTilt) * 28f)) - ghill) < 2.5f;
                     if (gprop) t.str = 0.85f;
                 }
             }

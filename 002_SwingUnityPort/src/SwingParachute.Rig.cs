@@ -365,7 +365,7 @@ namespace Swing.UnityPort
                 // angle is fold times ThermalCell, converted to radians.
                 if ((float)side * p.x > (float)side * hinge)
                 {
-                    float roll = fold * ThermalCell * 0.017453292f;
+                    float roll = fold * ThermalCell * Mathf.Deg2Rad;
                     float c = Mathf.Cos(roll);
                     float s = Mathf.Sin(roll);
                     float dx = p.x - hinge;
@@ -718,7 +718,7 @@ namespace Swing.UnityPort
                     t.kind = 2;
                     t.p = _canopy.position;
                     t.crump = _crColl;
-                    t.vel = new Vector3(_swU * Mathf.Sin(_yaw * 0.017453292f), _swW, _swU * Mathf.Cos(_yaw * 0.017453292f)) * 0.3f;
+                    t.vel = new Vector3(_swU * Mathf.Sin(_yaw * Mathf.Deg2Rad), _swW, _swU * Mathf.Cos(_yaw * Mathf.Deg2Rad)) * 0.3f;
                     t.lastB = _s3H;
                     t.life = 30f;
                     Debug.Log("[SWING] parachute · style 4: wrecked on a face — the canopy comes down with him on its lines");
@@ -727,7 +727,7 @@ namespace Swing.UnityPort
                 {
                     t.kind = 1;
                     t.p = _canopy.position;
-                    t.vel = new Vector3(_swU * Mathf.Sin(_yaw * 0.017453292f), _swW, _swU * Mathf.Cos(_yaw * 0.017453292f));
+                    t.vel = new Vector3(_swU * Mathf.Sin(_yaw * Mathf.Deg2Rad), _swW, _swU * Mathf.Cos(_yaw * Mathf.Deg2Rad));
                     t.wallP = _wreck3P;
                     t.wallN = _wreck3N;
                     t.crump = _crColl;

@@ -289,7 +289,7 @@ namespace Swing.UnityPort
         }
 
         // ---------------------------------------------------------------------
-        // The parachute's own mesh — clone of the canopy, deformable (v2.18)
+        // The parachute's own mesh — clone of the canopy, deformable
         // ---------------------------------------------------------------------
         private void Ensure3()
         {
@@ -397,7 +397,7 @@ namespace Swing.UnityPort
         }
 
         // ---------------------------------------------------------------------
-        // Live: the whole rig, with a body (v4.1)
+        // Live: the whole rig, with a body
         // ---------------------------------------------------------------------
         private void Start4()
         {
@@ -534,7 +534,7 @@ namespace Swing.UnityPort
         }
 
         // ---------------------------------------------------------------------
-        // Turning at an edge, and off it (v3.13)
+        // Turning at an edge, and off it
         // ---------------------------------------------------------------------
         private void OffEdge4(Vector3 edge, Vector3 edgeOut, float into)
         {
@@ -549,7 +549,7 @@ namespace Swing.UnityPort
 
         // ---------------------------------------------------------------------
         // The shrouds, as they really are: along the canopy, curving as the wind
-        // bows it (v3.13)
+        // bows it
         // ---------------------------------------------------------------------
         private void With4(Left3 l, float dt, Transform s1, Transform s2)
         {

@@ -973,9 +973,6 @@ namespace Swing.UnityPort
 
         /// <summary>Is he flying fast enough to lay the trail?
         ///
-        /// USER-REQUESTED, 2026-09-06: "the white marker trail doesn't kick in whilst he is flying — only
-        /// when he is in a slide or movement. It is expected that he leaves this whilst flying."
-        ///
         /// The same speed floor as MovingFast, but on the real flight state. Speed is deliberately NOT a
         /// cap: his dive is uncapped.</summary>
         bool FlyingFast

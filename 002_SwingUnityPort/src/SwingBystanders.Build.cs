@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Swing.UnityPort
 {
     /// <summary>
-    /// The crowd's missing pieces: setting up the pool, building a body, the wardrobe and its
+    /// The crowd: setting up the pool, building a body, the wardrobe and its
     /// shared materials, frontage routes, cars and props in the walkers' way, ducking and
     /// watching, and the walkers a car lane has to stop for.
     /// </summary>

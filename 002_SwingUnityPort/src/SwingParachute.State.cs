@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace Swing.UnityPort
 {
-    // Members of SwingParachute that no other piece declares: its tuning constants, its per-flight
-    // state, and the static face the rest of the game uses to hand the player to the chute.
+    // SwingParachute's tuning constants, its per-flight state, and the static face the rest of the
+    // game uses to hand the player to the chute.
     public sealed partial class SwingParachute : MonoBehaviour
     {
         // Tuning constants. None of their values can be read off the code; each is chosen to fit

@@ -4,9 +4,9 @@ using UnityEngine;
 namespace Swing.UnityPort
 {
     /// <summary>
-    /// Members the other pieces of the motor read and no piece declared: free-run state and its
-    /// flow, the vault arc and its read-outs, roll, hang (rope and wire), seating, fall and
-    /// safe-spot bookkeeping, and the wall-run views the camera and telemetry read.
+    /// The motor's free-run state and its flow, the vault arc and its read-outs, roll, hang (rope
+    /// and wire), seating, fall and safe-spot bookkeeping, and the wall-run views the camera and
+    /// telemetry read.
     /// </summary>
     public sealed partial class SwingPlayerMotor : MonoBehaviour
     {

@@ -1,4 +1,5 @@
-// Missing members of SwingRival, written from their callers.
+// SwingRival's giant forms in the street: the cat he adopts, the wolf's hunt, and their ways
+// along the street.
 using System;
 using UnityEngine;
 

@@ -1400,14 +1400,14 @@ public static class SwingArmyTrucks {
                     if (spot.gameObject.activeSelf == gone)
                         spot.gameObject.SetActive(!gone);
                 } else {
-                    float distance = (spot.transform.position - eye).sqrMagnitude;
+                    float distSq = (spot.transform.position - eye).sqrMagnitude;
                     int at = _lamps.Count;
                     // This is an insertion sort by distance, so the nearest lamps come first and
                     // are the ones lit up to the cap.
-                    while (at > 0 && _lampD[at - 1] > distance)
+                    while (at > 0 && _lampD[at - 1] > distSq)
                         at--;
                     _lamps.Insert(at, spot);
-                    _lampD.Insert(at, distance);
+                    _lampD.Insert(at, distSq);
                 }
             }
         }

@@ -186,11 +186,11 @@ namespace Swing.UnityPort
             PanelFetch(); PanelLayout();
             int n = _pNames.Count;
 
-            bool moved = Nav(kb, gp, out int dx, out int dy, out _);
-            // Up and down wrap through the panels (Nav gives the vertical step first, here dx);
+            bool moved = Nav(kb, gp, out int dy, out int dx, out _);
+            // Up and down wrap through the panels (Nav gives the vertical step first);
             // adding n keeps the modulo positive when moving up from 0.
-            if (moved && dx != 0 && n > 0) { _pCtx = (_pCtx + dx + n) % n; _pPage = 0; }
-            if (moved && dy != 0) _pPage += dy;
+            if (moved && dy != 0 && n > 0) { _pCtx = (_pCtx + dy + n) % n; _pPage = 0; }
+            if (moved && dx != 0) _pPage += dx;
             if (gp != null)
             {
                 if (gp.leftShoulder.wasPressedThisFrame) _pPage--;

@@ -55,16 +55,16 @@ namespace Swing.UnityPort
             // on the new category's rows.
             if (tab != 0) { StepCat(tab); return; }
 
-            int ax, ay;
+            int dy, dx;
             float sp;
-            bool move = Nav(kb, gp, out ax, out ay, out sp);
+            bool move = Nav(kb, gp, out dy, out dx, out sp);
 
             if (!_rInRows)
             {
                 // On the categories: one axis walks them, the other (or
                 // Confirm) steps into the open one
-                if (move && ax != 0) MoveCat(ax);
-                if (Confirm(kb, gp) || (move && ay > 0))
+                if (move && dy != 0) MoveCat(dy);
+                if (Confirm(kb, gp) || (move && dx > 0))
                 {
                     if (_rOnDoor) { SetDoor(true); return; }
                     if (rows != null && rows.Count > 0) { _rInRows = true; _sel = 0; _rFollowed = -1; }
@@ -76,7 +76,7 @@ namespace Swing.UnityPort
                 // The selection is clamped again because the row list can shrink between frames.
                 _sel = Mathf.Clamp(_sel, 0, rows.Count - 1);
                 int was = _sel;
-                if (move && ax != 0) _sel = Mathf.Clamp(_sel + ax, 0, rows.Count - 1);
+                if (move && dy != 0) _sel = Mathf.Clamp(_sel + dy, 0, rows.Count - 1);
                 if (was != _sel)
                 {
                     _rFollowed = -1;
@@ -84,9 +84,9 @@ namespace Swing.UnityPort
                 }
 
                 SwingSettingsMenu.Row row = rows[_sel];
-                // The vertical axis changes the value and the horizontal axis moves between rows.
+                // The horizontal axis changes the value and the vertical axis moves between rows.
                 // A row that cannot change right now ignores the nudge.
-                if (move && ay != 0 && !Stuck(row)) Nudge(row, ay, sp);
+                if (move && dx != 0 && !Stuck(row)) Nudge(row, dx, sp);
                 if (Confirm(kb, gp)) RealActivate(row);
             }
 

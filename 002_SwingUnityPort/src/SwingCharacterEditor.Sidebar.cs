@@ -129,16 +129,16 @@ namespace Swing.UnityPort
 
             bool outfitCue = wantsUniform && !wears;   // first mission: dress up before anything else matters
             y = StepHead(x, y, width, "2", "OUTFIT", outfitCue ? "your job" : "");
-            Rect biz = new Rect(x, y, width, 44);
-            if (Button(biz, "CHOOSE AN OUTFIT", outfitCue))
+            Rect outfitButton = new Rect(x, y, width, 44);
+            if (Button(outfitButton, "CHOOSE AN OUTFIT", outfitCue))
             {
                 SelectRegion(0); OpenAppearanceLibrary(2);
             }
             if (outfitCue)
             {
-                Frame(new Rect(biz.x - 3, biz.y - 3, biz.width + 6, biz.height + 6), Accent, 2f);
+                Frame(new Rect(outfitButton.x - 3, outfitButton.y - 3, outfitButton.width + 6, outfitButton.height + 6), Accent, 2f);
                 GUIStyle hint = Style(FocusSaturation, Ink, FontStyle.Bold, true, TextAnchor.UpperLeft, true);
-                GUI.Label(new Rect(x, biz.yMax + 8, width, 36),
+                GUI.Label(new Rect(x, outfitButton.yMax + 8, width, 36),
                     "PUT ON YOUR <color=#" + ColorUtility.ToHtmlStringRGB(OutfitLettering(44)) + ">DELIVERY DRIVER OUTFIT</color>", hint);
                 // The hint label below the button needs extra room.
                 y += 40f;

@@ -120,7 +120,7 @@ namespace Swing.UnityPort
         /// <summary>
         /// True when a key's time lies outside the current window [_t0, _t1].
         /// </summary>
-        private bool cbx(CamKey k) => k.t < _t0 || k.t > _t1;
+        private bool OutsideWindow(CamKey k) => k.t < _t0 || k.t > _t1;
 
         private static readonly Color Panel = new Color(0.03f, 0.035f, 0.045f, 0.94f);
         private static readonly Color Dark = new Color(0.05f, 0.06f, 0.08f);

@@ -517,7 +517,7 @@ namespace Swing.UnityPort
             // Aircraft, helicopter and submarine send the craft's own position as the pose origin,
             // since the player body rides inside it; every other case sends the player's position.
             // Positions are scaled by U before rounding, so 1 world unit goes out as 6.76.
-            var jime = (craftPose ? boatT.position : fellow.position) * U;
+            var position = (craftPose ? boatT.position : fellow.position) * U;
             // Cars and trucks take the driver's velocity, a flown aircraft its own, and everything
             // else the rigidbody's; a kinematic body reports zero so a peer never extrapolates
             // from a stale value.
@@ -528,7 +528,7 @@ namespace Swing.UnityPort
             sb.Append("{\"t\":\"s\",\"ts\":"); Int(sb, ClockMs());
             // Positions travel as fixed point at the given scale: with a factor of 100, 12.345
             // goes out as 1234.5 rounded.
-            Arr(sb, "p", jime, 100f);
+            Arr(sb, "p", position, 100f);
             Arr(sb, "v", velocity, 10f);
             Arr(sb, "q", fellow.rotation);
             var pelvis = _rig.BoneRoot;

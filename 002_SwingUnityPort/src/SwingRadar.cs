@@ -1352,15 +1352,15 @@ namespace Swing.UnityPort
             }
             else return;
 
-            var urn = SwingUI.K;
-            var bw = Mathf.Round(138f * urn);
-            var bh = Mathf.Round(78f * urn);
-            var gap = Mathf.Round(12f * urn);
+            var k = SwingUI.K;
+            var bw = Mathf.Round(138f * k);
+            var bh = Mathf.Round(78f * k);
+            var gap = Mathf.Round(12f * k);
             var plaque = new Rect(dial.xMax + gap, dial.yMax - bh, bw, bh);
 
             var radius = SwingBox.Edge(false);
             var rule = SwingBox.RuleW(false);
-            var hug = Mathf.Round(14f * urn);
+            var hug = Mathf.Round(14f * k);
             SwingInk.Fill(plaque, SwingUI.Black);
             SwingBox.Rule(new Rect(plaque.x + radius, plaque.y + radius, plaque.width - 2f * radius, plaque.height - 2f * radius),
                           SwingUI.White, rule);
@@ -1373,15 +1373,15 @@ namespace Swing.UnityPort
                 _mphShown = mph;
                 _mphText = mph.ToString();
             }
-            SwingUI.Text(new Rect(plaque.x + hug, plaque.y + Mathf.Round(4f * urn), bw * 0.6f, bh * 0.68f),
+            SwingUI.Text(new Rect(plaque.x + hug, plaque.y + Mathf.Round(4f * k), bw * 0.6f, bh * 0.68f),
                          _mphText, 44f, SwingUI.White, TextAnchor.MiddleLeft, true);
-            SwingUI.Text(new Rect(plaque.x + bw * 0.56f, plaque.y + Mathf.Round(10f * urn), bw * 0.44f - hug, bh * 0.28f),
+            SwingUI.Text(new Rect(plaque.x + bw * 0.56f, plaque.y + Mathf.Round(10f * k), bw * 0.44f - hug, bh * 0.28f),
                          "MPH", 16f, SwingUI.Dim, TextAnchor.MiddleRight, true);
             if (gear != null)
                 SwingUI.Text(new Rect(plaque.x + bw * 0.56f, plaque.y + bh * 0.36f, bw * 0.44f - hug, bh * 0.30f),
                              gear, 18f, SwingUI.White, TextAnchor.MiddleRight, true);
 
-            var thick = Mathf.Max(2f, Mathf.Round(4f * urn));
+            var thick = Mathf.Max(2f, Mathf.Round(4f * k));
             float tx = plaque.x + hug, barW = bw - 2f * hug, by = plaque.yMax - hug - thick;
             SwingInk.Fill(new Rect(tx, by, barW, thick), new Color(1f, 1f, 1f, 0.18f));
             var lx = Mathf.Clamp01(o / t);

@@ -22,7 +22,7 @@ namespace Swing.UnityPort
             for (int i = 0; i < texes.Length; i++)
             {
                 int W = b.ReadInt32(), H = b.ReadInt32();
-                bool mip = b.ReadBoolean();
+                bool linear = b.ReadBoolean();
                 var wrap = (TextureWrapMode)b.ReadByte(); var filt = (FilterMode)b.ReadByte();
                 // Width times height is taken as a long so the product can't wrap. A negative side
                 // passes -1, which Fits rejects.
@@ -35,7 +35,7 @@ namespace Swing.UnityPort
                 if (own != null) { texes[i] = own; continue; }
                 // A side of zero is raised to 1, since a zero-sized texture can't be made. The
                 // pixels then only go in when their count matches the final size.
-                var tx = new Texture2D(Mathf.Max(1, W), Mathf.Max(1, H), TextureFormat.RGBA32, true, mip) { name = "tape texture" };
+                var tx = new Texture2D(Mathf.Max(1, W), Mathf.Max(1, H), TextureFormat.RGBA32, true, linear) { name = "tape texture" };
                 tx.wrapMode = wrap; tx.filterMode = filt;
                 tx.hideFlags = HideFlags.DontSave;
                 if (pix.Length == tx.width * tx.height) tx.SetPixels32(pix);
@@ -254,8 +254,8 @@ namespace Swing.UnityPort
             if (v >= 3) ReadSounds(b);
             // Versions before 4 end here, with no boxes.
             if (v < 4) return;
-            int smore = b.ReadInt32();
-            for (int i = 0; i < smore; i++)
+            int boxCount = b.ReadInt32();
+            for (int i = 0; i < boxCount; i++)
             {
                 int kind = b.ReadInt32(), len = Count(b, 1);
                 // Each box carries its own length and is read from its own stream. The outer

@@ -149,7 +149,7 @@ public sealed partial class SwingReplay : MonoBehaviour
   sealed class WLogs
   {
     // Each is a capture-time snapshot plus a live log (absent in v<=26 replays).
-    public readonly List<(int mi, int mesh, float[] ts, int[] shown)> meshes = new();
+    public readonly List<(int ti, int mesh, float[] ts, int[] shown)> meshes = new();
     public readonly List<(int ti, int[] mats, float[] ts, int[][] shown)> mats = new();
     public readonly List<(int ti, List<WProp> start, float[] ts, List<WProp>[] props)> blocks = new();
     public readonly List<(int ti, string block, float prop, float[] ts, float[] vs)> floats = new();

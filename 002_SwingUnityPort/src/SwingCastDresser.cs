@@ -343,7 +343,7 @@ namespace Swing.UnityPort
                     if (!steps.MoveNext()) return 1;
                     // The Waiting marker gives up the rest of this frame for this look without
                     // using the budget.
-                    if (steps.Current == (object)SwingCharacterSkin.Waiting) return 0;
+                    if (steps.Current == SwingCharacterSkin.Waiting) return 0;
                 }
                 return 0;
             }

@@ -9,7 +9,7 @@ namespace Swing.UnityPort
             // SwingFx's whole set: every effect's amounts, the particle budget,
             // and the old effects beside the new.
             G("fx", "version", new[] { "1", "2", "3" },
-                () => (int)SwingFx.Version, v => SwingFx.Version = (SwingFx.Look)v);
+                () => SwingFx.Version, v => SwingFx.Version = (SwingFx.Look)v);
             // Each Def and Move call comes straight after the row it belongs to. Keep them beside
             // it if the rows are reordered.
             Def(0);

@@ -316,8 +316,7 @@ namespace Swing.UnityPort
         {
             if (!GetComponent<SwingPostFX>()) gameObject.AddComponent<SwingPostFX>();
             _cam = GetComponent<Camera>();
-            var initialTrackEulerDegrees = transform.eulerAngles;
-            _yaw = initialTrackEulerDegrees.y;
+            _yaw = transform.eulerAngles.y;
             _pitch = idlePitch;
             _camYaw = _yaw;
             _camPitch = _pitch;
@@ -404,11 +403,10 @@ namespace Swing.UnityPort
                 {
                     // Rotate the input by the camera's roll so screen axes map
                     // back onto the WORLD-space _yaw/_pitch.
-                    bool invertRoll = invertRollCompensation;
                     // _roll is in radians and _wallRoll is in degrees, so only the wall roll is
                     // converted. In wall space the wall roll is left out, because that camera
                     // builds its own roll from the wall axes.
-                    float comp = (_roll + (onWall ? 0f : _wallRoll * Mathf.Deg2Rad)) * (invertRoll ? -1f : 1f);
+                    float comp = (_roll + (onWall ? 0f : _wallRoll * Mathf.Deg2Rad)) * (invertRollCompensation ? -1f : 1f);
                     float cosAng = Mathf.Cos(comp);
                     float sinAng = Mathf.Sin(comp);
                     frameLook = new Vector2(frameLook.x * cosAng - frameLook.y * sinAng,
@@ -1113,8 +1111,7 @@ namespace Swing.UnityPort
             // the motor's ground-to-face turn.
             if (!wallCameraInWallSpace && _wallFrame > 0.0005f && motor != null)
             {
-                Quaternion groundRot = motor.WallGroundRot;
-                Quaternion toFace = motor.WallFaceRot * Quaternion.Inverse(groundRot);
+                Quaternion toFace = motor.WallFaceRot * Quaternion.Inverse(motor.WallGroundRot);
                 Quaternion want = Quaternion.Slerp(Quaternion.identity, toFace, _wallFrame);
                 _wallChase = Quaternion.Slerp(_wallChase, want, 1f - Mathf.Exp(-wallChaseRate * dt));
                 Quaternion chase = _wallChase;

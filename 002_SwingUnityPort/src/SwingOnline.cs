@@ -362,10 +362,9 @@ namespace Swing.UnityPort
         private static bool Showing(out string board, out string title, out bool time)
         {
             board = null; title = null; time = true;
-            var m = SwingHomeScreen.Chosen;
             // A mission board shows while the player is standing at that
             // mission — the same test that would start it.
-            if (m == SwingHomeScreen.Mode.Sandbox && !SwingHomeScreen.HudSuppressed && !SwingPauseMenu.Up && !SwingDirector.On
+            if (SwingHomeScreen.Chosen == SwingHomeScreen.Mode.Sandbox && !SwingHomeScreen.HudSuppressed && !SwingPauseMenu.Up && !SwingDirector.On
                 && !SwingSettingsMenu.IsOpen && !SwingSettingsMenu.MapShowing)
             {
                 if (SwingCourseMission.AtStart) { board = Boards.Course; title = "Free-run course"; }

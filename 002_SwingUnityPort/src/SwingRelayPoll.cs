@@ -620,8 +620,7 @@ namespace Swing.UnityPort {
                     using (HttpResponseMessage res = http.SendAsync(req,
                                HttpCompletionOption.ResponseContentRead, guard.Token).GetAwaiter().GetResult()) {
                         status = (int)res.StatusCode;
-                        int code = status;
-                        if (code >= 300 && code < 400 && res.Headers.Location != null) {
+                        if (status >= 300 && status < 400 && res.Headers.Location != null) {
                             Uri next = res.Headers.Location;
                             // A relative Location is resolved against the address just used.
                             if (!next.IsAbsoluteUri) next = new Uri(new Uri(_url), next);

@@ -586,12 +586,11 @@ namespace Swing.UnityPort
         {
             AudioClip c;
             if (seen.TryGetValue(name, out c)) return c;
-            var key = name;
-            if (!loaded.TryGetValue(key, out c) || c == null)
+            if (!loaded.TryGetValue(name, out c) || c == null)
             {
                 foreach (var cand in SoundFolders)
                 {
-                    c = Resources.Load<AudioClip>(cand + key);
+                    c = Resources.Load<AudioClip>(cand + name);
                     if (c != null) break;
                 }
             }

@@ -83,8 +83,7 @@ namespace Swing.UnityPort
             // A queued list step is applied on repaint.
             if (paint && _mapTab != 0) { StepDropTab(_mapTab); _mapTab = 0; }
             BuildDropRows();
-            Rect dropCell = _drop == Drop.Places ? locations : _drop == Drop.Missions ? missions : _drop == Drop.Cuts ? listB : default;
-            Rect drop = dropCell;
+            Rect drop = _drop == Drop.Places ? locations : _drop == Drop.Missions ? missions : _drop == Drop.Cuts ? listB : default;
             Rect dropPanel = default;
             if (_drop != Drop.None)
             {

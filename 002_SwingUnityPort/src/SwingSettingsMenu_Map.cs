@@ -74,7 +74,6 @@ namespace Swing.UnityPort
             }
             BuildDropRows();
             Rect activeButton = _drop == Drop.Places ? locBtn : _drop == Drop.Missions ? missBtn : _drop == Drop.Cuts ? cutBtn : default;
-            Rect dropBtn = activeButton;
             Rect menu = default;
             if (_drop != Drop.None)
             {
@@ -83,7 +82,7 @@ namespace Swing.UnityPort
                 // The menu grows to fit its rows but stops 60 units above the screen bottom. Any
                 // overflow becomes the scroll range: needing 500 with 300 shown gives _dropMax
                 // 200.
-                menu = new Rect(dropBtn.x, dropBtn.yMax + 4f, 380f, Mathf.Min(needH, h - dropBtn.yMax - 60f));
+                menu = new Rect(activeButton.x, activeButton.yMax + 4f, 380f, Mathf.Min(needH, h - activeButton.yMax - 60f));
                 _dropMax = Mathf.Max(0f, needH - menu.height);
             }
             else { _dropScroll = 0f; _dropMax = 0f; }

@@ -484,8 +484,7 @@ namespace Swing.UnityPort
         static float Fin(Vector2 p)
         {
             // A shark's fin, with two wavy lines of water under it.
-            var v = FinPts;
-            var d = Polygon(p, v);
+            var d = Polygon(p, FinPts);
             for (var i = 0; i < 2; i++)
             {
                 var cy = -0.42f - i * 0.30f;

@@ -87,7 +87,6 @@ namespace Swing.UnityPort
             if (_tex) return _tex;
             var tex = new Texture2D(32, 32, TextureFormat.RGBA32, true) { name = "Roof tank drop" };
             tex.wrapMode = TextureWrapMode.Clamp;
-            var t = tex;
             var px = new Color32[32 * 32];
             for (int j = 0; j < 32; j++)
                 for (int k = 0; k < 32; k++)
@@ -106,8 +105,8 @@ namespace Swing.UnityPort
                 }
             // Apply(true) builds mipmaps, which the texture was created with, so distant drops
             // don't shimmer.
-            t.SetPixels32(px); t.Apply(true);
-            return _tex = t;
+            tex.SetPixels32(px); tex.Apply(true);
+            return _tex = tex;
         }
 
         // The water's pale blue, dimmed toward 0.28 at night.

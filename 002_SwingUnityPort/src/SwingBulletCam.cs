@@ -221,7 +221,7 @@ namespace Swing.UnityPort
                 // 1 - exp(-dt*k) gives smoothing that doesn't depend on frame rate.
                 if (_focus != null) _focusPos = Vector3.Lerp(_focusPos, _focus(), 1f - Mathf.Exp(-Time.unscaledDeltaTime * 8f));
                 Vector3 kAnchor = _focusPos + _killSide * Mathf.Lerp(3.2f, 2.4f, age / KillLength) + Vector3.up * 0.8f;
-                _camPos = Vector3.Lerp(_camPos, KeepClear(_focusPos, kAnchor, 0.45f), 1f - Mathf.Exp(-Time.unscaledDeltaTime * 6f));
+                _camPos = Vector3.Lerp(_camPos, KeepClear(_focusPos, kAnchor, Clearance), 1f - Mathf.Exp(-Time.unscaledDeltaTime * 6f));
                 _camPos = KeepClear(_focusPos, _camPos, 0f); // and never inside a wall
                 _cam.transform.SetPositionAndRotation(_camPos, Quaternion.LookRotation((_focusPos - _camPos).normalized, Vector3.up));
                 _cam.fieldOfView = Mathf.Lerp(_cam.fieldOfView, 50f, 1f - Mathf.Exp(-Time.unscaledDeltaTime * 8f));
@@ -266,7 +266,7 @@ namespace Swing.UnityPort
                 tgt = _pos - _dir * 2.2f + side * 0.45f + Vector3.up * 0.25f; // alongside, flying with it
                 look = _pos + _dir * 6f;
                 anchor = _pos;
-                _camPos = Vector3.Lerp(_camPos, KeepClear(_pos, tgt, 0.45f), 1f - Mathf.Exp(-dt * 25f));
+                _camPos = Vector3.Lerp(_camPos, KeepClear(_pos, tgt, Clearance), 1f - Mathf.Exp(-dt * 25f));
             }
             else
             {
@@ -324,7 +324,7 @@ namespace Swing.UnityPort
                 float rampDown = viewing ? 0f : Mathf.InverseLerp(Hold - 1f, Hold, age);
                 Time.timeScale = Mathf.Lerp(0.15f, 1f, rampDown * rampDown);
                 Time.fixedDeltaTime = 0.02f * Time.timeScale;
-                _camPos = Vector3.Lerp(_camPos, KeepClear(anchor, tgt, 0.45f), 1f - Mathf.Exp(-dt * (_touched ? 14f : 4f)));
+                _camPos = Vector3.Lerp(_camPos, KeepClear(anchor, tgt, Clearance), 1f - Mathf.Exp(-dt * (_touched ? 14f : 4f)));
 
                 // While held or steered by the player the ride never times out; only a press ends
                 // it.

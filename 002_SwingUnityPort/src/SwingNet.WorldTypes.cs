@@ -55,8 +55,8 @@ public sealed partial class SwingNet : MonoBehaviour {
         public RideSnap[] r = new RideSnap[0];
         public readonly CivSnap[] p = new CivSnap[240];
         public readonly bool[] pOn = new bool[240];
-        public readonly CarSnap[] c = new CarSnap[256];
-        public readonly bool[] cOn = new bool[256];
+        public readonly CarSnap[] c = new CarSnap[CarSlots];
+        public readonly bool[] cOn = new bool[CarSlots];
     }
 
     private sealed class Parts {

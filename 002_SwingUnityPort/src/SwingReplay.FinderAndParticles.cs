@@ -348,7 +348,7 @@ namespace Swing.UnityPort
         /// Returns null when the root is null, already a unit or track, or the pool. A null result
         /// means nothing was added.
         /// </summary>
-        Unit AddUnit(Transform root, bool player, float now, float reach = 800f)
+        Unit AddUnit(Transform root, bool player, float now, float reach = Far)
         {
             if (root == null) return null;
             int id = root.GetInstanceID();
@@ -701,7 +701,7 @@ namespace Swing.UnityPort
             float left = Window - elapsed;
             // Room is the free ring space spread over the seconds left at 30 samples a second. For
             // example, 3,000,000 free slots with 100 s left gives 1000 per frame.
-            int room = left > 1f ? (int)((CpMax - _cpLen) / (left * 30f)) : (int)(4194304f / (Window * 30f));
+            int room = left > 1f ? (int)((CpMax - _cpLen) / (left * 30f)) : (int)(CpMax / (Window * 30f));
             // The per-frame particle budget always ends up between 200 and 2500.
             budget = Mathf.Clamp(Mathf.Min(budget, Mathf.Max(room, 200)), 200, 2500);
 

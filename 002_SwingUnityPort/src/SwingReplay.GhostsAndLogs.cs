@@ -121,7 +121,7 @@ namespace Swing.UnityPort
             {
                 // Only systems with live particles are counted.
                 if (p == null || p.particleCount == 0) continue;
-                if ((p.transform.position - me).sqrMagnitude > 160f * 160f) continue;
+                if ((p.transform.position - me).sqrMagnitude > PsRange * PsRange) continue;
                 if (_psById.TryGetValue(p.GetInstanceID(), out Ps lg) && lg != null) continue;
                 string n = Clean(p.name);
                 emitters[n] = emitters.TryGetValue(n, out int c) ? c + 1 : 1;

@@ -127,7 +127,7 @@ namespace Swing.UnityPort
                 // Hidden lines record no points.
                 int n = shown ? Points(ln) : 0;
                 // Lines more than 220 units away are recorded as hidden.
-                ln.far = n >= 2 && (_lbuf[0] - me).sqrMagnitude > 220f * 220f;
+                ln.far = n >= 2 && (_lbuf[0] - me).sqrMagnitude > LineRange * LineRange;
                 if (ln.far) n = 0;
                 // A single hidden frame is written on the change from visible. After that, hidden
                 // lines add nothing.

@@ -668,7 +668,7 @@ namespace Swing.UnityPort
             var p = m.transform.position;
             // SamplePlace and PutBack multiply positions by the same 6.76 before calling IsLand or
             // To, so both agree on what counts as land.
-            if (!SwingShoreline.IsLand(p.x * 6.76f, p.z * 6.76f))
+            if (!SwingShoreline.IsLand(p.x * U, p.z * U))
             {
                 return; // never carry a spot at sea
             }
@@ -1356,7 +1356,7 @@ namespace Swing.UnityPort
             bool placed = false;
             // A saved spot is used only when it lies on land, with the same 6.76 scale as
             // SamplePlace.
-            if (d.hasPlace && SwingShoreline.IsLand(d.pos.x * 6.76f, d.pos.z * 6.76f))
+            if (d.hasPlace && SwingShoreline.IsLand(d.pos.x * U, d.pos.z * U))
             {
                 if (d.grounded)
                 {
@@ -1372,7 +1372,7 @@ namespace Swing.UnityPort
                 {
                     // When no ground is found, fast travel chooses its own footing at those scaled
                     // coordinates.
-                    placed = SwingFastTravel.To(m, d.pos.x * 6.76f, d.pos.z * 6.76f, out _);
+                    placed = SwingFastTravel.To(m, d.pos.x * U, d.pos.z * U, out _);
                 }
             }
             if (!placed && d.hasPlace && SwingStoryLair.Holds(d.pos))
@@ -1385,7 +1385,7 @@ namespace Swing.UnityPort
             if (!placed && SwingApartment.Ready)
             {
                 // No spot to stand on: the apartment's spawn.
-                SwingFastTravel.ToSpot(m, SwingApartment.SpawnSource / 6.76f, out _);
+                SwingFastTravel.ToSpot(m, SwingApartment.SpawnSource / U, out _);
             }
             // Without a saved spot he keeps facing his current way.
             float yaw = d.hasPlace ? d.yaw : m.FacingYaw;

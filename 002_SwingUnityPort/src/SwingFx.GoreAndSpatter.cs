@@ -6,8 +6,8 @@ using UnityEngine.Rendering;
 namespace Swing.UnityPort
 {
     /// <summary>
-    /// The effects layer's members its other pieces and callers use and no piece declared: the
-    /// settings' switches, the gore and spatter systems, wounds, zaps, the water run and rotor wash.
+    /// The effects layer's settings' switches, the gore and spatter systems, wounds, zaps, the water
+    /// run and rotor wash.
     /// </summary>
     public sealed partial class SwingFx : MonoBehaviour
     {
@@ -39,7 +39,7 @@ namespace Swing.UnityPort
             StainK = 1f;
             SoftStreams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
             GoopStreams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV, ParticleSystemVertexStream.UV2 };
-            IdNow = Shader.PropertyToID("_Now");   // chosen: no piece reads it
+            IdNow = Shader.PropertyToID("_Now");   // chosen: nothing reads it
         }
 
         // ----- the settings' switches

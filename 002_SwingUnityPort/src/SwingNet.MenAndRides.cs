@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace Swing.UnityPort
 {
-    // Members of SwingNet that its pieces and the game's other files use and no piece declares,
-    // worked out from those uses.
+    // SwingNet's room, message, world and effect state, the host's men, rides taken from the host
+    // and riding with a friend, and the types they use.
     public sealed partial class SwingNet : MonoBehaviour
     {
         // ---- room -----------------------------------------------------------------------------

@@ -8,7 +8,7 @@ using Debug = UnityEngine.Debug;
 
 namespace Swing.UnityPort
 {
-    // The fields and nested types the tape's pieces use but none of them declares.
+    // The tape's fields and nested types, its entry points and its playback.
     public sealed partial class SwingReplay : MonoBehaviour
     {
         // ---- the finder's yield markers ----
@@ -148,7 +148,7 @@ namespace Swing.UnityPort
         private static readonly List<Transform> _takeTops = new List<Transform>();
         private static readonly List<Transform> _untaped = new List<Transform>();
 
-        // ---- constants the pieces share ----
+        // ---- shared constants ----
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");
 

@@ -30,7 +30,7 @@ namespace Swing.UnityPort
         public static GameObject MakeGunMount(Transform parent, GameObject model, float size, string name)
         {
             if (model == null) return null;
-            GameObject copy = (GameObject)Object.Instantiate(model, parent);
+            GameObject copy = Object.Instantiate(model, parent);
             copy.name = name;
             copy.SetActive(true);
             bool any = false;

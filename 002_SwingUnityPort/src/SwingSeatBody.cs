@@ -96,7 +96,7 @@ namespace Swing.UnityPort
             for (int i = _all.Count - 1; i >= 0; i--)
             {
                 var s = _all[i];
-                if (s.Over || s.Gone || (b.only != null && (object)b.only != s._civ) || (b.not != null && s._frame.IsChildOf(b.not))) continue;
+                if (s.Over || s.Gone || (b.only != null && b.only != s._civ) || (b.not != null && s._frame.IsChildOf(b.not))) continue;
                 Vector3 at = s.PelvisWorld;
                 float k = b.only != null ? 0f : b.Near(at, 0.3f, !s.open);
                 if (k < 0f || !SwingBystanders.SeatReady(s, in b)) continue;

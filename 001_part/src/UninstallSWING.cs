@@ -394,10 +394,10 @@ static class UninstallSwing
             return 0;
         }
         // "auto" runs as a fresh real run would, hopping out first; any other mode runs in place.
-        bool accepted = a[2] == "auto";
+        bool auto = a[2] == "auto";
         // The prefix makes the hopped copy re-enter SelfTest in "run" mode inside the same
         // sandbox.
-        return Flow(accepted ? null : (from ?? ""), "--selftest \"" + Swing.TestRoot + "\" run ",
+        return Flow(auto ? null : (from ?? ""), "--selftest \"" + Swing.TestRoot + "\" run ",
             delegate(string q)
             {
                 Console.WriteLine("ASK " + q);

@@ -245,8 +245,8 @@ namespace Swing.UnityPort
             ground.position = b.go.transform.position;
             Transform body = Fallen.Piece(ground, "Body", _bodyMesh, _mat, b.body, false);
             Transform head = Fallen.Piece(ground, "Head", _headMesh, _mat, b.head, false);
-            SwingGoreBody god = new SwingGoreBody(_plan, ground, "a pigeon", -1f) { coat = Grey };
-            god.ReadNodes = delegate (Vector3[] n)
+            SwingGoreBody gore = new SwingGoreBody(_plan, ground, "a pigeon", -1f) { coat = Grey };
+            gore.ReadNodes = delegate (Vector3[] n)
             {
                 n[SwingBodyPlan.Bd.Body] = body.TransformPoint(new Vector3(0f, 0f, -0.03f));
                 n[SwingBodyPlan.Bd.Breast] = body.TransformPoint(new Vector3(0f, -0.01f, 0.07f));
@@ -263,11 +263,11 @@ namespace Swing.UnityPort
                     n[s == 0 ? SwingBodyPlan.Bd.FootL : SwingBodyPlan.Bd.FootR] = body.TransformPoint(new Vector3(0.02f * x, -0.08f, 0.01f));
                 }
             };
-            god.Drive(body, SwingBodyPlan.Bd.Body, SwingBodyPlan.Bd.Breast, true);
-            god.Drive(head, SwingBodyPlan.Bd.Neck, SwingBodyPlan.Bd.Head, false);
-            god.WaterAt = Fallen.WaterFor(ground.position);
-            Fallen.Body back = new Fallen.Body { go = host, body = god, made = Time.time, kind = 0 };
-            god.OnGone = delegate { _fallen.Gone(back); };
+            gore.Drive(body, SwingBodyPlan.Bd.Body, SwingBodyPlan.Bd.Breast, true);
+            gore.Drive(head, SwingBodyPlan.Bd.Neck, SwingBodyPlan.Bd.Head, false);
+            gore.WaterAt = Fallen.WaterFor(ground.position);
+            Fallen.Body back = new Fallen.Body { go = host, body = gore, made = Time.time, kind = 0 };
+            gore.OnGone = delegate { _fallen.Gone(back); };
             SwingReplay.Adopt(host);
             return back;
         }

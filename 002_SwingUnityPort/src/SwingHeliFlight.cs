@@ -1274,8 +1274,8 @@ namespace Swing.UnityPort
             if (_input != null && _input.Look.sqrMagnitude > _look.sqrMagnitude)
                 _look = _input.Look * 0.02f;
 
-            // Without the invert setting, W (stick up) noses down, because positive _cyc.y pitches
-            // forward.
+            // With the invert setting (the default), W (stick up) noses down, because positive
+            // _cyc.y pitches forward; without it, W noses up.
             if (!_motor.flightInvertPitch) pitch = -pitch;
 
             bool fDown = fKey && !_fPrev;

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Writes the game project's list of left-out files from tools/leftout's output (standard input)."""
 import re, sys
-path = '002_SwingUnityPort/SwingUnityPort.csproj'
+path = 'SwingUnityPort/SwingUnityPort.csproj'
 files = [l.strip() for l in sys.stdin if l.strip()]
 items = ''.join('    <Compile Remove="src/%s" />\n' % f for f in files)
 s = open(path).read()

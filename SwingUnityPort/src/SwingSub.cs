@@ -179,9 +179,9 @@ namespace Swing.UnityPort
             // drag alone fades out.
             _u += (drive - drag * _u * Mathf.Abs(_u) - 0.020f * _u) * dt;
             float spd = Mathf.Abs(_u);
-            // The turn rate reaches its full-speed value at 5.5 m/s. Near rest the rudder still
-            // gives 7 degrees per second.
-            float rudRate = Mathf.Lerp(7f, HisDeepest, Mathf.Clamp01(spd / 5.5f));
+            // The turn rate reaches its full-speed value, 18 degrees per second, at 5.5 m/s. Near
+            // rest the rudder still gives 7 degrees per second.
+            float rudRate = Mathf.Lerp(7f, 18f, Mathf.Clamp01(spd / 5.5f));
             // This is a frame-rate independent first-order lag with a 0.55 s time constant. The
             // same form is used for pitch, roll and trim below.
             _yawRate += ((_rudSet * rudRate) - _yawRate) * (1f - Mathf.Exp(-dt / 0.55f));

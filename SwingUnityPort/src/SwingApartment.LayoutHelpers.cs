@@ -322,7 +322,7 @@ namespace Swing.UnityPort
             // emitter follows the plan's yaw.
             YawXZ(ref wx, ref wz);
             var c = new Vector3(a.rootSrc.x + wx, a.rootSrc.y + py + 12.8313f, a.rootSrc.z + wz);
-            SwingLightBake.AddEmitter(c, new Color(1f, 0.9f, 0.74f), 300f, PlanYaw, 1.5f);
+            SwingLightBake.AddEmitter(c, new Color(1f, 0.9f, 0.74f), 300f, 90f, 1.5f);
             // The index is -1 when there is no lights system. Later steps check for it and skip
             // light work.
             int lightIdx = a.lights != null ? a.lights.AddFixture(c / U, bulb ? bulb.GetComponent<Renderer>() : null, shade, 15f, 1.45f) : -1;

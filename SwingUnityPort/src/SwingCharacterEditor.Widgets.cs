@@ -148,7 +148,7 @@ namespace Swing.UnityPort
             Fill(r, selected ? new Color(.1f, .36f, .52f, .95f) : new Color(.07f, .09f, .13f, .98f));
             // The focused control gets the heavier accent frame.
             Frame(r, focused ? Accent : selected ? new Color(.35f, .78f, 1) : new Color(1, 1, 1, .14f), focused ? 3f : 1f);
-            GUI.Label(r, text, Style(r.width < 100 ? 8 : FocusSaturation, Ink, FontStyle.Bold, false, TextAnchor.MiddleCenter));
+            GUI.Label(r, text, Style(r.width < 100 ? 8 : 10, Ink, FontStyle.Bold, false, TextAnchor.MiddleCenter));
             // The label is the button's whole visual; an invisible button over
             // it takes the click.
             return GUI.Button(r, GUIContent.none, GUIStyle.none)

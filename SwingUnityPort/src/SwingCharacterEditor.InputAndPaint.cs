@@ -64,7 +64,7 @@ namespace Swing.UnityPort
             if (rightZoom > 0.08f || leftZoom > 0.08f)
             {
                 _padLast = true;
-                _studioZoomPercent = Mathf.Clamp(_studioZoomPercent + (rightZoom - leftZoom) * Time.unscaledDeltaTime * PadZoomSpeed, PadZoomSpeed, 105f);
+                _studioZoomPercent = Mathf.Clamp(_studioZoomPercent + (rightZoom - leftZoom) * Time.unscaledDeltaTime * PadZoomSpeed, 45f, 105f);
             }
             Vector2 dpad = pad.dpad.ReadValue();
             // Only a fresh press steps undo or redo. _navX remembers the last direction, so
@@ -163,7 +163,7 @@ namespace Swing.UnityPort
             }
             if (_previewRect.Contains(touch))
             {
-                _studioZoomPercent = Mathf.Clamp(_studioZoomPercent + Input.mouseScrollDelta.y * 2f, PadZoomSpeed, 105f);
+                _studioZoomPercent = Mathf.Clamp(_studioZoomPercent + Input.mouseScrollDelta.y * 2f, 45f, 105f);
             }
             // A mouse move of more than 3 px hands the prompts back to the mouse.
             if ((Input.mousePosition - _lastMouse).sqrMagnitude > 9f)
@@ -301,7 +301,7 @@ namespace Swing.UnityPort
                     _erase = delta > 0;
                     break;
                 case FocusZoom:
-                    _studioZoomPercent = Mathf.Clamp(_studioZoomPercent + delta, PadZoomSpeed, 105f);
+                    _studioZoomPercent = Mathf.Clamp(_studioZoomPercent + delta, 45f, 105f);
                     break;
                 default:
                     break;

@@ -90,7 +90,7 @@ namespace Swing.UnityPort
             GUI.Label(new Rect(x, zoomY, 80f, 14f), "ZOOM", Style(8, Dim, FontStyle.Bold));
             GUI.Label(new Rect(x + strip - 80f, zoomY, 80f, 14f),
                 Mathf.RoundToInt(_studioZoomPercent) + "%", Style(8, Dim, FontStyle.Bold, false, TextAnchor.MiddleRight));
-            float zoom = Slider(new Rect(x, zoomY + 17f, strip, 18f), _studioZoomPercent, PadZoomSpeed, 105f);
+            float zoom = Slider(new Rect(x, zoomY + 17f, strip, 18f), _studioZoomPercent, 45f, 105f);
             // Focus moves to the zoom slider only when the value actually changes, so merely
             // drawing it leaves button focus alone.
             if (!Mathf.Approximately(zoom, _studioZoomPercent))

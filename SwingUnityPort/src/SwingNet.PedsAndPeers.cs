@@ -620,9 +620,9 @@ namespace Swing.UnityPort
                     continue;
                 }
                 if (!_peers.TryGetValue(ev.from, out var p)) continue;
+                p.fetching = false;
                 // Results for a hash this peer no longer wants are discarded.
                 if (ev.hash != p.wantHash) continue;
-                p.fetching = false;
                 if (ev.why != null) { LookFailed(p, ev.why); continue; }
                 string json = ev.json;
                 p.parsingHash = ev.hash;

@@ -105,6 +105,19 @@ namespace SwingUnityPort.Tests
                     toBob("To", new object[] { at.x, at.y, at.z });
                     for (int f = 0; f < 150; f++) { ann.Step(f, "60:X:3"); toBob("Step", new object[] { -1, new string[0] }); }
                     Assert.Contains("damage · ANN", (string)toBob("Log", new object[0]));
+                    // BOB puts on a new look, then another while ANN (not stepped) still fetches the first:
+                    // its result and word of the second meet her in one frame, and she ends up seeing the second.
+                    Func<string> bobs = () => (string)toBob("Hash", new object[] { "_myHash" });
+                    var clock = Stopwatch.StartNew();
+                    string was = bobs(), first = null, second = null;
+                    toBob("Wear", new object[] { "#802020" });
+                    while (clock.ElapsedMilliseconds < 10000 && (first = bobs()) == was) toBob("Step", new object[] { -1, new string[0] });
+                    while (clock.ElapsedMilliseconds < 20000 && ann.Hash("wantHash") != first) ann.Step(-1);
+                    toBob("Wear", new object[] { "#208020" });
+                    while (clock.ElapsedMilliseconds < 30000 && (second = bobs()) == first) toBob("Step", new object[] { -1, new string[0] });
+                    Thread.Sleep(500);
+                    while (clock.ElapsedMilliseconds < 45000 && ann.Hash("wornHash") != second) { ann.Step(-1); toBob("Step", new object[] { -1, new string[0] }); }
+                    Assert.Equal(second, ann.Hash("wornHash"));
                 }
                 finally
                 {
@@ -170,6 +183,24 @@ namespace SwingUnityPort.Tests
                     var root = (Transform)e.Value.GetType().GetField("root", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value);
                     if (root) return new[] { root.position.x, root.position.y, root.position.z };
                 }
+                return null;
+            }
+
+            /// Puts on the saved look in another clothing colour, as the look editor saves it.
+            public void Wear(string color)
+            {
+                var look = SwingCharacterSkin.Load();
+                look.clothingColor = color;
+                SwingCharacterSkin.Save(look);
+            }
+
+            /// A look hash this copy holds: its own ("_myHash"), or the other player's wanted or worn one.
+            public string Hash(string field)
+            {
+                if (field == "_myHash") return (string)typeof(SwingNet).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SwingNet.Instance);
+                var peers = (System.Collections.IDictionary)typeof(SwingNet).GetField("_peers", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SwingNet.Instance);
+                foreach (System.Collections.DictionaryEntry e in peers)
+                    return (string)e.Value.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value);
                 return null;
             }
 

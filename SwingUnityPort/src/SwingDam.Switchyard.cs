@@ -105,9 +105,6 @@ namespace Swing.UnityPort
                 // bay centre.
                 Catenary(conductorsMesh, new Vector3(px, G + 9.9f, 36.5f), new Vector3(px + (px % 12f < 6f ? 1f : -1f) * 0.9f, G + 5.8f, 29.9f), 0.3f, 0.025f);
             }
-            // The conductor mesh is built before the pylon loop adds its drop lines. Those later
-            // Catenary calls write into conductorsMesh after Build has already run here.
-            MeshPiece(g, "Conductors", _cable, conductorsMesh.Build("DamConductors"), false);
 
             // Two lattice pylons, each topped by a red obstruction lamp.
             MeshB pylons = new MeshB();
@@ -142,6 +139,7 @@ namespace Swing.UnityPort
                     Catenary(conductorsMesh, new Vector3(x + gsign * 0.3f, G + 9.9f, 44.5f), base0 + new Vector3(gsign, 20.3f, 0), ShaftT, 0.03f);
                 }
             }
+            MeshPiece(g, "Conductors", _cable, conductorsMesh.Build("DamConductors"), false);
             MeshPiece(g, "Pylons", _galv, pylons.Build("DamPylons"), true, true);
 
             // The control hut.

@@ -230,6 +230,9 @@ namespace SwingUnityPort.Tests
                 Keys.Up(KeyCode.Space);
                 Assert.True(dh.transform.position.y > pad.y + 5f, "the dam's helicopter from " + pad + " to " + dh.transform.position);
                 SwingAircraft.LetGo();
+                // The dam's switchyard: its conductors run on from the gantry to the pylons' arms, at z 47.2.
+                var wires = Array.Find(UnityEngine.Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None), f => f.name == "Conductors").sharedMesh;
+                Assert.Contains(wires.vertices, v => v.z > 47f);
                 // The sub: T at her hatch boards her and puts him at the helm once the fade (on game time) has run.
                 for (int tries = 0; tries < 3 && !SwingSub.AtHelm; tries++)
                 {

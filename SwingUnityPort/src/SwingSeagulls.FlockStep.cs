@@ -339,6 +339,7 @@ namespace Swing.UnityPort
             switch (f.state)
             {
                 case State.Perched:
+                case State.Float:
                 case State.Wait:
                     float dist = Mathf.Sqrt(NearestSq(f, player));
                     // only a sprint scares from further off; anyone this close always does

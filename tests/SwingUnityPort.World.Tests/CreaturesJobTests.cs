@@ -119,6 +119,22 @@ namespace SwingUnityPort.Tests
             for (int i = 0; i < 150 && !fin(); i++) play.Frames(1);
             Assert.True(fin(), "no shark stalks him; swimming " + SwingSwim.Holding + ", suit " + SwingSwim.Suit);
 
+            // Dropped into the water 3 m off a flock of gulls floating there, he puts it up: the flock lifts off.
+            var gulls = UnityEngine.Object.FindFirstObjectByType<SwingSeagulls>();
+            var flocks = (System.Collections.IList)typeof(SwingSeagulls).GetField("_flocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gulls);
+            Func<object, string, object> of = (o, name) => o.GetType().GetField(name).GetValue(o);
+            object raft = null;
+            for (int i = 0; i < 120 && raft == null; i++)
+            {
+                play.Frames(10);
+                foreach (var f in flocks) if (of(f, "state").ToString() == "Float") raft = f;
+            }
+            Assert.True(raft != null, "no flock of gulls floats on the water off the east shore");
+            Vector3 gull = (Vector3)of(((System.Collections.IList)of(raft, "birds"))[0], "pos");
+            Assert.True(SwingFastTravel.ToSpot(motor, gull + new Vector3(3f, 3f, 0f), out why), why);
+            play.Frames(30);
+            Assert.True(of(raft, "state").ToString() is "Scatter" or "Circle", "the floating flock stays " + of(raft, "state") + " with him 3 m off");
+
             // Back on the plaza as the Shark Man (earned, picked as the settings' character row does),
             // CHANGE FORM in hand, he grows into the giant ape and X swings its fist home.
             SwingFinalVillain.Award(SwingFinalVillain.Who.SharkMan);

@@ -66,7 +66,8 @@ namespace Swing.UnityPort
                 SwingApexGiant.CatSize = 5f;
                 SwingApexGiant.SnakeSize = 24f;
                 SwingApexGiant.MegPace = 2.6f;
-                SwingApexGiant.MegSwimSpeed = 46f;
+                SwingApexGiant.MegSwimSpeed = 24f;
+                SwingApexGiant.MegSprintForm = 46f;
                 SwingApexGiant.MegTurn = 1f;
                 SwingApexGiant.BearWolfSize = 5f;
                 SwingApexGiant.ElephantSize = 2.6f;

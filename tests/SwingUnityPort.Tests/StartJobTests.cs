@@ -172,13 +172,17 @@ namespace SwingUnityPort.Tests
             Assert.Equal(300f, SwingFx.Reach);
             Assert.Equal(0.95f, SwingCape.Stiffness);
             Assert.Equal(SwingFinalVillain.Who.SharkMan, SwingFinalVillain.Worn);
-            // The character tab's RESET TAB (a developer row) puts MY GUY back on him.
+            // The character tab's RESET TAB (a developer row) puts MY GUY back on him, and the
+            // tab's values on their rows' defaults (the megalodon's burst moved off its own first).
+            SwingApexGiant.MegSprintForm = 60f;
             var menu = UnityEngine.Object.FindFirstObjectByType<SwingSettingsMenu>();
             foreach (object r in (System.Collections.IEnumerable)typeof(SwingSettingsMenu).GetField("_rows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu))
                 if ((string)r.GetType().GetField("ActText").GetValue(r) == "RESET TAB") ((Action)r.GetType().GetField("Act").GetValue(r))();
             play.Frames(90);
             Assert.Equal(SwingFinalVillain.Who.MyGuy, SwingFinalVillain.Worn);
             Assert.Contains("[SWING] character · MY GUY: his own look", play.Log);
+            Assert.Equal(24f, SwingApexGiant.MegSwimSpeed);
+            Assert.Equal(46f, SwingApexGiant.MegSprintForm);
         }
 
         [Fact]

@@ -89,7 +89,7 @@ namespace Swing.UnityPort
                 // Every lens gets the same back and up defaults and a lens of 0.3, whichever beast
                 // it belongs to.
                 foreach (var lens in SwingApexGiant.Lenses) { lens.Value.back = SwingApexGiant.DefCamBack; lens.Value.up = SwingApexGiant.DefCamUp; lens.Value.wider = 0.3f; }
-                SwingApexGiant.MegalodonCount = 1f;
+                SwingApexGiant.MegalodonCount = 3f;
                 SwingApexGiant.MegalodonSize = 2.5f;
                 SwingFormChange.InFor = 0.5f;
                 SwingFormChange.ManFor = 1f;

@@ -183,6 +183,7 @@ namespace SwingUnityPort.Tests
             Assert.Contains("[SWING] character · MY GUY: his own look", play.Log);
             Assert.Equal(24f, SwingApexGiant.MegSwimSpeed);
             Assert.Equal(46f, SwingApexGiant.MegSprintForm);
+            Assert.Equal(3f, SwingApexGiant.MegalodonCount);
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace Swing.UnityPort
                 animalMaxCount = 80f;
                 animalSlamBurstCount = 12f;
                 SwingApexGiant.SlamCount = 12f;
-                SwingApexGiant.MeVo = 1f;
+                SwingApexGiant.MeVo = 1.12f;
                 SwingApexGiant.GiantSize = 2;
                 SwingApexGiant.GiantBodyMode = 0;
                 SwingApexGiant.CatSize = 5f;

@@ -184,6 +184,7 @@ namespace SwingUnityPort.Tests
             Assert.Equal(24f, SwingApexGiant.MegSwimSpeed);
             Assert.Equal(46f, SwingApexGiant.MegSprintForm);
             Assert.Equal(3f, SwingApexGiant.MegalodonCount);
+            Assert.Equal(1.12f, SwingApexGiant.MeVo);
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace Swing.UnityPort
                 SwingApexGiant.CrocSize = 5f;
                 SwingApexGiant.CrocCling = 1.4f;
                 SwingApexGiant.CrocJumps = 1f;
-                SwingApexGiant.SnakeClimb = 0.8f;
+                SwingApexGiant.SnakeClimb = 1f;
                 SwingApexGiant.WallPace = 1f;
                 SwingApexGiant.Jump = 1f;
                 SwingApexGiant.CrocJump = 0.5f;

@@ -185,6 +185,7 @@ namespace SwingUnityPort.Tests
             Assert.Equal(46f, SwingApexGiant.MegSprintForm);
             Assert.Equal(3f, SwingApexGiant.MegalodonCount);
             Assert.Equal(1.12f, SwingApexGiant.MeVo);
+            Assert.Equal(1f, SwingApexGiant.SnakeClimb);
         }
 
         [Fact]

@@ -70,6 +70,7 @@ namespace Swing.UnityPort
                 SwingApexGiant.MegSprintForm = 46f;
                 SwingApexGiant.MegTurn = 1f;
                 SwingApexGiant.BearWolfSize = 5f;
+                SwingApexGiant.HerbSize = 6f;
                 SwingApexGiant.ElephantSize = 2.6f;
                 SwingApexGiant.GorillaSize = 17.5f;
                 SwingApexGiant.GorillaClimb = 1f;
@@ -83,8 +84,10 @@ namespace Swing.UnityPort
                 SwingApexGiant.CrocJump = 0.5f;
                 SwingApexGiant.CrocSlowSwim = 6.5f;
                 SwingApexGiant.CrocDive = 1.6f;
+                SwingApexGiant.GiantSnakeClimb = 1f;
                 SwingApexGiant.Alive = 24f;
                 SwingApexGiant.GiantTake = 4f;
+                SwingApexGiant.GiantCatch = 4f;
                 SwingApexGiant.LionTake = 0;
                 // Every lens gets the same back and up defaults and a lens of 0.3, whichever beast
                 // it belongs to.

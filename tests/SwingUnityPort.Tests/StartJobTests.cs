@@ -173,8 +173,10 @@ namespace SwingUnityPort.Tests
             Assert.Equal(0.95f, SwingCape.Stiffness);
             Assert.Equal(SwingFinalVillain.Who.SharkMan, SwingFinalVillain.Worn);
             // The character tab's RESET TAB (a developer row) puts MY GUY back on him, and the
-            // tab's values on their rows' defaults (the megalodon's burst moved off its own first).
+            // tab's values on their rows' defaults (the megalodon's burst, the wolf, the snake's
+            // climb and the city's answer moved off theirs first).
             SwingApexGiant.MegSprintForm = 60f;
+            SwingApexGiant.HerbSize = 9f; SwingApexGiant.GiantSnakeClimb = 2f; SwingApexGiant.GiantCatch = 2f;
             var menu = UnityEngine.Object.FindFirstObjectByType<SwingSettingsMenu>();
             foreach (object r in (System.Collections.IEnumerable)typeof(SwingSettingsMenu).GetField("_rows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu))
                 if ((string)r.GetType().GetField("ActText").GetValue(r) == "RESET TAB") ((Action)r.GetType().GetField("Act").GetValue(r))();
@@ -186,6 +188,9 @@ namespace SwingUnityPort.Tests
             Assert.Equal(3f, SwingApexGiant.MegalodonCount);
             Assert.Equal(1.12f, SwingApexGiant.MeVo);
             Assert.Equal(1f, SwingApexGiant.SnakeClimb);
+            Assert.Equal(6f, SwingApexGiant.HerbSize);
+            Assert.Equal(1f, SwingApexGiant.GiantSnakeClimb);
+            Assert.Equal(4f, SwingApexGiant.GiantCatch);
         }
 
         [Fact]

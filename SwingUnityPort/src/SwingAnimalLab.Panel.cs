@@ -237,8 +237,8 @@ namespace Swing.UnityPort
             // Input System positions count up from the bottom, while IMGUI rects count down from
             // the top. Flipping y lets the pointer test against the drawn rects.
             scr.y = Screen.height - scr.y;
-            // Hover selects a row only when the mouse really moved. A resting pointer under a row
-            // does not steal the selection from the keys.
+            // Hover selects a row only when the mouse really moved, and not while a bar is being
+            // dragged. A resting pointer under a row does not steal the selection from the keys.
             bool moved = (ms.delta.ReadValue()).sqrMagnitude > 0.5f;
             float wheel = ms.scroll.ReadValue().y;
             var L = Lay();
@@ -247,7 +247,7 @@ namespace Swing.UnityPort
                 // Each wheel notch scrolls two rows, whatever the wheel delta's size.
                 if (wheel != 0f) _scrollTo -= Mathf.Sign(wheel) * L.rowH * 2f;
                 int hover = RowAt(L, scr);
-                if (moved && hover >= 0 && _items[hover].kind != Kind.Head) _sel = hover;   // ONLY real movement brings the pointer over a row
+                if (moved && !_drag && hover >= 0 && _items[hover].kind != Kind.Head) _sel = hover;   // ONLY real movement brings the pointer over a row
                 if (ms.leftButton.wasPressedThisFrame)
                 {
                     // The footer buttons are tested before tabs and rows. A click on one does only

@@ -16,6 +16,7 @@ namespace Swing.UnityPort
         // ------------------------------------------------------------------ controls
         private void TuneInput()
         {
+            int selWas = _sel;
             if (_items.Count == 0 || _tabs.Count == 0) RefreshTab();
             if (Time.unscaledTime > _moreAt) { _moreAt = Time.unscaledTime + 1f; MoreDials(); }
             float real = Time.unscaledDeltaTime;
@@ -111,7 +112,8 @@ namespace Swing.UnityPort
                 // the top or far under the creature.
                 _orbitHeight = Mathf.Clamp(_orbitHeight - look.y * 70f * real, -15f, 85f);
             }
-            KeepSelInView();
+            // Only a new selection pulls the list to it, so the wheel can scroll the list past it.
+            if (_sel != selWas) KeepSelInView();
         }
 
         /// <summary>
